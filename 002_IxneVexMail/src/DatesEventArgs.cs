@@ -1,0 +1,245 @@
+using System;
+using Windows.Foundation.Metadata;
+
+namespace IxneVexMail
+{
+    /// <summary>
+    /// Date range used to filter mails.
+    /// </summary>
+    [MarshalingBehavior(MarshalingType.Agile)]
+    [Threading(ThreadingModel.Both)]
+    [Version(83886082u)]
+    [Activatable(83886082u)]
+    internal sealed class DateRangeFilter : DateRangeBase
+    {
+        // Confirm SINCE, BEFORE date are changed or not.
+        internal bool IsChanged;
+
+        /// <summary>
+        /// Assigning the current value leaves IsChanged untouched. Only a different value marks the
+        /// range as changed.
+        /// </summary>
+        public System.DateTimeOffset SINCE
+        {
+            get
+            {
+                return this.m_SINCE;
+            }
+            set
+            {
+                if (this.m_SINCE != value)
+                {
+                    this.m_SINCE = value;
+                    this.IsChanged = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Nothing here checks that BEFORE is later than SINCE.
+        /// </summary>
+        public System.DateTimeOffset BEFORE
+        {
+            get
+            {
+                return this.m_BEFORE;
+            }
+            set
+            {
+                if (this.m_BEFORE != value)
+                {
+                    this.m_BEFORE = value;
+                    this.IsChanged = true;
+                }
+            }
+        }
+
+        // start time to get mail
+        private System.DateTimeOffset m_SINCE = System.DateTimeOffset.MinValue; 
+        
+        // end time to get mail
+        private System.DateTimeOffset m_BEFORE = System.DateTimeOffset.MaxValue;
+
+        /// <summary>
+        /// The defaults span the full DateTimeOffset range, from MinValue to MaxValue.
+        /// </summary>
+        public DateRangeFilter()
+        {
+        }
+    }
+
+    /// <summary>
+    /// GetMail operation's arguments
+    /// </summary>
+    [MarshalingBehavior(MarshalingType.Agile)]
+    [Threading(ThreadingModel.Both)]
+    [Version(83886082u)]
+    [Activatable(83886082u)]
+    internal sealed class MailFilter : IGetMailInfosParamType
+    {
+        /// <summary>
+        /// This tracks changes to the option, ranges and text filters. Date changes are tracked
+        /// separately in DateRange.IsChanged, and ValueChanged merges the two.
+        /// </summary>
+        private bool m_ValueChanged = false; 
+
+        public MailFetchFilter GetMailInfosOptions 
+        { 
+            get
+            {
+                return this.m_option;
+            }
+            set
+            {
+                if (m_option != value)
+                {
+                    m_option = value;
+                    m_ValueChanged = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reset filters, reset mails range from start.
+        /// </summary>
+        public void Reset()
+        {
+            // This restores every default and always marks the filter as changed, even if the
+            // values were already at their defaults. DateRange is replaced with a new object, so a
+            // reference fetched earlier no longer affects this filter.
+            this.m_option = MailFetchFilter.All;
+            // "1:*" means from sequence 1 up to the highest one.
+            this.m_SeqRange = "1:*"; 
+            this.m_UIDRange = "1:*";
+            this.m_SubjectContains = "";
+            this.m_SenderContains = "";
+            this.m_DateRange = new DateRangeFilter();
+            this.m_ValueChanged = true;
+        }
+
+        /// <summary>
+        /// Indicate filters changed or not
+        /// </summary>
+        public bool ValueChanged
+        {
+            get
+            {
+                // A change to the date range counts as a filter change even when m_ValueChanged is
+                // false.
+                if (this.m_DateRange.IsChanged)
+                    return true;
+
+                return this.m_ValueChanged;
+            }
+            set
+            {
+                // Both flags are written, so setting false also clears the date range's flag.
+                this.m_ValueChanged = value;
+                this.m_DateRange.IsChanged = value;
+            }
+        }
+
+        public DateRangeFilter DateRange
+        {
+            get
+            {
+                return this.m_DateRange;
+            }
+        }
+
+        /// <summary>
+        /// IMAP4 sequence range format, e.g. 1:* = from 1 to max seq
+        /// </summary>
+        public string SeqRange
+        {
+            get
+            {
+                return this.m_SeqRange;
+            }
+            set
+            {
+                // The comparison ignores case, so a change in case alone is neither stored nor
+                // marked as changed. For example, setting "1:*" again in a different case keeps
+                // the old string. The same rule applies to UIDRange, SubjectContains and
+                // SenderContains.
+                if (String.Compare(this.m_SeqRange, value, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    this.m_SeqRange = value;
+                    m_ValueChanged = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// IMAP4 UID range format, e.g 1:* = from 1 to max uid
+        /// </summary>
+        public string UIDRange
+        {
+            get
+            {
+                return this.m_UIDRange;
+            }
+            set
+            {
+                if (String.Compare(this.m_UIDRange, value, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    this.m_UIDRange = value;
+                    m_ValueChanged = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// mails contain specified subject
+        /// </summary>
+        public string SubjectContains
+        {
+            get
+            {
+                return this.m_SubjectContains;
+            }
+            set
+            {
+                if (String.Compare(this.m_SubjectContains, value, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    this.m_SubjectContains = value;
+                    m_ValueChanged = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only mails sent by specified sender will be retrieved
+        /// </summary>
+        public string SenderContains
+        {
+            get
+            {
+                return this.m_SenderContains;
+            }
+            set
+            {
+                if (String.Compare(this.m_SenderContains, value, StringComparison.OrdinalIgnoreCase) != 0)
+                {
+                    this.m_SenderContains = value;
+                    m_ValueChanged = true;
+                }
+            }
+        }
+
+        private MailFetchFilter m_option = MailFetchFilter.All;
+
+        private string m_SeqRange = "1:*";
+        private string m_UIDRange = "1:*";
+        private string m_SubjectContains = "";        
+
+        private string m_SenderContains = "";
+
+        private DateRangeFilter m_DateRange = new DateRangeFilter();
+
+        public MailFilter()
+        {
+        }
+    }
+
+} // end namespace IxneVexMail

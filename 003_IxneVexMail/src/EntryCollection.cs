@@ -1,0 +1,182 @@
+internal class EntryCollection
+	{
+		public void Add(zwvtxlep entry)
+		{
+			this.entries.Add(entry);
+		}
+
+		public void Insert(int index, zwvtxlep entry)
+		{
+			this.entries.Insert(index, entry);
+		}
+
+		public void Clear()
+		{
+			this.entries.Clear();
+		}
+
+		public int Count
+		{
+			get
+			{
+				return this.entries.Count;
+			}
+		}
+
+		public zwvtxlep this[int index]
+		{
+			get
+			{
+				return this.entries[index] as zwvtxlep;
+			}
+		}
+
+		public EntryCollection Clone()
+		{
+			EntryCollection copy = new EntryCollection();
+			int i = 0;
+			while (i < this.Count)
+			{
+				// Shallow copy: both collections hold the same entry objects, so changing an entry
+				// through one is visible through the other.
+				copy.Add(this[i]);
+				i++;
+			}
+			return copy;
+		}
+
+		public void RemoveAt(int index)
+		{
+			this.entries.RemoveAt(index);
+		}
+
+		public zwvtxlep FindByName(string name)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				// Case-insensitive, and the first match in list order wins.
+				if (string.Compare(this[i].zxkngaki, name, true) == 0)
+				{
+					return this[i];
+				}
+				i++;
+			}
+			return null;
+		}
+
+		public zwvtxlep FindByType(zwvtxlei type)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				if (this[i].zxkngakl == type)
+				{
+					return this[i];
+				}
+				i++;
+			}
+			return null;
+		}
+
+		public void RemoveByType(zwvtxlei type)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				if (this[i].zxkngakl == type)
+				{
+					// Only the first matching entry is removed.
+					this.RemoveAt(i);
+					return;
+				}
+				i++;
+			}
+		}
+
+		public byte[] GetBytes(zwvtxlei type)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				if (this[i].zxkngakl == type)
+				{
+					return this[i].zxkngakk;
+				}
+				// Entries of kind zxkngakj are groups, and a group is searched when the entry
+				// itself does not match, in list order. GetString and GetText do not search
+				// groups.
+				if (this[i].zxkngakl == zwvtxlei.zxkngakj)
+				{
+					zwvtxleo nested = this[i].zxkngakf.zbadeidm(type);
+					if (nested != null)
+					{
+						return nested.zglsgovp;
+					}
+				}
+				i++;
+			}
+			return null;
+		}
+
+		public int GetInt(zwvtxlei type)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				if (this[i].zxkngakl == type)
+				{
+					return this[i].zxkngakm;
+				}
+				if (this[i].zxkngakl == zwvtxlei.zxkngakj)
+				{
+					zwvtxleo nested = this[i].zxkngakf.zbadeidm(type);
+					if (nested != null)
+					{
+						return nested.zglsgovq;
+					}
+				}
+				i++;
+			}
+			// Zero is also returned when nothing matches, so a stored zero looks the same as a
+			// missing entry.
+			return 0;
+		}
+
+		public string GetString(zwvtxlei type)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				if (this[i].zxkngakl == type)
+				{
+					return this[i].zxkngako;
+				}
+				i++;
+			}
+			return "";
+		}
+
+		public string GetText(zwvtxlei type, System.Text.Encoding encoding)
+		{
+			int i = 0;
+			int count = this.Count;
+			while (i < count)
+			{
+				if (this[i].zxkngakl == type)
+				{
+					return this[i].zbicgcju(encoding);
+				}
+				i++;
+			}
+			return "";
+		}
+
+		private System.Collections.ArrayList entries = new System.Collections.ArrayList();
+	}

@@ -1,0 +1,406 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+
+namespace IxneVexMail
+{
+    internal partial class EwsProtocolClient : IProtocolClient
+    {
+        private bool _isConnected;
+        private MailServer _server;
+        private EwsHttpRequest _request;
+        private MailClient _client;
+        private Imap4Folder[] _rootFolders;
+        private bool _selectedFolderIsPublic;
+        private string _url;
+
+        public bool IsConnected
+        {
+            get { return _isConnected; }
+            private set { _isConnected = value; }
+        }
+
+        public string SelectedFolder
+        {
+            get { return _selectedFolderPath; }
+        }
+
+        /// <summary>
+        /// Until a folder is selected, counts and listings use the Inbox.
+        /// </summary>
+        private string _selectedFolderId = "Inbox";
+        private string _selectedFolderPath = "Inbox";
+        private string _reservedValue1 = "";
+        private string _reservedValue2 = "";
+
+        public EwsProtocolClient(MailClient client)
+        {
+            _client = client;
+        }
+
+        public void Append(Imap4Folder folder, byte[] mimeData)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.PostData(EwsItemRequestBuilder.BuildAppend(_server, folder, mimeData, false));
+            EwsItemResponseParser.CheckAppend(_request.GetResponse());
+        }
+
+        public void Append(Imap4Folder folder, byte[] mimeData, string flags)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            // The flag test is case-insensitive and only \Seen matters; any other flags are
+            // ignored.
+            bool seen = flags != null && flags.ToLower().IndexOf("\\seen") != -1;
+            _request.PostData(EwsItemRequestBuilder.BuildAppend(_server, folder, mimeData, seen));
+            EwsItemResponseParser.CheckAppend(_request.GetResponse());
+        }
+
+        public void Append(Imap4Folder folder, byte[] mimeData, string flags, DateTime internalDate)
+        {
+            // The internal date is not sent; the item gets the server's own timestamp.
+            Append(folder, mimeData, flags);
+        }
+
+        public void Close()
+        {
+            _url = null;
+            IsConnected = false;
+            if (_request != null)
+            {
+                _request.Close();
+                _request = null;
+            }
+        }
+
+        public void Connect(MailServer server)
+        {
+            // Dropping any earlier request and cached URL first means a reconnect to a different
+            // server builds its URL from the new settings.
+            Close();
+            _request = new EwsHttpRequest(_client, server);
+            _server = server;
+            // Loading root folders here doubles as the login check: if it throws, IsConnected
+            // stays false and no Authorized or Connected events are raised.
+            _rootFolders = LoadRootFolders();
+            IsConnected = true;
+            _client.RaiseAuthorized();
+            _client.RaiseConnected();
+        }
+
+        public void Copy(MailInfo info, Imap4Folder destFolder)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildCopy(_server, info, destFolder));
+            EwsItemResponseParser.CheckCopy(_request.GetResponse());
+        }
+
+        public Imap4Folder CreateFolder(Imap4Folder parentFolder, string folderName)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            // A null parent means the message root, and the same parent is passed to the parser so
+            // the new folder's path is built from it.
+            _request.Post(EwsFolderRequestBuilder.BuildCreateFolder(_server, parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName));
+            return EwsFolderResponseParser.ParseCreatedFolder(parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName, _request.GetResponse());
+        }
+
+        public void Delete(MailInfo info)
+        {
+            // An item already marked deleted is skipped without a round trip; the flag is set only
+            // after the server confirms the delete.
+            if (info.Deleted)
+            {
+                return;
+            }
+
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildDelete(_server, info));
+            EwsItemResponseParser.CheckDelete(_request.GetResponse());
+            info.Deleted = true;
+        }
+
+        public void DeleteFolder(Imap4Folder folder)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsFolderRequestBuilder.BuildDeleteFolder(_server, folder));
+            EwsFolderResponseParser.CheckDeleteFolder(_request.GetResponse());
+        }
+
+        public bool ExamineFolder(Imap4Folder folder)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsFolderRequestBuilder.BuildGetFolder(_server, folder.ServerPath));
+            return EwsFolderResponseParser.ParseFolder(_request.GetResponse(), ref folder);
+        }
+
+        public void Expunge()
+        {
+        }
+
+        public Imap4Folder[] GetFolders()
+        {
+            EnsureConnected();
+            return LoadFolderTree(null).ToArray();
+        }
+
+        private List<Imap4Folder> LoadFolderTree(string parentId)
+        {
+            PrepareRequest();
+            _request.Post(EwsFolderRequestBuilder.BuildFindFolders(_server, parentId));
+            List<Imap4Folder> folders = EwsFolderResponseParser.ParseFolders(_request.GetResponse());
+            for (int i = 0; i < folders.Count; i++)
+            {
+                Imap4Folder folder = folders[i];
+                // Children are fetched recursively, one request per folder that reports
+                // sub-folders, so deep trees cost many round trips.
+                if (folder.HasChildFolders)
+                {
+                    folder.SubFolderList = LoadFolderTree(folder.UID);
+                }
+                folder.UpdateSubFolders();
+            }
+            return folders;
+        }
+
+        public Imap4Folder[] GetRootFolders()
+        {
+            // The roots loaded during Connect are handed out once and then dropped, so a second
+            // call goes back to the server for fresh data.
+            if (_rootFolders != null)
+            {
+                Imap4Folder[] folders = _rootFolders;
+                _rootFolders = null;
+                return folders;
+            }
+
+            EnsureConnected();
+            return LoadRootFolders();
+        }
+
+        private Imap4Folder[] LoadRootFolders()
+        {
+            PrepareRequest();
+            _request.Post(EwsFolderRequestBuilder.BuildFindRootFolders(_server));
+            return EwsFolderResponseParser.ParseRootFolders(_request.GetResponse()).ToArray();
+        }
+
+        public Mail GetMail(MailInfo info)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildGetMail(_server, info));
+            byte[] content = EwsItemResponseParser.ParseMailContent(_request.ReadResponse(info));
+            Mail mail = _client.CreateMail(content);
+            // Size is set from the downloaded content, replacing whatever the listing reported.
+            info.Size = content.Length;
+            // The conversation id comes from the listing, so it is copied onto the parsed mail
+            // when it is known.
+            if (info.MAPIConversationId != null)
+            {
+                mail.MAPIConversationId = info.MAPIConversationId;
+            }
+            return mail;
+        }
+
+        public int GetMailCount()
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsFolderRequestBuilder.BuildGetFolder(_server, _selectedFolderId));
+            return EwsFolderResponseParser.ParseMailCount(_request.GetResponse());
+        }
+
+        public byte[] GetMailHeader(MailInfo info)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildGetMailHeader(_server, info));
+            return EwsItemResponseParser.ParseMailHeader(_request.GetResponse());
+        }
+
+        public MailInfo[] GetMailInfos(GetMailInfosParamType param)
+        {
+            EnsureConnected();
+            int offset = param.HasRange ? param.GetStartIndex() : 0;
+            int count = param.HasRange ? param.GetCount() : -1;
+
+            int remaining = count;
+            int pageSize = 500;
+            List<MailInfo> infos = new List<MailInfo>();
+            // A negative remaining (no range given) never reaches zero, so only a failed parse
+            // ends an unbounded listing; a ranged listing stops once the requested count has been
+            // received.
+            while (remaining != 0)
+            {
+                // Pages are capped at 500 items; a ranged request smaller than that asks for
+                // exactly what is left. For example, count 1200 fetches 500, 500, then 200.
+                int size = remaining > 0 && remaining < pageSize ? remaining : pageSize;
+                PrepareRequest();
+                _request.Post(EwsItemRequestBuilder.BuildFindItems(_server, _selectedFolderId, param, offset, size));
+                int before = infos.Count;
+                if (!EwsItemResponseParser.ParseMailInfos(_request.GetResponse(), ref infos))
+                {
+                    break;
+                }
+
+                int received = infos.Count - before;
+                // Offset advances by what the server actually returned, not by the page size, so a
+                // short page does not skip items on the next request.
+                offset += received;
+                // Unbounded listings (count -1) keep remaining negative and never subtract, so the
+                // loop relies on ParseMailInfos returning false to stop.
+                if (remaining <= 0)
+                {
+                    continue;
+                }
+                if (count <= 0)
+                {
+                    continue;
+                }
+                remaining -= received;
+            }
+
+            // Public-folder status is taken from the folder at selection time and stamped on every
+            // returned item, so later item calls can tell which store it belongs to.
+            for (int i = 0; i < infos.Count; i++)
+            {
+                infos[i].IsInEWSPublicFolder = _selectedFolderIsPublic;
+            }
+            return infos.ToArray();
+        }
+
+        public void Logout()
+        {
+            Close();
+            _client.RaiseQuit();
+        }
+
+        public void MarkAsRead(MailInfo info, bool read)
+        {
+            // No request is sent when the local read state already matches, and the local state
+            // changes only after the server accepts.
+            if (info.Read == read)
+            {
+                return;
+            }
+
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildMarkAsRead(_server, info, read));
+            EwsItemResponseParser.CheckMarkAsRead(_request.GetResponse());
+            info.Read = read;
+        }
+
+        public void Move(MailInfo info, Imap4Folder destFolder)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildMove(_server, info, destFolder));
+            EwsItemResponseParser.CheckMove(_request.GetResponse());
+        }
+
+        public void RenameFolder(Imap4Folder folder, string newName)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsFolderRequestBuilder.BuildRenameFolder(_server, folder, newName));
+            EwsFolderResponseParser.ParseRenamedFolder(_request.GetResponse(), ref folder);
+            // The new name is applied locally only after the server response has been parsed
+            // without error.
+            folder.SetName(newName);
+        }
+
+        public void Noop()
+        {
+        }
+
+        public void Quit()
+        {
+            Close();
+            _client.RaiseQuit();
+        }
+
+        public void Reset()
+        {
+        }
+
+        public void SelectFolder(Imap4Folder folder)
+        {
+            EnsureConnected();
+            // Selecting only records the folder locally; no request is sent, so a bad folder
+            // surfaces on the next item call.
+            _selectedFolderId = folder.UID;
+            _selectedFolderPath = folder.FullPath;
+            _selectedFolderIsPublic = folder.EWSPublicFolder;
+        }
+
+        private string Url
+        {
+            get
+            {
+                // The URL is built once per connection and cached; Close clears it so the next
+                // Connect rebuilds it.
+                if (_url != null)
+                {
+                    return _url;
+                }
+                return BuildUrl();
+            }
+        }
+
+        private string BuildUrl()
+        {
+            string url = _server.Server;
+            // A bare host name with no slash gets the default service path appended; anything
+            // containing a slash is used as given.
+            if (url.IndexOf("/") == -1)
+            {
+                url += "/ews/exchange.asmx";
+            }
+
+            // The scheme is added only when the string does not already start with "http", so an
+            // explicit http or https URL is kept and SSLConnection is ignored for it.
+            if (string.Compare(url, 0, "http", 0, "http".Length) != 0)
+            {
+                url = _server.SSLConnection ? "https://" + url : "http://" + url;
+            }
+
+            _url = url;
+            return _url;
+        }
+
+        private void EnsureConnected()
+        {
+            if (!IsConnected)
+            {
+                // 10057 is the socket error for an operation on an unconnected socket, so callers
+                // see the same failure as the other protocols.
+                throw new SocketException(10057);
+            }
+        }
+
+        /// <summary>
+        /// Every request resets the URL and starts a new HTTP exchange, so this must run before
+        /// each Post.
+        /// </summary>
+        private void PrepareRequest()
+        {
+            _request.SetUrl(Url);
+            _request.BeginRequest();
+        }
+
+        public CategoryCollection GetCategories(MailInfo info)
+        {
+            EnsureConnected();
+            PrepareRequest();
+            _request.Post(EwsItemRequestBuilder.BuildGetCategories(_server, info));
+            return EwsItemResponseParser.ParseCategories(_request.GetResponse(), ref info);
+        }
+    }
+}

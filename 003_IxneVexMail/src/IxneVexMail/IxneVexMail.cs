@@ -1,0 +1,5 @@
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
+namespace IxneVexMail
+{
+}

@@ -1,0 +1,67 @@
+using System;
+using System.Threading.Tasks;
+
+namespace IxneVexMail
+{
+    /// <summary>
+    /// Represents a mail client for IMAP4 protocol.
+    /// </summary>
+    public sealed partial class MailClient
+    {
+        /// <summary>
+        /// Every member forwards to the same protocol handler and awaits it, so any failure the
+        /// handler raises is rethrown to whoever awaits these tasks.
+        /// </summary>
+        public async Task<Imap4Folder[]> GetFoldersAsync()
+        {
+            return await _imapEx.GetFoldersAsync();
+        }
+
+        /// <summary>
+        /// One overload takes an account string and the other a folder. Both return the handler's
+        /// delimiter unchanged.
+        /// </summary>
+        public async Task<string> GetDelimiterAsync(string account)
+        {
+            return await _imapEx.GetDelimiterAsync(account);
+        }
+
+        public async Task<Imap4Folder[]> GetAllFoldersAsync()
+        {
+            return await _imapEx.GetAllFoldersAsync();
+        }
+
+        public async Task<bool> CreateFolderAsync(Imap4Folder folder)
+        {
+            return await _imapEx.CreateFolderAsync(folder);
+        }
+
+        public async Task<string> GetDelimiterAsync(Imap4Folder folder)
+        {
+            return await _imapEx.GetDelimiterAsync(folder);
+        }
+
+        public async Task SelectFolderAsync(Imap4Folder folder)
+        {
+            await _imapEx.SelectFolderAsync(folder);
+        }
+
+        public async Task AppendAsync(Imap4Folder folder, byte[] msgData)
+        {
+            await _imapEx.AppendAsync(folder, msgData);
+        }
+
+        public async Task AppendAsync(Imap4Folder folder, byte[] msgData, String flags)
+        {
+            await _imapEx.AppendAsync(folder, msgData, flags);
+        }
+
+        /// <summary>
+        /// Flags and message time pass through unchecked.
+        /// </summary>
+        public async Task AppendAsync(Imap4Folder folder, byte[] msgData, String flags, DateTime msgTime)
+        {
+            await _imapEx.AppendAsync(folder, msgData, flags, msgTime);
+        }
+    }
+}

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Net.Sockets;
+
+#if __MonoCS__
+using Mono.Security.Protocol.Tls;
+#else
+using System.Net.Security;
+using System.Security.Authentication;
+#endif
+
+using System.Security.Cryptography.X509Certificates;
+
+namespace IxneVexMail
+{
+    // POP3 protocol: RFC 1939
+    internal partial class Pop3Protocol
+    {
+        public IxneVexMail.MailInfo[] GetMailInfos(GetMailInfosParamType param)
+        {
+            CheckStreamAvailability();
+
+            List<IxneVexMail.MailInfo> oList = new List<IxneVexMail.MailInfo>();
+
+            bool bEnd = false;
+
+            // LIST
+            this.zkipdcco = "LIST\r\n";
+            this.zkipdccn.zsmepmdo(this.zkipdcco);
+            this.zkipdccn.zsmepmdq(true);
+
+            zwvtxlci[] lines;
+
+            while (!bEnd)
+            {
+                lines = this.zkipdccn.zsmepmdy(8192);
+
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    zwvtxlci line = lines[i];
+                    this.zkipdccl.zytylduc(line.zweukbiy);
+
+                    if (line[0] == '.')
+                    {
+                        bEnd = true;
+                        break;
+                    }
+
+                    int index = line.zlhakrxn(32);
+
+                    if (index == -1)
+                        throw new MailServerException("-ERR", line.ToString());
+
+                    MailInfo oMailInfo = new MailInfo();
+                    oMailInfo.Index = oList.Count + 1;
+                    oMailInfo.Size = int.Parse(line.zlhakrxy(index + 1).ToString().Trim());
+                    oList.Add(oMailInfo);
+                }
+            }
+
+            if (oList.Count > 0)
+            {
+                this.zkipdcco = "UIDL\r\n";
+                this.zkipdccn.zsmepmdo(this.zkipdcco);
+                this.zkipdccn.zsmepmdq(true);
+
+                bEnd = false;
+                int j = 0;
+                while (!bEnd)
+                {
+                    lines = this.zkipdccn.zsmepmdy(8192);
+
+                    for (int m = 0; m < lines.Length; m++)
+                    {
+                        zwvtxlci line = lines[m];
+                        this.zkipdccl.zytylduc(line.zweukbiy);
+
+                        if (line[0] == '.' || j == oList.Count)
+                        {
+                            bEnd = true;
+                            break;
+                        }
+
+                        int index = line.zlhakrxn(32);
+
+                        if (index == -1)
+                            throw new MailServerException("-ERR", line.ToString());
+
+                        oList[j].UIDL = line.zlhakrxy(index + 1).ToString().Trim();
+                        j++;
+                    }
+                }
+            }
+
+            return oList.ToArray();
+        }
+
+        public void DeleteMail()
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void MarkMail(IxneVexMail.MailInfo info, bool flag)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void MailCopy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void Noop()
+        {
+            CheckStreamAvailability();
+
+            this.zkipdcco = "NOOP\r\n";
+            this.zkipdccn.zsmepmdo(this.zkipdcco);
+            this.zkipdccn.zsmepmdq(true);
+        }
+
+        public void Quit()
+        {
+            CheckStreamAvailability();
+
+            this.zkipdcco = "QUIT\r\n";
+            this.zkipdccn.zsmepmdo(this.zkipdcco);
+            this.zkipdccn.zsmepmdq(true);
+
+            this.zkipdccl.zytylduh();
+            zssvwaxc();
+        }
+
+        public void RenameFolder(IxneVexMail.Imap4Folder folder, string name)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void Rset()
+        {
+            CheckStreamAvailability();
+
+            this.zkipdcco = string.Format("RSET\r\n", Array.Empty<object>());
+            this.zkipdccn.zsmepmdo(this.zkipdcco);
+            this.zkipdccn.zsmepmdq(true);
+        }
+
+        public void MailSelect(IxneVexMail.Imap4Folder folder)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void DeleteFlags(IxneVexMail.MailInfo info, IxneVexMail.CategoryCollection categories)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void UpdateFlags(IxneVexMail.MailInfo info, string flags)
+        {
+            throw new Exception("POP3 protocol doesn't support this method!");
+        }
+
+        public string AddFlags(IxneVexMail.MailInfo info)
+        {
+            throw new Exception("POP3 protocol doesn't support this method!");
+        }
+
+        public void UpdateCategory(IxneVexMail.MailInfo info)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void AddLabels(IxneVexMail.MailInfo info)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support this method!");
+        }
+
+        private void CheckStreamAvailability()
+        {
+            if (this.zkipdccn == null)
+                throw new SocketException(10057);
+        }
+
+        public void UpdateLabels(IxneVexMail.MailInfo info, string labels)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void CreateFolder(Imap4Folder info)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void DeleteFolder(Imap4Folder info)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public MailInfo[] SearchImap4Folder(string folders)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public string SendCommand(string command)
+        {
+            CheckStreamAvailability();
+
+            this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
+            this.zkipdccn.zsmepmdo(this.zkipdcco);
+            return this.zkipdccn.zsmepmdq(true);
+        }
+
+        public string MoveMember(Imap4Folder info)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public MailInfo[] GetMailInfosEx(GetMailInfosParamType param)
+        {
+            MailInfo[] infos = GetMailInfos(param);
+            for (int i = 0; i < infos.Length; i++)
+            {
+                MailInfo info = infos[i];
+                byte[] header = zssvwaxo(info);
+                info.Envelope = System.Text.Encoding.UTF8.GetString(header, 0, header.Length);
+            }
+
+            return infos;
+        }
+
+        public bool Idle(int count)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+        public void BreakIdle()
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+        public bool CheckGmailIdle()
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+        public bool IsIdle(int flag)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+    }
+}

@@ -1,0 +1,147 @@
+using System.Threading.Tasks;
+#if NETCORE
+using NotNullWhenAttribute = System.Diagnostics.CodeAnalysis.NotNullWhenAttribute;
+#endif
+
+namespace IxneVexMail
+{
+    internal partial class zwjmhpxj : zwjmhpxt
+    {
+        #region Processing MailRetriever
+
+        private async Task<Mail> RetrieveMailAsync(MailInfo info)
+        {
+            zwjmhpxm token;
+            byte[]? data = null;
+
+            zlajxwum();
+            await zlajxwur();
+
+            data = null;
+
+            await zlajxwvj("UID FETCH " + info.UIDL + " (UID BODY.PEEK[])");
+            zwjmhpxn parser = new zwjmhpxn(await zkygkugu.zaqhpipq(2048));
+
+            parser.zblbflyf();
+            parser.zblbflyg();
+            parser.zblbflyg();
+            parser.zblbflyj();
+
+            for (token = new zwjmhpxm(zwjmhpxl.zwmrnxxm, null); token.zdhodhjc != zwjmhpxl.zwmrnxxr; token = parser.zblbflym())
+            {
+                ;
+            }
+
+            data = new byte[(int)token.zdhodhjd];
+
+            zkygkugu.zaqhpioh();
+            await zkygkugu.zaqhpips(info, data, 0, data.Length);
+
+            await zkygkugu.zaqhpipq(2048);
+
+            await zlajxwvl();
+
+            Mail mail = zkygkugs.zqajbydd(data);
+            info.Size = data.Length;
+
+            return mail;
+        }
+
+        private async Task<byte[]> RetrieveMailHeaderAsync(MailInfo info)
+        {
+            zwjmhpxm token;
+            byte[]? data = null;
+
+            zlajxwum();
+            await zlajxwur();
+
+            data = null;
+
+            await zlajxwvj("UID FETCH " + info.UIDL + " (UID BODY.PEEK[HEADER])");
+            zwjmhpxn parser = new zwjmhpxn(await zkygkugu.zaqhpipq(2048));
+
+            parser.zblbflyf();
+            parser.zblbflyg();
+            parser.zblbflyg();
+            parser.zblbflyj();
+
+            for (token = new zwjmhpxm(zwjmhpxl.zwmrnxxm, null); token.zdhodhjc != zwjmhpxl.zwmrnxxr; token = parser.zblbflym())
+            {
+                ;
+            }
+
+            data = new byte[(int)token.zdhodhjd];
+
+            zkygkugu.zaqhpioh();
+            await zkygkugu.zaqhpipu(data, 0, data.Length, true);
+
+            await zkygkugu.zaqhpipq(2048);
+            await zlajxwvl();
+
+
+            return data;
+        }
+
+        private async Task<MailInfo[]> GetMailInfosAsync(GetMailInfosParamType param)
+        {
+            return await zlajxwus(param, false);
+        }
+
+        private async Task<MailInfo[]> GetMailInfosExAsync(GetMailInfosParamType param)
+        {
+            return await zlajxwus(param, true);
+        }
+        #endregion
+
+
+        #region Basic protocol functions
+        private async Task<int> SelectFolderAsync()
+        {
+            int messageCount = 0;
+            string? command;
+            zwjmhpwc[] responses;
+
+            zlajxwum();
+
+            command = string.Format("SELECT \"{0}\"", zwjmhpxo.zdmejxbi(zuhmuned));
+            await zlajxwvj(command);
+
+            responses = await zlajxwvl();
+
+            zkygkugy = true;
+
+            for (int i = 0; i < responses.Length; i++)
+            {
+                string line = responses[i].ToString().ToUpper();
+                int pos = line.IndexOf(" EXISTS");
+                if (pos != -1)
+                {
+                    line = line.Substring(0, pos).Trim();
+                    pos = line.IndexOf(' ');
+                    if (pos != -1)
+                    {
+                        line = line.Substring(pos + 1);
+                        if (zwjmhpwh.zucuuanw(line, out messageCount))
+                        {
+                            break;
+                        }
+                    }
+                }
+            }
+
+            return messageCount;
+        }
+
+
+        private async Task SendNoopAsync()
+        {
+            zlajxwum();
+            await zlajxwur();
+
+            await zlajxwvj("NOOP");
+            zwjmhpwc[] responses = await zlajxwvl();
+        }
+
+        #endregion
+    }
+}

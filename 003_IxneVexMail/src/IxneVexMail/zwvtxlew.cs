@@ -1,0 +1,79 @@
+using System.Text;
+using System.Threading.Tasks;
+
+namespace IxneVexMail
+{
+	internal partial class zwvtxlew : zwvtxldz
+	{
+		public new async Task<MailInfo[]> GetMailInfos()
+		{
+			await Task.Delay(0);
+			throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+		}
+
+		internal new async Task<string> LoginWithXOAuth2(string oauthToken)
+		{
+			this.zempjqic();
+			await Task.Delay(0);
+			// Trimming stops stray whitespace or line breaks in the token from adding text, so
+			// exactly one CRLF ends the line.
+			base.zkipdcco = string.Format("{0}\r\n", oauthToken.Trim());
+			await this.zkipdccn.zsmepmeq(base.zkipdcco);
+			return await this.zkipdccn.zsmepmes(true);
+		}
+
+		internal new async Task<string> LoginWithXOAuth()
+		{
+			await Task.Delay(0);
+			throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+		}
+
+		internal async Task<MailInfo[]> GetMailInfosWithEnvelope(GetMailInfosParamType paramType)
+		{
+			MailInfo[] mailInfos = await this.zssvwayr(paramType);
+			// Envelopes are fetched one message at a time; an empty list returns unchanged.
+			for (int i = 0; i < mailInfos.Length; i++)
+			{
+				MailInfo mailInfo = mailInfos[i];
+				byte[] envelope = await this.zssvwayt(mailInfo);
+				mailInfo.Envelope = Encoding.UTF8.GetString(envelope, 0, envelope.Length);
+			}
+			return mailInfos;
+		}
+
+		internal async Task Connect()
+		{
+			if (!this.zkipdccm.SSLConnection)
+			{
+				await this.zempjqij();
+				await this.zempjqim();
+			}
+			else if (this.zkipdccm.SSLType == SSLConnectType.ConnectSSL || (this.zkipdccm.SSLType == SSLConnectType.ConnectSSLAuto && this.zkipdccm.Port != 110))
+			{
+				// ConnectSSLAuto uses direct SSL except on port 110, which takes the last branch.
+				await this.zempjqii();
+				await this.zempjqim();
+			}
+			else
+			{
+				await this.zempjqih();
+				await this.zempjqim();
+			}
+		}
+
+		internal async Task ConnectWithStartTls()
+		{
+			await this.zempjqik();
+			await this.zkipdccn.zsmepmeq("STLS\r\n");
+			// The STLS reply is read before zempjqil runs.
+			await this.zkipdccn.zsmepmes(true);
+			await this.zempjqil();
+		}
+
+		internal async Task ConnectWithSsl()
+		{
+			await this.zempjqil();
+			await this.zempjqij();
+		}
+	}
+}

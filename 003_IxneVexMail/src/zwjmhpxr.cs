@@ -1,0 +1,842 @@
+using IxneVexMail;
+
+/// <summary>
+/// Wraps one connected socket for a mail session: raw or TLS writes and reads, line splitting,
+/// progress callbacks and a polling timeout, each in blocking and async form. Bytes already pulled
+/// off the wire but not yet consumed live in unreadData or lineBuffer, so every read path drains
+/// those before touching the socket.
+/// </summary>
+internal class zwjmhpxr : System.IDisposable
+{
+    private MailClient client;
+    private System.IO.Stream stream;
+    private System.Net.Sockets.Socket socket;
+    private zwjmhpzg nativeTls;
+    private bool useNativeTls = false;
+    private int timeout;
+    private bool secured = false;
+    private MailServer server;
+    private bool disposed = false;
+    /// <summary>
+    /// Holds decrypted or pushed-back bytes that the next read returns before any socket read; both
+    /// read paths check it first.
+    /// </summary>
+    private zwjmhpwc unreadData = new zwjmhpwc();
+    /// <summary>
+    /// Bytes received but not yet split into lines; the line readers keep any partial line here
+    /// between calls.
+    /// </summary>
+    private zwjmhpwc lineBuffer = new zwjmhpwc();
+    private zwjmhpxr(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
+    {
+        client = mailClient;
+        socket = connectedSocket;
+        // The NetworkStream owns the socket, so disposing the stream also closes the socket.
+        stream = new System.Net.Sockets.NetworkStream(connectedSocket, true);
+        server = mailServer;
+        client.zhdyxijf.zqeytikt("Create ClientStream.");
+        // Timeout is in seconds while the stream expects milliseconds, so 30 becomes 30000.
+        stream.ReadTimeout = mailClient.Timeout * 1000;
+        stream.WriteTimeout = mailClient.Timeout * 1000;
+        timeout = mailClient.Timeout;
+        client.zhdyxijf.zqeytikt("Set stream timeout");
+    }
+    public bool zksjfkpz
+    {
+        get { return secured; }
+        private set { secured = value; }
+    }
+    public static zwjmhpxr zaqhpinx(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
+    {
+        return new zwjmhpxr(mailClient, connectedSocket, mailServer);
+    } // zaqhpinx(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
+    /// <summary>
+    /// Reports whether a read would find data. Buffered bytes count as data even when the socket is
+    /// idle, because a reply may already sit in lineBuffer or unreadData.
+    /// </summary>
+    public bool zaqhpiny()
+    {
+        if (unreadData.zbfehenj > 0 || lineBuffer.zbfehenj > 0)
+        {
+            return true;
+        }
+        // Waits up to 100 microseconds for readable data; a closed peer also counts as readable
+        // and then shows up as a zero-byte read.
+        if (socket.Poll(100, System.Net.Sockets.SelectMode.SelectRead) == true)
+        {
+            return true;
+        }
+        if (socket.Poll(0, System.Net.Sockets.SelectMode.SelectError) == true)
+        {
+            // An error condition on the socket is reported as a connection reset, the same code
+            // the framework uses for one.
+            throw new System.Net.Sockets.SocketException(10054);
+        }
+        return false;
+    } // zaqhpiny()
+    public MailServer zksjfkqa
+    {
+        get { return server; }
+    } // zksjfkqa
+    public System.IO.Stream zksjfkqb
+    {
+        get { return stream; }
+    } // zksjfkqb
+    /// <summary>
+    /// Writes in 8192-byte slices so that progress is reported between slices; for 20000 bytes the
+    /// callback sees 0, 8192, 16384, 20000. With count 0 only the initial 0 report happens.
+    /// </summary>
+    public void zaqhpinz(byte[] buffer, int offset, int count)
+    {
+        const int bufferSize = 8192;
+        int dloaded = 0;
+        client.zqajbycn(dloaded, count);
+        int remaining = count;
+        while (remaining > 0)
+        {
+            int read = remaining > bufferSize ? bufferSize : remaining;
+            zaqhpioa(buffer, offset, read);
+            offset += read;
+            remaining -= read;
+            dloaded += read;
+            client.zqajbycn(dloaded, count);
+        } // while (remaining > 0)
+    } // zaqhpinz(byte[] buffer, int offset, int count)
+    public void zaqhpioa(byte[] buffer, int offset, int count)
+    {
+        if (useNativeTls == true)
+        {
+            WriteNative(buffer, offset, count);
+        }
+        else
+        {
+            WriteRaw(buffer, offset, count);
+        }
+    } // zaqhpioa(byte[] buffer, int offset, int count)
+    /// <summary>
+    /// Always writes unencrypted bytes, bypassing native TLS; the native handshake needs this path
+    /// to send its tokens before encryption is active.
+    /// </summary>
+    internal void zaqhpiob(byte[] buffer, int offset, int count)
+    {
+        WriteRaw(buffer, offset, count);
+    } // zaqhpiob(byte[] buffer, int offset, int count)
+    private void WriteRaw(byte[] buffer, int offset, int count)
+    {
+        // Begin/End with a polled wait, rather than a plain Write, lets WaitForCompletion enforce
+        // the client timeout and fire its idle callback.
+        System.IAsyncResult result = stream.BeginWrite(buffer, offset, count, null, null);
+        WaitForCompletion(result);
+        stream.EndWrite(result);
+    } // WriteRaw(byte[] buffer, int offset, int count)
+    public void zaqhpiod(string command)
+    {
+        byte[] data = System.Text.Encoding.UTF8.GetBytes(command);
+        zaqhpioe(data, 0, data.Length);
+    } // zaqhpiod(string command)
+    public void zaqhpioe(byte[] buffer, int offset, int count)
+    {
+        zaqhpioa(buffer, offset, count);
+        // The logging hook receives the whole array, not just offset..count; the command senders
+        // here always pass offset 0 and the full length.
+        client.zqajbyco(buffer);
+    } // zaqhpioe(byte[] buffer, int offset, int count)
+    public string zaqhpiof(bool throwOnError)
+    {
+        string reply = zaqhpioq(2048).ToString();
+        // A reply whose first character is not '+' counts as an error when throwOnError is set. An
+        // empty reply would fail on the index, so a line is expected to hold at least its
+        // terminator.
+        if (reply[0] != '+' && throwOnError == true)
+        {
+            throw new MailServerException("-ERR", reply);
+        }
+        return reply.Trim();
+    } // zaqhpiof(bool throwOnError)
+    public int zaqhpiog(byte[] buffer, int offset, int count)
+    {
+        if (useNativeTls == true)
+        {
+            return ReadNative(buffer, offset, count);
+        }
+        else
+        {
+            return ReadRaw(buffer, offset, count);
+        }
+    } // zaqhpiog(byte[] buffer, int offset, int count)
+    /// <summary>
+    /// Moves any partly split line data back in front of unreadData so the next raw read returns
+    /// those bytes first, then empties lineBuffer. Call this before switching from line reads to
+    /// raw reads, or those bytes would be skipped.
+    /// </summary>
+    public void zaqhpioh()
+    {
+        if (lineBuffer.zbfehenj > 0)
+        {
+            unreadData = zwjmhpwc.zlxbovig(lineBuffer, unreadData);
+            lineBuffer.zlxbovhg();
+        }
+    } // zaqhpioh()
+    /// <summary>
+    /// Reads without native TLS decryption; still serves unreadData first.
+    /// </summary>
+    internal int zaqhpioi(byte[] buffer, int offset, int count)
+    {
+        return ReadRaw(buffer, offset, count);
+    } // zaqhpioi(byte[] buffer, int offset, int count)
+    private int ReadRaw(byte[] buffer, int offset, int count)
+    {
+        // Pending bytes are returned on their own, without a socket read, so a call may return
+        // fewer than count even when more is in flight.
+        if (unreadData.zbfehenj > 0)
+        {
+            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
+            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
+            unreadData = unreadData.zlxbovjd(read);
+            return read;
+        }
+        System.IAsyncResult result = stream.BeginRead(buffer, offset, count, null, null);
+        WaitForCompletion(result);
+        int retval = stream.EndRead(result);
+        // End of stream is reported as a socket error instead of returning 0, so read loops that
+        // subtract the result never spin on a closed connection.
+        if (retval <= 0)
+        {
+            throw new System.Net.Sockets.SocketException(10064);
+        }
+        return retval;
+    } // ReadRaw(byte[] buffer, int offset, int count)
+    /// <summary>
+    /// Splits plaintext into pieces no larger than the size the native TLS object reports, encrypts
+    /// each one and sends it as its own record.
+    /// </summary>
+    private void WriteNative(byte[] buffer, int offset, int count)
+    {
+        int partialSize = nativeTls.zdpycbis();
+        int remaining = count;
+        while (remaining > 0)
+        {
+            int size = remaining > partialSize ? partialSize : remaining;
+            byte[] encrypted = nativeTls.zdpycbit(buffer, offset, size);
+            WriteRaw(encrypted, 0, encrypted.Length);
+            offset += size;
+            remaining -= size;
+        } // while (remaining > 0)
+    } // WriteNative(byte[] buffer, int offset, int count)
+    private int ReadNative(byte[] buffer, int offset, int count)
+    {
+        if (unreadData.zbfehenj > 0)
+        {
+            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
+            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
+            unreadData = unreadData.zlxbovjd(read);
+            return read;
+        }
+        // Decryption may need several socket reads before one complete record is available, so
+        // received bytes collect here until a decrypt call yields plaintext.
+        int retval = 0;
+        using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
+        {
+            while (true)
+            {
+                // When the TLS object already holds leftover ciphertext from an earlier record,
+                // that is used before reading the socket.
+                if (nativeTls.zfydxtmf == false)
+                {
+                    byte[] readBuffer = new byte[4097];
+                    // The buffer has one spare byte beyond the 4096 requested; only received bytes
+                    // are appended.
+                    int received = ReadRaw(readBuffer, 0, 4096);
+                    collected.Write(readBuffer, 0, received);
+                } // if (nativeTls.zfydxtmf == false)
+                else
+                {
+                    collected.Write(nativeTls.zfydxtmg, 0, nativeTls.zfydxtmg.Length);
+                    nativeTls.zdpycbiq();
+                } // else
+                bool remain = false;
+                byte[] cdata = nativeTls.zdpycbiu(collected.ToArray(), 0, (int)collected.Length, ref remain);
+                if (cdata != null)
+                {
+                    int copy = cdata.Length > count ? count : cdata.Length;
+                    System.Buffer.BlockCopy(cdata, 0, buffer, offset, copy);
+                    // Plaintext beyond count is kept for later calls. The kept slice starts at
+                    // copy, which equals count here.
+                    if (cdata.Length > count)
+                    {
+                        unreadData = new zwjmhpwc(cdata, copy, cdata.Length - count);
+                    }
+                    retval = copy;
+                    break;
+                } // if (cdata != null)
+                // The decrypt call sets remain when the collected bytes were consumed, so the
+                // collection restarts empty; otherwise more bytes are appended to complete the
+                // record.
+                if (remain == true)
+                    collected.SetLength(0);
+            } // while (true)
+        } // using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
+        return retval;
+    } // ReadNative(byte[] buffer, int offset, int count)
+    public zwjmhpwc[] zaqhpiom(int bufferSize = 8192)
+    {
+        return zaqhpioo(bufferSize);
+    } // zaqhpiom(int bufferSize = 8192)
+    public zwjmhpwc[] zaqhpion(int bufferSize = 8192)
+    {
+        return zaqhpioo(bufferSize);
+    } // zaqhpion(int bufferSize = 8192)
+    /// <summary>
+    /// Returns every complete line already buffered, reading more only when none are present. Each
+    /// line keeps its trailing newline and the partial tail stays in lineBuffer.
+    /// </summary>
+    public zwjmhpwc[] zaqhpioo(int bufferSize = 8192)
+    {
+        int nbytes = 0;
+        while (true)
+        {
+            zwjmhpwc[] zlines = SplitLines();
+            if (zlines.Length != 0)
+            {
+                return zlines;
+            }
+            byte[] data = new byte[bufferSize + 1];
+            nbytes = zaqhpiog(data, 0, bufferSize);
+            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+        } // while (true)
+    } // zaqhpioo(int bufferSize = 8192)
+    /// <summary>
+    /// Cuts lineBuffer at each '\n'. For "a\nb\nc", it returns "a\n" and "b\n" and leaves "c"
+    /// buffered. When the buffer ends exactly on a newline it is cleared.
+    /// </summary>
+    private zwjmhpwc[] SplitLines()
+    {
+        int ptr = 0;
+        System.Collections.Generic.List<zwjmhpwc> zlist = new System.Collections.Generic.List<zwjmhpwc>();
+        int last = 0;
+        while ((ptr = lineBuffer.zlxboviu((byte)'\n', last)) != -1)
+        {
+            ptr++;
+            zlist.Add(lineBuffer.zlxbovje(last, ptr - last));
+            last = ptr;
+        } // while ((ptr = lineBuffer.zlxboviu((byte)'\n', last)) != -1)
+        if (last < lineBuffer.zbfehenj)
+        {
+            if (last > 0)
+            {
+                lineBuffer = lineBuffer.zlxbovjd(last);
+            }
+        }
+        else
+        {
+            lineBuffer.zlxbovhg();
+        }
+        return zlist.ToArray();
+    } // SplitLines()
+    public zwjmhpwc zaqhpioq(int bufferSize = 2048)
+    {
+        zwjmhpwc zline = zaqhpior(bufferSize);
+        client.zqajbycp(zline.zlxbovjf());
+        return zline;
+    } // zaqhpioq(int bufferSize = 2048)
+    /// <summary>
+    /// Returns exactly one line, including its '\n' (byte 10), and leaves anything after it in
+    /// lineBuffer for the next call.
+    /// </summary>
+    public zwjmhpwc zaqhpior(int bufferSize = 2048)
+    {
+        int nbytes = 0;
+        while (true)
+        {
+            int len = lineBuffer.zlxbovis(10);
+            if (len != -1)
+            {
+                zwjmhpwc zline = lineBuffer.zlxbovje(0, len + 1);
+                lineBuffer = lineBuffer.zlxbovjd(len + 1);
+                return zline;
+            } // if (len != -1)
+            // bufferSize is only the size of each socket read, not a limit on line length; a long
+            // line just takes several reads.
+            byte[] data = new byte[bufferSize + 1];
+            nbytes = zaqhpiog(data, 0, bufferSize);
+            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+        } // while (true)
+    } // zaqhpior(int bufferSize = 2048)
+    /// <summary>
+    /// Loops until exactly count bytes arrive, reporting progress with the mail info after each
+    /// read.
+    /// </summary>
+    public int zaqhpios(MailInfo info, byte[] buffer, int offset, int count)
+    {
+        int dloaded = 0;
+        client.zqajbycm(info, dloaded, count);
+        int length = count;
+        while (length > 0)
+        {
+            int read = zaqhpiog(buffer, offset, length);
+            length -= read;
+            dloaded += read;
+            offset += read;
+            client.zqajbycm(info, dloaded, count);
+        } // while (length > 0)
+        return count;
+    } // zaqhpios(MailInfo info, byte[] buffer, int offset, int count)
+    /// <summary>
+    /// Fills exactly count bytes and logs each received piece as it arrives, rather than the whole
+    /// buffer at the end.
+    /// </summary>
+    public int zaqhpiot(byte[] buffer, int offset, int count)
+    {
+        for (int length = count; length > 0; )
+        {
+            int read = zaqhpiog(buffer, offset, length);
+            byte[] seg = new byte[read];
+            System.Buffer.BlockCopy(buffer, offset, seg, 0, read);
+            client.zqajbycp(seg);
+            length -= read;
+            offset += read;
+        } // for (int length = count; length > 0; )
+        return count;
+    } // zaqhpiot(byte[] buffer, int offset, int count)
+    /// <summary>
+    /// Without readAll this is a single read that may be short; with it the loop continues until
+    /// count bytes are read.
+    /// </summary>
+    public int zaqhpiou(byte[] buffer, int offset, int count, bool readAll)
+    {
+        if (readAll != true)
+            return zaqhpiog(buffer, offset, count);
+        int length = count;
+        while (length > 0)
+        {
+            int read = zaqhpiog(buffer, offset, length);
+            length -= read;
+            offset += read;
+        } // while (length > 0)
+        return count;
+    } // zaqhpiou(byte[] buffer, int offset, int count, bool readAll)
+    public void zaqhpiov(bool useNative, int protocols)
+    {
+        if (useNative == true)
+        {
+            StartNativeTls();
+            return;
+        }
+        StartSslStream(protocols);
+    } // zaqhpiov(bool useNative, int protocols)
+    private void StartNativeTls()
+    {
+        client.zhdyxijf.zqeytikt("Upgrade to native SSL/TLS connection V2.");
+        nativeTls = new zwjmhpzg();
+        // The handshake gets this stream so it can exchange tokens through the raw read and write
+        // paths.
+        nativeTls.zdpycbim(System.IntPtr.Zero, server.Server, this);
+        nativeTls.zdpycbin();
+        // The flag is set only after the handshake; setting it earlier would send handshake tokens
+        // through the encrypt path.
+        useNativeTls = true;
+        zksjfkpz = true;
+    } // StartNativeTls()
+    private void StartSslStream(int protocols)
+    {
+        // A second upgrade is ignored, because wrapping an SslStream in another one would break
+        // the session.
+        if (zksjfkpz)
+        {
+            return;
+        }
+        System.Net.Security.SslStream secStream = new System.Net.Security.SslStream(stream, false, ValidateServerCertificate);
+        System.IAsyncResult result = null;
+        // 0 and 240 both let the framework choose the protocol; any other value is passed through
+        // as an SslProtocols mask.
+        if (protocols == 0 || protocols == 240)
+        {
+            result = secStream.BeginAuthenticateAsClient(server.Server, null, null);
+        }
+        else
+        {
+            result = secStream.BeginAuthenticateAsClient(server.Server, null, (System.Security.Authentication.SslProtocols)protocols, false, null, null);
+        }
+        WaitForCompletion(result);
+        secStream.EndAuthenticateAsClient(result);
+        // The SslStream replaces the plain stream only after authentication succeeds, so every
+        // later raw read and write is encrypted.
+        stream = secStream;
+        client.LastUsedSslProtocol = secStream.SslProtocol;
+        zksjfkpz = true;
+    } // StartSslStream(int protocols)
+    private static bool ValidateServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+    {
+        // Any chain, name or availability error rejects the server certificate.
+        return sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
+    } // ValidateServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
+    /// <summary>
+    /// Polls every 100 ms and calls the client's idle hook between polls. The deadline counts from
+    /// entry, so a transfer slower than the timeout fails even while bytes are moving.
+    /// </summary>
+    private void WaitForCompletion(System.IAsyncResult result)
+    {
+        System.DateTime nowTime = System.DateTime.Now;
+        while (result.AsyncWaitHandle.WaitOne(100, false) == false)
+        {
+            if (nowTime.AddSeconds(client.Timeout) < System.DateTime.Now)
+            {
+                // 10060 is the socket timeout code.
+                throw new System.Net.Sockets.SocketException(10060);
+            }
+            client.zqajbycq();
+        } // while (result.AsyncWaitHandle.WaitOne(100, false) == false)
+    } // WaitForCompletion(System.IAsyncResult result)
+    public void zaqhpipa()
+    {
+        Dispose();
+    } // zaqhpipa()
+    ~zwjmhpxr()
+    {
+        Dispose(false);
+    } // ~zwjmhpxr()
+    public void Dispose()
+    {
+        Dispose(true);
+        System.GC.SuppressFinalize(this);
+    } // Dispose()
+    /// <summary>
+    /// Only managed members are released; the finalizer path just marks the object disposed.
+    /// </summary>
+    protected virtual void Dispose(bool disposing)
+    {
+        if (disposed == false)
+        {
+            if (disposing != false)
+            {
+                if (stream != null)
+                {
+                    stream.Dispose();
+                    stream = null;
+                } // if (stream != null)
+                if (client != null)
+                {
+                    client = null;
+                } // if (client != null)
+                if (nativeTls != null)
+                {
+                    nativeTls.zdpycbiv();
+                    nativeTls = null;
+                } // if (nativeTls != null)
+            } // if (disposing != false)
+
+            disposed = true;
+        } // if (disposed == false)
+    } // Dispose(bool disposing)
+    public async System.Threading.Tasks.Task zaqhpipb(byte[] buffer, int offset, int count)
+    {
+        const int bufferSize = 8192;
+        int dloaded = 0;
+        client.zqajbycn(dloaded, count);
+
+        int remaining = count;
+        while (remaining > 0)
+        {
+            int read = remaining > bufferSize ? bufferSize : remaining;
+
+            await zaqhpipc(buffer, offset, read);
+            remaining -= read;
+            offset += read;
+            dloaded += read;
+            client.zqajbycn(dloaded, count);
+        } // while (remaining > 0)
+    } // zaqhpipb(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task zaqhpipc(byte[] buffer, int offset, int count)
+    {
+        if (useNativeTls == false)
+        {
+            await WriteRawAsync(buffer, offset, count);
+            return;
+        }
+        await WriteNativeAsync(buffer, offset, count);
+    } // zaqhpipc(byte[] buffer, int offset, int count)
+    internal async System.Threading.Tasks.Task zaqhpipd(byte[] buffer, int offset, int count)
+    {
+        await WriteRawAsync(buffer, offset, count);
+    } // zaqhpipd(byte[] buffer, int offset, int count)
+    private async System.Threading.Tasks.Task WriteRawAsync(byte[] buffer, int offset, int count)
+    {
+        await stream.WriteAsync(buffer, offset, count);
+    } // WriteRawAsync(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task zaqhpipf(string command)
+    {
+        byte[] buf = System.Text.Encoding.UTF8.GetBytes(command);
+        await zaqhpipg(buf, 0, buf.Length);
+    } // zaqhpipf(string command)
+    public async System.Threading.Tasks.Task zaqhpipg(byte[] buffer, int offset, int count)
+    {
+        await zaqhpipc(buffer, offset, count);
+        client.zqajbyco(buffer);
+    } // zaqhpipg(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task<string> zaqhpiph(bool throwOnError)
+    {
+        string reply = (await zaqhpipq()).ToString();
+        if (reply[0] != '+' && throwOnError == true)
+        {
+            throw new MailServerException("-ERR", reply);
+        }
+        return reply.Trim();
+    } // zaqhpiph(bool throwOnError)
+    public async System.Threading.Tasks.Task<int> zaqhpipi(byte[] buffer, int offset, int count)
+    {
+        int retval = 0;
+        if (useNativeTls == true)
+        {
+            retval = await ReadNativeAsync(buffer, offset, count);
+        }
+        else
+        {
+            retval = await ReadRawAsync(buffer, offset, count);
+        }
+        return retval;
+    } // zaqhpipi(byte[] buffer, int offset, int count)
+    internal async System.Threading.Tasks.Task<int> zaqhpipj(byte[] buffer, int offset, int count)
+    {
+        return await ReadRawAsync(buffer, offset, count);
+    } // zaqhpipj(byte[] buffer, int offset, int count)
+    private async System.Threading.Tasks.Task<int> ReadRawAsync(byte[] buffer, int offset, int count)
+    {
+        if (unreadData.zbfehenj > 0)
+        {
+            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
+            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
+            unreadData = unreadData.zlxbovjd(read);
+            return read;
+        }
+
+        // Cancellation after timeout seconds closes the stream, which aborts a read that ignores
+        // the token.
+        using (System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource(System.TimeSpan.FromSeconds(timeout)))
+        {
+            System.Threading.CancellationToken ct = cts.Token;
+            ct.Register(CloseStream);
+
+            try
+            {
+                int nRead = await stream.ReadAsync(buffer, offset, count, cts.Token).ConfigureAwait(false); // do not capture SynchronizationContext
+                if (nRead <= 0)
+                {
+                    throw new System.Net.Sockets.SocketException(10064);
+                }
+                return nRead;
+            }
+            catch (System.TimeoutException)
+            {
+                // Only TimeoutException is mapped to the timeout code; a cancellation or a read on
+                // the closed stream surfaces as thrown by the stream.
+                throw new System.Net.Sockets.SocketException(10060);
+            }
+        }
+    } // ReadRawAsync(byte[] buffer, int offset, int count)
+    private async System.Threading.Tasks.Task WriteNativeAsync(byte[] buffer, int offset, int count)
+    {
+        int partialSize = nativeTls.zdpycbis();
+        int remaining = count;
+        while (remaining > 0)
+        {
+            int size = remaining > partialSize ? partialSize : remaining;
+            byte[] encrypted = nativeTls.zdpycbit(buffer, offset, size);
+            await WriteRawAsync(encrypted, 0, encrypted.Length);
+            offset += size;
+            remaining -= size;
+        } // while (remaining > 0)
+    } // WriteNativeAsync(byte[] buffer, int offset, int count)
+    private async System.Threading.Tasks.Task<int> ReadNativeAsync(byte[] buffer, int offset, int count)
+    {
+        if (unreadData.zbfehenj > 0)
+        {
+            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
+            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
+            unreadData = unreadData.zlxbovjd(read);
+            return read;
+        }
+        using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
+        {
+            while (true)
+            {
+                if (nativeTls.zfydxtmf == false)
+                {
+                    byte[] readBuffer = new byte[4097];
+                    int received = await ReadRawAsync(readBuffer, 0, 4096);
+                    collected.Write(readBuffer, 0, received);
+                } // if (nativeTls.zfydxtmf == false)
+                else
+                {
+                    collected.Write(nativeTls.zfydxtmg, 0, nativeTls.zfydxtmg.Length);
+                    nativeTls.zdpycbiq();
+                } // else
+                bool remain = false;
+                byte[] cdata = nativeTls.zdpycbiu(collected.ToArray(), 0, (int)collected.Length, ref remain);
+                if (cdata != null)
+                {
+                    int copy = cdata.Length > count ? count : cdata.Length;
+                    System.Buffer.BlockCopy(cdata, 0, buffer, offset, copy);
+                    if (cdata.Length > count)
+                    {
+                        unreadData = new zwjmhpwc(cdata, copy, cdata.Length - count);
+                    }
+                    return copy;
+                } // if (cdata != null)
+                if (remain == true)
+                    collected.SetLength(0);
+            } // while (true)
+        } // using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
+    } // ReadNativeAsync(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task<zwjmhpwc[]> zaqhpipn(int bufferSize = 8192)
+    {
+        return await zaqhpipp(bufferSize);
+    } // zaqhpipn(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<zwjmhpwc[]> zaqhpipo(int bufferSize = 8192)
+    {
+        return await zaqhpipp(bufferSize);
+    } // zaqhpipo(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<zwjmhpwc[]> zaqhpipp(int bufferSize = 8192)
+    {
+        int nbytes = 0;
+        while (true)
+        {
+            zwjmhpwc[] zlines = SplitLines();
+            if (zlines.Length != 0)
+            {
+                return zlines;
+            }
+            byte[] data = new byte[bufferSize + 1];
+            nbytes = await zaqhpipi(data, 0, bufferSize);
+            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+        } // while (true)
+    } // zaqhpipp(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<zwjmhpwc> zaqhpipq(int bufferSize = 2048)
+    {
+        zwjmhpwc zline = await zaqhpipr(bufferSize);
+        client.zqajbycp(zline.zlxbovjf());
+        return zline;
+    } // zaqhpipq(int bufferSize = 2048)
+    public async System.Threading.Tasks.Task<zwjmhpwc> zaqhpipr(int bufferSize = 2048)
+    {
+        int nbytes = 0;
+        while (true)
+        {
+            int len = lineBuffer.zlxbovis(10);
+            if (len != -1)
+            {
+                zwjmhpwc zline = lineBuffer.zlxbovje(0, len + 1);
+                lineBuffer = lineBuffer.zlxbovjd(len + 1);
+                return zline;
+            } // if (len != -1)
+            byte[] data = new byte[bufferSize + 1];
+            nbytes = await zaqhpipi(data, 0, bufferSize);
+            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+        } // while (true)
+    } // zaqhpipr(int bufferSize = 2048)
+    public async System.Threading.Tasks.Task<int> zaqhpips(MailInfo info, byte[] buffer, int offset, int count)
+    {
+        int dloaded = 0;
+        client.zqajbycm(info, dloaded, count);
+        int length = count;
+        while (length > 0)
+        {
+            int read = await zaqhpipi(buffer, offset, length);
+
+            length -= read;
+            dloaded += read;
+            offset += read;
+            client.zqajbycm(info, dloaded, count);
+        } // while (length > 0)
+        return count;
+    } // zaqhpips(MailInfo info, byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task<int> zaqhpipt(byte[] buffer, int offset, int count)
+    {
+        int length = count;
+        while (length > 0)
+        {
+            int read = await zaqhpipi(buffer, offset, length);
+            length -= read;
+            byte[] seg = new byte[read];
+            System.Buffer.BlockCopy(buffer, offset, seg, 0, read);
+            client.zqajbycp(seg);
+            offset += read;
+        } // while (length > 0)
+        return count;
+    } // zaqhpipt(byte[] buffer, int offset, int count)
+    /// <summary>
+    /// Unlike the blocking form, the return value is captured before the loop; both return count.
+    /// </summary>
+    public async System.Threading.Tasks.Task<int> zaqhpipu(byte[] buffer, int offset, int count, bool readAll)
+    {
+        if (readAll != true)
+            return await zaqhpipi(buffer, offset, count);
+        int length = count;
+        int dloaded = count;
+        while (length > 0)
+        {
+            int read = await zaqhpipi(buffer, offset, length);
+            length -= read;
+            offset += read;
+        } // while (length > 0)
+        return dloaded;
+    } // zaqhpipu(byte[] buffer, int offset, int count, bool readAll)
+    public async System.Threading.Tasks.Task zaqhpipv(bool useNative, int protocols)
+    {
+        if (useNative == true)
+        {
+            StartNativeTls();
+        }
+        else
+        {
+            await StartSslStreamAsync(protocols);
+        }
+    } // zaqhpipv(bool useNative, int protocols)
+    private async System.Threading.Tasks.Task StartSslStreamAsync(int protocols)
+    {
+        if (zksjfkpz)
+        {
+            return;
+        }
+
+        System.Net.Security.SslStream secStream = new System.Net.Security.SslStream(stream, false, ValidateServerCertificate);
+        // These timeouts affect only synchronous calls; the handshake deadline comes from the
+        // delay race below.
+        secStream.ReadTimeout = timeout * 1000;
+        secStream.WriteTimeout = timeout * 1000;
+        System.Threading.Tasks.Task waitTask = System.Threading.Tasks.Task.Delay(timeout * 1000);
+        System.Threading.Tasks.Task authTask = null;
+        if (protocols == 0 || protocols == 240)
+        {
+            authTask = secStream.AuthenticateAsClientAsync(server.Server);
+        }
+        else
+        {
+            authTask = secStream.AuthenticateAsClientAsync(server.Server, null, (System.Security.Authentication.SslProtocols)protocols, false);
+        }
+
+        // Whichever task finishes first decides the outcome. If the delay wins, a timeout is
+        // thrown and the handshake task is left running.
+        if (await System.Threading.Tasks.Task.Factory.ContinueWhenAny(new System.Threading.Tasks.Task[] { authTask, waitTask }, delegate(System.Threading.Tasks.Task k)
+        {
+            return k == waitTask;
+        }))
+        {
+            throw new System.Net.Sockets.SocketException(10060);
+        }
+
+        // A finished handshake may have faulted; the inner exception is rethrown so callers see
+        // the authentication error instead of an AggregateException.
+        if (authTask.Exception != null)
+        {
+            throw authTask.Exception.InnerException;
+        }
+
+        stream = secStream;
+        client.LastUsedSslProtocol = secStream.SslProtocol;
+        zksjfkpz = true;
+    } // StartSslStreamAsync(int protocols)
+    private void CloseStream()
+    {
+        stream.Close();
+    } // CloseStream()
+} // class zwjmhpxr : System.IDisposable

@@ -1,0 +1,17 @@
+namespace IxneVexMail
+{
+    internal sealed class DeliveryStatus : StatusBase
+    {
+        public DeliveryStatus() { }
+
+        string status;
+        /// <summary>
+        /// Stored as given, with no checks; it is null until set.
+        /// </summary>
+        public string Status
+        {
+            get { return status; }
+            set { status = value; }
+        }
+    }
+}

@@ -25,12 +25,25 @@ namespace MWP_API
         {
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.StartsWith(EXEname))
+                if (NameStartsWith(process, EXEname))
                 {
                     return true;
                 }
             }
             return false;
+        }
+
+        // A process that ends between GetProcesses() and ProcessName (Mono reads the name late) has no name: it is not running.
+        private static bool NameStartsWith(Process process, string name)
+        {
+            try
+            {
+                return process.ProcessName.StartsWith(name);
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         public int LaunchServer(string ExePath, string ExeName, string DataPath, bool HideWindow, int CmndPort, int CmndPort2, int EventPort, int ShellPort, int StartToutSeconds, string spam)
@@ -160,7 +173,7 @@ namespace MWP_API
             }
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.ProcessName.StartsWith(exeName) || process.ProcessName.StartsWith("MWPapp"))
+                if (NameStartsWith(process, exeName) || NameStartsWith(process, "MWPapp"))
                 {
                     m_CmndSock.SendCmnd("MWPCMND QUIT ");
                     break;
@@ -173,7 +186,7 @@ namespace MWP_API
                 bool running = false;
                 foreach (Process process in Process.GetProcesses())
                 {
-                    if (process.ProcessName.StartsWith(exeName))
+                    if (NameStartsWith(process, exeName))
                     {
                         running = true;
                     }
@@ -199,7 +212,7 @@ namespace MWP_API
             {
                 foreach (Process process in Process.GetProcesses())
                 {
-                    if (process.ProcessName.StartsWith(exeName))
+                    if (NameStartsWith(process, exeName))
                     {
                         API_Logger("MWPkillProcess()", eLogLevel.info, "Process.Kill() Called For " + process.ProcessName);
                         process.Kill();

@@ -1395,8 +1395,8 @@ namespace MWP_API
 				xmlStr += "<DT>" + System.DateTime.Now.ToUniversalTime().ToString() + "</DT>";
 				xmlStr += "<MWPEXCEPTION>";
 				xmlStr += "<UID>" + uid + "</UID>";
-				// Callers pass a stack trace as AID, so AID can hold several lines.
-				xmlStr += "<AID>" + AID + "</AID>";
+				// Callers pass a stack trace as AID, so AID can hold several lines, and (under Mono) "<...>", so it is escaped.
+				xmlStr += "<AID>" + System.Security.SecurityElement.Escape(AID) + "</AID>";
 				xmlStr += "<SOURCE>" + Source + "</SOURCE>";
 				xmlStr += "<MESSAGE>" + Message + "</MESSAGE>";
 				xmlStr += "<ADDTXT>" + AddTxt + "</ADDTXT>";

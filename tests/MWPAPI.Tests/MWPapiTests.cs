@@ -1,0 +1,233 @@
+// MWP_API jobs 18 to 24 through MWPapi as the front end joins it, then the error paths they rest on.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Xml;
+using MWP_API;
+using Xunit;
+
+namespace MWPAPI.Tests
+{
+    public class LaunchTests
+    {
+        [Fact]
+        public void Job18_LaunchHandshakeAndQuit()
+        {
+            var sink = new Sink();
+            var api = new MWPapi();
+            try
+            {
+                Assert.Equal(1, Live.Start(api, Live.NewDataPath()));
+                Assert.True(MWPapi.IntenalServerReady);
+                Assert.True(sink.Saw("ready"));
+                Assert.True(MWPapp.ProcessRunning("MWPBackEnd"));
+                api.StopApi(10);
+                Assert.False(MWPapp.ProcessRunning("MWPBackEnd"));
+                Assert.False(MWPapi.IntenalServerReady);
+            }
+            finally
+            {
+                sink.Shutdown();
+            }
+        }
+    }
+
+    public class BridgeTests
+    {
+        [Fact]
+        public void Job19_CommandsAndEventsThroughTheBridge()
+        {
+            var sink = new Sink();
+            var api = new MWPapi();
+            string data = Live.NewDataPath();
+            try
+            {
+                Assert.Equal(1, api.StartApi(new MWP_API.MWPBridgeDLL(data, 200), data, 5));
+                Assert.Equal(Live.Ack, api.SendCommand("LOGS PING ", 1000));
+                Assert.StartsWith("<REGEXLIST>", api.CmndSock.SendCmnd2("REGEX LIST ", 1000));
+                api.SendCommand("MWPCMND FETCH demo ", 1000);
+                Assert.True(sink.Saw("fetch m1 Special offer"));
+                Assert.True(sink.Saw("tick"));
+            }
+            finally
+            {
+                api.SendCommand("MWPCMND QUIT ", 1000);
+                api.StopApi(1);
+                new MWPcmndSock(null, (MWP_API.MWPBridgeDLL)null);
+                sink.Shutdown();
+            }
+        }
+    }
+
+    public class JobTests : IClassFixture<BackEnd>
+    {
+        private readonly BackEnd b;
+        public JobTests(BackEnd backEnd) { b = backEnd; Assert.Equal(1, b.Started); }
+
+        private string Cmd(string c) { return b.Api.SendCommand(c, 5000); }
+
+        [Fact]
+        public void Job19_CommandOnEitherPort()
+        {
+            Assert.Equal(Live.Ack, Cmd("LOGS PING "));
+            Assert.StartsWith("<REGEXLIST>", b.Api.CmndSock.SendCmnd2("REGEX LIST ", 5000));
+            Assert.StartsWith("<EXCEPTION>", Cmd("NOSUCH COMMAND "));
+        }
+
+        [Fact]
+        public void Job20_EventsReachTheHandlers()
+        {
+            Cmd("MWPCMND FETCH demo ");
+            Assert.True(b.Sink.Saw("fetch m1 Special offer"));
+            Assert.True(b.Sink.Saw("fetchdone 2"));
+            Assert.True(b.Sink.Saw("washdone 2"));
+            Assert.True(b.Sink.Saw("notify eAccountWashStop"));
+            Assert.Equal(0, MWPevents.FetchThreadCount);
+            Cmd("MWPCMND DELETE demo m2 ");
+            Assert.True(b.Sink.Saw("deleted m2"));
+            Assert.True(b.Sink.Saw("deletedone 1"));
+            Directory.CreateDirectory(b.Data + "outbox");
+            File.WriteAllText(b.Data + "outbox/o1.eml", "From: me@example.com\r\nTo: you@example.com\r\nSubject: Hi\r\n\r\nHello\r\n");
+            Cmd("MWPCMND SEND demo ");
+            Assert.True(b.Sink.Saw("sent o1"));
+            Assert.True(b.Sink.Saw("senddone 1"));
+            Assert.StartsWith("<EXCEPTION>", Cmd("MWPCMND FETCH nobox "));
+            Assert.True(b.Sink.Saw("exception No mailbox for account nobox"));
+            Assert.True(b.Sink.Saw("tick"));
+        }
+
+        [Fact]
+        public void Job21_RegexFilters()
+        {
+            var f = new RegExFilters(b.Api);
+            f.FetchAllFilters();
+            f.AddEditFilter(new RegExFilter("Offers", "OR", "subject,from", "offer", true), true);
+            RegExFilter got = f.GetRegExIO("Offers");
+            Assert.Equal("offer", got.Expresion);
+            Assert.Equal(new[] { "subject", "from" }, got.Fields.ToArray());
+            Assert.True(got.ExitOnHit);
+            f.Groups.Add("G1");
+            f.AddEditFilter(new RegExFilter("Big", "AND", "subject", "^B", false), false);
+            f.SyncAllFilters();
+            Assert.Equal(new[] { "Offers", "Big" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName).ToArray());
+            Assert.Contains("<GROUP>G1</GROUP>", b.Api.GetRegExList());
+            f.DeleteFilter("Big", true);
+            f.SyncAllFilters();
+            Assert.Equal(new[] { "Offers" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName).ToArray());
+            f.TestFilters.Add(new RegExFilter("T1", "NOT", "to", "x", false));
+            f.TestGroups.Add("TG");
+            f.SyncTestFilter();
+            string test = Cmd("REGEX TESTLIST ");
+            Assert.Contains("<NAME>T1</NAME>", test);
+            Assert.Contains("<GROUP>TG</GROUP>", test);
+        }
+
+        [Fact]
+        public void Job22_Logs()
+        {
+            Directory.CreateDirectory(b.Data + "logs_01-01-2001");
+            new MWPlogs(b.Api);
+            MWPlogs.ResetCrashFlag();
+            Assert.False(new MWPlogs(b.Api).ItCrashed);
+            var logs = new MWPlogs(b.Api);
+            Assert.True(logs.ItCrashed);
+            MWPlogs.Shutdown();
+            Assert.False(File.Exists(b.Data + "mwpstart.dat"));
+            Assert.Contains(logs.GetLogFileMetrics(), m => m.FolderInfo.Name == "logs_01-01-2001");
+            Assert.Equal(Live.Ack, logs.PruneLogs(30));
+            Assert.DoesNotContain(logs.GetLogFileMetrics(), m => m.FolderInfo.Name == "logs_01-01-2001");
+            Assert.Equal("", logs.ManualLogPreview(5, "extra", "id"));
+            Assert.Equal(Live.Ack, logs.SetupManualLogAccount("127.0.0.1", 25, false, false, "", "", "to@example.com", "me@example.com"));
+            string preview = logs.ManualLogPreview(3, "extra text", "Support");
+            Assert.Contains("extra text", preview);
+            Assert.Contains("MWPapi.log", preview);
+            Assert.True(logs.ManualSendLogLines());
+            Assert.True(b.Sink.Saw("message Log lines queued for to@example.com"));
+            Assert.Single(Directory.GetFiles(b.Data + "outbox", "log_manual_*.eml"));
+            Assert.False(logs.ManualSendLogLines());
+        }
+
+        [Fact]
+        public void Job23_SettingsAndCpu()
+        {
+            string knobs = "<BayesianKnobs><Threshold>0.9</Threshold></BayesianKnobs>";
+            File.WriteAllText(b.Data + "BayesianKnobs.Xml", knobs);
+            File.WriteAllText(b.Data + "AutoLogAccount.txt", "LOGS AUTOACCOUNT 127.0.0.1 25 0 X X to@example.com me@example.com 0 ");
+            b.Api.App.PersistSettings();
+            Assert.Equal(knobs, Cmd("SETTINGS GET BayesianKnobs "));
+            Assert.StartsWith("<EXCEPTION>", Cmd("SETTINGS GET RBLknobs "));
+            Assert.StartsWith("x", Cmd("LOGS AUTOPREV 1 eA== 0 eA== m "));
+            string log = b.Data + "logs_" + DateTime.Now.ToString("MM-dd-yyyy") + "/MWPapp.log";
+            for (int i = 0; i < 50 && !File.ReadAllText(log).Contains("CURRENTCPU "); i++) Thread.Sleep(100);
+            Assert.Contains("CURRENTCPU ", File.ReadAllText(log));
+        }
+
+        [Fact]
+        public void Job24_DatabaseMetricsAndEmailTexts()
+        {
+            File.WriteAllText(b.Data + "friends.txt", "a@example.com\nb@example.com\n");
+            var doc = new XmlDocument();
+            doc.LoadXml(b.Api.CmndSock.SendCmnd2("MWPCMND DBMETRICS ", 5000));
+            var metrics = new MWPdatabaseMetrics(doc);
+            Assert.Equal(2, metrics.m_FriendsCount);
+            Assert.False(metrics.UpdateRequired);
+            File.WriteAllText(b.Data + "dbversion.dat", "0");
+            doc.LoadXml(b.Api.CmndSock.SendCmnd2("MWPCMND DBMETRICS ", 5000));
+            Assert.True(new MWPdatabaseMetrics(doc).UpdateRequired);
+
+            Func<string, string> b64 = s => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
+            string lang = b.Data + "Language.xml";
+            File.WriteAllText(lang, "<Language><TellAFriend><Message><Subject><Template>" + b64("Try it") + "</Template></Subject><Body><Template>"
+                + b64("From [FROM] to [TO]: [SUBJECT]") + "</Template></Body></Message></TellAFriend></Language>");
+            string subject = "", body = "";
+            var emails = new MWPemails();
+            emails.GetTellFriend(lang, ref subject, ref body);
+            Assert.Equal("Try it", subject);
+            Assert.Equal("From me to you: Try it", emails.BuildMessageForSendMailList("me", "you", subject, "", "", body));
+            Assert.Throws<Exception>(() => emails.BuildMessageForSendMailList("", "you", subject, "", "", body));
+        }
+
+        [Fact]
+        public void Handshake_ExceptionReplyRetriesThenFails()
+        {
+            Assert.Equal(-1, b.Api.App.DoHandshake(1, new string('z', 40)));
+            Assert.True(b.Sink.Saw("exception MWPapp failed to respond"));
+        }
+
+        [Fact]
+        public void Command_TimesOutOnAStalledReply()
+        {
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            int port = ((IPEndPoint)server.LocalEndpoint).Port;
+            var stall = new Thread(() =>
+            {
+                using (TcpClient c = server.AcceptTcpClient())
+                {
+                    byte[] part = Encoding.ASCII.GetBytes("000010<RES");
+                    c.GetStream().Write(part, 0, part.Length);
+                    Thread.Sleep(3000);
+                }
+            });
+            stall.Start();
+            string reply = new MWPcmndSock(b.Api, "127.0.0.1", port, port).SendCmnd("LOGS PING ", 300);
+            Assert.StartsWith("<XML>Response timeout sending LOGS PING", reply);
+            Assert.True(b.Sink.Saw("exception <XML>Response timeout"));
+            stall.Join();
+            server.Stop();
+        }
+
+        [Fact]
+        public void Event_WithEmptyUidIsReportedNotRaised()
+        {
+            MWPevents.PushEventStack("<EVENT><NAME>MWPFETCHMAIL</NAME><MWPFETCHMAIL><UID></UID><ACCOUNT_TEXT>d</ACCOUNT_TEXT><ACCOUNT>d</ACCOUNT>"
+                + "<DATE /><FROM /><TO /><SUBJECT>empty uid</SUBJECT><SIZE>1</SIZE><USER>d</USER></MWPFETCHMAIL></EVENT>");
+            Assert.True(b.Sink.Saw("exception Empty UID in TriggerOnFetchEmail"));
+            Assert.False(b.Sink.Saw("fetch  empty uid", 200));
+        }
+    }
+}

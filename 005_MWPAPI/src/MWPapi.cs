@@ -83,6 +83,7 @@ namespace MWP_API
             m_EventSock = new MWPeventSock(this, ServerIP, EventPort, HandShakePort, m_CmndSock);
             app = new MWPapp(this, m_CmndSock, m_EventSock);
             int result = app.LaunchServer(ExePath, ExeName, DataPath, HideWindow, CmndPort, CmndPort2, EventPort, HandShakePort, StartToutSeconds, CalcHash());
+            m_StartedOnce = true;
             StartMonitor();
             return result;
         }
@@ -131,7 +132,6 @@ namespace MWP_API
             }
             Shutdown();
             m_LogThread = null;
-            m_StartedOnce = true;
         }
 
         // Once a second while the back end is ready: raises OnWatchDogTimeout when no watchdog tick

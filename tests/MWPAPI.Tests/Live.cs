@@ -48,11 +48,16 @@ namespace MWPAPI.Tests
 
         public static string NewDataPath()
         {
-            string data = Path.Combine(Path.GetTempPath(), "mwpapi-tests-" + Guid.NewGuid().ToString("N")) + "/";
+            string data = Path.Combine(Path.GetTempPath(), "mwpapi-tests", Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(Path.Combine(data, "mail", "demo"));
             File.WriteAllText(Path.Combine(data, "mail", "demo", "m1.eml"), "From: shop@example.com\r\nTo: me@example.com\r\nSubject: Special offer\r\n\r\nBuy.\r\n");
             File.WriteAllText(Path.Combine(data, "mail", "demo", "m2.eml"), "From: a@example.com\r\nTo: me@example.com\r\nSubject: Lunch\r\n\r\nNoon?\r\n");
             return data;
+        }
+
+        public static void Remove(string data)
+        {
+            try { Directory.Delete(data, true); } catch (IOException) { }
         }
 
         public static int FreePort()
@@ -85,6 +90,7 @@ namespace MWPAPI.Tests
         {
             Api.StopApi(10);
             Sink.Shutdown();
+            Live.Remove(Data);
         }
     }
 }

@@ -19,9 +19,10 @@ namespace MWPAPI.Tests
         {
             var sink = new Sink();
             var api = new MWPapi();
+            string data = Live.NewDataPath();
             try
             {
-                Assert.Equal(1, Live.Start(api, Live.NewDataPath()));
+                Assert.Equal(1, Live.Start(api, data));
                 Assert.True(MWPapi.IntenalServerReady);
                 Assert.True(sink.Saw("ready"));
                 Assert.True(MWPapp.ProcessRunning("MWPBackEnd"));
@@ -32,6 +33,7 @@ namespace MWPAPI.Tests
             finally
             {
                 sink.Shutdown();
+                Live.Remove(data);
             }
         }
     }
@@ -59,6 +61,7 @@ namespace MWPAPI.Tests
                 api.StopApi(1);
                 new MWPcmndSock(null, (MWP_API.MWPBridgeDLL)null);
                 sink.Shutdown();
+                Live.Remove(data);
             }
         }
     }
@@ -210,7 +213,7 @@ namespace MWPAPI.Tests
                 {
                     byte[] part = Encoding.ASCII.GetBytes("000010<RES");
                     c.GetStream().Write(part, 0, part.Length);
-                    Thread.Sleep(3000);
+                    Thread.Sleep(1500);
                 }
             });
             stall.Start();

@@ -145,9 +145,11 @@ namespace MWPAPI.Tests
             Assert.DoesNotContain(logs.GetLogFileMetrics(), m => m.FolderInfo.Name == "logs_01-01-2001");
             Assert.Equal("", logs.ManualLogPreview(5, "extra", "id"));
             Assert.Equal(Live.Ack, logs.SetupManualLogAccount("127.0.0.1", 25, false, false, "", "", "to@example.com", "me@example.com"));
+            string apiLog = b.Data + "logs_" + DateTime.Now.ToString("MM-dd-yyyy") + "/MWPapi.log";
+            for (int i = 0; i < 50 && !File.Exists(apiLog); i++) Thread.Sleep(100); // the API logs on a background thread
             string preview = logs.ManualLogPreview(3, "extra text", "Support");
             Assert.Contains("extra text", preview);
-            Assert.Contains("MWPapi.log", preview);
+            Assert.True(preview.Contains("MWPapi.log"), preview);
             Assert.True(logs.ManualSendLogLines());
             Assert.True(b.Sink.Saw("message Log lines queued for to@example.com"));
             Assert.Single(Directory.GetFiles(b.Data + "outbox", "log_manual_*.eml"));

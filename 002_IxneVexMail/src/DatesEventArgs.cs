@@ -1,16 +1,11 @@
 using System;
-using Windows.Foundation.Metadata;
 
 namespace IxneVexMail
 {
     /// <summary>
     /// Date range used to filter mails.
     /// </summary>
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(83886082u)]
-    [Activatable(83886082u)]
-    internal sealed class DateRangeFilter : DateRangeBase
+    public sealed class DateRange
     {
         // Confirm SINCE, BEFORE date are changed or not.
         internal bool IsChanged;
@@ -63,7 +58,7 @@ namespace IxneVexMail
         /// <summary>
         /// The defaults span the full DateTimeOffset range, from MinValue to MaxValue.
         /// </summary>
-        public DateRangeFilter()
+        public DateRange()
         {
         }
     }
@@ -71,11 +66,7 @@ namespace IxneVexMail
     /// <summary>
     /// GetMail operation's arguments
     /// </summary>
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(83886082u)]
-    [Activatable(83886082u)]
-    internal sealed class MailFilter : IGetMailInfosParamType
+    public sealed class GetMailInfosParamType
     {
         /// <summary>
         /// This tracks changes to the option, ranges and text filters. Date changes are tracked
@@ -83,7 +74,7 @@ namespace IxneVexMail
         /// </summary>
         private bool m_ValueChanged = false; 
 
-        public MailFetchFilter GetMailInfosOptions 
+        public GetMailInfosOptionType GetMailInfosOptions 
         { 
             get
             {
@@ -107,13 +98,13 @@ namespace IxneVexMail
             // This restores every default and always marks the filter as changed, even if the
             // values were already at their defaults. DateRange is replaced with a new object, so a
             // reference fetched earlier no longer affects this filter.
-            this.m_option = MailFetchFilter.All;
+            this.m_option = GetMailInfosOptionType.All;
             // "1:*" means from sequence 1 up to the highest one.
             this.m_SeqRange = "1:*"; 
             this.m_UIDRange = "1:*";
             this.m_SubjectContains = "";
             this.m_SenderContains = "";
-            this.m_DateRange = new DateRangeFilter();
+            this.m_DateRange = new DateRange();
             this.m_ValueChanged = true;
         }
 
@@ -139,7 +130,7 @@ namespace IxneVexMail
             }
         }
 
-        public DateRangeFilter DateRange
+        public DateRange DateRange
         {
             get
             {
@@ -227,7 +218,7 @@ namespace IxneVexMail
             }
         }
 
-        private MailFetchFilter m_option = MailFetchFilter.All;
+        private GetMailInfosOptionType m_option = GetMailInfosOptionType.All;
 
         private string m_SeqRange = "1:*";
         private string m_UIDRange = "1:*";
@@ -235,9 +226,9 @@ namespace IxneVexMail
 
         private string m_SenderContains = "";
 
-        private DateRangeFilter m_DateRange = new DateRangeFilter();
+        private DateRange m_DateRange = new DateRange();
 
-        public MailFilter()
+        public GetMailInfosParamType()
         {
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using Windows.Foundation.Metadata;
 
 using System.Text;
 
@@ -9,11 +8,7 @@ namespace IxneVexMail
     /// Holds connection settings for a mail server: host, credentials, port, SSL, auth type and
     /// SOCKS proxy. String setters store null as "", so the getters never return null.
     /// </summary>
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(83886082u)]
-    [Activatable(typeof(IMailServerFactory), 83886082u)]
-    internal sealed class EwsConnectionSettings : IMailServer
+    public sealed class MailServer
     {
 #region Internal use data
         private string m_Server = "";
@@ -37,19 +32,19 @@ namespace IxneVexMail
         /// <summary>
         /// Incoming server protocol.
         /// </summary>
-        private ServerProtocol2 m_Protocol;
+        private ServerProtocol m_Protocol;
 
         /// <summary>
         /// Authentication type.
         /// </summary>
-        private ServerAuthType2 m_AuthType;
+        private ServerAuthType m_AuthType;
 
-        private SslConnectionType m_SSLType;
+        private SSLConnectType m_SSLType;
 
         /// <summary>
         /// By default the proxy is Socks5 on port 1080 with an empty server name.
         /// </summary>
-        private ProxyType m_Proxy_Protocol = ProxyType.Socks5;
+        private SocksProxyProtocol m_Proxy_Protocol = SocksProxyProtocol.Socks5;
 
         private string m_SocksProxyServer = "";
 
@@ -58,16 +53,18 @@ namespace IxneVexMail
         private string m_SocksProxyUser = "";
 
         private string m_SocksProxyPassword = "";
+
+        private string m_EWSImpersonatedUser = "";
 #endregion
 
         /// <summary>
         /// Create a POP3/IMAP client.
         /// </summary>
-        public EwsConnectionSettings(
+        public MailServer(
         [System.Runtime.InteropServices.In] string server, 
         [System.Runtime.InteropServices.In] string user, 
         [System.Runtime.InteropServices.In] string password, 
-        [System.Runtime.InteropServices.In] ServerProtocol2 protocol
+        [System.Runtime.InteropServices.In] ServerProtocol protocol
         )
         {            
             this.m_Server = server;
@@ -77,7 +74,7 @@ namespace IxneVexMail
 
             // The default port is chosen by protocol alone: 110 for Pop3 and 143 for any other
             // protocol.
-            if (m_Protocol == ServerProtocol2.Pop3)
+            if (m_Protocol == ServerProtocol.Pop3)
             {
                 this.m_nPort = 110;
             }
@@ -90,13 +87,13 @@ namespace IxneVexMail
         /// <summary>
         /// Create a POP3/IMAP client.
         /// </summary>
-        public EwsConnectionSettings(
+        public MailServer(
         [System.Runtime.InteropServices.In] string server,
         [System.Runtime.InteropServices.In] string user,
         [System.Runtime.InteropServices.In] string password,
         [System.Runtime.InteropServices.In] bool ssl_Connection,
-        [System.Runtime.InteropServices.In] ServerAuthType2 authType,
-        [System.Runtime.InteropServices.In] ServerProtocol2 protocol
+        [System.Runtime.InteropServices.In] ServerAuthType authType,
+        [System.Runtime.InteropServices.In] ServerProtocol protocol
         )
         {
             this.m_Server = server;
@@ -109,7 +106,7 @@ namespace IxneVexMail
 
             // With SSL on, the defaults become 995 for Pop3 and 993 for other protocols. Without
             // SSL they stay 110 and 143.
-            if (m_Protocol == ServerProtocol2.Pop3)
+            if (m_Protocol == ServerProtocol.Pop3)
             {
                 this.m_nPort = 110;
 
@@ -128,7 +125,65 @@ namespace IxneVexMail
                 }
             }
         }
+
+        /// <summary>
+        /// Create a client for a server at a given port (MailClient.LoginAsync).
+        /// </summary>
+        public MailServer(string server, int port, string user, string password, ServerProtocol protocol)
+            : this(server, user, password, protocol)
+        {
+            this.Port = port;
+        }
 #region Properties
+        /// <summary>
+        /// STARTTLS is the ConnectTLS kind of SSLType, which the protocol engines read.
+        /// </summary>
+        public bool StartTLS
+        {
+            get
+            {
+                return this.m_SSLType == SSLConnectType.ConnectTLS;
+            }
+            set
+            {
+                if (value)
+                {
+                    this.m_SSLType = SSLConnectType.ConnectTLS;
+                }
+                else if (this.m_SSLType == SSLConnectType.ConnectTLS)
+                {
+                    this.m_SSLType = SSLConnectType.ConnectSSLAuto;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The mailbox that EWS requests act for (ExchangeImpersonation); empty for none.
+        /// </summary>
+        public string EWSImpersonatedUser
+        {
+            get
+            {
+                return this.m_EWSImpersonatedUser;
+            }
+            set
+            {
+                this.m_EWSImpersonatedUser = (value == null) ? "" : value;
+            }
+        }
+
+        /// <summary>
+        /// The EWS request builders pass this as the impersonated user of the SOAP header.
+        /// </summary>
+        public string GetEWSVersion()
+        {
+            return this.m_EWSImpersonatedUser;
+        }
+
+        public string GetServerVersionString()
+        {
+            return this.m_EWSImpersonatedUser;
+        }
         public string SocksProxyServer { 
             get
             {
@@ -169,7 +224,7 @@ namespace IxneVexMail
         /// <summary>
         /// SSL connection type
         /// </summary>
-        public SslConnectionType SSLType
+        public SSLConnectType SSLType
         {
             get
             {
@@ -181,7 +236,7 @@ namespace IxneVexMail
             }
         }
 
-        public ProxyType ProxyProtocol
+        public SocksProxyProtocol ProxyProtocol
         {
             get
             {
@@ -294,7 +349,7 @@ namespace IxneVexMail
         /// <summary>
         /// Authentication type
         /// </summary>
-        public ServerAuthType2 AuthType
+        public ServerAuthType AuthType
         {
             get
             {
@@ -309,7 +364,7 @@ namespace IxneVexMail
         /// <summary>
         /// incoming server protocol
         /// </summary>
-        public ServerProtocol2 Protocol
+        public ServerProtocol Protocol
         {
             get
             {
@@ -325,12 +380,12 @@ namespace IxneVexMail
         /// <summary>
         /// This makes a copy with every setting taken from this object.
         /// </summary>
-        public EwsConnectionSettings Copy()
+        public MailServer Copy()
         {
             // The constructor picks a default port from the protocol, and the Port assignment
             // below then overwrites it with the source's port. Setting SSLConnection afterwards
             // does not move the port, because only the constructors derive a port from SSL.
-            EwsConnectionSettings copy = new EwsConnectionSettings(this.Server, this.User, this.Password, this.Protocol);
+            MailServer copy = new MailServer(this.Server, this.User, this.Password, this.Protocol);
 
             copy.Port = this.Port;
             copy.SSLConnection = this.SSLConnection;
@@ -370,6 +425,6 @@ namespace IxneVexMail
             
             return sb.ToString();
         }
-    } // end class EwsConnectionSettings
+    } // end class MailServer
 
 } // end namespace IxneVexMail

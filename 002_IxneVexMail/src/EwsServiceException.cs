@@ -5,12 +5,12 @@ namespace IxneVexMail
     /// <summary>
     /// The exception that is thrown when the mail service reports an error.
     /// </summary>
-    internal sealed class EwsServiceException : System.Exception
+    public sealed class MailServerException : System.Exception
     {
         /// <summary>
         /// This stays null until it is assigned.
         /// </summary>
-        private EwsConnectionSettings m_Server;
+        private MailServer m_Server;
         private string m_strResponse = "";
         private string m_strMsg = "";
         private string m_strHint = "";
@@ -18,7 +18,7 @@ namespace IxneVexMail
         /// <summary>
         /// Hint and Reason start as "" and are set only through their properties.
         /// </summary>
-        public EwsServiceException(string strResponse, string strMsg)
+        public MailServerException(string strResponse, string strMsg)
         {
             m_strResponse = strResponse;
             m_strMsg = strMsg;
@@ -74,7 +74,7 @@ namespace IxneVexMail
             }
         }
 
-        public EwsConnectionSettings Server
+        public MailServer Server
         {
             get
             {

@@ -1,5 +1,4 @@
 using System;
-using Windows.Foundation.Metadata;
 
 namespace IxneVexMail
 {
@@ -7,11 +6,7 @@ namespace IxneVexMail
     /// Holds per-message details. The internal fields back the public properties directly, so
     /// library code can set them without going through a property.
     /// </summary>
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(83886082u)]
-    [Activatable(83886082u)]
-    internal sealed class MailFolder : MailItemBase
+    public sealed class MailInfo
     {
         internal int MailIndex;
         internal int MailSize;
@@ -36,7 +31,7 @@ namespace IxneVexMail
         internal string ChangeKeyValue = "";
         internal string EnvelopeText = "";
 
-        public MailFolder()
+        public MailInfo()
         {
         }
 
@@ -142,6 +137,11 @@ namespace IxneVexMail
             {
                 return Imap4Flags;
             }
+            // The protocol engines of this library rewrite the flag list; callers only read it.
+            internal set
+            {
+                Imap4Flags = value;
+            }
         }
 
         public string Envelope
@@ -168,6 +168,77 @@ namespace IxneVexMail
             }
         }
 
-    } // end class MailFolder
+        // The members below are read and written by the protocol engines (IMAP4, EWS, MS Graph).
+        internal MailFlagsType MailFlags;
+        internal CategoryCollection CategoryList = new CategoryCollection();
+        internal string FollowUpFlagStatus = "";
+        internal byte[] ConversationId;
+
+        // The flags of the email message (seen, answered, flagged, draft, deleted, forwarded).
+        public MailFlagsType Flags
+        {
+            get
+            {
+                return MailFlags;
+            }
+            set
+            {
+                MailFlags = value;
+            }
+        }
+
+        // The categories of the email message (EWS, MS Graph).
+        public CategoryCollection Categories
+        {
+            get
+            {
+                return CategoryList;
+            }
+            set
+            {
+                CategoryList = value;
+            }
+        }
+
+        // The follow-up flag status of the email message ("notFlagged", "flagged", "complete").
+        public string FollowUpFlag
+        {
+            get
+            {
+                return FollowUpFlagStatus;
+            }
+            set
+            {
+                FollowUpFlagStatus = value;
+            }
+        }
+
+        // The MAPI conversation id (PR_CONVERSATION_ID) of the EWS item.
+        public byte[] MAPIConversationId
+        {
+            get
+            {
+                return ConversationId;
+            }
+            set
+            {
+                ConversationId = value;
+            }
+        }
+
+        // The EWS change key under the name the EWS request builders read; the same value as ChangeKey.
+        public string EWSChangeKey
+        {
+            get
+            {
+                return ChangeKeyValue;
+            }
+            set
+            {
+                ChangeKeyValue = value;
+            }
+        }
+
+    } // end class MailInfo
 
 } // end namespace IxneVexMail

@@ -1,6 +1,6 @@
 namespace IxneVexMail
 {
-    internal sealed class DeliveryStatus : StatusBase
+    internal sealed class DeliveryStatus : System.EventArgs
     {
         public DeliveryStatus() { }
 

@@ -10,7 +10,7 @@ namespace IxneVexMail
     /// <summary>
     /// Simple Json Parser
     /// </summary>
-    internal sealed class JsonParser
+    public sealed class SimpleJsonParser
     {
         /// <summary>
         /// Parse string array in json 
@@ -195,6 +195,65 @@ namespace IxneVexMail
             }
 
             return "";
+        }
+
+        /// <summary>
+        /// Get a string value from json string with specified key: the value without its quotes,
+        /// with the json escapes decoded
+        /// </summary>
+        public static string GetJsonString([In] string s, [In] string v)
+        {
+            string value = GetJsonValue(s, v);
+            if (value.Length >= 2 && value[0] == '"' && value[value.Length - 1] == '"')
+            {
+                value = value.Substring(1, value.Length - 2);
+            }
+
+            StringBuilder text = new StringBuilder(value.Length);
+            for (int i = 0; i < value.Length; i++)
+            {
+                char c = value[i];
+                if (c != '\\' || i + 1 >= value.Length)
+                {
+                    text.Append(c);
+                    continue;
+                }
+
+                c = value[++i];
+                switch (c)
+                {
+                    case 'n': text.Append('\n'); break;
+                    case 'r': text.Append('\r'); break;
+                    case 't': text.Append('\t'); break;
+                    case 'b': text.Append('\b'); break;
+                    case 'f': text.Append('\f'); break;
+                    case 'u':
+                        int code;
+                        if (i + 4 < value.Length && int.TryParse(value.Substring(i + 1, 4), System.Globalization.NumberStyles.HexNumber, null, out code))
+                        {
+                            text.Append((char)code);
+                            i += 4;
+                        }
+                        else
+                        {
+                            text.Append(c);
+                        }
+                        break;
+                    default: text.Append(c); break;
+                }
+            }
+
+            return text.ToString();
+        }
+
+        /// <summary>
+        /// Get an integer value from json string with specified key; 0 if missing or not a number
+        /// </summary>
+        public static int GetJsonInt([In] string s, [In] string v)
+        {
+            int n = 0;
+            int.TryParse(GetJsonValue(s, v).Trim('"'), out n);
+            return n;
         }
 
         /// <summary>

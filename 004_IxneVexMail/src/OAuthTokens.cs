@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 
 #pragma warning disable 1591
@@ -8,7 +9,7 @@ namespace IxneVexMail
     /// <summary>
     /// OAuth2 token response
     /// </summary>
-    internal sealed class OAuthTokens
+    public sealed class OAuthResponseParser
     {
         /// <summary>
         /// Raw response data
@@ -98,13 +99,13 @@ namespace IxneVexMail
             // The raw response is kept so every field below is read from the same text; a missing
             // key yields an empty string, not an exception.
             _response = s;
-            _access_token = JsonParser.GetJsonValue(_response, "access_token").Trim("\"\t\r\n ".ToCharArray());
-            _refresh_token = JsonParser.GetJsonValue(_response, "refresh_token").Trim("\"\t\r\n ".ToCharArray());
-            _id_token = JsonParser.GetJsonValue(_response, "id_token").Trim("\"\t\r\n ".ToCharArray());
+            _access_token = SimpleJsonParser.GetJsonValue(_response, "access_token").Trim("\"\t\r\n ".ToCharArray());
+            _refresh_token = SimpleJsonParser.GetJsonValue(_response, "refresh_token").Trim("\"\t\r\n ".ToCharArray());
+            _id_token = SimpleJsonParser.GetJsonValue(_response, "id_token").Trim("\"\t\r\n ".ToCharArray());
 
             // expires_in may arrive as a JSON number or a quoted string, so the quotes are trimmed
             // before parsing.
-            string seconds = JsonParser.GetJsonValue(_response, "expires_in").Trim("\"\t\r\n ".ToCharArray());
+            string seconds = SimpleJsonParser.GetJsonValue(_response, "expires_in").Trim("\"\t\r\n ".ToCharArray());
 
             // A value that does not parse leaves _expires_in unchanged, so the 600-second default
             // or a value from an earlier Load remains.
@@ -140,48 +141,53 @@ namespace IxneVexMail
                 return;
             }
 
-            string p = _id_token;
-
-           // start from the second element
-            int n = p.IndexOf('.');
-            if (n == -1)
+            // The JWT payload (the part between the first and the second dot) is base64url JSON.
+            string s = SimpleJsonParser.DecodeJwtPlayload(_id_token);
+            if (s.Length == 0)
             {
                 return;
             }
-            p = p.Substring(n + 1);
-            
-            n = p.IndexOf('.');
-            if(n == -1)
-            {
-                return;
-            }
-            p = p.Substring(0, n);
-            byte[] fromData = Encoding.UTF8.GetBytes(p);
-            byte[] outdata = null;
-
-            // The first call passes a null buffer to get the output length; the second call fills
-            // a buffer of exactly that size.
-            int outlen = IdGenerator.chv(fromData, ref outdata);
-
-            if(outlen <= 0)
-            {
-                return;
-            }
-
-            outdata = new byte[outlen];
-            IdGenerator.chv(fromData, ref outdata);
-            string s = Encoding.UTF8.GetString(outdata, 0, (int)outdata.Length);
             // The keys are tried in this order and the first non-empty value wins, so "email" is
             // preferred over "unique_name" and "preferred_username".
             string[] accKeys = new string[]{"email", "unique_name", "preferred_username"};
             for(int i=0; i<accKeys.Length; i++)
             {
-                _email_id = JsonParser.GetJsonValue(s, accKeys[i]).Trim("\"\t\r\n ".ToCharArray());
+                _email_id = SimpleJsonParser.GetJsonValue(s, accKeys[i]).Trim("\"\t\r\n ".ToCharArray());
                 if(_email_id.Length > 0)
                 {
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Load OAuth2 response from a file saved by SaveToFile
+        /// </summary>
+        /// <param name="fileName">File path</param>
+        /// <returns>false if the file can't be read</returns>
+        public bool LoadFromFile(string fileName)
+        {
+            string s;
+            try
+            {
+                s = File.ReadAllText(fileName, Encoding.UTF8);
+            }
+            catch
+            {
+                return false;
+            }
+
+            Load(s);
+            return true;
+        }
+
+        /// <summary>
+        /// Save the raw OAuth2 response to a file
+        /// </summary>
+        /// <param name="fileName">File path</param>
+        public void SaveToFile(string fileName)
+        {
+            File.WriteAllText(fileName, _response, new UTF8Encoding(false));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace IxneVexMail
     /// One downloaded message: the server key, its message id, the local file and when it was
     /// fetched.
     /// </summary>
-    internal sealed class UidlRecord : IUIDLItem
+    public sealed class UIDLItem
     {
         internal bool isDeleted = false;
         private int m_nFlags;
@@ -16,12 +16,12 @@ namespace IxneVexMail
         private string m_strLocalFileName = "";
         private DateTimeOffset m_DownloadTime = DateTime.Now;
 
-        public UidlRecord()
+        public UIDLItem()
         {
 
         }
 
-        public UidlRecord(string serverIdentifier, string uidl, string localFileName, DateTimeOffset dt, int nFlags)
+        public UIDLItem(string serverIdentifier, string uidl, string localFileName, DateTimeOffset dt, int nFlags)
         {
             m_strServerIdentifier = serverIdentifier;
             m_strUIDL = uidl;

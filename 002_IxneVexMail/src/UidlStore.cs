@@ -14,16 +14,16 @@ namespace IxneVexMail
     /// Keeps every record in a list, plus two lookups by global id and by lowercased local file;
     /// removed records stay in the list, flagged, until the next save drops them.
     /// </summary>
-    internal sealed class UidlStore : IUIDLManager
+    public sealed class UIDLManager
     {
-        List<UidlRecord> m_Items = new List<UidlRecord>();
-        Dictionary<string, UidlRecord> m_dictUIDLs = new Dictionary<string, UidlRecord>();
-        Dictionary<string, UidlRecord> m_dictLocalFiles = new Dictionary<string, UidlRecord>();
+        List<UIDLItem> m_Items = new List<UIDLItem>();
+        Dictionary<string, UIDLItem> m_dictUIDLs = new Dictionary<string, UIDLItem>();
+        Dictionary<string, UIDLItem> m_dictLocalFiles = new Dictionary<string, UIDLItem>();
 
         private string m_strFileName = "";
         private int m_nRemoved = 0;
 
-        public UidlStore()
+        public UIDLManager()
         {
 
         }
@@ -44,7 +44,7 @@ namespace IxneVexMail
         {
             try
             {
-                string strContent = await MessageIdGenerator.ReadFileAsTextAsync(v, Encoding.UTF8);
+                string strContent = await LicenseChecker.ReadStringFromFileAsync(v, Encoding.UTF8);
 
                 foreach (var content in strContent.Split("\n".ToCharArray()))
                 {
@@ -90,7 +90,7 @@ namespace IxneVexMail
             int nFlags = 0;
             int.TryParse(items[4], out nFlags);
 
-            UidlRecord item = new UidlRecord(serverId, uidl, localFile, dt, nFlags);
+            UIDLItem item = new UIDLItem(serverId, uidl, localFile, dt, nFlags);
             m_Items.Add(item);
 
             // When a file repeats a global id or local file, the first line wins the lookup, but
@@ -108,7 +108,7 @@ namespace IxneVexMail
         /// Server and user are lowercased, so "Srv", "Usr" and protocol 1 give "srv#usr#1"; the
         /// message id itself keeps its case.
         /// </summary>
-        static string _GetServerKey(EwsConnectionSettings server)
+        static string _GetServerKey(MailServer server)
         {
             return string.Format("{0}#{1}#{2}", server.Server.ToLower(), server.User.ToLower(), (int)server.Protocol);
         }
@@ -230,7 +230,7 @@ namespace IxneVexMail
         /// Marks as removed every live record for this server whose id is absent from the given
         /// folder list; records of other servers are left alone.
         /// </summary>
-        public void SyncUIDL(EwsConnectionSettings server, [ReadOnlyArray()] MailFolder[] infos)
+        public void SyncUIDL(MailServer server, [ReadOnlyArray()] MailInfo[] infos)
         {
             var key = _GetServerKey(server);
             Dictionary<string, int> serverDict = new Dictionary<string, int>();
@@ -245,7 +245,7 @@ namespace IxneVexMail
 
             for (int i = 0; i < m_Items.Count; i++)
             {
-                UidlRecord item = m_Items[i];
+                UIDLItem item = m_Items[i];
 
                 if (item.isDeleted)
                     continue;
@@ -264,12 +264,12 @@ namespace IxneVexMail
             }
         }
 
-        public UidlRecord AddUIDL(EwsConnectionSettings server, string uidl, string localFile)
+        public UIDLItem AddUIDL(MailServer server, string uidl, string localFile)
         {
             return AddUIDL(server, uidl, localFile, 0);
         }
 
-        public UidlRecord AddUIDL(EwsConnectionSettings server, string uidl, string localFile, int flags)
+        public UIDLItem AddUIDL(MailServer server, string uidl, string localFile, int flags)
         {
             string key = _GetServerKey(server);
             string gUIDL = string.Format("{0} {1}", key, uidl);
@@ -282,7 +282,7 @@ namespace IxneVexMail
             }
             else
             {
-                var newItem = new UidlRecord(key, uidl, localFile, DateTime.Now, flags);
+                var newItem = new UIDLItem(key, uidl, localFile, DateTime.Now, flags);
                 m_Items.Add(newItem);
                 m_dictUIDLs[newItem.GlobalIdentifier] = newItem;
                 m_dictLocalFiles[newItem.LocalFileName] = newItem;
@@ -294,14 +294,14 @@ namespace IxneVexMail
         /// Only a record still in the id lookup is counted, so removing it twice does not lower
         /// Count twice.
         /// </summary>
-        public void RemoveUIDL(UidlRecord itemToRemove)
+        public void RemoveUIDL(UIDLItem itemToRemove)
         {
             string gUIDL = itemToRemove.GlobalIdentifier;
 
             if (!m_dictUIDLs.ContainsKey(gUIDL))
                 return;
 
-            UidlRecord item = m_dictUIDLs[gUIDL];
+            UIDLItem item = m_dictUIDLs[gUIDL];
 
             if (item == null)
                 return;
@@ -316,7 +316,7 @@ namespace IxneVexMail
             m_dictLocalFiles.Remove(item.LocalFileName);
         }
 
-        public void RemoveUIDL(EwsConnectionSettings server, string uidl)
+        public void RemoveUIDL(MailServer server, string uidl)
         {
             string key = _GetServerKey(server);
             string gUIDL = string.Format("{0} {1}", key, uidl);
@@ -324,7 +324,7 @@ namespace IxneVexMail
             if (!m_dictUIDLs.ContainsKey(gUIDL))
                 return;
 
-            UidlRecord item = m_dictUIDLs[gUIDL];
+            UIDLItem item = m_dictUIDLs[gUIDL];
 
             item.isDeleted = true;
             m_nRemoved++;
@@ -352,7 +352,7 @@ namespace IxneVexMail
             }
         }
 
-        public UidlRecord FindUIDL(EwsConnectionSettings server, string uidl)
+        public UIDLItem FindUIDL(MailServer server, string uidl)
         {
             string key = _GetServerKey(server);
             string gUIDL = string.Format("{0} {1}", key, uidl);
@@ -372,7 +372,7 @@ namespace IxneVexMail
             return null;
         }
 
-        public UidlRecord FindLocalFile(string fileName)
+        public UIDLItem FindLocalFile(string fileName)
         {
             // Records store lowercased file names, so the query is lowercased too; null is looked
             // up as an empty name.

@@ -231,6 +231,143 @@ namespace IxneVexMail
         public GetMailInfosParamType()
         {
         }
+
+        // The members below are read by the protocol engines to turn the filters into requests.
+
+        // The SeqRange filter is on (IMAP4 FETCH by sequence numbers, EWS/WebDAV paging).
+        internal bool HasSeqRange
+        {
+            get
+            {
+                return (m_option & GetMailInfosOptionType.SeqRange) == GetMailInfosOptionType.SeqRange;
+            }
+        }
+
+        internal bool HasUIDRange
+        {
+            get
+            {
+                return (m_option & GetMailInfosOptionType.UIDRange) == GetMailInfosOptionType.UIDRange;
+            }
+        }
+
+        // EWS pages by the SeqRange filter.
+        internal bool HasRange
+        {
+            get
+            {
+                return HasSeqRange;
+            }
+        }
+
+        /// <summary>
+        /// The zero-based offset of the first mail of SeqRange, e.g. 4 for "5:10"; 0 if it isn't a number.
+        /// </summary>
+        internal int GetStartIndex()
+        {
+            int first = 0;
+            int.TryParse(m_SeqRange.Split(':')[0].Trim(), out first);
+            return (first > 0) ? first - 1 : 0;
+        }
+
+        /// <summary>
+        /// The number of mails in SeqRange, e.g. 6 for "5:10"; -1 (no limit) for an open end such as "5:*".
+        /// </summary>
+        internal int GetCount()
+        {
+            string[] bounds = m_SeqRange.Split(':');
+            int first = 0;
+            int last = 0;
+            if (!int.TryParse(bounds[0].Trim(), out first))
+            {
+                return -1;
+            }
+
+            if (bounds.Length == 1)
+            {
+                return 1;
+            }
+
+            if (!int.TryParse(bounds[1].Trim(), out last) || last < first)
+            {
+                return -1;
+            }
+
+            return last - first + 1;
+        }
+
+        /// <summary>
+        /// The IMAP4 SEARCH keys of the filters, e.g. NewOnly with sender "bob" gives: ALL UNSEEN FROM "bob".
+        /// Empty when no filter needs a search (all mails, or a sequence or UID range alone).
+        /// </summary>
+        internal string BuildSearchCriteria()
+        {
+            string strSearch = "";
+
+            // NewOnly wins over ReadOnly, because UNSEEN and SEEN together would match nothing.
+            if ((m_option & GetMailInfosOptionType.NewOnly) == GetMailInfosOptionType.NewOnly)
+            {
+                strSearch += "UNSEEN ";
+            }
+            else if ((m_option & GetMailInfosOptionType.ReadOnly) == GetMailInfosOptionType.ReadOnly)
+            {
+                strSearch += "SEEN ";
+            }
+
+            if (m_SenderContains.Length > 0)
+            {
+                strSearch += string.Format("FROM \"{0}\" ", QuoteImapString(m_SenderContains));
+            }
+
+            if (m_SubjectContains.Length > 0)
+            {
+                strSearch += string.Format("SUBJECT \"{0}\" ", QuoteImapString(m_SubjectContains));
+            }
+
+            if ((m_option & GetMailInfosOptionType.DateRange) == GetMailInfosOptionType.DateRange)
+            {
+                // MinValue and MaxValue mean the bound is open, so that bound adds no key.
+                if (m_DateRange.SINCE > DateTimeOffset.MinValue)
+                {
+                    strSearch += string.Format("SINCE {0} ", FormatImapDate(m_DateRange.SINCE));
+                }
+
+                if (m_DateRange.BEFORE < DateTimeOffset.MaxValue)
+                {
+                    strSearch += string.Format("BEFORE {0} ", FormatImapDate(m_DateRange.BEFORE));
+                }
+            }
+
+            if (strSearch.Length == 0)
+            {
+                return "";
+            }
+
+            string strRange = "";
+            if (HasSeqRange)
+            {
+                strRange = m_SeqRange + " ";
+            }
+            else if (HasUIDRange)
+            {
+                strRange = string.Format("UID {0} ", m_UIDRange);
+            }
+
+            return ("ALL " + strRange + strSearch).TrimEnd();
+        }
+
+        // Escapes the value for a quoted IMAP string and strips CR and LF, so that user text can't end the command line.
+        private static string QuoteImapString(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", "");
+        }
+
+        // An IMAP search date, e.g. 5-MAR-2021: the date's own day, month and year, no time zone conversion.
+        private static string FormatImapDate(DateTimeOffset date)
+        {
+            string[] month = new string[] { "JAN", "FEB", "MAR", "APR", "MAY", "JUN", "JUL", "AUG", "SEP", "OCT", "NOV", "DEC" };
+            return String.Format("{0}-{1}-{2}", date.Day, month[date.Month - 1], date.Year.ToString("d4"));
+        }
     }
 
 } // end namespace IxneVexMail

@@ -184,6 +184,11 @@ namespace IxneVexMail
         {
             return this.m_EWSImpersonatedUser;
         }
+
+        public string GetEwsVersion()
+        {
+            return this.m_EWSImpersonatedUser;
+        }
         public string SocksProxyServer { 
             get
             {

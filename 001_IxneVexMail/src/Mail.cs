@@ -3,7 +3,7 @@ using System.IO;
 
 namespace IxneVexMail
 {
-    internal sealed partial class MailAttachment : IAttachment
+    public sealed partial class Attachment
     {
         internal string FileName;
         internal string contentId;
@@ -15,20 +15,20 @@ namespace IxneVexMail
         internal int AttachmentIndex;
         internal bool LooseLineEnds;
 
-        public MailAttachment()
+        public Attachment()
         {
             FileName = "";
             contentId = "";
             m_ContentType = "";
             m_Charset = "";
             RawData = new byte[0];
-            _relation = new HeaderCollection2();
+            _relation = new HeaderCollection();
         }
 
         /// <summary>
         /// list of headers
         /// </summary>
-        public HeaderCollection2 Headers
+        public HeaderCollection Headers
         {
             get
             {
@@ -71,7 +71,7 @@ namespace IxneVexMail
 
                             if (ii != -1)
                             {
-                                HeaderField h = _relation[ii];
+                                HeaderItem h = _relation[ii];
                                 FileName = h.SubValue(null);
                             }
                         }
@@ -213,7 +213,7 @@ namespace IxneVexMail
                     int p = _relation.SearchKey("Content-Type");
                     if (p != -1)
                     {
-                        HeaderField h = _relation[p];
+                        HeaderItem h = _relation[p];
                         m_ContentType = h.SubValue(null);
                     }
                     break;
@@ -234,7 +234,7 @@ namespace IxneVexMail
                     int p = _relation.SearchKey("Content-Type");
                     if (p != -1)
                     {
-                        HeaderField h = _relation[p];
+                        HeaderItem h = _relation[p];
                         m_Charset = h.SubValue("charset");
                     }
                     else
@@ -378,9 +378,9 @@ namespace IxneVexMail
         /// </summary>
         /// <param name="fileName">file path</param>
         /// <param name="bOverwrite">overwrite the existing file in destination directory</param>
-        public Windows.Foundation.IAsyncAction SaveAsAsync(string fileName, bool bOverwrite)
+        public System.Threading.Tasks.Task SaveAsAsync(string fileName, bool bOverwrite)
         {
-            return System.Runtime.InteropServices.WindowsRuntime.AsyncInfo.Run(token => SaveToFileAsync(fileName, bOverwrite));
+            return SaveToFileAsync(fileName, bOverwrite);
         }
 
         private async System.Threading.Tasks.Task SaveToFileAsync(string file, bool bOverwrite)
@@ -392,10 +392,9 @@ namespace IxneVexMail
             string path = file.Substring(0, p);
             string filename = file.Substring(p + 1);
 
-            var fileFolder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(path);
+            await System.Threading.Tasks.Task.Yield();
             // When overwriting is off, an existing file makes creation fail.
-            var f = await fileFolder.CreateFileAsync(filename, bOverwrite ? Windows.Storage.CreationCollisionOption.ReplaceExisting : Windows.Storage.CreationCollisionOption.FailIfExists);
-            System.IO.Stream stream = await f.OpenStreamForWriteAsync();
+            System.IO.Stream stream = new FileStream(file, bOverwrite ? FileMode.Create : FileMode.CreateNew);
             // Content decodes the data again, so it is read only once here.
             byte[] content = Content;
             stream.Write(content, 0, content.Length);

@@ -4,17 +4,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.WindowsRuntime;
-using Windows.Storage;
 
 namespace IxneVexMail
 {
-	[global::Windows.Foundation.Metadata.MarshalingBehavior(global::Windows.Foundation.Metadata.MarshalingType.Agile)]
-	[global::Windows.Foundation.Metadata.Threading(global::Windows.Foundation.Metadata.ThreadingModel.Both)]
-	[global::Windows.Foundation.Metadata.Version(84017159u)]
-	[global::Windows.Foundation.Metadata.Activatable(typeof(global::IxneVexMail.IMailFactory), 84017159u)]
-	[global::Windows.Foundation.Metadata.Static(typeof(global::IxneVexMail.IMailStatic), 84017159u)]
-	internal sealed class MailMessage : global::IxneVexMail.IMail
+	public sealed class Mail
 	{
 		#region Variables
 
@@ -29,19 +22,19 @@ namespace IxneVexMail
 
 		private bool m_bUUDecode;
 
-		private HeaderCollection2 m_Headers = new HeaderCollection2();
-		private HeaderCollection2 m_bodyHeaders = new HeaderCollection2();
+		private HeaderCollection m_Headers = new HeaderCollection();
+		private HeaderCollection m_bodyHeaders = new HeaderCollection();
 
-		private MailAddress2 m_from;
-		private MailAddress2 m_replyto;
+		private MailAddress m_from;
+		private MailAddress m_replyto;
 
-		private AddressCollection2 m_To = new AddressCollection2();
-		private AddressCollection2 m_Cc = new AddressCollection2();
-		private AddressCollection2 m_Bcc = new AddressCollection2();
+		private AddressCollection m_To = new AddressCollection();
+		private AddressCollection m_Cc = new AddressCollection();
+		private AddressCollection m_Bcc = new AddressCollection();
 
 		private bool m_bHasAlternativeBody;
 
-		private AttachmentCollection2 m_attachments = new AttachmentCollection2();
+		private AttachmentCollection m_attachments = new AttachmentCollection();
 
 		internal int SelectedPartIndex = -1;
 
@@ -81,7 +74,7 @@ namespace IxneVexMail
 
 		#region Constructors
 
-		public MailMessage([In] string licenseCode)
+		public Mail([In] string licenseCode)
 		{
 			m_licenseCode = licenseCode;
 
@@ -97,7 +90,7 @@ namespace IxneVexMail
 			VerifyLicense();
 		}
 
-		~MailMessage()
+		~Mail()
 		{
 			Clear();
 
@@ -193,7 +186,7 @@ namespace IxneVexMail
 
 			ByteCursor textEnd = pos.Clone();
 
-			AttachmentCollection2 parts = new AttachmentCollection2();
+			AttachmentCollection parts = new AttachmentCollection();
 			ByteCursor blockEnd = null;
 
 			while ((blockEnd = ByteCursor.FindSequence(blockStart, "\r\nend")) != null)
@@ -201,7 +194,7 @@ namespace IxneVexMail
 				blockEnd += "\r\n".Length;
 				blockStart += "\r\nbegin".Length;
 
-				MailAttachment part = new MailAttachment();
+				Attachment part = new Attachment();
 
 				for (; blockStart.Current == ' '; blockStart++)
 				{
@@ -263,7 +256,7 @@ namespace IxneVexMail
 				totalLength += boundary.Length;
 				totalLength += "\r\n".Length;
 
-				MailAttachment part = parts[i];
+				Attachment part = parts[i];
 				totalLength += Encoding.UTF8.GetBytes(part.Headers.ToString()).Length;
 				totalLength += "\r\n".Length;
 				totalLength += part.DataLength;
@@ -300,7 +293,7 @@ namespace IxneVexMail
 				Buffer.BlockCopy(bytes, 0, newmail, writePos, bytes.Length);
 				writePos += bytes.Length;
 
-				MailAttachment part = parts[i];
+				Attachment part = parts[i];
 				bytes = Encoding.UTF8.GetBytes(part.Headers.ToString());
 				Buffer.BlockCopy(bytes, 0, newmail, writePos, bytes.Length);
 				writePos += bytes.Length;
@@ -525,7 +518,7 @@ namespace IxneVexMail
 			}
 		}
 
-		public void _ReplaceAttachmentContent(MailAttachment att, string text, string filename, string charset)
+		public void _ReplaceAttachmentContent(Attachment att, string text, string filename, string charset)
 		{
 			if (att.AttachmentIndex == -1)
 				return;
@@ -597,7 +590,7 @@ namespace IxneVexMail
 			Load(newmail);
 		}
 
-		public void _ReplaceAttachmentContent(MailAttachment att, [ReadOnlyArray] byte[] content)
+		public void _ReplaceAttachmentContent(Attachment att, byte[] content)
 		{
 			if (att.AttachmentIndex == -1)
 				return;
@@ -652,7 +645,7 @@ namespace IxneVexMail
 			Load(newmail);
 		}
 
-		public void RemoveAttachment(MailAttachment att)
+		public void RemoveAttachment(Attachment att)
 		{
 			if (att.AttachmentIndex == -1)
 				return;
@@ -667,7 +660,7 @@ namespace IxneVexMail
 
 				for (int m = 0; m < m_attachments.Count; m++)
 				{
-					MailAttachment part = m_attachments[m];
+					Attachment part = m_attachments[m];
 					if (part.DataOffset == att.DataOffset)
 						index = m;
 
@@ -761,9 +754,9 @@ namespace IxneVexMail
 			}
 		}
 
-		public global::Windows.Foundation.IAsyncAction SaveAsAsync(string fileName, bool overwrite)
+		public Task SaveAsAsync(string fileName, bool overwrite)
 		{
-			return AsyncInfo.Run(token => SaveAsAsyncInternal(fileName, overwrite));	
+			return SaveAsAsyncInternal(fileName, overwrite);	
 		}
 
 		private async Task SaveAsAsyncInternal(string fileName, bool overwrite)
@@ -772,11 +765,10 @@ namespace IxneVexMail
 			string folderName = fileName.Substring(0, pos);
 			string fileNameonly = fileName.Substring(pos + 1);
 
-			var folder = await StorageFolder.GetFolderFromPathAsync(folderName);
+			await Task.Yield();
 			
-			StorageFile file = await folder.CreateFileAsync(fileNameonly, overwrite? CreationCollisionOption.ReplaceExisting: CreationCollisionOption.FailIfExists);
 
-			using (var stream = await file.OpenStreamForWriteAsync())
+			using (var stream = new FileStream(fileName, overwrite ? FileMode.Create : FileMode.CreateNew))
 			{
 				byte[] data = Content;
 				stream.Write(data, 0, data.Length);
@@ -792,7 +784,7 @@ namespace IxneVexMail
 			}
 		}
 
-		public MailAddress2 From
+		public MailAddress From
 		{
 			get 
 			{
@@ -800,7 +792,7 @@ namespace IxneVexMail
 
 				if (m_from == null)
 				{
-					m_from = new MailAddress2(Headers.GetValueOfKey("From"));
+					m_from = new MailAddress(Headers.GetValueOfKey("From"));
 					string name = "";
 					string encodingUsed = "";
 					m_from.Name = LicenseChecker.ConvertRFC2047ToString((ByteCursor)m_from.Name, "", ref name, ref encodingUsed);
@@ -860,13 +852,13 @@ namespace IxneVexMail
 			}
 		}
 		
-		public MailAddress2 ReplyTo
+		public MailAddress ReplyTo
 		{
 			get 
 			{
 				if (m_replyto == null)
 				{
-					m_replyto = new MailAddress2(Headers.GetValueOfKey("Reply-To"));
+					m_replyto = new MailAddress(Headers.GetValueOfKey("Reply-To"));
 
 					if (m_replyto.Address.Length <= 0)
 					{
@@ -884,7 +876,7 @@ namespace IxneVexMail
 			}
 		}
 
-		public AttachmentCollection2 Attachments
+		public AttachmentCollection Attachments
 		{
 			get 
 			{
@@ -1030,7 +1022,7 @@ namespace IxneVexMail
 			return TailText;
 		}
 
-		public void Load([ReadOnlyArray()]byte[] data)
+		public void Load(byte[] data)
 		{
 			m_from = null;
 			m_replyto = null;
@@ -1063,13 +1055,13 @@ namespace IxneVexMail
 
 		}
 
-		public static MailAttachment[] ParseTNEF([In][ReadOnlyArray()]byte[] data, [In]bool includeRTFBody)
+		public static Attachment[] ParseTNEF([In]byte[] data, [In]bool includeRTFBody)
 		{
 			TnefParser decoder = new TnefParser();
 			return decoder.ParseTnef(data, includeRTFBody);
 		}
 
-		public static string RTFToHTML([In][ReadOnlyArray()] byte[] data)
+		public static string RTFToHTML([In]byte[] data)
 		{
 			RtfToHtmlConverter rtfHtml = new RtfToHtmlConverter();
 			return (rtfHtml.ConvertToHtml(data));
@@ -1243,11 +1235,11 @@ namespace IxneVexMail
 			bool bContentIDExist = false;
 			bool bAttachmentExist = false;
 
-			AttachmentCollection2 attachments = new AttachmentCollection2();
+			AttachmentCollection attachments = new AttachmentCollection();
 
 			for (int i = 0; i < this.m_attachments.Count; i++)
 			{
-				MailAttachment att = m_attachments[i];
+				Attachment att = m_attachments[i];
 				if (att.ContentID.Length > 0)
 				{
 					//embeded attachment
@@ -1336,7 +1328,7 @@ namespace IxneVexMail
 
 				for (int i = 0; i < count; i++)
 				{
-					MailAttachment att = attachments[i];
+					Attachment att = attachments[i];
 					if (att.ContentID.Length > 0)
 					{
 						message1.Append("--");
@@ -1381,7 +1373,7 @@ namespace IxneVexMail
 
 				for (int i = 0; i < count; i++)
 				{
-					MailAttachment att = attachments[i];
+					Attachment att = attachments[i];
 					if (att.ContentID.Length == 0)
 					{
 						if (String.Compare(att.ContentType, "application/ms-tnef", StringComparison.OrdinalIgnoreCase) != 0)
@@ -1429,7 +1421,7 @@ namespace IxneVexMail
 
 			TnefParser decoder = new TnefParser();
 
-			MailAttachment[] stTNEFHeaders = decoder.ParseTnef(data, true);
+			Attachment[] stTNEFHeaders = decoder.ParseTnef(data, true);
 
 			decoder.attendeeLines = AddAttendeeInfo(decoder.messageClass);
 
@@ -1440,7 +1432,7 @@ namespace IxneVexMail
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
 			sb.Append("From: ");
-			sb.Append(new MailAddress2(decoder.organizerName, decoder.organizerAddress).ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
+			sb.Append(new MailAddress(decoder.organizerName, decoder.organizerAddress).ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
 			sb.Append("\r\n");
 
 			int count = decoder.toRecipients.Count;
@@ -1541,11 +1533,11 @@ namespace IxneVexMail
 			bool bContentIDExist = false;
 			bool bAttachmentExist = false;
 
-			AttachmentCollection2 attachments = new AttachmentCollection2();
+			AttachmentCollection attachments = new AttachmentCollection();
 
 			for (int i = 0; i < stTNEFHeaders.Length; i++)
 			{
-				MailAttachment header = stTNEFHeaders[i];
+				Attachment header = stTNEFHeaders[i];
 				if (String.Compare(header.Name, 0, "BODY00", 0, "BODY00".Length, StringComparison.OrdinalIgnoreCase) != 0
 						&& String.Compare(header.Name, 0, "Read Receipt.txt", 0, "Read Receipt.txt".Length, StringComparison.OrdinalIgnoreCase) != 0)
 				{
@@ -1709,7 +1701,7 @@ namespace IxneVexMail
 
 				for (int i = 0; i < count; i++)
 				{
-					MailAttachment att = attachments[i];
+					Attachment att = attachments[i];
 					if (att.ContentID.Length > 0)
 					{
 						message1.Append("--");
@@ -1752,7 +1744,7 @@ namespace IxneVexMail
 
 				for (int i = 0; i < count; i++)
 				{
-					MailAttachment att = attachments[i];
+					Attachment att = attachments[i];
 					if (att.ContentID.Length == 0)
 					{
 						if (String.Compare(att.ContentType, "application/ms-tnef", StringComparison.OrdinalIgnoreCase) != 0)
@@ -1854,11 +1846,17 @@ namespace IxneVexMail
 
 		}
 
-		public MailMessage TNEFToMail([ReadOnlyArray()]byte[] data)
+		// A mail under the same licence code, for a message carried inside this one.
+		internal Mail CreateChildMail()
+		{
+			return new Mail(m_licenseCode);
+		}
+
+		public Mail TNEFToMail(byte[] data)
 		{
 			byte[] msg = TNEFToMail(data, false, true);
 
-			MailMessage mail = new MailMessage(m_licenseCode);
+			Mail mail = new Mail(m_licenseCode);
 
 			mail.Load(msg);
 
@@ -1877,13 +1875,13 @@ namespace IxneVexMail
 		public void DecodeTNEF()
 		{
 
-			AttachmentCollection2 headers = this.Attachments;
+			AttachmentCollection headers = this.Attachments;
 
 			if (headers.Length == 0)
 				return;
 
 			//the TNEF should be attachment 1
-			MailAttachment header = m_attachments[0];
+			Attachment header = m_attachments[0];
 
 			if (String.Compare(header.ContentType, "application/ms-tnef", StringComparison.OrdinalIgnoreCase) != 0)
 				return;
@@ -1919,7 +1917,7 @@ namespace IxneVexMail
 			return LicenseChecker.EscapeStringForRFC2047(fileName, charset, encodingType);
 		}
 
-		public static byte[] EncodeBase64([In][ReadOnlyArray()]byte[] dataToEncode, [In]Int32 numberToBreak, [In]string breaker)
+		public static byte[] EncodeBase64([In]byte[] dataToEncode, [In]Int32 numberToBreak, [In]string breaker)
 		{
 			return LicenseChecker.EncodeBase64(dataToEncode, numberToBreak, breaker);
 		}
@@ -1929,9 +1927,9 @@ namespace IxneVexMail
 			return LicenseChecker.GetContentTypebyFileName(fileName);	
 		}
 
-		public global::Windows.Foundation.IAsyncAction LoadHeaderAsync(string fileName)
+		public Task LoadHeaderAsync(string fileName)
 		{
-			return AsyncInfo.Run(token => LoadAsyncInternal(fileName, true));
+			return LoadAsyncInternal(fileName, true);
 		}
 
 		private async Task LoadAsyncInternal(string fileName, bool bHeaderOnly)
@@ -1959,7 +1957,7 @@ namespace IxneVexMail
 
 			m_original_codepage = m_codepage;
 
-			if ((fileName.IndexOf(":") == -1) && fileName.Length > 0)
+			if ((fileName.IndexOf(":") == -1) && fileName.Length > 0 && !Path.IsPathRooted(fileName))
 			{
 				if (fileName[0] == '/')
 					fileName = String.Concat("ms-appx://", fileName);
@@ -1967,21 +1965,21 @@ namespace IxneVexMail
 					fileName = String.Concat("ms-appx:///", fileName);
 			}
 
-			StorageFile storageFile = null;
+			string storageFile = null;
 
 			if (String.Compare(fileName, 0, "ms-", 0, "ms-".Length, StringComparison.OrdinalIgnoreCase) == 0)
 			{
 				fileName = fileName.Replace('\\', '/');
-				storageFile = await StorageFile.GetFileFromApplicationUriAsync(new Uri(fileName));
+				storageFile = Path.Combine(AppContext.BaseDirectory, new Uri(fileName).AbsolutePath.TrimStart('/'));
 			}
 			else
 			{
-				fileName = fileName.Replace('/', '\\');
-				storageFile = await StorageFile.GetFileFromPathAsync(fileName);
+				fileName = fileName.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
+				storageFile = fileName;
 			}
 
-			var buffer = await FileIO.ReadBufferAsync(storageFile);
-			var reader = global::Windows.Storage.Streams.DataReader.FromBuffer(buffer);
+			var buffer = await File.ReadAllBytesAsync(storageFile);
+			var reader = new MemoryStream(buffer);
 			if (buffer.Length < 8192u)
 				bHeaderOnly = false;
 
@@ -1990,7 +1988,7 @@ namespace IxneVexMail
 			if (bHeaderOnly)
 			{
 				byte[] data = new byte[8192];
-				reader.ReadBytes(data);
+				reader.Read(data, 0, data.Length);
 				reader.Dispose();
 
 				ByteCursor mimedata = (ByteCursor)data;
@@ -2013,7 +2011,7 @@ namespace IxneVexMail
 			else
 			{
 				byte[] data = new byte[(int)buffer.Length];
-				reader.ReadBytes(data);
+				reader.Read(data, 0, data.Length);
 				reader.Dispose();
 
 				m_data = data;
@@ -2023,12 +2021,12 @@ namespace IxneVexMail
 			}
 		}
 
-		public global::Windows.Foundation.IAsyncAction LoadAsync(string fileName)
+		public Task LoadAsync(string fileName)
 		{
-			return AsyncInfo.Run(token => LoadAsyncInternal(fileName, false));		
+			return LoadAsyncInternal(fileName, false);		
 		}
 
-		public HeaderCollection2 Headers
+		public HeaderCollection Headers
 		{
 			get 
 			{
@@ -2079,7 +2077,7 @@ namespace IxneVexMail
 			return result.ToString();
 		}
 
-		public HeaderCollection2 BodyHeaders
+		public HeaderCollection BodyHeaders
 		{
 			get 
 			{
@@ -2088,23 +2086,23 @@ namespace IxneVexMail
 			}
 		}
 
-		public DeliveryReport GetReport()
+		public MailReport GetReport()
 		{
 			if (IsReport == false)
 				throw new Exception("This email is not a delivery report!");
 
-			DeliveryReport report = new DeliveryReport();
+			MailReport report = new MailReport();
 			string str_type = this.Headers.GetValueOfKey("Content-Type").ToLower();
 
-			AttachmentCollection2 stAttachments = this.Attachments;
+			AttachmentCollection stAttachments = this.Attachments;
 
 			if (str_type.IndexOf("report") != -1)
 			{
-				HeaderField reportheader = new HeaderField("Content-Type", str_type);
+				HeaderItem reportheader = new HeaderItem("Content-Type", str_type);
 				if (String.Compare(reportheader.SubValue("report-type"), "disposition-notification", StringComparison.OrdinalIgnoreCase) == 0)
 				{
-					report.reportType = ReceiptType.ReadReceipt;
-					report.status = "200";
+					report.reportType = DeliveryReportType.ReadReceipt;
+					report.code = "200";
 				}
 				else if (stAttachments.Length > 0)
 				{
@@ -2117,8 +2115,8 @@ namespace IxneVexMail
 							|| String.Compare(strDeliveryAction, "relayed", StringComparison.OrdinalIgnoreCase)== 0
 							|| String.Compare(strDeliveryAction, "expanded", StringComparison.OrdinalIgnoreCase)== 0)
 					{
-						report.reportType = ReceiptType.DeliveryReceipt;
-						report.status = "200";
+						report.reportType = DeliveryReportType.DeliveryReceipt;
+						report.code = "200";
 					}
 								
 				}
@@ -2134,17 +2132,17 @@ namespace IxneVexMail
 				strSubject = LicenseChecker.ConvertRFC2047ToString((ByteCursor)strSubject, m_codepage, ref lang, ref encoding);
 			}
 			
-			report.originalSubject = strSubject;
+			report.subject = strSubject;
 
 			if (m_To.Count > 0)
 			{
-				MailAddress2 to = m_To[0];
-				report.reportRecipient = to.Address;
+				MailAddress to = m_To[0];
+				report.recipient = to.Address;
 			}
 
-			report.originalRecipient = GetRecipient(this.TextBody);
+			report.description = GetRecipient(this.TextBody);
 
-			MailAttachment report0 = null;
+			Attachment report0 = null;
 
 			for (int i = 0; i < stAttachments.Length; i++)
 			{
@@ -2164,13 +2162,13 @@ namespace IxneVexMail
 				byte[] data = report0.Content;
 				strContents = System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
 
-				report.originalMessageId = GetfirstHeaderValue("Original-Message-ID", strContents);
-				if (report.originalMessageId.Length == 0)
-					report.originalMessageId = report.originalHeaders.GetValueOfKey("Message-ID");
+				report.messageID = GetfirstHeaderValue("Original-Message-ID", strContents);
+				if (report.messageID.Length == 0)
+					report.messageID = report.originalHeaders.GetValueOfKey("Message-ID");
 
-				report.reportingMta = GetfirstHeaderValue("Reporting-MTA", strContents);
-				if (report.reportingMta.Length == 0)
-					report.reportingMta = GetfirstHeaderValue("Reporting-UA", strContents);
+				report.reportingMTA = GetfirstHeaderValue("Reporting-MTA", strContents);
+				if (report.reportingMTA.Length == 0)
+					report.reportingMTA = GetfirstHeaderValue("Reporting-UA", strContents);
 
 				string strRecipient = GetfirstHeaderValue("Original-Recipient", strContents);
 
@@ -2189,7 +2187,7 @@ namespace IxneVexMail
 				}
 
 				if (strRecipient.Length > 0)
-					report.originalRecipient = strRecipient;
+					report.description = strRecipient;
 
 				string diagnostic = GetfirstHeaderValue("Diagnostic-Code", strContents);
 
@@ -2198,32 +2196,32 @@ namespace IxneVexMail
 						
 				if (diagnostic.Length > 0)
 				{
-					report.diagnosticCode = diagnostic;
+					report.errorDetail = diagnostic;
 				}
 
 				string disposition = GetfirstHeaderValue("Disposition", strContents);
-				if (disposition.ToLower().IndexOf("deleted") != -1 && report.ReportType == ReceiptType.ReadReceipt)
+				if (disposition.ToLower().IndexOf("deleted") != -1 && report.ReportType == DeliveryReportType.ReadReceipt)
 				{
-					report.reportType = ReceiptType.Deleted;
+					report.reportType = DeliveryReportType.Deleted;
 				}
 
 				return report;
 			}
 
-			if (report.originalMessageId.Length == 0)
-				report.originalMessageId = report.originalHeaders.GetValueOfKey("Message-ID");
+			if (report.messageID.Length == 0)
+				report.messageID = report.originalHeaders.GetValueOfKey("Message-ID");
 
 			switch (report.reportType)
 			{
-				case ReceiptType.ReadReceipt:
-					report.status = "200";
+				case DeliveryReportType.ReadReceipt:
+					report.code = "200";
 					break;
-				case ReceiptType.DeliveryReceipt:
-					report.status = "200";
+				case DeliveryReportType.DeliveryReceipt:
+					report.code = "200";
 					break;
 				default:
-					report.diagnosticCode = GetUnknowErrorFromMessage(this.TextBody);
-					report.status = GetStatus(report.diagnosticCode);
+					report.errorDetail = GetUnknowErrorFromMessage(this.TextBody);
+					report.code = GetStatus(report.errorDetail);
 					break;
 			}
 
@@ -2414,16 +2412,16 @@ namespace IxneVexMail
 			return (recipient);
 		}
 
-		private HeaderCollection2 GetReportOriginalHeaders()
+		private HeaderCollection GetReportOriginalHeaders()
 		{
-			HeaderCollection2 msgHeaders = new HeaderCollection2();
+			HeaderCollection msgHeaders = new HeaderCollection();
 
 			if (IsReport == false)
 				return msgHeaders;
 
-			AttachmentCollection2 stAttaches = this.Attachments;
+			AttachmentCollection stAttaches = this.Attachments;
 
-			MailAttachment original = null;
+			Attachment original = null;
 
 			for (int i = 0; i < stAttaches.Length; i++)
 			{
@@ -2452,7 +2450,7 @@ namespace IxneVexMail
 
 			if (original != null)
 			{
-				MailMessage msg = new MailMessage(m_licenseCode);
+				Mail msg = new Mail(m_licenseCode);
 				msg.Load(original.Content);
 				msgHeaders = msg.Headers;
 				return msgHeaders;
@@ -2638,7 +2636,7 @@ namespace IxneVexMail
 			return String.Format("=?{0}?B?{1}?=", "utf-8", Encoding.UTF8.GetString(text, 0, text.Length));
 		}
 
-		public AddressCollection2 To
+		public AddressCollection To
 		{
 			get 
 			{
@@ -2647,7 +2645,7 @@ namespace IxneVexMail
 			}		
 		}
 
-		public AddressCollection2 Bcc
+		public AddressCollection Bcc
 		{
 			get 
 			{
@@ -2656,7 +2654,7 @@ namespace IxneVexMail
 			}
 		}
 
-		public AddressCollection2 Cc
+		public AddressCollection Cc
 		{
 			get 
 			{
@@ -2701,9 +2699,9 @@ namespace IxneVexMail
 			Load(mail1);
 		}
 
-		private HeaderCollection2 GetMimeHeader(byte[] data, int startPos, string defCharset)
+		private HeaderCollection GetMimeHeader(byte[] data, int startPos, string defCharset)
 		{
-			HeaderCollection2 headers = new HeaderCollection2();
+			HeaderCollection headers = new HeaderCollection();
 
 			ByteCursor mime = (ByteCursor)data;
 
@@ -2762,7 +2760,7 @@ namespace IxneVexMail
 
 						if (pos != -1 && pos != 0)
 						{
-							HeaderField header = new HeaderField(line);
+							HeaderItem header = new HeaderItem(line);
 
 							headers.Add(header);
 						}
@@ -2783,7 +2781,7 @@ namespace IxneVexMail
 
 					if (pos != -1 && pos != 0)
 					{
-						HeaderField header = new HeaderField(line1);
+						HeaderItem header = new HeaderItem(line1);
 
 						headers.Add(header);
 					}
@@ -2793,7 +2791,7 @@ namespace IxneVexMail
 			return headers;
 		}
 
-		private HeaderCollection2 GetMimeHeader(byte[] data, int startPos)
+		private HeaderCollection GetMimeHeader(byte[] data, int startPos)
 		{
 			return GetMimeHeader(data, startPos, "");
 		}
@@ -3032,7 +3030,7 @@ namespace IxneVexMail
 			for (int i = 0; i < nTempLen; i++)
 			{
 				MimePart2 part = attachmentParts[i];
-				MailAttachment att = new MailAttachment();
+				Attachment att = new Attachment();
 				att.RawData = m_data;
 				att.HeaderFields = part.HeaderFields;
 				att.DataOffset = part.BodyOffset;
@@ -3584,7 +3582,7 @@ namespace IxneVexMail
 			return mimeBlock;
 		}
 
-		private void ParseAddressInfo(string recipientType, ref AddressCollection2 recipientArray, string codepage)
+		private void ParseAddressInfo(string recipientType, ref AddressCollection recipientArray, string codepage)
 		{
 			recipientArray.Clear();
 
@@ -3593,7 +3591,7 @@ namespace IxneVexMail
 
 			for (int i = 0; i < nLen; i++)
 			{
-				HeaderField header = m_Headers[i];
+				HeaderItem header = m_Headers[i];
 				if (String.Compare(header.HeaderKey, recipientType, StringComparison.OrdinalIgnoreCase) == 0)
 				{
 					TmpText.Append(header.HeaderValue.Trim("\r\n \t,;".ToCharArray()));
@@ -3623,7 +3621,7 @@ namespace IxneVexMail
 					Recipient = Recipient.Trim(",;".ToCharArray());
 
 					if (Recipient.Length > 0)
-						recipientArray.Add(new MailAddress2(Recipient));
+						recipientArray.Add(new MailAddress(Recipient));
 
 					break;
 				}
@@ -3646,7 +3644,7 @@ namespace IxneVexMail
 					Recipient = Recipient.Trim(c2);
 
 					if (Recipient.Length > 0)
-						recipientArray.Add(new MailAddress2(Recipient));
+						recipientArray.Add(new MailAddress(Recipient));
 
 					curPos++;
 					lastPos = curPos;
@@ -3663,7 +3661,7 @@ namespace IxneVexMail
 
 			for (int i = 0; i < nRecipientCount; i++)
 			{
-				MailAddress2 recipient = recipientArray[i];
+				MailAddress recipient = recipientArray[i];
 				recipient.Name = LicenseChecker.ConvertRFC2047ToString((ByteCursor)recipient.Name, codepage, ref name, ref encodingUsed);
 			}
 		}

@@ -29,7 +29,7 @@ namespace IxneVexMail
             {
                 return 0L;
             }
-            if (property.Type != OptionKind.SysTime)
+            if (property.Type != MapiPropertyType.SysTime)
             {
                 return 0L;
             }
@@ -252,7 +252,7 @@ namespace IxneVexMail
                         int size = 4;
                         MapiProperty property = new MapiProperty();
                         property.Tag = (FieldCode)id;
-                        property.Type = (OptionKind)type;
+                        property.Type = (MapiPropertyType)type;
                         property.Data = new byte[size];
                         if (!ReadBytes(property.Data, size))
                         {
@@ -270,7 +270,7 @@ namespace IxneVexMail
                         int size = 8;
                         MapiProperty property = new MapiProperty();
                         property.Tag = (FieldCode)id;
-                        property.Type = (OptionKind)type;
+                        property.Type = (MapiPropertyType)type;
                         property.Data = new byte[size];
                         if (!ReadBytes(property.Data, size))
                         {
@@ -284,7 +284,7 @@ namespace IxneVexMail
                         int size = System.Runtime.InteropServices.Marshal.SizeOf<Guid>();
                         MapiProperty property = new MapiProperty();
                         property.Tag = (FieldCode)id;
-                        property.Type = (OptionKind)type;
+                        property.Type = (MapiPropertyType)type;
                         property.Data = new byte[size];
                         if (!ReadBytes(property.Data, size))
                         {
@@ -315,7 +315,7 @@ namespace IxneVexMail
                             paddedLength = paddedLength + 3 & -4;
                             MapiProperty property = new MapiProperty();
                             property.Tag = (FieldCode)id;
-                            property.Type = (OptionKind)type;
+                            property.Type = (MapiPropertyType)type;
                             property.Data = new byte[dataLength];
                             if (!ReadBytes(property.Data, dataLength))
                             {
@@ -359,11 +359,11 @@ namespace IxneVexMail
             MapiProperty property = FindProperty(tag);
             if (property != null)
             {
-                if (property.Type == OptionKind.Unicode)
+                if (property.Type == MapiPropertyType.Unicode)
                 {
                     text = Encoding.Unicode.GetString(property.Data, 0, property.Data.Length);
                 }
-                else if (property.Type == OptionKind.String8 || property.Type == OptionKind.Binary || property.Type == OptionKind.Unspecified || property.Type == OptionKind.Object)
+                else if (property.Type == MapiPropertyType.String8 || property.Type == MapiPropertyType.Binary || property.Type == MapiPropertyType.Unspecified || property.Type == MapiPropertyType.Object)
                 {
                     Encoding encoding = Encoding.GetEncoding(LicenseChecker.cmk(codePage));
                     text = encoding.GetString(property.Data, 0, property.Data.Length);

@@ -5,7 +5,7 @@ namespace IxneVexMail
     {
         public byte[] Data;
 
-        public OptionKind Type;
+        public MapiPropertyType Type;
 
         public FieldCode Tag;
     }

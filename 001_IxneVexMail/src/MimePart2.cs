@@ -1,10 +1,9 @@
 using System;
 using System.Text;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace IxneVexMail
 {
-    internal sealed partial class MimePart2 : IMimePart
+    internal sealed partial class MimePart2
     {
         private string bhn;
         internal int BodyOffset;
@@ -12,12 +11,12 @@ namespace IxneVexMail
 
         public MimePart2()
         {
-            bhl = new HeaderCollection2();
+            bhl = new HeaderCollection();
             bhm = new MimePartCollection();
             this.bhn = "";
         }
 
-        public string GetText([ReadOnlyArray]byte[] data, string charset)
+        public string GetText(byte[] data, string charset)
         {
             string text = "";
             string value = this.bhl.GetValueOfKey("Content-Transfer-Encoding");
@@ -155,11 +154,11 @@ namespace IxneVexMail
                 // For example a boundary of "b1" with no special parts gives "multipart/mixed;"
                 // then LicenseChecker.ckk then boundary="b1".
                 string value2 = string.Format("{0};{1}boundary=\"{2}\"", text, LicenseChecker.ckk, this.bhn);
-                this.Headers.ReplaceHeader(new HeaderField("Content-Type", value2));
+                this.Headers.ReplaceHeader(new HeaderItem("Content-Type", value2));
             }
         }
 
-        public HeaderCollection2 Headers
+        public HeaderCollection Headers
         {
             get
             {

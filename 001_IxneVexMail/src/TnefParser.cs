@@ -100,11 +100,11 @@ namespace IxneVexMail
         private ByteCursor cursor;
         internal TnefHeader FirstHeader;
         internal TnefHeader SecondHeader;
-        private MailAttachment ma;
+        private Attachment ma;
         private int m_dwBodyNum;
 
         string strFilename = "";
-        List<MailAttachment> parts = new List<MailAttachment>();
+        List<Attachment> parts = new List<Attachment>();
         bool bExpand = true;
         Encoding strEncoding = Encoding.UTF8;
         private int m_dwNameCharSet = 20127;
@@ -121,9 +121,9 @@ namespace IxneVexMail
         internal string subject = "";
         internal string body = "";
         internal DateTime sentDate = DateTime.Now;
-        internal List<MailAddress2> toRecipients = new List<MailAddress2>();
-        internal List<MailAddress2> ccRecipients = new List<MailAddress2>();
-        internal List<MailAddress2> bccRecipients = new List<MailAddress2>();
+        internal List<MailAddress> toRecipients = new List<MailAddress>();
+        internal List<MailAddress> ccRecipients = new List<MailAddress>();
+        internal List<MailAddress> bccRecipients = new List<MailAddress>();
         public string attendeeLines = "";
         public string organizerLine = "";
         public string calendarText = "";
@@ -288,7 +288,7 @@ namespace IxneVexMail
                 nCount = toRecipients.Count;
                 for (int i = 0; i < nCount; i++)
                 {
-                    MailAddress2 _em = toRecipients[i];
+                    MailAddress _em = toRecipients[i];
 
                     string strValue = String.Format("ATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN={0}:MAILTO:{1}",
                         _em.Name, _em.Address);
@@ -299,7 +299,7 @@ namespace IxneVexMail
                 nCount = ccRecipients.Count;
                 for (int i = 0; i < nCount; i++)
                 {
-                    MailAddress2 _em = ccRecipients[i];
+                    MailAddress _em = ccRecipients[i];
 
                     string strValue = String.Format("ATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN={0}:MAILTO:{1}",
                         _em.Name, _em.Address);
@@ -310,7 +310,7 @@ namespace IxneVexMail
                 nCount = bccRecipients.Count;
                 for (int i = 0; i < nCount; i++)
                 {
-                    MailAddress2 _em = bccRecipients[i];
+                    MailAddress _em = bccRecipients[i];
 
                     string strValue = String.Format("ATTENDEE;ROLE=REQ-PARTICIPANT;PARTSTAT=NEEDS-ACTION;RSVP=TRUE;CN={0}:MAILTO:{1}",
                         _em.Name, _em.Address);
@@ -797,7 +797,7 @@ namespace IxneVexMail
             return sbItem.ToString();
         }
 
-        public MailAttachment[] ParseTnef(byte[] TnefBuffer, bool bExpand)
+        public Attachment[] ParseTnef(byte[] TnefBuffer, bool bExpand)
         {
             this.bExpand = bExpand;
             m_dwBodyNum = 0;
@@ -843,7 +843,7 @@ namespace IxneVexMail
 
             if (string.Compare(messageClass, "IPM.Microsoft Mail.Read Receipt", StringComparison.OrdinalIgnoreCase) == 0)
             {
-                MailAttachment receipt = new MailAttachment();
+                Attachment receipt = new Attachment();
                 receipt.Headers.Add("Content-Type: text/plain; charset=\"utf-8\";\r\n\tname=\"read receipt.txt\"");
 
                 string strBody = "Your message\r\n\r\n";
@@ -879,7 +879,7 @@ namespace IxneVexMail
                 byte[] rtf = properties.GetRtfBody();
                 if (rtf != null)
                 {
-                    MailAttachment raa = new MailAttachment();
+                    Attachment raa = new Attachment();
 
                     string strName = string.Format("BODY{0}.RTF", m_dwBodyNum.ToString("d3"));
                     raa.LooseLineEnds = true;
@@ -895,7 +895,7 @@ namespace IxneVexMail
                 byte[] htmlBuf = properties.GetHtmlBody();
                 if (htmlBuf != null)
                 {
-                    MailAttachment art = new MailAttachment();
+                    Attachment art = new Attachment();
 
                     string strName = string.Format("BODY{0}.HTM", m_dwBodyNum.ToString("d3"));
                     art.LooseLineEnds = true;
@@ -931,14 +931,14 @@ namespace IxneVexMail
             strClass = this.properties.GetStringProperty(FieldCode.MessageClass, m_dwNameCharSet);
             strMessage = this.properties.GetStringProperty(FieldCode.NamedContentType, m_dwNameCharSet);
 
-            MailAttachment[] arParts = new MailAttachment[parts.Count];
+            Attachment[] arParts = new Attachment[parts.Count];
             int nPartCount = parts.Count;
             for (int i = 0; i < nPartCount; i++)
             {
                 arParts[i] = parts[i];
 
                 // smimemapi.eml
-                MailAttachment oPart = arParts[i];
+                Attachment oPart = arParts[i];
 
                 if (string.Compare(strClass, "IPM.Note.SMIME.MultipartSigned", StringComparison.OrdinalIgnoreCase) == 0)
                 {
@@ -1176,18 +1176,18 @@ namespace IxneVexMail
                             switch (rcpType)
                             {
                                 case 1:
-                                    toRecipients.Add(new MailAddress2(strTmpName, strTmpEmail));
+                                    toRecipients.Add(new MailAddress(strTmpName, strTmpEmail));
                                     break;
                                 case 2:
                                     // CC
-                                    ccRecipients.Add(new MailAddress2(strTmpName, strTmpEmail));
+                                    ccRecipients.Add(new MailAddress(strTmpName, strTmpEmail));
                                     break;
                                 case 3:
                                     // BCC
-                                    bccRecipients.Add(new MailAddress2(strTmpName, strTmpEmail));
+                                    bccRecipients.Add(new MailAddress(strTmpName, strTmpEmail));
                                     break;
                                 default:
-                                    toRecipients.Add(new MailAddress2(strTmpName, strTmpEmail));
+                                    toRecipients.Add(new MailAddress(strTmpName, strTmpEmail));
                                     break;
                             } // switch
                         }
@@ -1345,7 +1345,7 @@ namespace IxneVexMail
                         if (ATTLength < 0 || cursor.Remaining < ATTLength)
                             throw (new Exception("Failed to parse TNEF data."));
 
-                        ma = new MailAttachment();
+                        ma = new Attachment();
                         ma.LooseLineEnds = true;
 
                         cursor += ATTLength;
@@ -1389,13 +1389,16 @@ namespace IxneVexMail
 
         public struct TnefHeader
         {
-            public short Flags;
-            public short Width;
-            public short Height;
-            public short Count;
-            public short Left;
-            public short Top;
-            public short Style;
+            public short Year;
+            public short Month;
+            public short Day;
+            public short Hour;
+            public short Minute;
+            public short Second;
+            public short DayOfWeek;
+
+            // The fourth word of the record, which the parser decrements after reading.
+            public short Count { get { return Hour; } set { Hour = value; } }
         }
     }
 }

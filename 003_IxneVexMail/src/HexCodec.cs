@@ -12,9 +12,9 @@ internal sealed class HexCodec {
     public static string EncodeToString(byte[] input, int startIndex, int length, bool lowerCase) {
         return HexCodec.Encode(input, startIndex, length, lowerCase).ToString();
     }
-    public static zwvtxlci Encode(byte[] input, int startIndex, int length, bool lowerCase) {
+    public static IxneVexMail.ByteString Encode(byte[] input, int startIndex, int length, bool lowerCase) {
         HexCodec codec = new HexCodec(lowerCase);
-        return (zwvtxlci)codec.EncodeBytes(input, startIndex, length); }
+        return (IxneVexMail.ByteString)codec.EncodeBytes(input, startIndex, length); }
     public static string EscapeString(string text, bool lowerCase) {
         System.Text.StringBuilder builder = new System.Text.StringBuilder();
         for (int i = 0; i < text.Length; i++) {

@@ -17,7 +17,7 @@ internal class LicenseValidator
         using (SHA1 sha1 = SHA1.Create())
         {
             byte[] hash = sha1.ComputeHash(data, 0, data.Length);
-            return zqwrltna.zohvaubx(hash, 0, hash.Length, true);
+            return HexCodec.EncodeToString(hash, 0, hash.Length, true);
         }
     }
     private bool CheckTimeLimitedKey(string licenseCode)
@@ -256,7 +256,7 @@ internal class LicenseValidator
     }
     private static byte[] HashBytes(byte[] data)
     {
-        return zqwrltms.ziryqvnt(data);
+        return System.Security.Cryptography.MD5.HashData(data);
     }
     private static string ToHexString(byte[] data)
     {

@@ -1,13 +1,7 @@
-using Windows.Foundation.Metadata;
 
 namespace IxneVexMail
 {
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(84017159)]
-    [Activatable(84017159)]
-    [Activatable(typeof(IAddressCollectionFactory), 84017159)]
-    internal sealed partial class AddressCollection : System.Collections.Generic.IList<MailAddress>, IAddressCollection
+    public sealed partial class AddressCollection : System.Collections.Generic.IList<MailAddress>
     {
         /// <summary>
         /// Create a address collection object.
@@ -103,7 +97,6 @@ namespace IxneVexMail
         /// <param name="s">
         /// The address object
         /// </param>
-        [DefaultOverload]
         public void Add(MailAddress s)
         {
             m_AddressList.Add(s);
@@ -370,13 +363,13 @@ namespace IxneVexMail
                 MailAddress addr = m_AddressList[i];
                 sb.Append(addr.ToString());
 
-                // Items are joined by a comma plus IdGenerator.NewLine, with nothing after the
+                // Items are joined by a comma plus LicenseChecker.CRLF, with nothing after the
                 // last one.
                 if (i < (m_AddressList.Count - 1))
                 {
 
                     sb.Append(",");
-                    sb.Append(IdGenerator.NewLine);
+                    sb.Append(LicenseChecker.CRLF);
                 }
             }
 
@@ -407,7 +400,7 @@ namespace IxneVexMail
                 if (i < (nEnd - 1))
                 {
                     sb.Append(",");
-                    sb.Append(IdGenerator.NewLine);
+                    sb.Append(LicenseChecker.CRLF);
                 }
             }
 
@@ -450,10 +443,9 @@ namespace IxneVexMail
         /// <summary>
         /// Count of objects in the collection
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
-        public System.Int32 get_Length()
+        public System.Int32 Length
         {
-            return m_AddressList.Count;
+            get { return m_AddressList.Count; }
         }
         
         /// <summary>
@@ -525,7 +517,7 @@ namespace IxneVexMail
         /// <returns>
         /// Encoded string with joining the collection string with the specified encoding option
         /// </returns>
-        public string ToEncodedString(EncodingOption codepage, string encoding)
+        public string ToEncodedString(TransferEncoding codepage, string encoding)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
@@ -542,7 +534,7 @@ namespace IxneVexMail
                 if (i < (nCount - 1))
                 {
                     sb.Append(",");
-                    sb.Append(IdGenerator.NewLine);
+                    sb.Append(LicenseChecker.CRLF);
                 }
             }
 

@@ -1,25 +1,20 @@
-using Windows.Foundation.Metadata;
 
 namespace IxneVexMail
 {
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(84017159)]
-    [Activatable(84017159)]
-    internal sealed partial class AttachmentCollection : System.Collections.Generic.IList<MimeAttachment>, IAttachmentCollection
+    public sealed partial class AttachmentCollection : System.Collections.Generic.IList<Attachment>
     {
         /// <summary>
         /// Create an attachment collection object.
         /// </summary>
         public AttachmentCollection()
         {
-            m_AttachList = new System.Collections.Generic.List<MimeAttachment>();
+            m_AttachList = new System.Collections.Generic.List<Attachment>();
         }
         /// <summary>
         /// Return the enumerator of the attachment collection
         /// </summary>
         /// <returns></returns>Match the interface definition
-        public System.Collections.Generic.IEnumerator<MimeAttachment> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<Attachment> GetEnumerator()
         {
             return m_AttachList.GetEnumerator();
         }
@@ -48,10 +43,9 @@ namespace IxneVexMail
         /// <summary>
         /// Count of the attachment in the collection
         /// </summary>
-        [System.Runtime.CompilerServices.SpecialName]
-        public System.Int32 get_Length()
+        public System.Int32 Length
         {
-            return m_AttachList.Count;
+            get { return m_AttachList.Count; }
         }
         /// <summary>
         /// Append an attachment object into the collection
@@ -59,7 +53,7 @@ namespace IxneVexMail
         /// <param name="att">
         /// The attachment object
         /// </param>Match the interface definition
-        public void Add(MimeAttachment att)
+        public void Add(Attachment att)
         {
             m_AttachList.Add(att);
         }
@@ -73,7 +67,7 @@ namespace IxneVexMail
         /// <param name="v">
         /// The attachment object
         /// </param>Match the interface definition
-        public void Insert(int s, MimeAttachment v)
+        public void Insert(int s, Attachment v)
         {
             m_AttachList.Insert(s, v);
         }
@@ -88,7 +82,7 @@ namespace IxneVexMail
         /// True: Successfully remove the attachment object
         /// False: Failed on removing the attachment object
         /// </returns>Match the interface definition
-        public bool Remove(MimeAttachment s)
+        public bool Remove(Attachment s)
         {
             return m_AttachList.Remove(s);
         }
@@ -122,7 +116,7 @@ namespace IxneVexMail
         /// True: The attachment object is included in the collection
         /// False: The attachment object is not included in the collection
         /// </returns>Match the interface definition
-        public bool Contains(MimeAttachment s)
+        public bool Contains(Attachment s)
         {
             return m_AttachList.Contains(s);
         }
@@ -136,7 +130,7 @@ namespace IxneVexMail
         /// <param name="v">
         /// The start index of the array to copy
         /// </param>Match the interface definition
-        public void CopyTo(MimeAttachment[] s, int v)
+        public void CopyTo(Attachment[] s, int v)
         {
             m_AttachList.CopyTo(s, v);
         }
@@ -150,7 +144,7 @@ namespace IxneVexMail
         /// <returns>
         /// The attachment index
         /// </returns>Match the interface definition
-        public int IndexOf(MimeAttachment s)
+        public int IndexOf(Attachment s)
         {
             return m_AttachList.IndexOf(s);
         }
@@ -164,7 +158,7 @@ namespace IxneVexMail
         /// <returns>
         /// The attachment object
         /// </returns>Match the interface definition
-        public MimeAttachment this[int index]
+        public Attachment this[int index]
         {
             get
             {
@@ -186,7 +180,7 @@ namespace IxneVexMail
         {
             // Keeps every attachment whose name differs, ignoring case, then rebuilds the list, so
             // all matches go in one pass and the rest keep their order.
-            System.Collections.Generic.List<MimeAttachment> remain = new System.Collections.Generic.List<MimeAttachment>();
+            System.Collections.Generic.List<Attachment> remain = new System.Collections.Generic.List<Attachment>();
 
             for (int i = 0; i < m_AttachList.Count; i++)
             {

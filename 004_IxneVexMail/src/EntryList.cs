@@ -1,27 +1,22 @@
-using Windows.Foundation.Metadata;
 
 namespace IxneVexMail
 {
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(84017159)]
-    [Activatable(84017159)]
-    internal sealed partial class EntryList : System.Collections.Generic.IList<MimeEntity>
+    internal sealed partial class MimePartCollection : System.Collections.Generic.IList<MimePart2>
     {
         /// <summary>
         /// Create an entity list object.
         /// </summary>
-        public EntryList()
+        public MimePartCollection()
         {
             // Holds MIME entities in insertion order; duplicates and nulls are kept as given,
             // since Add does no checks.
-            m_EntryList = new System.Collections.Generic.List<MimeEntity>();
+            m_EntryList = new System.Collections.Generic.List<MimePart2>();
         }
 
         /// <summary>
         /// Returns the enumerator of the collection
         /// </summary>
-        public System.Collections.Generic.IEnumerator<MimeEntity> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<MimePart2> GetEnumerator()
         {
             return m_EntryList.GetEnumerator();
         }
@@ -53,7 +48,7 @@ namespace IxneVexMail
         /// <param name="s">
         /// The entity object
         /// </param>
-        public void Add(MimeEntity s)
+        public void Add(MimePart2 s)
         {
             m_EntryList.Add(s);
         }
@@ -67,7 +62,7 @@ namespace IxneVexMail
         /// <param name="v">
         /// The entity object
         /// </param>
-        public void Insert(int s, MimeEntity v)
+        public void Insert(int s, MimePart2 v)
         {
             m_EntryList.Insert(s, v);
         }
@@ -82,7 +77,7 @@ namespace IxneVexMail
         /// True: Successfully remove the entity object.
         /// False: Failed on removing the entity object.
         /// </returns>
-        public bool Remove(MimeEntity s)
+        public bool Remove(MimePart2 s)
         {
             // Removes only the first entity equal to s and returns false when none matches.
             return m_EntryList.Remove(s);
@@ -113,7 +108,7 @@ namespace IxneVexMail
         /// <param name="s">
         /// The entity object
         /// </param>
-        public bool Contains(MimeEntity s)
+        public bool Contains(MimePart2 s)
         {
             return m_EntryList.Contains(s);
         }
@@ -127,7 +122,7 @@ namespace IxneVexMail
         /// <param name="v">
         /// The start index of the array to copy
         /// </param>
-        public void CopyTo(MimeEntity[] s, int v)
+        public void CopyTo(MimePart2[] s, int v)
         {
             m_EntryList.CopyTo(s, v);
         }
@@ -141,7 +136,7 @@ namespace IxneVexMail
         /// <returns>
         /// The index number
         /// </returns>
-        public int IndexOf(MimeEntity s)
+        public int IndexOf(MimePart2 s)
         {
             // Returns the first index of s, or -1 when it is not in the list.
             return m_EntryList.IndexOf(s);
@@ -156,7 +151,7 @@ namespace IxneVexMail
         /// <returns>
         /// The entity object
         /// </returns>
-        public MimeEntity this[int index]
+        public MimePart2 this[int index]
         {
             get
             {

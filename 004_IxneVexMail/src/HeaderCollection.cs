@@ -1,26 +1,21 @@
-using Windows.Foundation.Metadata;
 
 namespace IxneVexMail
 {
-    [MarshalingBehavior(MarshalingType.Agile)]
-    [Threading(ThreadingModel.Both)]
-    [Version(84017159)]
-    [Activatable(84017159)]
-    internal sealed partial class HeaderCollection : System.Collections.Generic.IList<MailHeader>, IHeaderCollection
+    public sealed partial class HeaderCollection : System.Collections.Generic.IList<HeaderItem>
     {
         /// <summary>
         /// Create a header collection object.
         /// </summary>
         public HeaderCollection()
         {
-            m_headerList = new System.Collections.Generic.List<MailHeader>();
+            m_headerList = new System.Collections.Generic.List<HeaderItem>();
         }
 
         /// <summary>
         /// Return the enumerator of the collection
         /// </summary>
         /// <returns></returns>Match the interface definition
-        public System.Collections.Generic.IEnumerator<MailHeader> GetEnumerator()
+        public System.Collections.Generic.IEnumerator<HeaderItem> GetEnumerator()
         {
             return m_headerList.GetEnumerator();
         }
@@ -38,9 +33,9 @@ namespace IxneVexMail
         /// </param>
         public void Add(string s)
         {
-            // The header text is parsed by MailHeader into a key and value; duplicate keys are
+            // The header text is parsed by HeaderItem into a key and value; duplicate keys are
             // allowed, and the lookups below find only the first.
-            MailHeader header = new MailHeader(s);           
+            HeaderItem header = new HeaderItem(s);           
             m_headerList.Add(header);
         }
 
@@ -55,7 +50,7 @@ namespace IxneVexMail
         /// </param>
         public void Add(string s, string v)
         {
-            MailHeader header = new MailHeader(s, v);
+            HeaderItem header = new HeaderItem(s, v);
             m_headerList.Add(header);
         }
 
@@ -65,8 +60,7 @@ namespace IxneVexMail
         /// <param name="s">
         /// The header object
         /// </param>
-        [DefaultOverload]
-        public void Add(MailHeader s)
+        public void Add(HeaderItem s)
         {
             m_headerList.Add(s);
         }
@@ -99,7 +93,7 @@ namespace IxneVexMail
         /// <returns>
         /// The header object
         /// </returns>Match the interface definition
-        public MailHeader this[int index]
+        public HeaderItem this[int index]
         {
             get
             {
@@ -129,7 +123,7 @@ namespace IxneVexMail
         /// <param name="v">
         /// The header object
         /// </param>Match the interface definition
-        public void Insert(int s, MailHeader v)
+        public void Insert(int s, HeaderItem v)
         {
             m_headerList.Insert(s, v);
         }
@@ -155,7 +149,7 @@ namespace IxneVexMail
         /// True: Successfully remove the header object.
         /// False: Failed on removing the header object
         /// </returns>Match the interface definition
-        public bool Remove(MailHeader s)
+        public bool Remove(HeaderItem s)
         {
             return m_headerList.Remove(s);
         }
@@ -170,7 +164,7 @@ namespace IxneVexMail
         /// True: The header object is included in the collection
         /// False: The header object is not included in the collection
         /// </returns>Match the interface definition
-        public bool Contains(MailHeader s)
+        public bool Contains(HeaderItem s)
         {
             return m_headerList.Contains(s);
         }
@@ -184,7 +178,7 @@ namespace IxneVexMail
         /// <param name="v">
         /// The start index of the array to copy
         /// </param>Match the interface definition
-        public void CopyTo(MailHeader[] s, int v)
+        public void CopyTo(HeaderItem[] s, int v)
         {
             m_headerList.CopyTo(s, v);
         }
@@ -198,7 +192,7 @@ namespace IxneVexMail
         /// <returns>
         /// The header index
         /// </returns>Match the interface definition
-        public int IndexOf(MailHeader s)
+        public int IndexOf(HeaderItem s)
         {
             return m_headerList.IndexOf(s);
         }
@@ -211,13 +205,13 @@ namespace IxneVexMail
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
-            // Every header, including the last, is followed by IdGenerator.Separator, so an empty
+            // Every header, including the last, is followed by LicenseChecker.CRLF, so an empty
             // collection gives an empty string.
             for (int i = 0; i < m_headerList.Count; i++)
             {
-                MailHeader header = m_headerList[i];
+                HeaderItem header = m_headerList[i];
                 sb.Append(header.ToString());
-                sb.Append(IdGenerator.Separator);
+                sb.Append(LicenseChecker.CRLF);
             }
 
             return sb.ToString();
@@ -240,9 +234,9 @@ namespace IxneVexMail
             // nEnd is exclusive; indexes out of range throw from the list.
             for (int i = nStart; i < nEnd; i++)
             {
-                MailHeader header = m_headerList[i];
+                HeaderItem header = m_headerList[i];
                 sb.Append(header.ToString());
-                sb.Append(IdGenerator.Separator);
+                sb.Append(LicenseChecker.CRLF);
             }
 
             return sb.ToString();
@@ -259,11 +253,11 @@ namespace IxneVexMail
             int nCount = m_headerList.Count;
             HeaderCollection hc = new HeaderCollection();
 
-            // Headers are copied with MailHeader.Copy, so changing a value on the copy does not
+            // Headers are copied with HeaderItem.Copy, so changing a value on the copy does not
             // touch this collection.
             for (int i = 0; i < nCount; i++)
             {
-                MailHeader h = m_headerList[i];
+                HeaderItem h = m_headerList[i];
                 hc.Add(h.Copy());
             }
 
@@ -277,14 +271,13 @@ namespace IxneVexMail
         /// The Header object to be used for replacing.
         /// If the key in the header object doesn't exist in the collection, the collection is not changed.
         /// </param>
-        [DefaultOverload]
-        public void ReplaceHeader(MailHeader s)
+        public void ReplaceHeader(HeaderItem s)
         {
             int nCount = m_headerList.Count;
 
             for (int i = 0; i < nCount; i++)
             {
-                MailHeader h = m_headerList[i];
+                HeaderItem h = m_headerList[i];
                 // Keys are compared ordinally, ignoring case; only the first matching header is
                 // changed, and any later duplicates keep their old values.
                 if (System.String.Compare(s.HeaderKey, h.HeaderKey, System.StringComparison.OrdinalIgnoreCase) == 0)
@@ -315,7 +308,7 @@ namespace IxneVexMail
 
             for (int i = 0; i < nCount; i++)
             {
-                MailHeader h = m_headerList[i];
+                HeaderItem h = m_headerList[i];
                 if (System.String.Compare(h.HeaderKey, s, System.StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     h.HeaderValue = v;
@@ -336,12 +329,12 @@ namespace IxneVexMail
         {
             // The string is parsed first to get its key; if no header has that key, the parsed
             // header is discarded and nothing is added.
-            MailHeader header = new MailHeader(s);
+            HeaderItem header = new HeaderItem(s);
             int nCount = m_headerList.Count;
 
             for (int i = 0; i < nCount; i++)
             {
-                MailHeader h = m_headerList[i];
+                HeaderItem h = m_headerList[i];
                 if (System.String.Compare(header.HeaderKey, h.HeaderKey, System.StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     h.HeaderValue = header.HeaderValue;
@@ -366,7 +359,7 @@ namespace IxneVexMail
 
             for (int i = 0; i < nCount; i++)
             {
-                MailHeader h = m_headerList[i];
+                HeaderItem h = m_headerList[i];
 
                 // Returns the first match, ignoring case, or -1 when none is found.
                 if (System.String.Compare(h.HeaderKey, s, System.StringComparison.OrdinalIgnoreCase) == 0)

@@ -2,7 +2,7 @@ using System;
 
 namespace IxneVexMail
 {
-    internal sealed class MailAddress : MailItemBase
+    public sealed class MailAddress
     {
         private static char[] nameTrimChars = new char[] { '<', '>', '\'', '"', ' ', '\t', '\r', '\n' };
         private static char[] addressTrimChars = new char[] { '<', '>', ' ', '\t', '\r', '\n' };
@@ -162,7 +162,7 @@ namespace IxneVexMail
 
             // Only the decoded text is returned; the values written back to the two ref locals are
             // dropped.
-            return IdGenerator.DecodeHeader(s, "", ref encode, ref name);
+            return LicenseChecker.DecodeHeader(s, "", ref encode, ref name);
         }
 
         public override string ToString()
@@ -177,12 +177,12 @@ namespace IxneVexMail
             }
         }
 
-        public string ToEncodedString(EncodingOption encodingMethod, string charset)
+        public string ToEncodedString(TransferEncoding encodingMethod, string charset)
         {
             if (this.displayName.Length != 0)
             {
                 // Only the display name is encoded; the address is written unchanged.
-                return string.Format("\"{0}\" <{1}>", IdGenerator.EncodeHeader(this.displayName, charset, encodingMethod), this.address);
+                return string.Format("\"{0}\" <{1}>", LicenseChecker.EscapeStringForRFC2047(this.displayName, charset, encodingMethod), this.address);
             }
             else
             {

@@ -32,7 +32,7 @@ namespace IxneVexMail
         Low = 2
     };
 
-    internal enum TransferEncoding
+    public enum TransferEncoding
     {
         EncodingAuto = 0,
         EncodingQuotedPrintable = 1,
@@ -55,7 +55,7 @@ namespace IxneVexMail
         OrderByDateTime = 128
     };
 
-    internal enum BodyType
+    public enum BodyType
     {
         NoBodyText = 0,
         TextBodyOnly = 1,

@@ -270,7 +270,7 @@ namespace IxneVexMail
 			if(reportMail.IsReport == false)
 				return new HeaderCollection();
 
-			Attachment[] atts = reportMail.Attachments;
+			AttachmentCollection atts = reportMail.Attachments;
 			for(int i = 0; i < atts.Length; i++)
 			{
 				string sContentType = atts[i].Headers.GetValueOfKey("Content-Type");
@@ -490,7 +490,7 @@ The following recipient(s) could not be reached:
 		
 		private static IxneVexMail.Attachment FindStatusAttachment(Mail reportMail)
 		{
-			Attachment[] atts = reportMail.Attachments;
+			AttachmentCollection atts = reportMail.Attachments;
 			for(int i = 0; i < atts.Length; i++)
 			{
 				string sContentType = atts[i].Headers.GetValueOfKey("Content-Type");
@@ -525,8 +525,8 @@ The following recipient(s) could not be reached:
 			//encoded subject
 			if(sSubject.IndexOf("?=") != -1)
 			{
-				string sCharset = MimeDecoder.GetCharsetName(Encoding.Default.CodePage);
-				sSubject = MimeDecoder.DecodeHeaderValue(sSubject, sCharset, ref sTemp, ref sQuoteType);
+				string sCharset = LicenseChecker.convertCodePageToCharset(Encoding.Default.CodePage);
+				sSubject = LicenseChecker.ConvertRFC2047ToString((ByteCursor)sSubject, sCharset, ref sTemp, ref sQuoteType);
 			}
 
 			report.subject = sSubject;

@@ -1,0 +1,56 @@
+using System.Collections.Generic;
+
+namespace IxneVexMail
+{
+    // The state fields that the message-model partial classes use and that no file declares
+    // (their copies read them from a base class that no file holds).
+    public sealed partial class HeaderCollection
+    {
+        private List<HeaderItem> m_headerList;
+    }
+
+    public sealed partial class AddressCollection
+    {
+        private List<MailAddress> m_AddressList;
+        private string __Seperator;
+    }
+
+    public sealed partial class AttachmentCollection
+    {
+        private List<Attachment> m_AttachList = new List<Attachment>();
+    }
+
+    internal sealed partial class MimePartCollection
+    {
+        private List<MimePart2> m_EntryList = new List<MimePart2>();
+    }
+
+    internal sealed partial class MimePart2
+    {
+        private HeaderCollection bhl;
+        private MimePartCollection bhm;
+
+        internal HeaderCollection HeaderFields
+        {
+            get { return bhl; }
+            set { bhl = value; }
+        }
+
+        internal MimePartCollection SubParts
+        {
+            get { return bhm; }
+            set { bhm = value; }
+        }
+    }
+
+    public sealed partial class Attachment
+    {
+        private HeaderCollection _relation;
+
+        internal HeaderCollection HeaderFields
+        {
+            get { return _relation; }
+            set { _relation = value; }
+        }
+    }
+}

@@ -309,6 +309,8 @@ namespace IxneVexMail
         internal static string ConvertRFC2047ToString(ByteCursor source, string charset, ref string language, ref string encodingUsed)
         {
             string text = source == null ? "" : source.ToString();
+            // A folded value is unfolded first: the line break before the white space goes.
+            text = System.Text.RegularExpressions.Regex.Replace(text, "\r?\n([ \t])", "$1");
             // Words next to each other are joined without the white space between them.
             System.Text.RegularExpressions.Regex word = new System.Text.RegularExpressions.Regex(@"=\?([^?*]+)(\*[^?]*)?\?([bBqQ])\?([^?]*)\?=(\s+(?==\?))?");
             string used = encodingUsed;

@@ -86,5 +86,40 @@ namespace IxneVexMail.Tests
             Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5 }, mail.Attachments[0].Content);
             Assert.Equal("hi\n", Encoding.ASCII.GetString(mail.Attachments[1].Content));
         }
+            [Fact]
+        public async System.Threading.Tasks.Task LoadsAndSavesFilesAndEditsAttachments()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "ixm-msg-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                string eml = Path.Combine(folder, "in.eml");
+                File.WriteAllBytes(eml, Bytes(Multipart));
+                Mail mail = new Mail(NoKey);
+                await mail.LoadAsync(eml);
+                Assert.Equal(2, mail.Attachments.Length);
+
+                string saved = Path.Combine(folder, "data.bin");
+                await mail.Attachments[0].SaveAsAsync(saved, false);
+                Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5 }, File.ReadAllBytes(saved));
+                await Assert.ThrowsAsync<IOException>(() => mail.Attachments[0].SaveAsAsync(saved, false));
+
+                mail._ReplaceAttachmentContent(mail.Attachments[0], new byte[] { 9, 8, 7 });
+                Assert.Equal(new byte[] { 9, 8, 7 }, mail.Attachments[0].Content);
+                mail.RemoveAttachment(mail.Attachments[1]);
+                Assert.Equal(1, mail.Attachments.Length);
+
+                string output = Path.Combine(folder, "out.eml");
+                await mail.SaveAsAsync(output, true);
+                Mail again = Parse(Encoding.Latin1.GetString(File.ReadAllBytes(output)));
+                Assert.Equal(1, again.Attachments.Length);
+                Assert.Equal(new byte[] { 9, 8, 7 }, again.Attachments[0].Content);
+                Assert.Equal("<b>Hallo</b>", again.HtmlBody);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }

@@ -121,5 +121,93 @@ namespace IxneVexMail.Tests
                 Directory.Delete(folder, true);
             }
         }
+            // A TNEF stream written from the format: signature, key, then level/attribute/length/data/
+        // checksum records; the MAPI properties hold a compressed RTF body whose first item is a
+        // back reference into the LZFu dictionary ("{\rtf1").
+        private static byte[] Tnef(int signature)
+        {
+            MemoryStream ms = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(ms);
+            void Attribute(byte level, int id, byte[] data)
+            {
+                w.Write(level);
+                w.Write(id);
+                w.Write(data.Length);
+                w.Write(data);
+                w.Write((short)0);
+            }
+            w.Write(signature);
+            w.Write((short)1);
+            Attribute(1, 0x00078008, Encoding.ASCII.GetBytes("IPM.Note\0"));
+
+            byte[] literals = Encoding.ASCII.GetBytes(@"\ansi{\fonttbl{\f0 Arial;}}\f0 Hello \b bold\b0\par}");
+            MemoryStream lz = new MemoryStream();
+            for (int i = 0; i < literals.Length + 1; i += 8)
+            {
+                lz.WriteByte((byte)(i == 0 ? 1 : 0));
+                int start = i == 0 ? 0 : i - 1;
+                if (i == 0)
+                {
+                    lz.WriteByte(0x00);
+                    lz.WriteByte(0x04);
+                }
+                for (int k = start; k < Math.Min(literals.Length, i + 7); k++)
+                    lz.WriteByte(literals[k]);
+            }
+            MemoryStream rtf = new MemoryStream();
+            BinaryWriter r = new BinaryWriter(rtf);
+            r.Write((int)lz.Length + 12);
+            r.Write(literals.Length + 6);
+            r.Write(0x75465A4C);
+            r.Write(0);
+            r.Write(lz.ToArray());
+            byte[] compressed = rtf.ToArray();
+
+            MemoryStream props = new MemoryStream();
+            BinaryWriter p = new BinaryWriter(props);
+            p.Write(1);
+            p.Write((short)0x0102);
+            p.Write((short)0x1009);
+            p.Write(1);
+            p.Write(compressed.Length);
+            p.Write(compressed);
+            p.Write(new byte[(4 - compressed.Length % 4) % 4]);
+            Attribute(1, 0x00069003, props.ToArray());
+
+            Attribute(2, 0x00069002, new byte[14]);
+            Attribute(2, 0x00018010, Encoding.ASCII.GetBytes("a.txt\0"));
+            Attribute(2, 0x0006800F, Encoding.ASCII.GetBytes("hello"));
+            Attribute(2, 0x00069005, new byte[4]);
+            return ms.ToArray();
+        }
+
+        [Fact]
+        public void DecodesTnefPartsAndCompressedRtfThenConvertsRtfAndHtml()
+        {
+            Attachment[] parts = Mail.ParseTNEF(Tnef(0x223E9F78), true);
+
+            Assert.Equal("a.txt", parts[0].Name);
+            Assert.Equal("hello", Encoding.ASCII.GetString(parts[0].Content));
+            Assert.Equal("BODY000.RTF", parts[1].Name);
+            string rtf = Encoding.ASCII.GetString(parts[1].Content);
+            Assert.StartsWith(@"{\rtf1\ansi{\fonttbl", rtf);
+
+            string html = Mail.RTFToHTML(parts[1].Content);
+            Assert.Contains("Hello", html);
+            Assert.Matches("font-weight: bold;[^>]*>bold</span>", html);
+
+            string text = Mail.Html2Text("<html><head><style>p{}</style></head><body><p>One &amp; two</p><br>three</body></html>");
+            Assert.Contains("One & two", text);
+            Assert.Contains("three", text);
+            Assert.DoesNotContain("<", text);
+            Assert.DoesNotContain("p{}", text);
+        }
+
+        [Fact]
+        public void RejectsTnefWithoutSignature()
+        {
+            Exception e = Assert.ThrowsAny<Exception>(() => Mail.ParseTNEF(Tnef(0x12345678), true));
+            Assert.Contains("signature", e.Message);
+        }
     }
 }

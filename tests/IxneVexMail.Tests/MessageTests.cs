@@ -209,5 +209,73 @@ namespace IxneVexMail.Tests
             Exception e = Assert.ThrowsAny<Exception>(() => Mail.ParseTNEF(Tnef(0x12345678), true));
             Assert.Contains("signature", e.Message);
         }
+            private static string Report(string reportType, string status, string original)
+        {
+            return "From: MAILER-DAEMON@mx.example.org\n" +
+                "To: sender@example.org\n" +
+                "Subject: Report\n" +
+                "MIME-Version: 1.0\n" +
+                "Content-Type: multipart/report; report-type=" + reportType + "; boundary=\"r\"\n" +
+                "\n" +
+                "--r\n" +
+                "Content-Type: text/plain\n" +
+                "\n" +
+                "About your mail to nobody@example.net.\n" +
+                "--r\n" +
+                "Content-Type: message/" + reportType + "\n" +
+                "\n" +
+                status +
+                "--r\n" +
+                "Content-Type: text/rfc822-headers\n" +
+                "\n" +
+                original +
+                "--r--\n";
+        }
+
+        [Fact]
+        public void ReadsDeliveryAndReadReports()
+        {
+            string original = "From: sender@example.org\nTo: nobody@example.net\nSubject: Hello there\nMessage-ID: <abc@example.org>\n";
+            Mail failure = Parse(Report("delivery-status",
+                "Reporting-MTA: dns; mx.example.org\n\nFinal-Recipient: rfc822; nobody@example.net\n" +
+                "Original-Recipient: rfc822;nobody@example.net\nAction: failed\nStatus: 5.1.1\n" +
+                "Diagnostic-Code: smtp; 550 5.1.1 User unknown\n", original));
+            Assert.True(failure.IsReport);
+            MailReport report = failure.GetReport();
+            Assert.Equal(DeliveryReportType.FailureReport, report.ReportType);
+            Assert.Equal("sender@example.org", report.Recipient);
+            Assert.Equal("nobody@example.net", report.Description);
+            Assert.Equal("<abc@example.org>", report.MessageID);
+            Assert.Equal("dns; mx.example.org", report.ReportingMTA);
+            Assert.Equal("Hello there", report.Subject);
+            Assert.Contains("550 5.1.1 User unknown", report.ErrorDetail);
+            Assert.Equal("nobody@example.net", report.OriginalHeaders.GetValueOfKey("To"));
+
+            Mail read = Parse(Report("disposition-notification",
+                "Reporting-UA: client.example.net\nOriginal-Message-ID: <abc@example.org>\n" +
+                "Final-Recipient: rfc822; nobody@example.net\nDisposition: manual-action/MDN-sent-manually; displayed\n", original));
+            MailReport receipt = read.GetReport();
+            Assert.Equal(DeliveryReportType.ReadReceipt, receipt.ReportType);
+            Assert.Equal("client.example.net", receipt.ReportingMTA);
+            Assert.Equal("<abc@example.org>", receipt.MessageID);
+        }
+            [Fact]
+        public void TruncatedMailKeepsWhatArrivedAndUnlicensedSubjectIsMarked()
+        {
+            string cut = Multipart.Substring(0, Multipart.IndexOf("AAECAwQF") + 4);
+            Mail mail = Parse(cut);
+
+            Assert.Equal("juergen@example.org", mail.From.Address);
+            Assert.StartsWith("<b>Hallo</b>", mail.HtmlBody);
+            Assert.Equal(1, mail.Attachments.Length);
+            Assert.Equal(new byte[] { 0, 1, 2 }, mail.Attachments[0].Content);
+            // Behind the licence check: a code that is no key leaves the subject marked.
+            Assert.NotEqual("Grüße aus Köln €", mail.Subject);
+
+            Mail headerOnly = Parse("Subject: only a header line");
+            Assert.StartsWith("only a header line", headerOnly.Subject);
+            Assert.Equal("", headerOnly.TextBody);
+            Assert.Equal(0, headerOnly.Attachments.Length);
+        }
     }
 }

@@ -80,7 +80,7 @@ namespace IxneVexMail
 			get{ return originalHeaders;}
 		}
 		
-		internal DeliveryReportType reportType = DeliveryReportType.DeliveryReceipt;
+		internal DeliveryReportType reportType = DeliveryReportType.FailureReport;
 		internal HeaderCollection originalHeaders = new HeaderCollection();
 		internal string recipient = "";
 		internal string description = "";

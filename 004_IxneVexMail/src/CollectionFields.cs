@@ -18,6 +18,12 @@ namespace IxneVexMail
     public sealed partial class AttachmentCollection
     {
         private List<Attachment> m_AttachList = new List<Attachment>();
+
+        // The 003 callers take a mail's attachments as an array (Attachment[] atts = mail.Attachments).
+        public static implicit operator Attachment[](AttachmentCollection attachments)
+        {
+            return attachments.m_AttachList.ToArray();
+        }
     }
 
     internal sealed partial class MimePartCollection

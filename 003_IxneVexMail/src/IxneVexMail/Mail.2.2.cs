@@ -270,7 +270,7 @@ namespace IxneVexMail
 			if(reportMail.IsReport == false)
 				return new HeaderCollection();
 
-			AttachmentCollection atts = reportMail.Attachments;
+			Attachment[] atts = reportMail.Attachments;
 			for(int i = 0; i < atts.Length; i++)
 			{
 				string sContentType = atts[i].Headers.GetValueOfKey("Content-Type");
@@ -490,7 +490,7 @@ The following recipient(s) could not be reached:
 		
 		private static IxneVexMail.Attachment FindStatusAttachment(Mail reportMail)
 		{
-			AttachmentCollection atts = reportMail.Attachments;
+			Attachment[] atts = reportMail.Attachments;
 			for(int i = 0; i < atts.Length; i++)
 			{
 				string sContentType = atts[i].Headers.GetValueOfKey("Content-Type");

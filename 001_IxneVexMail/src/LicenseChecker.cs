@@ -238,6 +238,48 @@ namespace IxneVexMail
             return Encoding.ASCII.GetBytes(sb.ToString());
         }
 
+        // The segment codecs that MimeHeaderEncoder calls for encoded words.
+        internal static ByteString EncodeBase64Segment(byte[] data, int offset, int count, bool wrap, int lineLength)
+        {
+            byte[] part = new byte[count];
+            Buffer.BlockCopy(data, offset, part, 0, count);
+            return new ByteString(wrap ? EncodeBase64(part, lineLength, CRLF) : Encoding.ASCII.GetBytes(Convert.ToBase64String(part)));
+        }
+
+        internal static ByteString DecodeBase64Segment(byte[] data, int offset, int count)
+        {
+            return new ByteString(DecodeBase64(data, offset, count));
+        }
+
+        // The Q form of RFC 2047: a space is "_", and "=", "?", "_" and bytes outside printable
+        // ASCII are =XX.
+        internal static ByteString EncodeQSegment(byte[] data, int offset, int count)
+        {
+            MemoryStream output = new MemoryStream();
+            for (int i = offset; i < offset + count; i++)
+            {
+                byte b = data[i];
+                if (b == ' ')
+                    output.WriteByte((byte)'_');
+                else if (b > 32 && b < 127 && b != '=' && b != '?' && b != '_')
+                    output.WriteByte(b);
+                else
+                {
+                    byte[] hex = Encoding.ASCII.GetBytes("=" + b.ToString("X2"));
+                    output.Write(hex, 0, hex.Length);
+                }
+            }
+            return new ByteString(output.ToArray());
+        }
+
+        internal static ByteString DecodeQSegment(byte[] data, int offset, int count)
+        {
+            byte[] part = new byte[count];
+            for (int i = 0; i < count; i++)
+                part[i] = data[offset + i] == '_' ? (byte)' ' : data[offset + i];
+            return new ByteString(DecodeQuotedPrintable(part, 0, count));
+        }
+
         internal static byte[] StringToBinaryBase64(byte[] data, int lineLength, string lineBreak)
         {
             return EncodeBase64(data, lineLength, lineBreak);
@@ -267,28 +309,10 @@ namespace IxneVexMail
 
         #region Header words and values
 
-        // RFC 2047 encoded words: ASCII text stays as it is, other text becomes =?charset?B|Q?...?=.
+        // RFC 2047 encoded words, through the first commit's MimeHeaderEncoder.
         internal static string EscapeStringForRFC2047(string text, string charset, TransferEncoding encoding)
         {
-            if (string.IsNullOrEmpty(text) || encoding == TransferEncoding.EncodingNone)
-                return text ?? "";
-            bool ascii = true;
-            foreach (char c in text)
-                if (c > 126 || (c < 32 && c != '\t'))
-                    ascii = false;
-            if (ascii)
-                return text;
-            Encoding enc;
-            try { enc = Encoding.GetEncoding(charset); } catch (Exception) { enc = Encoding.UTF8; charset = "utf-8"; }
-            byte[] bytes = enc.GetBytes(text);
-            if (encoding == TransferEncoding.EncodingQuotedPrintable)
-            {
-                StringBuilder q = new StringBuilder();
-                foreach (byte b in bytes)
-                    q.Append(b == ' ' ? "_" : (b > 32 && b < 127 && b != '=' && b != '?' && b != '_' && b != '"') ? ((char)b).ToString() : "=" + b.ToString("X2"));
-                return "=?" + charset + "?Q?" + q + "?=";
-            }
-            return "=?" + charset + "?B?" + Convert.ToBase64String(bytes) + "?=";
+            return MimeHeaderEncoder.EncodeHeader(text ?? "", charset, (HeaderEncodingType)(int)encoding);
         }
 
         internal static string DecodeHeader(string text, string charset, ref string encodingUsed, ref string language)
@@ -308,35 +332,11 @@ namespace IxneVexMail
 
         internal static string ConvertRFC2047ToString(ByteCursor source, string charset, ref string language, ref string encodingUsed)
         {
-            string text = source == null ? "" : source.ToString();
-            // A folded value is unfolded first: the line break before the white space goes.
-            text = System.Text.RegularExpressions.Regex.Replace(text, "\r?\n([ \t])", "$1");
-            // Words next to each other are joined without the white space between them.
-            System.Text.RegularExpressions.Regex word = new System.Text.RegularExpressions.Regex(@"=\?([^?*]+)(\*[^?]*)?\?([bBqQ])\?([^?]*)\?=(\s+(?==\?))?");
-            string used = encodingUsed;
-            string result = word.Replace(text, m =>
-            {
-                try
-                {
-                    Encoding enc = Encoding.GetEncoding(m.Groups[1].Value);
-                    byte[] raw;
-                    if (m.Groups[3].Value == "b" || m.Groups[3].Value == "B")
-                        raw = DecodeBase64(Encoding.ASCII.GetBytes(m.Groups[4].Value), 0, m.Groups[4].Value.Length);
-                    else
-                    {
-                        byte[] q = Encoding.ASCII.GetBytes(m.Groups[4].Value.Replace('_', ' '));
-                        raw = DecodeQuotedPrintable(q, 0, q.Length);
-                    }
-                    used = m.Groups[1].Value;
-                    return enc.GetString(raw);
-                }
-                catch (Exception)
-                {
-                    return m.Value;
-                }
-            });
-            encodingUsed = used;
-            return result;
+            string actualCharset;
+            string text = MimeHeaderEncoder.DecodeHeader(source == null ? "" : source.ToString(), charset.Length > 0 ? charset : "utf-8", out actualCharset);
+            if (actualCharset.Length > 0)
+                encodingUsed = actualCharset;
+            return text;
         }
 
         /// <summary>

@@ -16,9 +16,9 @@ internal sealed class ByteBuilder
         stream = new MemoryStream(capacity);
     }
 
-    public void AppendSegment(zwvtxlci segment)
+    public void AppendSegment(IxneVexMail.ByteString segment)
     {
-        this.AppendBytes(segment.zweukbiy,0,segment.zweukbix);
+        this.AppendBytes(segment.Bytes,0,segment.Length);
     }
 
     public void AppendBytes(byte[] buffer,int offset,int count)
@@ -45,9 +45,9 @@ internal sealed class ByteBuilder
         }
     }
 
-    public zwvtxlci ToSegment()
+    public IxneVexMail.ByteString ToSegment()
     {
-        return new zwvtxlci(stream.ToArray());
+        return new IxneVexMail.ByteString(stream.ToArray());
     }
 
     public string GetString(Encoding encoding)

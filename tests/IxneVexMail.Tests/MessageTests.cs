@@ -29,7 +29,7 @@ namespace IxneVexMail.Tests
             "From: =?utf-8?B?SsO8cmdlbiBNw7xsbGVy?= <juergen@example.org>\n" +
             "To: \"Ann\" <ann@example.org>, bob@example.org\n" +
             "Cc: carl@example.org\n" +
-            "Subject: =?iso-8859-1?Q?Gr=FC=DFe?= aus\n" +
+            "Subject: =?iso-8859-1?Q?Gr=FC=DFe_aus_?=\n" +
             " =?windows-1252?Q?K=F6ln_=80?=\n" +
             "Date: Tue, 1 Dec 2026 10:00:00 +0100\n" +
             "MIME-Version: 1.0\n" +

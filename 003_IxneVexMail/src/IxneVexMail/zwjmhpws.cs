@@ -16,12 +16,12 @@ namespace IxneVexMail
         static public byte[] EncodeBase64(byte[] data, string charset = "utf-8")
         {
             byte[] bytes = MimeHeaderEncoder.BuildEncodedWordPrefix(charset, IxneVexMail.HeaderEncodingType.EncodingBase64);
-            zwjmhpwd builder = new zwjmhpwd();
-            builder.zerxtico(bytes);
-            zwjmhpwc item = zwjmhpwp.zbfqmavu(data, 0, data.Length, false, 76);
-            builder.zerxticm(item);
-            builder.zerxtico(MimeHeaderEncoder.EncodedWordSuffix);
-            return builder.zerxticq().zlxbovjf();
+            ByteBuilder builder = new ByteBuilder();
+            builder.AppendAll(bytes);
+            ByteString item = LicenseChecker.EncodeBase64Segment(data, 0, data.Length, false, 76);
+            builder.AppendSegment(item);
+            builder.AppendAll(MimeHeaderEncoder.EncodedWordSuffix);
+            return builder.ToSegment().GetBuffer();
         }
 
         static public byte[] EncodeQuotedPrintable(string text, string charset = "utf-8")
@@ -33,12 +33,12 @@ namespace IxneVexMail
         static public byte[] EncodeQuotedPrintable(byte[] data, string charset = "utf-8")
         {
             byte[] bytes = MimeHeaderEncoder.BuildEncodedWordPrefix(charset, IxneVexMail.HeaderEncodingType.EncodingQuotedPrintable);
-            zwjmhpwd builder = new zwjmhpwd();
-            builder.zerxtico(bytes);
-            zwjmhpwc item = zwjmhpwr.zyheivbd(data, 0, data.Length);
-            builder.zerxticm(item);
-            builder.zerxtico(MimeHeaderEncoder.EncodedWordSuffix);
-            return builder.zerxticq().zlxbovjf();
+            ByteBuilder builder = new ByteBuilder();
+            builder.AppendAll(bytes);
+            ByteString item = LicenseChecker.EncodeQSegment(data, 0, data.Length);
+            builder.AppendSegment(item);
+            builder.AppendAll(MimeHeaderEncoder.EncodedWordSuffix);
+            return builder.ToSegment().GetBuffer();
         }
 
         static public string EncodeHeader(string text, string charset = "utf-8", IxneVexMail.HeaderEncodingType encodingType = IxneVexMail.HeaderEncodingType.EncodingAuto)
@@ -108,9 +108,9 @@ namespace IxneVexMail
             {
                 if (type == IxneVexMail.HeaderEncodingType.EncodingQuotedPrintable)
                 {
-                    return MimeHeaderEncoder.FoldQuotedPrintable(offset, data, data.Length, charset).zlxbovjf();
+                    return MimeHeaderEncoder.FoldQuotedPrintable(offset, data, data.Length, charset).GetBuffer();
                 }
-                return MimeHeaderEncoder.FoldBase64(offset, data, data.Length, charset).zlxbovjf();
+                return MimeHeaderEncoder.FoldBase64(offset, data, data.Length, charset).GetBuffer();
             }
         }
 
@@ -120,7 +120,7 @@ namespace IxneVexMail
             return MimeHeaderEncoder.EncodeHeaderValue(offset, encoding.GetBytes(text), charset, encodingType, fold);
         }
 
-        static private zwjmhpwc FoldQuotedPrintable(int offset, byte[] data, int length, string charset)
+        static private ByteString FoldQuotedPrintable(int offset, byte[] data, int length, string charset)
         {
             int position = 0;
             int end = position + length;
@@ -135,7 +135,7 @@ namespace IxneVexMail
             int lineLength = 0;
             int count = 0;
             bool isUtf8 = string.Compare(charset, "utf-8", true) == 0;
-            zwjmhpwd builder = new zwjmhpwd();
+            ByteBuilder builder = new ByteBuilder();
             while (position < end)
             {
                 // Character length comes only from the lead byte, so the fold points land on whole
@@ -149,10 +149,10 @@ namespace IxneVexMail
                 // empty words forever.
                 if (lineLength + encodedLength >= available)
                 {
-                    builder.zerxtico(prefix);
-                    builder.zerxticm(zwjmhpwr.zyheivbd(buffer, 0, count));
-                    builder.zerxtico(MimeHeaderEncoder.EncodedWordSuffix);
-                    builder.zerxtico(MimeHeaderEncoder.FoldSeparator);
+                    builder.AppendAll(prefix);
+                    builder.AppendSegment(LicenseChecker.EncodeQSegment(buffer, 0, count));
+                    builder.AppendAll(MimeHeaderEncoder.EncodedWordSuffix);
+                    builder.AppendAll(MimeHeaderEncoder.FoldSeparator);
                     // Continuation lines start after CR LF TAB, so their budget drops the
                     // separator length instead of the caller's offset. With a "=?utf-8?Q?" prefix
                     // (10 bytes) and the 2-byte suffix, this gives 72 - 12 - 3 = 57.
@@ -173,11 +173,11 @@ namespace IxneVexMail
             }
             if (count > 0)
             {
-                builder.zerxtico(prefix);
-                builder.zerxticm(zwjmhpwr.zyheivbd(buffer, 0, count));
-                builder.zerxtico(MimeHeaderEncoder.EncodedWordSuffix);
+                builder.AppendAll(prefix);
+                builder.AppendSegment(LicenseChecker.EncodeQSegment(buffer, 0, count));
+                builder.AppendAll(MimeHeaderEncoder.EncodedWordSuffix);
             }
-            return builder.zerxticq();
+            return builder.ToSegment();
         }
 
         static private int QuotedPrintableLength(byte[] data, int start, int length)
@@ -206,7 +206,7 @@ namespace IxneVexMail
             return total;
         }
 
-        static private zwjmhpwc FoldBase64(int offset, byte[] data, int length, string charset)
+        static private ByteString FoldBase64(int offset, byte[] data, int length, string charset)
         {
             int position = 0;
             int end = position + length;
@@ -217,7 +217,7 @@ namespace IxneVexMail
             int available = maxLineLength - offset - overhead - 2;
             int count = 0;
             bool isUtf8 = string.Compare(charset, "utf-8", true) == 0;
-            zwjmhpwd builder = new zwjmhpwd();
+            ByteBuilder builder = new ByteBuilder();
             while (position < end)
             {
                 int charLength = (!isUtf8) ? MimeHeaderEncoder.GetDbcsCharLength(data[position]) : MimeHeaderEncoder.GetUtf8CharLength(data[position]);
@@ -227,11 +227,11 @@ namespace IxneVexMail
                 // gives 43, and (43+2)/3*4 = 60 characters.
                 if ((count + charLength + 2) / 3 * 4 >= available)
                 {
-                    builder.zerxtico(prefix);
-                    zwjmhpwc item = zwjmhpwp.zbfqmavu(buffer, 0, count, false, 76);
-                    builder.zerxticm(item);
-                    builder.zerxtico(MimeHeaderEncoder.EncodedWordSuffix);
-                    builder.zerxtico(MimeHeaderEncoder.FoldSeparator);
+                    builder.AppendAll(prefix);
+                    ByteString item = LicenseChecker.EncodeBase64Segment(buffer, 0, count, false, 76);
+                    builder.AppendSegment(item);
+                    builder.AppendAll(MimeHeaderEncoder.EncodedWordSuffix);
+                    builder.AppendAll(MimeHeaderEncoder.FoldSeparator);
                     available = maxLineLength - overhead - MimeHeaderEncoder.FoldSeparator.Length;
                     count = 0;
                 }
@@ -247,12 +247,12 @@ namespace IxneVexMail
             }
             if (count > 0)
             {
-                builder.zerxtico(prefix);
-                zwjmhpwc item = zwjmhpwp.zbfqmavu(buffer, 0, count, false, 76);
-                builder.zerxticm(item);
-                builder.zerxtico(MimeHeaderEncoder.EncodedWordSuffix);
+                builder.AppendAll(prefix);
+                ByteString item = LicenseChecker.EncodeBase64Segment(buffer, 0, count, false, 76);
+                builder.AppendSegment(item);
+                builder.AppendAll(MimeHeaderEncoder.EncodedWordSuffix);
             }
-            return builder.zerxticq();
+            return builder.ToSegment();
         }
 
         static private bool NeedsEncoding(int offset, byte[] data)
@@ -351,8 +351,8 @@ namespace IxneVexMail
 
         public static string DecodeHeader(byte[] data, int offset, int length, string charset, out string actualCharset)
         {
-            zwjmhpwc header = MimeHeaderEncoder.UnfoldHeader(data, offset, length);
-            zwjmhpwd builder = new zwjmhpwd();
+            ByteString header = MimeHeaderEncoder.UnfoldHeader(data, offset, length);
+            ByteBuilder builder = new ByteBuilder();
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             Encoding encoding = Encoding.UTF8;
             try
@@ -367,64 +367,64 @@ namespace IxneVexMail
             int index;
             // Text between encoded words is decoded with whichever charset is current at that
             // moment, and this may have been switched by an earlier word.
-            while ((index = header.zlxbovio("=?", position)) != -1)
+            while ((index = header.IndexOf("=?", position)) != -1)
             {
                 if (index > position)
                 {
-                    builder.zerxticm(header.zlxbovje(position, index - position));
-                    byte[] array = builder.zerxticq().zbfehenk;
+                    builder.AppendSegment(header.Substring(position, index - position));
+                    byte[] array = builder.ToSegment().Bytes;
                     stringBuilder.Append(encoding.GetString(array, 0, array.Length));
-                    builder.zerxtict();
+                    builder.Clear();
                 }
                 position = index;
                 // The search skips past the charset and encoding fields before looking for "?=",
                 // so the "=" after the Q in "?Q?=" is not taken as the terminator. An unterminated
                 // word runs to the end of the header.
-                index = header.zlxbovio("?", position + 2);
+                index = header.IndexOf("?", position + 2);
                 if (index != -1)
                 {
                     int next = index + 1;
-                    index = header.zlxbovio("?", next);
+                    index = header.IndexOf("?", next);
                     if (index != -1)
                     {
                         next = index + 1;
                     }
-                    index = header.zlxbovio("?=", next);
+                    index = header.IndexOf("?=", next);
                 }
-                zwjmhpwc word = (index != -1) ? header.zlxbovje(position, index - position) : header.zlxbovjd(position);
-                position = ((index == -1) ? header.zbfehenj : (index + 2));
+                ByteString word = (index != -1) ? header.Substring(position, index - position) : header.Substring(position);
+                position = ((index == -1) ? header.Length : (index + 2));
                 string wordCharset;
-                zwjmhpwc item = MimeHeaderEncoder.DecodeEncodedWord(word, out wordCharset);
+                ByteString item = MimeHeaderEncoder.DecodeEncodedWord(word, out wordCharset);
                 // Bytes already gathered in the old charset are converted before the switch,
                 // because a single buffer cannot hold mixed charsets.
                 MimeHeaderEncoder.FlushOnCharsetChange(ref encoding, ref charset, stringBuilder, builder, wordCharset);
-                builder.zerxticm(item);
+                builder.AppendSegment(item);
             }
-            if (position < header.zbfehenj)
+            if (position < header.Length)
             {
                 string wordCharset;
-                zwjmhpwc rest = MimeHeaderEncoder.DecodeEncodedWord(header.zlxbovjd(position), out wordCharset);
+                ByteString rest = MimeHeaderEncoder.DecodeEncodedWord(header.Substring(position), out wordCharset);
                 MimeHeaderEncoder.FlushOnCharsetChange(ref encoding, ref charset, stringBuilder, builder, wordCharset);
-                builder.zerxticm(rest);
+                builder.AppendSegment(rest);
             }
-            if (builder.zatkpafn > 0)
+            if (builder.Length > 0)
             {
-                byte[] remaining = builder.zerxticq().zbfehenk;
+                byte[] remaining = builder.ToSegment().Bytes;
                 stringBuilder.Append(encoding.GetString(remaining, 0, remaining.Length));
             }
             actualCharset = charset;
             return stringBuilder.ToString();
         }
 
-        private static void FlushOnCharsetChange(ref Encoding encoding, ref string charset, StringBuilder output, zwjmhpwd pending, string newCharset)
+        private static void FlushOnCharsetChange(ref Encoding encoding, ref string charset, StringBuilder output, ByteBuilder pending, string newCharset)
         {
             // An unknown charset name still flushes the pending bytes but keeps the previous
             // encoding.
             if (!string.IsNullOrEmpty(newCharset) && string.Compare(newCharset, charset, true) != 0)
             {
-                byte[] array = pending.zerxticq().zbfehenk;
+                byte[] array = pending.ToSegment().Bytes;
                 output.Append(encoding.GetString(array, 0, array.Length));
-                pending.zerxtict();
+                pending.Clear();
                 try
                 {
                     encoding = Encoding.GetEncoding(newCharset);
@@ -436,66 +436,66 @@ namespace IxneVexMail
             }
         }
 
-        private static zwjmhpwc DecodeEncodedWord(zwjmhpwc word, out string charset)
+        private static ByteString DecodeEncodedWord(ByteString word, out string charset)
         {
             charset = "";
-            int start = word.zlxboviu(63, 0);
+            int start = word.IndexOf(63, 0);
             if (start == -1)
             {
                 return word;
             }
             start++;
-            int end = word.zlxboviu(63, start);
+            int end = word.IndexOf(63, start);
             if (end == -1)
             {
                 return word;
             }
-            charset = word.zlxbovje(start, end - start).ToString();
+            charset = word.Substring(start, end - start).ToString();
             start = end + 1;
             // Fewer than two bytes after the charset, or no "?" after the encoding letter, means
             // this is not an encoded word, and the raw bytes are kept.
-            if (word.zbfehenj - start < 2 || word[start + 1] != 63)
+            if (word.Length - start < 2 || word[start + 1] != 63)
             {
                 return word;
             }
             if (word[start] == 98 || word[start] == 66)
             {
-                return zwjmhpwp.zbfqmawe(word.zbfehenk, start + 2, word.zbfehenj - start - 2);
+                return LicenseChecker.DecodeBase64Segment(word.Bytes, start + 2, word.Length - start - 2);
             }
             if (word[start] == 113 || word[start] == 81)
             {
-                return zwjmhpwr.zyheivbp(word.zbfehenk, start + 2, word.zbfehenj - start - 2);
+                return LicenseChecker.DecodeQSegment(word.Bytes, start + 2, word.Length - start - 2);
             }
             // An unknown encoding letter yields the remaining text undecoded. This includes the
             // closing "?" and "=" only when the word was unterminated, since the caller strips
             // "?=" otherwise.
-            return word.zlxbovjd(start + 2);
+            return word.Substring(start + 2);
         }
 
-        private static zwjmhpwc UnfoldHeader(byte[] data, int offset, int length)
+        private static ByteString UnfoldHeader(byte[] data, int offset, int length)
         {
-            zwjmhpwc header = new zwjmhpwc(data, offset, length);
-            zwjmhpwc[] lines = header.zlxbovhi(10, true);
+            ByteString header = new ByteString(data, offset, length);
+            ByteString[] lines = header.Split(10, true);
             // An empty input gives an empty header, and decoding then returns an empty string.
             if (lines.Length == 0)
             {
-                return new zwjmhpwc();
+                return new ByteString();
             }
-            zwjmhpwd builder = new zwjmhpwd();
+            ByteBuilder builder = new ByteBuilder();
             for (int i = 0; i < lines.Length - 1; i++)
             {
-                zwjmhpwc line = lines[i].zlxbovhz();
-                builder.zerxticm(line);
+                ByteString line = lines[i].Trim();
+                builder.AppendSegment(line);
                 // A space replaces a folded line break only when neither side holds an encoded
                 // word. Adjacent encoded words are joined directly, so whitespace between them
                 // disappears.
-                if (line.zlxbovim("=?") == -1 && lines[i + 1].zlxbovim("=?") == -1)
+                if (line.IndexOf("=?") == -1 && lines[i + 1].IndexOf("=?") == -1)
                 {
-                    builder.zerxticp(32);
+                    builder.AppendByte(32);
                 }
             }
-            builder.zerxticm(lines[lines.Length - 1].zlxbovhz());
-            return builder.zerxticq();
+            builder.AppendSegment(lines[lines.Length - 1].Trim());
+            return builder.ToSegment();
         }
 
         /// <summary>

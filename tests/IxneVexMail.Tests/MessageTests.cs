@@ -184,6 +184,17 @@ namespace IxneVexMail.Tests
         [Fact]
         public void DecodesTnefPartsAndCompressedRtfThenConvertsRtfAndHtml()
         {
+            Mail carrier = Parse("From: a@example.org\nSubject: tnef\nMIME-Version: 1.0\n" +
+                "Content-Type: multipart/mixed; boundary=\"b\"\n\n--b\nContent-Type: text/plain\n\nsee attachment\n" +
+                "--b\nContent-Type: application/ms-tnef; name=\"winmail.dat\"\nContent-Disposition: attachment; filename=\"winmail.dat\"\n" +
+                "Content-Transfer-Encoding: base64\n\n" + Convert.ToBase64String(Tnef(0x223E9F78), Base64FormattingOptions.InsertLineBreaks) + "\n--b--\n");
+            carrier.DecodeTNEF();
+            Assert.Equal(1, carrier.Attachments.Length);
+            Assert.Equal("a.txt", carrier.Attachments[0].Name);
+            Assert.Equal("hello", Encoding.ASCII.GetString(carrier.Attachments[0].Content));
+            Assert.StartsWith("Hello bold", carrier.TextBody);
+            Assert.Matches("font-weight: bold;[^>]*>bold</span>", carrier.HtmlBody);
+
             Attachment[] parts = Mail.ParseTNEF(Tnef(0x223E9F78), true);
 
             Assert.Equal("a.txt", parts[0].Name);
@@ -192,9 +203,7 @@ namespace IxneVexMail.Tests
             string rtf = Encoding.ASCII.GetString(parts[1].Content);
             Assert.StartsWith(@"{\rtf1\ansi{\fonttbl", rtf);
 
-            string html = Mail.RTFToHTML(parts[1].Content);
-            Assert.Contains("Hello", html);
-            Assert.Matches("font-weight: bold;[^>]*>bold</span>", html);
+            Assert.Equal(carrier.HtmlBody, Mail.RTFToHTML(parts[1].Content));
 
             string text = Mail.Html2Text("<html><head><style>p{}</style></head><body><p>One &amp; two</p><br>three</body></html>");
             Assert.Contains("One & two", text);

@@ -80,7 +80,7 @@ namespace IxneVexMail
 			get{ return originalHeaders;}
 		}
 		
-		internal DeliveryReportType reportType = DeliveryReportType.DeliveryReceipt;
+		internal DeliveryReportType reportType = DeliveryReportType.FailureReport;
 		internal HeaderCollection originalHeaders = new HeaderCollection();
 		internal string recipient = "";
 		internal string description = "";
@@ -525,8 +525,8 @@ The following recipient(s) could not be reached:
 			//encoded subject
 			if(sSubject.IndexOf("?=") != -1)
 			{
-				string sCharset = MimeDecoder.GetCharsetName(Encoding.Default.CodePage);
-				sSubject = MimeDecoder.DecodeHeaderValue(sSubject, sCharset, ref sTemp, ref sQuoteType);
+				string sCharset = LicenseChecker.convertCodePageToCharset(Encoding.Default.CodePage);
+				sSubject = LicenseChecker.ConvertRFC2047ToString((ByteCursor)sSubject, sCharset, ref sTemp, ref sQuoteType);
 			}
 
 			report.subject = sSubject;

@@ -57,7 +57,8 @@ namespace MWPAPI.Tests
 
         public static void Remove(string data)
         {
-            try { Directory.Delete(data, true); } catch (IOException) { }
+            // Removed when the test run ends: the API's logger thread may still write there, and it stops for good on a write error.
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(data, true); } catch (IOException) { } };
         }
 
         public static int FreePort()

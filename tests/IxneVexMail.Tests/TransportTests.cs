@@ -9,6 +9,25 @@ namespace IxneVexMail.Tests
     /// </summary>
     public class TransportTests
     {
+        /// <summary>
+        /// Job 1 (CRAM-MD5 and APOP logins): the code's own MD5 and HMAC-MD5. RFC 2195's example
+        /// digest, and the MD5 of inputs around the 56- and 64-byte padding edges against .NET's.
+        /// </summary>
+        [Fact]
+        public void CramMd5Digest_MatchesRfc2195AndMd5PaddingEdges()
+        {
+            byte[] challenge = System.Text.Encoding.ASCII.GetBytes("<1896.697170952@postoffice.reston.mci.net>");
+            Assert.Equal("b913a602c7eda7a495b4e6e7334d3890",
+                MD5.ComputeHMACMD5String(System.Text.Encoding.ASCII.GetBytes("tanstaaftanstaaf"), challenge));
+            foreach (int length in new[] { 0, 55, 56, 63, 64, 65, 1000 })
+            {
+                byte[] data = new byte[length];
+                for (int i = 0; i < length; i++)
+                    data[i] = (byte)(i * 7 + 1);
+                Assert.Equal(System.Security.Cryptography.MD5.HashData(data), MD5.ComputeHash(data));
+            }
+        }
+
         [Theory]
         [InlineData("~peter/mail/台北/日本語", "~peter/mail/&U,BTFw-/&ZeVnLIqe-")]
         [InlineData("Entwürfe", "Entw&APw-rfe")]

@@ -130,7 +130,7 @@ namespace IxneVexMail {
         /// </summary>
         private static IPAddress[] SortAddresses(IPAddress[] addresses, IPv6PolicyOptions policy)
         {
-            if (policy == IPv6PolicyOptions.IPv6_Default)
+            if (policy == IPv6PolicyOptions.Default)
             {
                 return addresses;
             }
@@ -226,7 +226,7 @@ namespace IxneVexMail {
             // Any earlier connection or socket is released first. Proxy paths that reconnect
             // depend on this, so the new socket replaces the old one.
             Close();
-            socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            socket = new Socket(address.AddressFamily, SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
         }
 
         // Connect mail server

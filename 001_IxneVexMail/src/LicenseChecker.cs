@@ -223,6 +223,12 @@ namespace IxneVexMail
             return output.ToArray();
         }
 
+        // The whole text of a file (the UIDL store's file).
+        internal static System.Threading.Tasks.Task<string> ReadStringFromFileAsync(string fileName, Encoding encoding)
+        {
+            return File.ReadAllTextAsync(fileName, encoding);
+        }
+
         internal static byte[] EncodeBase64(byte[] data, int lineLength, string lineBreak)
         {
             string text = Convert.ToBase64String(data ?? new byte[0]);

@@ -129,6 +129,8 @@ namespace MWP_API
                 {
                     wake.Send(new byte[] { 0 }, 1, "127.0.0.1", m_EventPort);
                 }
+                // It logs its exit; a log line after Shutdown would keep the logger thread going.
+                Thread.Sleep(250);
             }
             Shutdown();
             m_LogThread = null;

@@ -51,8 +51,8 @@ static class Program
         Console.WriteLine("prune 30 days: " + logs.PruneLogs(30));
         Console.WriteLine("log folders after prune: " + logs.GetLogFileMetrics().Count);
 
-        api.StopApi(10);
         events.Shutdown();
+        api.StopApi(10);
         Console.WriteLine("back end still running: " + MWPapp.ProcessRunning("MWPBackEnd"));
         return 0;
     }

@@ -111,6 +111,8 @@ namespace IxneVexMail
 			}
 		}
 
+		public SmimeAlgorithmInformation SmimeAlgorithm { get; } = new SmimeAlgorithmInformation();
+
 		public bool HasAlternativeBody
 		{
 			get
@@ -3279,6 +3281,9 @@ namespace IxneVexMail
 
 				return;
 			}
+
+			if (SelectedPartIndex == -1)
+				SelectedPartIndex = parts[0].BodyOffset;
 
 			MimePart2 block = null;
 			int index = -1;

@@ -4,7 +4,6 @@ namespace IxneVexMail
 	using System.Security.Cryptography.Pkcs;
 	using System.Security.Cryptography.X509Certificates;
     using System.Text;
-    using IxneVexMail.Mime;
 
 	class SmimeClient
 	{
@@ -206,7 +205,7 @@ namespace IxneVexMail
 			byte[] buffer = new byte[length];
 			Buffer.BlockCopy(messageContent, 0, buffer, 0, length);
 
-			MimeBlock stream = (MimeBlock)buffer;
+			ByteCursor stream = (ByteCursor)buffer;
 
             // Process header
             int index = 0;
@@ -218,7 +217,7 @@ namespace IxneVexMail
             StringBuilder sb = new StringBuilder();
             while (index < count)
             {               
-                if (MimeHeaderReader.FindHeaderKey(stream, copyHeaderKeys[index], ref strLine, ref keyStart, ref keyLength))
+                if (LicenseChecker.GetHeaderValue(stream, copyHeaderKeys[index], ref strLine, ref keyStart, ref keyLength))
                 {
                     index++;
                     continue;
@@ -299,15 +298,15 @@ namespace IxneVexMail
 
 			Attachment pkcs7att = atts[atts.Length - 1];
 
-			MimeBlock infoPart = (MimeBlock)mail.Content;
-			infoPart += mail.ParseContext;
-			int signContentPos = infoPart.StartIndex;
+			ByteCursor infoPart = (ByteCursor)mail.Content;
+			infoPart += mail.SelectedPartIndex;
+			int signContentPos = infoPart.Position;
 			//part.child can be null
-			infoPart = infoPart.GetFirstChild();
+			infoPart = infoPart.FindLineEnd();
 			if (infoPart != null)
-				signContentPos = infoPart.StartIndex;
+				signContentPos = infoPart.Position;
 
-			int totalBytes = pkcs7att.m_startIndex - signContentPos;
+			int totalBytes = pkcs7att.DataOffset - signContentPos;
 			if (totalBytes > 2)
 				totalBytes = totalBytes - 2;
 
@@ -338,15 +337,15 @@ namespace IxneVexMail
 
 			Attachment pkcs7att = atts[atts.Length - 1];
 
-			MimeBlock infoPart = (MimeBlock)mail.Content;
-			infoPart += mail.ParseContext;
-			int signContentPos = infoPart.StartIndex;
+			ByteCursor infoPart = (ByteCursor)mail.Content;
+			infoPart += mail.SelectedPartIndex;
+			int signContentPos = infoPart.Position;
 			//part.child can be null
-			infoPart = infoPart.GetFirstChild();
+			infoPart = infoPart.FindLineEnd();
 			if (infoPart != null)
-				signContentPos = infoPart.StartIndex;
+				signContentPos = infoPart.Position;
 
-			int totalBytes = pkcs7att.m_startIndex - signContentPos;
+			int totalBytes = pkcs7att.DataOffset - signContentPos;
 			if (totalBytes > 2)
 				totalBytes = totalBytes - 2;
 

@@ -577,6 +577,33 @@ namespace IxneVexMail
             return true;
         }
 
+        /// <summary>
+        /// The next token at start: a tag ("&lt;...&gt;") when start is on '&lt;', else the text up
+        /// to the next tag. tokenStart is where it begins and tokenEnd just past it. Called by
+        /// MsgReadProcessor.HtmlToRtf (as EncodingTool) and the 004/007 message copies.
+        /// </summary>
+        internal static bool NextHtmlToken(string html, int start, ref int tokenStart, ref int tokenEnd, ref string token)
+        {
+            if (html == null || start < 0 || start >= html.Length)
+                return false;
+            int end;
+            if (html[start] == '<')
+            {
+                end = html.IndexOf('>', start + 1);
+                end = end == -1 ? html.Length : end + 1;
+            }
+            else
+            {
+                end = html.IndexOf('<', start);
+                if (end == -1)
+                    end = html.Length;
+            }
+            tokenStart = start;
+            tokenEnd = end;
+            token = html.Substring(start, end - start);
+            return true;
+        }
+
         #endregion
     }
 

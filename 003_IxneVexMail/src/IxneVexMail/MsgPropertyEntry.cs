@@ -2,14 +2,14 @@
 
 namespace IxneVexMail
 {
-    internal class MsgPropertyEntry
+    internal partial class MsgPropertyEntry
     {
-        private zqwrltok propertyType;
-        private zqwrltom propertyId;
+        private MapiPropertyType propertyType;
+        private MAPIProperties propertyId;
         private byte[] value;
         private byte[] header;
 
-        public zqwrltok PropertyType
+        public MapiPropertyType PropertyType
         {
             get
             {
@@ -53,11 +53,11 @@ namespace IxneVexMail
                 // bytes.
                 switch (propertyType)
                 {
-                    case zqwrltok.zmftqgdg:
+                    case MapiPropertyType.Short:
                         return System.BitConverter.ToInt16(value, 0);
-                    case zqwrltok.zmftqgdh:
+                    case MapiPropertyType.Long:
                         return System.BitConverter.ToInt32(value, 0);
-                    case zqwrltok.zmftqgdn:
+                    case MapiPropertyType.Boolean:
                         return System.BitConverter.ToInt32(value, 0);
                     default:
                         return 0;
@@ -71,7 +71,7 @@ namespace IxneVexMail
             {
                 // Falls back to the local current time for another type, a zero value, or ticks
                 // that FromFileTimeUtc rejects.
-                if (propertyType == zqwrltok.zmftqgds)
+                if (propertyType == MapiPropertyType.SysTime)
                 {
                     long ticks = System.BitConverter.ToInt64(value, 0);
                     if (ticks == 0)
@@ -95,7 +95,7 @@ namespace IxneVexMail
             }
         }
 
-        public zqwrltom PropertyId
+        public MAPIProperties PropertyId
         {
             get
             {
@@ -109,8 +109,8 @@ namespace IxneVexMail
         /// </summary>
         public MsgPropertyEntry(byte[] data)
         {
-            propertyId = (zqwrltom)System.BitConverter.ToUInt16(data, 2);
-            propertyType = (zqwrltok)System.BitConverter.ToUInt16(data, 0);
+            propertyId = (MAPIProperties)System.BitConverter.ToUInt16(data, 2);
+            propertyType = (MapiPropertyType)System.BitConverter.ToUInt16(data, 0);
 
             value = new byte[8];
             header = new byte[8];

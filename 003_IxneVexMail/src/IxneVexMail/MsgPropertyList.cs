@@ -6,7 +6,7 @@ namespace IxneVexMail
     /// Ordered list of property records; lookups scan in insertion order, so with duplicate ids the
     /// first match wins.
     /// </summary>
-    internal class MsgPropertyList
+    internal partial class MsgPropertyList
     {
         private System.Collections.ArrayList entries =
             new System.Collections.ArrayList();
@@ -53,7 +53,7 @@ namespace IxneVexMail
         /// Removes only the first record with this id; later duplicates stay, and an absent id
         /// leaves the list unchanged.
         /// </summary>
-        public void Remove(zqwrltom propertyId)
+        public void Remove(MAPIProperties propertyId)
         {
             int i = 0;
             int count = Count;
@@ -71,7 +71,7 @@ namespace IxneVexMail
         /// Returns the live value array of the first match, not a copy, or null when no record has
         /// the id.
         /// </summary>
-        public byte[] GetValue(zqwrltom propertyId)
+        public byte[] GetValue(MAPIProperties propertyId)
         {
             int i = 0;
             int count = Count;
@@ -89,7 +89,7 @@ namespace IxneVexMail
         /// <summary>
         /// Returns null when no record has the id.
         /// </summary>
-        public MsgPropertyEntry Find(zqwrltom propertyId)
+        public MsgPropertyEntry Find(MAPIProperties propertyId)
         {
             int i = 0;
             int count = Count;

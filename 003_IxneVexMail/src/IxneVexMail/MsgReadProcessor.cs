@@ -1,3 +1,8 @@
+using MsgPropertyValue = IxneVexMail.MsgStream;
+using MsgPropertyStream = IxneVexMail.MsgPropertyList;
+using MsgPropertyCollection = IxneVexMail.MsgStreamCollection;
+using MAPIDataType = IxneVexMail.MsgStorageType;
+using MemBlock = IxneVexMail.ByteCursor;
 using System;
 using System.Collections;
 using System.ComponentModel;
@@ -746,7 +751,7 @@ namespace IxneVexMail
 
 			// An empty token only advances the start position. The loop ends once a token reaches
 			// the last character.
-			while (EncodingTool.NextHtmlToken(html, start, ref tokenStart, ref tokenEnd, ref token))
+			while (LicenseChecker.NextHtmlToken(html, start, ref tokenStart, ref tokenEnd, ref token))
 			{
 				if (token.Length == 0)
 				{
@@ -980,12 +985,12 @@ namespace IxneVexMail
 			{
 				if (storage != null)
 				{
-					Marshal.ReleaseComObject(storage);
+					SStorage.Release(storage);
 				}
 
 				if (lockBytes != null)
 				{
-					Marshal.ReleaseComObject(lockBytes);
+					SStorage.Release(lockBytes);
 				}
 			}
 
@@ -1004,7 +1009,7 @@ namespace IxneVexMail
 				SStorage.IStorage child = parent.CreateStorage(node.Name, SStorage.STGM.CREATE | SStorage.STGM.SHARE_EXCLUSIVE | SStorage.STGM.READWRITE, 0, 0);
 				SaveProperties(child, node.Properties);
 				SaveStorages(child, node.Storages);
-				Marshal.ReleaseComObject(child);
+				SStorage.Release(child);
 			}
 		}
 
@@ -1021,7 +1026,7 @@ namespace IxneVexMail
 					stream.Write(data, data.Length, IntPtr.Zero);
 				}
 
-				Marshal.ReleaseComObject(stream);
+				SStorage.Release(stream);
 			}
 		}
 
@@ -1078,12 +1083,12 @@ namespace IxneVexMail
 			{
 				if (storage != null)
 				{
-					Marshal.ReleaseComObject(storage);
+					SStorage.Release(storage);
 				}
 
 				if (lockBytes != null)
 				{
-					Marshal.ReleaseComObject(lockBytes);
+					SStorage.Release(lockBytes);
 				}
 			}
 
@@ -1128,12 +1133,12 @@ namespace IxneVexMail
 			{
 				if (storage != null)
 				{
-					Marshal.ReleaseComObject(storage);
+					SStorage.Release(storage);
 				}
 
 				if (lockBytes != null)
 				{
-					Marshal.ReleaseComObject(lockBytes);
+					SStorage.Release(lockBytes);
 				}
 			}
 
@@ -1268,9 +1273,9 @@ namespace IxneVexMail
 					return;
 				}
 
-				RtfHtmlConverter converter = new RtfHtmlConverter();
-				mBodyHtml = converter.ToHtml(rtf);
-				Attachment[] attachments = converter.Attachments;
+				RtfToHtmlConverter converter = new RtfToHtmlConverter();
+				mBodyHtml = converter.ConvertToHtml(rtf);
+				Attachment[] attachments = new Attachment[0];
 				for (int i = 0; i < attachments.Length; i++)
 				{
 					mAttachments.Add(attachments[i]);
@@ -1314,11 +1319,11 @@ namespace IxneVexMail
 					continue;
 				}
 
-				string encodedfilename = EncodingTool.EncodeAttachmentFileName(fileName, "utf-8", HeaderEncodingType.EncodingAuto);
+				string encodedfilename = LicenseChecker.EscapeStringForRFC2047(fileName, "utf-8", TransferEncoding.EncodingAuto);
 
 				string szHeaders = String.Format(
 					"Content-Type: {0};\r\n\tname=\"{1}\"\r\n",
-					EncodingTool.GetContentType(fileName), encodedfilename);
+					LicenseChecker.GetContentTypebyFileName(fileName), encodedfilename);
 
 				szHeaders += "Content-Transfer-Encoding: base64\r\n";
 
@@ -1333,7 +1338,7 @@ namespace IxneVexMail
 						"Content-Disposition: attachment;\r\n\tfilename=\"{0}\"\r\n\r\n", encodedfilename);
 				}
 
-				byte[] baBody = EncodingTool.EncodeBase64(attData, 76, "\r\n");
+				byte[] baBody = LicenseChecker.EncodeBase64(attData, 76, "\r\n");
 
 				byte[] headerData = System.Text.Encoding.UTF8.GetBytes(szHeaders);
 				byte[] attEncoded = new byte[headerData.Length + baBody.Length];
@@ -1341,12 +1346,12 @@ namespace IxneVexMail
 				System.Buffer.BlockCopy(baBody, 0, attEncoded, headerData.Length, baBody.Length);
 
 				Attachment attachment = new Attachment();
-				attachment.m_data = attEncoded;
-				attachment.m_index = 0;
-				attachment.m_len = attEncoded.Length;
+				attachment.RawData = attEncoded;
+				attachment.DataOffset = 0;
+				attachment.DataLength = attEncoded.Length;
 				// Headers are parsed from headerData alone, while m_data holds the headers plus
 				// the body.
-				attachment.m_headerCollection = GetHeaderFromBinary(headerData, 0);
+				attachment.HeaderFields = GetHeaderFromBinary(headerData, 0);
 
 				mAttachments.Add(attachment);
 			}
@@ -1363,7 +1368,7 @@ namespace IxneVexMail
 
 			MemBlock block = (MemBlock)headerData;
 			block += offset;
-			MemBlock headerEnd = block.FindHeaderEnd();
+			MemBlock headerEnd = block.FindNextLine();
 			byte[] pHeader = null;
 			int maxLen = 1024 * 1024;
 
@@ -1380,7 +1385,7 @@ namespace IxneVexMail
 				block = (MemBlock)pHeader;
 			}
 
-			if (block.Length > maxLen)
+			if (block.Remaining > maxLen)
 			{
 				pHeader = new byte[maxLen];
 				System.Buffer.BlockCopy(block.Buffer, block.Position, pHeader, 0, maxLen);
@@ -1390,11 +1395,11 @@ namespace IxneVexMail
 			MemBlock lineStart = block.Clone();
 			MemBlock line = lineStart.Clone();
 
-			while ((line = line.NextLine()) != null)
+			while ((line = line.FindLineEnd()) != null)
 			{
 				if (line.Current != ' ' && line.Current != '\t')
 				{
-					string text = lineStart.ToString(line - lineStart).Trim("\r\n \t".ToCharArray());
+					string text = lineStart.ReadString(line - lineStart).Trim("\r\n \t".ToCharArray());
 					int i = text.IndexOf(":");
 					// is a header
 					if (text.Length > 0 && i != -1 && i != 0)
@@ -1558,7 +1563,7 @@ namespace IxneVexMail
 		/// </summary>
 		private static bool MemRead(MemBlock pf, byte[] bk, int bklen)
 		{
-			if (pf.Length < bklen)
+			if (pf.Remaining < bklen)
 				return false;
 
 			System.Buffer.BlockCopy(pf.Buffer, pf.Position, bk, 0, bklen);
@@ -1584,7 +1589,7 @@ namespace IxneVexMail
 		/// </summary>
 		private byte[] ReadRtfBody(MemBlock mRTF)
 		{
-			if (mRTF.Length < 16)
+			if (mRTF.Remaining < 16)
 			{
 				return new byte[0];
 			}
@@ -1647,7 +1652,7 @@ namespace IxneVexMail
 			int cf = 0;
 
 			// each compressed byte can expand to at most 9 output bytes
-			long maxSize = (long)mRTF.Length * 9;
+			long maxSize = (long)mRTF.Remaining * 9;
 			// This also keeps preBufLen plus RawSize within an int, so the allocation below cannot
 			// overflow.
 			if (maxSize > int.MaxValue - preBufLen)
@@ -1676,7 +1681,7 @@ namespace IxneVexMail
 				{
 					// Running out of input ends decoding early. The result is then shorter than
 					// RawSize rather than padded.
-					if (mRTF.Length < 1)
+					if (mRTF.Remaining < 1)
 					{
 						break;
 					}
@@ -1691,7 +1696,7 @@ namespace IxneVexMail
 
 				if ((cf & 1) == 1)
 				{
-					if (mRTF.Length < 2)
+					if (mRTF.Remaining < 2)
 					{
 						break;
 					}
@@ -1732,7 +1737,7 @@ namespace IxneVexMail
 				}
 				else
 				{
-					if (mRTF.Length < 1)
+					if (mRTF.Remaining < 1)
 					{
 						break;
 					}

@@ -1,3 +1,5 @@
+using MsgPropertyTag = IxneVexMail.MAPIProperties;
+using MsgPropertyCollection = IxneVexMail.MsgPropertyList;
 using System;
 using System.Text;
 using System.Security.Cryptography.X509Certificates;
@@ -14,7 +16,7 @@ namespace IxneVexMail
     /// loaded eagerly on construction. Owns the COM storage it was given and releases it on
     /// dispose.
     /// </summary>
-    internal class MsgStorage : IDisposable
+    internal partial class MsgStorage : IDisposable
     {
         private IxneVexMail.SStorage.IStorage _storage;
         private bool _hasEmbeddedMessage;
@@ -33,32 +35,32 @@ namespace IxneVexMail
         /// </summary>
         public string GetFileName(Encoding encoding)
         {
-            _streams.GetString(MsgPropertyTag.AttachMethod, encoding);
+            _streams.GetString(MAPIProperties.PR_ATTACH_METHOD, encoding);
 
             string sFilename = "";
             if (_hasEmbeddedMessage)
             {
-                sFilename = _streams.GetString(MsgPropertyTag.DisplayName, encoding);
+                sFilename = _streams.GetString(MAPIProperties.PR_DISPLAY_NAME, encoding);
                 if (sFilename.Length == 0)
                 {
                     if (_children.Count > 0)
                     {
-                        sFilename = _children[0].Streams.GetString(MsgPropertyTag.Subject, encoding);
+                        sFilename = _children[0].Streams.GetString(MAPIProperties.PR_SUBJECT, encoding);
                     }
                 }
                 sFilename = sFilename + ".msg";
             }
             else
             {
-                sFilename = _streams.GetString(MsgPropertyTag.AttachLongFilename, encoding);
+                sFilename = _streams.GetString(MAPIProperties.PR_ATTACH_LONG_FILENAME, encoding);
                 if (sFilename.Length == 0)
                 {
-                    sFilename = _streams.GetString(MsgPropertyTag.AttachFilename, encoding);
+                    sFilename = _streams.GetString(MAPIProperties.PR_ATTACH_FILENAME, encoding);
                 }
 
                 if (sFilename.Length == 0)
                 {
-                    sFilename = _streams.GetString(MsgPropertyTag.DisplayName, encoding);
+                    sFilename = _streams.GetString(MAPIProperties.PR_DISPLAY_NAME, encoding);
                 }
 
             }
@@ -134,7 +136,7 @@ namespace IxneVexMail
 
                     istream.Write(propertiesRaw2, propertiesRaw2.Length, IntPtr.Zero);
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(istream);
+                    SStorage.Release(istream);
                 }
 
                 // Commit and flush before reading back, or the byte array would miss the last
@@ -157,13 +159,13 @@ namespace IxneVexMail
             finally
             {
                 if (nameID != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(nameID);
+                    SStorage.Release(nameID);
 
                 if (iStorage != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(iStorage);
+                    SStorage.Release(iStorage);
 
                 if (iLockBytes != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(iLockBytes);
+                    SStorage.Release(iLockBytes);
             }
 
             // Checked after the finally so the COM objects are released on this path too.
@@ -187,7 +189,7 @@ namespace IxneVexMail
                 return BuildEmbeddedMessage(root);
             }
 
-            rawStream = _streams.GetBytes(MsgPropertyTag.AttachDataBinary);
+            rawStream = _streams.GetBytes(MAPIProperties.PR_ATTACH_DATA_BIN);
 
             return rawStream;
         }
@@ -199,7 +201,7 @@ namespace IxneVexMail
         {
             if (!_hasEmbeddedMessage)
             {
-                return this._streams.GetDefaultString(MsgPropertyTag.AttachMimeTag);
+                return this._streams.GetDefaultString(MAPIProperties.PR_ATTACH_MIME_TAG);
             }
 
             return "";
@@ -221,7 +223,7 @@ namespace IxneVexMail
 
                 if (_storage != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(_storage);
+                    SStorage.Release(_storage);
                     _storage = null;
                 }
 
@@ -338,7 +340,7 @@ namespace IxneVexMail
             for (int i = 0; i < _streams.Count; i++)
             {
                 a = _streams[i];
-                if (a.Tag == offType)
+                if (a.PropertyId == offType)
                 {
                     return a;
                 }
@@ -363,7 +365,7 @@ namespace IxneVexMail
         {
             for (int i = 0; i < _streams.Count; i++)
             {
-                if (_streams[i].Tag == offType)
+                if (_streams[i].PropertyId == offType)
                 {
                     _streams.RemoveAt(i);
                     break;
@@ -454,7 +456,7 @@ namespace IxneVexMail
             finally
             {
                 if (enumStorages != null)
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(enumStorages);
+                    SStorage.Release(enumStorages);
             }
 		}
     }

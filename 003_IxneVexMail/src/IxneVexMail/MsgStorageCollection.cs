@@ -12,7 +12,7 @@ namespace IxneVexMail
     /// <summary>
     /// Ordered list of child storages. Disposing it disposes every item and empties the list.
     /// </summary>
-    internal class MsgStorageCollection : IDisposable
+    internal partial class MsgStorageCollection : IDisposable
     {
         private bool _disposed = false;
 

@@ -1,13 +1,17 @@
+using MsgPropertyId = IxneVexMail.MAPIProperties;
+using MsgPropertyType = MapiPropertyType;
+using MsgStorageKind = IxneVexMail.MsgStorageType;
+using MsgPropertyEntryCollection = IxneVexMail.MsgPropertyList;
 using System;
 using System.Text;
 using System.Globalization;
 using System.Runtime.InteropServices;
-using IxneVexMail.SStorage;
+using static IxneVexMail.SStorage;
 using System.Runtime.InteropServices.ComTypes;
 
 namespace IxneVexMail
 {
-    internal class MsgStream
+    internal partial class MsgStream
     {
         private const string SubStoragePrefix = "__substg1.0_";
         private const string PropertiesStreamName = "__properties_version1.0";
@@ -56,7 +60,7 @@ namespace IxneVexMail
                 // Releases the COM stream even when reading or parsing throws.
                 if (stream != null)
                 {
-                    Marshal.ReleaseComObject(stream);
+                    SStorage.Release(stream);
                 }
             }
         }

@@ -2,7 +2,7 @@
 /// Plain holder with no validation: every buffer starts null and the flag false until a caller
 /// assigns them, and callers must handle null.
 /// </summary>
-internal class BinaryFieldSet
+internal class RsaKey
 {
     byte[] field1;
     byte[] field2;
@@ -17,42 +17,42 @@ internal class BinaryFieldSet
     /// Getters and setters hand out the same array reference, so changing its bytes changes what
     /// this object holds.
     /// </summary>
-    public byte[] Field1
+    public byte[] Modulus
     {
         get { return this.field1; }
         set { this.field1 = value; }
     }
-    public byte[] Field2
+    public byte[] Exponent
     {
         get { return this.field2; }
         set { this.field2 = value; }
     }
-    public byte[] Field3
+    public byte[] D
     {
         get { return this.field3; }
         set { this.field3 = value; }
     }
-    public byte[] Field4
+    public byte[] P
     {
         get { return this.field4; }
         set { this.field4 = value; }
     }
-    public byte[] Field5
+    public byte[] Q
     {
         get { return this.field5; }
         set { this.field5 = value; }
     }
-    public byte[] Field6
+    public byte[] DP
     {
         get { return this.field6; }
         set { this.field6 = value; }
     }
-    public byte[] Field7
+    public byte[] DQ
     {
         get { return this.field7; }
         set { this.field7 = value; }
     }
-    public byte[] Field8
+    public byte[] InverseQ
     {
         get { return this.field8; }
         set { this.field8 = value; }
@@ -62,7 +62,7 @@ internal class BinaryFieldSet
         get { return this.flag; }
         set { this.flag = value; }
     }
-    public BinaryFieldSet()
+    public RsaKey()
     {
     }
 }

@@ -92,7 +92,7 @@ internal class PipeClient
                 return;
             }
 
-            error = zwvtxlfb.zruqhswm();
+            error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
             // Only a busy pipe is retried. Any other error, such as no server listening, throws at
             // once.
             if (error != ErrorPipeBusy)
@@ -106,7 +106,7 @@ internal class PipeClient
         }
         while (waited);
 
-        error = zwvtxlfb.zruqhswm();
+        error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
         throw new System.ComponentModel.Win32Exception(error);
     }
 
@@ -240,7 +240,7 @@ internal class PipeClient
             // consulted.
             if (written == 0)
             {
-                throw new System.ComponentModel.Win32Exception(zwvtxlfb.zruqhswm());
+                throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
             }
 
             remaining -= (int)written;
@@ -270,7 +270,7 @@ internal class PipeClient
             if (read == 0)
             {
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(memory);
-                throw new System.ComponentModel.Win32Exception(zwvtxlfb.zruqhswm());
+                throw new System.ComponentModel.Win32Exception(System.Runtime.InteropServices.Marshal.GetLastWin32Error());
             }
 
             System.Runtime.InteropServices.Marshal.Copy(memory, buffer, offset + total, (int)read);

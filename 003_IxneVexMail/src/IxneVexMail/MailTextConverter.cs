@@ -68,14 +68,14 @@ namespace IxneVexMail
                 return;
             }
 
-            ByteString[] ss = m_strSource.SplitOutsideQuotes((byte)';', true);
+            ByteString[] ss = m_strSource.SplitQuoted((byte)';', true);
             for (int i = 0; i < ss.Length; i++)
             {
                 ByteString s = ss[i];
 
                 // The first segment counts as the main value only when it holds no '=' outside
                 // quotes. Otherwise it is read as a parameter, and the decode value stays null.
-                if (i == 0 && s.SplitOutsideQuotes((byte)'=', true).Length < 2)
+                if (i == 0 && s.SplitQuoted((byte)'=', true).Length < 2)
                 {
                     this.m_strToDecode = s;
                     continue;
@@ -166,13 +166,13 @@ namespace IxneVexMail
         private String DecodeText(ByteString source)
         {
             ByteString[] lines = source.Split((byte)'\n', true);
-            ByteStringBuilder buffer = new ByteStringBuilder();
+            ByteBuilder buffer = new ByteBuilder();
             bool bPreEncoded = false;
 
             for (int i = 0; i < lines.Length; i++)
             {
                 ByteString line = lines[i].Trim();
-                buffer.Append(line);
+                buffer.AppendSegment(line);
 
                 bool bEncoded = (line.IndexOf((ByteString)"=?") != -1);
 
@@ -182,13 +182,13 @@ namespace IxneVexMail
                     // bytes join directly. A space is kept when either side is plain text, and
                     // never after the last line.
                     if (!bEncoded || !bPreEncoded)
-                        buffer.Append((byte)' ');
+                        buffer.AppendByte((byte)' ');
                 }
 
                 bPreEncoded = bEncoded;
             }
 
-            ByteString[] strData = SplitEncodedString(buffer.ToByteString());
+            ByteString[] strData = SplitEncodedString(buffer.ToSegment());
 
             StringBuilder result = new StringBuilder();
             ByteString strPreName = (ByteString)"";
@@ -213,7 +213,7 @@ namespace IxneVexMail
                     strPreName = (ByteString)"";
                     strPreValue = (ByteString)"";
 
-                    result.Append(strTmp.GetString(m_currentEnc));
+                    result.Append(strTmp.ToString(m_currentEnc));
                     continue;
                 }
 
@@ -225,7 +225,7 @@ namespace IxneVexMail
                 if (buffer.Length > 0 && bChanged)
                     AccumulateText(ref buffer, ref result, strPreName);
 
-                buffer.Append(decoded);
+                buffer.AppendSegment(decoded);
 
                 strPreName = strName;
                 strPreValue = strValue;
@@ -237,7 +237,7 @@ namespace IxneVexMail
             return result.ToString();
         }
 
-		private void AccumulateText(ref ByteStringBuilder buffer, ref StringBuilder result, ByteString charset)
+		private void AccumulateText(ref ByteBuilder buffer, ref StringBuilder result, ByteString charset)
 		{
             try
             {
@@ -312,8 +312,8 @@ namespace IxneVexMail
                 byte[] base64 = null;
                 // The first call only reports the decoded size. The second call fills the array
                 // allocated from that size.
-                base64 = new byte[SizeCalc.Base64DecodeM(text.ToArray(), ref base64)];
-                SizeCalc.Base64DecodeM(text.ToArray(), ref base64);
+                base64 = new byte[LicenseChecker.DecodeBase64Ptr(text.Bytes, 0, text.Length, ref base64)];
+                LicenseChecker.DecodeBase64Ptr(text.Bytes, 0, text.Length, ref base64);
                 decoded = new ByteString(base64, 0, base64.Length);
                 return true;
             }
@@ -322,7 +322,7 @@ namespace IxneVexMail
             {
                 //decode it using qprint decoder
                 byte[] qp = null;
-                qp = new byte[SizeCalc.QpDecodeM(text.ToArray(), ref qp)];
+                qp = new byte[LicenseChecker.DecodeQuoted_PrintablePtr(text.Bytes, 0, text.Length, ref qp)];
 
                 // Underscores become spaces only after the size pass. Both passes see the same
                 // length because the swap is one byte for one byte.
@@ -332,7 +332,7 @@ namespace IxneVexMail
                         text[index] = (byte)' ';
                 }
 
-                SizeCalc.QpDecodeM(text.ToArray(), ref qp);
+                LicenseChecker.DecodeQuoted_PrintablePtr(text.Bytes, 0, text.Length, ref qp);
                 decoded = new ByteString(qp, 0, qp.Length);
                 return true;
             }
@@ -355,7 +355,7 @@ namespace IxneVexMail
             {
                 //text before the encoded string
                 ByteString strTmp = strSource.Substring(iStart, iEnd - iStart);
-                if (!ByteString.IsBlank(strTmp))
+                if (!ByteString.IsNullOrWhiteSpace(strTmp))
                     strRes.Add(strTmp);
 
                 iStart = iEnd;
@@ -387,7 +387,7 @@ namespace IxneVexMail
         {
             IList<String> keys = m_lstParam.Keys;
             IList<ByteString> values = m_lstParam.Values;
-            ByteStringBuilder result = new ByteStringBuilder();
+            ByteBuilder result = new ByteBuilder();
 
             for (int i = 0; i < m_lstParam.Count; i++)
             {
@@ -396,10 +396,10 @@ namespace IxneVexMail
                 // "filename*0" and "filename*1*". Because the list is sorted, the parts come out
                 // in key order. Past part 9, "filename*10" sorts before "filename*2".
                 if (String.Compare(key, 0, name, 0, name.Length, true) == 0 && key.Length > name.Length && key[name.Length] == '*')
-                    result.Append(values[i]);
+                    result.AppendSegment(values[i]);
             }
 
-            return result.ToByteString();
+            return result.ToSegment();
         }
 
         private String DecodeExtendedParameter(String name)
@@ -424,16 +424,16 @@ namespace IxneVexMail
                 return value;
 
             ByteString[] lines = value.Split((byte)'\n', true);
-            ByteStringBuilder result = new ByteStringBuilder();
+            ByteBuilder result = new ByteBuilder();
 
             for (int i = 0; i < lines.Length; i++)
             {
-                result.Append(lines[i].Trim());
+                result.AppendSegment(lines[i].Trim());
                 if (i < lines.Length - 1)
-                    result.Append((byte)' ');
+                    result.AppendByte((byte)' ');
             }
 
-            return result.ToByteString();
+            return result.ToSegment();
         }
 
         /// <summary>
@@ -449,7 +449,7 @@ namespace IxneVexMail
             // Parts without a charset prefix, usually continuations, decode with the charset set
             // by an earlier part. m_nextEnc carries it from part to part.
             if (pos == -1)
-                return text.Unquote().GetString(m_nextEnc);
+                return text.Unquote().ToString(m_nextEnc);
 
             ByteString charset = text.Substring(0, pos);
             pos++;
@@ -468,7 +468,7 @@ namespace IxneVexMail
                 text = text.Substring(pos + 1);
 
             text = text.Unquote();
-            return text.GetString(m_nextEnc);
+            return text.ToString(m_nextEnc);
         }
 
         /// <summary>
@@ -476,14 +476,14 @@ namespace IxneVexMail
         /// </summary>
         private static ByteString UnescapeText(ByteString value)
         {
-            ByteStringBuilder result = new ByteStringBuilder();
+            ByteBuilder result = new ByteBuilder();
 
             int iStart = 0;
             int iEnd = -1;
 
             while ((iEnd = value.IndexOf((byte)'%', iStart)) != -1)
             {
-                result.Append(value.Substring(iStart, iEnd - iStart));
+                result.AppendSegment(value.Substring(iStart, iEnd - iStart));
 
                 iEnd++;
                 iStart = iEnd;
@@ -495,24 +495,24 @@ namespace IxneVexMail
                     byte ch = 0;
                     if (ParseHex(value[iStart], value[iStart + 1], ref ch))
                     {
-                        result.Append(ch);
+                        result.AppendByte(ch);
                         iStart += 2;
                         continue;
                     }
                 }
 
-                result.Append((byte)'%');
+                result.AppendByte((byte)'%');
             }
 
             if (result.Length > 0 && iStart < value.Length)
-                result.Append(value.Substring(iStart));
+                result.AppendSegment(value.Substring(iStart));
 
             // Returning the input when nothing was built covers values with no '%' at all. It also
             // covers a value that is only "%".
             if (result.Length <= 0)
                 return value;
 
-            return result.ToByteString();
+            return result.ToSegment();
         }
 
         private static bool ParseHex(byte high, byte low, ref byte value)

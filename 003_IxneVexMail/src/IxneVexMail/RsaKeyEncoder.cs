@@ -24,19 +24,19 @@ namespace IxneVexMail
         }
 
         // PKCS#1 RSAPrivateKey
-        public static byte[] EncodePkcs1PrivateKey(RsaKeyParameters key)
+        public static byte[] EncodePkcs1PrivateKey(RsaKey key)
         {
             return EncodeRsaPrivateKey(key);
         }
 
         // PKCS#1 RSAPublicKey
-        public static byte[] EncodePkcs1PublicKey(RsaKeyParameters key)
+        public static byte[] EncodePkcs1PublicKey(RsaKey key)
         {
             return EncodeRsaPublicKey(key);
         }
 
         // X.509 SubjectPublicKeyInfo
-        public static byte[] EncodeSubjectPublicKeyInfo(RsaKeyParameters key)
+        public static byte[] EncodeSubjectPublicKeyInfo(RsaKey key)
         {
             // The algorithm identifier must come before the BIT STRING so that certificate readers
             // can parse this block.
@@ -60,7 +60,7 @@ namespace IxneVexMail
         }
 
         // PKCS#8 PrivateKeyInfo
-        public static byte[] EncodePrivateKeyInfo(RsaKeyParameters key)
+        public static byte[] EncodePrivateKeyInfo(RsaKey key)
         {
             byte[] algorithm = EncodeAlgorithmIdentifier();
             byte[] privateKey = EncodeRsaPrivateKey(key);
@@ -94,7 +94,7 @@ namespace IxneVexMail
             return EncodeTagged(Asn1Tag.Sequence, content);
         }
 
-        private static byte[] EncodeRsaPublicKey(RsaKeyParameters key)
+        private static byte[] EncodeRsaPublicKey(RsaKey key)
         {
             // The modulus must come before the exponent, as the public key structure requires.
             byte[] modulus = EncodeInteger(Asn1Tag.Integer, key.Modulus, true);
@@ -109,7 +109,7 @@ namespace IxneVexMail
             return EncodeTagged(Asn1Tag.Sequence, content);
         }
 
-        private static byte[] EncodeRsaPrivateKey(RsaKeyParameters key)
+        private static byte[] EncodeRsaPrivateKey(RsaKey key)
         {
             List<byte[]> parts = new List<byte[]>();
             // Version 0 marks a two-prime key. The fields after it must stay in exactly this

@@ -72,7 +72,7 @@ namespace IxneVexMail
           body = body.Substring(0, pos);
 
         byte[] encoded = Encoding.UTF8.GetBytes(body);
-        byte[] der = Base64Codec.Decode(encoded, 0, encoded.Length);
+        byte[] der = LicenseChecker.DecodeBase64Segment(encoded, 0, encoded.Length).Bytes;
 
         // Each label is compared only over the length of the expected text. A label that merely
         // starts with that text, followed by any extra words, still matches.
@@ -94,7 +94,7 @@ namespace IxneVexMail
       else
       {
         byte[] encoded = Encoding.UTF8.GetBytes(body);
-        byte[] der = Base64Codec.Decode(encoded, 0, encoded.Length);
+        byte[] der = LicenseChecker.DecodeBase64Segment(encoded, 0, encoded.Length).Bytes;
         // Bare base64 carries no label, so the layout is guessed from the decoded length alone.
         // Each layout has three length windows, one for each common key size, and the windows do
         // not overlap, so the order of the checks does not change the outcome. A length outside
@@ -207,20 +207,20 @@ namespace IxneVexMail
 
     public static byte[] ExportPrivateKeyInfo(RsaKey key)
     {
-      return RsaKeyWriter.WritePrivateKeyInfo(key);
+      return RsaKeyEncoder.EncodePrivateKeyInfo(key);
     }
 
     public static byte[] ExportRsaPrivateKey(RsaKey key)
     {
-      return RsaKeyWriter.WriteRsaPrivateKey(key);
+      return RsaKeyEncoder.EncodePkcs1PrivateKey(key);
     }
     public static byte[] ExportPublicKeyInfo(RsaKey key)
     {
-      return RsaKeyWriter.WritePublicKeyInfo(key);
+      return RsaKeyEncoder.EncodeSubjectPublicKeyInfo(key);
     }
     public static byte[] ExportRsaPublicKey(RsaKey key)
     {
-      return RsaKeyWriter.WriteRsaPrivateKey(key);
+      return RsaKeyEncoder.EncodePkcs1PublicKey(key);
     }
 
     public static byte[] ToPrivateKeyBlob(RsaKey key)

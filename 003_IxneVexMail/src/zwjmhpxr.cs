@@ -1,4 +1,6 @@
 using IxneVexMail;
+using zwjmhpwc = IxneVexMail.ByteString;
+using zwjmhpzg = SchannelSession;
 
 /// <summary>
 /// Wraps one connected socket for a mail session: raw or TLS writes and reads, line splitting,
@@ -34,12 +36,12 @@ internal class zwjmhpxr : System.IDisposable
         // The NetworkStream owns the socket, so disposing the stream also closes the socket.
         stream = new System.Net.Sockets.NetworkStream(connectedSocket, true);
         server = mailServer;
-        client.zhdyxijf.zqeytikt("Create ClientStream.");
+        client.zhdyxijf.WriteVerbose("Create ClientStream.");
         // Timeout is in seconds while the stream expects milliseconds, so 30 becomes 30000.
         stream.ReadTimeout = mailClient.Timeout * 1000;
         stream.WriteTimeout = mailClient.Timeout * 1000;
         timeout = mailClient.Timeout;
-        client.zhdyxijf.zqeytikt("Set stream timeout");
+        client.zhdyxijf.WriteVerbose("Set stream timeout");
     }
     public bool zksjfkpz
     {
@@ -56,7 +58,7 @@ internal class zwjmhpxr : System.IDisposable
     /// </summary>
     public bool zaqhpiny()
     {
-        if (unreadData.zbfehenj > 0 || lineBuffer.zbfehenj > 0)
+        if (unreadData.Length > 0 || lineBuffer.Length > 0)
         {
             return true;
         }
@@ -171,10 +173,10 @@ internal class zwjmhpxr : System.IDisposable
     /// </summary>
     public void zaqhpioh()
     {
-        if (lineBuffer.zbfehenj > 0)
+        if (lineBuffer.Length > 0)
         {
-            unreadData = zwjmhpwc.zlxbovig(lineBuffer, unreadData);
-            lineBuffer.zlxbovhg();
+            unreadData = zwjmhpwc.Concat(lineBuffer, unreadData);
+            lineBuffer.Clear();
         }
     } // zaqhpioh()
     /// <summary>
@@ -188,11 +190,11 @@ internal class zwjmhpxr : System.IDisposable
     {
         // Pending bytes are returned on their own, without a socket read, so a call may return
         // fewer than count even when more is in flight.
-        if (unreadData.zbfehenj > 0)
+        if (unreadData.Length > 0)
         {
-            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
-            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
-            unreadData = unreadData.zlxbovjd(read);
+            int read = unreadData.Length < count ? unreadData.Length : count;
+            System.Buffer.BlockCopy(unreadData.Bytes, 0, buffer, offset, read);
+            unreadData = unreadData.Substring(read);
             return read;
         }
         System.IAsyncResult result = stream.BeginRead(buffer, offset, count, null, null);
@@ -212,12 +214,12 @@ internal class zwjmhpxr : System.IDisposable
     /// </summary>
     private void WriteNative(byte[] buffer, int offset, int count)
     {
-        int partialSize = nativeTls.zdpycbis();
+        int partialSize = nativeTls.GetMaxMessageSize();
         int remaining = count;
         while (remaining > 0)
         {
             int size = remaining > partialSize ? partialSize : remaining;
-            byte[] encrypted = nativeTls.zdpycbit(buffer, offset, size);
+            byte[] encrypted = nativeTls.Encrypt(buffer, offset, size);
             WriteRaw(encrypted, 0, encrypted.Length);
             offset += size;
             remaining -= size;
@@ -225,11 +227,11 @@ internal class zwjmhpxr : System.IDisposable
     } // WriteNative(byte[] buffer, int offset, int count)
     private int ReadNative(byte[] buffer, int offset, int count)
     {
-        if (unreadData.zbfehenj > 0)
+        if (unreadData.Length > 0)
         {
-            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
-            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
-            unreadData = unreadData.zlxbovjd(read);
+            int read = unreadData.Length < count ? unreadData.Length : count;
+            System.Buffer.BlockCopy(unreadData.Bytes, 0, buffer, offset, read);
+            unreadData = unreadData.Substring(read);
             return read;
         }
         // Decryption may need several socket reads before one complete record is available, so
@@ -241,21 +243,21 @@ internal class zwjmhpxr : System.IDisposable
             {
                 // When the TLS object already holds leftover ciphertext from an earlier record,
                 // that is used before reading the socket.
-                if (nativeTls.zfydxtmf == false)
+                if (nativeTls.HasExtraData == false)
                 {
                     byte[] readBuffer = new byte[4097];
                     // The buffer has one spare byte beyond the 4096 requested; only received bytes
                     // are appended.
                     int received = ReadRaw(readBuffer, 0, 4096);
                     collected.Write(readBuffer, 0, received);
-                } // if (nativeTls.zfydxtmf == false)
+                } // if (nativeTls.HasExtraData == false)
                 else
                 {
-                    collected.Write(nativeTls.zfydxtmg, 0, nativeTls.zfydxtmg.Length);
-                    nativeTls.zdpycbiq();
+                    collected.Write(nativeTls.ExtraData, 0, nativeTls.ExtraData.Length);
+                    nativeTls.ClearExtraData();
                 } // else
                 bool remain = false;
-                byte[] cdata = nativeTls.zdpycbiu(collected.ToArray(), 0, (int)collected.Length, ref remain);
+                byte[] cdata = nativeTls.Decrypt(collected.ToArray(), 0, (int)collected.Length, ref remain);
                 if (cdata != null)
                 {
                     int copy = cdata.Length > count ? count : cdata.Length;
@@ -302,7 +304,7 @@ internal class zwjmhpxr : System.IDisposable
             }
             byte[] data = new byte[bufferSize + 1];
             nbytes = zaqhpiog(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpioo(int bufferSize = 8192)
     /// <summary>
@@ -314,29 +316,29 @@ internal class zwjmhpxr : System.IDisposable
         int ptr = 0;
         System.Collections.Generic.List<zwjmhpwc> zlist = new System.Collections.Generic.List<zwjmhpwc>();
         int last = 0;
-        while ((ptr = lineBuffer.zlxboviu((byte)'\n', last)) != -1)
+        while ((ptr = lineBuffer.IndexOf((byte)'\n', last)) != -1)
         {
             ptr++;
-            zlist.Add(lineBuffer.zlxbovje(last, ptr - last));
+            zlist.Add(lineBuffer.Substring(last, ptr - last));
             last = ptr;
-        } // while ((ptr = lineBuffer.zlxboviu((byte)'\n', last)) != -1)
-        if (last < lineBuffer.zbfehenj)
+        } // while ((ptr = lineBuffer.IndexOf((byte)'\n', last)) != -1)
+        if (last < lineBuffer.Length)
         {
             if (last > 0)
             {
-                lineBuffer = lineBuffer.zlxbovjd(last);
+                lineBuffer = lineBuffer.Substring(last);
             }
         }
         else
         {
-            lineBuffer.zlxbovhg();
+            lineBuffer.Clear();
         }
         return zlist.ToArray();
     } // SplitLines()
     public zwjmhpwc zaqhpioq(int bufferSize = 2048)
     {
         zwjmhpwc zline = zaqhpior(bufferSize);
-        client.zqajbycp(zline.zlxbovjf());
+        client.zqajbycp(zline.GetBuffer());
         return zline;
     } // zaqhpioq(int bufferSize = 2048)
     /// <summary>
@@ -348,18 +350,18 @@ internal class zwjmhpxr : System.IDisposable
         int nbytes = 0;
         while (true)
         {
-            int len = lineBuffer.zlxbovis(10);
+            int len = lineBuffer.IndexOf(10);
             if (len != -1)
             {
-                zwjmhpwc zline = lineBuffer.zlxbovje(0, len + 1);
-                lineBuffer = lineBuffer.zlxbovjd(len + 1);
+                zwjmhpwc zline = lineBuffer.Substring(0, len + 1);
+                lineBuffer = lineBuffer.Substring(len + 1);
                 return zline;
             } // if (len != -1)
             // bufferSize is only the size of each socket read, not a limit on line length; a long
             // line just takes several reads.
             byte[] data = new byte[bufferSize + 1];
             nbytes = zaqhpiog(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpior(int bufferSize = 2048)
     /// <summary>
@@ -426,12 +428,12 @@ internal class zwjmhpxr : System.IDisposable
     } // zaqhpiov(bool useNative, int protocols)
     private void StartNativeTls()
     {
-        client.zhdyxijf.zqeytikt("Upgrade to native SSL/TLS connection V2.");
+        client.zhdyxijf.WriteVerbose("Upgrade to native SSL/TLS connection V2.");
         nativeTls = new zwjmhpzg();
         // The handshake gets this stream so it can exchange tokens through the raw read and write
         // paths.
-        nativeTls.zdpycbim(System.IntPtr.Zero, server.Server, this);
-        nativeTls.zdpycbin();
+        nativeTls.Initialize(System.IntPtr.Zero, server.Server, this);
+        nativeTls.Handshake();
         // The flag is set only after the handshake; setting it earlier would send handshake tokens
         // through the encrypt path.
         useNativeTls = true;
@@ -520,7 +522,7 @@ internal class zwjmhpxr : System.IDisposable
                 } // if (client != null)
                 if (nativeTls != null)
                 {
-                    nativeTls.zdpycbiv();
+                    nativeTls.Release();
                     nativeTls = null;
                 } // if (nativeTls != null)
             } // if (disposing != false)
@@ -601,11 +603,11 @@ internal class zwjmhpxr : System.IDisposable
     } // zaqhpipj(byte[] buffer, int offset, int count)
     private async System.Threading.Tasks.Task<int> ReadRawAsync(byte[] buffer, int offset, int count)
     {
-        if (unreadData.zbfehenj > 0)
+        if (unreadData.Length > 0)
         {
-            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
-            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
-            unreadData = unreadData.zlxbovjd(read);
+            int read = unreadData.Length < count ? unreadData.Length : count;
+            System.Buffer.BlockCopy(unreadData.Bytes, 0, buffer, offset, read);
+            unreadData = unreadData.Substring(read);
             return read;
         }
 
@@ -635,12 +637,12 @@ internal class zwjmhpxr : System.IDisposable
     } // ReadRawAsync(byte[] buffer, int offset, int count)
     private async System.Threading.Tasks.Task WriteNativeAsync(byte[] buffer, int offset, int count)
     {
-        int partialSize = nativeTls.zdpycbis();
+        int partialSize = nativeTls.GetMaxMessageSize();
         int remaining = count;
         while (remaining > 0)
         {
             int size = remaining > partialSize ? partialSize : remaining;
-            byte[] encrypted = nativeTls.zdpycbit(buffer, offset, size);
+            byte[] encrypted = nativeTls.Encrypt(buffer, offset, size);
             await WriteRawAsync(encrypted, 0, encrypted.Length);
             offset += size;
             remaining -= size;
@@ -648,30 +650,30 @@ internal class zwjmhpxr : System.IDisposable
     } // WriteNativeAsync(byte[] buffer, int offset, int count)
     private async System.Threading.Tasks.Task<int> ReadNativeAsync(byte[] buffer, int offset, int count)
     {
-        if (unreadData.zbfehenj > 0)
+        if (unreadData.Length > 0)
         {
-            int read = unreadData.zbfehenj < count ? unreadData.zbfehenj : count;
-            System.Buffer.BlockCopy(unreadData.zbfehenk, 0, buffer, offset, read);
-            unreadData = unreadData.zlxbovjd(read);
+            int read = unreadData.Length < count ? unreadData.Length : count;
+            System.Buffer.BlockCopy(unreadData.Bytes, 0, buffer, offset, read);
+            unreadData = unreadData.Substring(read);
             return read;
         }
         using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
         {
             while (true)
             {
-                if (nativeTls.zfydxtmf == false)
+                if (nativeTls.HasExtraData == false)
                 {
                     byte[] readBuffer = new byte[4097];
                     int received = await ReadRawAsync(readBuffer, 0, 4096);
                     collected.Write(readBuffer, 0, received);
-                } // if (nativeTls.zfydxtmf == false)
+                } // if (nativeTls.HasExtraData == false)
                 else
                 {
-                    collected.Write(nativeTls.zfydxtmg, 0, nativeTls.zfydxtmg.Length);
-                    nativeTls.zdpycbiq();
+                    collected.Write(nativeTls.ExtraData, 0, nativeTls.ExtraData.Length);
+                    nativeTls.ClearExtraData();
                 } // else
                 bool remain = false;
-                byte[] cdata = nativeTls.zdpycbiu(collected.ToArray(), 0, (int)collected.Length, ref remain);
+                byte[] cdata = nativeTls.Decrypt(collected.ToArray(), 0, (int)collected.Length, ref remain);
                 if (cdata != null)
                 {
                     int copy = cdata.Length > count ? count : cdata.Length;
@@ -707,13 +709,13 @@ internal class zwjmhpxr : System.IDisposable
             }
             byte[] data = new byte[bufferSize + 1];
             nbytes = await zaqhpipi(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpipp(int bufferSize = 8192)
     public async System.Threading.Tasks.Task<zwjmhpwc> zaqhpipq(int bufferSize = 2048)
     {
         zwjmhpwc zline = await zaqhpipr(bufferSize);
-        client.zqajbycp(zline.zlxbovjf());
+        client.zqajbycp(zline.GetBuffer());
         return zline;
     } // zaqhpipq(int bufferSize = 2048)
     public async System.Threading.Tasks.Task<zwjmhpwc> zaqhpipr(int bufferSize = 2048)
@@ -721,16 +723,16 @@ internal class zwjmhpxr : System.IDisposable
         int nbytes = 0;
         while (true)
         {
-            int len = lineBuffer.zlxbovis(10);
+            int len = lineBuffer.IndexOf(10);
             if (len != -1)
             {
-                zwjmhpwc zline = lineBuffer.zlxbovje(0, len + 1);
-                lineBuffer = lineBuffer.zlxbovjd(len + 1);
+                zwjmhpwc zline = lineBuffer.Substring(0, len + 1);
+                lineBuffer = lineBuffer.Substring(len + 1);
                 return zline;
             } // if (len != -1)
             byte[] data = new byte[bufferSize + 1];
             nbytes = await zaqhpipi(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.zlxbovii(lineBuffer, data, 0, nbytes);
+            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpipr(int bufferSize = 2048)
     public async System.Threading.Tasks.Task<int> zaqhpips(MailInfo info, byte[] buffer, int offset, int count)

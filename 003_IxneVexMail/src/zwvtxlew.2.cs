@@ -6,22 +6,23 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using IxneVexMail;
-using zwvtxlcj;
 
-internal partial class zwvtxlew : zwvtxldz
+namespace IxneVexMail;
+
+internal partial class Pop3Protocol : IMailProtocolHandler
 {
-	private async Task zempjpqc(MailServer server)
+	public async Task ConnectAsync(MailServer server)
 	{
-		this.zssvwaxc();
+		this.Close();
 		this.zkipdccm = server;
-		this.zkipdccn = await zwvtxleb.zqmjacqh(this.zkipdccl, server);
-		this.zkipdccl.zytyldue();
+		this.zkipdccn = await zwjmhpxv.zqnbplgh(this.zkipdccl, server);
+		this.zkipdccl.zqajbycr();
 		await this.zempjqig();
 		// This is set last, so a failure in any earlier step leaves it unset.
-		this.zxbqnety = true;
+		this.IsConnected = true;
 	}
 
-	private async Task<Imap4Folder[]> zempjqjs()
+	public async Task<Imap4Folder[]> GetFoldersAsync()
 	{
 		this.zempjqic();
 		await Task.Delay(0);
@@ -30,12 +31,12 @@ internal partial class zwvtxlew : zwvtxldz
 		{
 			new Imap4Folder("INBOX")
 			{
-				zgbvkmup = true
+				IsInbox = true
 			}
 		};
 	}
 
-	private async Task<Imap4Folder[]> GetSubFolders()
+	public async Task<Imap4Folder[]> GetSubscribedFoldersAsync()
 	{
 		await Task.Delay(0);
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
@@ -47,7 +48,7 @@ internal partial class zwvtxlew : zwvtxldz
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
 	}
 
-	private async Task Expunge()
+	public async Task ExpungeAsync()
 	{
 		await Task.Delay(0);
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
@@ -59,22 +60,22 @@ internal partial class zwvtxlew : zwvtxldz
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
 	}
 
-	private async Task<MailInfo[]> zempjqej(string folderName, string filter, zwvtxlek settings)
+	public async Task<MailInfo[]> GetMailInfosAsync(GetMailInfosParamType param)
 	{
 		this.zempjqic();
 		List<MailInfo> mailInfos = new List<MailInfo>();
 		this.zkipdcco = "LIST\r\n";
-		await this.zkipdccn.zsmepmeq(this.zkipdcco);
+		await this.zkipdccn.zaqhpipf(this.zkipdcco);
 		bool toEnd = false;
-		await this.zkipdccn.zsmepmes(true);
+		await this.zkipdccn.zaqhpiph(true);
 		toEnd = false;
 		for (; ;)
 		{
-			zwvtxlci[] array = await this.zkipdccn.zsmepmez(8192);
+			ByteString[] array = await this.zkipdccn.zaqhpipo(8192);
 			for (int j = 0; j < array.Length; j++)
 			{
-				zwvtxlci line = array[j];
-				this.zkipdccl.zytylduc(line.zweukbiy);
+				ByteString line = array[j];
+				this.zkipdccl.zqajbycp(line.Bytes);
 				// A line starting with '.' (46) ends the POP3 multi-line reply. It is not a
 				// message entry.
 				if (line[0] == 46)
@@ -82,7 +83,7 @@ internal partial class zwvtxlew : zwvtxldz
 					toEnd = true;
 					break;
 				}
-				int num = line.zlhakrxn(32);
+				int num = line.IndexOf(32);
 				if (num == -1)
 				{
 					throw new MailServerException("-ERR", line.ToString());
@@ -92,7 +93,7 @@ internal partial class zwvtxlew : zwvtxldz
 				MailInfo item = new MailInfo
 				{
 					Index = mailInfos.Count + 1,
-					Size = int.Parse(line.zlhakrxy(num + 1).ToString().Trim())
+					Size = int.Parse(line.Substring(num + 1).ToString().Trim())
 				};
 				mailInfos.Add(item);
 			}
@@ -107,17 +108,17 @@ internal partial class zwvtxlew : zwvtxldz
 			return mailInfos.ToArray();
 		}
 		this.zkipdcco = "UIDL\r\n";
-		await this.zkipdccn.zsmepmeq(this.zkipdcco);
-		await this.zkipdccn.zsmepmes(true);
+		await this.zkipdccn.zaqhpipf(this.zkipdcco);
+		await this.zkipdccn.zaqhpiph(true);
 		toEnd = false;
 		int i = 0;
 		for (; ;)
 		{
-			zwvtxlci[] array = await this.zkipdccn.zsmepmez(8192);
+			ByteString[] array = await this.zkipdccn.zaqhpipo(8192);
 			for (int k = 0; k < array.Length; k++)
 			{
-				zwvtxlci line2 = array[k];
-				this.zkipdccl.zytylduc(line2.zweukbiy);
+				ByteString line2 = array[k];
+				this.zkipdccl.zqajbycp(line2.Bytes);
 				// UIDL lines are matched to LIST entries by position. Reading stops at '.' or once
 				// every entry has a UIDL.
 				if (line2[0] == 46 || i == mailInfos.Count)
@@ -125,12 +126,12 @@ internal partial class zwvtxlew : zwvtxldz
 					toEnd = true;
 					break;
 				}
-				int num2 = line2.zlhakrxn(32);
+				int num2 = line2.IndexOf(32);
 				if (num2 == -1)
 				{
 					throw new MailServerException("-ERR", line2.ToString());
 				}
-				mailInfos[i].UIDL = line2.zlhakrxy(num2 + 1).ToString().Trim();
+				mailInfos[i].UIDL = line2.Substring(num2 + 1).ToString().Trim();
 				i = i + 1;
 			}
 			if (toEnd)

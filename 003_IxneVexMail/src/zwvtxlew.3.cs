@@ -3,24 +3,26 @@ using System.IO;
 using System.Threading.Tasks;
 using IxneVexMail;
 
-internal partial class zwvtxlew : zwvtxldz
+namespace IxneVexMail;
+
+internal partial class Pop3Protocol : IMailProtocolHandler
 {
-    public virtual async Task<Mail> zmqfqccw(MailInfo mailInfo)
+    public async Task<Mail> GetMailAsync(MailInfo mailInfo)
     {
         zempjqic();
         int received = 0;
-        zkipdccl.zytyldtz(mailInfo, received, mailInfo.Size);
+        zkipdccl.zqajbycm(mailInfo, received, mailInfo.Size);
         zkipdcco = string.Format("RETR {0}\r\n", mailInfo.Index);
-        await zkipdccn.zsmepmeq(zkipdcco);
-        await zkipdccn.zsmepmes(true);
+        await zkipdccn.zaqhpipf(zkipdcco);
+        await zkipdccn.zaqhpiph(true);
 
         using (MemoryStream stream = new MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                zwvtxlci[] lines = await zkipdccn.zsmepmey(8192);
-                foreach (zwvtxlci line in lines)
+                ByteString[] lines = await zkipdccn.zaqhpipn(8192);
+                foreach (ByteString line in lines)
                 {
                     // Reading stops at the first line zempjqib accepts, and any lines after it in
                     // the same batch are discarded.
@@ -31,7 +33,7 @@ internal partial class zwvtxlew : zwvtxldz
                     }
 
                     int offset = 0;
-                    int count = line.zweukbix;
+                    int count = line.Length;
                     // POP3 dot-stuffing: a line that starts with '.' (byte 46) has one dot added
                     // by the server, so it is dropped here. Example: "..x" is stored as ".x".
                     if (line[0] == 46)
@@ -40,14 +42,14 @@ internal partial class zwvtxlew : zwvtxldz
                         count--;
                     }
                     received += count;
-                    stream.Write(line.zlhakrya(), offset, count);
+                    stream.Write(line.GetBuffer(), offset, count);
                 }
-                zkipdccl.zytyldtz(mailInfo, received, mailInfo.Size);
+                zkipdccl.zqajbycm(mailInfo, received, mailInfo.Size);
             }
 
             byte[] data = stream.ToArray();
             stream.Close();
-            Mail mail = zkipdccl.zytylduq(data);
+            Mail mail = zkipdccl.zqajbydd(data);
             // Size is replaced by the byte count actually stored, after dots are removed. Progress
             // above was measured against the size known before the download.
             mailInfo.Size = data.Length;
@@ -55,39 +57,39 @@ internal partial class zwvtxlew : zwvtxldz
         }
     }
 
-    public virtual async Task<byte[]> zewicalj(MailInfo mailInfo)
+    public async Task<byte[]> GetMailHeaderAsync(MailInfo mailInfo)
     {
         zempjqic();
         zkipdcco = string.Format("TOP {0}\r\n", mailInfo.Index);
-        await zkipdccn.zsmepmeq(zkipdcco);
-        await zkipdccn.zsmepmes(true);
+        await zkipdccn.zaqhpipf(zkipdcco);
+        await zkipdccn.zaqhpiph(true);
 
         using (MemoryStream stream = new MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                zwvtxlci[] lines = await zkipdccn.zsmepmey(8192);
-                foreach (zwvtxlci line in lines)
+                ByteString[] lines = await zkipdccn.zaqhpipn(8192);
+                foreach (ByteString line in lines)
                 {
                     if (zempjqib(line))
                     {
                         finished = true;
                         break;
                     }
-                    stream.Write(line.zlhakrya(), 0, line.zweukbix);
+                    stream.Write(line.GetBuffer(), 0, line.Length);
                 }
             }
             return stream.ToArray();
         }
     }
 
-    public override async Task<int> zpsvyqzg()
+    public async Task<int> GetMailCountAsync()
     {
         zempjqic();
         zkipdcco = "STAT\r\n";
-        await zkipdccn.zsmepmeq(zkipdcco);
-        string response = await zkipdccn.zsmepmes(true);
+        await zkipdccn.zaqhpipf(zkipdcco);
+        string response = await zkipdccn.zaqhpiph(true);
 
         int index = response.IndexOf(' ');
         if (index == -1)
@@ -107,30 +109,30 @@ internal partial class zwvtxlew : zwvtxldz
         return int.Parse(rest.Substring(0, index).Trim());
     }
 
-    public override async Task zqfyvelf(MailInfo mailInfo)
+    public async Task DeleteAsync(MailInfo mailInfo)
     {
         zempjqic();
         zkipdcco = string.Format("DELE {0}\r\n", mailInfo.Index);
-        await zkipdccn.zsmepmeq(zkipdcco);
-        await zkipdccn.zsmepmes(true);
+        await zkipdccn.zaqhpipf(zkipdcco);
+        await zkipdccn.zaqhpiph(true);
         // The flag is set only after the server's reply has been read.
         mailInfo.Deleted = true;
     }
 
-    public override async Task zdmbyszr(MailInfo mailInfo)
+    public async Task UndeleteAsync(MailInfo mailInfo)
     {
         // Being async, the method reports the exception through the returned Task.
         await Task.Delay(0);
         throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support this method!");
     }
 
-    public override async Task zumcbsbl(MailInfo[] mailInfos)
+    public async Task zumcbsbl(MailInfo[] mailInfos)
     {
         await Task.Delay(0);
         throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public override async Task zempjjfk(MailInfo mailInfo)
+    public async Task ClearMailFlagsAsync(MailInfo mailInfo)
     {
         await Task.Delay(0);
         throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");

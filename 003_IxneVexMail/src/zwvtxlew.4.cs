@@ -3,25 +3,27 @@ using System.Text;
 using System.Threading.Tasks;
 using IxneVexMail;
 
-internal partial class zwvtxlew : zwvtxldz
+namespace IxneVexMail;
+
+internal partial class Pop3Protocol : IMailProtocolHandler
 {
-	public new async Task zytyldvv()
+	public new async Task zqajbyei()
 	{
 		await zempjqik();
 	}
 
-	public override async Task zempsowc()
+	private async Task zempjqik()
 	{
-		await zkipdccn.zsmepmes(true);
+		await zkipdccn.zaqhpiph(true);
 	}
 
-	public override async Task zwrldbkt()
+	private async Task zempjqil()
 	{
-		zkipdccl.zytyldug();
-		await zkipdccn.zsmepmfg(zkipdccl.NativeSSLMode, (int)zkipdccl.EnabledSslProtocols);
+		zkipdccl.zqajbyct();
+		await zkipdccn.zaqhpipv(zkipdccl.NativeSSLMode, (int)zkipdccl.EnabledSslProtocols);
 	}
 
-	public override async Task zsmepmka()
+	private async Task zempjqim()
 	{
 		switch (zkipdccm.AuthType)
 		{
@@ -38,38 +40,38 @@ internal partial class zwvtxlew : zwvtxldz
 				await zempjqiq();
 				break;
 		}
-		zkipdccl.zytylduf();
+		zkipdccl.zqajbycs();
 	}
 
-	public override async Task zsmepmdq()
+	private async Task zempjqin()
 	{
-		byte[] digest = zwvtxlco.zwnihloc(Encoding.UTF8.GetBytes(zkipdccm.Password));
-		zkipdcco = string.Format("APOP {0} {1}\r\n", zkipdccm.User, zwvtxlcw.zramxwdg(digest, 0, digest.Length, true));
-		await zkipdccn.zsmepmeq(zkipdcco);
-		await zkipdccn.zsmepmes(true);
+		byte[] digest = MD5.ComputeHash(Encoding.UTF8.GetBytes(zkipdccm.Password));
+		zkipdcco = string.Format("APOP {0} {1}\r\n", zkipdccm.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
+		await zkipdccn.zaqhpipf(zkipdcco);
+		await zkipdccn.zaqhpiph(true);
 	}
 
-	public override async Task zsmepmeb()
+	private async Task zempjqio()
 	{
 		zkipdcco = "AUTH NTLM\r\n";
-		await zkipdccn.zsmepmeq(zkipdcco);
+		await zkipdccn.zaqhpipf(zkipdcco);
 		// The server's reply to AUTH NTLM is read before the first token is sent.
-		await zkipdccn.zsmepmes(true);
+		await zkipdccn.zaqhpiph(true);
 
-		zwvtxlck ntlm = new zwvtxlck();
-		ntlm.zlejecug("NTLM", zkipdccm.User, zkipdccm.Password);
+		SspiAuthenticator ntlm = new SspiAuthenticator();
+		ntlm.Initialize("NTLM", zkipdccm.User, zkipdccm.Password);
 		// No server token exists yet, so passing null yields the opening negotiation message.
-		byte[] token = ntlm.zlejecuj(null);
+		byte[] token = ntlm.GetNextToken(null);
 		zkipdcco = string.Format("{0}\r\n", Convert.ToBase64String(token));
-		await zkipdccn.zsmepmeq(zkipdcco);
+		await zkipdccn.zaqhpipf(zkipdcco);
 
-		string challenge = await zkipdccn.zsmepmes(true);
+		string challenge = await zkipdccn.zaqhpiph(true);
 		// The reply has a one-character prefix before the base64 challenge. That character is
 		// dropped and whitespace trimmed. A reply that is not base64 throws FormatException here.
 		byte[] serverToken = Convert.FromBase64String(challenge.Substring(1).Trim());
-		token = ntlm.zlejecuj(serverToken);
+		token = ntlm.GetNextToken(serverToken);
 		zkipdcco = string.Format("{0}\r\n", Convert.ToBase64String(token));
-		await zkipdccn.zsmepmeq(zkipdcco);
-		await zkipdccn.zsmepmes(true);
+		await zkipdccn.zaqhpipf(zkipdcco);
+		await zkipdccn.zaqhpiph(true);
 	}
 }

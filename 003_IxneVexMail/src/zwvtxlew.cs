@@ -1,4 +1,6 @@
-internal partial class zwvtxlew : zwvtxldz
+namespace IxneVexMail;
+
+internal partial class Pop3Protocol : IMailProtocolHandler
 {
     /// <summary>
     /// A class that carries out mail-client operations over POP3. Folder operations that only IMAP
@@ -6,10 +8,10 @@ internal partial class zwvtxlew : zwvtxldz
     /// </summary>
     private readonly IxneVexMail.MailClient zkipdccl;
     private IxneVexMail.MailServer zkipdccm;
-    private zwvtxldx zkipdccn;
+    private zwjmhpxr zkipdccn;
     private bool zkipdccq;
 
-    public string zxbqnetz
+    public string DefaultFolderName
     {
         get
         {
@@ -17,7 +19,7 @@ internal partial class zwvtxlew : zwvtxldz
         }
     }
 
-    public bool zxbqnety
+    public bool IsConnected
     {
         get
         {
@@ -35,52 +37,52 @@ internal partial class zwvtxlew : zwvtxldz
     /// </summary>
     private readonly string zkipdccp = "INBOX";
 
-    public zwvtxlew(IxneVexMail.MailClient client)
+    public Pop3Protocol(IxneVexMail.MailClient client)
     {
         this.zkipdccl = client;
     }
 
-    public void zssvwaxb(IxneVexMail.Imap4Folder folder, byte[] content)
+    public void Append(IxneVexMail.Imap4Folder folder, byte[] content)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public void zssvwaxb(IxneVexMail.Imap4Folder folder, byte[] content, string flags)
+    public void Append(IxneVexMail.Imap4Folder folder, byte[] content, string flags)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public void zssvwaxb(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
+    public void Append(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
     /// <summary>
-    /// Can be called when nothing is open. It always clears zxbqnety.
+    /// Can be called when nothing is open. It always clears IsConnected.
     /// </summary>
-    public void zssvwaxc()
+    public void Close()
     {
         if (this.zkipdccn != null)
         {
-            this.zkipdccn.zsmepmel();
+            this.zkipdccn.zaqhpipa();
             this.zkipdccn = null;
         }
 
-        this.zxbqnety = false;
+        this.IsConnected = false;
     }
 
     /// <summary>
-    /// Any previous connection is dropped first. zxbqnety becomes true only after greeting and
+    /// Any previous connection is dropped first. IsConnected becomes true only after greeting and
     /// sign-in succeed, so it stays false if either throws.
     /// </summary>
-    public void zssvwawy(IxneVexMail.MailServer server)
+    public void Connect(IxneVexMail.MailServer server)
     {
-        this.zssvwaxc();
+        this.Close();
         this.zkipdccm = server;
-        this.zkipdccn = zwvtxleb.zqmjacpd(this.zkipdccl, server);
-        this.zkipdccl.zytyldue();
+        this.zkipdccn = zwjmhpxv.zqnbplfd(this.zkipdccl, server);
+        this.zkipdccl.zqajbycr();
         this.zempjqhq();
-        this.zxbqnety = true;
+        this.IsConnected = true;
     }
 
     private void zempjqhq()
@@ -111,8 +113,8 @@ internal partial class zwvtxlew : zwvtxldz
 
     private void zempjqhr()
     {
-        this.zkipdccl.zytyldug();
-        this.zkipdccn.zsmepmeg(this.zkipdccl.NativeSSLMode, (int)this.zkipdccl.EnabledSslProtocols);
+        this.zkipdccl.zqajbyct();
+        this.zkipdccn.zaqhpiov(this.zkipdccl.NativeSSLMode, (int)this.zkipdccl.EnabledSslProtocols);
     }
 
     /// <summary>
@@ -122,8 +124,8 @@ internal partial class zwvtxlew : zwvtxldz
     private void zempjqhs()
     {
         this.zempjqia();
-        this.zkipdccn.zsmepmdo("STLS\r\n");
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod("STLS\r\n");
+        this.zkipdccn.zaqhpiof(true);
         this.zempjqhr();
     }
 
@@ -160,35 +162,35 @@ internal partial class zwvtxlew : zwvtxldz
                 break;
         }
 
-        this.zkipdccl.zytylduf();
+        this.zkipdccl.zqajbycs();
     }
 
     private void zempjqhw()
     {
-        byte[] digest = zwvtxlco.zwnihloc(System.Text.Encoding.UTF8.GetBytes(this.zkipdccm.Password));
-        this.zkipdcco = string.Format("APOP {0} {1}\r\n", this.zkipdccm.User, zwvtxlcw.zramxwdg(digest, 0, digest.Length, true));
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
+        byte[] digest = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(this.zkipdccm.Password));
+        this.zkipdcco = string.Format("APOP {0} {1}\r\n", this.zkipdccm.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
     }
 
     private void zempjqhx()
     {
         this.zkipdcco = "AUTH NTLM\r\n";
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
-        zwvtxlck ntlm = new zwvtxlck();
-        ntlm.zlejecug("NTLM", this.zkipdccm.User, this.zkipdccm.Password);
-        byte[] message = ntlm.zlejecuj(null);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
+        SspiAuthenticator ntlm = new SspiAuthenticator();
+        ntlm.Initialize("NTLM", this.zkipdccm.User, this.zkipdccm.Password);
+        byte[] message = ntlm.GetNextToken(null);
         this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        string response = this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        string response = this.zkipdccn.zaqhpiof(true);
         // The continuation line has the form "+ <base64>". Substring(1) drops the '+', and Trim
         // removes the space and the line ending before decoding.
         byte[] challenge = System.Convert.FromBase64String(response.Substring(1).Trim());
-        message = ntlm.zlejecuj(challenge);
+        message = ntlm.GetNextToken(challenge);
         this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
     }
 
     private void zempjqhy()
@@ -197,15 +199,15 @@ internal partial class zwvtxlew : zwvtxldz
         *	https://developers.google.com/gmail/xoauth2_protocol
 		*/
         this.zkipdcco = string.Format("AUTH XOAUTH2\r\n", new object[0]);
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
         string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.zkipdccm.User, this.zkipdccm.Password);
         this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        // The reply is read with zsmepmeb rather than zsmepmdq so that a failure can be inspected
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        // The reply is read with zaqhpioq rather than zaqhpiof so that a failure can be inspected
         // here. A '+' reply that is not "+OK" carries a base64 error text, which is decoded into
         // the exception.
-        string response = this.zkipdccn.zsmepmeb(2048).ToString();
+        string response = this.zkipdccn.zaqhpioq(2048).ToString();
         if (string.Compare(response, 0, "+OK", 0, "+OK".Length, true) != 0)
         {
             if (response[0] == '+')
@@ -223,34 +225,34 @@ internal partial class zwvtxlew : zwvtxldz
     {
         // The reply to USER must be read before PASS is sent.
         this.zkipdcco = string.Format("USER {0}\r\n", this.zkipdccm.User);
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
         this.zempjqia();
         this.zkipdcco = string.Format("PASS {0}\r\n", this.zkipdccm.Password);
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
     }
 
     private void zempjqia()
     {
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiof(true);
     }
 
-    public void zssvwaxd(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
+    public void Copy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public IxneVexMail.Imap4Folder zssvwaxe(IxneVexMail.Imap4Folder parent, string name)
+    public IxneVexMail.Imap4Folder CreateFolder(IxneVexMail.Imap4Folder parent, string name)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public void zssvwaxf(IxneVexMail.MailInfo info)
+    public void Delete(IxneVexMail.MailInfo info)
     {
         this.zempjqic();
         this.zkipdcco = string.Format("DELE {0}\r\n", info.Index);
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
         // Deleted is set only after the DELE reply has been read.
         info.Deleted = true;
     }
@@ -260,22 +262,22 @@ internal partial class zwvtxlew : zwvtxldz
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public bool zssvwaxh(IxneVexMail.Imap4Folder folder)
+    public bool ExamineFolder(IxneVexMail.Imap4Folder folder)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public void zssvwaxi()
+    public void Expunge()
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public IxneVexMail.CategoryCollection zssvwaxj(IxneVexMail.MailInfo info)
+    public IxneVexMail.CategoryCollection GetMailCategories(IxneVexMail.MailInfo info)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
 
-    public IxneVexMail.Imap4Folder[] zssvwaxk()
+    public IxneVexMail.Imap4Folder[] GetSubscribedFolders()
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
@@ -283,11 +285,11 @@ internal partial class zwvtxlew : zwvtxldz
     /// <summary>
     /// Returns only the single INBOX folder.
     /// </summary>
-    public IxneVexMail.Imap4Folder[] zssvwaxl()
+    public IxneVexMail.Imap4Folder[] GetFolders()
     {
         this.zempjqic();
         IxneVexMail.Imap4Folder imap4Folder = new IxneVexMail.Imap4Folder(this.zkipdccp);
-        imap4Folder.zgbvkmup = true;
+        imap4Folder.IsInbox = true;
         return new IxneVexMail.Imap4Folder[]
         {
             imap4Folder
@@ -299,21 +301,21 @@ internal partial class zwvtxlew : zwvtxldz
     /// (10). A line such as "..x" starts with '.' but is not the terminator, because its length is
     /// neither 2 nor 3.
     /// </summary>
-    private static bool zempjqib(zwvtxlci line)
+    private static bool zempjqib(ByteString line)
     {
         if (line[0] != 46)
         {
             return false;
         }
 
-        if (line.zweukbix == 3)
+        if (line.Length == 3)
         {
             if (line[1] == 13 && line[2] == 10)
             {
                 return true;
             }
         }
-        else if (line.zweukbix == 2)
+        else if (line.Length == 2)
         {
             if (line[1] == 10)
             {
@@ -324,31 +326,31 @@ internal partial class zwvtxlew : zwvtxldz
         return false;
     }
 
-    public byte[] zssvwaxo(IxneVexMail.MailInfo info)
+    public byte[] GetMailHeader(IxneVexMail.MailInfo info)
     {
         // Lines are kept exactly as received, line endings included.
-        zwvtxlci[] lines = null;
+        ByteString[] lines = null;
         this.zempjqic();
         this.zkipdcco = string.Format("TOP {0}\r\n", info.Index);
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
         byte[] result;
         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                lines = this.zkipdccn.zsmepmdx(8192);
+                lines = this.zkipdccn.zaqhpiom(8192);
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    zwvtxlci line = lines[i];
+                    ByteString line = lines[i];
                     if (zempjqib(line))
                     {
                         finished = true;
                         break;
                     }
 
-                    memoryStream.Write(line.zlhakrya(), 0, line.zweukbix);
+                    memoryStream.Write(line.GetBuffer(), 0, line.Length);
                 }
             }
 
@@ -358,33 +360,33 @@ internal partial class zwvtxlew : zwvtxldz
         return result;
     }
 
-    public IxneVexMail.Mail zssvwaxm(IxneVexMail.MailInfo info)
+    public IxneVexMail.Mail GetMail(IxneVexMail.MailInfo info)
     {
         this.zempjqic();
         int received = 0;
-        this.zkipdccl.zytyldtz(info, received, info.Size);
+        this.zkipdccl.zqajbycm(info, received, info.Size);
         this.zkipdcco = string.Format("RETR {0}\r\n", info.Index);
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        this.zkipdccn.zsmepmdq(true);
-        zwvtxlci[] lines = null;
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.zaqhpiof(true);
+        ByteString[] lines = null;
         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                lines = this.zkipdccn.zsmepmdx(8192);
+                lines = this.zkipdccn.zaqhpiom(8192);
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    zwvtxlci line = lines[i];
+                    ByteString line = lines[i];
                     if (zempjqib(line))
                     {
                         finished = true;
                         break;
                     }
 
-                    int length = line.zweukbix;
+                    int length = line.Length;
                     int offset = 0;
-                    if (line.zweukbix >= 2)
+                    if (line.Length >= 2)
                     {
                         // POP3 dot-stuffs any body line that begins with a period, so a leading
                         // ".." loses one dot here. For example, "..abc\r\n" (7 bytes) is written
@@ -398,28 +400,28 @@ internal partial class zwvtxlew : zwvtxldz
                     }
 
                     received += length;
-                    memoryStream.Write(line.zlhakrya(), offset, length);
+                    memoryStream.Write(line.GetBuffer(), offset, length);
                 }
 
                 // Progress is reported once per batch of lines, and once before RETR with zero
                 // bytes received.
-                this.zkipdccl.zytyldtz(info, received, info.Size);
+                this.zkipdccl.zqajbycm(info, received, info.Size);
             }
 
             byte[] buffer = memoryStream.ToArray();
             // Size is replaced by the byte count after unstuffing, so it can differ from the size
             // the server first reported.
             info.Size = buffer.Length;
-            return this.zkipdccl.zytylduq(buffer);
+            return this.zkipdccl.zqajbydd(buffer);
         }
     }
 
-    public int zssvwaxn()
+    public int GetMailCount()
     {
         this.zempjqic();
         this.zkipdcco = "STAT\r\n";
-        this.zkipdccn.zsmepmdo(this.zkipdcco);
-        string response = this.zkipdccn.zsmepmdq(true);
+        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        string response = this.zkipdccn.zaqhpiof(true);
         int space = response.IndexOf(' ');
         if (space == -1)
         {

@@ -1,6 +1,6 @@
 namespace IxneVexMail
 {
-    internal sealed class DeliveryStatus : System.EventArgs
+    public sealed class DeliveryStatus : System.EventArgs
     {
         public DeliveryStatus() { }
 

@@ -16,9 +16,7 @@ namespace IxneVexMail
     [MarshalingBehavior(MarshalingType.Agile)]
     [Threading(ThreadingModel.Both)]
     [Version(84017159u)]
-    [Activatable(typeof(IMailClientFactory), 84017159u)]
-    [Static(typeof(IMailClientStatic), 84017159u)]
-	internal sealed partial class MailClient : MailClientBase
+	public sealed partial class MailClient
     {
         /// <summary>
         /// Each event keeps its own WinRT token table, created lazily on the first add or remove
@@ -42,7 +40,7 @@ namespace IxneVexMail
 			{
 				// The token returned here is what a WinRT caller passes back to remove the
 				// handler.
-				return EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.connectedTokens).AddEventHandler(value);
+				EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.connectedTokens).AddEventHandler(value);
 
 			}
             remove
@@ -56,7 +54,7 @@ namespace IxneVexMail
         {
             add
 			{
-				return EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.disconnectingTokens).AddEventHandler(value);
+				EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.disconnectingTokens).AddEventHandler(value);
 
 			}
             remove
@@ -70,7 +68,7 @@ namespace IxneVexMail
         {
             add
 			{
-				return EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.securingTokens).AddEventHandler(value);
+				EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.securingTokens).AddEventHandler(value);
 
 			}
             remove
@@ -84,7 +82,7 @@ namespace IxneVexMail
         {
             add
 			{
-				return EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.authorizedTokens).AddEventHandler(value);
+				EventRegistrationTokenTable<System.EventHandler<DeliveryStatus>>.GetOrCreateEventRegistrationTokenTable(ref this.authorizedTokens).AddEventHandler(value);
 
 			}
             remove
@@ -98,7 +96,7 @@ namespace IxneVexMail
         {
             add
 			{
-				return EventRegistrationTokenTable<System.EventHandler<TransferProgress>>.GetOrCreateEventRegistrationTokenTable(ref this.receivingDataStreamTokens).AddEventHandler(value);
+				EventRegistrationTokenTable<System.EventHandler<TransferProgress>>.GetOrCreateEventRegistrationTokenTable(ref this.receivingDataStreamTokens).AddEventHandler(value);
 
 			}
             remove
@@ -112,7 +110,7 @@ namespace IxneVexMail
         {
             add
 			{
-				return EventRegistrationTokenTable<System.EventHandler<TransferProgress>>.GetOrCreateEventRegistrationTokenTable(ref this.sendingDataStreamTokens).AddEventHandler(value);
+				EventRegistrationTokenTable<System.EventHandler<TransferProgress>>.GetOrCreateEventRegistrationTokenTable(ref this.sendingDataStreamTokens).AddEventHandler(value);
 
 			}
             remove
@@ -168,17 +166,17 @@ namespace IxneVexMail
 
         private byte[] pendingData = new byte[0];
 
-        private ClientSettings mailServer = new ClientSettings("", "", "", Protocol.Pop3);
+        private MailServer mailServer = new MailServer("", "", "", ServerProtocol.Pop3);
 
         private string previousCommand = "";
 
         private int commandTagCounter = 1;
 
-        private List<MailFolder> folders = new List<MailFolder>();
+        private List<Imap4Folder> folders = new List<Imap4Folder>();
 
-        private List<MailFolder> publicFolders = new List<MailFolder>();
+        private List<Imap4Folder> publicFolders = new List<Imap4Folder>();
 
-        private MailInfosParam mailInfosParam = new MailInfosParam();
+        private GetMailInfosParamType mailInfosParam = new GetMailInfosParamType();
 
         private bool isReady;
 
@@ -218,7 +216,7 @@ namespace IxneVexMail
             set { dotUnstuffingEnabled = value; }
         }
 
-        public MailInfosParam GetMailInfosParam
+        public GetMailInfosParamType GetMailInfosParam
         {
             get { return mailInfosParam; }
         }
@@ -308,7 +306,7 @@ namespace IxneVexMail
 			{
 				this.stepOneDone = true;
 			}
-			this.isReady = IdGenerator.chj(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
+			this.isReady = LicenseChecker.ValidateLicense(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
 		}
 
 		void MarkStepTwo(bool loaded, bool attached, Exception error)
@@ -318,7 +316,7 @@ namespace IxneVexMail
 			{
 				this.stepTwoDone = true;
 			}
-			this.isReady = IdGenerator.chj(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
+			this.isReady = LicenseChecker.ValidateLicense(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
 		}
 
 		void MarkStepThree(bool loaded, bool attached, bool enabled, Exception error)
@@ -328,7 +326,7 @@ namespace IxneVexMail
 			{
 				this.stepThreeDone = true;
 			}
-			this.isReady = IdGenerator.chj(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
+			this.isReady = LicenseChecker.ValidateLicense(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
 		}
 
 		void MarkStepFour(bool loaded, bool attached, bool enabled, bool secured, Exception error)
@@ -338,7 +336,7 @@ namespace IxneVexMail
 			{
 				this.stepFourDone = true;
 			}
-			this.isReady = IdGenerator.chj(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
+			this.isReady = LicenseChecker.ValidateLicense(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
 		}
 
 		void MarkStepFive(bool loaded, bool attached, bool enabled, bool secured, bool ready, Exception error)
@@ -348,7 +346,7 @@ namespace IxneVexMail
 			{
 				this.stepFiveDone = true;
 			}
-			this.isReady = IdGenerator.chj(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
+			this.isReady = LicenseChecker.ValidateLicense(this.hostName, this.licenseGuid, (this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone));
 		}
 
 		/// <summary>
@@ -360,7 +358,7 @@ namespace IxneVexMail
 			bool flag = this.stepOneDone && this.stepTwoDone && this.stepThreeDone && this.stepFourDone && this.stepFiveDone && !this.isReady;
 			if (flag)
 			{
-				return IdGenerator.chp(this.hostName, base.GetType());
+				return LicenseChecker.CheckLicenseType(this.hostName, base.GetType());
 			}
 			return false;
 		}
@@ -546,6 +544,7 @@ namespace IxneVexMail
             return EncodeModifiedUtf7(s);
         }
 
+#if WINRT_PROTOCOL // helpers of 004's IMAP4 code (left out): they call its ByteCursor members (js, ju, ko ...) that the built ByteCursor does not hold
         /// <summary>
         /// Reverses EncodeModifiedUtf7. "&amp;-" becomes a literal '&amp;'. "&amp;...-" has its
         /// '&amp;' turned into '+' and every ',' into '/', then goes through the UTF-7 decoder.
@@ -640,6 +639,7 @@ namespace IxneVexMail
             return true;
         }
 
+#endif
         /// <summary>
         /// Tags cycle from 1 to 998. The counter starts at 1, so the first tag returned is 2; once
         /// it reaches 998 the next tag is 1 again, so a tag is reused only after 998 commands.
@@ -716,6 +716,7 @@ namespace IxneVexMail
 	            Buffer.BlockCopy(finalDigest, 0, digest, 0, digest.Length);
       }
 
+#if WINRT_FACE // the WinRT wrappers: second copies of MailClient.Async.cs's ConnectAsync; their bodies (QueryPublicFoldersAsync, ConnectInternalAsync) and SplitQuoted are 004/007 protocol code left out
         /// <summary>
         /// QueryPublicFolders async operation
         /// </summary>
@@ -748,5 +749,6 @@ namespace IxneVexMail
 		{
 			return SplitQuoted(s, "\"([{<", "\")]}>", " \t");
 		}
+#endif
     }
 }

@@ -1,6 +1,6 @@
 namespace IxneVexMail
 {
-    internal sealed class TransferProgress : System.EventArgs
+    public sealed class TransferProgress : System.EventArgs
     {
         /// <summary>
         /// Both counts are stored as given; nothing keeps DataTransfer within Total or at zero or

@@ -30,25 +30,33 @@ namespace IxneVexMail
                 case ServerProtocol.Pop3:
                     m_oProtocol = new Pop3Protocol(this);
                     break;
+#if IMAP4_ENGINE // engine not in the build yet
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
+#endif
+#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
+#endif
+#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
+#endif
+#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
+#endif
                 default:
                     throw new Exception("Invalid protocol!");
             }
 
             // The session is reset only after a valid protocol is chosen and before the server is
             // stored, so the new connection starts from a fresh session.
-            m_oConnection.ResetSession();
+            zhdyxijf.BeginLog();
 
             // The server is stored before connecting, so the parameterless ConnectAsync can retry
             // it even if this connect throws.
@@ -74,23 +82,31 @@ namespace IxneVexMail
                 case ServerProtocol.Pop3:
                     m_oProtocol = new Pop3Protocol(this);
                     break;
+#if IMAP4_ENGINE // engine not in the build yet
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
+#endif
+#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
+#endif
+#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
+#endif
+#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
+#endif
                 default:
                     throw new Exception("Invalid protocol!");
             }
 
-            m_oConnection.ResetSession();
+            zhdyxijf.BeginLog();
 
             await m_oProtocol.ConnectAsync(m_oServer);
         }
@@ -128,7 +144,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<MailInfo[]> GetMailInfosAsync()
         {
-            return await m_oProtocol.GetMailInfosAsync();
+            return await m_oProtocol.GetMailInfosAsync(mailInfosParam);
         }
 
         /// <summary>
@@ -156,12 +172,13 @@ namespace IxneVexMail
             for (int i = 0; i < infos.Length; i++)
             {
                 MailInfo info = infos[i];
-                arMail[i] = await this.m_oProtocol.GetMailAsync(info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
 
+#if EWS_ENGINE // GetNewMailInfosAsync: no engine in the build holds it yet
         /// <summary>
         /// Fetch new emails only from mail server. (Exclusive to Exchange EWS server)
         /// </summary>
@@ -185,12 +202,13 @@ namespace IxneVexMail
             for (int i = 0; i < infos.Length; i++)
             {
                 MailInfo info = infos[i];
-                arMail[i] = await this.m_oProtocol.GetMailAsync(info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
 
+#endif
         /// <summary>
         /// Mark the email as read. Every protocol is ok.
         /// </summary>
@@ -272,6 +290,7 @@ namespace IxneVexMail
             await this.ConnectAsync(server);
         }
 
+#if IMAP4_ENGINE // the IMAP4 wrappers: they call the engine in forms (GetFolderAsync, AppendMailAsync, GetMailAsync(folder, info, parse) ...) that IMailProtocolHandler does not hold; no IMAP4 engine is in the build yet
         /// <summary>
         /// Get a specified folder in the server.
         /// </summary>
@@ -516,5 +535,6 @@ namespace IxneVexMail
             // currently selected.
             await this.m_oProtocol.MoveMailAsync(source, info, target);
         }
+#endif
     }
 }

@@ -15,11 +15,11 @@ using System.Security.Cryptography.X509Certificates;
 namespace IxneVexMail
 {
     // POP3 protocol: RFC 1939
-    internal partial class Pop3Protocol
+    internal partial class Pop3Protocol : IMailProtocolHandler
     {
         public IxneVexMail.MailInfo[] GetMailInfos(GetMailInfosParamType param)
         {
-            CheckStreamAvailability();
+            zempjqic();
 
             List<IxneVexMail.MailInfo> oList = new List<IxneVexMail.MailInfo>();
 
@@ -27,19 +27,19 @@ namespace IxneVexMail
 
             // LIST
             this.zkipdcco = "LIST\r\n";
-            this.zkipdccn.zsmepmdo(this.zkipdcco);
-            this.zkipdccn.zsmepmdq(true);
+            this.zkipdccn.zaqhpiod(this.zkipdcco);
+            this.zkipdccn.zaqhpiof(true);
 
-            zwvtxlci[] lines;
+            ByteString[] lines;
 
             while (!bEnd)
             {
-                lines = this.zkipdccn.zsmepmdy(8192);
+                lines = this.zkipdccn.zaqhpion(8192);
 
                 for (int i = 0; i < lines.Length; i++)
                 {
-                    zwvtxlci line = lines[i];
-                    this.zkipdccl.zytylduc(line.zweukbiy);
+                    ByteString line = lines[i];
+                    this.zkipdccl.zqajbycp(line.Bytes);
 
                     if (line[0] == '.')
                     {
@@ -47,14 +47,14 @@ namespace IxneVexMail
                         break;
                     }
 
-                    int index = line.zlhakrxn(32);
+                    int index = line.IndexOf(32);
 
                     if (index == -1)
                         throw new MailServerException("-ERR", line.ToString());
 
                     MailInfo oMailInfo = new MailInfo();
                     oMailInfo.Index = oList.Count + 1;
-                    oMailInfo.Size = int.Parse(line.zlhakrxy(index + 1).ToString().Trim());
+                    oMailInfo.Size = int.Parse(line.Substring(index + 1).ToString().Trim());
                     oList.Add(oMailInfo);
                 }
             }
@@ -62,19 +62,19 @@ namespace IxneVexMail
             if (oList.Count > 0)
             {
                 this.zkipdcco = "UIDL\r\n";
-                this.zkipdccn.zsmepmdo(this.zkipdcco);
-                this.zkipdccn.zsmepmdq(true);
+                this.zkipdccn.zaqhpiod(this.zkipdcco);
+                this.zkipdccn.zaqhpiof(true);
 
                 bEnd = false;
                 int j = 0;
                 while (!bEnd)
                 {
-                    lines = this.zkipdccn.zsmepmdy(8192);
+                    lines = this.zkipdccn.zaqhpion(8192);
 
                     for (int m = 0; m < lines.Length; m++)
                     {
-                        zwvtxlci line = lines[m];
-                        this.zkipdccl.zytylduc(line.zweukbiy);
+                        ByteString line = lines[m];
+                        this.zkipdccl.zqajbycp(line.Bytes);
 
                         if (line[0] == '.' || j == oList.Count)
                         {
@@ -82,12 +82,12 @@ namespace IxneVexMail
                             break;
                         }
 
-                        int index = line.zlhakrxn(32);
+                        int index = line.IndexOf(32);
 
                         if (index == -1)
                             throw new MailServerException("-ERR", line.ToString());
 
-                        oList[j].UIDL = line.zlhakrxy(index + 1).ToString().Trim();
+                        oList[j].UIDL = line.Substring(index + 1).ToString().Trim();
                         j++;
                     }
                 }
@@ -101,35 +101,35 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public void MarkMail(IxneVexMail.MailInfo info, bool flag)
+        public void MarkAsRead(IxneVexMail.MailInfo info, bool flag)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public void MailCopy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
+        public void Move(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
         public void Noop()
         {
-            CheckStreamAvailability();
+            zempjqic();
 
             this.zkipdcco = "NOOP\r\n";
-            this.zkipdccn.zsmepmdo(this.zkipdcco);
-            this.zkipdccn.zsmepmdq(true);
+            this.zkipdccn.zaqhpiod(this.zkipdcco);
+            this.zkipdccn.zaqhpiof(true);
         }
 
         public void Quit()
         {
-            CheckStreamAvailability();
+            zempjqic();
 
             this.zkipdcco = "QUIT\r\n";
-            this.zkipdccn.zsmepmdo(this.zkipdcco);
-            this.zkipdccn.zsmepmdq(true);
+            this.zkipdccn.zaqhpiod(this.zkipdcco);
+            this.zkipdccn.zaqhpiof(true);
 
-            this.zkipdccl.zytylduh();
-            zssvwaxc();
+            this.zkipdccl.zqajbycu();
+            Close();
         }
 
         public void RenameFolder(IxneVexMail.Imap4Folder folder, string name)
@@ -137,52 +137,52 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public void Rset()
+        public void Reset()
         {
-            CheckStreamAvailability();
+            zempjqic();
 
             this.zkipdcco = string.Format("RSET\r\n", Array.Empty<object>());
-            this.zkipdccn.zsmepmdo(this.zkipdcco);
-            this.zkipdccn.zsmepmdq(true);
+            this.zkipdccn.zaqhpiod(this.zkipdcco);
+            this.zkipdccn.zaqhpiof(true);
         }
 
-        public void MailSelect(IxneVexMail.Imap4Folder folder)
+        public void SelectFolder(IxneVexMail.Imap4Folder folder)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public void DeleteFlags(IxneVexMail.MailInfo info, IxneVexMail.CategoryCollection categories)
+        public void SetMailCategories(IxneVexMail.MailInfo info, IxneVexMail.CategoryCollection categories)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public void UpdateFlags(IxneVexMail.MailInfo info, string flags)
+        public void SetMailFlags(IxneVexMail.MailInfo info, string flags)
         {
             throw new Exception("POP3 protocol doesn't support this method!");
         }
 
-        public string AddFlags(IxneVexMail.MailInfo info)
+        public string GetMailFlags(IxneVexMail.MailInfo info)
         {
             throw new Exception("POP3 protocol doesn't support this method!");
         }
 
-        public void UpdateCategory(IxneVexMail.MailInfo info)
+        public void ClearMailFlags(IxneVexMail.MailInfo info)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public void AddLabels(IxneVexMail.MailInfo info)
+        public void Undelete(IxneVexMail.MailInfo info)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support this method!");
         }
 
-        private void CheckStreamAvailability()
+        private void zempjqic()
         {
             if (this.zkipdccn == null)
                 throw new SocketException(10057);
         }
 
-        public void UpdateLabels(IxneVexMail.MailInfo info, string labels)
+        public void ChangeMailFlags(IxneVexMail.MailInfo info, string labels)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
@@ -197,21 +197,21 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public MailInfo[] SearchImap4Folder(string folders)
+        public MailInfo[] SearchMail(string folders)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
         public string SendCommand(string command)
         {
-            CheckStreamAvailability();
+            zempjqic();
 
             this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
-            this.zkipdccn.zsmepmdo(this.zkipdcco);
-            return this.zkipdccn.zsmepmdq(true);
+            this.zkipdccn.zaqhpiod(this.zkipdcco);
+            return this.zkipdccn.zaqhpiof(true);
         }
 
-        public string MoveMember(Imap4Folder info)
+        public string GetFolderStatus(Imap4Folder info)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
@@ -222,14 +222,14 @@ namespace IxneVexMail
             for (int i = 0; i < infos.Length; i++)
             {
                 MailInfo info = infos[i];
-                byte[] header = zssvwaxo(info);
+                byte[] header = GetMailHeader(info);
                 info.Envelope = System.Text.Encoding.UTF8.GetString(header, 0, header.Length);
             }
 
             return infos;
         }
 
-        public bool Idle(int count)
+        public bool WaitNewMail(int count)
         {
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }

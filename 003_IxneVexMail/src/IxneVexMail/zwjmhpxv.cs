@@ -7,6 +7,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Net.Security;
+using zwjmhpwc = IxneVexMail.ByteString;
+using zwjmhpwe = SspiAuthenticator;
 using System.Threading.Tasks;
 
 namespace IxneVexMail {
@@ -187,14 +189,14 @@ namespace IxneVexMail {
             for (int i = 0; i < addresses.Length; i++) {
                 try {
                     ConnectAddress(addresses[i], port);
-                    client.zhdyxijf.zqeytikt("Connected");
+                    client.zhdyxijf.WriteVerbose("Connected");
                     break; //Success to connect
                 } catch (Exception ex) {
                     // A user termination stops the loop at once, so no remaining addresses are
                     // tried after a cancel.
                     if (ex is ClientTerminatedException || i == addresses.Length - 1) //If is last dns item, throw exception
                         throw;
-                    client.zhdyxijf.zqeytiku(ex.Message);
+                    client.zhdyxijf.WriteException(ex.Message);
                     continue; //try to connect next address
                 }
             }
@@ -235,17 +237,17 @@ namespace IxneVexMail {
             if (server == null) {
                 throw new ArgumentNullException("server");
             }
-            client.zhdyxijf.zqeytikw(server.ToConversationString());
+            client.zhdyxijf.WriteSection(server.ToConversationString());
             mailServer = server;
 
             if (string.IsNullOrEmpty(server.SocksProxyServer)) {
                 // Don't use socks proxy
-                client.zhdyxijf.zqeytikt(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
+                client.zhdyxijf.WriteVerbose(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
                 ConnectHost(server.Server, server.Port);
             } else {
                 // Use socks proxy
                 // Connect to socks proxy server
-                client.zhdyxijf.zqeytikt(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
+                client.zhdyxijf.WriteVerbose(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
                 ConnectProxy(server);
             }
         }
@@ -656,7 +658,7 @@ namespace IxneVexMail {
             connection.zaqhpioa(request, 0, request.Length);
             var response_headers = ReadResponseHeaders();
             var response = response_headers[0].ToString();
-            var code = ParseStatusCode(response_headers[0].zlxbovjf());
+            var code = ParseStatusCode(response_headers[0].GetBuffer());
 
             if (code == 200) {
                 return;
@@ -710,14 +712,14 @@ namespace IxneVexMail {
 
                 // Header names are compared without regard to case. Proxy-Connection is checked
                 // first, and a line matches only one of the two keys.
-                if (zwjmhpwc.zlxbovjb(header, 0, proxy_connection_key, 0, proxy_connection_key.zbfehenj, true) == 0) {
+                if (zwjmhpwc.Compare(header, 0, proxy_connection_key, 0, proxy_connection_key.Length, true) == 0) {
                    
-                    if (zwjmhpwc.zlxboviz(header.zlxbovjd(proxy_connection_key.zbfehenj).zlxbovhz(), (zwjmhpwc)"Close", true) == 0) {
+                    if (zwjmhpwc.Compare(header.Substring(proxy_connection_key.Length).Trim(), (zwjmhpwc)"Close", true) == 0) {
                         return true;
                     }
-                } else if (zwjmhpwc.zlxbovjb(header, 0, connection_key, 0, connection_key.zbfehenj, true) == 0) {
+                } else if (zwjmhpwc.Compare(header, 0, connection_key, 0, connection_key.Length, true) == 0) {
 
-                    if (zwjmhpwc.zlxboviz(header.zlxbovjd(connection_key.zbfehenj).zlxbovhz(), (zwjmhpwc)"Close", true) == 0) {
+                    if (zwjmhpwc.Compare(header.Substring(connection_key.Length).Trim(), (zwjmhpwc)"Close", true) == 0) {
                         return true;
                     }
                 }
@@ -742,7 +744,7 @@ namespace IxneVexMail {
             credentials[userBytes.Length] = 0x3A;
             Buffer.BlockCopy(passwordBytes, 0, credentials, userBytes.Length + 1, passwordBytes.Length);
             // The credentials are "user:password" joined by the 0x3A byte and then encoded.
-            return String.Format("Proxy-Authorization: Basic {0}\r\n", zwjmhpwp.zbfqmavv(credentials, 0, credentials.Length, false, 76).ToString());
+            return String.Format("Proxy-Authorization: Basic {0}\r\n", LicenseChecker.EncodeBase64Segment(credentials, 0, credentials.Length, false, 76).ToString());
         }
 
         private void ConnectHttpProxyBasic(MailServer server)
@@ -753,7 +755,7 @@ namespace IxneVexMail {
             connection.zaqhpioa(request, 0, request.Length);
             var response_headers = ReadResponseHeaders();
             var response = response_headers[0].ToString();
-            var code = ParseStatusCode(response_headers[0].zlxbovjf());
+            var code = ParseStatusCode(response_headers[0].GetBuffer());
 
             if (code == 200) {
                 return;
@@ -767,22 +769,22 @@ namespace IxneVexMail {
             zwjmhpwc proxy_authenticate_key = new zwjmhpwc("Proxy-Authenticate:", Encoding.UTF8);            
             foreach (zwjmhpwc header in headers)
             {
-                if (zwjmhpwc.zlxbovjb(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.zbfehenj, true) == 0)
+                if (zwjmhpwc.Compare(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.Length, true) == 0)
                 {
-                    zwjmhpwc value = header.zlxbovjd(proxy_authenticate_key.zbfehenj).zlxbovhz();
+                    zwjmhpwc value = header.Substring(proxy_authenticate_key.Length).Trim();
                     // Skips the scheme name up to the first space, so only the token after "NTLM "
                     // is returned.
-                    var pos = value.zlxbovis(32);
+                    var pos = value.IndexOf(32);
                     if (pos != -1)
                     {
-                        value = value.zlxbovjd(pos+1);
+                        value = value.Substring(pos+1);
                     }
                     return value;
                 }
             }
             // With no Proxy-Authenticate header the result is the empty value, which
             // AuthenticateNtlm treats as a failure.
-            return zwjmhpwc.zsdvkbua;
+            return zwjmhpwc.Empty;
         }
 
 
@@ -796,11 +798,11 @@ namespace IxneVexMail {
 
             zwjmhpwe ntlm = new zwjmhpwe();
             try {
-                ntlm.zoeoxlsk("NTLM", server.SocksProxyUser, server.SocksProxyPassword);
+                ntlm.Initialize("NTLM", server.SocksProxyUser, server.SocksProxyPassword);
                 string strHeader = null;
                 // The first message is built with no challenge, which starts the handshake.
-                buffer = ntlm.zoeoxlsn(null);
-                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", zwjmhpwp.zbfqmavv(buffer, 0, buffer.Length, false, 76).ToString());
+                buffer = ntlm.GetNextToken(null);
+                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", LicenseChecker.EncodeBase64Segment(buffer, 0, buffer.Length, false, 76).ToString());
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
 
@@ -810,7 +812,7 @@ namespace IxneVexMail {
 
                 var response_headers = ReadResponseHeaders();
                 var response = response_headers[0].ToString();
-                var code = ParseStatusCode(response_headers[0].zlxbovjf());
+                var code = ParseStatusCode(response_headers[0].GetBuffer());
                 // Some proxies accept the first message outright, so a 200 here ends the
                 // handshake.
                 if (code == 200)
@@ -823,15 +825,15 @@ namespace IxneVexMail {
                 }
                 var challengeStr = GetNtlmChallenge(response_headers);
                 // A 4xx without a challenge token cannot go on, so the original reply is reported.
-                if (zwjmhpwc.zlxbovic(challengeStr))
+                if (zwjmhpwc.IsNullOrEmpty(challengeStr))
                 {
                     throw new ProxyServerException(code, response);
                 }
                 // The challenge is decoded and passed back in to build the final message for the
                 // same ntlm object.
-                buffer = ntlm.zoeoxlsn(zwjmhpwp.zbfqmawf(challengeStr.zlxbovjf(), 0, challengeStr.zbfehenj));
+                buffer = ntlm.GetNextToken(LicenseChecker.DecodeBase64Segment(challengeStr.GetBuffer(), 0, challengeStr.Length).Bytes);
                 
-                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", zwjmhpwp.zbfqmavv(buffer, 0, buffer.Length, false, 76).ToString());
+                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", LicenseChecker.EncodeBase64Segment(buffer, 0, buffer.Length, false, 76).ToString());
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
 
@@ -841,14 +843,14 @@ namespace IxneVexMail {
 
                 response_headers = ReadResponseHeaders();
                 response = response_headers[0].ToString();
-                code = ParseStatusCode(response_headers[0].zlxbovjf());
+                code = ParseStatusCode(response_headers[0].GetBuffer());
                 if (code != 200)
                 {
                     throw new ProxyServerException(code, response);
                 }
             } finally {
                 // The NTLM state is released whether the handshake succeeds or fails.
-                ntlm.zoeoxlso();
+                ntlm.Release();
             }
         }
 
@@ -859,10 +861,10 @@ namespace IxneVexMail {
 
             zwjmhpwc proxy_authenticate_key = new zwjmhpwc("Proxy-Authenticate:", Encoding.UTF8);
             foreach (zwjmhpwc header in headers) {
-                if (zwjmhpwc.zlxbovjb(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.zbfehenj, true) == 0) {
+                if (zwjmhpwc.Compare(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.Length, true) == 0) {
                     // Values are upper-cased and each is followed by a space, so scheme names can
                     // be matched with a trailing delimiter.
-                    message += header.zlxbovjd(proxy_authenticate_key.zbfehenj).zlxbovhz().ToString().ToUpper();
+                    message += header.Substring(proxy_authenticate_key.Length).Trim().ToString().ToUpper();
                     message += " ";
                 }
             }
@@ -882,13 +884,13 @@ namespace IxneVexMail {
             line = (zwjmhpwc)statusLine;
             // The code is the token after the first space or tab. "HTTP/1.1 407 Proxy..." gives
             // 407.
-            index = line.zlxbovij(new byte[] { 0x20, 0x09 });
+            index = line.IndexOfAny(new byte[] { 0x20, 0x09 });
             if (index == -1) {
                 return code;
             }
-            line = line.zlxbovjd(index + 1).zlxbovhz();
-            index = line.zlxbovij(new byte[] { 0x20, 0x09 });
-            string scode = (index != -1 ? line.zlxbovje(0, index).ToString() : line.ToString());
+            line = line.Substring(index + 1).Trim();
+            index = line.IndexOfAny(new byte[] { 0x20, 0x09 });
+            string scode = (index != -1 ? line.Substring(0, index).ToString() : line.ToString());
             if (!zwjmhpwh.zucuuanw(scode, out code)) {
                 code = 500; //Invalid http proxy server response header;            
             }
@@ -906,12 +908,12 @@ namespace IxneVexMail {
                 // Each line is read with a 2048-byte limit. An empty line ends the headers, and it
                 // is not stored.
                 zwjmhpwc line = connection.zaqhpior(2048);
-                if (zwjmhpwc.zlxbovid(line)) {
+                if (zwjmhpwc.IsLineBreak(line)) {
                     break;
                 }
-                if (zwjmhpwc.zlxbovjb(line, 0, content_length_key, 0, content_length_key.zbfehenj, true) == 0) {
+                if (zwjmhpwc.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
                     // A Content-Length that does not parse is treated as 0, so no body is drained.
-                    if (!zwjmhpwh.zucuuanw(line.zlxbovjd(content_length_key.zbfehenj).zlxbovhz().ToString(), out content_length)) {
+                    if (!zwjmhpwh.zucuuanw(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
                         content_length = 0;
                     }
                 }
@@ -961,20 +963,20 @@ namespace IxneVexMail {
             {
                 throw new ArgumentNullException("server");
             }
-            client.zhdyxijf.zqeytikw(server.ToConversationString());
+            client.zhdyxijf.WriteSection(server.ToConversationString());
             mailServer = server;
 
             if (string.IsNullOrEmpty(server.SocksProxyServer))
             {
                 // Don't use socks proxy
-                client.zhdyxijf.zqeytikt(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
+                client.zhdyxijf.WriteVerbose(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
                 await ConnectHostAsync(server.Server, server.Port);
             }
             else
             {
                 // Use socks proxy
                 // Connect to socks proxy server
-                client.zhdyxijf.zqeytikt(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
+                client.zhdyxijf.WriteVerbose(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
                 await ConnectProxyAsync(server);
             }
         }
@@ -1012,14 +1014,14 @@ namespace IxneVexMail {
                 try
                 {
                     await ConnectAddressAsync(addresses[i], port);
-                    client.zhdyxijf.zqeytikt("Connected");
+                    client.zhdyxijf.WriteVerbose("Connected");
                     break; //Success to connect
                 }
                 catch (Exception ex)
                 {
                     if (ex is ClientTerminatedException || i == addresses.Length - 1) //If is last dns item, throw exception
                         throw;
-                    client.zhdyxijf.zqeytiku(ex.Message);
+                    client.zhdyxijf.WriteException(ex.Message);
                     continue; //try to connect next address
                 }
             }
@@ -1194,7 +1196,7 @@ namespace IxneVexMail {
 
             var response_headers = await ReadResponseHeadersAsync();
             var response = response_headers[0].ToString();
-            var code = ParseStatusCode(response_headers[0].zlxbovjf());
+            var code = ParseStatusCode(response_headers[0].GetBuffer());
 
             if (code == 200) {
                 return;
@@ -1237,10 +1239,10 @@ namespace IxneVexMail {
 
             zwjmhpwe ntlm = new zwjmhpwe();
             try {
-                ntlm.zoeoxlsk("NTLM", server.SocksProxyUser, server.SocksProxyPassword);
+                ntlm.Initialize("NTLM", server.SocksProxyUser, server.SocksProxyPassword);
                 string strHeader = null;
-                buffer = ntlm.zoeoxlsn(null);
-                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", zwjmhpwp.zbfqmavv(buffer, 0, buffer.Length, false, 76).ToString());
+                buffer = ntlm.GetNextToken(null);
+                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", LicenseChecker.EncodeBase64Segment(buffer, 0, buffer.Length, false, 76).ToString());
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
                 await connection.zaqhpipc(buffer, 0, buffer.Length);
@@ -1248,7 +1250,7 @@ namespace IxneVexMail {
                 //Get NLTM challenge string from response
                 var response_headers = await ReadResponseHeadersAsync();
                 var response = response_headers[0].ToString();
-                var code = ParseStatusCode(response_headers[0].zlxbovjf());
+                var code = ParseStatusCode(response_headers[0].GetBuffer());
                 if (code == 200)
                 {
                     return;
@@ -1258,13 +1260,13 @@ namespace IxneVexMail {
                     throw new ProxyServerException(code, response);
                 }
                 var challengeStr = GetNtlmChallenge(response_headers);
-                if (zwjmhpwc.zlxbovic(challengeStr))
+                if (zwjmhpwc.IsNullOrEmpty(challengeStr))
                 {
                     throw new ProxyServerException(code, response);
                 }
-                buffer = ntlm.zoeoxlsn(zwjmhpwp.zbfqmawf(challengeStr.zlxbovjf(), 0, challengeStr.zbfehenj));
+                buffer = ntlm.GetNextToken(LicenseChecker.DecodeBase64Segment(challengeStr.GetBuffer(), 0, challengeStr.Length).Bytes);
 
-                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", zwjmhpwp.zbfqmavv(buffer, 0, buffer.Length, false, 76).ToString());
+                strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", LicenseChecker.EncodeBase64Segment(buffer, 0, buffer.Length, false, 76).ToString());
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
 
@@ -1274,13 +1276,13 @@ namespace IxneVexMail {
 
                 response_headers = await ReadResponseHeadersAsync();
                 response = response_headers[0].ToString();
-                code = ParseStatusCode(response_headers[0].zlxbovjf());
+                code = ParseStatusCode(response_headers[0].GetBuffer());
                 if (code != 200)
                 {
                     throw new ProxyServerException(code, response);
                 }
             } finally {
-                ntlm.zoeoxlso();
+                ntlm.Release();
             }
         }
 
@@ -1296,11 +1298,11 @@ namespace IxneVexMail {
 
             while (true) {
                 zwjmhpwc line = await connection.zaqhpipr(2048);
-                if (zwjmhpwc.zlxbovid(line)) {
+                if (zwjmhpwc.IsLineBreak(line)) {
                     break;
                 }
-                if (zwjmhpwc.zlxbovjb(line, 0, content_length_key, 0, content_length_key.zbfehenj, true) == 0) {
-                    if (!zwjmhpwh.zucuuanw(line.zlxbovjd(content_length_key.zbfehenj).zlxbovhz().ToString(), out content_length)) {
+                if (zwjmhpwc.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
+                    if (!zwjmhpwh.zucuuanw(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
                         content_length = 0;
                     }
                 }

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace IxneVexMail
 {
-	internal partial class zwvtxlew : zwvtxldz
+	internal partial class Pop3Protocol : IMailProtocolHandler
 	{
 		public new async Task<MailInfo[]> GetMailInfos()
 		{
@@ -17,9 +17,9 @@ namespace IxneVexMail
 			await Task.Delay(0);
 			// Trimming stops stray whitespace or line breaks in the token from adding text, so
 			// exactly one CRLF ends the line.
-			base.zkipdcco = string.Format("{0}\r\n", oauthToken.Trim());
-			await this.zkipdccn.zsmepmeq(base.zkipdcco);
-			return await this.zkipdccn.zsmepmes(true);
+			this.zkipdcco = string.Format("{0}\r\n", oauthToken.Trim());
+			await this.zkipdccn.zaqhpipf(this.zkipdcco);
+			return await this.zkipdccn.zaqhpiph(true);
 		}
 
 		internal new async Task<string> LoginWithXOAuth()
@@ -28,20 +28,20 @@ namespace IxneVexMail
 			throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
 		}
 
-		internal async Task<MailInfo[]> GetMailInfosWithEnvelope(GetMailInfosParamType paramType)
+		public async Task<MailInfo[]> GetMailInfosExAsync(GetMailInfosParamType paramType)
 		{
-			MailInfo[] mailInfos = await this.zssvwayr(paramType);
+			MailInfo[] mailInfos = await this.GetMailInfosAsync(paramType);
 			// Envelopes are fetched one message at a time; an empty list returns unchanged.
 			for (int i = 0; i < mailInfos.Length; i++)
 			{
 				MailInfo mailInfo = mailInfos[i];
-				byte[] envelope = await this.zssvwayt(mailInfo);
+				byte[] envelope = await this.GetMailHeaderAsync(mailInfo);
 				mailInfo.Envelope = Encoding.UTF8.GetString(envelope, 0, envelope.Length);
 			}
 			return mailInfos;
 		}
 
-		internal async Task Connect()
+		private async Task zempjqig()
 		{
 			if (!this.zkipdccm.SSLConnection)
 			{
@@ -61,16 +61,16 @@ namespace IxneVexMail
 			}
 		}
 
-		internal async Task ConnectWithStartTls()
+		private async Task zempjqih()
 		{
 			await this.zempjqik();
-			await this.zkipdccn.zsmepmeq("STLS\r\n");
+			await this.zkipdccn.zaqhpipf("STLS\r\n");
 			// The STLS reply is read before zempjqil runs.
-			await this.zkipdccn.zsmepmes(true);
+			await this.zkipdccn.zaqhpiph(true);
 			await this.zempjqil();
 		}
 
-		internal async Task ConnectWithSsl()
+		private async Task zempjqii()
 		{
 			await this.zempjqil();
 			await this.zempjqij();

@@ -1,0 +1,235 @@
+using System;
+using System.Threading.Tasks;
+
+namespace IxneVexMail
+{
+    /// <summary>
+    /// The members of IMailProtocolHandler that the POP3 engine (Pop3Protocol = zwvtxlew) holds in no
+    /// first-commit file: the async forms of NOOP, QUIT, RSET, a raw command and three login steps
+    /// (greeting, USER/PASS, XOAUTH2) that the async connect calls, each written as the engine's
+    /// sync body (Pop3Protocol.cs, zwvtxlew.cs) over the connection's async calls; and the folder
+    /// and flag operations that POP3 lacks, which throw as the engine's other ones do.
+    /// </summary>
+    internal partial class Pop3Protocol
+    {
+        // Plain connection: the greeting (sync: zempjqhu).
+        private async Task zempjqij()
+        {
+            await this.zempjqik();
+        }
+
+        // AUTH XOAUTH2 (sync: zempjqhy).
+        private async Task zempjqip()
+        {
+            this.zkipdcco = string.Format("AUTH XOAUTH2\r\n", new object[0]);
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zkipdccn.zaqhpiph(true);
+            string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.zkipdccm.User, this.zkipdccm.Password);
+            this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            string response = (await this.zkipdccn.zaqhpipq(2048)).ToString();
+            if (string.Compare(response, 0, "+OK", 0, "+OK".Length, true) != 0)
+            {
+                if (response[0] == '+')
+                {
+                    byte[] bytes = System.Convert.FromBase64String(response.Substring(1).Trim());
+                    string error = System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+                    throw new MailServerException("-ERR", error);
+                }
+
+                throw new MailServerException("-ERR", response);
+            }
+        }
+
+        // USER and PASS (sync: zempjqhz).
+        private async Task zempjqiq()
+        {
+            this.zkipdcco = string.Format("USER {0}\r\n", this.zkipdccm.User);
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zempjqik();
+            this.zkipdcco = string.Format("PASS {0}\r\n", this.zkipdccm.Password);
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zkipdccn.zaqhpiph(true);
+        }
+
+        public async Task NoopAsync()
+        {
+            zempjqic();
+
+            this.zkipdcco = "NOOP\r\n";
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zkipdccn.zaqhpiph(true);
+        }
+
+        public async Task QuitAsync()
+        {
+            zempjqic();
+
+            this.zkipdcco = "QUIT\r\n";
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zkipdccn.zaqhpiph(true);
+
+            this.zkipdccl.zqajbycu();
+            Close();
+        }
+
+        public async Task ResetAsync()
+        {
+            zempjqic();
+
+            this.zkipdcco = "RSET\r\n";
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zkipdccn.zaqhpiph(true);
+        }
+
+        public async Task<string> SendCommandAsync(string command)
+        {
+            zempjqic();
+
+            this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
+            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            return await this.zkipdccn.zaqhpiph(true);
+        }
+
+        // POP3 logs out with QUIT.
+        public void Logout()
+        {
+            Quit();
+        }
+
+        public async Task LogoutAsync()
+        {
+            await QuitAsync();
+        }
+
+        public void SubscribeFolder(Imap4Folder folder)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public void UnsubscribeFolder(Imap4Folder folder)
+        {
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task AppendAsync(Imap4Folder folder, byte[] content)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task AppendAsync(Imap4Folder folder, byte[] content, string flags)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task AppendAsync(Imap4Folder folder, byte[] content, string flags, DateTime internalDate)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task ChangeMailFlagsAsync(MailInfo info, string flags)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task CopyAsync(MailInfo info, Imap4Folder destination)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task<Imap4Folder> CreateFolderAsync(Imap4Folder parent, string name)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task DeleteFolderAsync(Imap4Folder folder)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task<bool> ExamineFolderAsync(Imap4Folder folder)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task<string> GetFolderStatusAsync(Imap4Folder folder)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task<CategoryCollection> GetMailCategoriesAsync(MailInfo info)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task<string> GetMailFlagsAsync(MailInfo info)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task MarkAsReadAsync(MailInfo info, bool read)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task MoveAsync(MailInfo info, Imap4Folder destination)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task RenameFolderAsync(Imap4Folder folder, string newName)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task<MailInfo[]> SearchMailAsync(string query)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task SelectFolderAsync(Imap4Folder folder)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task SetMailCategoriesAsync(MailInfo info, CategoryCollection categories)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task SetMailFlagsAsync(MailInfo info, string flags)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task SubscribeFolderAsync(Imap4Folder folder)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+
+        public async Task UnsubscribeFolderAsync(Imap4Folder folder)
+        {
+            await Task.Delay(0);
+            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
+        }
+    }
+}

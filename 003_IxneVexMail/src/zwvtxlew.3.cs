@@ -60,7 +60,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     public async Task<byte[]> GetMailHeaderAsync(MailInfo mailInfo)
     {
         zempjqic();
-        zkipdcco = string.Format("TOP {0}\r\n", mailInfo.Index);
+        zkipdcco = string.Format("TOP {0} 0\r\n", mailInfo.Index);
         await zkipdccn.zaqhpipf(zkipdcco);
         await zkipdccn.zaqhpiph(true);
 

@@ -14,7 +14,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
 	private async Task zempjqik()
 	{
-		await zkipdccn.zaqhpiph(true);
+		greeting = await zkipdccn.zaqhpiph(true);
 	}
 
 	private async Task zempjqil()
@@ -45,7 +45,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
 	private async Task zempjqin()
 	{
-		byte[] digest = MD5.ComputeHash(Encoding.UTF8.GetBytes(zkipdccm.Password));
+		byte[] digest = MD5.ComputeHash(Encoding.UTF8.GetBytes(ApopTimestamp() + zkipdccm.Password));
 		zkipdcco = string.Format("APOP {0} {1}\r\n", zkipdccm.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
 		await zkipdccn.zaqhpipf(zkipdcco);
 		await zkipdccn.zaqhpiph(true);

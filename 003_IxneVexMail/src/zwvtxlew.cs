@@ -167,7 +167,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     private void zempjqhw()
     {
-        byte[] digest = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(this.zkipdccm.Password));
+        byte[] digest = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(this.ApopTimestamp() + this.zkipdccm.Password));
         this.zkipdcco = string.Format("APOP {0} {1}\r\n", this.zkipdccm.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
         this.zkipdccn.zaqhpiod(this.zkipdcco);
         this.zkipdccn.zaqhpiof(true);
@@ -234,7 +234,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     private void zempjqia()
     {
-        this.zkipdccn.zaqhpiof(true);
+        this.greeting = this.zkipdccn.zaqhpiof(true);
     }
 
     public void Copy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
@@ -331,7 +331,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         // Lines are kept exactly as received, line endings included.
         ByteString[] lines = null;
         this.zempjqic();
-        this.zkipdcco = string.Format("TOP {0}\r\n", info.Index);
+        this.zkipdcco = string.Format("TOP {0} 0\r\n", info.Index);
         this.zkipdccn.zaqhpiod(this.zkipdcco);
         this.zkipdccn.zaqhpiof(true);
         byte[] result;

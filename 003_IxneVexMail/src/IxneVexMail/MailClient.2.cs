@@ -4,6 +4,7 @@ namespace IxneVexMail
 {
     public sealed partial class MailClient
     {
+#if SECOND_COPY // DeleteAsync: second copy of MailClient.Async.cs's
         // Mark the email as deleted on the mailbox server
         public async Task DeleteAsync(MailInfo info)
         {
@@ -12,12 +13,14 @@ namespace IxneVexMail
             await _mailProtocol.DeleteAsync(info);
         }
 
+#endif
         // Download the email from the mailbox server
         public async Task<Mail> GetMailAsync(MailInfo info)
         {
-            return await _mailProtocol.GetMailAsync(info);
+            return await m_oProtocol.GetMailAsync(info);
         }
 
+#if SECOND_COPY // QuitAsync: second copy of MailClient.Async.cs's; GetRawMailAsync: no engine holds it
         // Quit the session with the mailbox server
         public async Task QuitAsync()
         {
@@ -30,6 +33,7 @@ namespace IxneVexMail
             return await _mailProtocol.GetRawMailAsync(info);
         }
 
+#endif
         /// <summary>
         /// cancel is passed by reference, so a value the handler assigns can be read by the client
         /// after the call returns; every handler below that takes cancel works the same way.

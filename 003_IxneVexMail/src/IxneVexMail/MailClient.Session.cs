@@ -8,7 +8,7 @@ namespace IxneVexMail
     /// The members of MailClient that its public face (MailClient.Async.cs), the transport
     /// (zwjmhpxr, zwjmhpxv) and the protocol engines call, and that no first-commit file of the
     /// kept client holds: the protocol engine of the session, the protocol log, the SSL settings, and
-    /// the callbacks that raise the events of 004's MailClient.cs (Connected, Authorized, Securing,
+    /// NOOP, and the callbacks that raise the events of 004's MailClient.cs (Connected, Authorized, Securing,
     /// Disconnecting, ReceivingDataStream, SendingDataStream) and fill its Conversation.
     /// Written from their callers.
     /// </summary>
@@ -77,6 +77,15 @@ namespace IxneVexMail
         {
             get { return nativeSSLMode; }
             set { nativeSSLMode = value; }
+        }
+
+        /// <summary>
+        /// Sends NOOP to keep the session alive (the name 004's WinRT face gives it; its body there
+        /// runs 004's own protocol code, which is left out).
+        /// </summary>
+        public async System.Threading.Tasks.Task NOOPAsync()
+        {
+            await m_oProtocol.NoopAsync();
         }
 
         /// <summary>

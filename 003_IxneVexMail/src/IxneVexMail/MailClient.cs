@@ -37,15 +37,15 @@ namespace IxneVexMail
 
 				if (headerOnly)
 				{
-					byte[] header = await GetMailHeaderAsync(info);
+					byte[] header = await this.m_oProtocol.GetMailHeaderAsync(info);
 
 					// In header-only mode the Mail is built from the header bytes alone.
-					Mail mail = ParseHeader(header);
+					Mail mail = zqajbydd(header);
 					mails[i] = mail;
 				}
 				else
 				{
-					Mail mail = GetMail(info);
+					Mail mail = await this.m_oProtocol.GetMailAsync(info);
 					mails[i] = mail;
 				}
 			}
@@ -60,9 +60,10 @@ namespace IxneVexMail
 		/// <returns>Return the email information list of the default inbox folder.</returns>
 		public async Task<MailInfo[]> GetMailInfosAsync(GetMailInfosParamType param)
 		{
-			return await this.protocolClient.GetMailInfosAsync(param);
+			return await this.m_oProtocol.GetMailInfosAsync(param);
 		}
 
+#if SECOND_COPY // GetMailInfosSimpleAsync: no engine holds it; GetMailInfosAsync(): second copy of MailClient.Async.cs's
 		/// <summary>
 		/// Get simple mail information list from server. This method is async version.
 		/// </summary>
@@ -92,14 +93,15 @@ namespace IxneVexMail
 			return await this.protocolClient.GetMailInfosSimpleAsync(this.defaultInfosParam);
 		}
 
+#endif
 		public async Task<CategoryCollection> GetCategoriesAsync(MailInfo info)
 		{
-			return await this.protocolClient.GetCategoriesAsync(info);
+			return await this.m_oProtocol.GetMailCategoriesAsync(info);
 		}
 
 		public async Task SetCategoriesAsync(MailInfo info, CategoryCollection categories)
 		{
-			await this.protocolClient.SetCategoriesAsync(info, categories);
+			await this.m_oProtocol.SetMailCategoriesAsync(info, categories);
 		}
 
 		/// <summary>
@@ -109,7 +111,7 @@ namespace IxneVexMail
 		public async Task CloseAsync()
 		{
 			// QUIT is sent before the local Close. If QuitAsync throws, Close is not reached.
-			await this.protocolClient.QuitAsync();
+			await this.m_oProtocol.QuitAsync();
 			this.Close();
 		}
 
@@ -119,7 +121,7 @@ namespace IxneVexMail
 		/// <returns>The mailbox count.</returns>
 		public async Task<int> GetMailBoxCountAsync()
 		{
-			return await protocolClient.GetMailBoxCountAsync();
+			return await m_oProtocol.GetMailCountAsync();
 		}
 	}
 }

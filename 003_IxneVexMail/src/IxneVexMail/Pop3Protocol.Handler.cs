@@ -12,6 +12,22 @@ namespace IxneVexMail
     /// </summary>
     internal partial class Pop3Protocol
     {
+        // The last reply read by zempjqia/zempjqik; at APOP time that is the server's greeting.
+        private string greeting = "";
+
+        /// <summary>
+        /// The greeting's timestamp, e.g. "&lt;1896.697170952@dbc.mtview.ca.us&gt;", which APOP hashes
+        /// in front of the password (RFC 1939 7).
+        /// </summary>
+        private string ApopTimestamp()
+        {
+            int start = greeting.IndexOf('<');
+            int end = greeting.IndexOf('>', start + 1);
+            if (start == -1 || end == -1)
+                throw new MailServerException("-ERR", "-ERR The server's greeting has no APOP timestamp!");
+            return greeting.Substring(start, end - start + 1);
+        }
+
         // Plain connection: the greeting (sync: zempjqhu).
         private async Task zempjqij()
         {

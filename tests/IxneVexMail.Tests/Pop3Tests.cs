@@ -110,7 +110,10 @@ namespace IxneVexMail.Tests
             Assert.Contains(subjects, s => s.StartsWith("Alpha"));
             Assert.Contains(subjects, s => s.StartsWith("Beta"));
 
+            int lastReceived = -1;
+            client.ReceivingDataStream += (s, e) => lastReceived = e.DataTransfer;
             Mail one = await client.GetMailAsync(infos[0]);
+            Assert.Equal(infos[0].Size, lastReceived);
             Assert.Contains(one.Subject.StartsWith("Alpha") ? "First body" : "Second body", one.TextBody);
             // The server dot-stuffs the line; the download takes the added dot off again.
             Assert.Contains("\n.starts with a dot", one.TextBody);
@@ -172,6 +175,19 @@ namespace IxneVexMail.Tests
             Assert.NotNull(store.FindUIDL(server, infos[1].UIDL));
             Assert.Equal(infos[1].UIDL, left[0].UIDL);
             await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Pop3_ServerClosesTheConnection()
+        {
+            System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Task closer = Task.Run(() => listener.AcceptSocket().Close());
+            MailServer server = new MailServer(TestServer.Host, ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, "pop1", TestServer.Password, ServerProtocol.Pop3);
+            MailClient client = new MailClient("TryIt");
+            await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => client.ConnectAsync(server));
+            await closer;
+            listener.Stop();
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Example of the IxneVexMail library as a caller uses it: connect to a mail server, list the mailbox and
 // print each mail's sender, subject and attachment names.
-//   MailExample <server> <port> <pop3|imap4> <plain|ssl|starttls> <user> <password>
+//   MailExample <server> <port> <pop3|imap4> <plain|ssl|starttls|auto> <user> <password>
 using System;
 using System.Threading.Tasks;
 using IxneVexMail;
@@ -11,23 +11,18 @@ internal static class Program
     {
         if (args.Length != 6)
         {
-            Console.Error.WriteLine("usage: MailExample <server> <port> <pop3|imap4> <plain|ssl|starttls> <user> <password>");
+            Console.Error.WriteLine("usage: MailExample <server> <port> <pop3|imap4> <plain|ssl|starttls|auto> <user> <password>");
             return 2;
         }
 
-        ServerProtocol protocol = args[2].ToLowerInvariant() == "pop3" ? ServerProtocol.Pop3 : ServerProtocol.Imap4;
-        MailServer server = new MailServer(args[0], int.Parse(args[1]), args[4], args[5], protocol);
-        string security = args[3].ToLowerInvariant();
-        server.SSLConnection = security != "plain";
-        if (security == "ssl")
-            server.SSLType = SSLConnectType.ConnectSSL;
-        server.StartTLS = security == "starttls";
+        ServerProtocol protocol = (ServerProtocol)Enum.Parse(typeof(ServerProtocol), args[2], true);
+        ConnectionSecurity security = (ConnectionSecurity)Enum.Parse(typeof(ConnectionSecurity), args[3], true);
 
         // No licence key: downloaded mails carry the library's trial notice in their subject.
         MailClient client = new MailClient("TryIt");
         try
         {
-            await client.ConnectAsync(server);
+            await client.LoginAsync(protocol, args[0], int.Parse(args[1]), security, args[4], args[5]);
             MailInfo[] infos = await client.GetMailInfosAsync();
             Console.WriteLine("{0} mail(s)", infos.Length);
             foreach (MailInfo info in infos)

@@ -69,7 +69,7 @@ namespace IxneVexMail.Tests
             int securing = 0;
             MailClient tls = new MailClient("TryIt");
             tls.Securing += (s, e) => securing++;
-            await tls.ConnectAsync(Server("pop2", startTls: true));
+            await tls.LoginAsync(ServerProtocol.Pop3, TestServer.Host, TestServer.Pop3Port, ConnectionSecurity.StartTLS, "pop2", TestServer.Password);
             Assert.Equal(1, securing);
             Assert.Contains("STLS", tls.Conversation);
             Assert.NotEqual(System.Security.Authentication.SslProtocols.None, tls.LastUsedSslProtocol);

@@ -5,8 +5,19 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using IxneVexMail;
+using ResponseLine = IxneVexMail.ByteString;
+using ResponseParser = IxneVexMail.ImapTokenizer;
+using ResponseToken = IxneVexMail.ImapToken;
+using TokenType = IxneVexMail.ImapTokenType;
+using ResponseReader = IxneVexMail.ImapResponseReader;
+using ProtocolConnection = zwjmhpxr;
+using ConnectionFactory = IxneVexMail.zwjmhpxv;
+using FolderNameCodec = ImapUtf7;
+using NtlmAuthenticator = SspiAuthenticator;
 
-internal class Imap4Protocol : IMailProtocol
+namespace IxneVexMail;
+
+internal partial class Imap4Protocol : IMailProtocolHandler
 {
     private readonly MailClient client;
     private MailServer server;
@@ -26,7 +37,7 @@ internal class Imap4Protocol : IMailProtocol
         private set { currentFolder = value; }
     }
 
-    public bool Connected
+    public bool IsConnected
     {
         get { return connected; }
         private set { connected = value; }
@@ -56,13 +67,13 @@ internal class Imap4Protocol : IMailProtocol
     {
         NextTag();
         lastCommand = string.Format("{0} {1}\r\n", Tag, command);
-        connection.Send(lastCommand);
+        connection.zaqhpiod(lastCommand);
     }
 
     private void SendLine(string line)
     {
         lastCommand = string.Format("{0}\r\n", line);
-        connection.Send(lastCommand);
+        connection.zaqhpiod(lastCommand);
     }
 
     private void ReadCapabilities()
@@ -107,12 +118,12 @@ internal class Imap4Protocol : IMailProtocol
     private ResponseLine[] ReadResponses()
     {
         ResponseReader reader = new ResponseReader(connection, Tag);
-        return reader.ReadAll();
+        return reader.ReadResponseLines();
     }
 
     private string ReadContinuation()
     {
-        string line = connection.ReadLine(2048).ToString();
+        string line = connection.zaqhpioq(2048).ToString();
         if (line[0] != '+')
         {
             ResponseParser parser = new ResponseParser((ResponseLine)line);
@@ -130,17 +141,17 @@ internal class Imap4Protocol : IMailProtocol
         return line;
     }
 
-    public void AppendMail(Imap4Folder folder, byte[] data)
+    public void Append(Imap4Folder folder, byte[] data)
     {
-        AppendMail(folder, data, (string)null);
+        Append(folder, data, (string)null);
     }
 
-    public void AppendMail(Imap4Folder folder, byte[] data, string flags)
+    public void Append(Imap4Folder folder, byte[] data, string flags)
     {
-        AppendMail(folder, data, flags, DateTime.MinValue);
+        Append(folder, data, flags, DateTime.MinValue);
     }
 
-    public void AppendMail(Imap4Folder folder, byte[] data, string flags, DateTime internalDate)
+    public void Append(Imap4Folder folder, byte[] data, string flags, DateTime internalDate)
     {
         string flagList = string.IsNullOrEmpty(flags) ? "" : flags.Trim("() \t".ToCharArray());
         string date = "";
@@ -150,7 +161,7 @@ internal class Imap4Protocol : IMailProtocol
             date = date.Remove(date.Length - 3, 1);
         }
 
-        string path = FolderNameCodec.EscapeQuoted(folder.ServerPath);
+        string path = FolderNameCodec.QuoteEscape(folder.ServerPath);
         if (string.IsNullOrEmpty(flagList))
         {
             SendCommand(string.Format("APPEND \"{0}\" {{{1}}}", path, data.Length));
@@ -165,7 +176,7 @@ internal class Imap4Protocol : IMailProtocol
         }
 
         ReadContinuation();
-        connection.Write(data, 0, data.Length);
+        connection.zaqhpinz(data, 0, data.Length);
         SendLine("");
         ReadResponses();
     }
@@ -174,20 +185,20 @@ internal class Imap4Protocol : IMailProtocol
     {
         if (connection != null)
         {
-            connection.Close();
+            connection.zaqhpipa();
             connection = null;
         }
-        Connected = false;
+        IsConnected = false;
     }
 
     public void Connect(MailServer server)
     {
         Close();
         this.server = server;
-        connection = ConnectionFactory.Connect(client, server);
-        client.OnConnected();
+        connection = ConnectionFactory.zqnbplfd(client, server);
+        client.zqajbycr();
         Open();
-        Connected = true;
+        IsConnected = true;
         ReadCapabilities();
         DetectDelimiter();
     }
@@ -215,8 +226,8 @@ internal class Imap4Protocol : IMailProtocol
 
     private void StartTls()
     {
-        client.OnSecuring();
-        connection.StartTls(client.NativeSSLMode, (int)client.EnabledSslProtocols);
+        client.zqajbyct();
+        connection.zaqhpiov(client.NativeSSLMode, (int)client.EnabledSslProtocols);
     }
 
     private void UpgradeWithStartTls()
@@ -255,7 +266,7 @@ internal class Imap4Protocol : IMailProtocol
                 Login();
                 break;
         }
-        client.OnAuthorized();
+        client.zqajbycs();
     }
 
     private void AuthenticateCramMd5()
@@ -263,7 +274,7 @@ internal class Imap4Protocol : IMailProtocol
         string command = "AUTHENTICATE CRAM-MD5";
         SendCommand(command);
         byte[] challenge = Convert.FromBase64String(ReadContinuation().Substring(1).Trim());
-        string digest = CramMd5.ComputeDigest(Encoding.Default.GetBytes(server.Password), challenge);
+        string digest = MD5.ComputeHMACMD5String(Encoding.Default.GetBytes(server.Password), challenge);
         string response = string.Format("{0} {1}", server.User, digest);
         byte[] data = Encoding.Default.GetBytes(response);
         SendLine(Convert.ToBase64String(data));
@@ -289,7 +300,7 @@ internal class Imap4Protocol : IMailProtocol
         string auth = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", server.User, server.Password);
         byte[] data = Encoding.UTF8.GetBytes(auth);
         SendCommand(string.Format("AUTHENTICATE XOAUTH2 {0}", Convert.ToBase64String(data)));
-        ResponseLine line = connection.ReadLine(2048);
+        ResponseLine line = connection.zaqhpioq(2048);
         if (line[0] == '+')
         {
             SendLine("");
@@ -298,7 +309,7 @@ internal class Imap4Protocol : IMailProtocol
         }
         if (line[0] != '*')
         {
-            ResponseReader.CheckResponse(line, Tag);
+            ResponseReader.CheckStatus(line, Tag);
             return;
         }
         ReadResponses();
@@ -315,7 +326,7 @@ internal class Imap4Protocol : IMailProtocol
 
     private void ReadGreeting()
     {
-        string line = connection.ReadLine(2048).ToString();
+        string line = connection.zaqhpioq(2048).ToString();
         if (line[0] == '*' && string.Compare(line, 0, "* OK", 0, "* OK".Length, true) == 0)
         {
             return;
@@ -332,10 +343,10 @@ internal class Imap4Protocol : IMailProtocol
             return;
         }
         ResponseParser parser = new ResponseParser(lines[0]);
-        parser.Skip();
-        parser.ReadToken();
-        parser.ReadList();
-        string value = (string)parser.ReadToken().Value;
+        parser.ExpectAsterisk();
+        parser.ReadAtomStringOrNil();
+        parser.ReadFlagList();
+        string value = (string)parser.ReadAtomStringOrNil().Value;
         if (value.Length > 0)
         {
             delimiter = value[0];
@@ -346,7 +357,7 @@ internal class Imap4Protocol : IMailProtocol
     {
         EnsureConnected();
         EnsureFolderSelected();
-        string command = string.Format("UID COPY {0} \"{1}\"", info.UIDL, FolderNameCodec.EscapeQuoted(folder.ServerPath));
+        string command = string.Format("UID COPY {0} \"{1}\"", info.UIDL, FolderNameCodec.QuoteEscape(folder.ServerPath));
         SendCommand(command);
         ReadResponses();
     }
@@ -355,9 +366,9 @@ internal class Imap4Protocol : IMailProtocol
     {
         EnsureConnected();
         string path = parent != null
-            ? string.Format("{0}{1}{2}", parent.ServerPath, delimiter, FolderNameCodec.Encode(name))
-            : FolderNameCodec.Encode(name);
-        string command = string.Format("CREATE \"{0}\"", FolderNameCodec.EscapeQuoted(path));
+            ? string.Format("{0}{1}{2}", parent.ServerPath, delimiter, FolderNameCodec.EncodeFolderName(name))
+            : FolderNameCodec.EncodeFolderName(name);
+        string command = string.Format("CREATE \"{0}\"", FolderNameCodec.QuoteEscape(path));
         SendCommand(command);
         ReadResponses();
         Imap4Folder folder = new Imap4Folder(path, delimiter);
@@ -403,16 +414,16 @@ internal class Imap4Protocol : IMailProtocol
     public void DeleteFolder(Imap4Folder folder)
     {
         EnsureConnected();
-        string command = string.Format("DELETE \"{0}\"", FolderNameCodec.EscapeQuoted(folder.ServerPath));
+        string command = string.Format("DELETE \"{0}\"", FolderNameCodec.QuoteEscape(folder.ServerPath));
         SendCommand(command);
         ReadResponses();
     }
 
-    public bool FolderExists(Imap4Folder folder)
+    public bool ExamineFolder(Imap4Folder folder)
     {
         bool exists;
         EnsureConnected();
-        string command = string.Format("LIST \"\" \"{0}\"", FolderNameCodec.EscapeQuoted(folder.ServerPath));
+        string command = string.Format("LIST \"\" \"{0}\"", FolderNameCodec.QuoteEscape(folder.ServerPath));
         try
         {
             SendCommand(command);
@@ -434,12 +445,12 @@ internal class Imap4Protocol : IMailProtocol
         ReadResponses();
     }
 
-    public CategoryCollection GetCategories(MailInfo info)
+    public CategoryCollection GetMailCategories(MailInfo info)
     {
         throw new MailServerException("BAD", "BAD IMAP protocol doesn't support the operation!");
     }
 
-    public Imap4Folder[] GetSpecialFolders()
+    public Imap4Folder[] GetSubscribedFolders()
     {
         throw new MailServerException("BAD", "BAD IMAP protocol doesn't support the operation!");
     }
@@ -505,11 +516,11 @@ internal class Imap4Protocol : IMailProtocol
     private Imap4Folder ParseFolder(ResponseLine line)
     {
         ResponseParser parser = new ResponseParser(line);
-        parser.Skip();
-        parser.ReadToken();
-        string[] flags = parser.ReadList();
-        parser.ReadToken();
-        Imap4Folder folder = new Imap4Folder((string)parser.ReadToken().Value, delimiter);
+        parser.ExpectAsterisk();
+        parser.ReadAtomStringOrNil();
+        string[] flags = parser.ReadFlagList();
+        parser.ReadAtomStringOrNil();
+        Imap4Folder folder = new Imap4Folder((string)parser.ReadAtomStringOrNil().Value, delimiter);
         StringBuilder flagText = new StringBuilder();
         for (int i = 0; i < flags.Length; i++)
         {
@@ -536,11 +547,11 @@ internal class Imap4Protocol : IMailProtocol
     private string ParseFolderPath(ResponseLine line)
     {
         ResponseParser parser = new ResponseParser(line);
-        parser.Skip();
-        parser.ReadToken();
-        parser.ReadList();
-        parser.ReadToken();
-        return (string)parser.ReadToken().Value;
+        parser.ExpectAsterisk();
+        parser.ReadAtomStringOrNil();
+        parser.ReadFlagList();
+        parser.ReadAtomStringOrNil();
+        return (string)parser.ReadAtomStringOrNil().Value;
     }
 
     public Mail GetMail(MailInfo info)
@@ -548,22 +559,22 @@ internal class Imap4Protocol : IMailProtocol
         EnsureConnected();
         EnsureFolderSelected();
         SendCommand(string.Format("UID FETCH {0} (UID BODY.PEEK[])", info.UIDL));
-        ResponseParser parser = new ResponseParser(connection.ReadLine(2048));
-        parser.Skip();
-        parser.ReadToken();
-        parser.ReadToken();
-        parser.OpenList();
-        ResponseToken token = new ResponseToken(TokenType.End, null);
+        ResponseParser parser = new ResponseParser(connection.zaqhpioq(2048));
+        parser.ExpectAsterisk();
+        parser.ReadAtomStringOrNil();
+        parser.ReadAtomStringOrNil();
+        parser.ExpectOpenParen();
+        ResponseToken token = new ResponseToken(TokenType.EndOfData, null);
         while (token.Type != TokenType.Literal)
         {
             token = parser.NextToken();
         }
         byte[] data = new byte[(int)token.Value];
-        connection.ResetCounter();
-        connection.ReadMailData(info, data, 0, data.Length);
-        connection.ReadLine(2048);
+        connection.zaqhpioh();
+        connection.zaqhpios(info, data, 0, data.Length);
+        connection.zaqhpioq(2048);
         ReadResponses();
-        Mail mail = client.ParseMail(data);
+        Mail mail = client.zqajbydd(data);
         info.Size = data.Length;
         return mail;
     }
@@ -572,7 +583,7 @@ internal class Imap4Protocol : IMailProtocol
     {
         EnsureConnected();
         int count = 0;
-        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.EscapeQuoted(CurrentFolder));
+        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.QuoteEscape(CurrentFolder));
         SendCommand(command);
         ResponseLine[] lines = ReadResponses();
         folderSelected = true;
@@ -591,7 +602,7 @@ internal class Imap4Protocol : IMailProtocol
                 continue;
             }
             line = line.Substring(pos + 1);
-            if (NumberParser.TryParseInt(line, out count))
+            if (int.TryParse(line, out count))
             {
                 return count;
             }
@@ -604,20 +615,20 @@ internal class Imap4Protocol : IMailProtocol
         EnsureConnected();
         EnsureFolderSelected();
         SendCommand(string.Format("UID FETCH {0} (UID BODY.PEEK[HEADER])", info.UIDL));
-        ResponseParser parser = new ResponseParser(connection.ReadLine(2048));
-        parser.Skip();
-        parser.ReadToken();
-        parser.ReadToken();
-        parser.OpenList();
-        ResponseToken token = new ResponseToken(TokenType.End, null);
+        ResponseParser parser = new ResponseParser(connection.zaqhpioq(2048));
+        parser.ExpectAsterisk();
+        parser.ReadAtomStringOrNil();
+        parser.ReadAtomStringOrNil();
+        parser.ExpectOpenParen();
+        ResponseToken token = new ResponseToken(TokenType.EndOfData, null);
         while (token.Type != TokenType.Literal)
         {
             token = parser.NextToken();
         }
         byte[] data = new byte[(int)token.Value];
-        connection.ResetCounter();
-        connection.ReadData(data, 0, data.Length, true);
-        connection.ReadLine(2048);
+        connection.zaqhpioh();
+        connection.zaqhpiou(data, 0, data.Length, true);
+        connection.zaqhpioq(2048);
         ReadResponses();
         return data;
     }
@@ -634,13 +645,13 @@ internal class Imap4Protocol : IMailProtocol
         for (int i = 0; i < lines.Length; i++)
         {
             ResponseParser parser = new ResponseParser(lines[i]);
-            parser.Skip();
-            if (string.Compare(parser.ReadToken().Value.ToString(), "SEARCH", true) == 0)
+            parser.ExpectAsterisk();
+            if (string.Compare(parser.ReadAtomStringOrNil().Value.ToString(), "SEARCH", true) == 0)
             {
                 while (true)
                 {
                     ResponseToken token = parser.NextToken();
-                    if (token.Type == TokenType.End)
+                    if (token.Type == TokenType.EndOfData)
                     {
                         break;
                     }
@@ -767,17 +778,17 @@ internal class Imap4Protocol : IMailProtocol
 
     private string BuildEnvelope(ResponseParser parser)
     {
-        parser.OpenList();
-        string date = parser.ReadString();
-        string subject = parser.ReadString();
+        parser.ExpectOpenParen();
+        string date = parser.ReadNString();
+        string subject = parser.ReadNString();
         AddressCollection from = ParseAddresses(parser);
         AddressCollection sender = ParseAddresses(parser);
         AddressCollection replyTo = ParseAddresses(parser);
         AddressCollection to = ParseAddresses(parser);
         AddressCollection cc = ParseAddresses(parser);
         AddressCollection bcc = ParseAddresses(parser);
-        string inReplyTo = parser.ReadString();
-        string messageId = parser.ReadString();
+        string inReplyTo = parser.ReadNString();
+        string messageId = parser.ReadNString();
 
         StringBuilder header = new StringBuilder();
         if (!string.IsNullOrEmpty(date))
@@ -786,31 +797,31 @@ internal class Imap4Protocol : IMailProtocol
         }
         if (!string.IsNullOrEmpty(subject))
         {
-            header.Append(string.Format("Subject: {0}\r\n", HeaderEncoder.Encode(subject, "utf-8", HeaderEncodingType.EncodingAuto)));
+            header.Append(string.Format("Subject: {0}\r\n", LicenseChecker.EncodeHeaderString(subject, "utf-8", TransferEncoding.EncodingAuto)));
         }
         if (from.Count > 0)
         {
-            header.Append(string.Format("From: {0}\r\n", from.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+            header.Append(string.Format("From: {0}\r\n", from.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
         }
         if (sender.Count > 0)
         {
-            header.Append(string.Format("Sender: {0}\r\n", sender.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+            header.Append(string.Format("Sender: {0}\r\n", sender.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
         }
         if (replyTo.Count > 0)
         {
-            header.Append(string.Format("Reply-To: {0}\r\n", replyTo.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+            header.Append(string.Format("Reply-To: {0}\r\n", replyTo.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
         }
         if (to.Count > 0)
         {
-            header.Append(string.Format("To: {0}\r\n", to.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+            header.Append(string.Format("To: {0}\r\n", to.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
         }
         if (cc.Count > 0)
         {
-            header.Append(string.Format("Cc: {0}\r\n", cc.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+            header.Append(string.Format("Cc: {0}\r\n", cc.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
         }
         if (bcc.Count > 0)
         {
-            header.Append(string.Format("Bcc: {0}\r\n", bcc.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+            header.Append(string.Format("Bcc: {0}\r\n", bcc.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
         }
         if (!string.IsNullOrEmpty(inReplyTo))
         {
@@ -832,14 +843,14 @@ internal class Imap4Protocol : IMailProtocol
         }
 
         AddressCollection addresses = new AddressCollection();
-        while (parser.HasMoreItems())
+        while (parser.PeekOpenParen())
         {
-            parser.OpenList();
-            string name = parser.ReadString();
-            parser.ReadString();
-            string mailbox = parser.ReadString();
-            string host = parser.ReadString();
-            parser.CloseList();
+            parser.ExpectOpenParen();
+            string name = parser.ReadNString();
+            parser.ReadNString();
+            string mailbox = parser.ReadNString();
+            string host = parser.ReadNString();
+            parser.ExpectCloseParen();
             if (!string.IsNullOrEmpty(host) && !string.IsNullOrEmpty(mailbox))
             {
                 if (string.IsNullOrEmpty(name))
@@ -852,7 +863,7 @@ internal class Imap4Protocol : IMailProtocol
                 }
             }
         }
-        parser.CloseList();
+        parser.ExpectCloseParen();
         return addresses;
     }
 
@@ -864,18 +875,18 @@ internal class Imap4Protocol : IMailProtocol
         string envelope = null;
         while (flags == null || uid == null || size == -1 || envelope == null)
         {
-            string name = (string)parser.ReadToken().Value;
+            string name = (string)parser.ReadAtomStringOrNil().Value;
             if (string.Compare(name, "UID", true) == 0)
             {
-                uid = (string)parser.ReadToken().Value;
+                uid = (string)parser.ReadAtomStringOrNil().Value;
             }
             else if (string.Compare(name, "RFC822.SIZE", true) == 0)
             {
-                size = int.Parse((string)parser.ReadToken().Value);
+                size = int.Parse((string)parser.ReadAtomStringOrNil().Value);
             }
             else if (string.Compare(name, "FLAGS", true) == 0)
             {
-                flags = parser.ReadList();
+                flags = parser.ReadFlagList();
             }
             else if (string.Compare(name, "ENVELOPE", true) == 0)
             {
@@ -890,9 +901,9 @@ internal class Imap4Protocol : IMailProtocol
         string uid = null;
         while (uid == null)
         {
-            if (string.Compare((string)parser.ReadToken().Value, "UID", true) == 0)
+            if (string.Compare((string)parser.ReadAtomStringOrNil().Value, "UID", true) == 0)
             {
-                uid = (string)parser.ReadToken().Value;
+                uid = (string)parser.ReadAtomStringOrNil().Value;
             }
         }
         return CreateMailInfo(uid, 0, null, null);
@@ -905,18 +916,18 @@ internal class Imap4Protocol : IMailProtocol
         int size = -1;
         while (flags == null || uid == null || size == -1)
         {
-            string name = (string)parser.ReadToken().Value;
+            string name = (string)parser.ReadAtomStringOrNil().Value;
             if (string.Compare(name, "UID", true) == 0)
             {
-                uid = (string)parser.ReadToken().Value;
+                uid = (string)parser.ReadAtomStringOrNil().Value;
             }
             else if (string.Compare(name, "RFC822.SIZE", true) == 0)
             {
-                size = int.Parse((string)parser.ReadToken().Value);
+                size = int.Parse((string)parser.ReadAtomStringOrNil().Value);
             }
             else if (string.Compare(name, "FLAGS", true) == 0)
             {
-                flags = parser.ReadList();
+                flags = parser.ReadFlagList();
             }
         }
         return CreateMailInfo(uid, size, flags, null);
@@ -925,13 +936,13 @@ internal class Imap4Protocol : IMailProtocol
     private MailInfo ParseFetchResponse(ResponseLine line, bool withEnvelope)
     {
         ResponseParser parser = new ResponseParser(line);
-        parser.Skip();
-        parser.ReadToken();
-        if (string.Compare(parser.ReadToken().Value.ToString(), "FETCH", true) != 0)
+        parser.ExpectAsterisk();
+        parser.ReadAtomStringOrNil();
+        if (string.Compare(parser.ReadAtomStringOrNil().Value.ToString(), "FETCH", true) != 0)
         {
             return null;
         }
-        parser.OpenList();
+        parser.ExpectOpenParen();
         if (withEnvelope)
         {
             return ParseMailInfoWithEnvelope(parser);
@@ -987,7 +998,7 @@ internal class Imap4Protocol : IMailProtocol
         EnsureConnected();
         SendCommand("LOGOUT");
         ReadResponses();
-        client.OnQuit();
+        client.zqajbycu();
     }
 
     public void MarkAsRead(MailInfo info, bool read)
@@ -1062,15 +1073,15 @@ internal class Imap4Protocol : IMailProtocol
         string oldPath = folder.ServerPath;
         int pos = oldPath.LastIndexOf(delimiter);
         string newPath = pos != -1
-            ? string.Format("{0}{1}{2}", oldPath.Substring(0, pos), delimiter, FolderNameCodec.Encode(newName))
-            : FolderNameCodec.Encode(newName);
-        string command = string.Format("RENAME \"{0}\" \"{1}\"", FolderNameCodec.EscapeQuoted(oldPath), FolderNameCodec.EscapeQuoted(newPath));
+            ? string.Format("{0}{1}{2}", oldPath.Substring(0, pos), delimiter, FolderNameCodec.EncodeFolderName(newName))
+            : FolderNameCodec.EncodeFolderName(newName);
+        string command = string.Format("RENAME \"{0}\" \"{1}\"", FolderNameCodec.QuoteEscape(oldPath), FolderNameCodec.QuoteEscape(newPath));
         SendCommand(command);
         ReadResponses();
         folder.Rename(newName);
     }
 
-    public void UndeleteAll()
+    public void Reset()
     {
         EnsureConnected();
         EnsureFolderSelected();
@@ -1082,7 +1093,7 @@ internal class Imap4Protocol : IMailProtocol
     {
         EnsureConnected();
         folderSelected = false;
-        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.EscapeQuoted(folder.ServerPath));
+        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.QuoteEscape(folder.ServerPath));
         SendCommand(command);
         ReadResponses();
         CurrentFolder = folder.ServerPath;
@@ -1093,29 +1104,29 @@ internal class Imap4Protocol : IMailProtocol
     {
         if (!folderSelected)
         {
-            string command = string.Format("SELECT \"{0}\"", FolderNameCodec.EscapeQuoted(CurrentFolder));
+            string command = string.Format("SELECT \"{0}\"", FolderNameCodec.QuoteEscape(CurrentFolder));
             SendCommand(command);
             ReadResponses();
             folderSelected = true;
         }
     }
 
-    public void SetCategories(MailInfo info, CategoryCollection categories)
+    public void SetMailCategories(MailInfo info, CategoryCollection categories)
     {
         throw new MailServerException("BAD", "BAD IMAP protocol doesn't support the operation!");
     }
 
-    public void SetMailProperty(MailInfo info, string value)
+    public void SetMailFlags(MailInfo info, string value)
     {
         throw new Exception("IMAP protocol doesn't support this method!");
     }
 
-    public string GetMailProperty(MailInfo info)
+    public string GetMailFlags(MailInfo info)
     {
         throw new Exception("IMAP protocol doesn't support this method!");
     }
 
-    public void UpdateFlags(MailInfo info)
+    public void ClearMailFlags(MailInfo info)
     {
         EnsureConnected();
         StringBuilder flags = new StringBuilder();
@@ -1161,7 +1172,7 @@ internal class Imap4Protocol : IMailProtocol
         }
     }
 
-    public void SetFlags(MailInfo info, string flags)
+    public void ChangeMailFlags(MailInfo info, string flags)
     {
         EnsureConnected();
         EnsureFolderSelected();
@@ -1186,18 +1197,18 @@ internal class Imap4Protocol : IMailProtocol
         info.Flags &= ~MailFlagsType.Deleted;
     }
 
-    public void Subscribe(Imap4Folder folder)
+    public void SubscribeFolder(Imap4Folder folder)
     {
         EnsureConnected();
-        SendCommand(string.Format("SUBSCRIBE \"{0}\"", FolderNameCodec.EscapeQuoted(folder.ServerPath)));
+        SendCommand(string.Format("SUBSCRIBE \"{0}\"", FolderNameCodec.QuoteEscape(folder.ServerPath)));
         ReadResponses();
         folder.Subscribed = true;
     }
 
-    public void Unsubscribe(Imap4Folder folder)
+    public void UnsubscribeFolder(Imap4Folder folder)
     {
         EnsureConnected();
-        SendCommand(string.Format("UNSUBSCRIBE \"{0}\"", FolderNameCodec.EscapeQuoted(folder.ServerPath)));
+        SendCommand(string.Format("UNSUBSCRIBE \"{0}\"", FolderNameCodec.QuoteEscape(folder.ServerPath)));
         ReadResponses();
         folder.Subscribed = false;
     }
@@ -1208,7 +1219,7 @@ internal class Imap4Protocol : IMailProtocol
         return SearchMailInfos(criteria, false);
     }
 
-    public string ExecuteCommand(string command)
+    string IMailProtocolHandler.SendCommand(string command)
     {
         EnsureConnected();
         SendCommand(command.Trim());
@@ -1222,10 +1233,10 @@ internal class Imap4Protocol : IMailProtocol
         return result.ToString();
     }
 
-    public string GetUidValidity(Imap4Folder folder)
+    public string GetFolderStatus(Imap4Folder folder)
     {
         EnsureConnected();
-        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.EscapeQuoted(CurrentFolder));
+        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.QuoteEscape(CurrentFolder));
         SendCommand(command);
         ResponseLine[] lines = ReadResponses();
         folderSelected = true;
@@ -1252,12 +1263,12 @@ internal class Imap4Protocol : IMailProtocol
         return "";
     }
 
-    public MailInfo[] GetMailInfosWithEnvelope(GetMailInfosParamType param)
+    public MailInfo[] GetMailInfosEx(GetMailInfosParamType param)
     {
         return GetMailInfos(param, true);
     }
 
-    public bool WaitNewEmail(int timeout)
+    public bool WaitNewMail(int timeout)
     {
         EnsureFolderSelected();
         int remaining = timeout;
@@ -1284,7 +1295,7 @@ internal class Imap4Protocol : IMailProtocol
         while (!hasNewMail && !timedOut)
         {
             hasNewMail = CheckNewMail();
-            client.OnIdle();
+            client.zqajbycq();
             Thread.Sleep(100);
             timedOut = DateTime.Now >= end;
         }
@@ -1295,9 +1306,9 @@ internal class Imap4Protocol : IMailProtocol
     private bool CheckNewMail()
     {
         int count = mailCount;
-        while (connection.HasData())
+        while (connection.zaqhpiny())
         {
-            string line = connection.ReadLine(2048).ToString().ToUpper();
+            string line = connection.zaqhpioq(2048).ToString().ToUpper();
             int pos = line.IndexOf(" EXISTS");
             if (pos == -1)
             {
@@ -1311,7 +1322,7 @@ internal class Imap4Protocol : IMailProtocol
             }
             line = line.Substring(pos + 1);
             int value;
-            if (NumberParser.TryParseInt(line, out value))
+            if (int.TryParse(line, out value))
             {
                 count = value;
             }

@@ -2,27 +2,29 @@ using System;
 using System.Collections.Generic;
 using IxneVexMail;
 
+namespace IxneVexMail;
+
 /// <summary>
 /// Reads one command's replies: untagged "*" lines are returned, and the tagged line ends the read
 /// and is checked for OK.
 /// </summary>
 class ImapResponseReader {
-    private zqwrltob _connection;
-    private zqwrltmm _data;
+    private zwjmhpxr _connection;
+    private ByteString _data;
     private string _tag = "";
 
     // command tag followed by a space
-    private zqwrltmm _tagWithSpace = (zqwrltmm)"";
+    private ByteString _tagWithSpace = (ByteString)"";
 
-    public ImapResponseReader(zqwrltob connection, string strCommandTag) {
+    public ImapResponseReader(zwjmhpxr connection, string strCommandTag) {
         _connection = connection;
         _tag = strCommandTag;
-        _tagWithSpace = (zqwrltmm)(_tag + " ");
+        _tagWithSpace = (ByteString)(_tag + " ");
     }
 
-    public zqwrltmm[] ReadResponseLines() {
-        List<zqwrltmm> lineList = new List<zqwrltmm>();
-        zqwrltmm line;
+    public ByteString[] ReadResponseLines() {
+        List<ByteString> lineList = new List<ByteString>();
+        ByteString line;
 
         while (true) {
             if (ReadResponseLine(out line) == false) {
@@ -35,15 +37,15 @@ class ImapResponseReader {
         return lineList.ToArray();
     }
 
-    public bool ReadResponseLine(out zqwrltmm strLine) {
+    public bool ReadResponseLine(out ByteString strLine) {
         strLine = null;
-        zqwrltmn sb = new zqwrltmn();
-        zqwrltmm data;
+        ByteBuilder sb = new ByteBuilder();
+        ByteString data;
 
         if (_data != null) {
             data = _data;
         } else {
-            data = _connection.zfncplwg(2048).zdvjgvrr();
+            data = _connection.zaqhpioq(2048).TrimEnd();
         }
 
         _data = null;
@@ -57,26 +59,26 @@ class ImapResponseReader {
         }
 
         // No trailing "{n}" means no literal follows, so the line is complete as it is.
-        if (data[data.zjdhohfq - 1] != '}') {
-            sb.zpwxvgom(data);
-            sb.zpwxvgom((zqwrltmm)"\r\n");
-            strLine = sb.zpwxvgoq();
+        if (data[data.Length - 1] != '}') {
+            sb.AppendSegment(data);
+            sb.AppendSegment((ByteString)"\r\n");
+            strLine = sb.ToSegment();
             return true;
         }
 
         // literal string
         for (;;) {
-            sb.zpwxvgom(ExpandLiteral(data));
+            sb.AppendSegment(ExpandLiteral(data));
 
-            data = _connection.zfncplwg(2048).zdvjgvrr();
+            data = _connection.zaqhpioq(2048).TrimEnd();
 
-            if (data[data.zjdhohfq - 1] != '}') {
+            if (data[data.Length - 1] != '}') {
                 break;
             }
 
             // A line that ends in '}' but starts with this command's tag is the tagged reply, so
             // the loop stops rather than expanding it as a literal.
-            if (zqwrltmm.zdvjgvsx(data, 0, _tagWithSpace, 0, _tagWithSpace.zjdhohfq, true) == 0) {
+            if (ByteString.Compare(data, 0, _tagWithSpace, 0, _tagWithSpace.Length, true) == 0) {
                 break;
             }
         }
@@ -85,8 +87,8 @@ class ImapResponseReader {
         // next ReadResponseLine call instead of being read again.
         _data = data;
 
-        sb.zpwxvgom((zqwrltmm)"\r\n");
-        strLine = sb.zpwxvgoq();
+        sb.AppendSegment((ByteString)"\r\n");
+        strLine = sb.ToSegment();
         return true;
     }
 
@@ -95,37 +97,37 @@ class ImapResponseReader {
     /// quoted string with '"' and '\' escaped. Example: "BODY {5}" followed by ab"cd becomes BODY
     /// "ab\"cd".
     /// </summary>
-    private zqwrltmm ExpandLiteral(zqwrltmm strLine) {
-        zqwrltmn lineBuilder;
+    private ByteString ExpandLiteral(ByteString strLine) {
+        ByteBuilder lineBuilder;
         byte[] buffer;
-        zqwrltmm leftBufMime;
+        ByteString leftBufMime;
 
         // find the begin of search
-        int searchBegin = strLine.zjdhohfq - 2;
+        int searchBegin = strLine.Length - 2;
 
         // Scans back from the byte before the closing '}' to find the '{' that opens the count.
         while (searchBegin >= 0 && strLine[searchBegin] != '{') {
             searchBegin--;
         }
 
-        zqwrltmm leftMimeString = strLine.zdvjgvta(searchBegin, strLine.zjdhohfq - searchBegin);
+        ByteString leftMimeString = strLine.Substring(searchBegin, strLine.Length - searchBegin);
         // searchBegin is -1 when no '{' was found, which makes the substring call fail before this
         // check runs.
-        if (leftMimeString[0] != '{' || leftMimeString[leftMimeString.zjdhohfq - 1] != '}') {
+        if (leftMimeString[0] != '{' || leftMimeString[leftMimeString.Length - 1] != '}') {
             throw new MailServerException("BAD", strLine.ToString());
         }
 
-        int len = int.Parse(leftMimeString.zdvjgvta(1, leftMimeString.zjdhohfq - 2).ToString());
+        int len = int.Parse(leftMimeString.Substring(1, leftMimeString.Length - 2).ToString());
 
-        lineBuilder = new zqwrltmn();
+        lineBuilder = new ByteBuilder();
 
-        lineBuilder.zpwxvgom(strLine.zdvjgvta(0, searchBegin));
+        lineBuilder.AppendSegment(strLine.Substring(0, searchBegin));
 
-        lineBuilder.zpwxvgop((byte)'"');
+        lineBuilder.AppendByte((byte)'"');
 
         if (len > 0) {
             // read the literal in pieces so memory grows only with the data actually received
-            zqwrltmn literalBuilder = new zqwrltmn();
+            ByteBuilder literalBuilder = new ByteBuilder();
             buffer = new byte[Math.Min(len, 2048)];
             int remaining = len;
 
@@ -133,68 +135,68 @@ class ImapResponseReader {
                 // Reads at most 2048 bytes per pass, so a large literal never needs one buffer of
                 // its full size.
                 int count = Math.Min(remaining, buffer.Length);
-                _connection.zfncplwj(buffer, 0, count);
-                literalBuilder.zpwxvgom(EscapeQuoted(buffer, 0, count));
+                _connection.zaqhpiot(buffer, 0, count);
+                literalBuilder.AppendSegment(EscapeQuoted(buffer, 0, count));
                 remaining -= count;
             }
 
-            leftBufMime = literalBuilder.zpwxvgoq();
+            leftBufMime = literalBuilder.ToSegment();
 
-            _connection.zfncplvx();
+            _connection.zaqhpioh();
 
             // If the literal did not end in a newline, the rest of that server line is read and
             // discarded.
-            if (leftBufMime.zjdhohfq != 0) { 
-                if (leftBufMime[leftBufMime.zjdhohfq - 1] != '\n') {
-                    _connection.zfncplwg(2048);
+            if (leftBufMime.Length != 0) { 
+                if (leftBufMime[leftBufMime.Length - 1] != '\n') {
+                    _connection.zaqhpioq(2048);
                 }
             }
 
-            lineBuilder.zpwxvgom(leftBufMime.zdvjgvrv());
+            lineBuilder.AppendSegment(leftBufMime.Trim());
         }
 
-        lineBuilder.zpwxvgom((zqwrltmm)"\"");
+        lineBuilder.AppendSegment((ByteString)"\"");
 
-        return lineBuilder.zpwxvgoq();
+        return lineBuilder.ToSegment();
     }
 
     /// <summary>
     /// Only bytes from nBegin up to nLen are escaped, so this is right only when nBegin is 0, which
     /// is how it is always called here.
     /// </summary>
-    private zqwrltmm EscapeQuoted(byte[] buffer, int nBegin, int nLen) {
-        zqwrltmn sb = new zqwrltmn();
+    private ByteString EscapeQuoted(byte[] buffer, int nBegin, int nLen) {
+        ByteBuilder sb = new ByteBuilder();
         int i;
 
         for (i = nBegin; i < nLen; i++) {
             byte c = buffer[i];
 
             if (c == '"' || c == '\\') {
-                sb.zpwxvgop((byte)'\\');
+                sb.AppendByte((byte)'\\');
             }
 
-            sb.zpwxvgop(c);
+            sb.AppendByte(c);
         }
 
-        return sb.zpwxvgoq();
+        return sb.ToSegment();
     }
     //strTag is the command tag; the status that follows it must be "OK".
-    public static void CheckStatus(zqwrltmm data, string strTag) {
+    public static void CheckStatus(ByteString data, string strTag) {
         ImapTokenizer r = new ImapTokenizer(data);
 
         ImapToken rt = r.NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrm || String.Compare((string)rt.Value, strTag, true) != 0) {
+        if (rt.Type != ImapTokenType.Atom || String.Compare((string)rt.Value, strTag, true) != 0) {
             throw new MailServerException("BAD", data.ToString());
         }
 
         rt = r.NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrm || String.Compare((string)rt.Value, "OK", true) != 0) {
+        if (rt.Type != ImapTokenType.Atom || String.Compare((string)rt.Value, "OK", true) != 0) {
             throw new MailServerException((string)rt.Value, data.ToString());
         }
     }
-    private void CheckTaggedResponse(zqwrltmm buffer) {
+    private void CheckTaggedResponse(ByteString buffer) {
         CheckStatus(buffer, _tag);
     }
 }

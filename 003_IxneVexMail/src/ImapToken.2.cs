@@ -1,39 +1,41 @@
+namespace IxneVexMail;
+
 /// <summary>
 /// Value is a string for atoms, flags, quoted strings and NIL, an int for literal lengths, and the
 /// raw byte for punctuation.
 /// </summary>
 class ImapToken {
-    public readonly zqwrltnv Type;
+    public readonly ImapTokenType Type;
     public readonly object Value;
 
-    public ImapToken(zqwrltnv type, object value = null) {
+    public ImapToken(ImapTokenType type, object value = null) {
         Value = value;
         Type = type;
     }
 
     public override string ToString() {
         switch (Type) {
-            case zqwrltnv.zqquudrl:
+            case ImapTokenType.Nil:
                 return "NIL";
-            case zqwrltnv.zqquudrm:
+            case ImapTokenType.Atom:
                 return "[atom: " + (string)Value + "]";
-            case zqwrltnv.zqquudrn:
+            case ImapTokenType.Flag:
                 return "[flag: " + (string)Value + "]";
-            case zqwrltnv.zqquudro:
+            case ImapTokenType.QuotedString:
                 return "[qstring: \"" + (string)Value + "\"]";
-            case zqwrltnv.zqquudrp:
+            case ImapTokenType.Literal:
                 return "{" + ((int)Value).ToString() + "}";
-            case zqwrltnv.zqquudrq:
+            case ImapTokenType.NewLine:
                 return "'\\n'";
-            case zqwrltnv.zqquudrr:
+            case ImapTokenType.LeftParen:
                 return "'('";
-            case zqwrltnv.zqquudrs:
+            case ImapTokenType.RightParen:
                 return "')'";
-            case zqwrltnv.zqquudrt:
+            case ImapTokenType.Asterisk:
                 return "'*'";
-            case zqwrltnv.zqquudru:
+            case ImapTokenType.LeftBracket:
                 return "'['";
-            case zqwrltnv.zqquudrv:
+            case ImapTokenType.RightBracket:
                 return "']'";
         }
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using IxneVexMail;
+namespace IxneVexMail;
+
 /* source: RFC 3501 */
 /* atom: (1*ATOM_CHAR) 
 /* ATOM_CHAR:	any CHAR except atom_specials 
@@ -21,7 +23,7 @@ class ImapTokenizer {
     /// Splits one reply line into tokens; it reads the text without changing it and moves only
     /// _position forward.
     /// </summary>
-    private zqwrltmm _text;
+    private ByteString _text;
     private int _position = 0;
     private int _length = 0;
     /// <summary>
@@ -44,18 +46,18 @@ class ImapTokenizer {
         return (c == ' ' || c == '\r' || c == '\t' || c == '\n');
     }
 
-    public ImapTokenizer(zqwrltmm tokenString) {
+    public ImapTokenizer(ByteString tokenString) {
         _text = tokenString; // we don't change tokenStr, therefore not bothering to copy it.
-        _length = tokenString.zjdhohfq;
+        _length = tokenString.Length;
     }
 
-    public zqwrltmm Text { get { return _text; } }
-    public zqwrltmm Remaining {
+    public ByteString Text { get { return _text; } }
+    public ByteString Remaining {
         get {
             if (_position >= _length) {
-                return new zqwrltmm();
+                return new ByteString();
             }
-            return _text.zdvjgvsz(_position);
+            return _text.Substring(_position);
         }
     }
 
@@ -88,7 +90,7 @@ class ImapTokenizer {
             // returned without a check of what follows it.
             if (_position + 1 >= _length) { // no terminating quote
                 bytes = output.ToArray();
-                return new ImapToken(zqwrltnv.zqquudro, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
+                return new ImapToken(ImapTokenType.QuotedString, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
             }
 
             _position++;
@@ -100,7 +102,7 @@ class ImapTokenizer {
             }
 
             bytes = output.ToArray();
-            return new ImapToken(zqwrltnv.zqquudro, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
+            return new ImapToken(ImapTokenType.QuotedString, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
         }
     }
 
@@ -117,7 +119,7 @@ class ImapTokenizer {
 
         int count;
         count = int.Parse(
-            _text.zdvjgvta(beginIndex, _position - beginIndex).ToString()
+            _text.Substring(beginIndex, _position - beginIndex).ToString()
             );
 
         if (_position >= _length || _text[_position] != '}') {
@@ -126,7 +128,7 @@ class ImapTokenizer {
 
         _position++;
 
-        return new ImapToken(zqwrltnv.zqquudrp, count);
+        return new ImapToken(ImapTokenType.Literal, count);
     }
 
     private ImapToken ReadFlag() {
@@ -136,7 +138,7 @@ class ImapTokenizer {
         // The flag keeps its leading backslash, so \Seen is returned as "\Seen"; "\*" comes out as
         // "\*".
         string text = "\\" + ReadAtomString(true);
-        return new ImapToken(zqwrltnv.zqquudrn, text);
+        return new ImapToken(ImapTokenType.Flag, text);
     }
 
     private ImapToken ReadAtom() {
@@ -144,10 +146,10 @@ class ImapTokenizer {
 
         // Only the exact uppercase NIL is read as nil; "nil" in any other case is an atom.
         if (text != "NIL") {
-            return new ImapToken(zqwrltnv.zqquudrm, text);
+            return new ImapToken(ImapTokenType.Atom, text);
         }
 
-        return new ImapToken(zqwrltnv.zqquudrl, text);
+        return new ImapToken(ImapTokenType.Nil, text);
     }
 
     private string ReadAtomString(bool isFlag) {
@@ -175,17 +177,17 @@ class ImapTokenizer {
         List<string> items = new List<string>();
         ImapToken rt = NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrr) {
+        if (rt.Type != ImapTokenType.LeftParen) {
             throw new MailServerException("BAD", _text.ToString());
         }
 
         while (true) {
             rt = NextToken();
-            if (rt.Type == zqwrltnv.zqquudrs || rt.Type == zqwrltnv.zqquudrk) {
+            if (rt.Type == ImapTokenType.RightParen || rt.Type == ImapTokenType.EndOfData) {
                 break;
             }
 
-            if (rt.Type == zqwrltnv.zqquudrn) {
+            if (rt.Type == ImapTokenType.Flag) {
                 items.Add((string)rt.Value);
             }
         }
@@ -197,7 +199,7 @@ class ImapTokenizer {
     public ImapToken ExpectAsterisk() {
         ImapToken rt = NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrt) {
+        if (rt.Type != ImapTokenType.Asterisk) {
             throw new MailServerException("BAD", _text.ToString());
         }
 
@@ -207,7 +209,7 @@ class ImapTokenizer {
     public ImapToken ReadAtomOrString() {
         ImapToken rt = NextToken();
 
-        if (rt.Type == zqwrltnv.zqquudrm || rt.Type == zqwrltnv.zqquudro) {
+        if (rt.Type == ImapTokenType.Atom || rt.Type == ImapTokenType.QuotedString) {
             return rt;
         }
         
@@ -218,7 +220,7 @@ class ImapTokenizer {
         //example: 2 NIL
         ImapToken rt = NextToken();
 
-        if (rt.Type == zqwrltnv.zqquudrm || rt.Type == zqwrltnv.zqquudro || rt.Type == zqwrltnv.zqquudrl) {
+        if (rt.Type == ImapTokenType.Atom || rt.Type == ImapTokenType.QuotedString || rt.Type == ImapTokenType.Nil) {
             return rt;
         }
 
@@ -229,11 +231,11 @@ class ImapTokenizer {
     public string ReadNString() {
         ImapToken rt = NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrl && rt.Type != zqwrltnv.zqquudrm && rt.Type != zqwrltnv.zqquudro) {
+        if (rt.Type != ImapTokenType.Nil && rt.Type != ImapTokenType.Atom && rt.Type != ImapTokenType.QuotedString) {
             throw new MailServerException("BAD", _text.ToString());
         }
 
-        if (rt.Type != zqwrltnv.zqquudrl) {
+        if (rt.Type != ImapTokenType.Nil) {
             return (string)rt.Value;
         }
 
@@ -244,7 +246,7 @@ class ImapTokenizer {
     public ImapToken ExpectOpenParen() {
         ImapToken rt = NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrr) {
+        if (rt.Type != ImapTokenType.LeftParen) {
             throw new MailServerException("BAD", _text.ToString());
         }
 
@@ -255,7 +257,7 @@ class ImapTokenizer {
     public ImapToken ExpectCloseParen() {
         ImapToken rt = NextToken();
 
-        if (rt.Type != zqwrltnv.zqquudrs) {
+        if (rt.Type != ImapTokenType.RightParen) {
             throw new MailServerException("BAD", _text.ToString());
         }
 
@@ -282,7 +284,7 @@ class ImapTokenizer {
         }
 
         if (_position == _length) {
-            return new ImapToken(zqwrltnv.zqquudrk, null); // eof
+            return new ImapToken(ImapTokenType.EndOfData, null); // eof
         }
 
         byte b = _text[_position];
@@ -308,6 +310,6 @@ class ImapTokenizer {
         // byte value itself.
         _position++;
 
-        return new ImapToken((zqwrltnv)b, (object)b); // returns punctuation token
+        return new ImapToken((ImapTokenType)b, (object)b); // returns punctuation token
     }
 }

@@ -7,6 +7,7 @@ namespace IxneVexMail
     internal enum ImapTokenType
     {
         Nil = -7,
+        Flag = -6,
         Number = -5,
         Literal = -4,
         QuotedString = -3,

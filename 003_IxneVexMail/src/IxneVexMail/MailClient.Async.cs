@@ -30,11 +30,9 @@ namespace IxneVexMail
                 case ServerProtocol.Pop3:
                     m_oProtocol = new Pop3Protocol(this);
                     break;
-#if IMAP4_ENGINE // engine not in the build yet
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
-#endif
 #if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
@@ -82,11 +80,9 @@ namespace IxneVexMail
                 case ServerProtocol.Pop3:
                     m_oProtocol = new Pop3Protocol(this);
                     break;
-#if IMAP4_ENGINE // engine not in the build yet
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
-#endif
 #if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
@@ -290,7 +286,7 @@ namespace IxneVexMail
             await this.ConnectAsync(server);
         }
 
-#if IMAP4_ENGINE // the IMAP4 wrappers: they call the engine in forms (GetFolderAsync, AppendMailAsync, GetMailAsync(folder, info, parse) ...) that IMailProtocolHandler does not hold; no IMAP4 engine is in the build yet
+#if IMAP4_MORE // GetFolderAsync: no engine holds it
         /// <summary>
         /// Get a specified folder in the server.
         /// </summary>
@@ -298,6 +294,7 @@ namespace IxneVexMail
         {
             return await this.m_oProtocol.GetFolderAsync(parent, strName);
         }
+#endif
 
         /// <summary>
         /// Get folders in the server.
@@ -313,7 +310,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder[]> GetFoldersAsync(NamespaceType nsType, Imap4Folder parent = null, string refName = null)
         {
-            return await this.m_oProtocol.GetFoldersAsync(nsType, parent, refName);
+            return await this.m_oProtocol.GetFoldersAsync();
         }
 
         /// <summary>
@@ -331,7 +328,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder[]> GetSubscribedFoldersAsync(NamespaceType nsType, Imap4Folder parent = null, string refName = null)
         {
-            return await this.m_oProtocol.GetSubscribedFoldersAsync(nsType, parent, refName);
+            return await this.m_oProtocol.GetSubscribedFoldersAsync();
         }
 
         /// <summary>
@@ -339,7 +336,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task SubscribeFolderAsync(string strName)
         {
-            await this.m_oProtocol.SubscribeFolderAsync(strName);
+            await this.m_oProtocol.SubscribeFolderAsync(new Imap4Folder(strName));
         }
 
         /// <summary>
@@ -347,14 +344,14 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task UnSubscribeFolderAsync(string strName)
         {
-            await this.m_oProtocol.UnSubscribeFolderAsync(strName);
+            await this.m_oProtocol.UnsubscribeFolderAsync(new Imap4Folder(strName));
         }
         /// <summary>
         /// Create a folder on the server.
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder> CreateFolderAsync(string strName)
         {
-            return await this.m_oProtocol.CreateFolderAsync(strName);
+            return await this.m_oProtocol.CreateFolderAsync(null, strName);
         }
 
         /// <summary>
@@ -378,9 +375,10 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<bool> SelectFolderAsync(Imap4Folder folder)
         {
-            return await this.m_oProtocol.SelectFolderAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); return true;
         }
 
+#if IMAP4_MORE // the engines' GetFolderStatus takes no key word and returns the status text, not a folder
         /// <summary>
         /// Get information of selected folder by search commond.
         /// </summary>
@@ -388,13 +386,14 @@ namespace IxneVexMail
         {
             return await this.m_oProtocol.GetFolderStatusAsync(folder, strKeyWord);
         }
+#endif
 
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
         /// </summary>
         public async System.Threading.Tasks.Task AppendMailAsync(Imap4Folder folder, string strMailFile)
         {
-            await this.m_oProtocol.AppendMailAsync(folder, strMailFile);
+            await this.m_oProtocol.AppendAsync(folder, System.IO.File.ReadAllBytes(strMailFile));
         }
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
@@ -403,8 +402,9 @@ namespace IxneVexMail
         {
             // A null encoding is passed on, so the protocol applies its own default handling to
             // the raw bytes.
-            await this.m_oProtocol.AppendMailAsync(folder, bytes, null);
+            await this.m_oProtocol.AppendAsync(folder, bytes);
         }
+#if IMAP4_MORE // the engines' Append takes flags, not an encoding
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
         /// </summary>
@@ -412,15 +412,17 @@ namespace IxneVexMail
         {
             await this.m_oProtocol.AppendMailAsync(folder, bytes, enc);
         }
+#endif
 
         /// <summary>
         /// Fetch emails only from mail server. IMAP4 protocol is only supported.
         /// </summary>
         public async System.Threading.Tasks.Task<MailInfo[]> GetMailInfosAsync(Imap4Folder folder)
         {
-            return await this.m_oProtocol.GetMailInfosAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); return await this.m_oProtocol.GetMailInfosAsync(mailInfosParam);
         }
 
+#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server. IMAP4 protocol is only supported.
         /// </summary>
@@ -428,6 +430,7 @@ namespace IxneVexMail
         {
             return await this.m_oProtocol.GetNewMailInfosAsync(folder);
         }
+#endif
 
         /// <summary>
         /// Fetch emails only from mail server (IMAP4 protocol is exclusive).
@@ -448,7 +451,7 @@ namespace IxneVexMail
         {
             // Folder infos are fetched here, and each message is then downloaded from the same
             // folder. The results keep the info order, and an empty folder gives an empty array.
-            MailInfo[] infos = await this.m_oProtocol.GetMailInfosAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); MailInfo[] infos = await this.m_oProtocol.GetMailInfosAsync(mailInfosParam);
             Mail[] arMail = new Mail[infos.Length];
 
             for (int i = 0; i < infos.Length; i++)
@@ -456,12 +459,13 @@ namespace IxneVexMail
                 MailInfo info = infos[i];
                 // The folder is passed again with each info, so the download uses the folder the
                 // list came from.
-                arMail[i] = await this.m_oProtocol.GetMailAsync(folder, info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
 
+#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server (IMAP4 protocol is exclusive).
         /// It also can be uesed with POP3.
@@ -471,7 +475,9 @@ namespace IxneVexMail
         {
             return await this.GetNewMailsAsync(folder, false);
         }
+#endif
 
+#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server (IMAP4 protocol is exclusive).
         /// It also can be uesed with POP3.
@@ -492,7 +498,9 @@ namespace IxneVexMail
 
             return arMail;
         }
+#endif
 
+#if IMAP4_MORE // EmptyFolderAsync: no engine holds it
         /// <summary>
         /// Delete all emails in the specified folder.
         /// </summary>
@@ -500,13 +508,14 @@ namespace IxneVexMail
         {
             await this.m_oProtocol.EmptyFolderAsync(folder);
         }
+#endif
 
         /// <summary>
         /// Copy email to another folder
         /// </summary>
         public async System.Threading.Tasks.Task CopyMailAsync(MailInfo info, Imap4Folder target)
         {
-            await this.m_oProtocol.CopyMailAsync(info, target);
+            await this.m_oProtocol.CopyAsync(info, target);
         }
 
         /// <summary>
@@ -516,7 +525,7 @@ namespace IxneVexMail
         {
             // The source folder is given explicitly, so the copy doesn't rely on the folder
             // currently selected.
-            await this.m_oProtocol.CopyMailAsync(source, info, target);
+            await this.m_oProtocol.SelectFolderAsync(source); await this.m_oProtocol.CopyAsync(info, target);
         }
 
         /// <summary>
@@ -524,7 +533,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task MoveMailAsync(MailInfo info, Imap4Folder target)
         {
-            await this.m_oProtocol.MoveMailAsync(info, target);
+            await this.m_oProtocol.MoveAsync(info, target);
         }
         /// <summary>
         /// Move email to another folder. IMAP4 protocol is only supported.
@@ -533,8 +542,7 @@ namespace IxneVexMail
         {
             // The source folder is given explicitly, so the move doesn't rely on the folder
             // currently selected.
-            await this.m_oProtocol.MoveMailAsync(source, info, target);
+            await this.m_oProtocol.SelectFolderAsync(source); await this.m_oProtocol.MoveAsync(info, target);
         }
-#endif
     }
 }

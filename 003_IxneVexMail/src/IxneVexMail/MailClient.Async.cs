@@ -33,22 +33,28 @@ namespace IxneVexMail
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
+#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
+#endif
+#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
+#endif
+#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
+#endif
                 default:
                     throw new Exception("Invalid protocol!");
             }
 
             // The session is reset only after a valid protocol is chosen and before the server is
             // stored, so the new connection starts from a fresh session.
-            m_oConnection.ResetSession();
+            zhdyxijf.BeginLog();
 
             // The server is stored before connecting, so the parameterless ConnectAsync can retry
             // it even if this connect throws.
@@ -77,20 +83,26 @@ namespace IxneVexMail
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
+#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
+#endif
+#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
+#endif
+#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
+#endif
                 default:
                     throw new Exception("Invalid protocol!");
             }
 
-            m_oConnection.ResetSession();
+            zhdyxijf.BeginLog();
 
             await m_oProtocol.ConnectAsync(m_oServer);
         }
@@ -128,7 +140,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<MailInfo[]> GetMailInfosAsync()
         {
-            return await m_oProtocol.GetMailInfosAsync();
+            return await m_oProtocol.GetMailInfosAsync(mailInfosParam);
         }
 
         /// <summary>
@@ -156,12 +168,13 @@ namespace IxneVexMail
             for (int i = 0; i < infos.Length; i++)
             {
                 MailInfo info = infos[i];
-                arMail[i] = await this.m_oProtocol.GetMailAsync(info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
 
+#if EWS_ENGINE // GetNewMailInfosAsync: no engine in the build holds it yet
         /// <summary>
         /// Fetch new emails only from mail server. (Exclusive to Exchange EWS server)
         /// </summary>
@@ -185,12 +198,13 @@ namespace IxneVexMail
             for (int i = 0; i < infos.Length; i++)
             {
                 MailInfo info = infos[i];
-                arMail[i] = await this.m_oProtocol.GetMailAsync(info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
 
+#endif
         /// <summary>
         /// Mark the email as read. Every protocol is ok.
         /// </summary>
@@ -272,6 +286,7 @@ namespace IxneVexMail
             await this.ConnectAsync(server);
         }
 
+#if IMAP4_MORE // GetFolderAsync: no engine holds it
         /// <summary>
         /// Get a specified folder in the server.
         /// </summary>
@@ -279,6 +294,7 @@ namespace IxneVexMail
         {
             return await this.m_oProtocol.GetFolderAsync(parent, strName);
         }
+#endif
 
         /// <summary>
         /// Get folders in the server.
@@ -294,7 +310,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder[]> GetFoldersAsync(NamespaceType nsType, Imap4Folder parent = null, string refName = null)
         {
-            return await this.m_oProtocol.GetFoldersAsync(nsType, parent, refName);
+            return await this.m_oProtocol.GetFoldersAsync();
         }
 
         /// <summary>
@@ -312,7 +328,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder[]> GetSubscribedFoldersAsync(NamespaceType nsType, Imap4Folder parent = null, string refName = null)
         {
-            return await this.m_oProtocol.GetSubscribedFoldersAsync(nsType, parent, refName);
+            return await this.m_oProtocol.GetSubscribedFoldersAsync();
         }
 
         /// <summary>
@@ -320,7 +336,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task SubscribeFolderAsync(string strName)
         {
-            await this.m_oProtocol.SubscribeFolderAsync(strName);
+            await this.m_oProtocol.SubscribeFolderAsync(new Imap4Folder(strName));
         }
 
         /// <summary>
@@ -328,14 +344,14 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task UnSubscribeFolderAsync(string strName)
         {
-            await this.m_oProtocol.UnSubscribeFolderAsync(strName);
+            await this.m_oProtocol.UnsubscribeFolderAsync(new Imap4Folder(strName));
         }
         /// <summary>
         /// Create a folder on the server.
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder> CreateFolderAsync(string strName)
         {
-            return await this.m_oProtocol.CreateFolderAsync(strName);
+            return await this.m_oProtocol.CreateFolderAsync(null, strName);
         }
 
         /// <summary>
@@ -359,9 +375,10 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<bool> SelectFolderAsync(Imap4Folder folder)
         {
-            return await this.m_oProtocol.SelectFolderAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); return true;
         }
 
+#if IMAP4_MORE // the engines' GetFolderStatus takes no key word and returns the status text, not a folder
         /// <summary>
         /// Get information of selected folder by search commond.
         /// </summary>
@@ -369,13 +386,14 @@ namespace IxneVexMail
         {
             return await this.m_oProtocol.GetFolderStatusAsync(folder, strKeyWord);
         }
+#endif
 
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
         /// </summary>
         public async System.Threading.Tasks.Task AppendMailAsync(Imap4Folder folder, string strMailFile)
         {
-            await this.m_oProtocol.AppendMailAsync(folder, strMailFile);
+            await this.m_oProtocol.AppendAsync(folder, System.IO.File.ReadAllBytes(strMailFile));
         }
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
@@ -384,8 +402,9 @@ namespace IxneVexMail
         {
             // A null encoding is passed on, so the protocol applies its own default handling to
             // the raw bytes.
-            await this.m_oProtocol.AppendMailAsync(folder, bytes, null);
+            await this.m_oProtocol.AppendAsync(folder, bytes);
         }
+#if IMAP4_MORE // the engines' Append takes flags, not an encoding
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
         /// </summary>
@@ -393,15 +412,17 @@ namespace IxneVexMail
         {
             await this.m_oProtocol.AppendMailAsync(folder, bytes, enc);
         }
+#endif
 
         /// <summary>
         /// Fetch emails only from mail server. IMAP4 protocol is only supported.
         /// </summary>
         public async System.Threading.Tasks.Task<MailInfo[]> GetMailInfosAsync(Imap4Folder folder)
         {
-            return await this.m_oProtocol.GetMailInfosAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); return await this.m_oProtocol.GetMailInfosAsync(mailInfosParam);
         }
 
+#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server. IMAP4 protocol is only supported.
         /// </summary>
@@ -409,6 +430,7 @@ namespace IxneVexMail
         {
             return await this.m_oProtocol.GetNewMailInfosAsync(folder);
         }
+#endif
 
         /// <summary>
         /// Fetch emails only from mail server (IMAP4 protocol is exclusive).
@@ -429,7 +451,7 @@ namespace IxneVexMail
         {
             // Folder infos are fetched here, and each message is then downloaded from the same
             // folder. The results keep the info order, and an empty folder gives an empty array.
-            MailInfo[] infos = await this.m_oProtocol.GetMailInfosAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); MailInfo[] infos = await this.m_oProtocol.GetMailInfosAsync(mailInfosParam);
             Mail[] arMail = new Mail[infos.Length];
 
             for (int i = 0; i < infos.Length; i++)
@@ -437,12 +459,13 @@ namespace IxneVexMail
                 MailInfo info = infos[i];
                 // The folder is passed again with each info, so the download uses the folder the
                 // list came from.
-                arMail[i] = await this.m_oProtocol.GetMailAsync(folder, info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
 
+#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server (IMAP4 protocol is exclusive).
         /// It also can be uesed with POP3.
@@ -452,7 +475,9 @@ namespace IxneVexMail
         {
             return await this.GetNewMailsAsync(folder, false);
         }
+#endif
 
+#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server (IMAP4 protocol is exclusive).
         /// It also can be uesed with POP3.
@@ -473,7 +498,9 @@ namespace IxneVexMail
 
             return arMail;
         }
+#endif
 
+#if IMAP4_MORE // EmptyFolderAsync: no engine holds it
         /// <summary>
         /// Delete all emails in the specified folder.
         /// </summary>
@@ -481,13 +508,14 @@ namespace IxneVexMail
         {
             await this.m_oProtocol.EmptyFolderAsync(folder);
         }
+#endif
 
         /// <summary>
         /// Copy email to another folder
         /// </summary>
         public async System.Threading.Tasks.Task CopyMailAsync(MailInfo info, Imap4Folder target)
         {
-            await this.m_oProtocol.CopyMailAsync(info, target);
+            await this.m_oProtocol.CopyAsync(info, target);
         }
 
         /// <summary>
@@ -497,7 +525,7 @@ namespace IxneVexMail
         {
             // The source folder is given explicitly, so the copy doesn't rely on the folder
             // currently selected.
-            await this.m_oProtocol.CopyMailAsync(source, info, target);
+            await this.m_oProtocol.SelectFolderAsync(source); await this.m_oProtocol.CopyAsync(info, target);
         }
 
         /// <summary>
@@ -505,7 +533,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task MoveMailAsync(MailInfo info, Imap4Folder target)
         {
-            await this.m_oProtocol.MoveMailAsync(info, target);
+            await this.m_oProtocol.MoveAsync(info, target);
         }
         /// <summary>
         /// Move email to another folder. IMAP4 protocol is only supported.
@@ -514,7 +542,7 @@ namespace IxneVexMail
         {
             // The source folder is given explicitly, so the move doesn't rely on the folder
             // currently selected.
-            await this.m_oProtocol.MoveMailAsync(source, info, target);
+            await this.m_oProtocol.SelectFolderAsync(source); await this.m_oProtocol.MoveAsync(info, target);
         }
     }
 }

@@ -1,0 +1,172 @@
+// Tests of the IMAP4 jobs (PLAN jobs 1 to 6) through the public MailClient, MailServer and Mail, against
+// Debian's dovecot started by dovecot/start.sh on 127.0.0.1. Each test has its own mailbox, which it fills
+// itself. MailClient and Mail start behind their licence checks (no key: a downloaded mail's subject carries
+// the trial notice, so the tests look for the sent subject at its start).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using IxneVexMail;
+using Xunit;
+
+namespace IxneVexMail.Tests
+{
+    public class Imap4Tests
+    {
+        private static MailServer Server(string user)
+        {
+            return new MailServer(TestServer.Host, TestServer.ImapPort, user, TestServer.Password, ServerProtocol.Imap4);
+        }
+
+        private static async Task<MailClient> Connect(MailServer server)
+        {
+            MailClient client = new MailClient("TryIt");
+            await client.ConnectAsync(server);
+            return client;
+        }
+
+        private static Imap4Folder Inbox(Imap4Folder[] folders)
+        {
+            return folders.First(f => string.Compare(f.ServerPath, "INBOX", true) == 0);
+        }
+
+        [Fact]
+        public async Task Imap4_Login_Plain_Ssl_StartTls_CramMd5_Noop_Logout()
+        {
+            TestServer.Fill("imap1", TestServer.Message("One"));
+            List<string> events = new List<string>();
+            MailClient client = new MailClient("TryIt");
+            client.Connected += (s, e) => events.Add(e.Status);
+            client.Authorized += (s, e) => events.Add(e.Status);
+            client.Disconnecting += (s, e) => events.Add(e.Status);
+            await client.LoginAsync(ServerProtocol.Imap4, TestServer.Host, TestServer.ImapPort, ConnectionSecurity.Plain, "imap1", TestServer.Password);
+            await client.NOOPAsync();
+            await client.CloseAsync();
+            Assert.Equal(new[] { "Connected", "Authorized", "Disconnecting ..." }, events);
+            Assert.Contains("LOGOUT", client.Conversation);
+
+            client = new MailClient("TryIt");
+            await client.LoginAsync(ServerProtocol.Imap4, TestServer.Host, TestServer.ImapsPort, ConnectionSecurity.Ssl, "imap1", TestServer.Password);
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+
+            client = new MailClient("TryIt");
+            await client.LoginAsync(ServerProtocol.Imap4, TestServer.Host, TestServer.ImapPort, ConnectionSecurity.StartTLS, "imap1", TestServer.Password);
+            Assert.Contains("STARTTLS", client.Conversation);
+            Assert.NotEqual(System.Security.Authentication.SslProtocols.None, client.LastUsedSslProtocol);
+            await client.CloseAsync();
+
+            MailServer cram = Server("imap1");
+            cram.AuthType = ServerAuthType.AuthCRAM5;
+            client = await Connect(cram);
+            Assert.Contains("AUTHENTICATE CRAM-MD5", client.Conversation);
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Imap4_Folders_Create_Rename_Subscribe_Select_Delete()
+        {
+            TestServer.Fill("imap2", TestServer.Message("One"));
+            MailClient client = await Connect(Server("imap2"));
+
+            Imap4Folder created = await client.CreateFolderAsync("Projects");
+            Assert.Equal("Projects", created.ServerPath);
+            Imap4Folder[] folders = await client.GetFoldersAsync();
+            Assert.Contains(folders, f => f.ServerPath == "Projects");
+
+            await client.RenameFolderAsync(created, "Archive");
+            folders = await client.GetFoldersAsync();
+            Imap4Folder archive = folders.First(f => f.ServerPath == "Archive");
+            Assert.DoesNotContain(folders, f => f.ServerPath == "Projects");
+
+            await client.SubscribeFolderAsync("Archive");
+            Assert.True((await client.GetFoldersAsync()).First(f => f.ServerPath == "Archive").Subscribed);
+            await client.UnSubscribeFolderAsync("Archive");
+            Assert.False((await client.GetFoldersAsync()).First(f => f.ServerPath == "Archive").Subscribed);
+
+            Assert.True(await client.SelectFolderAsync(archive));
+            Assert.Empty(await client.GetMailInfosAsync(archive));
+            Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
+
+            await client.DeleteFolderAsync(archive);
+            Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive");
+            await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Imap4_List_Download_HeaderOnly_Flags()
+        {
+            TestServer.Fill("imap3", TestServer.Message("Alpha", "First body"), TestServer.Message("Beta", "Second body"));
+            MailClient client = await Connect(Server("imap3"));
+            Imap4Folder inbox = Inbox(await client.GetFoldersAsync());
+
+            MailInfo[] infos = await client.GetMailInfosAsync(inbox);
+            Assert.Equal(2, infos.Length);
+            Assert.All(infos, i => Assert.False(string.IsNullOrEmpty(i.UIDL)));
+            Assert.Equal(2, await client.GetMailBoxCountAsync());
+
+            Mail[] mails = await client.GetMailsAsync(inbox);
+            Assert.StartsWith("Alpha", mails[0].Subject);
+            Assert.Contains("First body", mails[0].TextBody);
+            Assert.Equal("note.txt", mails[0].Attachments[0].Name);
+
+            Mail[] headers = await client.GetMailsAsync(infos, true);
+            Assert.StartsWith("Beta", headers[1].Subject);
+            Assert.DoesNotContain("Second body", headers[1].TextBody);
+
+            await client.MarkAsReadAsync(infos[0], true);
+            await client.ChangeMailFlagsAsync(infos[1], "\\Flagged");
+            MailInfo[] again = await client.GetMailInfosAsync(inbox);
+            Assert.True(again[0].Read);
+            Assert.False(again[1].Read);
+            Assert.Contains("\\Flagged", again[1].IMAP4MailFlags);
+            await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Imap4_Delete_Expunge_Copy_Move_Append()
+        {
+            TestServer.Fill("imap4", TestServer.Message("One"), TestServer.Message("Two"), TestServer.Message("Three"));
+            MailClient client = await Connect(Server("imap4"));
+            Imap4Folder inbox = Inbox(await client.GetFoldersAsync());
+            Imap4Folder target = await client.CreateFolderAsync("Target");
+
+            MailInfo[] infos = await client.GetMailInfosAsync(inbox);
+            await client.CopyMailAsync(inbox, infos[0], target);
+            await client.MoveMailAsync(inbox, infos[1], target);
+            await client.DeleteAsync(infos[2]);
+
+            // Deleted mails stay listed, flagged, until the logout expunges them.
+            MailInfo[] flagged = await client.GetMailInfosAsync(inbox);
+            Assert.Equal(3, flagged.Length);
+            Assert.Contains("\\Deleted", flagged[2].IMAP4MailFlags);
+            await client.CloseAsync();
+
+            client = await Connect(Server("imap4"));
+            Assert.Single(await client.GetMailInfosAsync(inbox));
+            Mail[] moved = await client.GetMailsAsync(target);
+            Assert.Equal(2, moved.Length);
+            Assert.Contains(moved, m => m.Subject.StartsWith("One"));
+            Assert.Contains(moved, m => m.Subject.StartsWith("Two"));
+
+            await client.AppendMailAsync(target, System.Text.Encoding.UTF8.GetBytes(TestServer.Message("Appended")));
+            Assert.Contains(await client.GetMailsAsync(target), m => m.Subject.StartsWith("Appended"));
+            await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Imap4_WrongPassword_And_MissingFolder()
+        {
+            TestServer.Fill("imap5", TestServer.Message("One"));
+            MailServer wrong = Server("imap5");
+            wrong.Password = "not-the-password";
+            await Assert.ThrowsAsync<MailServerException>(() => Connect(wrong));
+
+            MailClient client = await Connect(Server("imap5"));
+            await Assert.ThrowsAsync<MailServerException>(() => client.SelectFolderAsync(new Imap4Folder("NoSuchFolder")));
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+        }
+    }
+}

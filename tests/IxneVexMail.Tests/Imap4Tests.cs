@@ -89,6 +89,10 @@ namespace IxneVexMail.Tests
             Assert.Empty(await client.GetMailInfosAsync(archive));
             Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
 
+            // A non-ASCII name goes to the server in modified UTF-7 through the library's own codec.
+            await client.CreateFolderAsync("Entw\u00fcrfe");
+            Assert.Contains(await client.GetFoldersAsync(), f => f.ServerPath == "Entw&APw-rfe");
+
             await client.DeleteFolderAsync(archive);
             Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive");
             await client.CloseAsync();

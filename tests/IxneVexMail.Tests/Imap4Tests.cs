@@ -141,13 +141,11 @@ namespace IxneVexMail.Tests
             await client.MoveMailAsync(inbox, infos[1], target);
             await client.DeleteAsync(infos[2]);
 
-            // Deleted mails stay listed, flagged, until the logout expunges them.
+            // Deleted mails stay listed, flagged, until they are expunged.
             MailInfo[] flagged = await client.GetMailInfosAsync(inbox);
             Assert.Equal(3, flagged.Length);
             Assert.Contains("\\Deleted", flagged[2].IMAP4MailFlags);
-            await client.CloseAsync();
-
-            client = await Connect(Server("imap4"));
+            await client.ExpungeAsync();
             Assert.Single(await client.GetMailInfosAsync(inbox));
             Mail[] moved = await client.GetMailsAsync(target);
             Assert.Equal(2, moved.Length);

@@ -178,6 +178,36 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
+        public async Task Pop3_ThroughSocks4AndSocks5Proxy()
+        {
+            TestServer.Fill("pop2", TestServer.Message("One"), TestServer.Message("Two"));
+            foreach (SocksProxyProtocol proxy in new[] { SocksProxyProtocol.Socks4, SocksProxyProtocol.Socks5 })
+            {
+                MailServer server = Server("pop2");
+                server.SocksProxyServer = TestServer.Host;
+                server.SocksProxyPort = TestServer.SocksPort;
+                server.ProxyProtocol = proxy;
+                int passed = ProxyPasses();
+                MailClient client = await Connect(server);
+                Assert.Equal(2, await client.GetMailBoxCountAsync());
+                await client.CloseAsync();
+                Assert.Equal(passed + 1, ProxyPasses());
+            }
+        }
+
+        // The connections the SOCKS proxy (dante) has passed to the POP3 port, from its log.
+        private static int ProxyPasses()
+        {
+            int count = 0;
+            foreach (string line in File.ReadAllLines(Path.Combine(TestServer.Dir, "danted.log")))
+            {
+                if (line.Contains("tcp/connect") && line.EndsWith("." + TestServer.Pop3Port))
+                    count++;
+            }
+            return count;
+        }
+
+        [Fact]
         public async Task Pop3_ServerClosesTheConnection()
         {
             System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

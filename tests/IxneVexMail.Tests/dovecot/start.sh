@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Starts the test POP3/IMAP4 server (Debian's dovecot) on 127.0.0.1: POP3 10110, POP3S 10995, IMAP 10143,
-# IMAPS 10993. Run folder: $IXM_DOVECOT_DIR (default /tmp/ixm-dovecot), holding a self-signed certificate made
+# IMAPS 10993; and the SOCKS4/SOCKS5 proxy (Debian's dante-server) on 127.0.0.1 10180. Run folder: $IXM_DOVECOT_DIR (default /tmp/ixm-dovecot), holding a self-signed certificate made
 # here (cert.pem, trusted by the tests), the users file, the maildirs (mail/<user>) and the log.
 # A server already started from this folder is stopped first.
 set -euo pipefail
@@ -9,6 +9,9 @@ dir="${IXM_DOVECOT_DIR:-/tmp/ixm-dovecot}"
 if [ -f "$dir/dovecot.conf" ]; then
   dovecot -c "$dir/dovecot.conf" stop 2>/dev/null || true
   sleep 1
+fi
+if [ -f "$dir/danted.pid" ]; then
+  kill "$(cat "$dir/danted.pid")" 2>/dev/null || true
 fi
 rm -rf "$dir"
 mkdir -p "$dir/run" "$dir/state" "$dir/mail" "$dir/home"
@@ -22,6 +25,8 @@ for u in pop1 pop2 pop3 pop4 pop5 pop6 imap1 imap2 imap3 imap4 imap5 imap6; do
 done
 sed "s#@DIR@#$dir#g" "$here/dovecot.conf.in" > "$dir/dovecot.conf"
 dovecot -c "$dir/dovecot.conf"
+sed "s#@DIR@#$dir#g" "$here/danted.conf.in" > "$dir/danted.conf"
+danted -D -f "$dir/danted.conf" -p "$dir/danted.pid"
 for i in $(seq 1 50); do
   if (exec 3<>/dev/tcp/127.0.0.1/10110) 2>/dev/null; then
     echo "dovecot started in $dir"

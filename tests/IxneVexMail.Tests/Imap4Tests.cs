@@ -153,7 +153,14 @@ namespace IxneVexMail.Tests
             Assert.Contains(moved, m => m.Subject.StartsWith("Two"));
 
             await client.AppendMailAsync(target, System.Text.Encoding.UTF8.GetBytes(TestServer.Message("Appended")));
-            Assert.Contains(await client.GetMailsAsync(target), m => m.Subject.StartsWith("Appended"));
+            await client.AppendAsync(target, System.Text.Encoding.UTF8.GetBytes(TestServer.Message("Seen one")), "\\Seen");
+            Mail[] all = await client.GetMailsAsync(target);
+            Assert.Equal(4, all.Length);
+            Assert.StartsWith("Appended", all[2].Subject);
+            Assert.StartsWith("Seen one", all[3].Subject);
+            MailInfo[] targetInfos = await client.GetMailInfosAsync(target);
+            Assert.False(targetInfos[2].Read);
+            Assert.True(targetInfos[3].Read);
             await client.CloseAsync();
         }
 

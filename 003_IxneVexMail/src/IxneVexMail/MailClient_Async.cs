@@ -8,6 +8,7 @@ namespace IxneVexMail
     /// </summary>
     public sealed partial class MailClient
     {
+#if SECOND_COPY // GetFoldersAsync: second copy of MailClient.Async.cs's; GetDelimiterAsync, GetAllFoldersAsync, CreateFolderAsync(folder) returning bool: no engine holds them
         /// <summary>
         /// Every member forwards to the same protocol handler and awaits it, so any failure the
         /// handler raises is rethrown to whoever awaits these tasks.
@@ -35,7 +36,9 @@ namespace IxneVexMail
         {
             return await _imapEx.CreateFolderAsync(folder);
         }
+#endif
 
+#if SECOND_COPY // GetDelimiterAsync: no engine holds it; SelectFolderAsync: second copy of MailClient.Async.cs's
         public async Task<string> GetDelimiterAsync(Imap4Folder folder)
         {
             return await _imapEx.GetDelimiterAsync(folder);
@@ -45,15 +48,16 @@ namespace IxneVexMail
         {
             await _imapEx.SelectFolderAsync(folder);
         }
+#endif
 
         public async Task AppendAsync(Imap4Folder folder, byte[] msgData)
         {
-            await _imapEx.AppendAsync(folder, msgData);
+            await m_oProtocol.AppendAsync(folder, msgData);
         }
 
         public async Task AppendAsync(Imap4Folder folder, byte[] msgData, String flags)
         {
-            await _imapEx.AppendAsync(folder, msgData, flags);
+            await m_oProtocol.AppendAsync(folder, msgData, flags);
         }
 
         /// <summary>
@@ -61,7 +65,7 @@ namespace IxneVexMail
         /// </summary>
         public async Task AppendAsync(Imap4Folder folder, byte[] msgData, String flags, DateTime msgTime)
         {
-            await _imapEx.AppendAsync(folder, msgData, flags, msgTime);
+            await m_oProtocol.AppendAsync(folder, msgData, flags, msgTime);
         }
     }
 }

@@ -1,3 +1,6 @@
+using zwvtxlep = IxneVexMail.MsgStream;
+using zwvtxlei = IxneVexMail.MAPIProperties;
+using zwvtxleo = IxneVexMail.MsgPropertyEntry;
 internal class EntryCollection
 	{
 		public void Add(zwvtxlep entry)
@@ -57,7 +60,7 @@ internal class EntryCollection
 			while (i < count)
 			{
 				// Case-insensitive, and the first match in list order wins.
-				if (string.Compare(this[i].zxkngaki, name, true) == 0)
+				if (string.Compare(this[i].Name, name, true) == 0)
 				{
 					return this[i];
 				}
@@ -72,7 +75,7 @@ internal class EntryCollection
 			int count = this.Count;
 			while (i < count)
 			{
-				if (this[i].zxkngakl == type)
+				if (this[i].PropertyId == type)
 				{
 					return this[i];
 				}
@@ -87,7 +90,7 @@ internal class EntryCollection
 			int count = this.Count;
 			while (i < count)
 			{
-				if (this[i].zxkngakl == type)
+				if (this[i].PropertyId == type)
 				{
 					// Only the first matching entry is removed.
 					this.RemoveAt(i);
@@ -103,19 +106,19 @@ internal class EntryCollection
 			int count = this.Count;
 			while (i < count)
 			{
-				if (this[i].zxkngakl == type)
+				if (this[i].PropertyId == type)
 				{
-					return this[i].zxkngakk;
+					return this[i].Data;
 				}
-				// Entries of kind zxkngakj are groups, and a group is searched when the entry
+				// Entries of id 0 (the properties stream) are groups, and a group is searched when the entry
 				// itself does not match, in list order. GetString and GetText do not search
 				// groups.
-				if (this[i].zxkngakl == zwvtxlei.zxkngakj)
+				if (this[i].PropertyId == default(zwvtxlei))
 				{
-					zwvtxleo nested = this[i].zxkngakf.zbadeidm(type);
+					zwvtxleo nested = this[i].Properties.Find(type);
 					if (nested != null)
 					{
-						return nested.zglsgovp;
+						return nested.Value;
 					}
 				}
 				i++;
@@ -129,16 +132,16 @@ internal class EntryCollection
 			int count = this.Count;
 			while (i < count)
 			{
-				if (this[i].zxkngakl == type)
+				if (this[i].PropertyId == type)
 				{
-					return this[i].zxkngakm;
+					return this[i].IntValue;
 				}
-				if (this[i].zxkngakl == zwvtxlei.zxkngakj)
+				if (this[i].PropertyId == default(zwvtxlei))
 				{
-					zwvtxleo nested = this[i].zxkngakf.zbadeidm(type);
+					zwvtxleo nested = this[i].Properties.Find(type);
 					if (nested != null)
 					{
-						return nested.zglsgovq;
+						return nested.IntValue;
 					}
 				}
 				i++;
@@ -154,9 +157,9 @@ internal class EntryCollection
 			int count = this.Count;
 			while (i < count)
 			{
-				if (this[i].zxkngakl == type)
+				if (this[i].PropertyId == type)
 				{
-					return this[i].zxkngako;
+					return this[i].StringValue;
 				}
 				i++;
 			}
@@ -169,9 +172,9 @@ internal class EntryCollection
 			int count = this.Count;
 			while (i < count)
 			{
-				if (this[i].zxkngakl == type)
+				if (this[i].PropertyId == type)
 				{
-					return this[i].zbicgcju(encoding);
+					return this[i].GetString(encoding);
 				}
 				i++;
 			}

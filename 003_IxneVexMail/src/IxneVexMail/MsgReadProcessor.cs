@@ -1,6 +1,6 @@
 using MsgPropertyValue = IxneVexMail.MsgStream;
 using MsgPropertyStream = IxneVexMail.MsgPropertyList;
-using MsgPropertyCollection = IxneVexMail.MsgStreamCollection;
+using MsgPropertyCollection = EntryCollection;
 using MAPIDataType = IxneVexMail.MsgStorageType;
 using MemBlock = IxneVexMail.ByteCursor;
 using System;
@@ -474,7 +474,7 @@ namespace IxneVexMail
 				count++;
 			}
 
-			mProps.Properties.FindByStreamName("__properties_version1.0").SetRecipientCount(count);
+			mProps.Properties.FindByName("__properties_version1.0").SetRecipientCount(count);
 		}
 
 		public void WriteBody()
@@ -808,7 +808,7 @@ namespace IxneVexMail
 				index++;
 			}
 
-			mProps.Properties.FindByStreamName("__properties_version1.0").SetAttachmentCount(index);
+			mProps.Properties.FindByName("__properties_version1.0").SetAttachmentCount(index);
 		}
 
 		public void WriteAttachment(MsgStorage template, Attachment attachment, int index)
@@ -1208,8 +1208,8 @@ namespace IxneVexMail
 		/// </summary>
 		private void GetStringFormat()
 		{
-			int codepage = mProps.Properties.GetInt32(MAPIProperties.PR_MESSAGE_CODEPAGE);
-			int internetCodePage = mProps.Properties.GetInt32(MAPIProperties.PR_INTERNET_CPID);
+			int codepage = mProps.Properties.GetInt(MAPIProperties.PR_MESSAGE_CODEPAGE);
+			int internetCodePage = mProps.Properties.GetInt(MAPIProperties.PR_INTERNET_CPID);
 
 			if (mCodePage > 0)
 			{
@@ -1260,8 +1260,8 @@ namespace IxneVexMail
 				return;
 			}
 
-			mBodyText = mProps.Properties.GetString(MAPIProperties.PR_BODY, mStringEncoding);
-			mBodyHtml = mProps.Properties.GetString(MAPIProperties.PR_HTML, mHtmlEncoding);
+			mBodyText = mProps.Properties.GetText(MAPIProperties.PR_BODY, mStringEncoding);
+			mBodyHtml = mProps.Properties.GetText(MAPIProperties.PR_HTML, mHtmlEncoding);
 
 			// Without stored HTML, the RTF body is converted, and any attachments the converter
 			// yields are appended.
@@ -1472,8 +1472,8 @@ namespace IxneVexMail
 		private void ReadProperties()
 		{
 			mMessageClass = mProps.Properties.GetString(MAPIProperties.PR_MESSAGE_CLASS);
-			mSubject = mProps.Properties.GetString(MAPIProperties.PR_SUBJECT, mStringEncoding);
-			mSender.Name = mProps.Properties.GetString(MAPIProperties.PR_SENDER_NAME, mStringEncoding);
+			mSubject = mProps.Properties.GetText(MAPIProperties.PR_SUBJECT, mStringEncoding);
+			mSender.Name = mProps.Properties.GetText(MAPIProperties.PR_SENDER_NAME, mStringEncoding);
 			mSender.Address = ReadSenderEmailAddress();
 			mHeaders = mProps.Properties.GetString(MAPIProperties.PR_TRANSPORT_MESSAGE_HEADERS);
 			mMessageId = mProps.Properties.GetString(MAPIProperties.PR_INTERNET_MESSAGE_ID);
@@ -1481,7 +1481,7 @@ namespace IxneVexMail
 			mReferences = mProps.Properties.GetString(MAPIProperties.PR_INTERNET_REFERENCES);
 			mReceivedBy.Name = mProps.Properties.GetString(MAPIProperties.PR_RECEIVED_BY_NAME);
 			mReceivedBy.Address = mProps.Properties.GetString(MAPIProperties.PR_RECEIVED_BY_EMAIL_ADDRESS);
-			mConversationId = mProps.Properties.GetBinary(MAPIProperties.PR_CONVERSATION_ID);
+			mConversationId = mProps.Properties.GetBytes(MAPIProperties.PR_CONVERSATION_ID);
 
 			// Get RCPT_TYPE
 			// 0x1 : Primary Recipient 
@@ -1496,10 +1496,10 @@ namespace IxneVexMail
 					continue;
 				}
 
-				int hasType = entry.Properties.GetInt32(MAPIProperties.PR_RECIPIENT_TYPE);
+				int hasType = entry.Properties.GetInt(MAPIProperties.PR_RECIPIENT_TYPE);
 				string addrType = entry.Properties.GetString(MAPIProperties.PR_ADDRTYPE);
 				string recipientEmail = entry.Properties.GetString(MAPIProperties.PR_EMAIL_ADDRESS);
-				string recipientDisplayName = entry.Properties.GetString(MAPIProperties.PR_DISPLAY_NAME, mStringEncoding);
+				string recipientDisplayName = entry.Properties.GetText(MAPIProperties.PR_DISPLAY_NAME, mStringEncoding);
 
 				// For non-SMTP address types, the SMTP address is used only when it contains '@'.
 				// The type comparison is case-sensitive.
@@ -1547,7 +1547,7 @@ namespace IxneVexMail
 
 		public byte[] GetRtfBody()
 		{
-			byte[] data = mProps.Properties.GetBinary(MAPIProperties.PR_RTF_COMPRESSED);
+			byte[] data = mProps.Properties.GetBytes(MAPIProperties.PR_RTF_COMPRESSED);
 			if (data == null)
 			{
 				return new byte[0];

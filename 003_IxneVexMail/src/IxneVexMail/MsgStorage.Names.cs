@@ -13,7 +13,7 @@ namespace IxneVexMail
             get { return Children; }
         }
 
-        public MsgStreamCollection Properties
+        public EntryCollection Properties
         {
             get { return Streams; }
         }
@@ -40,7 +40,7 @@ namespace IxneVexMail
 
         public string GetContentId()
         {
-            return Streams.GetDefaultString(MAPIProperties.PR_ATTACH_CONTENT_ID);
+            return Streams.GetString(MAPIProperties.PR_ATTACH_CONTENT_ID);
         }
 
         /// <summary>

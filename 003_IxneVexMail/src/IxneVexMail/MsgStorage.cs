@@ -35,32 +35,32 @@ namespace IxneVexMail
         /// </summary>
         public string GetFileName(Encoding encoding)
         {
-            _streams.GetString(MAPIProperties.PR_ATTACH_METHOD, encoding);
+            _streams.GetText(MAPIProperties.PR_ATTACH_METHOD, encoding);
 
             string sFilename = "";
             if (_hasEmbeddedMessage)
             {
-                sFilename = _streams.GetString(MAPIProperties.PR_DISPLAY_NAME, encoding);
+                sFilename = _streams.GetText(MAPIProperties.PR_DISPLAY_NAME, encoding);
                 if (sFilename.Length == 0)
                 {
                     if (_children.Count > 0)
                     {
-                        sFilename = _children[0].Streams.GetString(MAPIProperties.PR_SUBJECT, encoding);
+                        sFilename = _children[0].Streams.GetText(MAPIProperties.PR_SUBJECT, encoding);
                     }
                 }
                 sFilename = sFilename + ".msg";
             }
             else
             {
-                sFilename = _streams.GetString(MAPIProperties.PR_ATTACH_LONG_FILENAME, encoding);
+                sFilename = _streams.GetText(MAPIProperties.PR_ATTACH_LONG_FILENAME, encoding);
                 if (sFilename.Length == 0)
                 {
-                    sFilename = _streams.GetString(MAPIProperties.PR_ATTACH_FILENAME, encoding);
+                    sFilename = _streams.GetText(MAPIProperties.PR_ATTACH_FILENAME, encoding);
                 }
 
                 if (sFilename.Length == 0)
                 {
-                    sFilename = _streams.GetString(MAPIProperties.PR_DISPLAY_NAME, encoding);
+                    sFilename = _streams.GetText(MAPIProperties.PR_DISPLAY_NAME, encoding);
                 }
 
             }
@@ -201,7 +201,7 @@ namespace IxneVexMail
         {
             if (!_hasEmbeddedMessage)
             {
-                return this._streams.GetDefaultString(MAPIProperties.PR_ATTACH_MIME_TAG);
+                return this._streams.GetString(MAPIProperties.PR_ATTACH_MIME_TAG);
             }
 
             return "";
@@ -233,7 +233,7 @@ namespace IxneVexMail
 
         private string _name = "";
         private MsgStorageCollection _children = new MsgStorageCollection();
-        private MsgStreamCollection _streams = new MsgStreamCollection();
+        private EntryCollection _streams = new EntryCollection();
         private MsgStorageType _type = MsgStorageType.Message;
         
         public MsgStorage(string name, IxneVexMail.SStorage.IStorage storage, MsgStorageType type)
@@ -309,7 +309,7 @@ namespace IxneVexMail
             }
         }
 
-        public MsgStreamCollection Streams
+        public EntryCollection Streams
         {
             get
             {

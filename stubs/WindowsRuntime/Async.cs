@@ -1,6 +1,6 @@
 // Stand-in for the Windows Runtime async types that IxneVexMail calls (Windows.Foundation IAsyncAction and
-// IAsyncOperation<T>; System.Runtime.InteropServices.WindowsRuntime AsyncInfo; the AsTask, GetAwaiter,
-// AsAsyncAction and AsAsyncOperation extensions of System.WindowsRuntimeSystemExtensions); runs on Task.
+// IAsyncOperation<T>; System.Runtime.InteropServices.WindowsRuntime AsyncInfo.Run; the GetAwaiter extensions of
+// System.WindowsRuntimeSystemExtensions, which let them be awaited); runs on Task.
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.WindowsRuntime;
@@ -10,17 +10,17 @@ using Windows.Foundation;
 
 namespace Windows.Foundation
 {
-    /// <summary>An operation without a result, already started; awaited directly or through AsTask.</summary>
+    /// <summary>An operation without a result, already started; awaited.</summary>
     public interface IAsyncAction
     {
     }
 
-    /// <summary>An operation with a result, already started; awaited directly or through AsTask.</summary>
+    /// <summary>An operation with a result, already started; awaited.</summary>
     public interface IAsyncOperation<TResult>
     {
     }
 
-    /// <summary>Task-backed IAsyncAction. Cancelling it signals the token that its body was given.</summary>
+    /// <summary>Task-backed IAsyncAction; its body is given the token of its own cancellation source.</summary>
     internal class AsyncAction : IAsyncAction
     {
         internal readonly CancellationTokenSource Cancellation = new CancellationTokenSource();
@@ -32,7 +32,7 @@ namespace Windows.Foundation
         }
     }
 
-    /// <summary>Task-backed IAsyncOperation. Cancelling it signals the token that its body was given.</summary>
+    /// <summary>Task-backed IAsyncOperation; its body is given the token of its own cancellation source.</summary>
     internal sealed class AsyncOperation<TResult> : IAsyncOperation<TResult>
     {
         internal readonly CancellationTokenSource Cancellation = new CancellationTokenSource();
@@ -64,26 +64,9 @@ namespace System.Runtime.InteropServices.WindowsRuntime
 
 namespace System
 {
-    /// <summary>Task views of the Windows Runtime async types, and the reverse.</summary>
+    /// <summary>Awaiting the Windows Runtime async types.</summary>
     public static class WindowsRuntimeSystemExtensions
     {
-        /// <summary>
-        /// When the token is cancelled the operation is cancelled and the returned task ends as cancelled
-        /// (await throws TaskCanceledException), even if the operation's body does not watch its token.
-        /// </summary>
-        public static Task AsTask(this IAsyncAction source, CancellationToken cancellationToken)
-        {
-            AsyncAction action = (AsyncAction)source;
-            return WhenDone(action.Task, action.Cancellation, cancellationToken);
-        }
-
-        public static async Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source, CancellationToken cancellationToken)
-        {
-            AsyncOperation<TResult> operation = (AsyncOperation<TResult>)source;
-            await WhenDone(operation.Task, operation.Cancellation, cancellationToken);
-            return operation.Task.Result;
-        }
-
         public static TaskAwaiter GetAwaiter(this IAsyncAction source)
         {
             return ((AsyncAction)source).Task.GetAwaiter();
@@ -92,32 +75,6 @@ namespace System
         public static TaskAwaiter<TResult> GetAwaiter<TResult>(this IAsyncOperation<TResult> source)
         {
             return ((AsyncOperation<TResult>)source).Task.GetAwaiter();
-        }
-
-        public static IAsyncAction AsAsyncAction(this Task source)
-        {
-            return AsyncInfo.Run(token => source);
-        }
-
-        public static IAsyncOperation<TResult> AsAsyncOperation<TResult>(this Task<TResult> source)
-        {
-            return AsyncInfo.Run(token => source);
-        }
-
-        private static async Task WhenDone(Task task, CancellationTokenSource cancellation, CancellationToken cancellationToken)
-        {
-            using (cancellationToken.Register(cancellation.Cancel))
-            {
-                try
-                {
-                    // The operation's own token is cancelled first, so its body sees the cancellation before the caller goes on.
-                    await task.WaitAsync(cancellation.Token).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException e) when (!(e is TaskCanceledException))
-                {
-                    throw new TaskCanceledException(e.Message, e, cancellationToken);
-                }
-            }
         }
     }
 }

@@ -7,7 +7,7 @@ using System.Runtime.InteropServices;
 
 namespace IxneVexMail
 {
-	public sealed class Mail
+	public sealed partial class Mail
 	{
 		#region Variables
 

@@ -66,7 +66,7 @@ namespace IxneVexMail
     /// <summary>
     /// GetMail operation's arguments
     /// </summary>
-    public sealed class GetMailInfosParamType
+    public sealed partial class GetMailInfosParamType
     {
         /// <summary>
         /// This tracks changes to the option, ranges and text filters. Date changes are tracked

@@ -3,7 +3,7 @@
 /// ids and the alias are inserted as given, so they must already be valid in XML attribute or
 /// element text.
 /// </summary>
-internal class EwsRequestBuilder {
+internal partial class EwsRequestBuilder {
     public static string BuildUpdateFlags(IxneVexMail.MailServer server, IxneVexMail.MailInfo info) {
         System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
         stringBuilder.Append(EwsSoapEnvelope.BuildHeader(server.GetEwsVersion(), false));
@@ -87,7 +87,7 @@ internal class EwsRequestBuilder {
                                  info.EWSChangeKey) + "<t:Updates>");
         // The Message element carries whatever ToEwsXml produces. This call replaces the item's
         // whole category list rather than adding to it.
-        stringBuilder.Append("<t:SetItemField><t:FieldURI FieldURI=\"item:Categories\"/><t:Message>" + categories.ToEwsXml() + "</t:Message></t:SetItemField></t:Updates></t:ItemChange></ItemChanges>");
+        stringBuilder.Append("<t:SetItemField><t:FieldURI FieldURI=\"item:Categories\"/><t:Message>" + categories.ToEWSCategoryXml() + "</t:Message></t:SetItemField></t:Updates></t:ItemChange></ItemChanges>");
         stringBuilder.Append("</UpdateItem>");
         stringBuilder.Append(EwsSoapEnvelope.BodyEnd);
         return stringBuilder.ToString();
@@ -245,7 +245,7 @@ internal class EwsRequestBuilder {
         stringBuilder.Append(
             "<ItemChanges><t:ItemChange>" +
             string.Format("<t:ItemId Id=\"{0}\" ChangeKey=\"{1}\" />", info.UIDL,
-                info.ChangeKeyInternal) +
+                info.EWSChangeKey) +
             "<t:Updates><t:SetItemField><t:FieldURI FieldURI=\"message:IsRead\"/><t:Message>" +
             (isRead ? "<t:IsRead>true</t:IsRead>" : "<t:IsRead>false</t:IsRead>") +
             "</t:Message></t:SetItemField></t:Updates></t:ItemChange></ItemChanges>");

@@ -39,7 +39,7 @@ class EwsSoapEnvelope
     }
 
     // SOAP prefix
-    public static string BodyPrefix = @"<s:Body>";
+    public static string BodyStart = @"<s:Body>";
     // SOAP postfix
-    public static string BodySuffix = @"</s:Body></s:Envelope>";       
+    public static string BodyEnd = @"</s:Body></s:Envelope>";       
 }

@@ -16,8 +16,8 @@ namespace IxneVexMail
 
         public static void SetItemProperties(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("UpdateItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("UpdateItem");
 
             result.CheckResponse(response);
         }
@@ -28,8 +28,8 @@ namespace IxneVexMail
         /// </summary>
         public static void SetCategories(String CommandText, ref CategoryCollection categories, ref MailInfo info)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("UpdateItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("UpdateItem");
 
             result.CheckResponse(response);
 
@@ -40,8 +40,8 @@ namespace IxneVexMail
 
         public static CategoryCollection GetCategories(String CommandText, ref MailInfo info)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("GetItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("GetItem");
 
             result.CheckResponse(response);
 
@@ -51,16 +51,16 @@ namespace IxneVexMail
 
         public static void SetFollowUpFlag(String CommandText, ref MailInfo info)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("UpdateItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("UpdateItem");
 
             result.CheckResponse(response);
         }
 
         public static String GetFollowUpFlag(String CommandText, ref MailInfo info)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("GetItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("GetItem");
 
             result.CheckResponse(response);
 
@@ -74,8 +74,8 @@ namespace IxneVexMail
         /// </summary>
         public static bool FindItems(String CommandText, ref List<MailInfo> mails)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("FindItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("FindItem");
 
             result.CheckResponse(response);
 
@@ -85,47 +85,47 @@ namespace IxneVexMail
 
         public static void DeleteItem(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("DeleteItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("DeleteItem");
 
             result.CheckResponse(response);
         }
 
         public static void UpdateItem(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("UpdateItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("UpdateItem");
 
             result.CheckResponse(response);
         }
 
         public static void CopyItem(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("CopyItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("CopyItem");
             result.CheckResponse(response);
         }
 
         public static void CreateItem(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("CreateItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("CreateItem");
 
             result.CheckResponse(response);
         }
 
         public static void MoveItem(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("MoveItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("MoveItem");
             result.CheckResponse(response);
         }
 
 
         public static byte[] GetMimeContent(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("GetItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("GetItem");
 
             result.CheckResponse(response);
 
@@ -135,8 +135,8 @@ namespace IxneVexMail
 
         public static byte[] GetHeaders(String CommandText)
         {
-            EwsResponse result = EwsResponse.Send(CommandText);
-            XmlNode response = result.GetResponseNode("GetItem");
+            EwsResponse result = EwsResponse.Parse(CommandText);
+            XmlNode response = result.GetResponseMessage("GetItem");
 
             result.CheckResponse(response);
 
@@ -178,7 +178,7 @@ namespace IxneVexMail
                 // survives the UTF-8 byte conversion at the end.
                 if (String.Compare(HeaderName, "Subject", true) == 0)
                 {
-                    HeaderValue = HeaderEncoder.Encode(HeaderValue, "utf-8", HeaderEncodingType.EncodingAuto);
+                    HeaderValue = LicenseChecker.EncodeHeaderString(HeaderValue, "utf-8", TransferEncoding.EncodingAuto);
                 }
 
                 header.Add(HeaderName, HeaderValue);
@@ -208,7 +208,7 @@ namespace IxneVexMail
             XmlNode nSubject = Item.SelectSingleNode("t:Subject", ewsResponse.NamespaceManager);
             if (nSubject != null)
             {
-                String subject = HeaderEncoder.Encode(nSubject.InnerText, "utf-8", HeaderEncodingType.EncodingAuto);
+                String subject = LicenseChecker.EncodeHeaderString(nSubject.InnerText, "utf-8", TransferEncoding.EncodingAuto);
                 header.Add("Subject", subject);
             }
 
@@ -252,7 +252,7 @@ namespace IxneVexMail
             XmlNode node = ewsResponse.SelectNode(Item, "t:From/t:Mailbox");
             if (this.ParseMailbox(node, out adr))
             {
-                header.Add("From", adr.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+                header.Add("From", adr.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
             }
 
             XmlNodeList nodes = Item.SelectNodes("t:ToRecipients/t:Mailbox", ewsResponse.NamespaceManager);
@@ -271,7 +271,7 @@ namespace IxneVexMail
                 // To or Cc header is never written.
                 if (addrs.Count > 0)
                 {
-                    header.Add("To", addrs.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+                    header.Add("To", addrs.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
                 }
             }
 
@@ -289,7 +289,7 @@ namespace IxneVexMail
 
                 if (addrs.Count > 0)
                 {
-                    header.Add("Cc", addrs.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+                    header.Add("Cc", addrs.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
                 }
             }
         }
@@ -472,13 +472,13 @@ namespace IxneVexMail
         {
             // Read and Seen are only ever set here, never cleared, so a MailInfo that was reused
             // keeps an earlier true value.
-            if (ewsResponse.ToBoolean(ewsResponse.SelectNode(Item, "t:IsRead")))
+            if (ewsResponse.ToBool(ewsResponse.SelectNode(Item, "t:IsRead")))
             {
                 info.Read = true;
                 info.Flags |= MailFlagsType.Seen;
             }
 
-            if (ewsResponse.ToBoolean(ewsResponse.SelectNode(Item, "t:IsDraft")))
+            if (ewsResponse.ToBool(ewsResponse.SelectNode(Item, "t:IsDraft")))
             {
                 info.Flags |= MailFlagsType.Draft;
             }
@@ -502,7 +502,7 @@ namespace IxneVexMail
 
             for (int i = 0; i < nodes.Count; i++)
             {
-                info.Categories.Add(new Category(nodes[i].InnerText));
+                info.Categories.Add(nodes[i].InnerText);
             }
 
         }

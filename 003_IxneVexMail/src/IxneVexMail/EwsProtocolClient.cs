@@ -4,11 +4,11 @@ using System.Net.Sockets;
 
 namespace IxneVexMail
 {
-    internal partial class EwsProtocolClient : IProtocolClient
+    internal partial class ExchangeEWSProtocol : IMailProtocolHandler
     {
         private bool _isConnected;
         private MailServer _server;
-        private EwsHttpRequest _request;
+        private zwjmhpxs _request;
         private MailClient _client;
         private Imap4Folder[] _rootFolders;
         private bool _selectedFolderIsPublic;
@@ -33,7 +33,7 @@ namespace IxneVexMail
         private string _reservedValue1 = "";
         private string _reservedValue2 = "";
 
-        public EwsProtocolClient(MailClient client)
+        public ExchangeEWSProtocol(MailClient client)
         {
             _client = client;
         }
@@ -42,8 +42,8 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.PostData(EwsItemRequestBuilder.BuildAppend(_server, folder, mimeData, false));
-            EwsItemResponseParser.CheckAppend(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildCreateItem(_server, folder, mimeData, false));
+            EwsItemHandler.CreateItem(_request.zuuhwrcp());
         }
 
         public void Append(Imap4Folder folder, byte[] mimeData, string flags)
@@ -53,8 +53,8 @@ namespace IxneVexMail
             // The flag test is case-insensitive and only \Seen matters; any other flags are
             // ignored.
             bool seen = flags != null && flags.ToLower().IndexOf("\\seen") != -1;
-            _request.PostData(EwsItemRequestBuilder.BuildAppend(_server, folder, mimeData, seen));
-            EwsItemResponseParser.CheckAppend(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildCreateItem(_server, folder, mimeData, seen));
+            EwsItemHandler.CreateItem(_request.zuuhwrcp());
         }
 
         public void Append(Imap4Folder folder, byte[] mimeData, string flags, DateTime internalDate)
@@ -69,7 +69,7 @@ namespace IxneVexMail
             IsConnected = false;
             if (_request != null)
             {
-                _request.Close();
+                _request.zuuhwrcu();
                 _request = null;
             }
         }
@@ -79,22 +79,22 @@ namespace IxneVexMail
             // Dropping any earlier request and cached URL first means a reconnect to a different
             // server builds its URL from the new settings.
             Close();
-            _request = new EwsHttpRequest(_client, server);
+            _request = new zwjmhpxs(_client, server);
             _server = server;
             // Loading root folders here doubles as the login check: if it throws, IsConnected
             // stays false and no Authorized or Connected events are raised.
             _rootFolders = LoadRootFolders();
             IsConnected = true;
-            _client.RaiseAuthorized();
-            _client.RaiseConnected();
+            _client.zqajbycs();
+            _client.zqajbycr();
         }
 
         public void Copy(MailInfo info, Imap4Folder destFolder)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildCopy(_server, info, destFolder));
-            EwsItemResponseParser.CheckCopy(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildCopyItem(_server, info, destFolder));
+            EwsItemHandler.CopyItem(_request.zuuhwrcp());
         }
 
         public Imap4Folder CreateFolder(Imap4Folder parentFolder, string folderName)
@@ -103,8 +103,8 @@ namespace IxneVexMail
             PrepareRequest();
             // A null parent means the message root, and the same parent is passed to the parser so
             // the new folder's path is built from it.
-            _request.Post(EwsFolderRequestBuilder.BuildCreateFolder(_server, parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName));
-            return EwsFolderResponseParser.ParseCreatedFolder(parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName, _request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildCreateFolder(_server, parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName));
+            return EwsResponseHandler.ParseCreateFolder(parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName, _request.zuuhwrcp());
         }
 
         public void Delete(MailInfo info)
@@ -118,8 +118,8 @@ namespace IxneVexMail
 
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildDelete(_server, info));
-            EwsItemResponseParser.CheckDelete(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildDeleteItem(_server, info));
+            EwsItemHandler.DeleteItem(_request.zuuhwrcp());
             info.Deleted = true;
         }
 
@@ -127,16 +127,16 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsFolderRequestBuilder.BuildDeleteFolder(_server, folder));
-            EwsFolderResponseParser.CheckDeleteFolder(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildDeleteFolder(_server, folder));
+            EwsResponseHandler.ParseDeleteFolder(_request.zuuhwrcp());
         }
 
         public bool ExamineFolder(Imap4Folder folder)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsFolderRequestBuilder.BuildGetFolder(_server, folder.ServerPath));
-            return EwsFolderResponseParser.ParseFolder(_request.GetResponse(), ref folder);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetFolder(_server, folder.ServerPath));
+            return EwsResponseHandler.ParseGetFolder(_request.zuuhwrcp(), ref folder);
         }
 
         public void Expunge()
@@ -152,18 +152,18 @@ namespace IxneVexMail
         private List<Imap4Folder> LoadFolderTree(string parentId)
         {
             PrepareRequest();
-            _request.Post(EwsFolderRequestBuilder.BuildFindFolders(_server, parentId));
-            List<Imap4Folder> folders = EwsFolderResponseParser.ParseFolders(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildFindChildFolders(_server, parentId));
+            List<Imap4Folder> folders = EwsResponseHandler.ParseFindPublicFolders(_request.zuuhwrcp());
             for (int i = 0; i < folders.Count; i++)
             {
                 Imap4Folder folder = folders[i];
                 // Children are fetched recursively, one request per folder that reports
                 // sub-folders, so deep trees cost many round trips.
-                if (folder.HasChildFolders)
+                if (folder.HasChildren)
                 {
                     folder.SubFolderList = LoadFolderTree(folder.UID);
                 }
-                folder.UpdateSubFolders();
+                folder.RefreshSubFolders();
             }
             return folders;
         }
@@ -186,17 +186,17 @@ namespace IxneVexMail
         private Imap4Folder[] LoadRootFolders()
         {
             PrepareRequest();
-            _request.Post(EwsFolderRequestBuilder.BuildFindRootFolders(_server));
-            return EwsFolderResponseParser.ParseRootFolders(_request.GetResponse()).ToArray();
+            _request.zuuhwrcl(EwsRequestBuilder.BuildFindAllFolders(_server));
+            return EwsResponseHandler.ParseFindFolders(_request.zuuhwrcp()).ToArray();
         }
 
         public Mail GetMail(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildGetMail(_server, info));
-            byte[] content = EwsItemResponseParser.ParseMailContent(_request.ReadResponse(info));
-            Mail mail = _client.CreateMail(content);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetMimeContent(_server, info));
+            byte[] content = EwsItemHandler.GetMimeContent(_request.zuuhwrcs(info));
+            Mail mail = _client.zqajbydd(content);
             // Size is set from the downloaded content, replacing whatever the listing reported.
             info.Size = content.Length;
             // The conversation id comes from the listing, so it is copied onto the parsed mail
@@ -212,16 +212,16 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsFolderRequestBuilder.BuildGetFolder(_server, _selectedFolderId));
-            return EwsFolderResponseParser.ParseMailCount(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetFolder(_server, _selectedFolderId));
+            return EwsResponseHandler.ParseFolderTotalCount(_request.zuuhwrcp());
         }
 
         public byte[] GetMailHeader(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildGetMailHeader(_server, info));
-            return EwsItemResponseParser.ParseMailHeader(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetItemSummary(_server, info));
+            return EwsItemHandler.GetHeaders(_request.zuuhwrcp());
         }
 
         public MailInfo[] GetMailInfos(GetMailInfosParamType param)
@@ -242,9 +242,9 @@ namespace IxneVexMail
                 // exactly what is left. For example, count 1200 fetches 500, 500, then 200.
                 int size = remaining > 0 && remaining < pageSize ? remaining : pageSize;
                 PrepareRequest();
-                _request.Post(EwsItemRequestBuilder.BuildFindItems(_server, _selectedFolderId, param, offset, size));
+                _request.zuuhwrcl(EwsRequestBuilder.BuildFindItems(_server, _selectedFolderId, param, offset, size));
                 int before = infos.Count;
-                if (!EwsItemResponseParser.ParseMailInfos(_request.GetResponse(), ref infos))
+                if (!EwsItemHandler.FindItems(_request.zuuhwrcp(), ref infos))
                 {
                     break;
                 }
@@ -270,7 +270,7 @@ namespace IxneVexMail
             // returned item, so later item calls can tell which store it belongs to.
             for (int i = 0; i < infos.Count; i++)
             {
-                infos[i].IsInEWSPublicFolder = _selectedFolderIsPublic;
+                infos[i].EWSPublicFolder = _selectedFolderIsPublic;
             }
             return infos.ToArray();
         }
@@ -278,7 +278,7 @@ namespace IxneVexMail
         public void Logout()
         {
             Close();
-            _client.RaiseQuit();
+            _client.zqajbycu();
         }
 
         public void MarkAsRead(MailInfo info, bool read)
@@ -292,8 +292,8 @@ namespace IxneVexMail
 
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildMarkAsRead(_server, info, read));
-            EwsItemResponseParser.CheckMarkAsRead(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildSetReadFlag(_server, info, read));
+            EwsItemHandler.UpdateItem(_request.zuuhwrcp());
             info.Read = read;
         }
 
@@ -301,19 +301,19 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildMove(_server, info, destFolder));
-            EwsItemResponseParser.CheckMove(_request.GetResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildMoveItem(_server, info, destFolder));
+            EwsItemHandler.MoveItem(_request.zuuhwrcp());
         }
 
         public void RenameFolder(Imap4Folder folder, string newName)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsFolderRequestBuilder.BuildRenameFolder(_server, folder, newName));
-            EwsFolderResponseParser.ParseRenamedFolder(_request.GetResponse(), ref folder);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildRenameFolder(_server, folder, newName));
+            EwsResponseHandler.ParseUpdateFolder(_request.zuuhwrcp(), ref folder);
             // The new name is applied locally only after the server response has been parsed
             // without error.
-            folder.SetName(newName);
+            folder.Rename(newName);
         }
 
         public void Noop()
@@ -323,7 +323,7 @@ namespace IxneVexMail
         public void Quit()
         {
             Close();
-            _client.RaiseQuit();
+            _client.zqajbycu();
         }
 
         public void Reset()
@@ -391,16 +391,16 @@ namespace IxneVexMail
         /// </summary>
         private void PrepareRequest()
         {
-            _request.SetUrl(Url);
-            _request.BeginRequest();
+            _request.zuuhwrcj(Url);
+            _request.zuuhwrck();
         }
 
         public CategoryCollection GetCategories(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.Post(EwsItemRequestBuilder.BuildGetCategories(_server, info));
-            return EwsItemResponseParser.ParseCategories(_request.GetResponse(), ref info);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetCategories(_server, info));
+            return EwsItemHandler.GetCategories(_request.zuuhwrcp(), ref info);
         }
     }
 }

@@ -225,7 +225,7 @@ namespace IxneVexMail
                 if (!uidFolders.ContainsKey(f.ParentUID))
                     outputList.Add(f);
                 else
-                    uidFolders[f.ParentUID].SubFolders.Add(f);                
+                    uidFolders[f.ParentUID].SubFolderList.Add(f);                
             }
            
             // RefreshSubFolders runs only on top-level entries, and only after every child has
@@ -250,13 +250,13 @@ namespace IxneVexMail
             // false. It does not fail the whole listing.
             try
             {
-                if(Int32.Parse(_response.GetNodeText(folderNode, "t:ChildFolderCount")) > 0)
+                if(Int32.Parse(_response.GetText(folderNode, "t:ChildFolderCount")) > 0)
                     hasSubFolders = true;
             }
             catch
             {}
                         
-            string displayName = _response.GetNodeText(folderNode, "t:DisplayName");
+            string displayName = _response.GetText(folderNode, "t:DisplayName");
             string folderUID = _response.GetAttribute(folderNode, "t:FolderId", "Id");
             string changeKey = _response.GetAttribute(folderNode, "t:FolderId", "ChangeKey");
             string parentUID = _response.GetAttribute(folderNode, "t:ParentFolderId", "Id");
@@ -269,7 +269,7 @@ namespace IxneVexMail
                 ChangeKey = changeKey,
                 EWSPublicFolder = false,
                 ParentUID = parentUID,
-                HasSubFolders = hasSubFolders
+                HasChildren = hasSubFolders
             };
 
         }

@@ -3,7 +3,7 @@ namespace IxneVexMail;
 using System;
 using System.Xml;
 
-internal class EwsXmlResponse
+internal class EwsResponse
 {
     private XmlDocument document;
 
@@ -21,9 +21,9 @@ internal class EwsXmlResponse
         private set { this.namespaceManager = value; }
     }
 
-    public static EwsXmlResponse Parse(string xml)
+    public static EwsResponse Parse(string xml)
     {
-        EwsXmlResponse response = new EwsXmlResponse();
+        EwsResponse response = new EwsResponse();
         response.Document = new XmlDocument();
         // Malformed XML throws XmlException here.
         response.Document.LoadXml(xml);
@@ -35,7 +35,7 @@ internal class EwsXmlResponse
         return response;
     }
 
-    private EwsXmlResponse()
+    private EwsResponse()
     {
     }
 
@@ -78,6 +78,24 @@ internal class EwsXmlResponse
         {
             // Null, empty or non-numeric text all give 0, so 0 cannot tell a missing value from a
             // real zero.
+            return 0;
+        }
+    }
+
+    /// <summary>
+    /// Same rules as ToInt, for numbers that may have a fraction (EwsItemHandler reads t:Size).
+    /// </summary>
+    public double ToDouble(XmlNode node)
+    {
+        try
+        {
+            if (node == null)
+                return 0;
+
+            return double.Parse(node.InnerText.Trim(), System.Globalization.CultureInfo.InvariantCulture);
+        }
+        catch
+        {
             return 0;
         }
     }

@@ -9,7 +9,7 @@ using System.Collections.Generic;
 
 namespace IxneVexMail
 {
-    public sealed class Imap4Folder
+    public sealed partial class Imap4Folder
     {
         private string m_ServerPath = "";
         private char m_Delimiter = '/';

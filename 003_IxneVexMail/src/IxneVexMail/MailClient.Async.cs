@@ -35,11 +35,9 @@ namespace IxneVexMail
                     m_oProtocol = new Imap4Protocol(this);
                     break;
 #endif
-#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
-#endif
 #if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
@@ -87,11 +85,9 @@ namespace IxneVexMail
                     m_oProtocol = new Imap4Protocol(this);
                     break;
 #endif
-#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
-#endif
 #if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);

@@ -45,7 +45,7 @@ namespace IxneVexMail {
             client = mailClient;
             server = mailServer;
             timeout = client.Timeout;
-            client.zhdyxijf.zqeytikw(mailServer.ToConversationString());
+            client.zhdyxijf.WriteSection(mailServer.ToConversationString());
             InitSecurity();
         }
 
@@ -56,7 +56,7 @@ namespace IxneVexMail {
         public void zuuhwrci(String url) {
             String address = (url);
 
-            this.client.zhdyxijf.zqeytikt(String.Format("Requesting {0} ...", address));
+            this.client.zhdyxijf.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
             // client.Timeout is in seconds and HttpWebRequest wants milliseconds, so 30 becomes
             // 30000.
@@ -73,7 +73,7 @@ namespace IxneVexMail {
         /// </summary>
         public void zuuhwrcj(String url) {
             String address = (url);
-            this.client.zhdyxijf.zqeytikt(String.Format("Requesting {0} ...", address));
+            this.client.zhdyxijf.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
 
             request.Method = "POST";
@@ -280,10 +280,10 @@ namespace IxneVexMail {
                 // Command replies are logged in full, while data replies are logged only by size
                 // to keep message bodies out of the log.
                 if (!isData) {
-                    client.zhdyxijf.zqeytikz(buffer.ToArray());
+                    client.zhdyxijf.WriteServerBytes(buffer.ToArray());
                 }
                 else {
-                    client.zhdyxijf.zqeytila(String.Format("[Data Stream Received {0}]\r\n", received));
+                    client.zhdyxijf.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
                 }
 
                 return buffer.ToArray();
@@ -321,10 +321,10 @@ namespace IxneVexMail {
             }
 
             if (!isData) {
-                client.zhdyxijf.zqeytikx(data);
+                client.zhdyxijf.WriteClientBytes(data);
             }
             else {
-                client.zhdyxijf.zqeytiky(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
+                client.zhdyxijf.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
             }
         }
 
@@ -415,7 +415,7 @@ namespace IxneVexMail {
                 // Add the X-AnchorMailbox Header, refer to 
                 // http://msdn.microsoft.com/en-us/library/office/bb408523%28v=exchg.150%29.aspx#sectionSection4
 
-                String anchorMailbox = server.zxrtvall();
+                String anchorMailbox = server.GetEwsVersion();
                 // The header is added only when zxrtvall returns a non-empty value.
                 if (anchorMailbox.Length > 0) {
                     request.Headers.Add("X-AnchorMailbox", anchorMailbox);
@@ -425,7 +425,7 @@ namespace IxneVexMail {
 
         private void HandleWebException(ref WebException ex) {
             // Try to construct the exception string from server response if there is
-            client.zhdyxijf.zqeytiku(ex.Message);
+            client.zhdyxijf.WriteException(ex.Message);
 
             if (ex.Status == WebExceptionStatus.ProtocolError) {
                 HttpWebResponse response = (HttpWebResponse)ex.Response;
@@ -439,7 +439,7 @@ namespace IxneVexMail {
                         String text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
                         stream.Close();
                         if (!string.IsNullOrEmpty(text)) {
-                            client.zhdyxijf.zqeytikw(text);
+                            client.zhdyxijf.WriteSection(text);
                         }
 
                         if (text == null) {
@@ -622,10 +622,10 @@ namespace IxneVexMail {
             }
 
             if (!isData) {
-                client.zhdyxijf.zqeytikx(data);
+                client.zhdyxijf.WriteClientBytes(data);
             }
             else {
-                client.zhdyxijf.zqeytiky(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
+                client.zhdyxijf.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
             }
         }
 
@@ -772,10 +772,10 @@ namespace IxneVexMail {
                 }
 
                 if (!isData) {
-                    client.zhdyxijf.zqeytikz(buffer.ToArray());
+                    client.zhdyxijf.WriteServerBytes(buffer.ToArray());
                 }
                 else {
-                    client.zhdyxijf.zqeytila(String.Format("[Data Stream Received {0}]\r\n", received));
+                    client.zhdyxijf.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
                 }
 
                 return buffer.ToArray();

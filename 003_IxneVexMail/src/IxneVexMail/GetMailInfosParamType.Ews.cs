@@ -1,0 +1,52 @@
+// New file (helper http, for the owner of GetMailInfosParamType to take over): the FindItem
+// restriction that the EWS request builder (EwsRequestBuilder.2.cs BuildFindItems) puts between
+// the paging view and ParentFolderIds; the same conditions as BuildSearchCriteria gives IMAP4
+// (new or read only, the date range, subject and sender text), in the EWS types schema.
+using System;
+using System.Collections.Generic;
+using System.Security;
+
+namespace IxneVexMail
+{
+    public sealed partial class GetMailInfosParamType
+    {
+        internal string BuildEwsQuery()
+        {
+            List<string> conditions = new List<string>();
+            if ((m_option & GetMailInfosOptionType.NewOnly) == GetMailInfosOptionType.NewOnly)
+                conditions.Add(EwsCompare("IsEqualTo", "message:IsRead", "false"));
+            else if ((m_option & GetMailInfosOptionType.ReadOnly) == GetMailInfosOptionType.ReadOnly)
+                conditions.Add(EwsCompare("IsEqualTo", "message:IsRead", "true"));
+
+            if ((m_option & GetMailInfosOptionType.DateRange) == GetMailInfosOptionType.DateRange)
+            {
+                // MinValue and MaxValue mean the bound is open, as in BuildSearchCriteria.
+                if (m_DateRange.SINCE > DateTimeOffset.MinValue)
+                    conditions.Add(EwsCompare("IsGreaterThanOrEqualTo", "item:DateTimeReceived", m_DateRange.SINCE.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+                if (m_DateRange.BEFORE < DateTimeOffset.MaxValue)
+                    conditions.Add(EwsCompare("IsLessThan", "item:DateTimeReceived", m_DateRange.BEFORE.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            }
+
+            if (!string.IsNullOrEmpty(m_SubjectContains))
+                conditions.Add(EwsContains("item:Subject", m_SubjectContains));
+            if (!string.IsNullOrEmpty(m_SenderContains))
+                conditions.Add(EwsContains("message:From", m_SenderContains));
+
+            if (conditions.Count == 0)
+                return "";
+            if (conditions.Count == 1)
+                return "<Restriction>" + conditions[0] + "</Restriction>";
+            return "<Restriction><t:And>" + string.Concat(conditions) + "</t:And></Restriction>";
+        }
+
+        private static string EwsCompare(string op, string field, string value)
+        {
+            return string.Format("<t:{0}><t:FieldURI FieldURI=\"{1}\"/><t:FieldURIOrConstant><t:Constant Value=\"{2}\"/></t:FieldURIOrConstant></t:{0}>", op, field, SecurityElement.Escape(value));
+        }
+
+        private static string EwsContains(string field, string value)
+        {
+            return string.Format("<t:Contains ContainmentMode=\"Substring\" ContainmentComparison=\"IgnoreCase\"><t:FieldURI FieldURI=\"{0}\"/><t:Constant Value=\"{1}\"/></t:Contains>", field, SecurityElement.Escape(value));
+        }
+    }
+}

@@ -1,0 +1,9 @@
+// New file (helper http, for the owner of Mail to take over): the conversation id that the EWS
+// engine (EwsProtocolClient.cs GetMail) copies from the listed MailInfo onto the downloaded mail.
+namespace IxneVexMail
+{
+    public sealed partial class Mail
+    {
+        public byte[] MAPIConversationId { get; set; }
+    }
+}

@@ -1,0 +1,100 @@
+// Tests of the mailbox jobs over the HTTP protocols (PLAN jobs 7 and 8) through the public MailClient,
+// MailServer and Mail, against the stand-in servers of stubs/HttpMailServers, started in process on
+// 127.0.0.1. Each test fills its own stand-in and checks what the server holds afterwards. MailClient and
+// Mail start behind their licence checks (no key: a downloaded mail's subject carries the trial notice,
+// so the tests look for the sent subject at its start).
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using HttpMailServers;
+using IxneVexMail;
+using Xunit;
+
+namespace IxneVexMail.Tests
+{
+    public class HttpProtocolTests
+    {
+        private static string Message(string subject, string from = "alice@example.org")
+        {
+            return "From: " + from + "\r\nTo: user@example.org\r\nSubject: " + subject
+                + "\r\nDate: Mon, 14 Dec 2026 08:00:00 +0000\r\nMessage-ID: <" + Guid.NewGuid().ToString("N") + "@example.org>"
+                + "\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=utf-8\r\n\r\nBody of " + subject + "\r\n";
+        }
+
+        private static async Task<MailClient> Connect(ServerProtocol protocol, string url, string user, string password)
+        {
+            MailClient client = new MailClient("TryIt");
+            await client.ConnectAsync(new MailServer(url, 0, user, password, protocol));
+            return client;
+        }
+
+        // ---- Exchange EWS
+
+        [Fact]
+        public async Task Ews_Login_List_Count_Download_Read_Categories_Delete()
+        {
+            using EwsServer ews = new EwsServer();
+            ews.Mailbox.AddMail(ews.Mailbox.Inbox, Message("First"));
+            ews.Mailbox.AddMail(ews.Mailbox.Inbox, Message("Second"), read: true);
+            ews.Mailbox.AddMail(ews.Mailbox.Inbox, Message("Third"));
+
+            MailClient client = await Connect(ServerProtocol.ExchangeEWS, ews.ServiceUrl, ews.User, ews.Password);
+            Assert.Equal(3, await client.GetMailBoxCountAsync());
+
+            MailInfo[] infos = await client.GetMailInfosAsync();
+            Assert.Equal(3, infos.Length);
+            Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+
+            Mail mail = await client.GetMailAsync(infos[0]);
+            Assert.StartsWith("First", mail.Subject);
+            Assert.Equal("alice@example.org", mail.From.Address);
+
+            await client.MarkAsReadAsync(infos[2], true);
+            Assert.True(ews.Mailbox.Inbox.Mails[2].Read);
+
+            CategoryCollection categories = new CategoryCollection();
+            categories.Add("Work");
+            await client.SetCategoriesAsync(infos[0], categories);
+            Assert.Equal(new[] { "Work" }, ews.Mailbox.Inbox.Mails[0].Categories);
+            CategoryCollection read = await client.GetCategoriesAsync(infos[0]);
+            Assert.Equal("Work", read[0]);
+
+            await client.DeleteAsync(infos[1]);
+            Assert.Equal(2, ews.Mailbox.Inbox.Mails.Count);
+            Assert.DoesNotContain(ews.Mailbox.Inbox.Mails, m => m.Header("Subject") == "Second");
+
+            GetMailInfosParamType newOnly = new GetMailInfosParamType();
+            newOnly.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
+            MailInfo[] unread = await client.GetMailInfosAsync(newOnly);
+            Assert.Single(unread);
+            Assert.Equal(ews.Mailbox.Inbox.Mails[0].Id, unread[0].UIDL);
+            await client.QuitAsync();
+        }
+
+        [Fact]
+        public async Task Ews_ErrorPaths_WrongPassword_SoapFault_ItemNotFound_EmptyMailbox()
+        {
+            using EwsServer ews = new EwsServer();
+
+            MailServerException denied = await Assert.ThrowsAsync<MailServerException>(() => Connect(ServerProtocol.ExchangeEWS, ews.ServiceUrl, ews.User, "wrong"));
+            Assert.Equal("401", denied.Source);
+
+            MailClient client = await Connect(ServerProtocol.ExchangeEWS, ews.ServiceUrl, ews.User, ews.Password);
+            Assert.Empty(await client.GetMailInfosAsync());
+            Assert.Equal(0, await client.GetMailBoxCountAsync());
+
+            // The engine writes item ids into the request as given: a quote breaks the XML, and the
+            // server answers with a SOAP fault (HTTP 500).
+            MailInfo broken = new MailInfo();
+            broken.UIDL = "bad\"id";
+            MailServerException fault = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailAsync(broken));
+            Assert.Equal("500", fault.Source);
+            Assert.Contains("ErrorSchemaValidation", fault.Message);
+
+            MailInfo gone = new MailInfo();
+            gone.UIDL = "mail9999";
+            MailServerException notFound = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailAsync(gone));
+            Assert.Equal("ErrorItemNotFound", notFound.Source);
+        }
+    }
+}

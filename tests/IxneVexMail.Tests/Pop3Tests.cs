@@ -69,7 +69,7 @@ namespace IxneVexMail.Tests
             int securing = 0;
             MailClient tls = new MailClient("TryIt");
             tls.Securing += (s, e) => securing++;
-            await tls.ConnectAsync(Server("pop2", startTls: true));
+            await tls.LoginAsync(ServerProtocol.Pop3, TestServer.Host, TestServer.Pop3Port, ConnectionSecurity.StartTLS, "pop2", TestServer.Password);
             Assert.Equal(1, securing);
             Assert.Contains("STLS", tls.Conversation);
             Assert.NotEqual(System.Security.Authentication.SslProtocols.None, tls.LastUsedSslProtocol);
@@ -110,7 +110,10 @@ namespace IxneVexMail.Tests
             Assert.Contains(subjects, s => s.StartsWith("Alpha"));
             Assert.Contains(subjects, s => s.StartsWith("Beta"));
 
+            int lastReceived = -1;
+            client.ReceivingDataStream += (s, e) => lastReceived = e.DataTransfer;
             Mail one = await client.GetMailAsync(infos[0]);
+            Assert.Equal(infos[0].Size, lastReceived);
             Assert.Contains(one.Subject.StartsWith("Alpha") ? "First body" : "Second body", one.TextBody);
             // The server dot-stuffs the line; the download takes the added dot off again.
             Assert.Contains("\n.starts with a dot", one.TextBody);
@@ -172,6 +175,49 @@ namespace IxneVexMail.Tests
             Assert.NotNull(store.FindUIDL(server, infos[1].UIDL));
             Assert.Equal(infos[1].UIDL, left[0].UIDL);
             await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Pop3_ThroughSocks4AndSocks5Proxy()
+        {
+            TestServer.Fill("pop2", TestServer.Message("One"), TestServer.Message("Two"));
+            foreach (SocksProxyProtocol proxy in new[] { SocksProxyProtocol.Socks4, SocksProxyProtocol.Socks5 })
+            {
+                MailServer server = Server("pop2");
+                server.SocksProxyServer = TestServer.Host;
+                server.SocksProxyPort = TestServer.SocksPort;
+                server.ProxyProtocol = proxy;
+                int passed = ProxyPasses();
+                MailClient client = await Connect(server);
+                Assert.Equal(2, await client.GetMailBoxCountAsync());
+                await client.CloseAsync();
+                Assert.Equal(passed + 1, ProxyPasses());
+            }
+        }
+
+        // The connections the SOCKS proxy (dante) has passed to the POP3 port, from its log.
+        private static int ProxyPasses()
+        {
+            int count = 0;
+            foreach (string line in File.ReadAllLines(Path.Combine(TestServer.Dir, "danted.log")))
+            {
+                if (line.Contains("tcp/connect") && line.EndsWith("." + TestServer.Pop3Port))
+                    count++;
+            }
+            return count;
+        }
+
+        [Fact]
+        public async Task Pop3_ServerClosesTheConnection()
+        {
+            System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            Task closer = Task.Run(() => listener.AcceptSocket().Close());
+            MailServer server = new MailServer(TestServer.Host, ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, "pop1", TestServer.Password, ServerProtocol.Pop3);
+            MailClient client = new MailClient("TryIt");
+            await Assert.ThrowsAnyAsync<System.Net.Sockets.SocketException>(() => client.ConnectAsync(server));
+            await closer;
+            listener.Stop();
         }
 
         [Fact]

@@ -72,6 +72,54 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
+        public async Task Ews_Folders_PublicFolders_Append_Copy_Move()
+        {
+            using EwsServer ews = new EwsServer();
+            StandInFolder archive = ews.Mailbox.AddFolder(ews.Mailbox.Root, "Archive");
+            ews.Mailbox.AddFolder(archive, "2025");
+            StandInFolder news = ews.Mailbox.AddFolder(ews.Mailbox.PublicRoot, "News");
+            ews.Mailbox.AddMail(news, Message("Public notice"));
+            ews.Mailbox.AddMail(ews.Mailbox.Inbox, Message("Keep"));
+            ews.Mailbox.AddMail(ews.Mailbox.Inbox, Message("Move me"));
+
+            MailClient client = await Connect(ServerProtocol.ExchangeEWS, ews.ServiceUrl, ews.User, ews.Password);
+
+            // The mailbox tree (a deep FindFolder from the message root, linked by parent id).
+            Imap4Folder[] mailbox = await client.GetSubscribedFoldersAsync();
+            Assert.Equal(new[] { "Inbox", "Archive" }, mailbox.Select(f => f.Name));
+            Imap4Folder archiveFolder = mailbox[1];
+            Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
+
+            // The public folders (FindFolder from publicfoldersroot).
+            Imap4Folder publicNews = Assert.Single(await client.GetFoldersAsync());
+            Assert.Equal("News", publicNews.Name);
+            Assert.True(publicNews.EWSPublicFolder);
+            MailInfo[] publicInfos = await client.GetMailInfosAsync(publicNews);
+            Assert.True(Assert.Single(publicInfos).EWSPublicFolder);
+            Assert.StartsWith("Public notice", (await client.GetMailAsync(publicInfos[0])).Subject);
+
+            Imap4Folder projects = await client.CreateFolderAsync("Projects");
+            Assert.Contains(ews.Mailbox.Root.Children, f => f.Name == "Projects" && f.Id == projects.UID);
+            await client.RenameFolderAsync(projects, "Plans");
+            Assert.Equal("Plans", projects.Name);
+            Assert.Contains(ews.Mailbox.Root.Children, f => f.Name == "Plans");
+
+            await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
+            StandInFolder plans = ews.Mailbox.FindFolder(projects.UID);
+            Assert.Equal("Appended", Assert.Single(plans.Mails).Header("Subject"));
+
+            MailInfo[] inbox = await client.GetMailInfosAsync(mailbox[0]);
+            await client.CopyMailAsync(inbox[0], archiveFolder);
+            await client.MoveMailAsync(inbox[1], projects);
+            Assert.Equal("Keep", Assert.Single(archive.Mails).Header("Subject"));
+            Assert.Equal(new[] { "Appended", "Move me" }, plans.Mails.Select(m => m.Header("Subject")));
+            Assert.Equal("Keep", Assert.Single(ews.Mailbox.Inbox.Mails).Header("Subject"));
+
+            await client.DeleteFolderAsync(projects);
+            Assert.DoesNotContain(ews.Mailbox.Root.Children, f => f.Name == "Plans");
+        }
+
+        [Fact]
         public async Task Ews_ErrorPaths_WrongPassword_SoapFault_ItemNotFound_EmptyMailbox()
         {
             using EwsServer ews = new EwsServer();

@@ -1,12 +1,13 @@
-internal partial class zwjmhpxd : zwjmhpxt
+namespace IxneVexMail;
+internal partial class MsGraphProtocol : IMailProtocolHandler
 {
-    public void zssihxkm(IxneVexMail.MailInfo mailInfo, IxneVexMail.CategoryCollection categories)
+    public void SetMailCategories(IxneVexMail.MailInfo mailInfo, IxneVexMail.CategoryCollection categories)
     {
         string url = string.Format("{0}messages/{1}", zserjuwh, mailInfo.UIDL);
         // The state check comes before the URL is opened so nothing is sent when it fails.
         zcyaioyn();
         zcyaioyl(url, "PATCH", "application/json");
-        zvpyqcpm.zuuhwrcl(categories.zbnajnlh());
+        zvpyqcpm.zuuhwrcl(categories.ToGraphJson());
         zvpyqcpm.zuuhwrcp();
         // A fresh collection is filled from the argument rather than sharing the caller's
         // instance, and only after the PATCH response comes back.
@@ -17,7 +18,7 @@ internal partial class zwjmhpxd : zwjmhpxt
         }
     }
 
-    public void zssihxkn(IxneVexMail.MailInfo mailInfo, string flag)
+    public void SetMailFlags(IxneVexMail.MailInfo mailInfo, string flag)
     {
         string url = string.Format("{0}messages/{1}", zserjuwh, mailInfo.UIDL);
         zcyaioyn();
@@ -32,24 +33,24 @@ internal partial class zwjmhpxd : zwjmhpxt
         mailInfo.FollowUpFlag = flag;
     }
 
-    public string zssihxko(IxneVexMail.MailInfo mailInfo)
+    public string GetMailFlags(IxneVexMail.MailInfo mailInfo)
     {
         string url = string.Format("{0}messages/{1}/?$select=flag", zserjuwh, mailInfo.UIDL);
         zcyaioyn();
         zcyaioyl(url, "GET", null);
-        string text = zwjmhpxf.zimdutur(zvpyqcpm.zuuhwrcp());
+        string text = GraphFolderParser.ParseFlagStatus(zvpyqcpm.zuuhwrcp());
         // An empty result from the flag query is stored as "notFlagged", so callers always get a
         // non-empty status.
         mailInfo.FollowUpFlag = ((!string.IsNullOrEmpty(text)) ? text : "notFlagged");
         return mailInfo.FollowUpFlag;
     }
 
-    public void zssihxkp(IxneVexMail.MailInfo mailInfo)
+    public void ClearMailFlags(IxneVexMail.MailInfo mailInfo)
     {
         // A message counts as read only when Seen is set; the toggle writes the opposite state, so
         // unread becomes read and read becomes unread.
         bool flag = (mailInfo.Flags & IxneVexMail.MailFlagsType.Seen) != IxneVexMail.MailFlagsType.Seen;
-        zssihxkf(mailInfo, flag);
+        MarkAsRead(mailInfo, flag);
     }
 
     /// <summary>
@@ -112,49 +113,49 @@ internal partial class zwjmhpxd : zwjmhpxt
     {
         // Every request checks this first and fails with socket error 10057 when the flag is not
         // set.
-        if (!zuhmunec)
+        if (!IsConnected)
         {
             throw new System.Net.Sockets.SocketException(10057);
         }
     }
 
-    public void zssihxkq(IxneVexMail.MailInfo mailInfo)
+    public void Undelete(IxneVexMail.MailInfo mailInfo)
     {
         // IMAP-only operations throw straight away for this protocol.
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public void zssihxkr(IxneVexMail.MailInfo mailInfo, string value)
+    public void ChangeMailFlags(IxneVexMail.MailInfo mailInfo, string value)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public void zssihxks(IxneVexMail.Imap4Folder folder)
+    public void SubscribeFolder(IxneVexMail.Imap4Folder folder)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public void zssihxkt(IxneVexMail.Imap4Folder folder)
+    public void UnsubscribeFolder(IxneVexMail.Imap4Folder folder)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public IxneVexMail.MailInfo[] zssihxku(string value)
+    public IxneVexMail.MailInfo[] SearchMail(string value)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public string zssihxkv(string value)
+    public string SendCommand(string value)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public string zssihxkw(IxneVexMail.Imap4Folder folder)
+    public string GetFolderStatus(IxneVexMail.Imap4Folder folder)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public IxneVexMail.MailInfo[] zssihxkx(IxneVexMail.GetMailInfosParamType parameters)
+    public IxneVexMail.MailInfo[] GetMailInfosEx(IxneVexMail.GetMailInfosParamType parameters)
     {
         // The synchronous listing forwards to the shared helper with true as its second argument.
         return zcyaioyk(parameters, true);
@@ -175,13 +176,14 @@ internal partial class zwjmhpxd : zwjmhpxt
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public bool zssihxky(int value)
+    public bool WaitNewMail(int value)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
+#if LOST_STATE_MACHINES // the async forms: their state machines (zjvdur*) are in no file; MsGraphProtocol.Handler.cs runs the sync bodies instead
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvduror))]
-    public System.Threading.Tasks.Task zssihxkz(IxneVexMail.MailServer server)
+    public System.Threading.Tasks.Task ConnectAsync(IxneVexMail.MailServer server)
     {
         zjvduror stateMachine = new zjvduror();
         stateMachine.zhbgjppp = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -193,7 +195,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurpb))]
-    public System.Threading.Tasks.Task<IxneVexMail.Imap4Folder[]> zssihxla()
+    public System.Threading.Tasks.Task<IxneVexMail.Imap4Folder[]> GetFoldersAsync()
     {
         zjvdurpb stateMachine = new zjvdurpb();
         stateMachine.zalmqpne = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<IxneVexMail.Imap4Folder[]>.Create();
@@ -204,7 +206,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurpa))]
-    public System.Threading.Tasks.Task<IxneVexMail.Imap4Folder[]> zssihxlb()
+    public System.Threading.Tasks.Task<IxneVexMail.Imap4Folder[]> GetSubscribedFoldersAsync()
     {
         zjvdurpa stateMachine = new zjvdurpa();
         stateMachine.zuiikvrn = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<IxneVexMail.Imap4Folder[]>.Create();
@@ -214,7 +216,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurot))]
-    public System.Threading.Tasks.Task<IxneVexMail.Imap4Folder> zssihxlc(IxneVexMail.Imap4Folder folder, string name)
+    public System.Threading.Tasks.Task<IxneVexMail.Imap4Folder> CreateFolderAsync(IxneVexMail.Imap4Folder folder, string name)
     {
         zjvdurot stateMachine = new zjvdurot();
         stateMachine.zoowxqng = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<IxneVexMail.Imap4Folder>.Create();
@@ -227,7 +229,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurov))]
-    public System.Threading.Tasks.Task zssihxld(IxneVexMail.Imap4Folder folder)
+    public System.Threading.Tasks.Task DeleteFolderAsync(IxneVexMail.Imap4Folder folder)
     {
         zjvdurov stateMachine = new zjvdurov();
         stateMachine.zigqgnix = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -239,7 +241,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurox))]
-    public System.Threading.Tasks.Task<bool> zssihxle(IxneVexMail.Imap4Folder folder)
+    public System.Threading.Tasks.Task<bool> ExamineFolderAsync(IxneVexMail.Imap4Folder folder)
     {
         zjvdurox stateMachine = new zjvdurox();
         stateMachine.zbblagtc = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<bool>.Create();
@@ -251,7 +253,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurph))]
-    public System.Threading.Tasks.Task<IxneVexMail.MailInfo[]> zssihxlf(IxneVexMail.GetMailInfosParamType parameters)
+    public System.Threading.Tasks.Task<IxneVexMail.MailInfo[]> GetMailInfosAsync(IxneVexMail.GetMailInfosParamType parameters)
     {
         zjvdurph stateMachine = new zjvdurph();
         stateMachine.zfjelala = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<IxneVexMail.MailInfo[]>.Create();
@@ -263,7 +265,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurpe))]
-    public System.Threading.Tasks.Task<IxneVexMail.Mail> zssihxlg(IxneVexMail.MailInfo mailInfo)
+    public System.Threading.Tasks.Task<IxneVexMail.Mail> GetMailAsync(IxneVexMail.MailInfo mailInfo)
     {
         zjvdurpe stateMachine = new zjvdurpe();
         stateMachine.znhncths = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<IxneVexMail.Mail>.Create();
@@ -275,7 +277,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurpg))]
-    public System.Threading.Tasks.Task<byte[]> zssihxlh(IxneVexMail.MailInfo mailInfo)
+    public System.Threading.Tasks.Task<byte[]> GetMailHeaderAsync(IxneVexMail.MailInfo mailInfo)
     {
         zjvdurpg stateMachine = new zjvdurpg();
         stateMachine.zdrytkdl = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<byte[]>.Create();
@@ -287,7 +289,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurpf))]
-    public System.Threading.Tasks.Task<int> zssihxli()
+    public System.Threading.Tasks.Task<int> GetMailCountAsync()
     {
         zjvdurpf stateMachine = new zjvdurpf();
         stateMachine.zgulryod = System.Runtime.CompilerServices.AsyncTaskMethodBuilder<int>.Create();
@@ -298,7 +300,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurou))]
-    public System.Threading.Tasks.Task zssihxlj(IxneVexMail.MailInfo mailInfo)
+    public System.Threading.Tasks.Task DeleteAsync(IxneVexMail.MailInfo mailInfo)
     {
         zjvdurou stateMachine = new zjvdurou();
         stateMachine.zmpwjsid = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -310,7 +312,7 @@ internal partial class zwjmhpxd : zwjmhpxt
     }
 
     [System.Runtime.CompilerServices.AsyncStateMachine(typeof(zjvdurpu))]
-    public System.Threading.Tasks.Task zssihxlk(IxneVexMail.MailInfo mailInfo)
+    public System.Threading.Tasks.Task UndeleteAsync(IxneVexMail.MailInfo mailInfo)
     {
         zjvdurpu stateMachine = new zjvdurpu();
         stateMachine.zjpanvoo = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
@@ -318,4 +320,5 @@ internal partial class zwjmhpxd : zwjmhpxt
         stateMachine.zjpanvoo.Start<zjvdurpu>(ref stateMachine);
         return stateMachine.zjpanvoo.Task;
     }
+#endif
 }

@@ -144,5 +144,99 @@ namespace IxneVexMail.Tests
             MailServerException notFound = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailAsync(gone));
             Assert.Equal("ErrorItemNotFound", notFound.Source);
         }
+
+        // ---- MS Graph (the server string points the engine at the stand-in instead of graph.microsoft.com)
+
+        [Fact]
+        public async Task Graph_Login_List_Download_Read_Categories_Delete_NewOnly()
+        {
+            using GraphServer graph = new GraphServer();
+            graph.Mailbox.AddMail(graph.Mailbox.Inbox, Message("Hello Graph"));
+            graph.Mailbox.AddMail(graph.Mailbox.Inbox, Message("Seen before"), read: true);
+            graph.Mailbox.AddMail(graph.Mailbox.Inbox, Message("Drop me"));
+
+            MailClient client = await Connect(ServerProtocol.MsGraphApi, graph.UserUrl, graph.User, graph.AccessToken);
+            Assert.Equal(3, await client.GetMailBoxCountAsync());
+
+            MailInfo[] infos = await client.GetMailInfosAsync();
+            Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+            Assert.Equal(graph.Mailbox.Inbox.Mails[0].Mime.Length, infos[0].Size);
+
+            Mail mail = await client.GetMailAsync(infos[0]);
+            Assert.StartsWith("Hello Graph", mail.Subject);
+
+            await client.MarkAsReadAsync(infos[0], true);
+            Assert.True(graph.Mailbox.Inbox.Mails[0].Read);
+
+            CategoryCollection categories = new CategoryCollection();
+            categories.Add("Blue");
+            categories.Add("Red");
+            await client.SetCategoriesAsync(infos[1], categories);
+            Assert.Equal(new[] { "Blue", "Red" }, graph.Mailbox.Inbox.Mails[1].Categories);
+            Assert.Equal(2, (await client.GetCategoriesAsync(infos[1])).Count);
+
+            await client.DeleteAsync(infos[2]);
+            Assert.Equal(2, graph.Mailbox.Inbox.Mails.Count);
+
+            graph.Mailbox.Inbox.Mails[1].Read = false;
+            GetMailInfosParamType newOnly = new GetMailInfosParamType();
+            newOnly.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
+            Assert.Equal(graph.Mailbox.Inbox.Mails[1].Id, Assert.Single(await client.GetMailInfosAsync(newOnly)).UIDL);
+            await client.QuitAsync();
+        }
+
+        [Fact]
+        public async Task Graph_Folders_Append_Copy_Move()
+        {
+            using GraphServer graph = new GraphServer();
+            StandInFolder archive = graph.Mailbox.AddFolder(graph.Mailbox.Root, "Archive");
+            graph.Mailbox.AddFolder(archive, "2025");
+            graph.Mailbox.AddMail(graph.Mailbox.Inbox, Message("Keep"));
+            graph.Mailbox.AddMail(graph.Mailbox.Inbox, Message("Move me"));
+
+            MailClient client = await Connect(ServerProtocol.MsGraphApi, graph.UserUrl, graph.User, graph.AccessToken);
+            Imap4Folder[] folders = await client.GetSubscribedFoldersAsync();
+            Assert.Equal(new[] { "Inbox", "Drafts", "Archive" }, folders.Select(f => f.Name));
+            Assert.Equal("Archive/2025", Assert.Single(folders[2].SubFolders).FullPath);
+
+            Imap4Folder projects = await client.CreateFolderAsync("Projects");
+            await client.RenameFolderAsync(projects, "Plans");
+            StandInFolder plans = graph.Mailbox.FindFolder(projects.UID);
+            Assert.Equal("Plans", plans.Name);
+
+            // Append posts the MIME message (a draft) and moves it into the folder.
+            await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
+            Assert.Equal("Appended", Assert.Single(plans.Mails).Header("Subject"));
+            Assert.Empty(graph.Drafts.Mails);
+
+            MailInfo[] inbox = await client.GetMailInfosAsync(folders[0]);
+            await client.CopyMailAsync(inbox[0], folders[2]);
+            await client.MoveMailAsync(inbox[1], projects);
+            Assert.Equal("Keep", Assert.Single(archive.Mails).Header("Subject"));
+            Assert.Equal(new[] { "Appended", "Move me" }, plans.Mails.Select(m => m.Header("Subject")));
+            Assert.Single(graph.Mailbox.Inbox.Mails);
+
+            await client.DeleteFolderAsync(projects);
+            Assert.Null(graph.Mailbox.FindFolder(projects.UID));
+        }
+
+        [Fact]
+        public async Task Graph_ErrorPaths_BadToken_NotFound_EmptyFolder()
+        {
+            using GraphServer graph = new GraphServer();
+
+            MailServerException denied = await Assert.ThrowsAsync<MailServerException>(() => Connect(ServerProtocol.MsGraphApi, graph.UserUrl, graph.User, "expired"));
+            Assert.Equal("401", denied.Source);
+            Assert.Contains("InvalidAuthenticationToken", denied.Message);
+
+            MailClient client = await Connect(ServerProtocol.MsGraphApi, graph.UserUrl, graph.User, graph.AccessToken);
+            Assert.Empty(await client.GetMailInfosAsync());
+
+            MailInfo gone = new MailInfo();
+            gone.UIDL = "mail9999";
+            MailServerException notFound = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailAsync(gone));
+            Assert.Equal("404", notFound.Source);
+            Assert.Contains("ErrorItemNotFound", notFound.Message);
+        }
     }
 }

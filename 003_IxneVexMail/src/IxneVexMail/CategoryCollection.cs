@@ -9,7 +9,7 @@ using System.Text;
 
 namespace IxneVexMail
 {
-    public sealed class CategoryCollection
+    public sealed partial class CategoryCollection
     {
         private List<string> m_Categories = new List<string>();
 

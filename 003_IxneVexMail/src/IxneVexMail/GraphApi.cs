@@ -23,7 +23,7 @@ internal class GraphApi
             // Get the utf-8 string first.
             if (string.Compare(fieldname, "Subject", true) == 0)
             {
-                fieldvalue = Util.XDecodeUTF8(fieldvalue, "utf-8", HeaderEncodingType.EncodingAuto);
+                fieldvalue = LicenseChecker.EncodeHeaderString(fieldvalue, "utf-8", TransferEncoding.EncodingAuto);
             }
 
             headers.Add(fieldname, fieldvalue);
@@ -37,20 +37,20 @@ internal class GraphApi
 
         if (from != null)
         {
-            headers.Add("From", from.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+            headers.Add("From", from.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
         }
 
         var to = ParseAddressList(SimpleJsonParser.GetJsonValue(json, "toRecipients"));
         // An empty recipient list adds no header, so no "To:" line without addresses is written.
         if (to != null && to.Count > 0)
         {
-            headers.Add("To", to.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+            headers.Add("To", to.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
         }
 
         var cc = ParseAddressList(SimpleJsonParser.GetJsonValue(json, "ccRecipients"));
         if (cc != null && cc.Count > 0)
         {
-            headers.Add("Cc", cc.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+            headers.Add("Cc", cc.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
         }
 
         return Encoding.UTF8.GetBytes(headers.ToString());
@@ -153,7 +153,7 @@ internal class GraphApi
         {
             // Each category arrives as a raw JSON token; the quotes and surrounding whitespace are
             // stripped to leave the plain name.
-            mailCategories.Add(new Category(categories[k].Trim("\" \t\r\n".ToCharArray())));
+            mailCategories.Add(categories[k].Trim("\" \t\r\n".ToCharArray()));
 
             k++;
         }
@@ -190,7 +190,7 @@ internal class GraphApi
 
         if (!string.IsNullOrEmpty(subject))
         {
-            builder.Append(string.Format("Subject: {0}\r\n", Util.XDecodeUTF8(subject, "utf-8", HeaderEncodingType.EncodingAuto)));
+            builder.Append(string.Format("Subject: {0}\r\n", LicenseChecker.EncodeHeaderString(subject, "utf-8", TransferEncoding.EncodingAuto)));
         }
 
         if (from != null)
@@ -198,7 +198,7 @@ internal class GraphApi
             // An address object without an email address writes no header line.
             if (!string.IsNullOrEmpty(from.Address))
             {
-                builder.Append(string.Format("From: {0}\r\n", from.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+                builder.Append(string.Format("From: {0}\r\n", from.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
             }
         }
 
@@ -206,7 +206,7 @@ internal class GraphApi
         {
             if (!string.IsNullOrEmpty(sender.Address))
             {
-                builder.Append(string.Format("Sender: {0}\r\n", sender.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+                builder.Append(string.Format("Sender: {0}\r\n", sender.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
             }
         }
 
@@ -214,7 +214,7 @@ internal class GraphApi
         {
             if (!string.IsNullOrEmpty(replyTo.Address))
             {
-                builder.Append(string.Format("Reply-To: {0}\r\n", replyTo.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+                builder.Append(string.Format("Reply-To: {0}\r\n", replyTo.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
             }
         }
 
@@ -224,7 +224,7 @@ internal class GraphApi
         {
             if (to.Count > 0)
             {
-                builder.Append(string.Format("To: {0}\r\n", to.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+                builder.Append(string.Format("To: {0}\r\n", to.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
             }
         }
 
@@ -233,7 +233,7 @@ internal class GraphApi
         {
             if (cc.Count > 0)
             {
-                builder.Append(string.Format("Cc: {0}\r\n", cc.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8")));
+                builder.Append(string.Format("Cc: {0}\r\n", cc.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8")));
             }
         }
 

@@ -33,7 +33,7 @@ namespace IxneVexMail
             for (int i = 0; i < values.Length; i++)
             {
                 // Quotes and whitespace are trimmed so each category holds only its bare name.
-                categories.Add(new Category(values[i].Trim("\" \t\r\n".ToCharArray())));
+                categories.Add(values[i].Trim("\" \t\r\n".ToCharArray()));
             }
 
             return categories;
@@ -67,7 +67,7 @@ namespace IxneVexMail
             folder.Name = folder.ServerPath;
             // Only a positive childFolderCount marks the folder as having children, which drives
             // the recursive listing.
-            folder.zcxihlag = SimpleJsonParser.GetJsonInt(json, "childFolderCount") > 0;
+            folder.HasChildren = SimpleJsonParser.GetJsonInt(json, "childFolderCount") > 0;
             return folder;
         }
     }

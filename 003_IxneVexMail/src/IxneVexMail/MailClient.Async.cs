@@ -41,11 +41,9 @@ namespace IxneVexMail
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
 #endif
-#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
-#endif
                 default:
                     throw new Exception("Invalid protocol!");
             }
@@ -89,11 +87,9 @@ namespace IxneVexMail
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
 #endif
-#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
-#endif
                 default:
                     throw new Exception("Invalid protocol!");
             }

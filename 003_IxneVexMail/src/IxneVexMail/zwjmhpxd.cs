@@ -6,10 +6,10 @@ using System.Collections.Generic;
 
 namespace IxneVexMail
 {
-    internal partial class zwjmhpxd : zwjmhpxt
+    internal partial class MsGraphProtocol : IMailProtocolHandler
     {
         private bool zvpyqcpk = false;
-        public bool zuhmunec
+        public bool IsConnected
         {
             get { return zvpyqcpk; }
             private set { zvpyqcpk = value; }
@@ -26,10 +26,10 @@ namespace IxneVexMail
         /// </summary>
         private string zvpyqcpp = "inbox";
         /// <summary>
-        /// Full path of the selected folder, reported through zuhmuned; kept in step with zvpyqcpp.
+        /// Full path of the selected folder, reported through DefaultFolderName; kept in step with zvpyqcpp.
         /// </summary>
         private string zvpyqcpq = "inbox";
-        public string zuhmuned
+        public string DefaultFolderName
         {
             get
             {
@@ -39,7 +39,7 @@ namespace IxneVexMail
 
         private string zvpyqcpr = null;
 
-        public zwjmhpxd(MailClient oClient)
+        public MsGraphProtocol(MailClient oClient)
         {
             zvpyqcpn = oClient;
         }
@@ -49,7 +49,7 @@ namespace IxneVexMail
         /// the created message into the target folder. The upload and the move are two requests, so
         /// a failed move leaves the message where it was created.
         /// </summary>
-        public void zssihxjp(Imap4Folder oFolder, byte[] oBuffer)
+        public void Append(Imap4Folder oFolder, byte[] oBuffer)
         {
             string body = null;
             MailInfo info = null;
@@ -59,8 +59,8 @@ namespace IxneVexMail
             zcyaioyl(url, "POST", "text/plain");
             body = Convert.ToBase64String(oBuffer);
             zvpyqcpm.zuuhwrcn(body);
-            info = zwjmhpxh.zssvyjns(zvpyqcpm.zuuhwrcp(), false);
-            zssihxkg(info, oFolder);
+            info = GraphApi.ParseMailInfo(zvpyqcpm.zuuhwrcp(), false);
+            Move(info, oFolder);
         }
 
 
@@ -68,24 +68,24 @@ namespace IxneVexMail
         /// Flags and date are accepted but not passed on; the message is stored the same way as the
         /// two-argument overload.
         /// </summary>
-        public void zssihxjp(Imap4Folder oFolder, byte[] oBuffer, string flags)
+        public void Append(Imap4Folder oFolder, byte[] oBuffer, string flags)
         {
-            zssihxjp(oFolder, oBuffer);
+            Append(oFolder, oBuffer);
         }
 
-        public void zssihxjp(Imap4Folder oFolder, byte[] oBuffer, string flags, DateTime dt)
+        public void Append(Imap4Folder oFolder, byte[] oBuffer, string flags, DateTime dt)
         {
-            zssihxjp(oFolder, oBuffer);
+            Append(oFolder, oBuffer);
         }
 
         /// <summary>
         /// Drops the session state and releases the transport object; calling it with nothing open
         /// is harmless because the transport is checked for null.
         /// </summary>
-        public void zssihxjq()
+        public void Close()
         {
             zvpyqcpr = null;
-            zuhmunec = false;
+            IsConnected = false;
 
             if (zvpyqcpm != null)
             {
@@ -96,20 +96,20 @@ namespace IxneVexMail
 
         /// <summary>
         /// Any earlier session is closed first. A GET on the inbox is made before the session is
-        /// marked connected, so a failed request leaves zuhmunec false.
+        /// marked connected, so a failed request leaves IsConnected false.
         /// </summary>
-        public void zssihxjm(MailServer oServer)
+        public void Connect(MailServer oServer)
         {
-            zssihxjq();
+            Close();
             zvpyqcpm = new zwjmhpxs(zvpyqcpn, oServer);
             zvpyqcpl = oServer;
             zcyaioyi();
-            zuhmunec = true;
+            IsConnected = true;
             zvpyqcpn.zqajbycr();
             zvpyqcpn.zqajbycs();
         }
 
-        public Imap4Folder[] zssihxjz()
+        public Imap4Folder[] GetSubscribedFolders()
         {
             zcyaioyn();
             return zcyaioyj(null, true).ToArray();
@@ -130,18 +130,18 @@ namespace IxneVexMail
                 String.Format("{0}mailFolders?$top=128", zserjuwh);
 
             zcyaioyl(url, "GET", null);
-            List<Imap4Folder> folders = zwjmhpxf.zimdutup(zvpyqcpm.zuuhwrcp());
+            List<Imap4Folder> folders = GraphFolderParser.ParseFolders(zvpyqcpm.zuuhwrcp());
             for (int i = 0; i < folders.Count; i++)
             {
                 Imap4Folder f = folders[i];
                 // Recurses into child folders so the returned tree is complete; each level asks
                 // for at most 128 folders.
-                if (f.zcxihlag)
+                if (f.HasChildren)
                 {
-                    f.zcxihlae = zcyaioyj(f.UID, false);
+                    f.SubFolderList = zcyaioyj(f.UID, false);
                 }
 
-                f.zwicaeeh();
+                f.RefreshSubFolders();
 
                 // Only top-level folders can replace the selected inbox id and path; a child
                 // folder named "inbox" is ignored. The comparison ignores case.
@@ -158,16 +158,16 @@ namespace IxneVexMail
             return folders;
         }
 
-        public void zssihxjr(MailInfo oInfo, Imap4Folder oNewFolder)
+        public void Copy(MailInfo oInfo, Imap4Folder oNewFolder)
         {
             string url = String.Format("{0}messages/{1}/copy", zserjuwh, oInfo.UIDL);
             zcyaioyn();
             zcyaioyl(url, "POST", "application/json");
-            zvpyqcpm.zuuhwrcl(zwjmhpxg.zmlgrass(oNewFolder.UID));
+            zvpyqcpm.zuuhwrcl(GraphMessageRequest.CopyJson(oNewFolder.UID));
             zvpyqcpm.zuuhwrcp();
         }
 
-        public Imap4Folder zssihxjs(Imap4Folder oFolder, string folderName)
+        public Imap4Folder CreateFolder(Imap4Folder oFolder, string folderName)
         {
             string url = null;
             if (oFolder == null)
@@ -181,11 +181,11 @@ namespace IxneVexMail
 
             zcyaioyn();
             zcyaioyl(url, "POST", "application/json");
-            zvpyqcpm.zuuhwrcl(zwjmhpxe.zkbjawdd(folderName));
-            return zwjmhpxf.zimdutut(zvpyqcpm.zuuhwrcp());
+            zvpyqcpm.zuuhwrcl(GraphFolderRequest.CreateFolderJson(folderName));
+            return GraphFolderParser.ParseFolder(zvpyqcpm.zuuhwrcp());
         }
 
-        public void zssihxjt(MailInfo oInfo)
+        public void Delete(MailInfo oInfo)
         {
             string url = String.Format("{0}messages/{1}", zserjuwh, oInfo.UIDL);
             zcyaioyn();
@@ -193,7 +193,7 @@ namespace IxneVexMail
             zvpyqcpm.zuuhwrcp();
         }
 
-        public void zssihxju(Imap4Folder folder)
+        public void DeleteFolder(Imap4Folder folder)
         {
             string url = String.Format("{0}mailFolders/{1}", zserjuwh, folder.UID);
             zcyaioyn();
@@ -205,7 +205,7 @@ namespace IxneVexMail
         /// <summary>
         /// Returns false on any failure of the GET, not only when the folder is absent.
         /// </summary>
-        public bool zssihxjv(Imap4Folder folder)
+        public bool ExamineFolder(Imap4Folder folder)
         {
             try
             {
@@ -222,16 +222,16 @@ namespace IxneVexMail
             }
         }
 
-        public void zssihxjw()
+        public void Expunge()
         {
         }
 
-        public CategoryCollection zssihxjx(MailInfo oInfo)
+        public CategoryCollection GetMailCategories(MailInfo oInfo)
         {
             string url = String.Format("{0}messages/{1}/?$select=categories", zserjuwh, oInfo.UIDL);
             zcyaioyn();
             zcyaioyl(url, "GET", null);
-            CategoryCollection cs = zwjmhpxf.zimdutuq(zvpyqcpm.zuuhwrcp());
+            CategoryCollection cs = GraphFolderParser.ParseCategories(zvpyqcpm.zuuhwrcp());
             // Replaces the categories on the info with a fresh copy of what the server returned.
             oInfo.Categories = new CategoryCollection();
             for (int i = 0; i < cs.Count; i++)
@@ -241,12 +241,12 @@ namespace IxneVexMail
             return cs;
         }
 
-        public Imap4Folder[] zssihxjy()
+        public Imap4Folder[] GetFolders()
         {
             throw new Exception("MsGraphApi protocol doesn't support this method!");
         }
 
-        public Mail zssihxka(MailInfo oInfo)
+        public Mail GetMail(MailInfo oInfo)
         {
             string url = string.Format("{0}messages/{1}/$value", zserjuwh, oInfo.UIDL);
             zcyaioyn();
@@ -262,26 +262,26 @@ namespace IxneVexMail
         /// <summary>
         /// Counts messages in the selected folder, not the whole mailbox.
         /// </summary>
-        public int zssihxkb()
+        public int GetMailCount()
         {
             string url = String.Format("{0}mailFolders/{1}", zserjuwh, this.zvpyqcpp);
             zcyaioyn();
             zcyaioyl(url, "GET", null);
-            int ic = zwjmhpxf.zimdutus(zvpyqcpm.zuuhwrcp());
+            int ic = GraphFolderParser.ParseTotalItemCount(zvpyqcpm.zuuhwrcp());
             return ic;
 
         }
 
-        public byte[] zssihxkc(MailInfo oInfo)
+        public byte[] GetMailHeader(MailInfo oInfo)
         {
             string url = String.Format("{0}messages/{1}/?$select=internetMessageHeaders,from,toRecipients,ccRecipients", zserjuwh, oInfo.UIDL);
             zcyaioyn();
             zcyaioyl(url, "GET", null);
             var m = zvpyqcpm.zuuhwrcp();
-            return zwjmhpxh.zssvyjno(m);
+            return GraphApi.ParseHeaderFields(m);
         }
 
-        public MailInfo[] zssihxkd(GetMailInfosParamType param)
+        public MailInfo[] GetMailInfos(GetMailInfosParamType param)
         {
             return zcyaioyk(param, false);
         }
@@ -314,7 +314,7 @@ namespace IxneVexMail
             // arrives with the listing; the detailed listing asks 100 per page, the short one 500.
             string url = string.Format("{0}messages?{1}{2}&$select={3}&{4}", 
                 folders, 
-                param.zblywpgr(), 
+                param.BuildGraphQuery(), 
                 "$expand=singleValueExtendedProperties($filter=Id eq 'LONG 0x0E08')", // PR_MESSAGE_SIZE 0x0E08
                 selects,
                 withDetails ? "$top=100" : "$top=500");
@@ -325,15 +325,15 @@ namespace IxneVexMail
             while (!String.IsNullOrEmpty(url))
             {
                 zcyaioyl(url, "GET", null);
-                url = zwjmhpxh.zssvyjnr(zvpyqcpm.zuuhwrcp(), withDetails, ref mailInfos);
+                url = GraphApi.ParseList(zvpyqcpm.zuuhwrcp(), withDetails, ref mailInfos);
             }
 
             return mailInfos.ToArray();
         }
 
-        public void zssihxke()
+        public void Logout()
         {
-            zssihxjq();
+            Close();
             zvpyqcpn.zqajbycu();
         }
 
@@ -341,7 +341,7 @@ namespace IxneVexMail
         /// Skips the request when the cached read state already matches; the cache is updated only
         /// after the server call returns.
         /// </summary>
-        public void zssihxkf(MailInfo oInfo, bool bValue)
+        public void MarkAsRead(MailInfo oInfo, bool bValue)
         {
             if (oInfo.Read == bValue)
             {
@@ -351,49 +351,49 @@ namespace IxneVexMail
             string url = String.Format("{0}messages/{1}/", zserjuwh, oInfo.UIDL);
             zcyaioyn();
             zcyaioyl(url, "PATCH", "application/json");
-            zvpyqcpm.zuuhwrcl(zwjmhpxg.zmlgrasu(bValue));
+            zvpyqcpm.zuuhwrcl(GraphMessageRequest.ReadFlagJson(bValue));
             zvpyqcpm.zuuhwrcp();
             oInfo.Read = bValue;
         }
 
-        public void zssihxkg(MailInfo oInfo, Imap4Folder oFolder)
+        public void Move(MailInfo oInfo, Imap4Folder oFolder)
         {
             string url = String.Format("{0}messages/{1}/move", zserjuwh, oInfo.UIDL);
             zcyaioyn();
             zcyaioyl(url, "POST", "application/json");
-            zvpyqcpm.zuuhwrcl(zwjmhpxg.zmlgrast(oFolder.UID));
+            zvpyqcpm.zuuhwrcl(GraphMessageRequest.MoveJson(oFolder.UID));
             zvpyqcpm.zuuhwrcp();
         }
 
-        public void zssihxkh()
+        public void Noop()
         {
         }
 
-        public void zssihxki()
+        public void Quit()
         {
-            zssihxjq();
+            Close();
             zvpyqcpn.zqajbycu();
         }
 
-        public void zssihxkj(Imap4Folder oFolder, string newfolderName)
+        public void RenameFolder(Imap4Folder oFolder, string newfolderName)
         {
             string url = String.Format("{0}mailFolders/{1}", zserjuwh, oFolder.UID);
             zcyaioyn();
             zcyaioyl(url, "PATCH", "application/json");
-            zvpyqcpm.zuuhwrcl(zwjmhpxe.zkbjawde(newfolderName));
+            zvpyqcpm.zuuhwrcl(GraphFolderRequest.RenameFolderJson(newfolderName));
             zvpyqcpm.zuuhwrcp();
             // The local folder name is changed only after the server accepts the rename.
-            oFolder.zwicaeeg(newfolderName);
+            oFolder.Rename(newfolderName);
         }
 
-        public void zssihxkk()
+        public void Reset()
         {
         }
 
         /// <summary>
         /// Only local state changes; no request checks that the folder still exists.
         /// </summary>
-        public void zssihxkl(Imap4Folder oFolder)
+        public void SelectFolder(Imap4Folder oFolder)
         {
             zcyaioyn();
             zvpyqcpp = oFolder.UID;

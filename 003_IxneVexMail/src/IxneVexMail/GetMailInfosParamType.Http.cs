@@ -1,7 +1,8 @@
-// New file (helper http, for the owner of GetMailInfosParamType to take over): the FindItem
-// restriction that the EWS request builder (EwsRequestBuilder.2.cs BuildFindItems) puts between
-// the paging view and ParentFolderIds; the same conditions as BuildSearchCriteria gives IMAP4
-// (new or read only, the date range, subject and sender text), in the EWS types schema.
+// New file (helper http, for the owner of GetMailInfosParamType to take over): the query forms of the
+// HTTP engines, with the same conditions as BuildSearchCriteria gives IMAP4 (new or read only, the
+// date range, subject and sender text): the FindItem restriction that the EWS request builder
+// (EwsRequestBuilder.2.cs BuildFindItems) puts between the paging view and ParentFolderIds, and the
+// OData $filter that the MS Graph engine (zwjmhpxd.cs) puts in front of its other query options.
 using System;
 using System.Collections.Generic;
 using System.Security;
@@ -37,6 +38,35 @@ namespace IxneVexMail
             if (conditions.Count == 1)
                 return "<Restriction>" + conditions[0] + "</Restriction>";
             return "<Restriction><t:And>" + string.Concat(conditions) + "</t:And></Restriction>";
+        }
+
+        /// <summary>
+        /// "$filter=...&amp;" for the Graph messages query, or "" when no condition is set.
+        /// </summary>
+        internal string BuildGraphQuery()
+        {
+            List<string> conditions = new List<string>();
+            if ((m_option & GetMailInfosOptionType.NewOnly) == GetMailInfosOptionType.NewOnly)
+                conditions.Add("isRead eq false");
+            else if ((m_option & GetMailInfosOptionType.ReadOnly) == GetMailInfosOptionType.ReadOnly)
+                conditions.Add("isRead eq true");
+
+            if ((m_option & GetMailInfosOptionType.DateRange) == GetMailInfosOptionType.DateRange)
+            {
+                if (m_DateRange.SINCE > DateTimeOffset.MinValue)
+                    conditions.Add("receivedDateTime ge " + m_DateRange.SINCE.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+                if (m_DateRange.BEFORE < DateTimeOffset.MaxValue)
+                    conditions.Add("receivedDateTime lt " + m_DateRange.BEFORE.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            }
+
+            if (!string.IsNullOrEmpty(m_SubjectContains))
+                conditions.Add("contains(subject,'" + m_SubjectContains.Replace("'", "''") + "')");
+            if (!string.IsNullOrEmpty(m_SenderContains))
+                conditions.Add("contains(from/emailAddress/address,'" + m_SenderContains.Replace("'", "''") + "')");
+
+            if (conditions.Count == 0)
+                return "";
+            return "$filter=" + Uri.EscapeDataString(string.Join(" and ", conditions)) + "&";
         }
 
         private static string EwsCompare(string op, string field, string value)

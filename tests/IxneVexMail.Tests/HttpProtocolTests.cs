@@ -145,6 +145,75 @@ namespace IxneVexMail.Tests
             Assert.Equal("ErrorItemNotFound", notFound.Source);
         }
 
+        // ---- Exchange WebDAV
+
+        [Fact]
+        public async Task WebDav_Login_List_Download_Read_Delete_Folders_Append_Copy_Move()
+        {
+            using WebDavServer dav = new WebDavServer();
+            StandInFolder archive = dav.Mailbox.AddFolder(dav.Mailbox.Root, "Archive");
+            dav.Mailbox.AddFolder(archive, "2025");
+            dav.Mailbox.AddMail(dav.Mailbox.Inbox, Message("Dav one"));
+            dav.Mailbox.AddMail(dav.Mailbox.Inbox, Message("Dav two"), read: true);
+            dav.Mailbox.AddMail(dav.Mailbox.Inbox, Message("Dav three"));
+
+            MailClient client = await Connect(ServerProtocol.ExchangeWebDAV, dav.ExchangeUrl, dav.User, dav.Password);
+            Assert.Equal(3, await client.GetMailBoxCountAsync());
+            MailInfo[] infos = await client.GetMailInfosAsync();
+            Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+            Assert.StartsWith("Dav one", (await client.GetMailAsync(infos[0])).Subject);
+
+            await client.MarkAsReadAsync(infos[0], true);
+            Assert.True(dav.Mailbox.Inbox.Mails[0].Read);
+            await client.DeleteAsync(infos[1]);
+            Assert.Equal(new[] { "Dav one", "Dav three" }, dav.Mailbox.Inbox.Mails.Select(m => m.Header("Subject")));
+
+            GetMailInfosParamType newOnly = new GetMailInfosParamType();
+            newOnly.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
+            Assert.EndsWith(dav.Mailbox.Inbox.Mails[1].Id, Assert.Single(await client.GetMailInfosAsync(newOnly)).UIDL);
+
+            Imap4Folder[] folders = await client.GetSubscribedFoldersAsync();
+            Assert.Equal(new[] { "Inbox", "Archive" }, folders.Select(f => f.Name));
+            Assert.Equal("Archive/2025", Assert.Single(folders[1].SubFolders).FullPath);
+
+            Imap4Folder projects = await client.CreateFolderAsync("Projects");
+            await client.RenameFolderAsync(projects, "Plans");
+            StandInFolder plans = Assert.Single(dav.Mailbox.Root.Children, f => f.Name == "Plans");
+            await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
+            Assert.Equal("Appended", Assert.Single(plans.Mails).Header("Subject"));
+
+            MailInfo[] inbox = await client.GetMailInfosAsync(folders[0]);
+            await client.CopyMailAsync(inbox[0], folders[1]);
+            await client.MoveMailAsync(inbox[1], projects);
+            Assert.Equal("Dav one", Assert.Single(archive.Mails).Header("Subject"));
+            Assert.Equal(new[] { "Appended", "Dav three" }, plans.Mails.Select(m => m.Header("Subject")));
+
+            await client.DeleteFolderAsync(projects);
+            Assert.DoesNotContain(dav.Mailbox.Root.Children, f => f.Name == "Plans");
+        }
+
+        [Fact]
+        public async Task WebDav_FormsLogin_SessionTimeout440_WrongPasswords_EmptyFolder()
+        {
+            using WebDavServer dav = new WebDavServer { FormsLogin = true };
+
+            // The first folder query gets 440; the engine logs in through the OWA form and goes on
+            // with the session cookies.
+            MailClient client = await Connect(ServerProtocol.ExchangeWebDAV, dav.ExchangeUrl, dav.User, dav.Password);
+            Assert.Empty(await client.GetMailInfosAsync());
+
+            dav.ExpireSessions();
+            MailServerException timeout = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailBoxCountAsync());
+            Assert.Equal("440", timeout.Source);
+
+            Exception formRefused = await Assert.ThrowsAnyAsync<Exception>(() => Connect(ServerProtocol.ExchangeWebDAV, dav.ExchangeUrl, dav.User, "wrong"));
+            Assert.Contains("Failed to login to OWA FBA", formRefused.Message);
+
+            using WebDavServer basic = new WebDavServer();
+            System.Net.WebException denied = await Assert.ThrowsAsync<System.Net.WebException>(() => Connect(ServerProtocol.ExchangeWebDAV, basic.ExchangeUrl, basic.User, "wrong"));
+            Assert.Equal(System.Net.HttpStatusCode.Unauthorized, ((System.Net.HttpWebResponse)denied.Response).StatusCode);
+        }
+
         // ---- MS Graph (the server string points the engine at the stand-in instead of graph.microsoft.com)
 
         [Fact]

@@ -123,7 +123,7 @@ namespace IxneVexMail
                 if (string.IsNullOrEmpty(propNode.InnerText) == false)
                 {
                     MailAddress from = new MailAddress(propNode.InnerText.Trim());
-                    headers.Add("From", from.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+                    headers.Add("From", from.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
                 }
             }
 
@@ -133,7 +133,7 @@ namespace IxneVexMail
                 if (string.IsNullOrEmpty(propNode.InnerText) == false)
                 {
                     AddressCollection to = new AddressCollection(propNode.InnerText.Trim());
-                    headers.Add("To", to.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+                    headers.Add("To", to.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
                 }
             }
 
@@ -143,14 +143,14 @@ namespace IxneVexMail
                 if (string.IsNullOrEmpty(propNode.InnerText) == false)
                 {
                     AddressCollection cc = new AddressCollection(propNode.InnerText.Trim());
-                    headers.Add("Cc", cc.ToEncodedString(HeaderEncodingType.EncodingAuto, "utf-8"));
+                    headers.Add("Cc", cc.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
                 }
             }
 
             propNode = node.SelectSingleNode("a:propstat/a:prop/d:subject", response.Namespaces);
             if (propNode != null && ((string.IsNullOrEmpty(propNode.InnerText) == false)))
             {
-                headers.Add("Subject", HeaderTextEncoder.Encode(propNode.InnerText.Trim(), "utf-8", HeaderEncodingType.EncodingAuto));
+                headers.Add("Subject", LicenseChecker.EncodeHeaderString(propNode.InnerText.Trim(), "utf-8", TransferEncoding.EncodingAuto));
             }
 
             propNode = node.SelectSingleNode("a:propstat/a:prop/d:date", response.Namespaces);

@@ -2,10 +2,12 @@
 // HTTP engines, with the same conditions as BuildSearchCriteria gives IMAP4 (new or read only, the
 // date range, subject and sender text): the FindItem restriction that the EWS request builder
 // (EwsRequestBuilder.2.cs BuildFindItems) puts between the paging view and ParentFolderIds, and the
-// OData $filter that the MS Graph engine (zwjmhpxd.cs) puts in front of its other query options.
+// OData $filter that the MS Graph engine (zwjmhpxd.cs) puts in front of its other query options, and
+// the WHERE terms that the Exchange WebDAV SEARCH (DavRequestBuilder.BuildSearchRequest) appends.
 using System;
 using System.Collections.Generic;
 using System.Security;
+using System.Text;
 
 namespace IxneVexMail
 {
@@ -67,6 +69,33 @@ namespace IxneVexMail
             if (conditions.Count == 0)
                 return "";
             return "$filter=" + Uri.EscapeDataString(string.Join(" and ", conditions)) + "&";
+        }
+
+        /// <summary>
+        /// "AND ... " terms of the Exchange SQL WHERE clause, each ending in a space; "" when no
+        /// condition is set.
+        /// </summary>
+        internal string BuildSqlCondition()
+        {
+            StringBuilder sql = new StringBuilder();
+            if ((m_option & GetMailInfosOptionType.NewOnly) == GetMailInfosOptionType.NewOnly)
+                sql.Append("AND \"urn:schemas:httpmail:read\" = false ");
+            else if ((m_option & GetMailInfosOptionType.ReadOnly) == GetMailInfosOptionType.ReadOnly)
+                sql.Append("AND \"urn:schemas:httpmail:read\" = true ");
+
+            if ((m_option & GetMailInfosOptionType.DateRange) == GetMailInfosOptionType.DateRange)
+            {
+                if (m_DateRange.SINCE > DateTimeOffset.MinValue)
+                    sql.Append("AND \"urn:schemas:httpmail:datereceived\" >= CAST(\"" + m_DateRange.SINCE.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\" as 'dateTime') ");
+                if (m_DateRange.BEFORE < DateTimeOffset.MaxValue)
+                    sql.Append("AND \"urn:schemas:httpmail:datereceived\" < CAST(\"" + m_DateRange.BEFORE.UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ") + "\" as 'dateTime') ");
+            }
+
+            if (!string.IsNullOrEmpty(m_SubjectContains))
+                sql.Append("AND \"urn:schemas:httpmail:subject\" LIKE '%" + m_SubjectContains.Replace("'", "''") + "%' ");
+            if (!string.IsNullOrEmpty(m_SenderContains))
+                sql.Append("AND \"urn:schemas:httpmail:from\" LIKE '%" + m_SenderContains.Replace("'", "''") + "%' ");
+            return sql.ToString();
         }
 
         private static string EwsCompare(string op, string field, string value)

@@ -36,11 +36,9 @@ namespace IxneVexMail
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
-#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
-#endif
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
@@ -82,11 +80,9 @@ namespace IxneVexMail
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
-#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
-#endif
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;

@@ -11,11 +11,11 @@ using System.Security.Authentication;
 
 namespace IxneVexMail
 {
-	internal class WebDavEngine : IProtocol
+	internal partial class ExchangeWebDAVProtocol : IMailProtocolHandler
 	{
 		private bool m_bConnected;
 		private MailServer m_oServer;
-		private HttpWebClient m_oWeq;
+		private zwjmhpxs m_oWeq;
 		private MailClient m_oMailClient;
 		private Imap4Folder[] m_cachedFolders;		
 		private string m_AllFolderUrl;
@@ -45,7 +45,7 @@ namespace IxneVexMail
 		private string m_SubscriptionId = "";
 		private int m_LifeTime = 60;
 
-		public WebDavEngine(MailClient clt)
+		public ExchangeWebDAVProtocol(MailClient clt)
 		{
 			m_oMailClient = clt;
 		}
@@ -54,15 +54,15 @@ namespace IxneVexMail
 		{
             // Closes any earlier client first so a reconnect starts from a fresh http client and
             // cleared folder url.
-            Disconnect();
+            Close();
 
-            m_oWeq = new HttpWebClient(m_oMailClient, srv);
+            m_oWeq = new zwjmhpxs(m_oMailClient, srv);
             m_oServer = srv;
             m_cachedFolders = GetAllFolders();       
             Connected = true;
 
-            m_oMailClient.OnConnected();
-            m_oMailClient.OnAuthorized();
+            m_oMailClient.zqajbycr();
+            m_oMailClient.zqajbycs();
         }
 
         string GetName()
@@ -70,7 +70,7 @@ namespace IxneVexMail
             return Guid.NewGuid().ToString() + ".eml";
         }
 
-        public void StoreMail(Imap4Folder toFolder, byte[] buffer)
+        public void Append(Imap4Folder toFolder, byte[] buffer)
 		{
 			string mailPath;
 
@@ -82,22 +82,22 @@ namespace IxneVexMail
 
             PutMail(mailPath, "PUT", "message/rfc822");
 
-            m_oWeq.WriteData(buffer);
+            m_oWeq.zuuhwrcm(buffer);
 
-            m_oWeq.FetchString();
+            m_oWeq.zuuhwrcp();
 		}
 
-        public void StoreMail(Imap4Folder toFolder, byte[] buffer, string destUid)
+        public void Append(Imap4Folder toFolder, byte[] buffer, string destUid)
 		{
-            StoreMail(toFolder, buffer);
+            Append(toFolder, buffer);
 		}
 
-        public void StoreMail(Imap4Folder toFolder, byte[] buffer, string destUid, DateTime destTime)
+        public void Append(Imap4Folder toFolder, byte[] buffer, string destUid, DateTime destTime)
         {
-            StoreMail(toFolder, buffer);
+            Append(toFolder, buffer);
         }
 
-        public void Disconnect()
+        public void Close()
 		{
 			m_AllFolderUrl = null;
 
@@ -105,12 +105,12 @@ namespace IxneVexMail
 
 			if(m_oWeq != null)
 			{
-				m_oWeq.Close();
+				m_oWeq.zuuhwrcu();
 				m_oWeq = null;
 			}
 		}
 
-        public void CopyMail(MailInfo emailInfo, Imap4Folder toFolder)
+        public void Copy(MailInfo emailInfo, Imap4Folder toFolder)
 		{
 			string mailPath;
 			
@@ -122,7 +122,7 @@ namespace IxneVexMail
 
             SetDestination(mailPath);
 
-            m_oWeq.FetchString();
+            m_oWeq.zuuhwrcp();
 		}
 
 		/// <summary>
@@ -144,20 +144,20 @@ namespace IxneVexMail
 
 			PutMail(url, "MKCOL", "text/xml");
 
-			m_oWeq.FetchString();
+			m_oWeq.zuuhwrcp();
 
 			PutMail(url, "PROPFIND", "text/xml");
 
-			m_oWeq.Write(DavHelper.GetPropFindBody());
+			m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildPropFindQuery());
 
-			return DavResponseParser.GetFolderFromResponse(m_oWeq.FetchString(), folder);
+			return DavFolderParser.ParseFolder(m_oWeq.zuuhwrcp(), folder);
 		}
 
 		/// <summary>
 		/// Deletes the mail temporary.
 		/// </summary>
 		/// <param name="ei">Email info.</param>
-		public void DeleteMail(MailInfo ei)
+		public void Delete(MailInfo ei)
 		{
 			// A message already marked deleted sends no request, so repeat calls are harmless.
 			if (ei.Deleted == true) //Already deleted
@@ -170,7 +170,7 @@ namespace IxneVexMail
 			mailUrl = ei.UIDL;
 			PutMail(mailUrl, "DELETE", "text/xml");
 
-            m_oWeq.FetchString();
+            m_oWeq.zuuhwrcp();
 			
 			ei.Deleted = true;
 			
@@ -182,10 +182,10 @@ namespace IxneVexMail
 			
 			PutMail(folder.UID, "DELETE", "text/xml");
 
-            m_oWeq.FetchString();
+            m_oWeq.zuuhwrcp();
 		}
 				
-		public bool Folderexists(Imap4Folder folder)
+		public bool ExamineFolder(Imap4Folder folder)
 		{
 			CheckDisconnected();
 						
@@ -195,9 +195,9 @@ namespace IxneVexMail
 			// existing.
 			try
 			{
-				m_oWeq.Write(DavHelper.GetPropFindBody());
+				m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildPropFindQuery());
 
-                m_oWeq.FetchString();
+                m_oWeq.zuuhwrcp();
 			}
 			catch
 			{
@@ -222,7 +222,7 @@ namespace IxneVexMail
             throw new Exception("WebDAV protocol doesn't support this method!");
 		}
 
-        public Imap4Folder[] GetAndResetCachedFolders()
+        public Imap4Folder[] GetSubscribedFolders()
 		{
 			// The list fetched during Connect is returned once and then dropped, so a second call
 			// asks the server again.
@@ -272,7 +272,7 @@ namespace IxneVexMail
                 // of FetchStringDirect.
                 if (ex.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)ex.Response).StatusCode == (HttpStatusCode)440)
                 {
-                    m_oWeq.SetAllFolder(AllFolderUrl);
+                    m_oWeq.zuuhwrdf(AllFolderUrl);
                     return GetFoldersFrom(AllFolderUrl, true, false);
                 }
                 else
@@ -292,21 +292,21 @@ namespace IxneVexMail
 		{		
 			PutMail(uri, "SEARCH", "text/xml");			
 
-			m_oWeq.Write(DavHelper.GetFolderQueryBody(uri, isRoot));
+			m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildFolderSearchQuery(uri, isRoot));
 
-			string response = hasChildren ? m_oWeq.FetchStringDirect() : m_oWeq.FetchString();
+			string response = hasChildren ? m_oWeq.zuuhwrcq() : m_oWeq.zuuhwrcp();
 
-            List<Imap4Folder> folders = DavResponseParser.GetFoldersFromResponse(response, isRoot);
+            List<Imap4Folder> folders = DavFolderParser.ParseFolders(response, isRoot);
 
 			foreach(Imap4Folder folder in folders)
 			{
-				if (folder.IsHasChildren)
+				if (folder.HasChildren)
 				{
 					//Get child folders					
-					folder.SubFolders = GetFoldersFrom(folder.UID, false, false);
+					folder.SubFolderList = GetFoldersFrom(folder.UID, false, false);
 				}
 				
-				folder.ParseUidNextUidValidity();
+				folder.RefreshSubFolders();
 
 				// Only top-level folders are checked, so the selected folder becomes the
 				// root-level inbox each time the folder tree is read.
@@ -329,9 +329,9 @@ namespace IxneVexMail
 
 			PutMail(ei.UIDL, "GET", null);
 
-			byte[] data = m_oWeq.FetchMailData(ei);
+			byte[] data = m_oWeq.zuuhwrct(ei);
 
-			Mail mail = m_oMailClient.ParseMail(data);
+			Mail mail = m_oMailClient.zqajbydd(data);
 			// Size is taken from the bytes actually fetched, after parsing succeeds.
 			ei.Size = data.Length;
 
@@ -344,22 +344,22 @@ namespace IxneVexMail
 
 			PutMail(m_FolderID, "SEARCH", "text/xml");
 			
-			m_oWeq.Write(DavHelper.GetMailQueryBody(m_FolderID));
+			m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildCountQuery(m_FolderID));
 
-			string strXml = m_oWeq.FetchString();
+			string strXml = m_oWeq.zuuhwrcp();
 
-			return DavResponseParser.GetMailQueryResults(strXml);
+			return DavFolderParser.ParseVisibleCount(strXml);
 		}
 
-		public byte[] GetMailData(MailInfo ei)
+		public byte[] GetMailHeader(MailInfo ei)
 		{
 			CheckDisconnected();
 
 			PutMail(ei.UIDL, "PROPFIND", "text/xml");
 
-			m_oWeq.Write(DavMailHelper.GetMailPropFindBody());
+			m_oWeq.zuuhwrcl(DavRequestBuilder.BuildHeaderPropfind());
 
-			return DavMailParser.GetMailData(m_oWeq.FetchString());
+			return DavMailParser.ParseHeaders(m_oWeq.zuuhwrcp());
 		}
 
 		public MailInfo[] GetMailInfos(GetMailInfosParamType infoParamType)
@@ -370,30 +370,30 @@ namespace IxneVexMail
 
 			// Without page info the whole folder is listed; a page count above zero limits the
 			// rows header to that many starting at startIndex.
-			int startIndex = (infoParamType.PageInfo) ? infoParamType.GetPageStartIndex() : 0;
-			int pagecount = (infoParamType.PageInfo) ? infoParamType.GetPageMailCount() : -1;
+			int startIndex = (infoParamType.HasRange) ? infoParamType.GetStartIndex() : 0;
+			int pagecount = (infoParamType.HasRange) ? infoParamType.GetCount() : -1;
 
 			if (pagecount > 0)
 			{
-				m_oWeq.Request.AddRange("rows", startIndex, pagecount);
+				m_oWeq.zormakjl.AddRange("rows", startIndex, pagecount);
 			}
 			else if (startIndex > 0)
 			{
-				m_oWeq.Request.AddRange("rows", startIndex);
+				m_oWeq.zormakjl.AddRange("rows", startIndex);
 			}
 
-			m_oWeq.Write(DavMailHelper.GetMailWithEnvelopesQueryBody(m_FolderID, infoParamType));
+			m_oWeq.zuuhwrcl(DavRequestBuilder.BuildSearchRequest(m_FolderID, infoParamType));
 
-			return DavMailParser.GetMailInfoList(m_oWeq.FetchString()).ToArray();
+			return DavMailParser.ParseMailInfos(m_oWeq.zuuhwrcp()).ToArray();
 		}
 
 		public void Reset()
 		{
-			Disconnect();
-            m_oMailClient.OnDisconnected();
+			Close();
+            m_oMailClient.zqajbycu();
 		}
 
-		public void MarkMailAsReaded(MailInfo emailInfo, bool toRead)
+		public void MarkAsRead(MailInfo emailInfo, bool toRead)
 		{
 			// Skips the round trip when the cached state already matches; the cached value is
 			// updated only after the server replied.
@@ -404,16 +404,16 @@ namespace IxneVexMail
 
 			PutMail(emailInfo.UIDL, "PROPPATCH", "text/xml");
 
-			StringBuilder sb = new StringBuilder(DavMailHelper.GetMarkMailAsReadedBody(toRead));
+			StringBuilder sb = new StringBuilder(DavRequestBuilder.BuildReadFlagUpdate(toRead));
 
-			m_oWeq.Write(sb.ToString());
+			m_oWeq.zuuhwrcl(sb.ToString());
 
-			m_oWeq.FetchString();
+			m_oWeq.zuuhwrcp();
 
 			emailInfo.Read = toRead;			
 		}
 
-		public void MoveMail(MailInfo emailInfo, Imap4Folder toFolder)
+		public void Move(MailInfo emailInfo, Imap4Folder toFolder)
 		{			
 			CheckDisconnected();
 
@@ -424,7 +424,7 @@ namespace IxneVexMail
 			PutMail(emailInfo.UIDL, "MOVE", null);
 			SetDestination(newMailUrl);
 
-			m_oWeq.FetchString();
+			m_oWeq.zuuhwrcp();
 		}
 
 		public void Expunge()
@@ -433,8 +433,8 @@ namespace IxneVexMail
 
 		public void Quit()
 		{
-			Disconnect();
-			m_oMailClient.OnDisconnected();
+			Close();
+			m_oMailClient.zqajbycu();
 		}
 
 		public void RenameFolder(Imap4Folder folder, string newName)
@@ -462,10 +462,10 @@ namespace IxneVexMail
 			PutMail(folder.UID, "MOVE", "text/xml");
 			SetDestination(uridst);
 
-			m_oWeq.FetchString();
+			m_oWeq.zuuhwrcp();
 
 			folder.UID = uridst;
-			folder.SetName(newName);
+			folder.Rename(newName);
 		}
 
 		private string UrlEncode(byte[] utf8Bytes)
@@ -503,20 +503,20 @@ namespace IxneVexMail
 
 		private void PutMail(string uri, string methodContent, string contentType)
 		{
-            m_oWeq.PutMail(uri);
-            m_oWeq.Request.Method = methodContent;
+            m_oWeq.zuuhwrci(uri);
+            m_oWeq.zormakjl.Method = methodContent;
 
             if (!string.IsNullOrEmpty(contentType))
-                m_oWeq.Request.ContentType = contentType;
+                m_oWeq.zormakjl.ContentType = contentType;
 
             // Translate: f asks the server for the raw resource, not a rendered page.
-            m_oWeq.Request.Headers.Add("Translate", "f");
-            m_oWeq.PrepareRequest();
+            m_oWeq.zormakjl.Headers.Add("Translate", "f");
+            m_oWeq.zuuhwrck();
 		}
 
 		void SetDestination(string uri)
 		{
-			m_oWeq.Request.Headers.Add("Destination", uri);
+			m_oWeq.zormakjl.Headers.Add("Destination", uri);
 		}
 
 		public void SelectFolder(Imap4Folder selectedFolder)
@@ -527,7 +527,7 @@ namespace IxneVexMail
 			m_FolderID = selectedFolder.UID;
 		}
 
-        public void CopyMail(MailInfo emailInfo, CategoryCollection categories)
+        public void SetMailCategories(MailInfo emailInfo, CategoryCollection categories)
         {
             throw new Exception("WebDAV protocol doesn't support this method!");
         }
@@ -537,18 +537,18 @@ namespace IxneVexMail
             throw new Exception("WebDAV protocol doesn't support this method!");
         }
 
-        public string GetEnvelopeInfo(MailInfo ei)
+        public string GetMailFlags(MailInfo ei)
         {
             throw new Exception("WebDAV protocol doesn't support this method!");
         }
 
-        public void MarkMailAsUnread(MailInfo mail)
+        public void ClearMailFlags(MailInfo mail)
         {
             // Passes toRead as true if the Seen flag is clear and false if it is set, then hands
             // off to MarkMailAsReaded.
             bool toRead = (mail.Flags & MailFlagsType.Seen) != MailFlagsType.Seen;
 
-            MarkMailAsReaded(mail, toRead);
+            MarkAsRead(mail, toRead);
         }
 
         private string AllFolderUrl
@@ -602,12 +602,12 @@ namespace IxneVexMail
                 throw new System.Net.Sockets.SocketException(10057);
         }
 
-        public void UndeleteMail(MailInfo emailInfo)
+        public void Undelete(MailInfo emailInfo)
         {
             throw new Exception("WebDav protocol doesn't support this method!");
         }
 
-        public void UnsetMailFlags(MailInfo mail, string flags)
+        public void ChangeMailFlags(MailInfo mail, string flags)
         {
             throw new Exception("WebDav protocol doesn't support this method!");
         }
@@ -645,7 +645,7 @@ namespace IxneVexMail
             {
                 MailInfo msg = msgList[i];
 
-                byte[] buffer = GetMailData(msg);
+                byte[] buffer = GetMailHeader(msg);
 
                 // Each message costs one extra PROPFIND, so this makes one request per listed
                 // message.
@@ -656,7 +656,7 @@ namespace IxneVexMail
         }
 
         #region +Notification APIs
-        public bool Subscrible(int lifeTimeInSeconds)
+        public bool WaitNewMail(int lifeTimeInSeconds)
         {
             // Polling runs in slices of at most 60 seconds; 150 seconds gives slices of 60, 60 and
             // 30. A zero or negative lifetime skips the loop and returns false without any
@@ -703,7 +703,7 @@ namespace IxneVexMail
                     resubscribleTime = lastSendTime.AddSeconds(3);
                 }
 
-                m_oMailClient.OnIdle();
+                m_oMailClient.zqajbycq();
                 Thread.Sleep(100);
 
                 // Checked after the sleep, so a slice can run up to about 100 ms past cancelTime.
@@ -729,10 +729,10 @@ namespace IxneVexMail
 			HttpStatusCode code;
 
             PutMail(m_FolderID, "POLL", "text/xml");
-            m_oWeq.Request.Headers.Add("Subscription-id", m_SubscriptionId);
+            m_oWeq.zormakjl.Headers.Add("Subscription-id", m_SubscriptionId);
 
-            resp = m_oWeq.FetchString();
-			code = m_oWeq.StatusCode;
+            resp = m_oWeq.zuuhwrcp();
+			code = m_oWeq.zormakjm;
 
 			// 412 and 204 both mean no new mail for this poll.
 			if (code == HttpStatusCode.PreconditionFailed)
@@ -751,7 +751,7 @@ namespace IxneVexMail
 			}
 			else if (code == (HttpStatusCode)207)
 			{
-                return DavResponseParser.HasSameId(resp, m_SubscriptionId);				
+                return DavFolderParser.IsSubscriptionOk(resp, m_SubscriptionId);				
 			}
 			else
 			{
@@ -768,22 +768,22 @@ namespace IxneVexMail
 
             PutMail(m_FolderID, "SUBSCRIBE", "text/xml");
 
-            m_oWeq.Request.Headers.Add("Notification-type", "pragma/<http://schemas.microsoft.com/exchange/newmail>");
-            m_oWeq.Request.Headers.Add("Subscription-lifetime", string.Format("{0}", LifeTimeInSeconds));
+            m_oWeq.zormakjl.Headers.Add("Notification-type", "pragma/<http://schemas.microsoft.com/exchange/newmail>");
+            m_oWeq.zormakjl.Headers.Add("Subscription-lifetime", string.Format("{0}", LifeTimeInSeconds));
 
             // Sent asynchronously so OnIdle keeps being raised every 100 ms while waiting for the
             // server.
-            result = m_oWeq.Request.BeginGetResponse(null, null);
+            result = m_oWeq.zormakjl.BeginGetResponse(null, null);
 
             while (true)
             {
                 if (result.AsyncWaitHandle.WaitOne(100, false))
                     break;
 
-                m_oMailClient.OnIdle();
+                m_oMailClient.zqajbycq();
             }
 
-            WebResponse response = m_oWeq.Request.EndGetResponse(result);
+            WebResponse response = m_oWeq.zormakjl.EndGetResponse(result);
 
             m_SubscriptionId = response.Headers["Subscription-ID"];
             // Throws if the response has no Subscription-lifetime header or it is not an integer.
@@ -796,9 +796,9 @@ namespace IxneVexMail
 
             PutMail(m_FolderID, "UNSUBSCRIBE", "text/xml");
 
-            m_oWeq.Request.Headers.Add("Subscription-id", m_SubscriptionId);
+            m_oWeq.zormakjl.Headers.Add("Subscription-id", m_SubscriptionId);
 
-            m_oWeq.FetchString();
+            m_oWeq.zuuhwrcp();
 		}
         #endregion
     }

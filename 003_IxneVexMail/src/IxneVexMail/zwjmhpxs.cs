@@ -9,8 +9,8 @@ namespace IxneVexMail {
     /// <summary>
     /// Wraps one HttpWebRequest at a time for a MailClient. Each zuuhwrci/zuuhwrcj/CreateRequest
     /// call replaces the previous request, so a send must be followed by its receive before the
-    /// next request is built. Cookies from a form login live here and are reused only by requests
-    /// built through CreateRequest.
+    /// next request is built. Cookies from a form login live here and go with the requests built
+    /// through zuuhwrci and CreateRequest.
     /// </summary>
     class zwjmhpxs {
 
@@ -50,7 +50,7 @@ namespace IxneVexMail {
         }
 
         /// <summary>
-        /// Builds a request with the default method (GET), no body type and no cookies. Proxy and
+        /// Builds a request with the default method (GET), no body type and the forms-login cookies. Proxy and
         /// credentials are applied after the time-outs are set.
         /// </summary>
         public void zuuhwrci(String url) {
@@ -63,7 +63,8 @@ namespace IxneVexMail {
             request.Timeout = this.client.Timeout * 1000;
             request.ReadWriteTimeout = this.client.Timeout * 1000;
 
-
+            // The session cookies of a forms login go with every request built here.
+            ApplyCookies();
             ApplyProxy();
             ApplyCredentials();
         }

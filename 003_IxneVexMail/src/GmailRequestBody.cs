@@ -16,7 +16,7 @@ class GmailRequestBody
         sb.Append("],");
         sb.Append("\"raw\": \"");
         sb.Append(
-            zwjmhpwp.zbfqmavr(rawMessage, 0, rawMessage.Length)
+            Convert.ToBase64String(rawMessage, 0, rawMessage.Length).TrimEnd('=').Replace('+', '-').Replace('/', '_')
             );
         sb.Append("\"}");
 
@@ -56,18 +56,18 @@ class GmailRequestBody
     public static string BuildCategoryChange(CategoryCollection oldCategories, CategoryCollection newCategories)
     {
         Dictionary<string, int> nameDic = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-        foreach (Category category in oldCategories)
+        foreach (string category in oldCategories)
         {
-            if (!nameDic.ContainsKey(category.Name))
-                nameDic.Add(category.Name, 0);
+            if (!nameDic.ContainsKey(category))
+                nameDic.Add(category, 0);
         }
 
         StringBuilder strAddLabels = new StringBuilder();
-        foreach (Category category in newCategories)
+        foreach (string category in newCategories)
         {
-            if (!nameDic.ContainsKey(category.Name))
+            if (!nameDic.ContainsKey(category))
             {
-                strAddLabels.Append(String.Format("\"{0}\"", category.Name));
+                strAddLabels.Append(String.Format("\"{0}\"", category));
                 strAddLabels.Append(",");
             }
         }
@@ -75,18 +75,18 @@ class GmailRequestBody
         // The dictionary is rebuilt from the new set so the second pass finds the old names
         // missing from it.
         nameDic.Clear();
-        foreach (Category category in newCategories)
+        foreach (string category in newCategories)
         {
-            if (!nameDic.ContainsKey(category.Name))
-                nameDic.Add(category.Name, 0);
+            if (!nameDic.ContainsKey(category))
+                nameDic.Add(category, 0);
         }
 
         StringBuilder strRemoveLabels = new StringBuilder();
-        foreach (Category category in oldCategories)
+        foreach (string category in oldCategories)
         {
-            if (!nameDic.ContainsKey(category.Name))
+            if (!nameDic.ContainsKey(category))
             {
-                strRemoveLabels.Append(String.Format("\"{0}\"", category.Name));
+                strRemoveLabels.Append(String.Format("\"{0}\"", category));
                 strRemoveLabels.Append(",");
             }
         }

@@ -1,8 +1,9 @@
 using System;
 using System.Collections.Generic;
 using IxneVexMail;
+namespace IxneVexMail;
 
-internal partial class zwvtxldh : zwvtxldz
+internal partial class zwvtxldh : IMailProtocolHandler
 {
     private void zlyptgzi(MailInfo info)
     {
@@ -11,24 +12,24 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(strUrl, "GET", null);
     }
 
-    public void zssvwaxt()
+    public void Noop()
     {
         return;
     }
 
-    public void zssvwaxu()
+    public void Quit()
     {
-        zssvwaxc();
-        zmcvlxei.zytylduh();
+        Close();
+        zmcvlxei.zqajbycu();
     }
 
-    public void zssvwaxq()
+    public void Logout()
     {
-        zssvwaxc();
-        zmcvlxei.zytylduh();
+        Close();
+        zmcvlxei.zqajbycu();
     }
 
-    public void zssvwaxw()
+    public void Reset()
     {
         return;
     }
@@ -36,13 +37,13 @@ internal partial class zwvtxldh : zwvtxldz
     /// <summary>
     /// bPeek is true exactly when Seen is absent from Flags.
     /// </summary>
-    public void zssvwayb(MailInfo info)
+    public void ClearMailFlags(MailInfo info)
     {
         bool bPeek = !((info.Flags & MailFlagsType.Seen) == MailFlagsType.Seen);
-        zssvwaxr(info, bPeek);
+        MarkAsRead(info, bPeek);
     }
 
-    public void zssvwaxx(Imap4Folder folder)
+    public void SelectFolder(Imap4Folder folder)
     {
         zlyptgzt();
 
@@ -55,7 +56,7 @@ internal partial class zwvtxldh : zwvtxldz
     /// ziowgjck() or ziowgjcj() is true, every entry gets the same Read value and no second request
     /// is made.
     /// </summary>
-    public MailInfo[] zssvwaxp(GetMailInfosParamType param)
+    public MailInfo[] GetMailInfos(GetMailInfosParamType param)
     {
         MailInfo[] arrayMailInfo = zlyptgzj(param, false);
 
@@ -70,7 +71,7 @@ internal partial class zwvtxldh : zwvtxldz
             return arrayMailInfo;
         }
 
-        if (param.ziowgjck())
+        if ((param.GetMailInfosOptions & GetMailInfosOptionType.ReadOnly) == GetMailInfosOptionType.ReadOnly)
         {
             for (int i = 0; i < arrayMailInfo.Length; i++)
             {
@@ -78,7 +79,7 @@ internal partial class zwvtxldh : zwvtxldz
             }
             return arrayMailInfo;
         }
-        else if (param.ziowgjcj())
+        else if ((param.GetMailInfosOptions & GetMailInfosOptionType.NewOnly) == GetMailInfosOptionType.NewOnly)
         {
             for (int i = 0; i < arrayMailInfo.Length; i++)
             {
@@ -114,7 +115,7 @@ internal partial class zwvtxldh : zwvtxldz
         return arrayMailInfo;
     }
 
-    public MailInfo[] zssvwayj(GetMailInfosParamType param)
+    public MailInfo[] GetMailInfosEx(GetMailInfosParamType param)
     {
         return zlyptgzj(param, false);
     }
@@ -122,7 +123,7 @@ internal partial class zwvtxldh : zwvtxldz
     /// <summary>
     /// Pages through the messages endpoint, 100 per request, until no nextPageToken comes back.
     /// labelIds is left empty when IncludeAllFolders is set; otherwise it is the UID stored by
-    /// zssvwaxx.
+    /// SelectFolder.
     /// </summary>
     private MailInfo[] zlyptgzj(GetMailInfosParamType param, bool unreadOnly)
     {
@@ -130,7 +131,7 @@ internal partial class zwvtxldh : zwvtxldz
 
         int fetchCount = 100;
         string strFolder = ((param.GetMailInfosOptions & GetMailInfosOptionType.IncludeAllFolders) == GetMailInfosOptionType.IncludeAllFolders) ? String.Empty : zmcvlxek;
-        string strSearch = param.ziowgjcl();
+        string strSearch = param.BuildGmailQuery();
 
         // Unread filtering is appended to the query, e.g. "from:bob" becomes "from:bob is:unread".
         if (unreadOnly)
@@ -154,7 +155,7 @@ internal partial class zwvtxldh : zwvtxldz
         while (!String.IsNullOrEmpty(strUrl))
         {
             zlyptgzr(strUrl, "GET", null);
-            string nextPageToken = GmailApiResponse.ParseMailInfos(zmcvlxeh.zuyfhmnb(), false, ref listMailInfo);
+            string nextPageToken = GmailApiResponse.ParseMailInfos(zmcvlxeh.zuuhwrcp(), false, ref listMailInfo);
 
             if (String.IsNullOrEmpty(nextPageToken))
             {
@@ -170,15 +171,15 @@ internal partial class zwvtxldh : zwvtxldz
         return listMailInfo.ToArray();
     }
 
-    public Imap4Folder[] zssvwaxk()
+    public Imap4Folder[] GetSubscribedFolders()
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public CategoryCollection zssvwaxj(MailInfo info)
+    public CategoryCollection GetMailCategories(MailInfo info)
     {
         zlyptgzk(info);
-        info.Categories = GmailApiResponse.ParseCategories(zmcvlxeh.zuyfhmnb());
+        info.Categories = GmailApiResponse.ParseCategories(zmcvlxeh.zuuhwrcp());
         return info.Categories;
     }
 
@@ -197,59 +198,59 @@ internal partial class zwvtxldh : zwvtxldz
     /// new collection. info.Categories is replaced only after the response is read; if the request
     /// throws, it keeps the labels from that first read.
     /// </summary>
-    public void zssvwaxy(MailInfo info, CategoryCollection categories)
+    public void SetMailCategories(MailInfo info, CategoryCollection categories)
     {
-        CategoryCollection origin_categories = zssvwaxj(info);
+        CategoryCollection origin_categories = GetMailCategories(info);
 
         string strUrl = String.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
-        zmcvlxeh.zuyfhmmx(zwvtxldi.zonqgcmq(origin_categories, categories));
         zlyptgzt();
         zlyptgzr(strUrl, "POST", "application/json");
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcl(GmailRequestBody.BuildCategoryChange(origin_categories, categories));
+        zmcvlxeh.zuuhwrcp();
         info.Categories = categories;
     }
 
-    public void zssvwaxz(MailInfo info, string value)
+    public void SetMailFlags(MailInfo info, string value)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public string zssvwaya(MailInfo info)
+    public string GetMailFlags(MailInfo info)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public void zssvwayc(MailInfo info)
+    public void Undelete(MailInfo info)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public void zssvwayd(MailInfo info, string value)
+    public void ChangeMailFlags(MailInfo info, string value)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public void zssvwaye(Imap4Folder folder)
+    public void SubscribeFolder(Imap4Folder folder)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public void zssvwayf(Imap4Folder folder)
+    public void UnsubscribeFolder(Imap4Folder folder)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public MailInfo[] zssvwayg(string value)
+    public MailInfo[] SearchMail(string value)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public string zssvwayh(string value)
+    public string SendCommand(string value)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public string zssvwayi(Imap4Folder folder)
+    public string GetFolderStatus(Imap4Folder folder)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
@@ -269,12 +270,12 @@ internal partial class zwvtxldh : zwvtxldz
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public bool zssvwayk(int value)
+    public bool WaitNewMail(int value)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public Imap4Folder[] zssvwaxl()
+    public Imap4Folder[] GetFolders()
     {
         return zlyptgzp().ToArray();
     }
@@ -297,18 +298,18 @@ internal partial class zwvtxldh : zwvtxldz
         Imap4Folder parentFolder;
         foreach (Imap4Folder folder in enumerable)
         {
-            if (String.IsNullOrEmpty(folder.zgbvkmuo))
+            if (String.IsNullOrEmpty(folder.ParentPath))
             {
                 continue;
             }
 
-            if (dictFolder.ContainsKey(folder.zgbvkmuo))
+            if (dictFolder.ContainsKey(folder.ParentPath))
             {
                 continue;
             }
 
             //Create virtual parent folder
-            string strFullPath = folder.zgbvkmuo;
+            string strFullPath = folder.ParentPath;
             // A parent missing from the list is filled in with NoSelect folders up to the top,
             // e.g. a parent of "A/B/C" adds "A/B/C", "A/B" and "A" unless already present. The
             // walk continues past existing entries, so every ancestor is covered.
@@ -343,25 +344,25 @@ internal partial class zwvtxldh : zwvtxldz
 
         //Find the root virtual folder
         List<Imap4Folder> listFolder = new List<Imap4Folder>();
-        // Folders with an empty zgbvkmuo become roots; every other folder is added to zgbvkmul of
-        // the entry its zgbvkmuo names. The Inbox match ignores case.
+        // Folders with an empty ParentPath become roots; every other folder is added to SubFolderList of
+        // the entry its ParentPath names. The Inbox match ignores case.
         foreach (string key in dictFolder.Keys)
         {
             Imap4Folder folder = dictFolder[key];
-            if (String.IsNullOrEmpty(folder.zgbvkmuo))
+            if (String.IsNullOrEmpty(folder.ParentPath))
             {
                 if (String.Compare(folder.ServerPath, "Inbox", true) == 0)
                 {
-                    folder.zgbvkmup = true;
+                    folder.IsInbox = true;
                 }
 
                 listFolder.Add(folder);
             }
             else
             {
-                if (dictFolder.ContainsKey(folder.zgbvkmuo))
+                if (dictFolder.ContainsKey(folder.ParentPath))
                 {
-                    dictFolder[folder.zgbvkmuo].zgbvkmul.Add(folder);
+                    dictFolder[folder.ParentPath].SubFolderList.Add(folder);
                 }
             }
         }
@@ -374,7 +375,7 @@ internal partial class zwvtxldh : zwvtxldz
         string strUrl = String.Format("{0}labels", zpwwwynb);
 
         zlyptgzr(strUrl, "GET", null);
-        List<Imap4Folder> listFolder = GmailApiResponse.ParseFolders(zmcvlxeh.zuyfhmnb());
+        List<Imap4Folder> listFolder = GmailApiResponse.ParseFolders(zmcvlxeh.zuuhwrcp());
 
         return zlyptgzo(listFolder);
     }
@@ -383,7 +384,7 @@ internal partial class zwvtxldh : zwvtxldz
     {
         string strUrl = String.Format("{0}labels/INBOX", zpwwwynb);
         zlyptgzr(strUrl, "GET", null);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcp();
     }
 
     /// <summary>
@@ -391,13 +392,13 @@ internal partial class zwvtxldh : zwvtxldz
     /// </summary>
     private void zlyptgzr(string strUrl, string strMethod, string strContentType)
     {
-        zmcvlxeh.zuyfhmmu(strUrl);
-        zmcvlxeh.zlcoocxg.Method = strMethod;
+        zmcvlxeh.zuuhwrci(strUrl);
+        zmcvlxeh.zormakjl.Method = strMethod;
         if (!String.IsNullOrEmpty(strContentType))
         {
-            zmcvlxeh.zlcoocxg.ContentType = strContentType;
+            zmcvlxeh.zormakjl.ContentType = strContentType;
         }
-        zmcvlxeh.zuyfhmmw();
+        zmcvlxeh.zuuhwrck();
     }
 
     private string zpwwwynb
@@ -450,7 +451,7 @@ internal partial class zwvtxldh : zwvtxldz
     /// </summary>
     private void zlyptgzt()
     {
-        if (!zxbqnety)
+        if (!IsConnected)
         {
             System.Net.Sockets.SocketException ex = new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NotConnected);   //10057
             throw ex;

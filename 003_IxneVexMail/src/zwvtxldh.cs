@@ -1,15 +1,16 @@
-internal partial class zwvtxldh : zwvtxldz
+namespace IxneVexMail;
+internal partial class zwvtxldh : IMailProtocolHandler
 {
     private bool zmcvlxef;
     private IxneVexMail.MailServer zmcvlxeg;
-    private zwvtxldy zmcvlxeh;
+    private zwjmhpxs zmcvlxeh;
     private IxneVexMail.MailClient zmcvlxei;
     private IxneVexMail.Imap4Folder[] zmcvlxej;
     private string zmcvlxek = "INBOX";
     private string zmcvlxel = "INBOX";
     private string zmcvlxem;
 
-    public bool zxbqnety
+    public bool IsConnected
     {
         get
         {
@@ -21,7 +22,7 @@ internal partial class zwvtxldh : zwvtxldz
         }
     }
 
-    public string zxbqnetz
+    public string DefaultFolderName
     {
         get
         {
@@ -34,44 +35,44 @@ internal partial class zwvtxldh : zwvtxldz
         zmcvlxei = client;
     }
 
-    public void zssvwaxc()
+    public void Close()
     {
         zmcvlxem = null;
-        zxbqnety = false;
+        IsConnected = false;
         // Null-checked, so disconnecting twice does nothing more.
         if (zmcvlxeh != null)
-            zmcvlxeh.zuyfhmng();
+            zmcvlxeh.zuuhwrcu();
         zmcvlxeh = null;
     }
 
-    public void zssvwawy(IxneVexMail.MailServer server)
+    public void Connect(IxneVexMail.MailServer server)
     {
-        // Any earlier connection is closed first. zxbqnety turns true only if zlyptgzq returns
+        // Any earlier connection is closed first. IsConnected turns true only if zlyptgzq returns
         // without throwing.
-        zssvwaxc();
-        zmcvlxeh = new zwvtxldy(zmcvlxei, server);
+        Close();
+        zmcvlxeh = new zwjmhpxs(zmcvlxei, server);
         zmcvlxeg = server;
         zlyptgzq();
-        zxbqnety = true;
-        zmcvlxei.zytyldue();
-        zmcvlxei.zytylduf();
+        IsConnected = true;
+        zmcvlxei.zqajbycr();
+        zmcvlxei.zqajbycs();
     }
 
-    public void zssvwaxb(IxneVexMail.Imap4Folder folder, byte[] content)
+    public void Append(IxneVexMail.Imap4Folder folder, byte[] content)
     {
-        zssvwaxb(folder, content, string.Empty, System.DateTime.Now);
+        Append(folder, content, string.Empty, System.DateTime.Now);
     }
 
-    public void zssvwaxb(IxneVexMail.Imap4Folder folder, byte[] content, string flags)
+    public void Append(IxneVexMail.Imap4Folder folder, byte[] content, string flags)
     {
-        zssvwaxb(folder, content, flags, System.DateTime.Now);
+        Append(folder, content, flags, System.DateTime.Now);
     }
 
-    public void zssvwaxb(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
+    public void Append(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
     {
         string action = BuildAppendRequest(folder, content, flags, internalDate);
-        zmcvlxeh.zuyfhmmz(action);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcn(action);
+        zmcvlxeh.zuuhwrcp();
     }
 
     private string BuildAppendRequest(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
@@ -86,14 +87,14 @@ internal partial class zwvtxldh : zwvtxldz
         // This builds only the items of a JSON label list, not the brackets. For a folder UID of X
         // with the unread flag, the result is "X", "UNREAD".
         string labels = unread ? string.Format("\"{0}\", \"UNREAD\"", folder.UID) : string.Format("\"{0}\"", folder.UID);
-        return zwvtxldi.zonqgcmm(content, labels);
+        return GmailRequestBody.BuildInsertMessage(content, labels);
     }
 
-    public IxneVexMail.Imap4Folder zssvwaxe(IxneVexMail.Imap4Folder parentFolder, string folderName)
+    public IxneVexMail.Imap4Folder CreateFolder(IxneVexMail.Imap4Folder parentFolder, string folderName)
     {
         string apiUrl = BuildCreateFolderRequest(parentFolder, folderName);
-        zmcvlxeh.zuyfhmmx(apiUrl);
-        return IxneVexMail.GmailApiResponse.ParseFolder(zmcvlxeh.zuyfhmnb());
+        zmcvlxeh.zuuhwrcl(apiUrl);
+        return IxneVexMail.GmailApiResponse.ParseFolder(zmcvlxeh.zuuhwrcp());
     }
 
     private string BuildCreateFolderRequest(IxneVexMail.Imap4Folder parentFolder, string folderName)
@@ -104,13 +105,13 @@ internal partial class zwvtxldh : zwvtxldz
         // Nested labels are named by their full path. Parent "Work" and name "Reports" give
         // "Work/Reports".
         string fullName = parentFolder == null ? folderName : string.Format("{0}/{1}", parentFolder.ServerPath, folderName);
-        return zwvtxldi.zonqgcmr(fullName);
+        return GmailRequestBody.BuildCreateLabel(fullName);
     }
 
-    public void zssvwaxg(IxneVexMail.Imap4Folder folder)
+    public void DeleteFolder(IxneVexMail.Imap4Folder folder)
     {
         PrepareDeleteFolderRequest(folder);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcp();
     }
 
     private void PrepareDeleteFolderRequest(IxneVexMail.Imap4Folder folder)
@@ -120,13 +121,13 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(apiUrl, "DELETE", null);
     }
 
-    public bool zssvwaxh(IxneVexMail.Imap4Folder folder)
+    public bool ExamineFolder(IxneVexMail.Imap4Folder folder)
     {
         // Any exception, including a network failure, is reported as false rather than thrown.
         try
         {
             PrepareSelectFolderRequest(folder);
-            zmcvlxeh.zuyfhmnb();
+            zmcvlxeh.zuuhwrcp();
             return true;
         }
         catch { }
@@ -140,14 +141,14 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(apiUrl, "GET", null);
     }
 
-    public void zssvwaxv(IxneVexMail.Imap4Folder folder, string newName)
+    public void RenameFolder(IxneVexMail.Imap4Folder folder, string newName)
     {
         string apiUrl = BuildRenameFolderRequest(folder, newName);
-        zmcvlxeh.zuyfhmmx(apiUrl);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcl(apiUrl);
+        zmcvlxeh.zuuhwrcp();
         // This runs after the response is read, so a failure on the server leaves the local folder
         // name unchanged.
-        folder.zpgkuwuz(newName);
+        folder.Rename(newName);
     }
 
     private string BuildRenameFolderRequest(IxneVexMail.Imap4Folder folder, string newName)
@@ -159,17 +160,17 @@ internal partial class zwvtxldh : zwvtxldz
         // Only the last path segment is replaced, so "Work/Old" renamed to "New" becomes
         // "Work/New". A path with no '/' becomes newName alone.
         string fullName = index == -1 ? newName : string.Format("{0}/{1}", folder.ServerPath.Substring(0, index), newName);
-        return zwvtxldi.zonqgcms(fullName);
+        return GmailRequestBody.BuildRenameLabel(fullName);
     }
 
-    public void zssvwaxi()
+    public void Expunge()
     {
     }
 
-    public int zssvwaxn()
+    public int GetMailCount()
     {
         PrepareMailCountRequest();
-        return IxneVexMail.GmailApiResponse.ParseGetMailCount(zmcvlxeh.zuyfhmnb());
+        return IxneVexMail.GmailApiResponse.ParseGetMailCount(zmcvlxeh.zuuhwrcp());
     }
 
     private void PrepareMailCountRequest()
@@ -181,13 +182,13 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(apiUrl, "GET", null);
     }
 
-    public void zssvwaxd(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
+    public void Copy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
     {
         // The Build methods return the request body. It must be written before the response is
         // read.
         string apiUrl = BuildCopyRequest(info, destFolder);
-        zmcvlxeh.zuyfhmmx(apiUrl);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcl(apiUrl);
+        zmcvlxeh.zuuhwrcp();
     }
 
     private string BuildCopyRequest(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
@@ -195,14 +196,14 @@ internal partial class zwvtxldh : zwvtxldz
         string apiUrl = string.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
         zlyptgzt();
         zlyptgzr(apiUrl, "POST", "application/json");
-        return zwvtxldi.zonqgcmn(destFolder.UID);
+        return GmailRequestBody.BuildAddLabel(destFolder.UID);
     }
 
-    public void zssvwaxs(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
+    public void Move(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
     {
         string apiUrl = BuildMoveRequest(info, destFolder);
-        zmcvlxeh.zuyfhmmx(apiUrl);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcl(apiUrl);
+        zmcvlxeh.zuuhwrcp();
     }
 
     private string BuildMoveRequest(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
@@ -211,10 +212,10 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzt();
         zlyptgzr(apiUrl, "POST", "application/json");
         // Unlike copy, move passes the current label zmcvlxek as well as the destination.
-        return zwvtxldi.zonqgcmo(zmcvlxek, destFolder.UID);
+        return GmailRequestBody.BuildMoveLabel(zmcvlxek, destFolder.UID);
     }
 
-    public void zssvwaxr(IxneVexMail.MailInfo info, bool read)
+    public void MarkAsRead(IxneVexMail.MailInfo info, bool read)
     {
         // The read state is always fetched from the server first and copied into info, even when
         // no change follows. If it already matches, no modify request is sent.
@@ -222,8 +223,8 @@ internal partial class zwvtxldh : zwvtxldz
         if (info.Read == read)
             return;
         string apiUrl = BuildReadFlagRequest(info, read);
-        zmcvlxeh.zuyfhmmx(apiUrl);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcl(apiUrl);
+        zmcvlxeh.zuuhwrcp();
         // This runs only after the modify response has been read, so a failed request leaves
         // info.Read at the server's value.
         info.Read = read;
@@ -234,13 +235,13 @@ internal partial class zwvtxldh : zwvtxldz
         string apiUrl = string.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
         zlyptgzt();
         zlyptgzr(apiUrl, "POST", "application/json");
-        return zwvtxldi.zonqgcmp(read);
+        return GmailRequestBody.BuildReadState(read);
     }
 
     private bool IsMailRead(IxneVexMail.MailInfo info)
     {
         PrepareMinimalMailRequest(info);
-        return IxneVexMail.GmailApiResponse.ParseMailInfo(zmcvlxeh.zuyfhmnb(), false).Read;
+        return IxneVexMail.GmailApiResponse.ParseMailInfo(zmcvlxeh.zuuhwrcp(), false).Read;
     }
 
     private void PrepareMinimalMailRequest(IxneVexMail.MailInfo info)
@@ -250,10 +251,10 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(apiUrl, "GET", null);
     }
 
-    public void zssvwaxf(IxneVexMail.MailInfo info)
+    public void Delete(IxneVexMail.MailInfo info)
     {
         PrepareDeleteMailRequest(info);
-        zmcvlxeh.zuyfhmnb();
+        zmcvlxeh.zuuhwrcp();
     }
 
     private void PrepareDeleteMailRequest(IxneVexMail.MailInfo info)
@@ -263,11 +264,11 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(apiUrl, "DELETE", null);
     }
 
-    public IxneVexMail.Mail zssvwaxm(IxneVexMail.MailInfo info)
+    public IxneVexMail.Mail GetMail(IxneVexMail.MailInfo info)
     {
         PrepareRawMailRequest(info);
-        byte[] mailSource = IxneVexMail.GmailApiResponse.ParseGetMail(zmcvlxeh.zuyfhmne(info));
-        IxneVexMail.Mail mail = zmcvlxei.zytylduq(mailSource);
+        byte[] mailSource = IxneVexMail.GmailApiResponse.ParseGetMail(zmcvlxeh.zuuhwrcs(info));
+        IxneVexMail.Mail mail = zmcvlxei.zqajbydd(mailSource);
         // Size is the length of the decoded raw source, set only after parsing succeeds.
         info.Size = mailSource.Length;
         return mail;
@@ -280,9 +281,9 @@ internal partial class zwvtxldh : zwvtxldz
         zlyptgzr(apiUrl, "GET", null);
     }
 
-    public byte[] zssvwaxo(IxneVexMail.MailInfo info)
+    public byte[] GetMailHeader(IxneVexMail.MailInfo info)
     {
         zlyptgzi(info);
-        return IxneVexMail.GmailApiResponse.ParseGetMailHeader(zmcvlxeh.zuyfhmne(info));
+        return IxneVexMail.GmailApiResponse.ParseGetMailHeader(zmcvlxeh.zuuhwrcs(info));
     }
 }

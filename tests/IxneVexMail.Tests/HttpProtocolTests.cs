@@ -24,7 +24,11 @@ namespace IxneVexMail.Tests
         private static async Task<MailClient> Connect(ServerProtocol protocol, string url, string user, string password)
         {
             MailClient client = new MailClient("TryIt");
-            await client.ConnectAsync(new MailServer(url, 0, user, password, protocol));
+            MailServer server = new MailServer(url, 0, user, password, protocol);
+            // Gmail takes the access token as the password with XOAUTH2 (MS Graph always does).
+            if (protocol == ServerProtocol.GmailRestApi)
+                server.AuthType = ServerAuthType.AuthXOAUTH2;
+            await client.ConnectAsync(server);
             return client;
         }
 
@@ -287,6 +291,86 @@ namespace IxneVexMail.Tests
 
             await client.DeleteFolderAsync(projects);
             Assert.Null(graph.Mailbox.FindFolder(projects.UID));
+        }
+
+        // ---- Gmail REST (the server string points the engine at the stand-in instead of gmail.googleapis.com)
+
+        [Fact]
+        public async Task Gmail_Login_List_Download_Read_Labels_Delete_NewOnly()
+        {
+            using GmailServer gmail = new GmailServer();
+            GmailServer.Label work = gmail.AddLabel("Work");
+            GmailServer.Message first = gmail.AddMessage(Message("Gmail one"), "INBOX", "UNREAD");
+            GmailServer.Message second = gmail.AddMessage(Message("Gmail two"), "INBOX");
+            gmail.AddMessage(Message("Gmail three"), "INBOX", "UNREAD");
+
+            MailClient client = await Connect(ServerProtocol.GmailRestApi, gmail.UserUrl, gmail.User, gmail.AccessToken);
+            Assert.Equal(3, await client.GetMailBoxCountAsync());
+
+            // The read state comes from a second, unread-only listing.
+            MailInfo[] infos = await client.GetMailInfosAsync();
+            Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+            Assert.StartsWith("Gmail one", (await client.GetMailAsync(infos[0])).Subject);
+
+            await client.MarkAsReadAsync(infos[0], true);
+            Assert.DoesNotContain("UNREAD", first.LabelIds);
+
+            CategoryCollection labels = new CategoryCollection();
+            labels.Add(work.Id);
+            await client.SetCategoriesAsync(infos[1], labels);
+            Assert.Contains(work.Id, second.LabelIds);
+            Assert.Equal(work.Id, Assert.Single(await client.GetCategoriesAsync(infos[1])));
+
+            await client.DeleteAsync(infos[0]);
+            Assert.Equal(2, gmail.Messages.Count);
+
+            GetMailInfosParamType newOnly = new GetMailInfosParamType();
+            newOnly.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
+            Assert.Equal(gmail.Messages[1].Mail.Id, Assert.Single(await client.GetMailInfosAsync(newOnly)).UIDL);
+        }
+
+        [Fact]
+        public async Task Gmail_LabelFolders_Append_Copy_Move_ErrorPaths()
+        {
+            using GmailServer gmail = new GmailServer();
+            GmailServer.Label archive = gmail.AddLabel("Archive");
+            gmail.AddLabel("Archive/2025");
+            gmail.AddMessage(Message("Keep"), "INBOX");
+            gmail.AddMessage(Message("Move me"), "INBOX");
+
+            MailClient client = await Connect(ServerProtocol.GmailRestApi, gmail.UserUrl, gmail.User, gmail.AccessToken);
+            Imap4Folder[] folders = await client.GetFoldersAsync();
+            Imap4Folder inbox = Assert.Single(folders, f => f.UID == "INBOX");
+            Imap4Folder archiveFolder = Assert.Single(folders, f => f.Name == "Archive");
+            Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
+
+            Imap4Folder projects = await client.CreateFolderAsync("Projects");
+            await client.RenameFolderAsync(projects, "Plans");
+            Assert.Equal("Plans", Assert.Single(gmail.Labels, l => l.Id == projects.UID).Name);
+
+            await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
+            Assert.Equal("Appended", Assert.Single(gmail.Labelled(projects.UID)).Mail.Header("Subject"));
+
+            // Copy adds the target label; move also takes the label of the selected folder away.
+            MailInfo[] inInbox = await client.GetMailInfosAsync(inbox);
+            await client.CopyMailAsync(inInbox[0], archiveFolder);
+            await client.MoveMailAsync(inInbox[1], projects);
+            Assert.Equal("Keep", Assert.Single(gmail.Labelled(archive.Id)).Mail.Header("Subject"));
+            Assert.Equal("Keep", Assert.Single(gmail.Labelled("INBOX")).Mail.Header("Subject"));
+            Assert.Equal(2, gmail.Labelled(projects.UID).Count());
+
+            await client.DeleteFolderAsync(projects);
+            Assert.DoesNotContain(gmail.Labels, l => l.Id == projects.UID);
+
+            Assert.Empty(await client.GetMailInfosAsync(archiveFolder.SubFolders[0]));
+            MailInfo gone = new MailInfo();
+            gone.UIDL = "mail9999";
+            MailServerException notFound = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailAsync(gone));
+            Assert.Equal("404", notFound.Source);
+
+            MailServerException denied = await Assert.ThrowsAsync<MailServerException>(() => Connect(ServerProtocol.GmailRestApi, gmail.UserUrl, gmail.User, "expired"));
+            Assert.Equal("401", denied.Source);
+            Assert.Contains("UNAUTHENTICATED", denied.Message);
         }
 
         [Fact]

@@ -3,7 +3,8 @@
 // date range, subject and sender text): the FindItem restriction that the EWS request builder
 // (EwsRequestBuilder.2.cs BuildFindItems) puts between the paging view and ParentFolderIds, and the
 // OData $filter that the MS Graph engine (zwjmhpxd.cs) puts in front of its other query options, and
-// the WHERE terms that the Exchange WebDAV SEARCH (DavRequestBuilder.BuildSearchRequest) appends.
+// the WHERE terms that the Exchange WebDAV SEARCH (DavRequestBuilder.BuildSearchRequest) appends, and
+// the search words of the Gmail messages list (the q parameter of the Gmail engine zwvtxldh).
 using System;
 using System.Collections.Generic;
 using System.Security;
@@ -96,6 +97,32 @@ namespace IxneVexMail
             if (!string.IsNullOrEmpty(m_SenderContains))
                 sql.Append("AND \"urn:schemas:httpmail:from\" LIKE '%" + m_SenderContains.Replace("'", "''") + "%' ");
             return sql.ToString();
+        }
+
+        /// <summary>
+        /// Gmail search words, URL-escaped, e.g. "is:unread after:2026/01/01 subject:(report)".
+        /// </summary>
+        internal string BuildGmailQuery()
+        {
+            List<string> words = new List<string>();
+            if ((m_option & GetMailInfosOptionType.NewOnly) == GetMailInfosOptionType.NewOnly)
+                words.Add("is:unread");
+            else if ((m_option & GetMailInfosOptionType.ReadOnly) == GetMailInfosOptionType.ReadOnly)
+                words.Add("is:read");
+
+            if ((m_option & GetMailInfosOptionType.DateRange) == GetMailInfosOptionType.DateRange)
+            {
+                if (m_DateRange.SINCE > DateTimeOffset.MinValue)
+                    words.Add("after:" + m_DateRange.SINCE.ToUnixTimeSeconds());
+                if (m_DateRange.BEFORE < DateTimeOffset.MaxValue)
+                    words.Add("before:" + m_DateRange.BEFORE.ToUnixTimeSeconds());
+            }
+
+            if (!string.IsNullOrEmpty(m_SubjectContains))
+                words.Add("subject:(" + m_SubjectContains + ")");
+            if (!string.IsNullOrEmpty(m_SenderContains))
+                words.Add("from:(" + m_SenderContains + ")");
+            return Uri.EscapeDataString(string.Join(" ", words));
         }
 
         private static string EwsCompare(string op, string field, string value)

@@ -42,6 +42,9 @@ namespace IxneVexMail
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
+                case ServerProtocol.GmailRestApi:
+                    m_oProtocol = new zwvtxldh(this);
+                    break;
                 default:
                     throw new Exception("Invalid protocol!");
             }
@@ -85,6 +88,9 @@ namespace IxneVexMail
                     break;
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
+                    break;
+                case ServerProtocol.GmailRestApi:
+                    m_oProtocol = new zwvtxldh(this);
                     break;
                 default:
                     throw new Exception("Invalid protocol!");

@@ -1,11 +1,24 @@
 // New file (helper http, for the owner of CategoryCollection to take over): the PATCH body with which
-// the MS Graph engine (zwjmhpxd.cs SetMailCategories) replaces a message's categories.
+// the MS Graph engine (zwjmhpxd.cs SetMailCategories) replaces a message's categories, and the
+// enumeration of the names that the Gmail request builder (GmailRequestBody.BuildCategoryChange) walks.
+using System.Collections;
+using System.Collections.Generic;
 using System.Text;
 
 namespace IxneVexMail
 {
-    public sealed partial class CategoryCollection
+    public sealed partial class CategoryCollection : IEnumerable<string>
     {
+        public IEnumerator<string> GetEnumerator()
+        {
+            return m_Categories.GetEnumerator();
+        }
+
+        IEnumerator IEnumerable.GetEnumerator()
+        {
+            return m_Categories.GetEnumerator();
+        }
+
         internal string ToGraphJson()
         {
             StringBuilder sb = new StringBuilder("{\"categories\": [");

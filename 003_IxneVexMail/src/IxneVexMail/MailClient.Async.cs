@@ -33,21 +33,18 @@ namespace IxneVexMail
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
-#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
-#endif
-#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
-#endif
-#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
-#endif
+                case ServerProtocol.GmailRestApi:
+                    m_oProtocol = new zwvtxldh(this);
+                    break;
                 default:
                     throw new Exception("Invalid protocol!");
             }
@@ -83,21 +80,18 @@ namespace IxneVexMail
                 case ServerProtocol.Imap4:
                     m_oProtocol = new Imap4Protocol(this);
                     break;
-#if EWS_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeEWS:
                     m_oProtocol = new ExchangeEWSProtocol(this);
                     break;
-#endif
-#if WEBDAV_ENGINE // engine not in the build yet
                 case ServerProtocol.ExchangeWebDAV:
                     m_oProtocol = new ExchangeWebDAVProtocol(this);
                     break;
-#endif
-#if GRAPH_ENGINE // engine not in the build yet
                 case ServerProtocol.MsGraphApi:
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
-#endif
+                case ServerProtocol.GmailRestApi:
+                    m_oProtocol = new zwvtxldh(this);
+                    break;
                 default:
                     throw new Exception("Invalid protocol!");
             }

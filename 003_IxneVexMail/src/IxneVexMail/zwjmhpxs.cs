@@ -9,8 +9,8 @@ namespace IxneVexMail {
     /// <summary>
     /// Wraps one HttpWebRequest at a time for a MailClient. Each zuuhwrci/zuuhwrcj/CreateRequest
     /// call replaces the previous request, so a send must be followed by its receive before the
-    /// next request is built. Cookies from a form login live here and are reused only by requests
-    /// built through CreateRequest.
+    /// next request is built. Cookies from a form login live here and go with the requests built
+    /// through zuuhwrci and CreateRequest.
     /// </summary>
     class zwjmhpxs {
 
@@ -45,25 +45,26 @@ namespace IxneVexMail {
             client = mailClient;
             server = mailServer;
             timeout = client.Timeout;
-            client.zhdyxijf.zqeytikw(mailServer.ToConversationString());
+            client.zhdyxijf.WriteSection(mailServer.ToConversationString());
             InitSecurity();
         }
 
         /// <summary>
-        /// Builds a request with the default method (GET), no body type and no cookies. Proxy and
+        /// Builds a request with the default method (GET), no body type and the forms-login cookies. Proxy and
         /// credentials are applied after the time-outs are set.
         /// </summary>
         public void zuuhwrci(String url) {
             String address = (url);
 
-            this.client.zhdyxijf.zqeytikt(String.Format("Requesting {0} ...", address));
+            this.client.zhdyxijf.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
             // client.Timeout is in seconds and HttpWebRequest wants milliseconds, so 30 becomes
             // 30000.
             request.Timeout = this.client.Timeout * 1000;
             request.ReadWriteTimeout = this.client.Timeout * 1000;
 
-
+            // The session cookies of a forms login go with every request built here.
+            ApplyCookies();
             ApplyProxy();
             ApplyCredentials();
         }
@@ -73,7 +74,7 @@ namespace IxneVexMail {
         /// </summary>
         public void zuuhwrcj(String url) {
             String address = (url);
-            this.client.zhdyxijf.zqeytikt(String.Format("Requesting {0} ...", address));
+            this.client.zhdyxijf.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
 
             request.Method = "POST";
@@ -280,10 +281,10 @@ namespace IxneVexMail {
                 // Command replies are logged in full, while data replies are logged only by size
                 // to keep message bodies out of the log.
                 if (!isData) {
-                    client.zhdyxijf.zqeytikz(buffer.ToArray());
+                    client.zhdyxijf.WriteServerBytes(buffer.ToArray());
                 }
                 else {
-                    client.zhdyxijf.zqeytila(String.Format("[Data Stream Received {0}]\r\n", received));
+                    client.zhdyxijf.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
                 }
 
                 return buffer.ToArray();
@@ -321,10 +322,10 @@ namespace IxneVexMail {
             }
 
             if (!isData) {
-                client.zhdyxijf.zqeytikx(data);
+                client.zhdyxijf.WriteClientBytes(data);
             }
             else {
-                client.zhdyxijf.zqeytiky(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
+                client.zhdyxijf.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
             }
         }
 
@@ -415,7 +416,7 @@ namespace IxneVexMail {
                 // Add the X-AnchorMailbox Header, refer to 
                 // http://msdn.microsoft.com/en-us/library/office/bb408523%28v=exchg.150%29.aspx#sectionSection4
 
-                String anchorMailbox = server.zxrtvall();
+                String anchorMailbox = server.GetEwsVersion();
                 // The header is added only when zxrtvall returns a non-empty value.
                 if (anchorMailbox.Length > 0) {
                     request.Headers.Add("X-AnchorMailbox", anchorMailbox);
@@ -425,7 +426,7 @@ namespace IxneVexMail {
 
         private void HandleWebException(ref WebException ex) {
             // Try to construct the exception string from server response if there is
-            client.zhdyxijf.zqeytiku(ex.Message);
+            client.zhdyxijf.WriteException(ex.Message);
 
             if (ex.Status == WebExceptionStatus.ProtocolError) {
                 HttpWebResponse response = (HttpWebResponse)ex.Response;
@@ -439,7 +440,7 @@ namespace IxneVexMail {
                         String text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
                         stream.Close();
                         if (!string.IsNullOrEmpty(text)) {
-                            client.zhdyxijf.zqeytikw(text);
+                            client.zhdyxijf.WriteSection(text);
                         }
 
                         if (text == null) {
@@ -622,10 +623,10 @@ namespace IxneVexMail {
             }
 
             if (!isData) {
-                client.zhdyxijf.zqeytikx(data);
+                client.zhdyxijf.WriteClientBytes(data);
             }
             else {
-                client.zhdyxijf.zqeytiky(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
+                client.zhdyxijf.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
             }
         }
 
@@ -772,10 +773,10 @@ namespace IxneVexMail {
                 }
 
                 if (!isData) {
-                    client.zhdyxijf.zqeytikz(buffer.ToArray());
+                    client.zhdyxijf.WriteServerBytes(buffer.ToArray());
                 }
                 else {
-                    client.zhdyxijf.zqeytila(String.Format("[Data Stream Received {0}]\r\n", received));
+                    client.zhdyxijf.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
                 }
 
                 return buffer.ToArray();

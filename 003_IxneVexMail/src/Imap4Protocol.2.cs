@@ -372,6 +372,8 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         SendCommand(command);
         ReadResponses();
         Imap4Folder folder = new Imap4Folder(path, delimiter);
+        folder.FullPath = FolderNameCodec.DecodeFolderName(folder.ServerPath);
+        folder.Name = FolderNameCodec.DecodeFolderName(folder.Name);
         if (parent != null)
         {
             parent.SubFolderList.Add(folder);
@@ -521,6 +523,8 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         string[] flags = parser.ReadFlagList();
         parser.ReadAtomStringOrNil();
         Imap4Folder folder = new Imap4Folder((string)parser.ReadAtomStringOrNil().Value, delimiter);
+        folder.FullPath = FolderNameCodec.DecodeFolderName(folder.ServerPath);
+        folder.Name = FolderNameCodec.DecodeFolderName(folder.Name);
         StringBuilder flagText = new StringBuilder();
         for (int i = 0; i < flags.Length; i++)
         {
@@ -1079,6 +1083,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         SendCommand(command);
         ReadResponses();
         folder.Rename(newName);
+        folder.ServerPath = newPath;
     }
 
     public void Reset()

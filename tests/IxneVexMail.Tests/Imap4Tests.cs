@@ -90,8 +90,10 @@ namespace IxneVexMail.Tests
             Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
 
             // A non-ASCII name goes to the server in modified UTF-7 through the library's own codec.
+            // The listed folder keeps that path for the server and shows the name decoded.
             await client.CreateFolderAsync("Entw\u00fcrfe");
-            Assert.Contains(await client.GetFoldersAsync(), f => f.ServerPath == "Entw&APw-rfe");
+            folders = await client.GetFoldersAsync();
+            Assert.Contains(folders, f => f.ServerPath == "Entw&APw-rfe" && f.Name == "Entw\u00fcrfe" && f.FullPath == "Entw\u00fcrfe");
 
             await client.DeleteFolderAsync(archive);
             Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive");

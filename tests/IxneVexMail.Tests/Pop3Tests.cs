@@ -195,6 +195,40 @@ namespace IxneVexMail.Tests
             }
         }
 
+        [Fact]
+        public async Task Pop3_ThroughHttpConnectProxy_WithBasicAuth()
+        {
+            TestServer.Fill("pop2", TestServer.Message("One"), TestServer.Message("Two"));
+            MailServer server = Server("pop2");
+            server.SocksProxyServer = TestServer.Host;
+            server.SocksProxyPort = TestServer.HttpProxyPort;
+            server.ProxyProtocol = SocksProxyProtocol.Http;
+            server.SocksProxyUser = "proxyuser";
+            server.SocksProxyPassword = "proxysecret";
+            int passed = HttpProxyPasses();
+            MailClient client = await Connect(server);
+            Assert.Equal(2, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+            Assert.Equal(passed + 1, HttpProxyPasses());
+
+            // The proxy refuses a wrong password; the client reports its answer.
+            server.SocksProxyPassword = "wrong";
+            await Assert.ThrowsAsync<ProxyServerException>(() => Connect(server));
+            Assert.Equal(passed + 1, HttpProxyPasses());
+        }
+
+        // The tunnels the HTTP proxy (tinyproxy) has opened, from its log.
+        private static int HttpProxyPasses()
+        {
+            int count = 0;
+            foreach (string line in File.ReadAllLines(Path.Combine(TestServer.Dir, "tinyproxy.log")))
+            {
+                if (line.Contains("Established connection to host"))
+                    count++;
+            }
+            return count;
+        }
+
         // The connections the SOCKS proxy (dante) has passed to the POP3 port, from its log.
         private static int ProxyPasses()
         {

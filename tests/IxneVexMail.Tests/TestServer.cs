@@ -1,5 +1,5 @@
 // The test mail server: Debian's dovecot, started on 127.0.0.1 by dovecot/start.sh (by .ci/run, or here when
-// its POP3 port is closed), with Debian's dante-server as SOCKS proxy. The tests trust its self-signed certificate through the CurrentUser root store and
+// its POP3 port is closed), with Debian's dante-server as SOCKS proxy and tinyproxy as HTTP CONNECT proxy. The tests trust its self-signed certificate through the CurrentUser root store and
 // put mail into the users' maildirs themselves.
 using System;
 using System.Diagnostics;
@@ -19,6 +19,7 @@ namespace IxneVexMail.Tests
         public const int ImapPort = 10143;
         public const int ImapsPort = 10993;
         public const int SocksPort = 10180;
+        public const int HttpProxyPort = 10181;
         public const string Password = "secret";
 
         public static readonly string Dir = Environment.GetEnvironmentVariable("IXM_DOVECOT_DIR") ?? "/tmp/ixm-dovecot";

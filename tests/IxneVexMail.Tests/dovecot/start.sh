@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the test POP3/IMAP4 server (Debian's dovecot) on 127.0.0.1: POP3 10110, POP3S 10995, IMAP 10143,
-# IMAPS 10993; and the SOCKS4/SOCKS5 proxy (Debian's dante-server) on 127.0.0.1 10180. Run folder: $IXM_DOVECOT_DIR (default /tmp/ixm-dovecot), holding a self-signed certificate made
+# IMAPS 10993; the SOCKS4/SOCKS5 proxy (Debian's dante-server) on 127.0.0.1 10180; and the HTTP CONNECT proxy
+# (Debian's tinyproxy, Basic authentication) on 127.0.0.1 10181. Run folder: $IXM_DOVECOT_DIR (default /tmp/ixm-dovecot), holding a self-signed certificate made
 # here (cert.pem, trusted by the tests), the users file, the maildirs (mail/<user>) and the log.
 # A server already started from this folder is stopped first.
 set -euo pipefail
@@ -10,9 +11,11 @@ if [ -f "$dir/dovecot.conf" ]; then
   dovecot -c "$dir/dovecot.conf" stop 2>/dev/null || true
   sleep 1
 fi
-if [ -f "$dir/danted.pid" ]; then
-  kill "$(cat "$dir/danted.pid")" 2>/dev/null || true
-fi
+for pid in danted.pid tinyproxy.pid; do
+  if [ -f "$dir/$pid" ]; then
+    kill "$(cat "$dir/$pid")" 2>/dev/null || true
+  fi
+done
 rm -rf "$dir"
 mkdir -p "$dir/run" "$dir/state" "$dir/mail" "$dir/home"
 chmod 0777 "$dir/mail" "$dir/home"
@@ -27,6 +30,10 @@ sed "s#@DIR@#$dir#g" "$here/dovecot.conf.in" > "$dir/dovecot.conf"
 dovecot -c "$dir/dovecot.conf"
 sed "s#@DIR@#$dir#g" "$here/danted.conf.in" > "$dir/danted.conf"
 danted -D -f "$dir/danted.conf" -p "$dir/danted.pid"
+sed "s#@DIR@#$dir#g" "$here/tinyproxy.conf.in" > "$dir/tinyproxy.conf"
+# tinyproxy writes its log as the user nobody.
+install -m 0666 /dev/null "$dir/tinyproxy.log"
+tinyproxy -c "$dir/tinyproxy.conf"
 for i in $(seq 1 50); do
   if (exec 3<>/dev/tcp/127.0.0.1/10110) 2>/dev/null; then
     echo "dovecot started in $dir"

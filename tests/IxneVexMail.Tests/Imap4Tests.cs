@@ -167,6 +167,22 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
+        public async Task Imap4_XOAuth2_ValidAndWrongToken()
+        {
+            TestServer.Fill("imap6", TestServer.Message("One"));
+            MailServer server = Server("imap6");
+            server.AuthType = ServerAuthType.AuthXOAUTH2;
+            server.Password = TestServer.IssueToken("imap6");
+            MailClient client = await Connect(server);
+            Assert.Contains("AUTHENTICATE XOAUTH2", client.Conversation);
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+
+            server.Password = "not-a-token";
+            await Assert.ThrowsAsync<MailServerException>(() => Connect(server));
+        }
+
+        [Fact]
         public async Task Imap4_WrongPassword_And_MissingFolder()
         {
             TestServer.Fill("imap5", TestServer.Message("One"));

@@ -91,6 +91,22 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
+        public async Task Pop3_XOAuth2_ValidAndWrongToken()
+        {
+            TestServer.Fill("pop3", TestServer.Message("One"));
+            MailServer server = Server("pop3");
+            server.AuthType = ServerAuthType.AuthXOAUTH2;
+            server.Password = TestServer.IssueToken("pop3");
+            MailClient client = await Connect(server);
+            Assert.Contains("AUTH XOAUTH2", client.Conversation);
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+
+            server.Password = "not-a-token";
+            await Assert.ThrowsAsync<MailServerException>(() => Connect(server));
+        }
+
+        [Fact]
         public async Task Pop3_List_Count_Download_And_HeaderOnly()
         {
             TestServer.Fill("pop4", TestServer.Message("Alpha", "First body"), TestServer.Message("Beta", "Second body"));

@@ -1,5 +1,5 @@
 // The test mail server: Debian's dovecot, started on 127.0.0.1 by dovecot/start.sh (by .ci/run, or here when
-// its POP3 port is closed), with Debian's dante-server as SOCKS proxy and tinyproxy as HTTP CONNECT proxy. The tests trust its self-signed certificate through the CurrentUser root store and
+// its POP3 port is closed), with Debian's dante-server as SOCKS proxy, tinyproxy as HTTP CONNECT proxy and the OAuth2 token introspection stand-in. The tests trust its self-signed certificate through the CurrentUser root store and
 // put mail into the users' maildirs themselves.
 using System;
 using System.Diagnostics;
@@ -92,6 +92,19 @@ namespace IxneVexMail.Tests
                 File.WriteAllText(file, mails[i], new UTF8Encoding(false));
                 File.SetUnixFileMode(file, open);
             }
+        }
+
+        /// <summary>
+        /// A new XOAUTH2 access token for the user, handed to the token introspection stand-in that dovecot asks.
+        /// </summary>
+        public static string IssueToken(string user)
+        {
+            EnsureStarted();
+            string token = Guid.NewGuid().ToString("N");
+            // One writer at a time: the test classes run in parallel.
+            lock (Gate)
+                File.AppendAllText(Path.Combine(Dir, "oauth2-tokens"), token + " " + user + "\n");
+            return token;
         }
 
         /// <summary>

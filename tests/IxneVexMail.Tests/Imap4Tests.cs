@@ -90,8 +90,10 @@ namespace IxneVexMail.Tests
             Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
 
             // A non-ASCII name goes to the server in modified UTF-7 through the library's own codec.
+            // The listed folder keeps that path for the server and shows the name decoded.
             await client.CreateFolderAsync("Entw\u00fcrfe");
-            Assert.Contains(await client.GetFoldersAsync(), f => f.ServerPath == "Entw&APw-rfe");
+            folders = await client.GetFoldersAsync();
+            Assert.Contains(folders, f => f.ServerPath == "Entw&APw-rfe" && f.Name == "Entw\u00fcrfe" && f.FullPath == "Entw\u00fcrfe");
 
             await client.DeleteFolderAsync(archive);
             Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive");
@@ -162,6 +164,22 @@ namespace IxneVexMail.Tests
             Assert.False(targetInfos[2].Read);
             Assert.True(targetInfos[3].Read);
             await client.CloseAsync();
+        }
+
+        [Fact]
+        public async Task Imap4_XOAuth2_ValidAndWrongToken()
+        {
+            TestServer.Fill("imap6", TestServer.Message("One"));
+            MailServer server = Server("imap6");
+            server.AuthType = ServerAuthType.AuthXOAUTH2;
+            server.Password = TestServer.IssueToken("imap6");
+            MailClient client = await Connect(server);
+            Assert.Contains("AUTHENTICATE XOAUTH2", client.Conversation);
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+
+            server.Password = "not-a-token";
+            await Assert.ThrowsAsync<MailServerException>(() => Connect(server));
         }
 
         [Fact]

@@ -91,6 +91,22 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
+        public async Task Pop3_XOAuth2_ValidAndWrongToken()
+        {
+            TestServer.Fill("pop3", TestServer.Message("One"));
+            MailServer server = Server("pop3");
+            server.AuthType = ServerAuthType.AuthXOAUTH2;
+            server.Password = TestServer.IssueToken("pop3");
+            MailClient client = await Connect(server);
+            Assert.Contains("AUTH XOAUTH2", client.Conversation);
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+
+            server.Password = "not-a-token";
+            await Assert.ThrowsAsync<MailServerException>(() => Connect(server));
+        }
+
+        [Fact]
         public async Task Pop3_List_Count_Download_And_HeaderOnly()
         {
             TestServer.Fill("pop4", TestServer.Message("Alpha", "First body"), TestServer.Message("Beta", "Second body"));
@@ -193,6 +209,40 @@ namespace IxneVexMail.Tests
                 await client.CloseAsync();
                 Assert.Equal(passed + 1, ProxyPasses());
             }
+        }
+
+        [Fact]
+        public async Task Pop3_ThroughHttpConnectProxy_WithBasicAuth()
+        {
+            TestServer.Fill("pop2", TestServer.Message("One"), TestServer.Message("Two"));
+            MailServer server = Server("pop2");
+            server.SocksProxyServer = TestServer.Host;
+            server.SocksProxyPort = TestServer.HttpProxyPort;
+            server.ProxyProtocol = SocksProxyProtocol.Http;
+            server.SocksProxyUser = "proxyuser";
+            server.SocksProxyPassword = "proxysecret";
+            int passed = HttpProxyPasses();
+            MailClient client = await Connect(server);
+            Assert.Equal(2, await client.GetMailBoxCountAsync());
+            await client.CloseAsync();
+            Assert.Equal(passed + 1, HttpProxyPasses());
+
+            // The proxy refuses a wrong password; the client reports its answer.
+            server.SocksProxyPassword = "wrong";
+            await Assert.ThrowsAsync<ProxyServerException>(() => Connect(server));
+            Assert.Equal(passed + 1, HttpProxyPasses());
+        }
+
+        // The tunnels the HTTP proxy (tinyproxy) has opened, from its log.
+        private static int HttpProxyPasses()
+        {
+            int count = 0;
+            foreach (string line in File.ReadAllLines(Path.Combine(TestServer.Dir, "tinyproxy.log")))
+            {
+                if (line.Contains("Established connection to host"))
+                    count++;
+            }
+            return count;
         }
 
         // The connections the SOCKS proxy (dante) has passed to the POP3 port, from its log.

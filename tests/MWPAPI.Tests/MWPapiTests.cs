@@ -147,7 +147,7 @@ namespace MWPAPI.Tests
             Assert.Equal(Live.Ack, logs.SetupManualLogAccount("127.0.0.1", 25, false, false, "", "", "to@example.com", "me@example.com"));
             string apiLog = b.Data + "logs_" + DateTime.Now.ToString("MM-dd-yyyy") + "/MWPapi.log";
             b.Api.APIlog("Job22", eLogLevel.info, "preview");
-            for (int i = 0; i < 50 && !File.Exists(apiLog); i++) Thread.Sleep(100); // the API logs on a background thread
+            for (int i = 0; i < 100 && !File.Exists(apiLog); i++) Thread.Sleep(100); // the API logs on a background thread
             string preview = logs.ManualLogPreview(3, "extra text", "Support");
             Assert.Contains("extra text", preview);
             Assert.True(preview.Contains("MWPapi.log"), preview);

@@ -7,7 +7,8 @@ namespace IxneVexMail
     /// What MailClient calls on the protocol engine of the connected server (m_oProtocol): one
     /// implementation per protocol, and DisconnectedMailProtocol while no server is connected.
     /// Written from DisconnectedMailProtocol's members (the obfuscated engines call the same
-    /// interface zwjmhpxt); the first commit uses it but holds no definition.
+    /// interface zwjmhpxt); the first commit uses it but holds no definition. An engine without
+    /// async bodies of its own gets the Task forms below, which run its synchronous members.
     /// </summary>
     internal interface IMailProtocolHandler
     {
@@ -52,42 +53,42 @@ namespace IxneVexMail
         void SetMailFlags(MailInfo info, string flags);
         string GetMailFlags(MailInfo info);
         void ClearMailFlags(MailInfo info);
-        Task ConnectAsync(MailServer server);
-        Task<Imap4Folder[]> GetFoldersAsync();
-        Task<Imap4Folder[]> GetSubscribedFoldersAsync();
-        Task<Imap4Folder> CreateFolderAsync(Imap4Folder parent, string name);
-        Task DeleteFolderAsync(Imap4Folder folder);
-        Task<bool> ExamineFolderAsync(Imap4Folder folder);
-        Task<MailInfo[]> GetMailInfosAsync(GetMailInfosParamType param);
-        Task<Mail> GetMailAsync(MailInfo info);
-        Task<byte[]> GetMailHeaderAsync(MailInfo info);
-        Task<int> GetMailCountAsync();
-        Task DeleteAsync(MailInfo info);
-        Task UndeleteAsync(MailInfo info);
-        Task MarkAsReadAsync(MailInfo info, bool read);
-        Task AppendAsync(Imap4Folder folder, byte[] content);
-        Task AppendAsync(Imap4Folder folder, byte[] content, string flags);
-        Task AppendAsync(Imap4Folder folder, byte[] content, string flags, DateTime internalDate);
-        Task SelectFolderAsync(Imap4Folder folder);
-        Task CopyAsync(MailInfo info, Imap4Folder destination);
-        Task MoveAsync(MailInfo info, Imap4Folder destination);
-        Task ExpungeAsync();
-        Task QuitAsync();
-        Task RenameFolderAsync(Imap4Folder folder, string newName);
-        Task NoopAsync();
-        Task LogoutAsync();
-        Task ResetAsync();
-        Task<CategoryCollection> GetMailCategoriesAsync(MailInfo info);
-        Task SetMailCategoriesAsync(MailInfo info, CategoryCollection categories);
-        Task ChangeMailFlagsAsync(MailInfo info, string flags);
-        Task<string> GetMailFlagsAsync(MailInfo info);
-        Task ClearMailFlagsAsync(MailInfo info);
-        Task SetMailFlagsAsync(MailInfo info, string flags);
-        Task SubscribeFolderAsync(Imap4Folder folder);
-        Task UnsubscribeFolderAsync(Imap4Folder folder);
-        Task<string> SendCommandAsync(string command);
-        Task<string> GetFolderStatusAsync(Imap4Folder folder);
-        Task<MailInfo[]> GetMailInfosExAsync(GetMailInfosParamType param);
-        Task<MailInfo[]> SearchMailAsync(string query);
+        Task ConnectAsync(MailServer server) { return Task.Run(() => Connect(server)); }
+        Task<Imap4Folder[]> GetFoldersAsync() { return Task.Run(() => GetFolders()); }
+        Task<Imap4Folder[]> GetSubscribedFoldersAsync() { return Task.Run(() => GetSubscribedFolders()); }
+        Task<Imap4Folder> CreateFolderAsync(Imap4Folder parent, string name) { return Task.Run(() => CreateFolder(parent, name)); }
+        Task DeleteFolderAsync(Imap4Folder folder) { return Task.Run(() => DeleteFolder(folder)); }
+        Task<bool> ExamineFolderAsync(Imap4Folder folder) { return Task.Run(() => ExamineFolder(folder)); }
+        Task<MailInfo[]> GetMailInfosAsync(GetMailInfosParamType param) { return Task.Run(() => GetMailInfos(param)); }
+        Task<Mail> GetMailAsync(MailInfo info) { return Task.Run(() => GetMail(info)); }
+        Task<byte[]> GetMailHeaderAsync(MailInfo info) { return Task.Run(() => GetMailHeader(info)); }
+        Task<int> GetMailCountAsync() { return Task.Run(() => GetMailCount()); }
+        Task DeleteAsync(MailInfo info) { return Task.Run(() => Delete(info)); }
+        Task UndeleteAsync(MailInfo info) { return Task.Run(() => Undelete(info)); }
+        Task MarkAsReadAsync(MailInfo info, bool read) { return Task.Run(() => MarkAsRead(info, read)); }
+        Task AppendAsync(Imap4Folder folder, byte[] content) { return Task.Run(() => Append(folder, content)); }
+        Task AppendAsync(Imap4Folder folder, byte[] content, string flags) { return Task.Run(() => Append(folder, content, flags)); }
+        Task AppendAsync(Imap4Folder folder, byte[] content, string flags, DateTime internalDate) { return Task.Run(() => Append(folder, content, flags, internalDate)); }
+        Task SelectFolderAsync(Imap4Folder folder) { return Task.Run(() => SelectFolder(folder)); }
+        Task CopyAsync(MailInfo info, Imap4Folder destination) { return Task.Run(() => Copy(info, destination)); }
+        Task MoveAsync(MailInfo info, Imap4Folder destination) { return Task.Run(() => Move(info, destination)); }
+        Task ExpungeAsync() { return Task.Run(() => Expunge()); }
+        Task QuitAsync() { return Task.Run(() => Quit()); }
+        Task RenameFolderAsync(Imap4Folder folder, string newName) { return Task.Run(() => RenameFolder(folder, newName)); }
+        Task NoopAsync() { return Task.Run(() => Noop()); }
+        Task LogoutAsync() { return Task.Run(() => Logout()); }
+        Task ResetAsync() { return Task.Run(() => Reset()); }
+        Task<CategoryCollection> GetMailCategoriesAsync(MailInfo info) { return Task.Run(() => GetMailCategories(info)); }
+        Task SetMailCategoriesAsync(MailInfo info, CategoryCollection categories) { return Task.Run(() => SetMailCategories(info, categories)); }
+        Task ChangeMailFlagsAsync(MailInfo info, string flags) { return Task.Run(() => ChangeMailFlags(info, flags)); }
+        Task<string> GetMailFlagsAsync(MailInfo info) { return Task.Run(() => GetMailFlags(info)); }
+        Task ClearMailFlagsAsync(MailInfo info) { return Task.Run(() => ClearMailFlags(info)); }
+        Task SetMailFlagsAsync(MailInfo info, string flags) { return Task.Run(() => SetMailFlags(info, flags)); }
+        Task SubscribeFolderAsync(Imap4Folder folder) { return Task.Run(() => SubscribeFolder(folder)); }
+        Task UnsubscribeFolderAsync(Imap4Folder folder) { return Task.Run(() => UnsubscribeFolder(folder)); }
+        Task<string> SendCommandAsync(string command) { return Task.Run(() => SendCommand(command)); }
+        Task<string> GetFolderStatusAsync(Imap4Folder folder) { return Task.Run(() => GetFolderStatus(folder)); }
+        Task<MailInfo[]> GetMailInfosExAsync(GetMailInfosParamType param) { return Task.Run(() => GetMailInfosEx(param)); }
+        Task<MailInfo[]> SearchMailAsync(string query) { return Task.Run(() => SearchMail(query)); }
     }
 }

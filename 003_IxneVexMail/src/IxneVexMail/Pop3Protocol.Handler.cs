@@ -8,7 +8,8 @@ namespace IxneVexMail
     /// first-commit file: the async forms of NOOP, QUIT, RSET, a raw command and three login steps
     /// (greeting, USER/PASS, XOAUTH2) that the async connect calls, each written as the engine's
     /// sync body (Pop3Protocol.cs, zwvtxlew.cs) over the connection's async calls; and the folder
-    /// and flag operations that POP3 lacks, which throw as the engine's other ones do.
+    /// and flag operations that POP3 lacks, which throw as the engine's other ones do (the Task
+    /// forms of those the engine already throws for are the interface's).
     /// </summary>
     internal partial class Pop3Protocol
     {
@@ -146,37 +147,13 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public async Task ChangeMailFlagsAsync(MailInfo info, string flags)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
         public async Task CopyAsync(MailInfo info, Imap4Folder destination)
         {
             await Task.Delay(0);
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public async Task<Imap4Folder> CreateFolderAsync(Imap4Folder parent, string name)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task DeleteFolderAsync(Imap4Folder folder)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
         public async Task<bool> ExamineFolderAsync(Imap4Folder folder)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task<string> GetFolderStatusAsync(Imap4Folder folder)
         {
             await Task.Delay(0);
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
@@ -194,58 +171,11 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public async Task MarkAsReadAsync(MailInfo info, bool read)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task MoveAsync(MailInfo info, Imap4Folder destination)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task RenameFolderAsync(Imap4Folder folder, string newName)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task<MailInfo[]> SearchMailAsync(string query)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task SelectFolderAsync(Imap4Folder folder)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task SetMailCategoriesAsync(MailInfo info, CategoryCollection categories)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
         public async Task SetMailFlagsAsync(MailInfo info, string flags)
         {
             await Task.Delay(0);
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public async Task SubscribeFolderAsync(Imap4Folder folder)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task UnsubscribeFolderAsync(Imap4Folder folder)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
     }
 }

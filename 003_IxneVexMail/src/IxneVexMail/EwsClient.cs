@@ -9,8 +9,9 @@ namespace IxneVexMail
     /// <summary>
     /// Exchange Web Services protocol client.
     /// </summary>
-    internal class EwsClient : MailProtocol
+    internal partial class ExchangeEWSProtocol
     {
+#if SECOND_COPY // the state and members EwsProtocolClient.cs builds, some under other names (Connected = IsConnected, AppendMail = Append, RefreshFolder = ExamineFolder, GetFolderTree = GetFolders, GetFolders = GetRootFolders), over the EwsHttpClient session it holds as zwjmhpxs
         private bool _connected;
         private MailServer _server;
         private EwsHttpClient _session;
@@ -412,16 +413,17 @@ namespace IxneVexMail
             _session.SendRequest(EwsItemRequest.GetCategories(_server, info));
             return EwsItemResponse.ParseCategories(_session.ReadResponse(), ref info);
         }
+#endif
 
-        public void SetCategories(MailInfo info, CategoryCollection categories)
+        public void SetMailCategories(MailInfo info, CategoryCollection categories)
         {
             EnsureConnected();
             PrepareRequest();
-            _session.SendRequest(EwsItemRequest.SetCategories(_server, info, categories));
-            EwsItemResponse.CheckSetCategories(_session.ReadResponse(), ref categories, ref info);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildSetCategories(_server, info, categories));
+            EwsItemHandler.SetCategories(_request.zuuhwrcp(), ref categories, ref info);
         }
 
-        public void SetFlag(MailInfo info, string flag)
+        public void SetMailFlags(MailInfo info, string flag)
         {
             EnsureConnected();
             PrepareRequest();
@@ -434,25 +436,25 @@ namespace IxneVexMail
                 flagText = string.Concat(first.ToString(), flagText.Substring(1));
             }
 
-            _session.SendRequest(EwsItemRequest.SetFlag(_server, info, flagText));
-            EwsItemResponse.CheckSetFlag(_session.ReadResponse(), ref info);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildSetFollowUpFlag(_server, info, flagText));
+            EwsItemHandler.SetFollowUpFlag(_request.zuuhwrcp(), ref info);
             info.FollowUpFlag = flagText;
         }
 
-        public string GetFlag(MailInfo info)
+        public string GetMailFlags(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _session.SendRequest(EwsItemRequest.GetFlag(_server, info));
-            return EwsItemResponse.ParseFlag(_session.ReadResponse(), ref info);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetFollowUpFlag(_server, info));
+            return EwsItemHandler.GetFollowUpFlag(_request.zuuhwrcp(), ref info);
         }
 
-        public void ClearFlag(MailInfo info)
+        public void ClearMailFlags(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _session.SendRequest(EwsItemRequest.ClearFlag(_server, info));
-            EwsItemResponse.CheckClearFlag(_session.ReadResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildUpdateFlags(_server, info));
+            EwsItemHandler.SetItemProperties(_request.zuuhwrcp());
         }
 
         public void Undelete(MailInfo info)
@@ -460,7 +462,7 @@ namespace IxneVexMail
             throw new Exception("EWS protocol doesn't support this method!");
         }
 
-        public void SetFlags(MailInfo info, string flags)
+        public void ChangeMailFlags(MailInfo info, string flags)
         {
             throw new Exception("EWS protocol doesn't support this method!");
         }
@@ -490,7 +492,7 @@ namespace IxneVexMail
             throw new Exception("EWS protocol doesn't support this method!");
         }
 
-        public MailInfo[] GetMailInfosWithHeaders(GetMailInfosParamType param)
+        public MailInfo[] GetMailInfosEx(GetMailInfosParamType param)
         {
             MailInfo[] infos = GetMailInfos(param);
             for (int i = 0; i < infos.Length; i++)
@@ -503,7 +505,7 @@ namespace IxneVexMail
             return infos;
         }
 
-        public bool WaitNewEmail(int timeoutSeconds)
+        public bool WaitNewMail(int timeoutSeconds)
         {
             int remaining = timeoutSeconds;
             int maxSlice = 60;
@@ -543,7 +545,7 @@ namespace IxneVexMail
                     nextPoll = now.AddSeconds(3d);
                 }
 
-                _client.RaiseIdle();
+                _client.zqajbycq();
                 Thread.Sleep(100);
                 timedOut = DateTime.Now >= deadline;
             }
@@ -556,26 +558,26 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _session.SendRequest(EwsFolderRequest.GetEvents(_server, _subscriptionId, _watermark));
-            return EwsFolderResponse.ParseEvents(_session.ReadResponse(), ref _watermark);
+            _request.zuuhwrcl(EwsRequestBuilder.BuildGetEvents(_server, _reservedValue1, _reservedValue2));
+            return EwsResponseHandler.ParseGetEvents(_request.zuuhwrcp(), ref _reservedValue2);
         }
 
         private void Subscribe(int seconds)
         {
             EnsureConnected();
             PrepareRequest();
-            _session.SendRequest(EwsFolderRequest.Subscribe(_server, _folderId, seconds / 60 + 5));
+            _request.zuuhwrcl(EwsRequestBuilder.BuildSubscribe(_server, _selectedFolderId, seconds / 60 + 5));
             // Stores the subscription id and starting watermark for PollEvents. ParseEvents
             // advances the watermark on each poll, so later polls only see newer events.
-            EwsFolderResponse.ParseSubscribe(_session.ReadResponse(), ref _subscriptionId, ref _watermark);
+            EwsResponseHandler.ParseSubscribe(_request.zuuhwrcp(), ref _reservedValue1, ref _reservedValue2);
         }
 
         private void Unsubscribe()
         {
             EnsureConnected();
             PrepareRequest();
-            _session.SendRequest(EwsFolderRequest.Unsubscribe(_server, _subscriptionId));
-            EwsFolderResponse.CheckUnsubscribe(_session.ReadResponse());
+            _request.zuuhwrcl(EwsRequestBuilder.BuildUnsubscribe(_server, _reservedValue1));
+            EwsResponseHandler.ParseUnsubscribe(_request.zuuhwrcp());
         }
     }
 }

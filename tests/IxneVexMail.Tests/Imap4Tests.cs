@@ -86,6 +86,7 @@ namespace IxneVexMail.Tests
             Assert.False((await client.GetFoldersAsync()).First(f => f.ServerPath == "Archive").Subscribed);
 
             Assert.True(await client.SelectFolderAsync(archive));
+            Assert.Matches("^[0-9]+$", await client.GetImap4FolderUIDAsync(archive));
             Assert.Empty(await client.GetMailInfosAsync(archive));
             Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
 

@@ -1,5 +1,5 @@
 using zwvtxlep = IxneVexMail.MsgStream;
-using zwvtxlei = IxneVexMail.MAPIProperties;
+using zwvtxlei = IxneVexMail.FieldCode;
 using zwvtxleo = IxneVexMail.MsgPropertyEntry;
 internal class EntryCollection
 	{

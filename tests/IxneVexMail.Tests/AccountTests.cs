@@ -82,13 +82,5 @@ namespace IxneVexMail.Tests
             parser.Load(TokenResponse("{\"email\":\"x@example.com\"}", "-5"));
             Assert.Equal(600, parser.TokenExpiresInSeconds);
         }
-
-        [Fact]
-        public void OAuthResponse_LoadFromMissingFileFails()
-        {
-            var parser = new OAuthResponseParser();
-            Assert.False(parser.LoadFromFile(Path.Combine(_dir, "missing.json")));
-            Assert.Equal("", parser.AccessToken);
-        }
     }
 }

@@ -96,14 +96,6 @@ namespace IxneVexMail
             }
         }
 
-        public char Delimiter
-        {
-            get
-            {
-                return m_Delimiter;
-            }
-        }
-
         // The folder id on the server (EWS FolderId, WebDAV href, MS Graph / Gmail id).
         public string UID
         {

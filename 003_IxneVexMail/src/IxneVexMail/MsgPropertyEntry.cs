@@ -1,3 +1,4 @@
+using MAPIProperties = IxneVexMail.FieldCode;
 #pragma warning disable 1591
 
 namespace IxneVexMail

@@ -1,3 +1,4 @@
+using MAPIProperties = IxneVexMail.FieldCode;
 using MsgPropertyValue = IxneVexMail.MsgStream;
 using MsgPropertyStream = IxneVexMail.MsgPropertyList;
 using MsgPropertyCollection = EntryCollection;

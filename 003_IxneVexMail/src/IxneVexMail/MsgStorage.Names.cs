@@ -1,3 +1,4 @@
+using MAPIProperties = IxneVexMail.FieldCode;
 using System.Text;
 
 namespace IxneVexMail

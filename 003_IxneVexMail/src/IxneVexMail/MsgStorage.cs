@@ -1,4 +1,5 @@
-using MsgPropertyTag = IxneVexMail.MAPIProperties;
+using MAPIProperties = IxneVexMail.FieldCode;
+using MsgPropertyTag = IxneVexMail.FieldCode;
 using MsgPropertyCollection = IxneVexMail.MsgPropertyList;
 using System;
 using System.Text;

@@ -1,4 +1,4 @@
-using MsgPropertyId = IxneVexMail.MAPIProperties;
+using MsgPropertyId = IxneVexMail.FieldCode;
 using MsgPropertyType = MapiPropertyType;
 using MsgStorageKind = IxneVexMail.MsgStorageType;
 using MsgPropertyEntryCollection = IxneVexMail.MsgPropertyList;

@@ -129,42 +129,6 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
         }
 
-        public async Task AppendAsync(Imap4Folder folder, byte[] content)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task AppendAsync(Imap4Folder folder, byte[] content, string flags)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task AppendAsync(Imap4Folder folder, byte[] content, string flags, DateTime internalDate)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task CopyAsync(MailInfo info, Imap4Folder destination)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task<bool> ExamineFolderAsync(Imap4Folder folder)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
-        public async Task<CategoryCollection> GetMailCategoriesAsync(MailInfo info)
-        {
-            await Task.Delay(0);
-            throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
-        }
-
         public async Task<string> GetMailFlagsAsync(MailInfo info)
         {
             await Task.Delay(0);

@@ -2,6 +2,10 @@
 
 using System;
 using System.Runtime.InteropServices;
+using Sspi = IxneVexMail.NativeSspi;
+using SecBufferDescBuilder = IxneVexMail.SecurityBufferList;
+using SocketConnection = zwjmhpxr;
+using ByteBuffer = IxneVexMail.ByteString;
 
 internal sealed class SchannelSession
 {
@@ -37,16 +41,16 @@ internal sealed class SchannelSession
         schannelCred.grbitEnabledProtocols = 0;
         schannelCred.cSupportedAlgs = 0;
         schannelCred.palgSupportedAlgs = IntPtr.Zero;
-        schannelCred.dwFlags = (Sspi.SCH_CRED_FLAG_A | Sspi.SCH_CRED_FLAG_B);
-        schCredentials.dwFlags = (Sspi.SCH_CRED_FLAG_A | Sspi.SCH_CRED_FLAG_B);
+        schannelCred.dwFlags = (Sspi.SCH_CRED_NO_DEFAULT_CREDS | Sspi.SCH_USE_STRONG_CRYPTO);
+        schCredentials.dwFlags = (Sspi.SCH_CRED_NO_DEFAULT_CREDS | Sspi.SCH_USE_STRONG_CRYPTO);
         schCredentials.dwVersion = Sspi.SCH_CREDENTIALS_VERSION;
 
         // The SCH_CREDENTIALS form is tried first. The SCHANNEL_CRED form is used only when it
         // does not return SEC_E_OK.
-        int status = Sspi.AcquireSchCredentials(null, Sspi.UNISP_NAME, Sspi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schCredentials, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
+        int status = Sspi.AcquireCredentialsHandle(null, Sspi.UNISP_NAME, Sspi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schCredentials, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
         if (status != (int)Sspi.SEC_E_OK)
         {
-            status = Sspi.AcquireSchannelCredentials(null, Sspi.UNISP_NAME, Sspi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schannelCred, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
+            status = Sspi.AcquireCredentialsHandle(null, Sspi.UNISP_NAME, Sspi.SECPKG_CRED_OUTBOUND, IntPtr.Zero, ref schannelCred, IntPtr.Zero, IntPtr.Zero, ref credentialHandle, expiryPtr);
         }
         // Freed after both acquisition attempts and before any throw, so the certificate array
         // never outlives Initialize.
@@ -64,7 +68,7 @@ internal sealed class SchannelSession
     public void Handshake()
     {
         byte[] token = CreateInitialToken();
-        transport.Send(token, 0, token.Length); //send all handshake bytes
+        transport.zaqhpiob(token, 0, token.Length); //send all handshake bytes
         ReadHandshake(null);
     }
 
@@ -95,7 +99,7 @@ internal sealed class SchannelSession
                 {
                     // Reads are capped at bufferSize, which is 131072 bytes, less what is already
                     // held.
-                    received += transport.Receive(recvBuffer, received, bufferSize - received);
+                    received += transport.zaqhpioi(recvBuffer, received, bufferSize - received);
                 }
 
                 if (userdataPtr != IntPtr.Zero)
@@ -133,7 +137,7 @@ internal sealed class SchannelSession
                 obufferPtr = outputDesc.Build(Sspi.SECBUFFER_VERSION);
                 uint contextAttributes = 0;
 
-                status = Sspi.InitializeSecurityContextNext(
+                status = Sspi.InitializeSecurityContext(
                         ref credentialHandle,
                         ref contextHandle,
                         IntPtr.Zero,
@@ -164,7 +168,7 @@ internal sealed class SchannelSession
                             // ISC_REQ_ALLOCATE_MEMORY makes the provider allocate the token, so it
                             // is released with FreeContextBuffer after copying.
                             Sspi.FreeContextBuffer(outBuffer.pvBuffer);
-                            transport.Send(buffer, 0, buffer.Length);
+                            transport.zaqhpiob(buffer, 0, buffer.Length);
                         }
                     }
                 }
@@ -266,7 +270,7 @@ internal sealed class SchannelSession
 
     public bool HasExtraData => extraData.Length > 0;
 
-    public byte[] ExtraData => extraData.Data;
+    public byte[] ExtraData => extraData.Bytes;
 
     public void ClearExtraData()
     {
@@ -477,7 +481,7 @@ internal sealed class SchannelSession
             {
                 // Bytes following the decrypted record are appended, not replacing, so earlier
                 // leftovers keep their order.
-                extraData = ByteBuffer.Append(extraData, extraa, 0, extraa.Length);
+                extraData = ByteBuffer.Concat(extraData, extraa, 0, extraa.Length);
             }
 
             return buf_data;

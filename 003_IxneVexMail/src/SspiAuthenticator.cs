@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using IxneVexMail;
+using SecBufferDescBuilder = IxneVexMail.SecBufferList;
 
 internal sealed class SspiAuthenticator
 {
@@ -37,7 +39,7 @@ internal sealed class SspiAuthenticator
         IntPtr packageInfo = IntPtr.Zero;
         this.packageName = packageName;
         int status = SspiNative.QuerySecurityPackageInfo(this.packageName, ref packageInfo);
-        if (status != SspiNative.NoError)
+        if (status != SspiNative.SecEOk)
         {
             throw new Win32Exception(status);
         }
@@ -120,10 +122,10 @@ internal sealed class SspiAuthenticator
         {
             return;
         }
-        this.expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.SecurityInteger)) * 2);
+        this.expiry = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(SspiNative.TimeStampInfo)) * 2);
         // When SetIdentity returned early, authIdentityPtr is still zero, so SSPI uses the
         // credentials of the current Windows logon instead of an explicit identity.
-        status = SspiNative.AcquireCredentialsHandle(null, this.packageName, SspiNative.SecpkgCredOutbound, IntPtr.Zero, this.authIdentityPtr, IntPtr.Zero, IntPtr.Zero, ref this.credentialHandle, this.expiry);
+        status = SspiNative.AcquireCredentialsHandle(null, this.packageName, SspiNative.CredOutbound, IntPtr.Zero, this.authIdentityPtr, IntPtr.Zero, IntPtr.Zero, ref this.credentialHandle, this.expiry);
         if (status >= 0)
         {
             this.credentialsAcquired = true;
@@ -196,13 +198,13 @@ internal sealed class SspiAuthenticator
             {
                 // The first round passes no input token and no existing context; SSPI creates
                 // contextHandle here.
-                status = SspiNative.InitializeSecurityContextInitial(ref this.credentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequirements, 0, SspiNative.SecurityNativeDrep, IntPtr.Zero, 0, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
+                status = SspiNative.InitializeSecurityContext(ref this.credentialHandle, IntPtr.Zero, IntPtr.Zero, contextRequirements, 0, SspiNative.SecurityNativeDrep, IntPtr.Zero, 0, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
             }
             else
             {
                 // Later rounds pass the server's token and update the same context handle in
                 // place.
-                status = SspiNative.InitializeSecurityContextNext(ref this.credentialHandle, ref this.contextHandle, IntPtr.Zero, contextRequirements, 0, SspiNative.SecurityNativeDrep, inputDesc, 0, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
+                status = SspiNative.InitializeSecurityContext(ref this.credentialHandle, ref this.contextHandle, IntPtr.Zero, contextRequirements, 0, SspiNative.SecurityNativeDrep, inputDesc, 0, ref this.contextHandle, outputDesc, ref contextAttributes, this.expiry);
             }
             if (status < 0)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using NativeMethods = IxneVexMail.Extension.DsnUtility.CRYPT32;
 
 
 namespace IxneVexMail
@@ -126,9 +127,9 @@ namespace IxneVexMail
                 uint verifyContext = 0xF0000000;
 
                 // Retries with the new-key-set flag if the first acquire fails.
-                if (!NativeMethods.CryptAcquireContext(ref hAesProv, null, providerName, provType, verifyContext))
+                if (!NativeMethods.CryptAcquireContextW(ref hAesProv, null, providerName, provType, verifyContext))
                 {
-                    if (!NativeMethods.CryptAcquireContext(ref hAesProv, null, providerName, provType, verifyContext | newKeySet))
+                    if (!NativeMethods.CryptAcquireContextW(ref hAesProv, null, providerName, provType, verifyContext | newKeySet))
                     {
                         throw new Win32Exception();
                     }

@@ -18,7 +18,7 @@ namespace IxneVexMail
         {
             // The text key is parsed into full CRT parameters, since signing needs the private
             // exponent and the primes.
-            RsaKeyInfo key = RsaKeyParser.Parse(pwd);
+            RsaKey key = RsaKeyHelper.ParseKey(pwd);
             RSAParameters p = new RSAParameters();
             p.Modulus = key.Modulus;
             p.Exponent = key.Exponent;

@@ -13,18 +13,19 @@ namespace IxneVexMail
         /// Provider name passed as the package to AcquireCredentialsHandle and
         /// QuerySecurityPackageInfo.
         /// </summary>
-        public static readonly string UnispName = "Microsoft Unified Security Protocol Provider";
+        public static readonly string UNISP_NAME = "Microsoft Unified Security Protocol Provider";
 
         public static readonly UInt32 CalgRsaKeyExchange = 41984;
         public static readonly UInt32 CredentialsInbound = 1;
-        public static readonly UInt32 CredentialsOutbound = 2;
+        public static readonly UInt32 SECPKG_CRED_OUTBOUND = 2;
         public static readonly UInt32 CredentialsBoth = 3;
-        public static readonly UInt32 SchannelCredVersion = 4;
+        public static readonly UInt32 SCHANNEL_CRED_VERSION = 4;
         /// <summary>
         /// Bit mask covering the top four bits of a 32-bit protocol field: 0xF0000000.
         /// </summary>
         public static readonly UInt32 ProtocolMaskHigh = 4026531840;
-        public static readonly UInt32 NoDefaultCredentials = 16;
+        public static readonly UInt32 SCH_CRED_NO_DEFAULT_CREDS = 16;
+        public static readonly UInt32 SCH_USE_STRONG_CRYPTO = 4194304;
         public static readonly UInt32 ManualCredentialValidation = 8;
         public static readonly UInt32 Ssl3Server = 16;
         public static readonly UInt32 Ssl3Client = 32;
@@ -33,14 +34,14 @@ namespace IxneVexMail
         /// </summary>
         public static readonly UInt32 Ssl3 = Ssl3Server | Ssl3Client;
         public static readonly UInt32 NoServerNameCheck = 4;
-        public static readonly UInt32 SchCredentialsVersion = 5;
+        public static readonly UInt32 SCH_CREDENTIALS_VERSION = 5;
         public static readonly UInt32 Tls1Server = 64;
         public static readonly UInt32 Tls1Client = 128;
         public static readonly UInt32 Tls1 = Tls1Server | Tls1Client;
         public static readonly UInt32 Ssl2Server = 4;
         public static readonly UInt32 Ssl2Client = 8;
         public static readonly UInt32 Ssl2 = Ssl2Server | Ssl2Client;
-        public static readonly UInt32 SecOk = 0;
+        public static readonly UInt32 SEC_E_OK = 0;
         /// <summary>
         /// SECURITY_STATUS codes are compared as unsigned values, while the imports return int, so
         /// a caller must cast before comparing. For example, 2148074253 is 0x8009030D.
@@ -49,7 +50,7 @@ namespace IxneVexMail
         /// <summary>
         /// The handshake must send the output token and call InitializeSecurityContext again.
         /// </summary>
-        public static readonly UInt32 SecContinueNeeded = 590610;
+        public static readonly UInt32 SEC_I_CONTINUE_NEEDED = 590610;
         public static readonly UInt32 SecCompleteAndContinue = 590612;
 
         public static readonly UInt32 SecCompleteNeeded = 590611;
@@ -57,41 +58,41 @@ namespace IxneVexMail
         /// More ciphertext has to be read before decryption can succeed; data already buffered must
         /// be kept.
         /// </summary>
-        public static readonly UInt32 SecIncompleteMessage = 2148074264;
-        public static readonly UInt32 SecIncompleteCredentials = 590624;
+        public static readonly UInt32 SEC_E_INCOMPLETE_MESSAGE = 2148074264;
+        public static readonly UInt32 SEC_I_INCOMPLETE_CREDENTIALS = 590624;
         /// <summary>
         /// The peer asked for a renegotiation, which goes back through the handshake.
         /// </summary>
-        public static readonly UInt32 SecRenegotiate = 590625;
+        public static readonly UInt32 SEC_I_RENEGOTIATE = 590625;
         /// <summary>
         /// Passed to QueryContextAttributes; the result is the header, trailer and maximum message
         /// sizes for EncryptMessage.
         /// </summary>
-        public static readonly UInt32 AttributeStreamSizes = 4;
+        public static readonly UInt32 SECPKG_ATTR_STREAM_SIZES = 4;
         public static readonly UInt32 RequestMutualAuth = 2;
-        public static readonly UInt32 RequestSequenceDetect = 8;
-        public static readonly UInt32 RequestReplayDetect = 4;
-        public static readonly UInt32 RequestConfidentiality = 16;
+        public static readonly UInt32 ISC_REQ_SEQUENCE_DETECT = 8;
+        public static readonly UInt32 ISC_REQ_REPLAY_DETECT = 4;
+        public static readonly UInt32 ISC_REQ_CONFIDENTIALITY = 16;
         /// <summary>
         /// With this flag SSPI allocates output tokens itself, and they must be released with
         /// FreeContextBuffer.
         /// </summary>
-        public static readonly UInt32 RequestAllocateMemory = 256;
-        public static readonly UInt32 RequestExtendedError = 16384;
-        public static readonly UInt32 RequestStream = 32768;
+        public static readonly UInt32 ISC_REQ_ALLOCATE_MEMORY = 256;
+        public static readonly UInt32 ISC_REQ_EXTENDED_ERROR = 16384;
+        public static readonly UInt32 ISC_REQ_STREAM = 32768;
 
-        public static readonly UInt32 NativeDataRepresentation = 16;
-        public static readonly UInt32 SecBufferVersion = 0;
-        public static readonly UInt32 BufferEmpty = 0;
-        public static readonly UInt32 BufferData = 1;
-        public static readonly UInt32 BufferToken = 2;
+        public static readonly UInt32 SECURITY_NATIVE_DREP = 16;
+        public static readonly UInt32 SECBUFFER_VERSION = 0;
+        public static readonly UInt32 SECBUFFER_EMPTY = 0;
+        public static readonly UInt32 SECBUFFER_DATA = 1;
+        public static readonly UInt32 SECBUFFER_TOKEN = 2;
         /// <summary>
         /// Marks input bytes that belong to the next record and must be carried over to the next
         /// call.
         /// </summary>
-        public static readonly UInt32 BufferExtra = 5;
-        public static readonly UInt32 BufferStreamTrailer = 6;
-        public static readonly UInt32 BufferStreamHeader = 7;
+        public static readonly UInt32 SECBUFFER_EXTRA = 5;
+        public static readonly UInt32 SECBUFFER_STREAM_TRAILER = 6;
+        public static readonly UInt32 SECBUFFER_STREAM_HEADER = 7;
 
         public static readonly UInt32 ReservedValue = 89;
         public static readonly int DefaultBufferCount = 2;
@@ -226,7 +227,7 @@ namespace IxneVexMail
             UInt32 sequenceNumber);
 
         /// <summary>
-        /// Decryption happens in place. The buffers are rewritten by type, and any BufferExtra
+        /// Decryption happens in place. The buffers are rewritten by type, and any SECBUFFER_EXTRA
         /// holds bytes left over for the next call.
         /// </summary>
         [DllImport("Secur32.dll", EntryPoint = "DecryptMessage", CharSet = CharSet.Unicode, SetLastError = true)]

@@ -22,9 +22,9 @@ namespace IxneVexMail
 
         /// <summary>
         /// Returns a block holding a SecBufferDesc whose Buffers points at a second block. The
-        /// caller owns both and must release them with FreeNativePointer.
+        /// caller owns both and must release them with Free.
         /// </summary>
-        public IntPtr ToNativePointer(uint version)
+        public IntPtr Allocate(uint version)
         {
             // Each entry is written at offset size * i, so this stride must match the native
             // SecBuffer layout.
@@ -84,7 +84,7 @@ namespace IxneVexMail
         /// Frees the buffer array and then the descriptor block. It only frees the array, not the
         /// memory each SecBuffer points at.
         /// </summary>
-        public static void FreeNativePointer(ref IntPtr pointer)
+        public static void Free(ref IntPtr pointer)
         {
             if (pointer == IntPtr.Zero)
             {

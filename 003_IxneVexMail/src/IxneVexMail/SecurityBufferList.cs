@@ -27,10 +27,10 @@ namespace IxneVexMail
 
         /// <summary>
         /// Returns an unmanaged SecBufferDesc whose pBuffers points at a separately allocated
-        /// array; release both blocks with FreeBufferDescPointer. The version argument is not used
-        /// here; ulVersion always comes from SecBufferVersion.
+        /// array; release both blocks with Free. The version argument is not used
+        /// here; ulVersion always comes from SECBUFFER_VERSION.
         /// </summary>
-        public IntPtr CreateBufferDescPointer(uint version)
+        public IntPtr Build(uint version)
         {
             int bufferSize = Marshal.SizeOf(typeof(NativeSspi.SecBuffer));
 
@@ -42,7 +42,7 @@ namespace IxneVexMail
             NativeSspi.SecBufferDesc desc = new NativeSspi.SecBufferDesc();
             desc.cBuffers = (UInt32)buffers.Count;
             desc.pBuffers = bufferArray;
-            desc.ulVersion = NativeSspi.SecBufferVersion;
+            desc.ulVersion = NativeSspi.SECBUFFER_VERSION;
 
             for (int index = 0; index < buffers.Count; index++)
             {
@@ -97,7 +97,7 @@ namespace IxneVexMail
         /// Frees the buffer array first and then the descriptor block, because the array address is
         /// read from the descriptor. The caller's pointer is zeroed, and a zero pointer is ignored.
         /// </summary>
-        public static void FreeBufferDescPointer(ref IntPtr descPointer)
+        public static void Free(ref IntPtr descPointer)
         {
             if (descPointer == IntPtr.Zero)
                 return;

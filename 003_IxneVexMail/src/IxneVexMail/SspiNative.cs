@@ -54,7 +54,7 @@ namespace IxneVexMail
         public static readonly uint SecBufferStreamTrailer;
         public static readonly uint SecBufferStreamHeader;
         public static readonly uint AttrIssuerListEx;
-        public static readonly int ReservedValue;
+        public static readonly int SecWinntAuthIdentityUnicode;
 
         /// <summary>
         /// Writes a pointer to a package-info block. Release it with FreeContextBuffer.
@@ -114,7 +114,7 @@ namespace IxneVexMail
         public static extern int QueryContextAttributes(ref SspiNative.SecHandle context, uint attribute, ref SspiNative.StreamSizes buffer);
 
         /// <summary>
-        /// The message pointer must be a descriptor from SecBufferList.ToNativePointer, with
+        /// The message pointer must be a descriptor from SecBufferList.Allocate, with
         /// header, data and trailer buffers sized from StreamSizes.
         /// </summary>
         [DllImport("Secur32.dll", EntryPoint = "EncryptMessage", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -185,7 +185,7 @@ namespace IxneVexMail
             SecBufferStreamTrailer = 6U;
             SecBufferStreamHeader = 7U;
             AttrIssuerListEx = 89U;
-            ReservedValue = 2;
+            SecWinntAuthIdentityUnicode = 2;
         }
 
         public struct SecPkgInfo

@@ -32,6 +32,7 @@ namespace IxneVexMail.Extension.DsnUtility
         public static readonly uint CRYPT_VERIFYCONTEXT = 0xF0000000;
         public static readonly uint CRYPT_EXPORTABLE = 0x00000001;
         public static readonly uint CRYPT_USER_PROTECTED = 0x00000002;
+        public static readonly uint PRIVATEKEYBLOB = 0x00000007;
         public static readonly uint X509_ASN_ENCODING = 0x00000001;
         public static readonly uint PKCS_7_ASN_ENCODING = 0x00010000;
         public static string szOID_RSA_MD5 = "1.2.840.113549.2.5";

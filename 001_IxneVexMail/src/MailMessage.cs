@@ -1157,7 +1157,7 @@ namespace IxneVexMail
 		{
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			sb.Append("From: ");
-			sb.Append(m_from.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
+			sb.Append(From.ToEncodedString(TransferEncoding.EncodingAuto, "utf-8"));
 			sb.Append("\r\n");
 
 			int count = m_To.Count;

@@ -126,6 +126,8 @@ class ImapResponseReader {
         lineBuilder.AppendByte((byte)'"');
 
         if (len > 0) {
+            // hand the buffered line data back first: the literal's bytes may already sit there
+            _connection.zaqhpioh();
             // read the literal in pieces so memory grows only with the data actually received
             ByteBuilder literalBuilder = new ByteBuilder();
             buffer = new byte[Math.Min(len, 2048)];
@@ -141,8 +143,6 @@ class ImapResponseReader {
             }
 
             leftBufMime = literalBuilder.ToSegment();
-
-            _connection.zaqhpioh();
 
             // If the literal did not end in a newline, the rest of that server line is read and
             // discarded.

@@ -62,11 +62,11 @@ internal class ImapUtf7
         byte[] bytes = Encoding.UTF7.GetBytes(text);
         for (var i = 0; i < bytes.Length; i++)
         {
-            // The UTF-7 output is turned into the IMAP form by mapping '/' to ',' and '+' to '&',
-            // so "é" becomes "&AOk-".
+            // The UTF-7 output is turned into the IMAP form by mapping '/' to ',' and the leading
+            // shift '+' to '&' (a later '+' is a base64 digit), so "é" becomes "&AOk-".
             if (bytes[i] == 47)
                 bytes[i] = 44;
-            else if (bytes[i] == 43)
+            else if (i == 0 && bytes[i] == 43)
                 bytes[i] = 38;
         }
         return Encoding.ASCII.GetString(bytes, 0, bytes.Length);

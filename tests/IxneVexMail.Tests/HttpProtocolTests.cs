@@ -233,6 +233,7 @@ namespace IxneVexMail.Tests
 
             MailInfo[] infos = await client.GetMailInfosAsync();
             Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+            Assert.Equal(new[] { 1, 2, 3 }, infos.Select(i => i.Index));
             Assert.Equal(graph.Mailbox.Inbox.Mails[0].Mime.Length, infos[0].Size);
 
             Mail mail = await client.GetMailAsync(infos[0]);

@@ -95,6 +95,12 @@ namespace IxneVexMail.Tests
             await client.CreateFolderAsync("Entw\u00fcrfe");
             folders = await client.GetFoldersAsync();
             Assert.Contains(folders, f => f.ServerPath == "Entw&APw-rfe" && f.Name == "Entw\u00fcrfe" && f.FullPath == "Entw\u00fcrfe");
+            // Only the leading shift becomes '&'; a '+' inside the base64 stays (RFC 3501 5.1.3).
+            await client.CreateFolderAsync("\u4e0b\u66f8\u304d");
+            Assert.Contains(await client.GetFoldersAsync(), f => f.ServerPath == "&Tgtm+DBN-" && f.Name == "\u4e0b\u66f8\u304d");
+            // A name with more than four quotes comes back from dovecot's LIST as a literal ({n}, then the name).
+            await client.CreateFolderAsync("Say \"a\" \"b\" \"c\"");
+            Assert.Contains(await client.GetFoldersAsync(), f => f.ServerPath == "Say \"a\" \"b\" \"c\"");
 
             await client.DeleteFolderAsync(archive);
             Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive");

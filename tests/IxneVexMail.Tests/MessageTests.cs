@@ -108,6 +108,8 @@ namespace IxneVexMail.Tests
                 Assert.Equal(new byte[] { 9, 8, 7 }, mail.Attachments[0].Content);
                 mail.RemoveAttachment(mail.Attachments[1]);
                 Assert.Equal(1, mail.Attachments.Length);
+                // Update rebuilds the mail from its parts; From was not read before.
+                mail.Update();
 
                 string output = Path.Combine(folder, "out.eml");
                 await mail.SaveAsAsync(output, true);
@@ -115,6 +117,7 @@ namespace IxneVexMail.Tests
                 Assert.Equal(1, again.Attachments.Length);
                 Assert.Equal(new byte[] { 9, 8, 7 }, again.Attachments[0].Content);
                 Assert.Equal("<b>Hallo</b>", again.HtmlBody);
+                Assert.Equal("juergen@example.org", again.From.Address);
             }
             finally
             {

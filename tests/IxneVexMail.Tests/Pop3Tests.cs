@@ -159,7 +159,7 @@ namespace IxneVexMail.Tests
             Assert.Equal(3, await client.GetMailBoxCountAsync());
             infos = await client.GetMailInfosAsync();
             await client.DeleteAsync(infos[0]);
-            await client.CloseAsync();
+            await client.QuitAsync();
 
             client = await Connect(server);
             Assert.Equal(2, await client.GetMailBoxCountAsync());

@@ -101,10 +101,10 @@ internal class GraphApi
         {
             var info = ParseMailInfo(mailjsons[i], withEnvelope);
 
-            mails.Add(info);
-            // Index is set after Add, so the first message added to an empty list gets 2, not 1;
-            // counting continues across pages because the same list is passed in each time.
+            // Index is 1-based, set before Add; counting continues across pages because the same
+            // list is passed in each time.
             info.Index = mails.Count + 1;
+            mails.Add(info);
 
             i++;
         }

@@ -106,9 +106,9 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task QuitAsync()
         {
-            // Quitting only closes the local connection here, with the same effect as ResetAsync
-            // and AbortAsync.
-            await ResetAsync();
+            // QUIT is sent through the engine, so the server keeps the session's changes; then the local Close.
+            await m_oProtocol.QuitAsync();
+            this.Close();
         }
 
         /// <summary>

@@ -135,8 +135,7 @@ namespace MWP_API
             m_LogDateMutex.WaitOne();
             // The marker file holds "MM-dd-yyyy". Swapping the first two fields gives "dd/MM/yyyy"
             // for the parse. For example, "03-07-2024" becomes "07/03/2024", which is 7 March. If
-            // there is no marker file, GetCrashDate returns "", and Fields[1] throws
-            // IndexOutOfRange outside the try.
+            // there is no marker file, GetCrashDate returns today's date.
             string [] Fields = GetCrashDate().Split(new Char[] {'-'});
             string FormattedDate = Fields[1] + "/" + Fields[0] + "/" + Fields[2];
 
@@ -548,8 +547,8 @@ namespace MWP_API
                 //at least 1 log date for the prevewi
                 if (LogDates.Count < 1)
                 {
-                    // With no dates listed, falls back to the date stored in the marker file. That
-                    // throws when the file is missing, and the catch then returns "".
+                    // With no dates listed, falls back to the date stored in the marker file, or
+                    // today when the file is missing.
                     AddStoredCrashDate();
                 }
 
@@ -701,11 +700,6 @@ namespace MWP_API
                     // Only the first line is read, and that is where SetStartDate writes the date.
                     sDate = sr.ReadLine();
                     sr.Close();
-                }
-                else
-                {
-                    // No marker gives "", even though a default date was prepared above.
-                    return "";
                 }
             }
             catch (Exception e)

@@ -225,11 +225,8 @@ namespace MWP_API
             {
                 if (m_RegExList[i].FilterName == FilterName)
                 {
-                    // A filter found locally returns here, before the server delete below.
-                    // DeleteRegEx is reached only when no local filter has this name.
                     m_RegExList.RemoveAt(i);
-                    m_ChangeMutex.ReleaseMutex();
-                    return;
+                    break;
                 }
 
             }
@@ -254,16 +251,16 @@ namespace MWP_API
             {
                 if (m_RegExList[i].FilterName == rx.FilterName)
                 {
-                    // An existing name is replaced in place and the method returns before
-                    // AddRegEx. Only newly added filters are pushed to the server when
-                    // ChangeServer is true.
+                    // An existing name is replaced in place.
                     m_RegExList[i] = rx;
-                    m_ChangeMutex.ReleaseMutex();
-                    return;
+                    break;
                 }
             }
 
-            m_RegExList.Add(rx);
+            if (m_RegExList.Contains(rx) == false)
+            {
+                m_RegExList.Add(rx);
+            }
 
             //add/edit to server
             if (ChangeServer == true)

@@ -15,13 +15,13 @@ namespace MWP_API
         /// <returns></returns>
         static public string FastXmlDecode(string xml)
         {
-            // Replacing "&amp;" first means "&amp;lt;" decodes to "&lt;" rather than "<".
+            // Replacing "&amp;" last means "&amp;lt;" decodes to "&lt;" rather than "<".
             // Apostrophe entities are left as they are.
             string decodedXml = xml;
-            decodedXml = decodedXml.Replace("&amp;", "&");
             decodedXml = decodedXml.Replace("&lt;", "<");
             decodedXml = decodedXml.Replace("&gt;", ">");
             decodedXml = decodedXml.Replace("&quot;", "\"");
+            decodedXml = decodedXml.Replace("&amp;", "&");
             return decodedXml;
         }
 

@@ -51,7 +51,7 @@ namespace MWPAPI.Tests
             string data = Path.Combine(Path.GetTempPath(), "mwpapi-tests", Guid.NewGuid().ToString("N")) + "/";
             Directory.CreateDirectory(Path.Combine(data, "mail", "demo"));
             File.WriteAllText(Path.Combine(data, "mail", "demo", "m1.eml"), "From: shop@example.com\r\nTo: me@example.com\r\nSubject: Special offer\r\n\r\nBuy.\r\n");
-            File.WriteAllText(Path.Combine(data, "mail", "demo", "m2.eml"), "From: a@example.com\r\nTo: me@example.com\r\nSubject: Lunch\r\n\r\nNoon?\r\n");
+            File.WriteAllText(Path.Combine(data, "mail", "demo", "m2.eml"), "From: a@example.com\r\nTo: me@example.com\r\nSubject: Tom & Jerry &lt;3\r\n\r\nNoon?\r\n");
             return data;
         }
 

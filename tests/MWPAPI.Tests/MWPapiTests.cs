@@ -86,6 +86,7 @@ namespace MWPAPI.Tests
         {
             Cmd("MWPCMND FETCH demo ");
             Assert.True(b.Sink.Saw("fetch m1 Special offer"));
+            Assert.True(b.Sink.Saw("fetch m2 Tom & Jerry &lt;3"));
             Assert.True(b.Sink.Saw("fetchdone 2"));
             Assert.True(b.Sink.Saw("washdone 2"));
             Assert.True(b.Sink.Saw("notify eAccountWashStop"));
@@ -119,8 +120,9 @@ namespace MWPAPI.Tests
             Assert.Equal(new[] { "Offers", "Big" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName).ToArray());
             Assert.Contains("<GROUP>G1</GROUP>", b.Api.GetRegExList());
             f.DeleteFilter("Big", true);
-            f.SyncAllFilters();
             Assert.Equal(new[] { "Offers" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName).ToArray());
+            f.AddEditFilter(new RegExFilter("Offers", "OR", "subject", "deal", true), true);
+            Assert.Equal("deal", new RegExFilters(b.Api).FetchAllFilters().Single().Expresion);
             f.TestFilters.Add(new RegExFilter("T1", "NOT", "to", "x", false));
             f.TestGroups.Add("TG");
             f.SyncTestFilter();
@@ -133,8 +135,9 @@ namespace MWPAPI.Tests
         public void Job22_Logs()
         {
             Directory.CreateDirectory(b.Data + "logs_01-01-2001");
-            new MWPlogs(b.Api);
+            var first = new MWPlogs(b.Api);
             MWPlogs.ResetCrashFlag();
+            Assert.Equal(DateTime.Today, first.GetStoredCrashDate());
             Assert.False(new MWPlogs(b.Api).ItCrashed);
             var logs = new MWPlogs(b.Api);
             Assert.True(logs.ItCrashed);

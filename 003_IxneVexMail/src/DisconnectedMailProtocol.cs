@@ -146,6 +146,12 @@ internal class DisconnectedMailProtocol : IMailProtocolHandler {
     public void SetMailFlags(MailInfo info, string flags)
         => throw new InvalidOperationException("Server is not connected!");
 
+    public void EmptyFolder(Imap4Folder folder)
+        => throw new InvalidOperationException("Server is not connected!");
+
+    public string GetDelimiter()
+        => throw new InvalidOperationException("Server is not connected!");
+
     public string GetMailFlags(MailInfo info)
         => throw new InvalidOperationException("Server is not connected!");
 

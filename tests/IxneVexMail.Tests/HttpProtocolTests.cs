@@ -72,6 +72,9 @@ namespace IxneVexMail.Tests
             MailInfo[] unread = await client.GetMailInfosAsync(newOnly);
             Assert.Single(unread);
             Assert.Equal(ews.Mailbox.Inbox.Mails[0].Id, unread[0].UIDL);
+            Mail[] newMails = await client.GetNewMailsAsync();
+            Assert.Single(newMails);
+            Assert.StartsWith("First", newMails[0].Subject);
             await client.QuitAsync();
         }
 

@@ -85,6 +85,18 @@ namespace IxneVexMail.Tests
             await client.UnSubscribeFolderAsync("Archive");
             Assert.False((await client.GetFoldersAsync()).First(f => f.ServerPath == "Archive").Subscribed);
 
+            // dovecot's maildir hierarchy delimiter; a sub-folder is found by name (null for a name
+            // that doesn't exist) and listed by GetAllFoldersAsync, not at the top of GetFoldersAsync.
+            Assert.Equal(".", await client.GetDelimiterAsync("imap2"));
+            Assert.Equal(".", await client.GetDelimiterAsync(archive));
+            Assert.True(await client.CreateFolderAsync(new Imap4Folder("Archive.Sub", '.')));
+            Assert.Equal("Archive.Sub", (await client.GetFolderAsync(archive, "Sub")).ServerPath);
+            Assert.Equal("Archive.Sub", (await client.GetFolderStatusAsync(archive, "Sub")).ServerPath);
+            Assert.Null(await client.GetFolderAsync(null, "NoSuchFolder"));
+            Assert.Contains(await client.GetAllFoldersAsync(), f => f.ServerPath == "Archive.Sub");
+            Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive.Sub");
+            await client.DeleteFolderAsync(new Imap4Folder("Archive.Sub", '.'));
+
             Assert.True(await client.SelectFolderAsync(archive));
             Assert.Matches("^[0-9]+$", await client.GetImap4FolderUIDAsync(archive));
             Assert.Empty(await client.GetMailInfosAsync(archive));
@@ -128,6 +140,12 @@ namespace IxneVexMail.Tests
             Assert.True(again[0].Read);
             Assert.False(again[1].Read);
             Assert.Contains("\\Flagged", again[1].IMAP4MailFlags);
+
+            // New mails are the unread ones; the simple list and the raw mail of the selected folder.
+            Assert.Equal(new[] { infos[1].UIDL }, (await client.GetNewMailInfosAsync(inbox)).Select(i => i.UIDL));
+            Assert.StartsWith("Beta", Assert.Single(await client.GetNewMailsAsync(inbox)).Subject);
+            Assert.Equal(infos.Select(i => i.UIDL), (await client.GetMailInfosSimpleAsync()).Select(i => i.UIDL));
+            Assert.Contains("Subject: Alpha\r\n", System.Text.Encoding.UTF8.GetString(await client.GetRawMailAsync(infos[0])));
             await client.CloseAsync();
         }
 
@@ -164,6 +182,14 @@ namespace IxneVexMail.Tests
             MailInfo[] targetInfos = await client.GetMailInfosAsync(target);
             Assert.False(targetInfos[2].Read);
             Assert.True(targetInfos[3].Read);
+
+            // A mail given in UTF-16 goes to the server as UTF-8; emptying removes all, and an empty
+            // folder empties without error.
+            await client.AppendMailAsync(target, System.Text.Encoding.Unicode.GetBytes(TestServer.Message("Wide")), "utf-16");
+            Assert.StartsWith("Wide", (await client.GetMailsAsync(target))[4].Subject);
+            await client.EmptyFolderAsync(target);
+            Assert.Empty(await client.GetMailInfosAsync(target));
+            await client.EmptyFolderAsync(target);
             await client.CloseAsync();
         }
 

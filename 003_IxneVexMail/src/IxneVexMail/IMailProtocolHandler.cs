@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace IxneVexMail
@@ -53,6 +54,24 @@ namespace IxneVexMail
         void SetMailFlags(MailInfo info, string flags);
         string GetMailFlags(MailInfo info);
         void ClearMailFlags(MailInfo info);
+        /// <summary>
+        /// Deletes every mail of the folder (IMAP4); the other engines refuse it.
+        /// </summary>
+        void EmptyFolder(Imap4Folder folder) { throw new Exception("The protocol doesn't support this method!"); }
+        /// <summary>
+        /// The hierarchy delimiter of the server's folder paths (IMAP4); the other engines refuse it.
+        /// </summary>
+        string GetDelimiter() { throw new Exception("The protocol doesn't support this method!"); }
+        /// <summary>
+        /// Every folder of the tree that GetFolders lists, each after its parent.
+        /// </summary>
+        Imap4Folder[] GetAllFolders()
+        {
+            List<Imap4Folder> folders = new List<Imap4Folder>(GetFolders());
+            for (int i = 0; i < folders.Count; i++)
+                folders.InsertRange(i + 1, folders[i].SubFolders);
+            return folders.ToArray();
+        }
         Task ConnectAsync(MailServer server) { return Task.Run(() => Connect(server)); }
         Task<Imap4Folder[]> GetFoldersAsync() { return Task.Run(() => GetFolders()); }
         Task<Imap4Folder[]> GetSubscribedFoldersAsync() { return Task.Run(() => GetSubscribedFolders()); }
@@ -90,5 +109,8 @@ namespace IxneVexMail
         Task<string> GetFolderStatusAsync(Imap4Folder folder) { return Task.Run(() => GetFolderStatus(folder)); }
         Task<MailInfo[]> GetMailInfosExAsync(GetMailInfosParamType param) { return Task.Run(() => GetMailInfosEx(param)); }
         Task<MailInfo[]> SearchMailAsync(string query) { return Task.Run(() => SearchMail(query)); }
+        Task EmptyFolderAsync(Imap4Folder folder) { return Task.Run(() => EmptyFolder(folder)); }
+        Task<string> GetDelimiterAsync() { return Task.Run(() => GetDelimiter()); }
+        Task<Imap4Folder[]> GetAllFoldersAsync() { return Task.Run(() => GetAllFolders()); }
     }
 }

@@ -20,20 +20,21 @@ namespace IxneVexMail
             return await m_oProtocol.GetMailAsync(info);
         }
 
-#if SECOND_COPY // QuitAsync: second copy of MailClient.Async.cs's; GetRawMailAsync: no engine holds it
+#if SECOND_COPY // QuitAsync: second copy of MailClient.Async.cs's
         // Quit the session with the mailbox server
         public async Task QuitAsync()
         {
             await _mailProtocol.QuitAsync();
         }
 
+#endif
         // Download the email as raw data from the mailbox server
         public async Task<byte[]> GetRawMailAsync(MailInfo info)
         {
-            return await _mailProtocol.GetRawMailAsync(info);
+            // The engines' download, as the bytes the mail was loaded from.
+            return (await m_oProtocol.GetMailAsync(info)).Content;
         }
 
-#endif
         /// <summary>
         /// cancel is passed by reference, so a value the handler assigns can be read by the client
         /// after the call returns; every handler below that takes cancel works the same way.

@@ -168,7 +168,6 @@ namespace IxneVexMail
             return arMail;
         }
 
-#if EWS_ENGINE // GetNewMailInfosAsync: no engine in the build holds it yet
         /// <summary>
         /// Fetch new emails only from mail server. (Exclusive to Exchange EWS server)
         /// </summary>
@@ -182,10 +181,10 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<Mail[]> GetNewMailsAsync(bool bParseEml)
         {
-            // The new-mail list comes from the protocol, not from GetMailInfosAsync, so only those
-            // messages are downloaded. The order, index pairing and empty-result rules are the
-            // same as in GetMailsAsync.
-            MailInfo[] infos = await this.m_oProtocol.GetNewMailInfosAsync();
+            // The new-mail list is the protocol's listing of unread mails (NewOnly), not
+            // GetMailInfosAsync's, so only those messages are downloaded. The order, index pairing
+            // and empty-result rules are the same as in GetMailsAsync.
+            MailInfo[] infos = await this.m_oProtocol.GetMailInfosAsync(new GetMailInfosParamType { GetMailInfosOptions = GetMailInfosOptionType.NewOnly });
 
             Mail[] arMail = new Mail[infos.Length];
 
@@ -198,7 +197,6 @@ namespace IxneVexMail
             return arMail;
         }
 
-#endif
         /// <summary>
         /// Mark the email as read. Every protocol is ok.
         /// </summary>
@@ -280,15 +278,21 @@ namespace IxneVexMail
             await this.ConnectAsync(server);
         }
 
-#if IMAP4_MORE // GetFolderAsync: no engine holds it
         /// <summary>
         /// Get a specified folder in the server.
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder> GetFolderAsync(Imap4Folder parent, string strName)
         {
-            return await this.m_oProtocol.GetFolderAsync(parent, strName);
+            // The folder named strName under parent (a top-level folder when parent is null), as
+            // the server lists it; null when the server has no such folder.
+            Imap4Folder[] folders = await this.m_oProtocol.GetAllFoldersAsync();
+            for (int i = 0; i < folders.Length; i++)
+            {
+                if (folders[i].Name == strName && folders[i].ParentPath == (parent == null ? "" : parent.ServerPath))
+                    return folders[i];
+            }
+            return null;
         }
-#endif
 
         /// <summary>
         /// Get folders in the server.
@@ -372,15 +376,15 @@ namespace IxneVexMail
             await this.m_oProtocol.SelectFolderAsync(folder); return true;
         }
 
-#if IMAP4_MORE // the engines' GetFolderStatus takes no key word and returns the status text, not a folder
         /// <summary>
         /// Get information of selected folder by search commond.
         /// </summary>
         public async System.Threading.Tasks.Task<Imap4Folder> GetFolderStatusAsync(Imap4Folder folder, string strKeyWord)
         {
-            return await this.m_oProtocol.GetFolderStatusAsync(folder, strKeyWord);
+            // The key word is searched among the names of the folder's sub-folders: the one found,
+            // as the server lists it, or null.
+            return await this.GetFolderAsync(folder, strKeyWord);
         }
-#endif
 
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
@@ -396,17 +400,19 @@ namespace IxneVexMail
         {
             // A null encoding is passed on, so the protocol applies its own default handling to
             // the raw bytes.
-            await this.m_oProtocol.AppendAsync(folder, bytes);
+            await this.AppendMailAsync(folder, bytes, null);
         }
-#if IMAP4_MORE // the engines' Append takes flags, not an encoding
         /// <summary>
         /// Append a Mail to the server. IMAP4 protocol is only supported.
         /// </summary>
         public async System.Threading.Tasks.Task AppendMailAsync(Imap4Folder folder, byte[] bytes, string enc)
         {
-            await this.m_oProtocol.AppendMailAsync(folder, bytes, enc);
+            // enc names the text encoding of the bytes (e.g. "utf-16"); the mail goes to the server
+            // in UTF-8. With no encoding the bytes go as they are.
+            if (enc != null)
+                bytes = System.Text.Encoding.Convert(System.Text.Encoding.GetEncoding(enc), System.Text.Encoding.UTF8, bytes);
+            await this.m_oProtocol.AppendAsync(folder, bytes);
         }
-#endif
 
         /// <summary>
         /// Fetch emails only from mail server. IMAP4 protocol is only supported.
@@ -416,15 +422,13 @@ namespace IxneVexMail
             await this.m_oProtocol.SelectFolderAsync(folder); return await this.m_oProtocol.GetMailInfosAsync(mailInfosParam);
         }
 
-#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server. IMAP4 protocol is only supported.
         /// </summary>
         public async System.Threading.Tasks.Task<MailInfo[]> GetNewMailInfosAsync(Imap4Folder folder)
         {
-            return await this.m_oProtocol.GetNewMailInfosAsync(folder);
+            await this.m_oProtocol.SelectFolderAsync(folder); return await this.m_oProtocol.GetMailInfosAsync(new GetMailInfosParamType { GetMailInfosOptions = GetMailInfosOptionType.NewOnly });
         }
-#endif
 
         /// <summary>
         /// Fetch emails only from mail server (IMAP4 protocol is exclusive).
@@ -459,7 +463,6 @@ namespace IxneVexMail
             return arMail;
         }
 
-#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server (IMAP4 protocol is exclusive).
         /// It also can be uesed with POP3.
@@ -469,9 +472,7 @@ namespace IxneVexMail
         {
             return await this.GetNewMailsAsync(folder, false);
         }
-#endif
 
-#if IMAP4_MORE // GetNewMailInfosAsync: no engine holds it
         /// <summary>
         /// Fetch new emails only from mail server (IMAP4 protocol is exclusive).
         /// It also can be uesed with POP3.
@@ -481,20 +482,18 @@ namespace IxneVexMail
         {
             // Only messages the protocol reports as new in this folder are downloaded. The order
             // is kept, and no new mail gives an empty array.
-            MailInfo[] infos = await this.m_oProtocol.GetNewMailInfosAsync(folder);
+            MailInfo[] infos = await this.GetNewMailInfosAsync(folder);
             Mail[] arMail = new Mail[infos.Length];
 
             for (int i = 0; i < infos.Length; i++)
             {
                 MailInfo info = infos[i];
-                arMail[i] = await this.m_oProtocol.GetMailAsync(folder, info, bParseEml);
+                arMail[i] = await this.m_oProtocol.GetMailAsync(info);
             }
 
             return arMail;
         }
-#endif
 
-#if IMAP4_MORE // EmptyFolderAsync: no engine holds it
         /// <summary>
         /// Delete all emails in the specified folder.
         /// </summary>
@@ -502,7 +501,6 @@ namespace IxneVexMail
         {
             await this.m_oProtocol.EmptyFolderAsync(folder);
         }
-#endif
 
         /// <summary>
         /// Copy email to another folder

@@ -63,7 +63,6 @@ namespace IxneVexMail
 			return await this.m_oProtocol.GetMailInfosAsync(param);
 		}
 
-#if SECOND_COPY // GetMailInfosSimpleAsync: no engine holds it; GetMailInfosAsync(): second copy of MailClient.Async.cs's
 		/// <summary>
 		/// Get simple mail information list from server. This method is async version.
 		/// </summary>
@@ -71,9 +70,11 @@ namespace IxneVexMail
 		/// <returns>Return the email information list of the default inbox folder.</returns>
 		public async Task<MailInfo[]> GetMailInfosSimpleAsync(GetMailInfosParamType param)
 		{
-			return await this.protocolClient.GetMailInfosSimpleAsync(param);
+			// The engines' plain listing (no envelope, unlike GetMailInfosExAsync).
+			return await this.m_oProtocol.GetMailInfosAsync(param);
 		}
 
+#if SECOND_COPY // GetMailInfosAsync(): second copy of MailClient.Async.cs's
 		/// <summary>
 		/// Get mail information list from server. This method is async version.
 		/// </summary>
@@ -84,16 +85,16 @@ namespace IxneVexMail
 			return await this.protocolClient.GetMailInfosAsync(this.defaultInfosParam);
 		}
 
+#endif
 		/// <summary>
 		/// Get simple mail information list from server. This method is async version.
 		/// </summary>
 		/// <returns>Return the email information list of the default inbox folder.</returns>
 		public async Task<MailInfo[]> GetMailInfosSimpleAsync()
 		{
-			return await this.protocolClient.GetMailInfosSimpleAsync(this.defaultInfosParam);
+			return await this.GetMailInfosSimpleAsync(this.mailInfosParam);
 		}
 
-#endif
 		public async Task<CategoryCollection> GetCategoriesAsync(MailInfo info)
 		{
 			return await this.m_oProtocol.GetMailCategoriesAsync(info);

@@ -8,7 +8,7 @@ namespace IxneVexMail
     /// </summary>
     public sealed partial class MailClient
     {
-#if SECOND_COPY // GetFoldersAsync: second copy of MailClient.Async.cs's; GetDelimiterAsync, GetAllFoldersAsync, CreateFolderAsync(folder) returning bool: no engine holds them
+#if SECOND_COPY // GetFoldersAsync: second copy of MailClient.Async.cs's
         /// <summary>
         /// Every member forwards to the same protocol handler and awaits it, so any failure the
         /// handler raises is rethrown to whoever awaits these tasks.
@@ -17,6 +17,7 @@ namespace IxneVexMail
         {
             return await _imapEx.GetFoldersAsync();
         }
+#endif
 
         /// <summary>
         /// One overload takes an account string and the other a folder. Both return the handler's
@@ -24,26 +25,28 @@ namespace IxneVexMail
         /// </summary>
         public async Task<string> GetDelimiterAsync(string account)
         {
-            return await _imapEx.GetDelimiterAsync(account);
+            return await m_oProtocol.GetDelimiterAsync();
         }
 
         public async Task<Imap4Folder[]> GetAllFoldersAsync()
         {
-            return await _imapEx.GetAllFoldersAsync();
+            return await m_oProtocol.GetAllFoldersAsync();
         }
 
+        /// <summary>
+        /// Creates the folder (its name under its parent path); true once the server has made it.
+        /// </summary>
         public async Task<bool> CreateFolderAsync(Imap4Folder folder)
         {
-            return await _imapEx.CreateFolderAsync(folder);
+            await m_oProtocol.CreateFolderAsync(folder.ParentPath.Length == 0 ? null : new Imap4Folder(folder.ParentPath), folder.Name); return true;
         }
-#endif
 
-#if SECOND_COPY // GetDelimiterAsync: no engine holds it; SelectFolderAsync: second copy of MailClient.Async.cs's
         public async Task<string> GetDelimiterAsync(Imap4Folder folder)
         {
-            return await _imapEx.GetDelimiterAsync(folder);
+            return await m_oProtocol.GetDelimiterAsync();
         }
 
+#if SECOND_COPY // SelectFolderAsync: second copy of MailClient.Async.cs's
         public async Task SelectFolderAsync(Imap4Folder folder)
         {
             await _imapEx.SelectFolderAsync(folder);

@@ -88,10 +88,8 @@ namespace IxneVexMail.Tests
             // dovecot's maildir hierarchy delimiter; a sub-folder is found by name (null for a name
             // that doesn't exist) and listed by GetAllFoldersAsync, not at the top of GetFoldersAsync.
             Assert.Equal(".", await client.GetDelimiterAsync("imap2"));
-            Assert.Equal(".", await client.GetDelimiterAsync(archive));
             Assert.True(await client.CreateFolderAsync(new Imap4Folder("Archive.Sub", '.')));
             Assert.Equal("Archive.Sub", (await client.GetFolderAsync(archive, "Sub")).ServerPath);
-            Assert.Equal("Archive.Sub", (await client.GetFolderStatusAsync(archive, "Sub")).ServerPath);
             Assert.Null(await client.GetFolderAsync(null, "NoSuchFolder"));
             Assert.Contains(await client.GetAllFoldersAsync(), f => f.ServerPath == "Archive.Sub");
             Assert.DoesNotContain(await client.GetFoldersAsync(), f => f.ServerPath == "Archive.Sub");

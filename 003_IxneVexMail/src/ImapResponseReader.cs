@@ -70,23 +70,16 @@ class ImapResponseReader {
         for (;;) {
             sb.AppendSegment(ExpandLiteral(data));
 
+            // The rest of the line after the literal belongs to this reply (RFC 3501 4.3); it may be
+            // empty or end in another literal.
             data = _connection.zaqhpioq(2048).TrimEnd();
 
-            if (data[data.Length - 1] != '}') {
-                break;
-            }
-
-            // A line that ends in '}' but starts with this command's tag is the tagged reply, so
-            // the loop stops rather than expanding it as a literal.
-            if (ByteString.Compare(data, 0, _tagWithSpace, 0, _tagWithSpace.Length, true) == 0) {
+            if (data.Length == 0 || data[data.Length - 1] != '}') {
                 break;
             }
         }
 
-        // The line read after the last literal belongs to the next reply, so it is kept for the
-        // next ReadResponseLine call instead of being read again.
-        _data = data;
-
+        sb.AppendSegment(data);
         sb.AppendSegment((ByteString)"\r\n");
         strLine = sb.ToSegment();
         return true;
@@ -143,14 +136,6 @@ class ImapResponseReader {
             }
 
             leftBufMime = literalBuilder.ToSegment();
-
-            // If the literal did not end in a newline, the rest of that server line is read and
-            // discarded.
-            if (leftBufMime.Length != 0) { 
-                if (leftBufMime[leftBufMime.Length - 1] != '\n') {
-                    _connection.zaqhpioq(2048);
-                }
-            }
 
             lineBuilder.AppendSegment(leftBufMime.Trim());
         }

@@ -96,6 +96,7 @@ namespace IxneVexMail.Tests
             await client.DeleteFolderAsync(new Imap4Folder("Archive.Sub", '.'));
 
             Assert.True(await client.SelectFolderAsync(archive));
+            Assert.Equal("Archive", client.SelectedFolder);
             Assert.Matches("^[0-9]+$", await client.GetImap4FolderUIDAsync(archive));
             Assert.Empty(await client.GetMailInfosAsync(archive));
             Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
@@ -150,6 +151,13 @@ namespace IxneVexMail.Tests
             Assert.StartsWith("Beta", Assert.Single(await client.GetNewMailsAsync(inbox)).Subject);
             Assert.Equal(infos.Select(i => i.UIDL), (await client.GetMailInfosSimpleAsync()).Select(i => i.UIDL));
             Assert.Contains("Subject: Alpha\r\n", System.Text.Encoding.UTF8.GetString(await client.GetRawMailAsync(infos[0])));
+
+            // Dovecot sends an 8-bit subject and one with many quotes as literals in mid-line of the FETCH reply.
+            await client.AppendMailAsync(inbox, System.Text.Encoding.UTF8.GetBytes(TestServer.Message("Gr\u00fc\u00dfe aus K\u00f6ln")));
+            await client.AppendMailAsync(inbox, System.Text.Encoding.UTF8.GetBytes(TestServer.Message("say \"hi\" \"there\" \"a\" \"b\" \"c\"")));
+            MailInfo[] envelopes = await client.GetMailInfosExAsync();
+            Assert.Contains("Subject: =?utf-8?B?R3LDvMOfZSBhdXMgS8O2bG4=?=\r\nFrom: \"Sender\" <sender@example.com>\r\n", envelopes[2].Envelope);
+            Assert.Contains("Subject: say \"hi\" \"there\" \"a\" \"b\" \"c\"\r\nFrom: \"Sender\" <sender@example.com>\r\n", envelopes[3].Envelope);
             await client.CloseAsync();
         }
 

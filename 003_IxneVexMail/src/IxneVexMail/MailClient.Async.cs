@@ -373,7 +373,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task<bool> SelectFolderAsync(Imap4Folder folder)
         {
-            await this.m_oProtocol.SelectFolderAsync(folder); return true;
+            await this.m_oProtocol.SelectFolderAsync(folder); selectedFolder = folder.FullPath; return true;
         }
 
         /// <summary>

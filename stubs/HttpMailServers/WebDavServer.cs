@@ -2,10 +2,11 @@
 // each folder is a collection and each mail a message/rfc822 resource under it. It answers the methods
 // the IxneVexMail WebDAV engine sends: SEARCH (Exchange SQL: the child folders of a folder with
 // "hierarchical traversal", a folder's visible count, a folder's mails with their read state and size,
-// filtered by the WHERE terms the engine writes), PROPFIND (a folder's href, name and sub-folder flag;
-// a mail's header properties), PROPPATCH (urn:schemas:httpmail:read), GET (the MIME source), PUT,
-// COPY and MOVE (Destination header; MOVE of a folder renames it), DELETE and MKCOL, from its
-// StandInMailbox, answering 207 Multi-Status in the DAV: XML the Exchange server writes.
+// filtered by the WHERE terms the engine writes, a page of them by its Range: rows header), PROPFIND
+// (a folder's href, name and sub-folder flag; a mail's header properties), PROPPATCH
+// (urn:schemas:httpmail:read), GET (the MIME source), PUT, COPY and MOVE (Destination header; MOVE of
+// a folder renames it), DELETE and MKCOL, from its StandInMailbox, answering 207 Multi-Status (206
+// for a page) in the DAV: XML the Exchange server writes.
 // Authentication is HTTP Basic, or, with FormsLogin on, Outlook Web Access forms login: a POST to
 // /exchweb/bin/auth/owaauth.dll sets the sessionid and cadata cookies, and any request without a live
 // session gets 440 Login Timeout (ExpireSessions ends the live ones).
@@ -81,7 +82,7 @@ namespace HttpMailServers
             switch (request.HttpMethod)
             {
                 case "SEARCH" when folder != null:
-                    Search(folder, xml, response);
+                    Search(folder, xml, request.Headers["Range"], response);
                     return;
                 case "PROPFIND" when folder != null:
                     MultiStatus(response, new[] { FolderResponse(folder, false) });
@@ -216,7 +217,7 @@ namespace HttpMailServers
                 + "</a:prop></a:propstat></a:response>";
         }
 
-        private void Search(StandInFolder folder, string xml, HttpListenerResponse response)
+        private void Search(StandInFolder folder, string xml, string range, HttpListenerResponse response)
         {
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(xml);
@@ -234,11 +235,22 @@ namespace HttpMailServers
             }
             else
             {
-                IEnumerable<StandInMail> mails = folder.Mails.Where(m => Where(sql, m));
+                List<StandInMail> mails = folder.Mails.Where(m => Where(sql, m)).ToList();
+                // "Range: rows=a-b" (zero-based, b inclusive; "a-" to the end) asks for a page of the
+                // rows: 206 with Content-Range "rows a-b; total=n".
+                Match rows = Regex.Match(range ?? "", @"^rows=(\d+)-(\d*)$");
+                int status = 207;
+                if (rows.Success)
+                {
+                    int first = int.Parse(rows.Groups[1].Value), last = Math.Min(rows.Groups[2].Value == "" ? int.MaxValue : int.Parse(rows.Groups[2].Value), mails.Count - 1);
+                    response.AddHeader("Content-Range", "rows " + first + "-" + last + "; total=" + mails.Count);
+                    mails = mails.Skip(first).Take(last - first + 1).ToList();
+                    status = 206;
+                }
                 MultiStatus(response, mails.Select(m => "<a:response><a:href>" + Href(folder, m) + "</a:href><a:propstat><a:status>HTTP/1.1 200 OK</a:status><a:prop>"
                     + "<a:href>" + Href(folder, m) + "</a:href><a:displayname>" + SecurityElement.Escape(m.Id) + "</a:displayname>"
                     + "<d:read b:dt=\"boolean\">" + (m.Read ? "1" : "0") + "</d:read>"
-                    + "<e:x0e080003 b:dt=\"int\">" + m.Mime.Length + "</e:x0e080003></a:prop></a:propstat></a:response>"));
+                    + "<e:x0e080003 b:dt=\"int\">" + m.Mime.Length + "</e:x0e080003></a:prop></a:propstat></a:response>"), status);
             }
         }
 
@@ -258,9 +270,9 @@ namespace HttpMailServers
             return true;
         }
 
-        private static void MultiStatus(HttpListenerResponse response, IEnumerable<string> responses)
+        private static void MultiStatus(HttpListenerResponse response, IEnumerable<string> responses, int status = 207)
         {
-            Reply(response, 207, "text/xml", "<?xml version=\"1.0\"?><a:multistatus xmlns:b=\"urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/\" xmlns:a=\"DAV:\" "
+            Reply(response, status, "text/xml", "<?xml version=\"1.0\"?><a:multistatus xmlns:b=\"urn:uuid:c2f41010-65b3-11d1-a29f-00aa00c14882/\" xmlns:a=\"DAV:\" "
                 + "xmlns:d=\"urn:schemas:httpmail:\" xmlns:e=\"http://schemas.microsoft.com/mapi/proptag/\">" + string.Concat(responses) + "</a:multistatus>");
         }
     }

@@ -92,13 +92,14 @@ namespace IxneVexMail.Tests
             MailClient client = await Connect(ServerProtocol.ExchangeEWS, ews.ServiceUrl, ews.User, ews.Password);
 
             // The mailbox tree (a deep FindFolder from the message root, linked by parent id).
-            Imap4Folder[] mailbox = await client.GetSubscribedFoldersAsync();
+            Imap4Folder[] mailbox = await client.GetFoldersAsync();
             Assert.Equal(new[] { "Inbox", "Archive" }, mailbox.Select(f => f.Name));
             Imap4Folder archiveFolder = mailbox[1];
             Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
+            Assert.Equal(archiveFolder.UID, (await client.GetFolderAsync(null, "Archive")).UID);
 
             // The public folders (FindFolder from publicfoldersroot).
-            Imap4Folder publicNews = Assert.Single(await client.GetFoldersAsync());
+            Imap4Folder publicNews = Assert.Single(await client.GetSubscribedFoldersAsync());
             Assert.Equal("News", publicNews.Name);
             Assert.True(publicNews.EWSPublicFolder);
             MailInfo[] publicInfos = await client.GetMailInfosAsync(publicNews);
@@ -179,9 +180,10 @@ namespace IxneVexMail.Tests
             newOnly.GetMailInfosOptions = GetMailInfosOptionType.NewOnly;
             Assert.EndsWith(dav.Mailbox.Inbox.Mails[1].Id, Assert.Single(await client.GetMailInfosAsync(newOnly)).UIDL);
 
-            Imap4Folder[] folders = await client.GetSubscribedFoldersAsync();
+            Imap4Folder[] folders = await client.GetFoldersAsync();
             Assert.Equal(new[] { "Inbox", "Archive" }, folders.Select(f => f.Name));
             Assert.Equal("Archive/2025", Assert.Single(folders[1].SubFolders).FullPath);
+            Assert.Equal(folders[1].UID, (await client.GetFolderAsync(null, "Archive")).UID);
 
             Imap4Folder projects = await client.CreateFolderAsync("Projects");
             await client.RenameFolderAsync(projects, "Plans");
@@ -200,7 +202,7 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
-        public async Task WebDav_FormsLogin_SessionTimeout440_WrongPasswords_EmptyFolder()
+        public async Task WebDav_FormsLogin_SessionTimeout440_WrongPasswords_EmptyFolder_Queries()
         {
             using WebDavServer dav = new WebDavServer { FormsLogin = true };
 
@@ -208,6 +210,19 @@ namespace IxneVexMail.Tests
             // with the session cookies.
             MailClient client = await Connect(ServerProtocol.ExchangeWebDAV, dav.ExchangeUrl, dav.User, dav.Password);
             Assert.Empty(await client.GetMailInfosAsync());
+
+            // Four mails received January to April: the SEARCH condition goes XML-escaped, a SeqRange
+            // as a Range: rows header.
+            for (int month = 1; month <= 4; month++)
+                dav.Mailbox.AddMail(dav.Mailbox.Inbox, Message(month == 3 ? "R&D plan" : "Month " + month)).Received = new DateTime(2026, month, 15, 0, 0, 0, DateTimeKind.Utc);
+            GetMailInfosParamType query = new GetMailInfosParamType { GetMailInfosOptions = GetMailInfosOptionType.DateRange };
+            query.DateRange.BEFORE = new DateTimeOffset(2026, 3, 1, 0, 0, 0, TimeSpan.Zero);
+            Assert.Equal(2, (await client.GetMailInfosAsync(query)).Length);
+            Assert.EndsWith(dav.Mailbox.Inbox.Mails[2].Id, Assert.Single(await client.GetMailInfosAsync(new GetMailInfosParamType { SubjectContains = "R&D" })).UIDL);
+            query = new GetMailInfosParamType { GetMailInfosOptions = GetMailInfosOptionType.SeqRange, SeqRange = "2:3" };
+            Assert.Equal(2, (await client.GetMailInfosAsync(query)).Length);
+            query.SeqRange = "4:4";
+            Assert.EndsWith(dav.Mailbox.Inbox.Mails[3].Id, Assert.Single(await client.GetMailInfosAsync(query)).UIDL);
 
             dav.ExpireSessions();
             MailServerException timeout = await Assert.ThrowsAsync<MailServerException>(() => client.GetMailBoxCountAsync());
@@ -272,9 +287,10 @@ namespace IxneVexMail.Tests
             graph.Mailbox.AddMail(graph.Mailbox.Inbox, Message("Move me"));
 
             MailClient client = await Connect(ServerProtocol.MsGraphApi, graph.UserUrl, graph.User, graph.AccessToken);
-            Imap4Folder[] folders = await client.GetSubscribedFoldersAsync();
+            Imap4Folder[] folders = await client.GetFoldersAsync();
             Assert.Equal(new[] { "Inbox", "Drafts", "Archive" }, folders.Select(f => f.Name));
             Assert.Equal("Archive/2025", Assert.Single(folders[2].SubFolders).FullPath);
+            Assert.Equal(folders[2].UID, (await client.GetFolderAsync(null, "Archive")).UID);
 
             Imap4Folder projects = await client.CreateFolderAsync("Projects");
             await client.RenameFolderAsync(projects, "Plans");

@@ -26,9 +26,9 @@ namespace IxneVexMail
             string quotedUrl = (folderUrl == null) ? null : folderUrl.Replace("\"", "%22");
             request.Append("FROM \"" + quotedUrl + "\" WHERE \"DAV:ishidden\" = false AND \"DAV:isfolder\" = false ");
 
-            // The caller's condition is appended raw after the fixed WHERE terms, and ORDER BY
-            // must come after it.
-            request.Append(param.BuildSqlCondition());
+            // The caller's condition is appended, XML-escaped, after the fixed WHERE terms, and
+            // ORDER BY must come after it.
+            request.Append(System.Security.SecurityElement.Escape(param.BuildSqlCondition()));
 
             if ((param.GetMailInfosOptions & GetMailInfosOptionType.OrderByDateTime) == GetMailInfosOptionType.OrderByDateTime)
             {

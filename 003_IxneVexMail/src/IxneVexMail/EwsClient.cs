@@ -11,7 +11,7 @@ namespace IxneVexMail
     /// </summary>
     internal partial class ExchangeEWSProtocol
     {
-#if SECOND_COPY // the state and members EwsProtocolClient.cs builds, some under other names (Connected = IsConnected, AppendMail = Append, RefreshFolder = ExamineFolder, GetFolderTree = GetFolders, GetFolders = GetRootFolders), over the EwsHttpClient session it holds as zwjmhpxs
+#if SECOND_COPY // the state and members EwsProtocolClient.cs builds, some under other names (Connected = IsConnected, AppendMail = Append, RefreshFolder = ExamineFolder, GetFolderTree = GetSubscribedFolders, GetFolders = GetRootFolders), over the EwsHttpClient session it holds as zwjmhpxs
         private bool _connected;
         private MailServer _server;
         private EwsHttpClient _session;

@@ -143,7 +143,7 @@ namespace IxneVexMail
         {
         }
 
-        public Imap4Folder[] GetFolders()
+        public Imap4Folder[] GetSubscribedFolders()
         {
             EnsureConnected();
             return LoadFolderTree(null).ToArray();

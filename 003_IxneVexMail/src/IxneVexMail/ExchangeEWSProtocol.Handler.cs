@@ -23,7 +23,7 @@ namespace IxneVexMail
         /// <summary>
         /// The mailbox folders (a deep FindFolder from the message root).
         /// </summary>
-        public Imap4Folder[] GetSubscribedFolders()
+        public Imap4Folder[] GetFolders()
         {
             return GetRootFolders();
         }

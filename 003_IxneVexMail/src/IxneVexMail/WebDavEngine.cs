@@ -217,12 +217,12 @@ namespace IxneVexMail
             throw new Exception("WebDav protocol doesn't support this method!");
         }
 
-        public Imap4Folder[] GetFolders()
+        public Imap4Folder[] GetSubscribedFolders()
 		{
             throw new Exception("WebDAV protocol doesn't support this method!");
 		}
 
-        public Imap4Folder[] GetSubscribedFolders()
+        public Imap4Folder[] GetFolders()
 		{
 			// The list fetched during Connect is returned once and then dropped, so a second call
 			// asks the server again.
@@ -375,7 +375,7 @@ namespace IxneVexMail
 
 			if (pagecount > 0)
 			{
-				m_oWeq.zormakjl.AddRange("rows", startIndex, pagecount);
+				m_oWeq.zormakjl.AddRange("rows", startIndex, startIndex + pagecount - 1);
 			}
 			else if (startIndex > 0)
 			{

@@ -109,7 +109,7 @@ namespace IxneVexMail
             zvpyqcpn.zqajbycs();
         }
 
-        public Imap4Folder[] GetSubscribedFolders()
+        public Imap4Folder[] GetFolders()
         {
             zcyaioyn();
             return zcyaioyj(null, true).ToArray();
@@ -241,7 +241,7 @@ namespace IxneVexMail
             return cs;
         }
 
-        public Imap4Folder[] GetFolders()
+        public Imap4Folder[] GetSubscribedFolders()
         {
             throw new Exception("MsGraphApi protocol doesn't support this method!");
         }

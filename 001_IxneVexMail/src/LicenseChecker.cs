@@ -158,8 +158,8 @@ namespace IxneVexMail
                     output.WriteByte(c);
                     continue;
                 }
-                // A soft line break joins the lines; "=XX" is one byte.
-                if (i + 1 < end && data[i + 1] == '\n')
+                // A soft line break joins the lines, and a '=' that ends the data is one; "=XX" is one byte.
+                if (i + 1 == end || data[i + 1] == '\n')
                 {
                     i += 1;
                     continue;
@@ -400,19 +400,23 @@ namespace IxneVexMail
                 string extended = parameters[name + "*"];
                 if (extended == null && parameters[name + "*0"] == null && parameters[name + "*0*"] == null)
                     return false;
+                // Only encoded pieces (name*, name*n*) are percent-encoded, and only the first one
+                // carries charset'language'; plain pieces (name*n) are taken as they stand.
+                bool encoded = extended != null || parameters[name + "*0*"] != null;
                 if (extended == null)
                 {
                     StringBuilder sb = new StringBuilder();
                     for (int n = 0; ; n++)
                     {
-                        string piece = parameters[name + "*" + n] ?? parameters[name + "*" + n + "*"];
+                        string plain = parameters[name + "*" + n];
+                        string piece = plain ?? parameters[name + "*" + n + "*"];
                         if (piece == null)
                             break;
-                        sb.Append(piece);
+                        sb.Append(encoded && plain != null ? plain.Replace("%", "%25") : piece);
                     }
                     extended = sb.ToString();
                 }
-                found = DecodeParameterValue(extended);
+                found = encoded ? DecodeParameterValue(extended) : extended;
             }
             value = found;
             return true;

@@ -305,8 +305,12 @@ namespace IxneVexMail
                 }
                 else if (string.Compare("quoted-printable", transfer, StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    content = new byte[LicenseChecker.DecodeQuoted_PrintablePtr(RawData, p_content_end.Position, DataLength - (p_content_end - p_body_begin), ref content)];
-                    LicenseChecker.DecodeQuoted_PrintablePtr(RawData, p_content_end.Position, DataLength - (p_content_end - p_body_begin), ref content);
+                    // The trailing LF or CRLF belongs to the next boundary, as in the branch below.
+                    int iLen = DataLength - (p_content_end - p_body_begin);
+                    if (iLen >= 2 && RawData[p_content_end.Position + iLen - 1] == 10)
+                        iLen -= RawData[p_content_end.Position + iLen - 2] == 13 ? 2 : 1;
+                    content = new byte[LicenseChecker.DecodeQuoted_PrintablePtr(RawData, p_content_end.Position, iLen, ref content)];
+                    LicenseChecker.DecodeQuoted_PrintablePtr(RawData, p_content_end.Position, iLen, ref content);
                 }
                 else if (string.Compare("uuencode", transfer, StringComparison.OrdinalIgnoreCase) == 0 ||
                     string.Compare("x-uue", transfer, StringComparison.OrdinalIgnoreCase) == 0 ||

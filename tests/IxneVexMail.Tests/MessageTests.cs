@@ -85,6 +85,17 @@ namespace IxneVexMail.Tests
             Assert.Equal("data.bin", mail.Attachments[0].Name);
             Assert.Equal(new byte[] { 0, 1, 2, 3, 4, 5 }, mail.Attachments[0].Content);
             Assert.Equal("hi\n", Encoding.ASCII.GetString(mail.Attachments[1].Content));
+
+            // The line break before a boundary is the boundary's (RFC 2046 5.1.1), in a quoted-printable
+            // part as in a 7bit one; plain RFC 2231 pieces of a name are taken as they stand.
+            Mail parts = Parse("MIME-Version: 1.0\nContent-Type: multipart/mixed; boundary=\"b\"\n\n--b\n" +
+                "Content-Type: application/octet-stream\nContent-Disposition: attachment; filename=\"q.txt\"\n" +
+                "Content-Transfer-Encoding: quoted-printable\n\nGr=FC=DFe a=3Db=\n weiter\n--b\n" +
+                "Content-Type: text/plain\nContent-Disposition: attachment; filename*0=\"Bob's_and_Al's_\"; filename*1=\"notes.txt\"\n" +
+                "Content-Transfer-Encoding: 7bit\n\nGanz normal\n--b--\n");
+            Assert.Equal(Encoding.Latin1.GetBytes("Grüße a=b weiter"), parts.Attachments[0].Content);
+            Assert.Equal("Ganz normal", Encoding.ASCII.GetString(parts.Attachments[1].Content));
+            Assert.Equal("Bob's_and_Al's_notes.txt", parts.Attachments[1].Name);
         }
             [Fact]
         public async System.Threading.Tasks.Task LoadsAndSavesFilesAndEditsAttachments()

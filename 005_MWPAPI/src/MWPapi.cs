@@ -196,7 +196,7 @@ namespace MWP_API
         }
 
         //------------------------------------------------------------
-        // regex filters: "REGEX <verb> [args] ", a filter in the form of RegExFilter.ToBase64String
+        // regex filters: "REGEX <verb> [args] ", a filter in the form of RegExFilter.ToBase64String, a name (GET, DELETE) in base64 of its UTF-8
         //------------------------------------------------------------
         public string GetRegExList()
         {
@@ -205,7 +205,7 @@ namespace MWP_API
 
         public string GetRegEx(string FilterName)
         {
-            return SendCommand("REGEX GET " + FilterName + " ", Settings.DefaultCommandSendTout_mS);
+            return SendCommand("REGEX GET " + ToBase64String(FilterName) + " ", Settings.DefaultCommandSendTout_mS);
         }
 
         public string AddRegEx(RegExFilter rx)
@@ -215,7 +215,7 @@ namespace MWP_API
 
         public string DeleteRegEx(string FilterName)
         {
-            return SendCommand("REGEX DELETE " + FilterName + " ", Settings.DefaultCommandSendTout_mS);
+            return SendCommand("REGEX DELETE " + ToBase64String(FilterName) + " ", Settings.DefaultCommandSendTout_mS);
         }
 
         public string ClearAllRegEx()

@@ -319,8 +319,8 @@ namespace MWPBackEnd
                     foreach (string g in groups) sb.Append("<GROUP>").Append(Esc(g)).Append("</GROUP>");
                     return sb.Append("</REGEXLIST>").ToString();
                 case "GET":
-                    string[] one = filters.FirstOrDefault(f => f[0] == a[2]);
-                    return one == null ? Fail("No filter " + a[2]) : FilterXml(one);
+                    string[] one = filters.FirstOrDefault(f => f[0] == FromB64(a[2]));
+                    return one == null ? Fail("No filter " + FromB64(a[2])) : FilterXml(one);
                 case "ADD":
                 case "SYNC":
                     foreach (string b64 in a.Skip(2))
@@ -332,7 +332,7 @@ namespace MWPBackEnd
                         filters.Add(f);
                     }
                     return Ack;
-                case "DELETE": filters.RemoveAll(x => x[0] == a[2]); return Ack;
+                case "DELETE": filters.RemoveAll(x => x[0] == FromB64(a[2])); return Ack;
                 case "CLEAR": filters.Clear(); return Ack;
                 case "GROUPSCLEAR": groups.Clear(); return Ack;
                 case "GROUPS": groups.AddRange(a.Skip(2).Select(FromB64)); return Ack;

@@ -123,6 +123,13 @@ namespace MWPAPI.Tests
             Assert.Equal(new[] { "Offers" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName).ToArray());
             f.AddEditFilter(new RegExFilter("Offers", "OR", "subject", "deal", true), true);
             Assert.Equal("deal", new RegExFilters(b.Api).FetchAllFilters().Single().Expresion);
+            f.DeleteFilter("Offers", true);
+            f.AddEditFilter(new RegExFilter("Spär", "OR", "subject", "sale", true), true);
+            f.AddEditFilter(new RegExFilter("Größe", "OR", "subject", "xl", true), true);
+            Assert.Equal("xl", f.GetRegExIO("Größe").Expresion);
+            f.AddEditFilter(new RegExFilter("Größe", "OR", "subject", "xxl", true), true);
+            f.DeleteFilter("Spär", true);
+            Assert.Equal(new[] { "Größe:xxl" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName + ":" + x.Expresion).ToArray());
             f.TestFilters.Add(new RegExFilter("T1", "NOT", "to", "x", false));
             f.TestGroups.Add("TG");
             f.SyncTestFilter();

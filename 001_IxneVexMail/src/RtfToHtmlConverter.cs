@@ -626,8 +626,8 @@ namespace IxneVexMail
 						hmsg.Bytes = new byte[wordLength];
 						Buffer.BlockCopy(literalPos.Buffer, literalPos.Position, hmsg.Bytes, 0, wordLength);
 
-						// omit literal word end
-						while (end.Current == ' ' || end.Current == '\r' || end.Current == '\n' || end.Current == 9)
+						// omit literal word end; a space after \'hh is text
+						while (!hmsg.IsHexEscape && (end.Current == ' ' || end.Current == '\r' || end.Current == '\n' || end.Current == 9))
 						{
 							byte ch = end.Current;
 							end++;

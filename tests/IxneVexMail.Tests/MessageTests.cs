@@ -218,6 +218,8 @@ namespace IxneVexMail.Tests
             Assert.StartsWith(@"{\rtf1\ansi{\fonttbl", rtf);
 
             Assert.Equal(carrier.HtmlBody, Mail.RTFToHTML(parts[1].Content));
+            // The space after a hex escape (\'hh) is text, not the end of a control word.
+            Assert.Contains("K&#246;ln ist", Mail.RTFToHTML(Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 K\'f6ln ist}")));
 
             string text = Mail.Html2Text("<html><head><style>p{}</style></head><body><p>One &amp; two</p><br>three</body></html>");
             Assert.Contains("One & two", text);

@@ -96,6 +96,8 @@ namespace IxneVexMail.Tests
             Assert.Equal(Encoding.Latin1.GetBytes("Grüße a=b weiter"), parts.Attachments[0].Content);
             Assert.Equal("Ganz normal", Encoding.ASCII.GetString(parts.Attachments[1].Content));
             Assert.Equal("Bob's_and_Al's_notes.txt", parts.Attachments[1].Name);
+            // White space between two encoded words on one line is dropped, as across a fold (RFC 2047 6.2).
+            Assert.StartsWith("Grüße", Parse("Subject: =?utf-8?Q?Gr=C3=BC?= =?utf-8?Q?=C3=9Fe?=\n\nx\n").Subject);
         }
             [Fact]
         public async System.Threading.Tasks.Task LoadsAndSavesFilesAndEditsAttachments()

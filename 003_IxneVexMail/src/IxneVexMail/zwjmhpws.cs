@@ -366,10 +366,11 @@ namespace IxneVexMail
             int position = 0;
             int index;
             // Text between encoded words is decoded with whichever charset is current at that
-            // moment, and this may have been switched by an earlier word.
+            // moment, and this may have been switched by an earlier word. White space alone
+            // between two encoded words is dropped (RFC 2047 6.2), as it is across a folded line.
             while ((index = header.IndexOf("=?", position)) != -1)
             {
-                if (index > position)
+                if (index > position && (position == 0 || header.Substring(position, index - position).Trim().Length > 0))
                 {
                     builder.AppendSegment(header.Substring(position, index - position));
                     byte[] array = builder.ToSegment().Bytes;

@@ -700,7 +700,7 @@ namespace IxneVexMail
 
 			int len = 0;
 
-			string[] names = new string[] { "Content-ID", "Content-Type", "Content-Transfer-Encoding" };
+			string[] names = new string[] { "Content-ID", "Content-Type", "Content-Transfer-Encoding", "Content-Disposition" };
 
 			for (int i = 0; i < names.Length; i++)
 			{

@@ -121,6 +121,11 @@ namespace IxneVexMail.Tests
                 Assert.Equal(new byte[] { 9, 8, 7 }, mail.Attachments[0].Content);
                 mail.RemoveAttachment(mail.Attachments[1]);
                 Assert.Equal(1, mail.Attachments.Length);
+                // A mail that is one attachment loses its Content- headers with its body.
+                Mail single = Parse("MIME-Version: 1.0\nContent-Type: application/pdf; name=\"d.pdf\"\n" +
+                    "Content-Disposition: attachment; filename=\"d.pdf\"\nContent-Transfer-Encoding: base64\n\nJVBERg==\n");
+                single.RemoveAttachment(single.Attachments[0]);
+                Assert.Equal(0, single.Attachments.Length);
                 // Update rebuilds the mail from its parts; From was not read before.
                 mail.Update();
 

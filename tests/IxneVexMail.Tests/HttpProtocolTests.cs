@@ -292,10 +292,11 @@ namespace IxneVexMail.Tests
             Assert.Equal("Archive/2025", Assert.Single(folders[2].SubFolders).FullPath);
             Assert.Equal(folders[2].UID, (await client.GetFolderAsync(null, "Archive")).UID);
 
-            Imap4Folder projects = await client.CreateFolderAsync("Projects");
-            await client.RenameFolderAsync(projects, "Plans");
+            // Quotes and backslashes go escaped in the JSON body.
+            Imap4Folder projects = await client.CreateFolderAsync("\"Projects\"");
+            await client.RenameFolderAsync(projects, "Plans\\2026");
             StandInFolder plans = graph.Mailbox.FindFolder(projects.UID);
-            Assert.Equal("Plans", plans.Name);
+            Assert.Equal("Plans\\2026", plans.Name);
 
             // Append posts the MIME message (a draft) and moves it into the folder.
             await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));

@@ -5,17 +5,21 @@ namespace IxneVexMail
     internal class GraphFolderRequest
     {
         /// <summary>
-        /// The name is inserted without JSON escaping, so quotes or backslashes in it produce
-        /// invalid JSON.
+        /// The name goes in as a JSON string, its backslashes and quotes escaped.
         /// </summary>
         public static string CreateFolderJson(string displayName)
         {
-            return String.Format("{{\"displayName\": \"{0}\", \"isHidden\": false}}", displayName);
+            return String.Format("{{\"displayName\": \"{0}\", \"isHidden\": false}}", JsonText(displayName));
         }
 
         public static string RenameFolderJson(string displayName)
         {
-            return String.Format("{{\"displayName\": \"{0}\"}}", displayName);
+            return String.Format("{{\"displayName\": \"{0}\"}}", JsonText(displayName));
+        }
+
+        private static string JsonText(string text)
+        {
+            return text.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
     }
 }

@@ -97,16 +97,24 @@ class GmailRequestBody
             strAddLabels.ToString().TrimEnd(",".ToCharArray()), strRemoveLabels.ToString().TrimEnd(",".ToCharArray()));
     }
 
+    /// <summary>
+    /// The label name goes in as a JSON string, its backslashes and quotes escaped.
+    /// </summary>
     public static string BuildCreateLabel(string name)
     {
         return String.Format("{{\"labelListVisibility\": \"labelShow\", \"messageListVisibility\": \"show\", \"name\": \"{0}\"}}",
-            name);
+            JsonText(name));
     }
 
     public static string BuildRenameLabel(string name)
     {
         return String.Format("{{\"name\": \"{0}\"}}",
-            name);
+            JsonText(name));
+    }
+
+    private static string JsonText(string text)
+    {
+        return text.Replace("\\", "\\\\").Replace("\"", "\\\"");
     }
 
     /// <summary>

@@ -365,9 +365,10 @@ namespace IxneVexMail.Tests
             Imap4Folder archiveFolder = Assert.Single(folders, f => f.Name == "Archive");
             Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
 
-            Imap4Folder projects = await client.CreateFolderAsync("Projects");
-            await client.RenameFolderAsync(projects, "Plans");
-            Assert.Equal("Plans", Assert.Single(gmail.Labels, l => l.Id == projects.UID).Name);
+            // Quotes and backslashes go escaped in the JSON body.
+            Imap4Folder projects = await client.CreateFolderAsync("\"Projects\"");
+            await client.RenameFolderAsync(projects, "Plans\\2026");
+            Assert.Equal("Plans\\2026", Assert.Single(gmail.Labels, l => l.Id == projects.UID).Name);
 
             await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
             Assert.Equal("Appended", Assert.Single(gmail.Labelled(projects.UID)).Mail.Header("Subject"));

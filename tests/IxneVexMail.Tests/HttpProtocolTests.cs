@@ -97,6 +97,9 @@ namespace IxneVexMail.Tests
             Imap4Folder archiveFolder = mailbox[1];
             Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
             Assert.Equal(archiveFolder.UID, (await client.GetFolderAsync(null, "Archive")).UID);
+            // A sub-folder by its path: created under the parent's folder id.
+            Assert.True(await client.CreateFolderAsync(new Imap4Folder("Archive/2026")));
+            Assert.Equal(new[] { "2025", "2026" }, archive.Children.Select(f => f.Name));
 
             // The public folders (FindFolder from publicfoldersroot).
             Imap4Folder publicNews = Assert.Single(await client.GetSubscribedFoldersAsync());

@@ -34,11 +34,15 @@ namespace IxneVexMail
         }
 
         /// <summary>
-        /// Creates the folder (its name under its parent path); true once the server has made it.
+        /// Creates the folder (its name under its parent path, the parent as the server lists it, so
+        /// the HTTP engines have its id); true once the server has made it.
         /// </summary>
         public async Task<bool> CreateFolderAsync(Imap4Folder folder)
         {
-            await m_oProtocol.CreateFolderAsync(folder.ParentPath.Length == 0 ? null : new Imap4Folder(folder.ParentPath), folder.Name); return true;
+            Imap4Folder parent = null;
+            if (folder.ParentPath.Length > 0)
+                parent = Array.Find(await m_oProtocol.GetAllFoldersAsync(), f => f.ServerPath == folder.ParentPath) ?? new Imap4Folder(folder.ParentPath);
+            await m_oProtocol.CreateFolderAsync(parent, folder.Name); return true;
         }
 
         public async Task<string> GetDelimiterAsync(Imap4Folder folder)

@@ -117,7 +117,8 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     public MailInfo[] GetMailInfosEx(GetMailInfosParamType param)
     {
-        return zlyptgzj(param, false);
+        // The list with its numbers and read state; the bare id listing reads every mail as read.
+        return GetMailInfos(param);
     }
 
     /// <summary>

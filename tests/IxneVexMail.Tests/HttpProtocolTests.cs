@@ -334,6 +334,7 @@ namespace IxneVexMail.Tests
             // The read state comes from a second, unread-only listing.
             MailInfo[] infos = await client.GetMailInfosAsync();
             Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+            Assert.Equal(new[] { false, true, false }, (await client.GetMailInfosExAsync()).Select(i => i.Read));
             Assert.StartsWith("Gmail one", (await client.GetMailAsync(infos[0])).Subject);
 
             await client.MarkAsReadAsync(infos[0], true);

@@ -97,6 +97,9 @@ namespace IxneVexMail.Tests
             Imap4Folder archiveFolder = mailbox[1];
             Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
             Assert.Equal(archiveFolder.UID, (await client.GetFolderAsync(null, "Archive")).UID);
+            // A sub-folder by its path: created under the parent's folder id.
+            Assert.True(await client.CreateFolderAsync(new Imap4Folder("Archive/2026")));
+            Assert.Equal(new[] { "2025", "2026" }, archive.Children.Select(f => f.Name));
 
             // The public folders (FindFolder from publicfoldersroot).
             Imap4Folder publicNews = Assert.Single(await client.GetSubscribedFoldersAsync());
@@ -292,10 +295,11 @@ namespace IxneVexMail.Tests
             Assert.Equal("Archive/2025", Assert.Single(folders[2].SubFolders).FullPath);
             Assert.Equal(folders[2].UID, (await client.GetFolderAsync(null, "Archive")).UID);
 
-            Imap4Folder projects = await client.CreateFolderAsync("Projects");
-            await client.RenameFolderAsync(projects, "Plans");
+            // Quotes and backslashes go escaped in the JSON body.
+            Imap4Folder projects = await client.CreateFolderAsync("\"Projects\"");
+            await client.RenameFolderAsync(projects, "Plans\\2026");
             StandInFolder plans = graph.Mailbox.FindFolder(projects.UID);
-            Assert.Equal("Plans", plans.Name);
+            Assert.Equal("Plans\\2026", plans.Name);
 
             // Append posts the MIME message (a draft) and moves it into the folder.
             await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
@@ -330,6 +334,7 @@ namespace IxneVexMail.Tests
             // The read state comes from a second, unread-only listing.
             MailInfo[] infos = await client.GetMailInfosAsync();
             Assert.Equal(new[] { false, true, false }, infos.Select(i => i.Read));
+            Assert.Equal(new[] { false, true, false }, (await client.GetMailInfosExAsync()).Select(i => i.Read));
             Assert.StartsWith("Gmail one", (await client.GetMailAsync(infos[0])).Subject);
 
             await client.MarkAsReadAsync(infos[0], true);
@@ -364,9 +369,10 @@ namespace IxneVexMail.Tests
             Imap4Folder archiveFolder = Assert.Single(folders, f => f.Name == "Archive");
             Assert.Equal("Archive/2025", Assert.Single(archiveFolder.SubFolders).FullPath);
 
-            Imap4Folder projects = await client.CreateFolderAsync("Projects");
-            await client.RenameFolderAsync(projects, "Plans");
-            Assert.Equal("Plans", Assert.Single(gmail.Labels, l => l.Id == projects.UID).Name);
+            // Quotes and backslashes go escaped in the JSON body.
+            Imap4Folder projects = await client.CreateFolderAsync("\"Projects\"");
+            await client.RenameFolderAsync(projects, "Plans\\2026");
+            Assert.Equal("Plans\\2026", Assert.Single(gmail.Labels, l => l.Id == projects.UID).Name);
 
             await client.AppendMailAsync(projects, System.Text.Encoding.UTF8.GetBytes(Message("Appended")));
             Assert.Equal("Appended", Assert.Single(gmail.Labelled(projects.UID)).Mail.Header("Subject"));

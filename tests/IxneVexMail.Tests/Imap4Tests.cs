@@ -104,8 +104,10 @@ namespace IxneVexMail.Tests
             // A non-ASCII name goes to the server in modified UTF-7 through the library's own codec.
             // The listed folder keeps that path for the server and shows the name decoded.
             await client.CreateFolderAsync("Entw\u00fcrfe");
+            // Subscribing by that name sends the encoded path as well.
+            await client.SubscribeFolderAsync("Entw\u00fcrfe");
             folders = await client.GetFoldersAsync();
-            Assert.Contains(folders, f => f.ServerPath == "Entw&APw-rfe" && f.Name == "Entw\u00fcrfe" && f.FullPath == "Entw\u00fcrfe");
+            Assert.Contains(folders, f => f.ServerPath == "Entw&APw-rfe" && f.Name == "Entw\u00fcrfe" && f.FullPath == "Entw\u00fcrfe" && f.Subscribed);
             // Only the leading shift becomes '&'; a '+' inside the base64 stays (RFC 3501 5.1.3).
             await client.CreateFolderAsync("\u4e0b\u66f8\u304d");
             Assert.Contains(await client.GetFoldersAsync(), f => f.ServerPath == "&Tgtm+DBN-" && f.Name == "\u4e0b\u66f8\u304d");

@@ -334,7 +334,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task SubscribeFolderAsync(string strName)
         {
-            await this.m_oProtocol.SubscribeFolderAsync(new Imap4Folder(strName));
+            await this.m_oProtocol.SubscribeFolderAsync(new Imap4Folder(ImapUtf7.EncodeFolderName(strName)));
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace IxneVexMail
         /// </summary>
         public async System.Threading.Tasks.Task UnSubscribeFolderAsync(string strName)
         {
-            await this.m_oProtocol.UnsubscribeFolderAsync(new Imap4Folder(strName));
+            await this.m_oProtocol.UnsubscribeFolderAsync(new Imap4Folder(ImapUtf7.EncodeFolderName(strName)));
         }
         /// <summary>
         /// Create a folder on the server.

@@ -88,11 +88,12 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 				{
 					throw new MailServerException("-ERR", line.ToString());
 				}
-				// Index is the 1-based position in the LIST reply, not the message number the
-				// server sent. Size is the text after the first space and must parse as an int.
+				// Index is the message number the server sent (mails deleted in this session are
+				// not listed, so it can differ from the position). Size is the text after the first
+				// space and must parse as an int.
 				MailInfo item = new MailInfo
 				{
-					Index = mailInfos.Count + 1,
+					Index = int.Parse(line.Substring(0, num).ToString().Trim()),
 					Size = int.Parse(line.Substring(num + 1).ToString().Trim())
 				};
 				mailInfos.Add(item);

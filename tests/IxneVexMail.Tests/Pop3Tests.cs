@@ -159,6 +159,10 @@ namespace IxneVexMail.Tests
             Assert.Equal(3, await client.GetMailBoxCountAsync());
             infos = await client.GetMailInfosAsync();
             await client.DeleteAsync(infos[0]);
+            // The mail deleted in this session is not listed; the others keep their message numbers.
+            MailInfo[] left = await client.GetMailInfosAsync();
+            Assert.Equal(new[] { 2, 3 }, new[] { left[0].Index, left[1].Index });
+            Assert.StartsWith("Two", (await client.GetMailAsync(left[0])).Subject);
             await client.QuitAsync();
 
             client = await Connect(server);

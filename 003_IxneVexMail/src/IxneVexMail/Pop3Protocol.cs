@@ -53,7 +53,7 @@ namespace IxneVexMail
                         throw new MailServerException("-ERR", line.ToString());
 
                     MailInfo oMailInfo = new MailInfo();
-                    oMailInfo.Index = oList.Count + 1;
+                    oMailInfo.Index = int.Parse(line.Substring(0, index).ToString().Trim());
                     oMailInfo.Size = int.Parse(line.Substring(index + 1).ToString().Trim());
                     oList.Add(oMailInfo);
                 }

@@ -1183,6 +1183,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         EnsureFolderSelected();
         SendCommand(string.Format("UID STORE {0} FLAGS.SILENT ({1})", info.UIDL, flags.Trim("() \t".ToCharArray())));
         ReadResponses();
+        info.IMAP4MailFlags = flags.Trim("() \t".ToCharArray());
         string upper = flags.ToUpper();
         info.Read = upper.IndexOf("\\SEEN") != -1;
         info.Deleted = upper.IndexOf("\\DELETED") != -1;

@@ -143,6 +143,7 @@ namespace IxneVexMail.Tests
 
             await client.MarkAsReadAsync(infos[0], true);
             await client.ChangeMailFlagsAsync(infos[1], "\\Flagged");
+            Assert.Equal("\\Flagged", infos[1].IMAP4MailFlags);
             MailInfo[] again = await client.GetMailInfosAsync(inbox);
             Assert.True(again[0].Read);
             Assert.False(again[1].Read);

@@ -181,6 +181,10 @@ namespace IxneVexMail.Tests
             MailInfo[] flagged = await client.GetMailInfosAsync(inbox);
             Assert.Equal(3, flagged.Length);
             Assert.Contains("\\Deleted", flagged[2].IMAP4MailFlags);
+            // Undelete takes the flag off again; deleted once more, the mail goes with the expunge.
+            await client.UndeleteAsync(flagged[2]);
+            Assert.DoesNotContain("\\Deleted", (await client.GetMailInfosAsync(inbox))[2].IMAP4MailFlags);
+            await client.DeleteAsync(flagged[2]);
             await client.ExpungeAsync();
             Assert.Single(await client.GetMailInfosAsync(inbox));
             Mail[] moved = await client.GetMailsAsync(target);

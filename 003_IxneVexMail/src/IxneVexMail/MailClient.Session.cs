@@ -184,6 +184,15 @@ namespace IxneVexMail
         }
 
         /// <summary>
+        /// Takes the deleted mark off a mail (IMAP4: the \Deleted flag; the other engines refuse it),
+        /// the member 004's and MailClient2's faces offered.
+        /// </summary>
+        public async System.Threading.Tasks.Task UndeleteAsync(MailInfo info)
+        {
+            await this.m_oProtocol.UndeleteAsync(info);
+        }
+
+        /// <summary>
         /// The folder's UID: its UIDVALIDITY on IMAP4, as MailClient2.GetImap4FolderUIDAsync (001)
         /// gives it. The engine reads the status of the selected folder, so the folder is selected first.
         /// </summary>

@@ -20,6 +20,7 @@ namespace MWPBackEnd
         public const string AppVersion = "1.0.0";
         public const string DbVersion = "1";
         private const string Ack = "<RESPONSE>ACK</RESPONSE>";
+        private static readonly Encoding Cp1252 = Encoding.GetEncoding(1252);
 
         private readonly string m_DataPath;
         private readonly string m_Key;
@@ -389,9 +390,18 @@ namespace MWPBackEnd
             return "<EXCEPTION>" + Esc(Msg) + "</EXCEPTION>";
         }
 
+        // The reply goes out in cp1252: a character that cp1252 lacks goes as a character reference,
+        // which the client's XML reader turns back into the character.
         private static string Esc(string s)
         {
-            return SecurityElement.Escape(s);
+            var sb = new StringBuilder();
+            string e = SecurityElement.Escape(s);
+            for (int i = 0; i < e.Length; i += char.IsSurrogatePair(e, i) ? 2 : 1)
+            {
+                string c = e.Substring(i, char.IsSurrogatePair(e, i) ? 2 : 1);
+                sb.Append(Cp1252.GetString(Cp1252.GetBytes(c)) == c ? c : "&#" + char.ConvertToUtf32(c, 0) + ";");
+            }
+            return sb.ToString();
         }
 
         private static string FromB64(string s)

@@ -127,9 +127,9 @@ namespace MWPAPI.Tests
             f.AddEditFilter(new RegExFilter("Spär", "OR", "subject", "sale", true), true);
             f.AddEditFilter(new RegExFilter("Größe", "OR", "subject", "xl", true), true);
             Assert.Equal("xl", f.GetRegExIO("Größe").Expresion);
-            f.AddEditFilter(new RegExFilter("Größe", "OR", "subject", "xxl", true), true);
+            f.AddEditFilter(new RegExFilter("Größe", "OR", "subject", "xxl|большой", true), true);
             f.DeleteFilter("Spär", true);
-            Assert.Equal(new[] { "Größe:xxl" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName + ":" + x.Expresion).ToArray());
+            Assert.Equal(new[] { "Größe:xxl|большой" }, new RegExFilters(b.Api).FetchAllFilters().Select(x => x.FilterName + ":" + x.Expresion).ToArray());
             f.TestFilters.Add(new RegExFilter("T1", "NOT", "to", "x", false));
             f.TestGroups.Add("TG");
             f.SyncTestFilter();

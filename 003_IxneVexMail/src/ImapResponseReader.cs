@@ -10,16 +10,11 @@ namespace IxneVexMail;
 /// </summary>
 class ImapResponseReader {
     private zwjmhpxr _connection;
-    private ByteString _data;
     private string _tag = "";
-
-    // command tag followed by a space
-    private ByteString _tagWithSpace = (ByteString)"";
 
     public ImapResponseReader(zwjmhpxr connection, string strCommandTag) {
         _connection = connection;
         _tag = strCommandTag;
-        _tagWithSpace = (ByteString)(_tag + " ");
     }
 
     public ByteString[] ReadResponseLines() {
@@ -42,13 +37,7 @@ class ImapResponseReader {
         ByteBuilder sb = new ByteBuilder();
         ByteString data;
 
-        if (_data != null) {
-            data = _data;
-        } else {
-            data = _connection.zaqhpioq(2048).TrimEnd();
-        }
-
-        _data = null;
+        data = _connection.zaqhpioq(2048).TrimEnd();
 
         // Any line not starting with '*' is taken as the tagged reply; it throws unless the status
         // is OK, and false ends ReadResponseLines.

@@ -147,9 +147,9 @@ namespace IxneVexMail {
             pos = folder.FullPath.LastIndexOf("/");
             if (pos != -1)
                 path += folder.FullPath.Substring(0, pos + 1);
-            path += encodedName;
+            path += newName;
             folder.FullPath = path;
-            folder.DisplayName = encodedName;
+            folder.DisplayName = newName;
             folder.ServerPath = path;
             // The folder id is stored with exactly one trailing slash, in the form of a collection
             // URL.
@@ -163,7 +163,7 @@ namespace IxneVexMail {
             // The ChangeKey is sent with the id, so the server updates the folder only if its
             // version still matches.
             string folderId = string.Format("<t:FolderId Id=\"{0}\" ChangeKey=\"{1}\" />", folder.FolderId, folder.ChangeKey);
-            string nameField = string.Format("<t:DisplayName>{0}</t:DisplayName>", displayName);
+            string nameField = string.Format("<t:DisplayName>{0}</t:DisplayName>", MailClient2.EscapeXmlText(displayName));
             string url = MailClient2.BuildServerUrl(settings);
             string request = "<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:t=\"http://schemas.microsoft.com/exchange/services/2006/types\">";
             string header = "";
@@ -208,6 +208,12 @@ namespace IxneVexMail {
             folder.FullPath = path;
             folder.DisplayName = displayName;
             folder.ServerPath = path;
+        }
+
+        private static string EscapeXmlText(string value) {
+            if (value == null)
+                return value;
+            return value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;").Replace("'", "&apos;");
         }
 
         private async Task<string> SendWebDavRequestAsync(string url, string method, string contentType, string userName, string password, byte[] body, HeaderCollection2 headers) {

@@ -73,12 +73,12 @@ namespace IxneVexMail
                 conversationBuilder.Append("Ready to PUT data\r\n");
                 await SetCurrentFolderAsync("Ready to PUT data\r\n");
 
-                Stream reqStream = await httpRequest.GetRequestStreamAsync();
+                Stream reqStream = data != null ? await httpRequest.GetRequestStreamAsync() : null;
 
                 {
                     int i = 0;
 
-                    int length = data.Length - i;
+                    int length = (data != null ? data.Length : 0) - i;
 
                     // Each write sends at most 8194 bytes, so the timeout below applies per chunk
                     // rather than to the whole body.
@@ -151,7 +151,7 @@ namespace IxneVexMail
 
                 WebResponse webResponse = await httpRequest.GetResponseAsync();
 
-                reqStream.Dispose();
+                if (reqStream != null) reqStream.Dispose();
 
                 Stream sm = webResponse.GetResponseStream();
 

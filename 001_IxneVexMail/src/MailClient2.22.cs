@@ -136,21 +136,28 @@ namespace IxneVexMail
                 await SetCurrentFolderAsync("Ready to get data\r\n");
 
                 WebResponse response = await request.GetResponseAsync();
+                try
+                {
+                    conversationBuilder.Append("End to get data\r\n");
+                    await SetCurrentFolderAsync("End to get data\r\n");
 
-                conversationBuilder.Append("End to get data\r\n");
-                await SetCurrentFolderAsync("End to get data\r\n");
+                    // The same variable is reused for the response body, so the request stream is
+                    // disposed first.
+                    stream.Dispose();
+                    stream = response.GetResponseStream();
+                    byte[] data = await ReadStreamAsync(stream, 0, item);
+                    string responseText = Encoding.UTF8.GetString(data, 0, data.Length);
 
-                // The same variable is reused for the response body, so the request stream is
-                // disposed first.
-                stream.Dispose();
-                stream = response.GetResponseStream();
-                byte[] data = await ReadStreamAsync(stream, 0, item);
-                string responseText = Encoding.UTF8.GetString(data, 0, data.Length);
+                    conversationBuilder.Append(responseText);
+                    await SetCurrentFolderAsync(responseText);
 
-                conversationBuilder.Append(responseText);
-                await SetCurrentFolderAsync(responseText);
-
-                return responseText;
+                    return responseText;
+                }
+                finally
+                {
+                    stream.Dispose();
+                    response.Dispose();
+                }
             }
             catch (Exception ex)
             {

@@ -8,6 +8,9 @@ namespace IxneVexMail
 {
     internal sealed partial class MailClient2 : IMailClient
     {
+        // Timestamp from the POP3 greeting, used in the APOP digest.
+        private string apopGreetingTimestamp = "";
+
         private async Task LoadFolderDelimiterAsync()
         {
             isFolderSelected = false;
@@ -41,9 +44,9 @@ namespace IxneVexMail
 
             string delimiter = tokens[3];
             // Quotes and whitespace are trimmed, so a quoted "/" gives '/'. An empty result, such
-            // as NIL after trimming, is rejected.
+            // as an empty quoted string, is rejected, and so is NIL.
             delimiter = delimiter.Trim("\" \t".ToCharArray());
-            if (delimiter.Length == 0)
+            if (delimiter.Length == 0 || string.Equals(tokens[3], "NIL", StringComparison.OrdinalIgnoreCase))
             {
                 throw new MailException("0", response.RawResponse);
             }
@@ -132,7 +135,7 @@ namespace IxneVexMail
             if (settings.Protocol == ServerProtocol.Pop3)
             {
                 CryptographicHash hash = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5).CreateHash();
-                hash.Append(CryptographicBuffer.CreateFromByteArray(Encoding.UTF8.GetBytes(settings.Password)));
+                hash.Append(CryptographicBuffer.CreateFromByteArray(Encoding.UTF8.GetBytes(apopGreetingTimestamp + settings.Password)));
                 byte[] digest = null;
                 CryptographicBuffer.CopyToByteArray(hash.GetValueAndReset(), out digest);
 
@@ -206,6 +209,9 @@ namespace IxneVexMail
                 {
                     throw new MailException("0", response.RawResponse);
                 }
+                int stampStart = response.Reply.IndexOf('<');
+                int stampEnd = stampStart < 0 ? -1 : response.Reply.IndexOf('>', stampStart);
+                apopGreetingTimestamp = stampEnd < 0 ? "" : response.Reply.Substring(stampStart, stampEnd - stampStart + 1);
             }
             else if (string.Compare(response.Reply, 0, "OK", 0, "OK".Length, StringComparison.OrdinalIgnoreCase) != 0)
             {

@@ -13,9 +13,8 @@ namespace IxneVexMail
     internal sealed partial class MailClient2 : IMailClient
     {
         /// <summary>
-        /// Reads server chunks until the decoded chunk ends with terminator; the test runs on the
-        /// latest chunk only, so a terminator split across two chunks is not detected there and
-        /// reading continues.
+        /// Reads server chunks until the decoded text gathered so far ends with terminator; the
+        /// test runs on the whole buffer, so a terminator split across two chunks is detected.
         /// </summary>
         private async Task<string> ReadLineAsync(string terminator)
         {
@@ -30,12 +29,12 @@ namespace IxneVexMail
 
                 buffer.Append(s);
 
-                // A chunk no longer than the terminator is kept but never ends the loop, so a read
-                // that delivers only the terminator keeps waiting for more data.
-                if (s.Length <= terminator.Length)
+                // The end of the gathered text is tested, so a read that delivers only the
+                // terminator also ends the loop.
+                if (buffer.Length < terminator.Length)
                     continue;
 
-                if (String.Compare(s.Substring(s.Length - terminator.Length), terminator) == 0)
+                if (String.Compare(buffer.ToString(buffer.Length - terminator.Length, terminator.Length), terminator) == 0)
                     break;
             }
 

@@ -111,7 +111,7 @@ namespace IxneVexMail
                 }
                 if (start.Second != 0)
                 {
-                    start = start.AddMinutes(7.0);
+                    start = start.AddMilliseconds(-start.Millisecond);
                     start = start.AddSeconds((double)(60 - start.Second));
                 }
                 text += string.Format("DTSTART:{0}{1}{2}T{3}{4}{5}Z\r\n", new object[]{start.Year.ToString("d4"), start.Month.ToString("d2"), start.Day.ToString("d2"), start.Hour.ToString("d2"), start.Minute.ToString("d2"), start.Second.ToString("d2")});
@@ -134,7 +134,7 @@ namespace IxneVexMail
                 }
                 if (end.Second != 0)
                 {
-                    end = end.AddMinutes(7.0);
+                    end = end.AddMilliseconds(-end.Millisecond);
                     end = end.AddSeconds((double)(60 - end.Second));
                 }
                 text += string.Format("DTEND:{0}{1}{2}T{3}{4}{5}Z\r\n", new object[]{end.Year.ToString("d4"), end.Month.ToString("d2"), end.Day.ToString("d2"), end.Hour.ToString("d2"), end.Minute.ToString("d2"), end.Second.ToString("d2")});
@@ -153,7 +153,7 @@ namespace IxneVexMail
                 }
                 if (stamp.Second != 0)
                 {
-                    stamp = stamp.AddMinutes(7.0);
+                    stamp = stamp.AddMilliseconds(-stamp.Millisecond);
                     stamp = stamp.AddSeconds((double)(60 - stamp.Second));
                 }
                 text += string.Format("DTSTAMP:{0}{1}{2}T{3}{4}{5}Z\r\n", new object[]{stamp.Year.ToString("d4"), stamp.Month.ToString("d2"), stamp.Day.ToString("d2"), stamp.Hour.ToString("d2"), stamp.Minute.ToString("d2"), stamp.Second.ToString("d2")});
@@ -699,12 +699,12 @@ namespace IxneVexMail
                 }
                 if (magic == UncompressedRtfMagic)
                 {
-                    if ((long)rawSize > (long)reader.Remaining + 12L)
+                    if ((long)rawSize > (long)reader.Remaining)
                     {
                         return null;
                     }
                     result = new byte[(int)rawSize];
-                    System.Buffer.BlockCopy(reader.Buffer, reader.Position - 12, result, 0, (int)rawSize);
+                    System.Buffer.BlockCopy(reader.Buffer, reader.Position, result, 0, (int)rawSize);
                 }
                 else if (magic == CompressedRtfMagic)
                 {

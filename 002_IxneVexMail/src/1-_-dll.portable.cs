@@ -189,6 +189,10 @@ namespace IxneVexMail
                 {
                     throw new MailException("0", response.FullText);
                 }
+                for (int j = 0; j < mailInfoList.Count; j++)
+                {
+                    mailInfoList[j].Deleted = false;
+                }
                 return;
             }
 

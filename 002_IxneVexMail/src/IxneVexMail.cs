@@ -218,9 +218,9 @@ namespace IxneVexMail
 
                 lines = (MimeString)retValue.Message;
                 line = "";
-                // Index numbering restarts at 1 for each FETCH chunk, so when the UIDs span
-                // several chunks the indexes repeat across chunks.
-                reading = 1;
+                // Index numbering continues from the previous FETCH chunk, so when the UIDs span
+                // several chunks the indexes stay unique across chunks.
+                reading = list.Count + 1;
                 while (this.__ReadCrlfLine(lines, ref line))
                 {
                     if (String.Compare(line, 0, sTag, 0, sTag.Length, StringComparison.OrdinalIgnoreCase) == 0)

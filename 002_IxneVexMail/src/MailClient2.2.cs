@@ -225,7 +225,7 @@ namespace IxneVexMail
 
         /// <summary>
         /// Picks the status word from a reply line. An empty line gives "-ERR" under POP3 and "BAD"
-        /// otherwise, and POP3 lines are returned whole. For the other protocols, an empty
+        /// otherwise, and POP3 lines give their first word. For the other protocols, an empty
         /// strDescription returns the first word and a non-empty one the second; "A001 OK done"
         /// gives "A001" or "OK" respectively. A line with no whitespace at all gives "BAD".
         /// </summary>
@@ -260,7 +260,7 @@ namespace IxneVexMail
                     strTemp = "-ERR";
                 }
 
-                return strLine;
+                return strTemp;
             }
 
             int nPos = strLine.IndexOfAny(new char[] { ' ', '\t', '\r', '\n' });

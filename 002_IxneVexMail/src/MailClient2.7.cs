@@ -12,13 +12,15 @@ namespace IxneVexMail
 {
     internal sealed partial class MailClient2 : IMailClient
     {
+        private string m_ApopTimestamp = "";
+
         private async Task OPenConnection(EwsConnectionSettings config)
         {
             if (config.Protocol == POPProtocol.POP3)
             {
                 CryptographicHash md5 = HashAlgorithmProvider.OpenAlgorithm(HashAlgorithmNames.Md5).CreateHash();
 
-                md5.Append(CryptographicBuffer.CreateFromByteArray(Encoding.UTF8.GetBytes(config.Password)));
+                md5.Append(CryptographicBuffer.CreateFromByteArray(Encoding.UTF8.GetBytes(m_ApopTimestamp + config.Password)));
 
                 byte[] pwdHash;
                 CryptographicBuffer.CopyToByteArray(md5.GetValueAndReset(), out pwdHash);
@@ -75,6 +77,10 @@ namespace IxneVexMail
             {
                 if (result.Response[0] != '+')
                     throw new EwsServiceException("0", result.ServerResponse);
+
+                int lt = result.ServerResponse.IndexOf('<');
+                int gt = lt < 0 ? -1 : result.ServerResponse.IndexOf('>', lt);
+                m_ApopTimestamp = (lt >= 0 && gt > lt) ? result.ServerResponse.Substring(lt, gt - lt + 1) : "";
             }
             else if (String.Compare(result.Response, 0, "OK", 0, "OK".Length, StringComparison.OrdinalIgnoreCase) != 0)
                 throw new EwsServiceException("0", result.ServerResponse);

@@ -180,6 +180,7 @@ namespace IxneVexMail
                 // only a cancellation from cancelToken becomes an exception.
                 if (timeoutTokenSource.Token.IsCancellationRequested)
                 {
+                    dataReader.DetachStream();
                     return null;
                 }
 
@@ -320,11 +321,14 @@ namespace IxneVexMail
         public async Task<string> ReadAll(string strLastEndMark)
         {
             StringBuilder sb = new StringBuilder();
+            Decoder decoder = Encoding.UTF8.GetDecoder();
 
             while (true)
             {
                 byte[] bytes = await RecvData();
-                string str = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+                char[] chars = new char[decoder.GetCharCount(bytes, 0, bytes.Length)];
+                decoder.GetChars(bytes, 0, bytes.Length, chars, 0);
+                string str = new string(chars);
                 sb.Append(str);
 
                 // Like ReadLine, completion means the accumulated text ends exactly with

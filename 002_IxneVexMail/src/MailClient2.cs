@@ -397,6 +397,15 @@ namespace IxneVexMail
 			{
 				return name;
 			}
+			if (name.IndexOf('+') != -1)
+			{
+				string[] parts = name.Split('+');
+				for (int i = 0; i < parts.Length; i++)
+				{
+					parts[i] = EncodeMailboxName(parts[i], error);
+				}
+				return string.Join("+", parts);
+			}
 			byte[] bytes = Encoding.GetEncoding("utf-7").GetBytes(name);
 			length = bytes.Length;
 			for (int i = 0; i < length; i++)

@@ -122,17 +122,26 @@ namespace IxneVexMail
                 
                 // The response is requested only after the whole body has been written.
                 System.Net.WebResponse response = await webRequest.GetResponseAsync();
+                byte[] bytes;
 
-                this.conversationBuffer.Append("End to get data\r\n");
+                try
+                {
+                    this.conversationBuffer.Append("End to get data\r\n");
 
-                await this.SendRawAsync("End to get data\r\n");
+                    await this.SendRawAsync("End to get data\r\n");
 
-                outputStream.Dispose();
+                    outputStream.Dispose();
 
-                //Get response stream.
-                outputStream = response.GetResponseStream();
+                    //Get response stream.
+                    outputStream = response.GetResponseStream();
 
-                byte[] bytes = await this.ReadStreamAsync(outputStream, 0, mail);
+                    bytes = await this.ReadStreamAsync(outputStream, 0, mail);
+                }
+                finally
+                {
+                    outputStream.Dispose();
+                    response.Dispose();
+                }
                 
                 string data = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
 

@@ -520,7 +520,7 @@ internal class BufferPointer {
 
         // Current yields 0 past the end, so a buffer ending early reads as a 0 byte rather than
         // throwing. HasMore on p1 stops the walk when ptr is used up.
-        while (p1.Current == p2.Current && p1.HasMore)
+        while (p1.Current == p2.Current && p1.HasMore && p2.HasMore)
         {
             p1++;
             p2++;
@@ -572,7 +572,7 @@ internal class BufferPointer {
         BufferPointer p1 = ptr.Clone();
         BufferPointer p2 = cmp.Clone();
 
-        while (p1.CurrentLower == p2.CurrentLower && p1.HasMore)
+        while (p1.CurrentLower == p2.CurrentLower && p1.HasMore && p2.HasMore)
         {
             p1++;
             p2++;

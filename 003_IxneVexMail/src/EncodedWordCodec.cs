@@ -278,8 +278,9 @@ internal sealed class EncodedWordCodec {
         }
         int position = 0;
         int start;
+        bool afterWord = false;
         while ((start = text.zlhakrxj((zwvtxlci)"=?", position)) != -1) {
-            if (start > position) {
+            if (start > position && !(afterWord && IsBlank(text, position, start))) {
                 // Plain text is appended to pending first, so bytes left from the previous word
                 // are decoded together with it in the current charset.
                 pending.zkcvmdyw(text.zlhakrxz(position, start - position));
@@ -309,6 +310,7 @@ internal sealed class EncodedWordCodec {
             // the same charset join before decoding, so a multi-byte character split across words
             // survives.
             pending.zkcvmdyw(decoded);
+            afterWord = !string.IsNullOrEmpty(wordCharset);
         }
         if (position < text.zweukbix) {
             string tailCharset;
@@ -339,6 +341,14 @@ internal sealed class EncodedWordCodec {
             charset = newCharset;
         } catch {
         }
+    }
+    private static bool IsBlank(zwvtxlci text, int offset, int end) {
+        for (int index = offset; index < end; index++) {
+            if (text[index] != 32 && text[index] != 9) {
+                return false;
+            }
+        }
+        return true;
     }
     /// <summary>
     /// Expects the text from the word start up to, but not including, the terminator. It returns

@@ -189,7 +189,7 @@ internal class EwsItemClient {
 		System.Xml.XmlNode hasAttachments = msg.SelectSingleNode("t:HasAttachments",_request.NamespaceManager);
 		if(hasAttachments != null){
 			bool noAttachments = (string.Compare(hasAttachments.InnerText,"false",true) == 0);
-			headers.Add("Content-Type",noAttachments ? "multiple/alternative" : "multiple/mixed");
+			headers.Add("Content-Type",noAttachments ? "multipart/alternative" : "multipart/mixed");
 		}
 
 		System.Xml.XmlNode created = msg.SelectSingleNode("t:DateTimeCreated",_request.NamespaceManager);

@@ -59,6 +59,7 @@ internal class HttpTransport
     {
         this.client.zecnelxo.znwdtwhq(string.Format("Requesting {0} ...", url));
         this.request = (WebRequest.Create(url) as HttpWebRequest);
+        this.ApplyCookies();
         // Timeout is in seconds, and both request limits take milliseconds, so 30 becomes 30000.
         this.request.Timeout = this.client.Timeout * 1000;
         this.request.ReadWriteTimeout = this.client.Timeout * 1000;
@@ -74,6 +75,7 @@ internal class HttpTransport
         this.request.ReadWriteTimeout = this.client.Timeout * 1000;
         this.request.Method = "POST";
         this.request.ContentType = "text/xml";
+        this.ApplyCookies();
         this.ApplyProxy();
         this.ApplyCredentials();
     }
@@ -328,7 +330,7 @@ internal class HttpTransport
     private void CreateRequest(string url)
     {
         this.request = (WebRequest.Create(url) as HttpWebRequest);
-        // CreateRequest is the only path that applies stored cookies.
+        // Stored cookies are applied to every new request.
         this.ApplyCookies();
         this.request.Timeout = this.client.Timeout * 1000;
         this.request.ReadWriteTimeout = this.client.Timeout * 1000;
@@ -616,8 +618,8 @@ internal class HttpTransport
     private async Task<Stream> GetRequestStreamAsync()
     {
         // The async paths race the operation against Task.Delay, using the timeout captured in the
-        // constructor rather than the current client.Timeout. The losing operation is not
-        // cancelled.
+        // constructor rather than the current client.Timeout. Only a timed-out response request is
+        // aborted; other losing operations are not cancelled.
         Task delay = Task.Delay(this.timeout * 1000);
         Task<Stream> streamTask = this.request.GetRequestStreamAsync();
         bool timedOut = await Task.Factory.ContinueWhenAny(new Task[] { streamTask, delay }, task => task == delay);
@@ -641,6 +643,8 @@ internal class HttpTransport
         bool timedOut = await Task.Factory.ContinueWhenAny(new Task[] { responseTask, delay }, task => task == delay);
         if (timedOut)
         {
+            responseTask.ContinueWith(t => t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
+            this.request.Abort();
             throw new WebException("No response was received during the time-out period for a requested response.", WebExceptionStatus.Timeout);
         }
         if (responseTask.Exception != null)

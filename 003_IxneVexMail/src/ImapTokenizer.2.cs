@@ -89,6 +89,7 @@ class ImapTokenizer {
             // A quoted string that runs to the end of the text, or closes as its last byte, is
             // returned without a check of what follows it.
             if (_position + 1 >= _length) { // no terminating quote
+                _position = _length;
                 bytes = output.ToArray();
                 return new ImapToken(ImapTokenType.QuotedString, System.Text.Encoding.UTF8.GetString(bytes, 0, bytes.Length));
             }

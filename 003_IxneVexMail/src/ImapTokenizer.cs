@@ -94,9 +94,12 @@ internal class ImapTokenizer
                     escaped = false;
                     position++;
                 }
-                // This stop leaves position on the final quote when that quote is the last byte.
+                // This stop moves position past the final quote when that quote is the last byte.
                 if (position + 1 >= length)
+                {
+                    position = length;
                     break;
+                }
                 // A quote ends the string only when ']', ')', space, CR or LF follows it.
                 // Otherwise the quote is skipped and reading goes on, so "ab"cd" yields abcd.
                 position++;

@@ -484,7 +484,7 @@ namespace IxneVexMail
             BytePointer ptr1 = source.Clone();
             BytePointer ptr2 = value.Clone();
 
-            while ((ptr1.Current == ptr2.Current) && (ptr1.HasMore))
+            while ((ptr1.Current == ptr2.Current) && (ptr1.HasMore) && (ptr2.HasMore))
             {
                 ptr1++;
                 ptr2++;
@@ -528,7 +528,7 @@ namespace IxneVexMail
             BytePointer ptr1 = source.Clone();
             BytePointer ptr2 = value.Clone();
 
-            while ((ptr1.CurrentLower == ptr2.CurrentLower) && (ptr1.HasMore))
+            while ((ptr1.CurrentLower == ptr2.CurrentLower) && (ptr1.HasMore) && (ptr2.HasMore))
             {
                 ptr1++;
                 ptr2++;

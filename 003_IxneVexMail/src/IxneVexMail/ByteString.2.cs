@@ -513,9 +513,9 @@ namespace IxneVexMail
 
     public static ByteString operator +(ByteString a, ByteString b)
     {
-      // If either side is null the result is empty, not the other operand. That makes the null
-      // checks below always true.
-      if ((object)a == null || (object)b == null)
+      // If both sides are null the result is empty. Otherwise a null side is treated as empty
+      // by the checks below.
+      if ((object)a == null && (object)b == null)
       {
         return new ByteString();
       }

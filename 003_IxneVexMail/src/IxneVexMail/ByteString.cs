@@ -389,8 +389,8 @@ namespace IxneVexMail
 
         private static bool IsWhiteSpace(byte b)
         {
-            // Space and bytes 9 to 13 count as whitespace, plus two single bytes above 127.
-            if (b == ' ' || (b >= 9 && b <= 13) || b == 160 || b == 133) return true;
+            // Space and bytes 9 to 13 count as whitespace.
+            if (b == ' ' || (b >= 9 && b <= 13)) return true;
             return false;
         }
 

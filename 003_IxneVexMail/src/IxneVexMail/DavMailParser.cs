@@ -169,7 +169,7 @@ namespace IxneVexMail
             }
 
             // This value stays in place when hasattachment is absent, zero or not numeric.
-            string contentType = "multiple/alternative";
+            string contentType = "multipart/alternative";
 
             propNode = node.SelectSingleNode("a:propstat/a:prop/d:hasattachment", response.Namespaces);
             if (propNode != null)
@@ -181,7 +181,7 @@ namespace IxneVexMail
                 {
                     if (int.Parse(hasAttachment) > 0)
                     {
-                        contentType = ("multiple/mixed");
+                        contentType = ("multipart/mixed");
                     }
                 }
                 catch

@@ -451,7 +451,7 @@ namespace IxneVexMail
             }
             // This default is kept unless hasattachment parses to a number above zero. Text that
             // does not parse also keeps the default.
-            contentType = "multiple/alternative";
+            contentType = "multipart/alternative";
             a = node.SelectSingleNode("a:propstat/a:prop/d:hasattachment",
                     response.NamespaceManager);
 
@@ -464,7 +464,7 @@ namespace IxneVexMail
                 {
                     if ((Int32.Parse(text) > 0))
                     {
-                        contentType = "multiple/mixed";
+                        contentType = "multipart/mixed";
                     }
                 }
                 catch

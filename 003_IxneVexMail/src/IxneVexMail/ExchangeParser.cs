@@ -421,7 +421,7 @@ namespace IxneVexMail
                 permbitStatus = (attr != null && string.Compare(attr.Value, "false") == 0);
             }
 
-            XmlNode messages = rootFolder.SelectSingleNode("t:Items", m_theResp.NamespaceManager);
+            XmlNode messages = rootFolder == null ? null : rootFolder.SelectSingleNode("t:Items", m_theResp.NamespaceManager);
             if (messages == null)
             {
                 permbitStatus = false;

@@ -422,10 +422,10 @@ namespace IxneVexMail.Extension.DsnUtility
             [FieldOffset(32)]
             public uint dwStringCount;
             /// <summary>
-            /// pStringArray sits right after the 4-byte count, at 36, which leaves it at a 4-byte
-            /// offset rather than 8 in this layout.
+            /// pStringArray follows the 4-byte count at the next 8-byte boundary, 40, because
+            /// pointers are 8-byte aligned in this layout.
             /// </summary>
-            [FieldOffset(36)]
+            [FieldOffset(40)]
             public IntPtr pStringArray;
             [FieldOffset(32)]
             public IntPtr pNameExchange;

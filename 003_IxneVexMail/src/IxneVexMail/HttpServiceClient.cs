@@ -50,6 +50,7 @@ namespace IxneVexMail
 		{
 			this.mailClient.zlasxvtq.zubfxmth(string.Format("Requesting {0} ...", url));
 			this.request = (WebRequest.Create(url) as HttpWebRequest);
+			this.ApplyCookies();
 			this.request.Timeout = this.mailClient.Timeout * 1000;
 			this.request.ReadWriteTimeout = this.mailClient.Timeout * 1000;
 			this.ApplyProxy();
@@ -64,6 +65,7 @@ namespace IxneVexMail
 			this.request.ReadWriteTimeout = this.mailClient.Timeout * 1000;
 			this.request.Method = "POST";
 			this.request.ContentType = "text/xml";
+			this.ApplyCookies();
 			this.ApplyProxy();
 			this.ApplyCredentials();
 		}
@@ -428,9 +430,8 @@ namespace IxneVexMail
 				{
 					throw new Exception("Failed to login to OWA FBA. Be sure your domain and password are correct.");
 				}
-				// The saved cookies are attached only to requests built by
-				// CreateRequestWithCookies. CreateRequest and CreateXmlPostRequest do not send
-				// them.
+				// The saved cookies are attached to requests built by CreateRequest,
+				// CreateXmlPostRequest and CreateRequestWithCookies.
 				this.cookies = httpWebResponse.Cookies;
 			}
 		}

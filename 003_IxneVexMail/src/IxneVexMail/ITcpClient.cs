@@ -56,7 +56,7 @@ namespace IxneVexMail
         {
             // Buffered bytes count as available data even when the socket has nothing pending,
             // because they were already taken from the socket.
-            if (m_readBuffer.m_nDataCount > 0 || m_lineBuffer.m_nDataCount > 0)
+            if (m_readBuffer.m_nDataCount > 0 || m_lineBuffer.m_nDataCount > 0 || (m_boolNativeSsl && m_oNativeSsl.HasExtraData))
             {
                 return true;
             }

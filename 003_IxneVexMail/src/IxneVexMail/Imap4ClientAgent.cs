@@ -57,9 +57,7 @@ namespace IxneVexMail
             {
                 SendCommand(command);
 
-                CheckResponse();
-
-                return true;
+                return CheckResponse().Length > 0;
             }
             catch
             {
@@ -242,6 +240,11 @@ namespace IxneVexMail
             while (token.Type != TokenType.ENV_DATA)
             {
                 token = responseParser.NextToken();
+
+                if (token.Type == TokenType.NONE)
+                {
+                    throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+                }
             }
 
             byte[] data = new byte[(int)token.Value];
@@ -331,6 +334,11 @@ namespace IxneVexMail
             while (token.Type != TokenType.ENV_DATA)
             {
                 token = responseParser.NextToken();
+
+                if (token.Type == TokenType.NONE)
+                {
+                    throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+                }
             }
 
             byte[] data = new byte[(int)token.Value];

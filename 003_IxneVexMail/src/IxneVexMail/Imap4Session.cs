@@ -84,6 +84,7 @@ namespace IxneVexMail
             if (reader.PeekToken().Type == Imap4TokenType.Nil)
             {
                 // NIL
+                reader.ReadToken();
                 return new AddressCollection();
             }
 

@@ -111,7 +111,8 @@ namespace IxneVexMail
         /// <returns>converted text</returns>
         public String Convert()
         {
-            return DecodeText(GetValue());
+            ByteString value = GetValue();
+            return value == null ? String.Empty : DecodeText(value);
 		}
 
         public ByteString GetValue()
@@ -181,7 +182,7 @@ namespace IxneVexMail
                     // Whitespace between two adjacent encoded words is dropped so their decoded
                     // bytes join directly. A space is kept when either side is plain text, and
                     // never after the last line.
-                    if (!bEncoded || !bPreEncoded)
+                    if (!bEncoded || lines[i + 1].IndexOf((ByteString)"=?") == -1)
                         buffer.AppendByte((byte)' ');
                 }
 

@@ -48,7 +48,7 @@ namespace IxneVexMail
         /// </summary>
         public void Restore(Imap4Folder folder, byte[] mailbox)
         {
-            string strRequ = String.Format("{0}/messages", zowicuuj);
+            string strRequ = String.Format("{0}messages", zowicuuj);
 
             EnsureConnected();
             string strEncodedMailBox = System.Convert.ToBase64String(mailbox);

@@ -46,8 +46,8 @@ namespace IxneVexMail
             if (folder.ToLower() == SystemFolder.Junk.ToLower())
                 return "junkemail";
 
-            // All later comparisons use the lowercased input. Name and LocalName below therefore
-            // match only when they are lowercase too.
+            // All later comparisons use the lowercased input. Name and LocalName below are
+            // lowercased before comparing.
             folder = folder.ToLower();
 
             // These names are matched against LocalName after lowercasing and turning spaces into
@@ -61,7 +61,7 @@ namespace IxneVexMail
                 {
                     for (int j = 0; j < folder_list.Count; j++)
                     {
-                        if (folder_list[j].LocalName.ToLower().Replace(" ", "_") == unicode_folders[i])
+                        if (folder_list[j].LocalName.ToLower().Replace(" ", "_") == unicode_folders[i].Replace(" ", "_"))
                             return folder_list[j].ID;
                     }
 
@@ -73,10 +73,10 @@ namespace IxneVexMail
 
             for (int i = 0; i < folder_list.Count; i++)
             {
-                if(folder_list[i].Name == folder)
+                if(folder_list[i].Name.ToLower() == folder)
                     return folder_list[i].ID;
 
-                if (folder_list[i].LocalName == folder)
+                if (folder_list[i].LocalName.ToLower() == folder)
                     return folder_list[i].ID;
             }
 
@@ -470,10 +470,12 @@ namespace IxneVexMail
                         if (ret2 != 0)
                             return new MailInfo[0];
 
-                        // The merged length is the first result plus the second page minus one.
+                        // The merged length is the first result plus the second page, capped at
+                        // m_maxretrieve.
                         // For example, total 1 and a second page of 5 give 5 items; the last item
                         // of the second page is dropped, so the count stays at m_maxretrieve.
-                        var infos3 = new MailInfo[total + infos2.Length - 1];
+                        int extra = Math.Min(infos2.Length, m_maxretrieve - total);
+                        var infos3 = new MailInfo[total + extra];
                         for (int i = 0; i < total; ++i)
                         {
                             infos3[i] = infos[i];
@@ -482,7 +484,7 @@ namespace IxneVexMail
                         infos = infos3;
                         // The copy must happen after infos is switched to infos3, or the second
                         // page would be written into the shorter first array.
-                        Array.Copy(infos2, 0, infos, total, infos2.Length - 1);
+                        Array.Copy(infos2, 0, infos, total, extra);
                         await VoteRequestResponseAsync();
                     }
 
@@ -576,7 +578,8 @@ namespace IxneVexMail
 
                         // Same arithmetic as the oldest case. A limit of 5 yields 1 plus 4 from
                         // the second page.
-                        var infos3 = new MailInfo[total + infos2.Length - 1];
+                        int extra = Math.Min(infos2.Length, m_maxretrieve - total);
+                        var infos3 = new MailInfo[total + extra];
 
                         for (int i = 0; i < total; ++i)
                         {
@@ -584,7 +587,7 @@ namespace IxneVexMail
                         }
 
                         infos = infos3;
-                        Array.Copy(infos2, 0, infos, total, infos2.Length - 1);
+                        Array.Copy(infos2, 0, infos, total, extra);
                         await VoteRequestResponseAsync();
                     }
 

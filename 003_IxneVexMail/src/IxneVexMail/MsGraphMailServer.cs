@@ -119,6 +119,7 @@ namespace IxneVexMail
         {
             string url = $"{this.mailbox_url}messages/delta/";
 
+            this.Reconnect();
             this.SetRequest(url, "GET", null);
             string strResponse = await this.httpUtility.GetResponseAsStringAsync();
 

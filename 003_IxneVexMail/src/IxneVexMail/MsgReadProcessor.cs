@@ -9,6 +9,7 @@ using System.Collections;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Globalization;
 
 namespace IxneVexMail
 {
@@ -554,17 +555,17 @@ namespace IxneVexMail
 					if (string.Compare(rest, 0, "&#x", 0, "&#x".Length, true) == 0)
 					{
 						int end = rest.IndexOf(';');
-						if (end != -1)
+						int code = 0;
+						if (end != -1 && int.TryParse(rest.Substring(3, end - 3), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code))
 						{
-							string hex = rest.Substring(3, end - 3);
-							sb.Append(string.Format("\\u{0}  ", Convert.ToInt32(hex, 16)));
+							sb.Append(string.Format("\\u{0}  ", code));
 							pos += end;
 							pos++;
 						}
 						else
 						{
-							// Without a closing ';', the prefix is copied literally and scanning
-							// resumes after it.
+							// Without a closing ';' and a valid hex number, the prefix is copied
+							// literally and scanning resumes after it.
 							sb.Append("&#x");
 							pos += 3;
 						}
@@ -618,6 +619,11 @@ namespace IxneVexMail
 				char c = text[i];
 				if (c < ' ' || c > '~')
 				{
+					if (lastUnicode)
+					{
+						sb.Append("  ");
+					}
+
 					lastUnicode = true;
 					sb.Append(string.Format("\\u{0}", (short)c));
 				}
@@ -789,6 +795,16 @@ namespace IxneVexMail
 			// checked on #0 rather than assumed.
 			MsgStorage template = mProps.Storages.Find("__attach_version1.0_#00000000");
 			MsgStorage template2 = mProps.Storages.Find("__attach_version1.0_#00000001");
+			if (template == null)
+			{
+				template = template2;
+			}
+
+			if (template2 == null)
+			{
+				template2 = template;
+			}
+
 			mProps.Storages.RemoveAll("__attach_version1.0");
 
 			int count = mAttachments.Count;
@@ -1543,6 +1559,12 @@ namespace IxneVexMail
 			if (time != null)
 			{
 				mDateSent = BitConverter.ToInt64(time, 0);
+			}
+
+			time = mProps.GetPropertyStream().GetBytes(MAPIProperties.PR_MESSAGE_DELIVERY_TIME);
+			if (time != null)
+			{
+				mDateReceived = BitConverter.ToInt64(time, 0);
 			}
 		}
 

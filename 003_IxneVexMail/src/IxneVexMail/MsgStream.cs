@@ -102,6 +102,7 @@ namespace IxneVexMail
                 _data = new byte[value.Length];
                 Buffer.BlockCopy(value, 0, _data, 0, value.Length);
                 ParseName();
+                _properties = new MsgPropertyEntryCollection();
                 ParseProperties();
             }
         }

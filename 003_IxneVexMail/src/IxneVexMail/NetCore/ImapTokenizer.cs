@@ -88,7 +88,10 @@ namespace IxneVexMail.NetCore
                     // A quote with nothing after it ends the string; otherwise the reader steps
                     // past it to look at the next byte.
                     if (_position + 1 >= _count)
+                    {
+                        _position = _count;
                         break;
+                    }
                     _position++;
 
                     // a quote ends the string only when a delimiter follows it
@@ -200,9 +203,9 @@ namespace IxneVexMail.NetCore
                 throw new MailServerException("BAD", _buffer.ToString());
 
             token = NextToken(); //list of flag
-            // A missing ')' gives an end-of-buffer token every time, so this loop relies on the
-            // closing paren.
-            while (token.Type != zwjmhpxl.zwmrnxxu)
+            // A missing ')' gives an end-of-buffer token every time, so this loop also stops
+            // there.
+            while (token.Type != zwjmhpxl.zwmrnxxu && token.Type != zwjmhpxl.zwmrnxxm)
             {
                 if (token.Type == zwjmhpxl.zwmrnxxp)
                     flags.Add((string)token.Value);

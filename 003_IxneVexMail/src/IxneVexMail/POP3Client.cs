@@ -18,6 +18,7 @@ namespace IxneVexMail
         public string InboxName => m_strInbox;
         private string m_strCommand = "";
         private POP3Protocol m_protocol;
+        private string m_strGreeting = "";
 
         /// <summary>
         /// This is set by Login and cleared by Logout. The message operations call CheckLogin
@@ -52,8 +53,21 @@ namespace IxneVexMail
             // flag.
             if (m_protocol != null)
             {
-                m_protocol.Close();
-                m_protocol = null;
+                try
+                {
+                    // QUIT moves the server into the update state, so pending deletions are applied.
+                    if (m_bLoggedIn)
+                    {
+                        m_protocol.WriteLine("QUIT\r\n");
+                        m_protocol.ReadLine(true);
+                    }
+                }
+                finally
+                {
+                    m_protocol.Close();
+                    m_protocol = null;
+                    m_bLoggedIn = false;
+                }
             }
 
             m_bLoggedIn = false;
@@ -156,7 +170,15 @@ namespace IxneVexMail
 
         private void LoginByAPOP()
         {
-            byte[] bPass = CryptoHelper.HashBytes(Encoding.UTF8.GetBytes(m_server.Password));
+            string strTimestamp = "";
+            int nStart = m_strGreeting.IndexOf('<');
+            int nEnd = nStart == -1 ? -1 : m_strGreeting.IndexOf('>', nStart);
+            if (nEnd != -1)
+            {
+                strTimestamp = m_strGreeting.Substring(nStart, nEnd - nStart + 1);
+            }
+
+            byte[] bPass = CryptoHelper.HashBytes(Encoding.UTF8.GetBytes(strTimestamp + m_server.Password));
             m_strCommand = string.Format("APOP {0} {1}\r\n", m_server.User,
                 HexHelper.ToHexString(bPass, 0, bPass.Length, true));
             m_protocol.WriteLine(m_strCommand);
@@ -228,7 +250,7 @@ namespace IxneVexMail
 
         private void ReadGreeting()
         {
-            m_protocol.ReadLine(true);
+            m_strGreeting = m_protocol.ReadLine(true) ?? "";
         }
 
         public void Move(MailInfo mailInfo, Imap4Folder destFolder)
@@ -318,7 +340,7 @@ namespace IxneVexMail
         {
             CheckLogin();
 
-            m_strCommand = string.Format("TOP {0}\r\n", mailInfo.Index);
+            m_strCommand = string.Format("TOP {0} 0\r\n", mailInfo.Index);
             m_protocol.WriteLine(m_strCommand);
             m_protocol.ReadLine(true);
 

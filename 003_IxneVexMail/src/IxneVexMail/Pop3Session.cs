@@ -34,6 +34,11 @@ namespace IxneVexMail
         private string m_strTemp = "";
 
         /// <summary>
+        /// Server greeting line
+        /// </summary>
+        private string m_strGreeting = "";
+
+        /// <summary>
         /// Inbox name
         /// </summary>
         private readonly string m_strInboxFolderPath = "INBOX";
@@ -151,7 +156,7 @@ namespace IxneVexMail
             // Order matters here. The greeting is read in plain text, STLS is sent, and its reply
             // is read before the handshake. No second greeting is expected after the upgrade, so
             // login follows directly.
-            this.WelcomeResponse();
+            this.m_strGreeting = this.m_protocol.ReadLine(true);
             this.m_protocol.WriteLine("STLS\r\n");
             this.WelcomeResponse();
 
@@ -160,7 +165,7 @@ namespace IxneVexMail
 
         private void ConnectPhase1()
         {
-            this.WelcomeResponse();
+            this.m_strGreeting = this.m_protocol.ReadLine(true);
         }
 
         private void ConnectPhase2()
@@ -186,8 +191,15 @@ namespace IxneVexMail
 
         private void POP3_Apop_Login()
         {
-            byte[] md = InternalCoding.MD5Helper.ComputeHash(Encoding.UTF8.GetBytes(this.m_oMailServer.Password));
-            m_strTemp = string.Format("APOP {0} {1}\r\n", m_oMailServer.User, InternalCoding.Base64.Encode(md, 0, md.Length, true));
+            string stamp = "";
+            int start = this.m_strGreeting.IndexOf('<');
+            int stop = start >= 0 ? this.m_strGreeting.IndexOf('>', start) : -1;
+            if (stop > start)
+            {
+                stamp = this.m_strGreeting.Substring(start, stop - start + 1);
+            }
+            byte[] md = InternalCoding.MD5Helper.ComputeHash(Encoding.UTF8.GetBytes(stamp + this.m_oMailServer.Password));
+            m_strTemp = string.Format("APOP {0} {1}\r\n", m_oMailServer.User, System.BitConverter.ToString(md).Replace("-", "").ToLowerInvariant());
 
             m_protocol.WriteLine(m_strTemp);
             WelcomeResponse();
@@ -517,9 +529,9 @@ namespace IxneVexMail
                 }
 
                 MailInfo info = new MailInfo();
-                // The message number sent by the server is not parsed. Index is the entry's
-                // position in the listing, 1-based, and later DELE, RETR and TOP commands use it.
-                info.Index = mailInfos.Count + 1;
+                // Index is the message number sent by the server before the first space, and
+                // later DELE, RETR and TOP commands use it.
+                info.Index = int.Parse(line.ToString().Substring(0, indexOfDot).Trim());
                 // Size is the text after the first space. "2 3456" gives 3456, and a non-numeric
                 // size throws FormatException.
                 info.Size = int.Parse(line.ToString(1 + indexOfDot).ToString().Trim());

@@ -174,7 +174,7 @@ namespace IxneVexMail.Protocol.Imap4
         {
             string flagList = ((!string.IsNullOrEmpty(flags)) ? flags.Trim("() \t".ToCharArray()) : "");
             string dateText = "";
-            if (!string.IsNullOrEmpty(flagList))
+            if (internalDate != DateTime.MinValue)
             {
                 if (internalDate != DateTime.MinValue)
                 {
@@ -187,9 +187,13 @@ namespace IxneVexMail.Protocol.Imap4
                     dateText = dateText.Remove(dateText.Length - 3, 1);
                 }
             }
-            if (string.IsNullOrEmpty(flagList))
+            if (string.IsNullOrEmpty(flagList) && string.IsNullOrEmpty(dateText))
             {
                 SendCommand(string.Format("APPEND \"{0}\" {{{1}}}", ImapFolderName.Quote(folder.ServerPath), message.Length));
+            }
+            else if (string.IsNullOrEmpty(flagList))
+            {
+                SendCommand(string.Format("APPEND \"{0}\" \"{1}\" {{{2}}}", ImapFolderName.Quote(folder.ServerPath), dateText, message.Length));
             }
             else if (string.IsNullOrEmpty(dateText))
             {

@@ -396,7 +396,7 @@ namespace IxneVexMail.Protocols
             {
                 // A positive count sends a "rows" range from start for count rows. A start alone
                 // sends an open-ended range.
-                this.zemhxkaq.zormakjl.AddRange("rows", start, count);
+                this.zemhxkaq.zormakjl.AddRange("rows", start, start + count - 1);
             }
             else
             {

@@ -209,10 +209,10 @@ namespace IxneVexMail
             }
             else
             {
-                buffer[0] = (byte)(value & 0xFF);
-                buffer[1] = (byte)((value & 0xFF00) >> 8);
-                buffer[2] = (byte)((value & 0xFF0000) >> 16);
-                buffer[3] = (byte)((value & 0xFF000000L) >> 24);
+                buffer[3] = (byte)(value & 0xFF);
+                buffer[2] = (byte)((value & 0xFF00) >> 8);
+                buffer[1] = (byte)((value & 0xFF0000) >> 16);
+                buffer[0] = (byte)((value & 0xFF000000L) >> 24);
             }
 
             // Stopping at the first non-zero byte drops leading zeros, as DER requires for the

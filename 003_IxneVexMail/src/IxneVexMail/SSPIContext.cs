@@ -94,7 +94,13 @@ namespace IxneVexMail
                     // could block.
                     if (nSize == 0 || rc == (int)SecurityUnsafe.SEC_E_INCOMPLETE_MESSAGE)
                     {
-                        nSize += m_Stream.Read(buf, nSize, BUFFER_SIZE - nSize);
+                        int nRead = m_Stream.Read(buf, nSize, BUFFER_SIZE - nSize);
+                        if (nRead <= 0)
+                        {
+                            throw new System.ComponentModel.Win32Exception((int)SecurityUnsafe.SEC_E_INCOMPLETE_MESSAGE);
+                        }
+
+                        nSize += nRead;
                     }
 
                     if (hInBuf != IntPtr.Zero)
@@ -267,6 +273,11 @@ namespace IxneVexMail
             schCredentials = default(SecurityUnsafe.SCH_CREDENTIALS);
             schCredentials.dwVersion = SecurityUnsafe.SCH_CREDENTIALS_VERSION;
             schCredentials.dwFlags = SecurityUnsafe.SCH_CRED_NO_DEFAULT_CREDS;
+            if (certContext != IntPtr.Zero)
+            {
+                schCredentials.cCreds = 1;
+                schCredentials.paCred = schannelCred.paCred;
+            }
 
             // Try the newer credential structure first, then fall back to the legacy one
             status = SecurityUnsafe.AcquireCredentialsHandle(null, SecurityUnsafe.UNISP_NAME, SecurityUnsafe.SECPKG_CRED_OUTBOUND,

@@ -743,7 +743,7 @@ namespace IxneVexMail
 
 					try
 					{
-						if (cert == null)
+						if (releaseCert)
 						{
 							cert = new Certificate();
 							try
@@ -873,6 +873,8 @@ namespace IxneVexMail
 					CryptMsgClose(hMsg);
 					hMsg = IntPtr.Zero;
 				}
+
+				GC.KeepAlive(streamInfo.pfnStreamOutput);
 			}
 		}
 

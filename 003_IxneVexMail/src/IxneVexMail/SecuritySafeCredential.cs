@@ -218,9 +218,9 @@ namespace IxneVexMail
                 if (token == zwvtxlfo.zjnsvdiu || token == zwvtxlfo.zjnsvdit)
                 {
                     // complete the token
-                    token = zwvtxlfo.zbqrfakz(ref m_contextHandle, ptr2);
-                    if (token < 0)
-                        throw new Win32Exception(token);
+                    int completeStatus = zwvtxlfo.zbqrfakz(ref m_contextHandle, ptr2);
+                    if (completeStatus < 0)
+                        throw new Win32Exception(completeStatus);
                 }
                 
                 // The output count is read back after the call. For example, a limit of 2888 with

@@ -127,10 +127,10 @@ namespace IxneVexMail
 				}
 			}
 
-			if (aBuffer.Length >= 45 && aBuffer[40] == 0x65 && aBuffer[41] == 0x03 &&
-					aBuffer[42] == 0x04 && aBuffer[43] == 0x02)
+			if (aBuffer.Length >= 47 && aBuffer[42] == 0x65 && aBuffer[43] == 0x03 &&
+					aBuffer[44] == 0x04 && aBuffer[45] == 0x02)
 			{
-				byte b = aBuffer[44];
+				byte b = aBuffer[46];
 
 				switch (b)
 				{

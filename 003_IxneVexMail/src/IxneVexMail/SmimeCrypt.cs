@@ -977,7 +977,7 @@ namespace IxneVexMail
 
                     try
                     {
-                        if (certificate == null)
+                        if (localSignCert)
                         {
                             certificate = new Certificate();
                             try
@@ -1121,6 +1121,8 @@ namespace IxneVexMail
                     CryptMsgClose(lPtr3);
                     lPtr3 = IntPtr.Zero;
                 }
+
+                GC.KeepAlive(lParams1.pfnStreamOutput);
             }
         }
 

@@ -59,18 +59,25 @@ namespace IxneVexMail
                 SspiNative.SCH_USE_STRONG_CRYPTO;
 
             // The newer SCH_CREDENTIALS structure is tried first; when the provider rejects it,
-            // the older SCHANNEL_CRED form is used instead. Unlike that older form, this one is
-            // given no client certificate.
-            result = SspiNative.AcquireSchCredentialsHandle(
-                null,
-                SspiNative.UNISP_NAME,
-                SspiNative.SECPKG_CRED_OUTBOUND,
-                IntPtr.Zero,
-                ref schCredentials,
-                IntPtr.Zero,
-                IntPtr.Zero,
-                ref _credHandle,
-                _expiryPtr);
+            // the older SCHANNEL_CRED form is used instead. Only that older form carries the
+            // client certificate, so the newer one is skipped when a certificate is supplied.
+            if (clientCertContext == IntPtr.Zero)
+            {
+                result = SspiNative.AcquireSchCredentialsHandle(
+                    null,
+                    SspiNative.UNISP_NAME,
+                    SspiNative.SECPKG_CRED_OUTBOUND,
+                    IntPtr.Zero,
+                    ref schCredentials,
+                    IntPtr.Zero,
+                    IntPtr.Zero,
+                    ref _credHandle,
+                    _expiryPtr);
+            }
+            else
+            {
+                result = (int)SspiNative.SEC_I_CONTINUE_NEEDED;
+            }
 
             if (result != (int)SspiNative.SEC_E_OK)
             {
@@ -254,6 +261,7 @@ namespace IxneVexMail
                     {
                         if (result == (int)SspiNative.SEC_E_OK)
                         {
+                            _isNegotiated = true;
                             SspiNative.SecurityBuffer[] inBuffers = SspiUtils.ReadSecurityBuffers(inSecurityBufferDescPtr);
 
                             if (inBuffers.Length > 1 && inBuffers[1].BufferType == SspiNative.SECBUFFER_EXTRA && inBuffers[1].cbBuffer > 0u)

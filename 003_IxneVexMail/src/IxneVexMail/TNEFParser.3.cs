@@ -147,7 +147,7 @@ namespace IxneVexMail
 			int tnefApptSequencen = GetInt(TNEF_Attribute.MAPI_APPT_SEQUENCE);
 			tnefBody += String.Format("SEQUENCE:{0}\r\n", tnefApptSequencen);
 
-			tnefMAPISubject = GetString(TNEF_Attribute.MAPI_MESSAGE_CLASS, tnefCPG);
+			tnefMAPISubject = GetString(TNEF_Attribute.MAPI_SUBJECT, tnefCPG);
 			if (tnefMAPISubject.Length > 0)
 			{
 				tnefBody += FoldLine(String.Format("SUMMARY:{0}", tnefMAPISubject));
@@ -184,7 +184,7 @@ namespace IxneVexMail
 
 				if (dt.Second != 0)
 				{
-					dt = dt.AddMinutes(7);
+					dt = dt.AddMilliseconds(-dt.Millisecond);
 					dt = dt.AddSeconds(60 - dt.Second);
 				}
 
@@ -211,7 +211,7 @@ namespace IxneVexMail
 
 				if (dt.Second != 0)
 				{
-					dt = dt.AddMinutes(7);
+					dt = dt.AddMilliseconds(-dt.Millisecond);
 					dt = dt.AddSeconds(60 - dt.Second);
 				}
 
@@ -233,7 +233,7 @@ namespace IxneVexMail
 
 				if (dt.Second != 0)
 				{
-					dt = dt.AddMinutes(7);
+					dt = dt.AddMilliseconds(-dt.Millisecond);
 					dt = dt.AddSeconds(60 - dt.Second);
 				}
 				tnefBody += String.Format("DTSTAMP:{0}{1}{2}T{3}{4}{5}Z\r\n", dt.Year.ToString("d4"), dt.Month.ToString("d2"), dt.Day.ToString("d2"), dt.Hour.ToString("d2"), dt.Minute.ToString("d2"), dt.Second.ToString("d2"));

@@ -190,13 +190,6 @@ namespace IxneVexMail
               {
               }
 
-              // shift the time when its seconds are 0
-              if (dtStart.Second == 0)
-              {
-                  dtStart = dtStart.AddMinutes(7.0);
-                  dtStart = dtStart.AddSeconds(60 - dtStart.Second);
-
-              }
               strEvent += string.Format("DTSTART:{0}{1}{2}T{3}{4}{5}Z\r\n",
                   dtStart.Year.ToString("d4"),
                   dtStart.Month.ToString("d2"),
@@ -225,14 +218,6 @@ namespace IxneVexMail
               {
               }
 
-              // shift the time when its seconds are 0
-              if (dtEnd.Second == 0)
-              {
-                  dtEnd = dtEnd.AddMinutes(7.0);
-                  dtEnd = dtEnd.AddSeconds(60 - dtEnd.Second);
-
-              }
-
               strEvent += string.Format("DTEND:{0}{1}{2}T{3}{4}{5}Z\r\n",
                   dtEnd.Year.ToString("d4"),
                   dtEnd.Month.ToString("d2"),
@@ -256,13 +241,6 @@ namespace IxneVexMail
               }
               catch
               {
-              }
-
-              // shift the time when its seconds are 0
-              if (dtStamp.Second == 0)
-              {                  
-                  dtStamp = dtStamp.AddMinutes(7.0);
-                  dtStamp = dtStamp.AddSeconds(60 - dtStamp.Second);
               }
 
               strEvent += string.Format("DTSTAMP:{0}{1}{2}T{3}{4}{5}Z\r\n",
@@ -899,13 +877,13 @@ namespace IxneVexMail
 
           if( nCompressType == MAGIC_UNCOMPRESSED )
           {
-              if( (long)rawSize > (long)pStrm.Remaining + 12 )
+              if( (long)rawSize > (long)pStrm.Remaining )
               {
                   return rtf;
               }
 
               rtf = new byte[rawSize];
-              Buffer.BlockCopy(pStrm.bytes, (pStrm.index - 12), rtf, 0, (int)rawSize);
+              Buffer.BlockCopy(pStrm.bytes, pStrm.index, rtf, 0, (int)rawSize);
           }    
           else if( nCompressType == MAGIC_COMPRESSED )
           {
@@ -1083,7 +1061,7 @@ namespace IxneVexMail
 
       private static Int64 BytesToInt64(byte[] b)
       {
-          return b[0] + (b[1] << 8) + (b[2] << 16) + (b[3] << 24) + ((long)b[4] << 32) + ((long)b[5] << 40) + ((long)b[6] << 48) + ((long)b[7] << 56);
+          return b[0] + (b[1] << 8) + (b[2] << 16) + ((long)b[3] << 24) + ((long)b[4] << 32) + ((long)b[5] << 40) + ((long)b[6] << 48) + ((long)b[7] << 56);
       }
 
       private static UInt16 BytesToUint16(byte[] b)

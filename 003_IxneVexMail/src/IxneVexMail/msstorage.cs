@@ -126,10 +126,9 @@ namespace IxneVexMail
 
                 if(retValue.Length == 0)
                 {
-                    // The string read here is not assigned, so retValue stays empty and the result
-                    // is just ".msg".
+                    // Falls back to the short file name held in the first child storage.
                     if(m_substorages.Count > 0)
-                       m_substorages[0].m_elements.GetElementString(StorageProperty.ATTACHFILENAME, oEncoding);
+                       retValue = m_substorages[0].m_elements.GetElementString(StorageProperty.ATTACHFILENAME, oEncoding);
                 }
 
                 retValue += ".msg";

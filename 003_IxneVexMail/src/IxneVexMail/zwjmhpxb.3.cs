@@ -67,7 +67,8 @@ namespace IxneVexMail
                 }
             }
 
-            // The label and the search text go into the query string without escaping.
+            // The label goes into the query string without escaping; the search text is escaped.
+            searchString = string.IsNullOrEmpty(searchString) ? searchString : Uri.EscapeDataString(searchString);
             string url = string.Format("{0}messages?maxResults={1}&labelIds={2}&q={3}", this.zerkwdtv, pageSize, label, searchString);
 
             List<MailInfo> mailArray = new List<MailInfo>();

@@ -32,7 +32,7 @@ namespace IxneVexMail
             // Only the date part is compared, so any time on the minimum date still counts as "no
             // date" and the date-time argument is omitted from APPEND.
             if (badReceivedDateTime.Date != System.DateTime.MinValue)
-                appendString = "APPEND " + this.zqtxzuej(folder.FolderFullName) + " (" + badFlags + ") " + "\"" + badReceivedDateTime.ToString("dd-MMM-yyyy HH:mm:ss zzz") + "\"" + " {" + badMessageTemp.Length.ToString() + "}\r\n";
+                appendString = "APPEND " + this.zqtxzuej(folder.FolderFullName) + " (" + badFlags + ") " + "\"" + badReceivedDateTime.ToString("dd-MMM-yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture) + badReceivedDateTime.ToString("zzz", System.Globalization.CultureInfo.InvariantCulture).Replace(":", "") + "\"" + " {" + badMessageTemp.Length.ToString() + "}\r\n";
             else
                 appendString = "APPEND " + this.zqtxzuej(folder.FolderFullName) + " (" + badFlags + ") {" + badMessageTemp.Length.ToString() + "}\r\n";
 
@@ -161,13 +161,13 @@ namespace IxneVexMail
                                 if (arr[i].Length >= nPos + 2)
                                 {
                                     string nameString = arr[i].Substring(nPos + 1, arr[i].Length - nPos - 2);
-                                    // arr is reassigned to the split attribute names, so the outer
-                                    // loop index and bound refer to this new array from here on.
-                                    arr = nameString.Split(new Char[] { ' ', ',' });
+                                    // The split attribute names are kept apart from arr, so the
+                                    // outer loop index and bound still refer to the reply tokens.
+                                    String[] attrs = nameString.Split(new Char[] { ' ', ',' });
                                     // Array.BinarySearch needs a sorted array, so the sort must
                                     // stay before the search.
-                                    Array.Sort(arr);
-                                    int nPos1 = Array.BinarySearch(arr, zwjmhpil.zajutsox(6853413598130477538L));
+                                    Array.Sort(attrs);
+                                    int nPos1 = Array.BinarySearch(attrs, zwjmhpil.zajutsox(6853413598130477538L));
                                     if (nPos1 >= 0)
                                     {
                                         badFolder.IsSelectable = false;
@@ -177,9 +177,9 @@ namespace IxneVexMail
                                     for (i++; i < arr.Length; i++)
                                     {
                                         nameString = arr[i];
-                                        arr = nameString.Split(new Char[] { ' ', ',' });
-                                        Array.Sort(arr);
-                                        nPos1 = Array.BinarySearch(arr, zwjmhpil.zajutsox(6853413598130477538L));
+                                        attrs = nameString.Split(new Char[] { ' ', ',' });
+                                        Array.Sort(attrs);
+                                        nPos1 = Array.BinarySearch(attrs, zwjmhpil.zajutsox(6853413598130477538L));
                                         if (nPos1 >= 0)
                                         {
                                             badFolder.IsSelectable = false;
@@ -360,9 +360,8 @@ namespace IxneVexMail
                 this.m_ReceivedMessageList.Clear();
             }
 
-            // Left null after the run. Callers that use m_ReceivedMessageList must reassign it
-            // before calling Clear on it.
-            this.m_ReceivedMessageList = null;
+            // Left as an empty list after the run, so callers can call Clear on it.
+            this.m_ReceivedMessageList = new ArrayList();
             badFolder.MailCount = m_MessageItems.Count;
             return;
         }
@@ -570,9 +569,17 @@ namespace IxneVexMail
                 return null;
 
             Mail mail = new Mail(badInfo.UIDL);
-            // The seen flags are rewritten after each parse, so the seen state follows m_bPeek.
+            // The seen flag of this message is rewritten after each parse, so its seen state follows m_bPeek.
             mail.Load(msgBuffer, zwjmhpil.zeuvrvaz, false);
-            await zssihxlw();
+            if (this.m_ServerType != ServerType.OutlookMailServer && this.m_Folder != null && badInfo.Index > 0)
+            {
+                string flagCommand = zwjmhpil.zajutsox(6853413598130477496L) + badInfo.Index + (this.m_bPeek ? " -FLAGS (\\Seen)\r\n" : " +FLAGS (\\Seen)\r\n");
+                string flagTag = this.m_bPeek ? zwjmhpil.zajutsox(6853413598130477549L) : zwjmhpil.zajutsox(6853413598130477583L);
+                await this.zsdjdckl(flagCommand);
+                string flagResponse = await zjtucypf(flagTag);
+                if (!zwjmhpxc.zjyemvhw(flagResponse))
+                    throw new zwjmhpzj(flagTag, flagResponse, this.zjnoygyr);
+            }
             if (m_bWithDateInfo == true)
                 mail.zqrtagqn = badInfo.zjhunvpn();
 

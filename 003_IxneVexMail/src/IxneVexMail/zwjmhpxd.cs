@@ -53,7 +53,7 @@ namespace IxneVexMail
         {
             string body = null;
             MailInfo info = null;
-            string url = String.Format("{0}/messages", zserjuwh);
+            string url = String.Format("{0}messages", zserjuwh);
             zcyaioyn();
 
             zcyaioyl(url, "POST", "text/plain");

@@ -83,8 +83,13 @@ namespace IxneVexMail {
             try
             {
                 await zlajxwvj(command);
-                await zlajxwvl();
-                return true;
+                zwjmhpwc[] lines = await zlajxwvl();
+                for (int i = 0; i < lines.Length; i++)
+                {
+                    if (lines[i].ToString().TrimStart().StartsWith("* LIST", StringComparison.OrdinalIgnoreCase))
+                        return true;
+                }
+                return false;
             }
             catch
             {

@@ -28,8 +28,7 @@ namespace IxneVexMail
             try
             {
                 zlajxwtg(szCmd);
-                zlajxwtj();
-                return true;
+                return zlajxwtj().Length > 0;
             }
             catch
             {

@@ -194,10 +194,10 @@ namespace IxneVexMail {
         /// original WebException rather than MailServerException.
         /// </summary>
         private byte[] ReceiveResponse(Boolean isData, MailInfo info, Boolean ignoreError) {
-            IAsyncResult result = request.BeginGetResponse(null, null);
-            WaitForCompletion(result);
-
             try {
+                IAsyncResult result = request.BeginGetResponse(null, null);
+                WaitForCompletion(result);
+
                 using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result)) {
                     zormakjm = response.StatusCode;
 
@@ -215,6 +215,8 @@ namespace IxneVexMail {
             catch (WebException ex) {
                 // HandleWebException throws MailServerException only for protocol errors with a
                 // readable body. Every other WebException falls through to the rethrow.
+                if (ex.Status == WebExceptionStatus.Timeout && request != null)
+                    request.Abort();
                 if (!ignoreError)
                     HandleWebException(ref ex);
                 throw;
@@ -690,6 +692,8 @@ namespace IxneVexMail {
             Task<bool> timedOut = Task.Factory.ContinueWhenAny(new[] { responseTask, delay }, (completedTask) => completedTask == delay);
 
             if (await timedOut) {
+                request.Abort();
+                var late = responseTask.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.Dispose(); });
                 throw new WebException("No response was received during the time-out period for a requested response.", WebExceptionStatus.Timeout);
             }
 

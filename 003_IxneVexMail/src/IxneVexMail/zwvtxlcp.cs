@@ -297,10 +297,12 @@ namespace IxneVexMail
                 zgsxtddl.zytyldud();
             }
 
-            System.Net.WebResponse response = zgsxtddk.zlcoocxg.EndGetResponse(ar);
-            // The response must carry a numeric Subscription-lifetime header, or int.Parse throws.
-            zgsxtddr = int.Parse(response.Headers["Subscription-lifetime"]);
-            zgsxtddq = response.Headers["Subscription-ID"];
+            using (System.Net.WebResponse response = zgsxtddk.zlcoocxg.EndGetResponse(ar))
+            {
+                // The response must carry a numeric Subscription-lifetime header, or int.Parse throws.
+                zgsxtddr = int.Parse(response.Headers["Subscription-lifetime"]);
+                zgsxtddq = response.Headers["Subscription-ID"];
+            }
         }
 
         private void zncxqgwc()

@@ -74,6 +74,7 @@ namespace IxneVexMail
                 m_data = new byte[value.Length];
                 System.Buffer.BlockCopy(value, 0, m_data, 0, value.Length);
                 ParseStreamName();
+                m_guids = new zwvtxlen();
                 LoadGuids();
             }
         }

@@ -231,10 +231,10 @@ internal sealed class SecurityBinder
             m_bCreatedClientContext = true;
             if (intRet == (int)Win32ProxyDll.SecurityStatus.CompleteNeeded || intRet == (int)Win32ProxyDll.SecurityStatus.CompAndContinue)
             {
-                intRet = Win32ProxyDll.CompleteAuthToken(ref m_ClientContextHandle, tpSecurityBuffer);
-                if (intRet < 0)
+                int completeRet = Win32ProxyDll.CompleteAuthToken(ref m_ClientContextHandle, tpSecurityBuffer);
+                if (completeRet < 0)
                 {
-                    throw new System.ComponentModel.Win32Exception(intRet);
+                    throw new System.ComponentModel.Win32Exception(completeRet);
                 }
             }
 
@@ -249,8 +249,8 @@ internal sealed class SecurityBinder
                 m_bContextStarted = true;
             }
 
-            // Statuses are checked after CompleteAuthToken may have replaced intRet with its own
-            // result.
+            // Statuses are checked on the InitializeSecurityContext result, which CompleteAuthToken
+            // does not replace.
             Authenticated = intRet != (int)Win32ProxyDll.SecurityStatus.ContinueNeeded
                  && intRet != (int)Win32ProxyDll.SecurityStatus.CompAndContinue;
 
@@ -315,15 +315,18 @@ internal sealed class SecurityBinder
         if (m_authIdentity.User != IntPtr.Zero)
         {
             Marshal.FreeBSTR(m_authIdentity.User);
+            m_authIdentity.User = IntPtr.Zero;
         }
 
         if (m_authIdentity.Domain != IntPtr.Zero)
         {
             Marshal.FreeBSTR(m_authIdentity.Domain);
+            m_authIdentity.Domain = IntPtr.Zero;
         }
         if (m_authIdentity.Password != IntPtr.Zero)
         {
             Marshal.FreeBSTR(m_authIdentity.Password);
+            m_authIdentity.Password = IntPtr.Zero;
         }
     }
 }

@@ -247,7 +247,6 @@ class MapiPropsReader
             
             if (start.Second != 0)
             {
-                start = start.AddMinutes(7);
                 start = start.AddSeconds(60 - start.Second);
             }
             // Written in basic UTC form, yyyyMMddTHHmmssZ.
@@ -281,7 +280,6 @@ class MapiPropsReader
 
             if (end.Second != 0)
             {
-                end = end.AddMinutes(7);
                 end = end.AddSeconds(60 - end.Second);
             }
             vcal += String.Format("DTEND:{0}{1}{2}T{3}{4}{5}Z\r\n",
@@ -310,7 +308,6 @@ class MapiPropsReader
 
             if (stamp.Second != 0)
             {
-                stamp = stamp.AddMinutes(7);
                 stamp = stamp.AddSeconds(60 - stamp.Second);
             }
 
@@ -1048,14 +1045,14 @@ class MapiPropsReader
         if (compressionType == CompressionUncompressed)
         {
             //The data is stored natively
-            long start= (long)source.Position - 12;
+            long start= (long)source.Position;
             // Keeps the copy of rawSize bytes inside Data.
             if (start < 0 || rawSize > source.Data.Length - start)
             {
                 return result;
             }
             result = new byte[rawSize];
-            Buffer.BlockCopy(source.Data, source.Position - 12, result, 0, (int)rawSize);
+            Buffer.BlockCopy(source.Data, source.Position, result, 0, (int)rawSize);
         }
         else if (compressionType == CompressionLzfu)
         {
@@ -1267,7 +1264,7 @@ class MapiPropsReader
         return (data[0]
             + (data[1] << 8)
             + (data[2] << 16)
-            + (data[3] << 24)
+            + ((long)(data[3]) << 24)
             + ((long)(data[4]) << 32)
             + ((long)(data[5]) << 40)
             + ((long)(data[6]) << 48)

@@ -426,7 +426,8 @@ internal sealed class MimeHeaderCodec
         // split across adjacent words comes out whole.
         while ((index = text.zdvjgvsk("=?", position)) != -1)
         {
-            if (index > position)
+            if (index > position
+                && (position == 0 || text.zdvjgvta(position, index - position).zdvjgvrv().zjdhohfq > 0))
             {
                 pending.zpwxvgom(text.zdvjgvta(position, index - position));
                 byte[] array = pending.zpwxvgoq().zjdhohfr;

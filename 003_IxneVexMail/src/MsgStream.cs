@@ -60,8 +60,8 @@ internal class MsgStream {
     }
   }
   /// <summary>
-  /// Assigning Data copies the array and re-parses, appending the table entries to the existing
-  /// _properties list again.
+  /// Assigning Data copies the array and re-parses, replacing the _properties list with the table
+  /// entries of the new data.
   /// </summary>
   public byte[] Data {
     get {
@@ -72,6 +72,7 @@ internal class MsgStream {
       _data = new byte[value.Length];
       System.Buffer.BlockCopy(value, 0, _data, 0, value.Length);
       ParseStreamName();
+      _properties = new zwjmhpyh();
       ParseProperties();
     }
   }

@@ -528,6 +528,8 @@ class OutlookMessage
 			char ch = text[ i ];
 			if( ch > 126 || ch < 32 )
 			{
+				if( escaped )
+					builder.Append( "  " );
 				escaped = true;
 				builder.Append( string.Format( "\\u{0}", ( short )ch ) );
 				continue;
@@ -537,6 +539,8 @@ class OutlookMessage
 			builder.Append( ch );
 			escaped = false;
 		}
+		if( escaped )
+			builder.Append( "  " );
 
 		return builder.ToString();
 	}

@@ -142,7 +142,7 @@ internal class RTFParser
 
                     for (int i = 0; i < Data.Length; i++)
                     {
-                        if (Data[i] >= '0' && Data[i] <= '9')
+                        if ((Data[i] >= '0' && Data[i] <= '9') || Data[i] == '-')
                         {
                             name = Encoding.ASCII.GetString(Data, 0, i);
                             try
@@ -999,7 +999,7 @@ internal class RTFParser
             {
                 try
                 {
-                    char ch = Convert.ToChar(item.KeywordValue);
+                    char ch = Convert.ToChar(item.KeywordValue < 0 ? item.KeywordValue + 65536 : item.KeywordValue);
                     ret += ch;
                 }
                 catch { }
@@ -1096,6 +1096,7 @@ internal class RTFParser
                 switch (item.Type)
                 {
                     case iType.keyword:
+                        bool skipFallback = newtag;
                         newtag = false;
 
                         if (string.Compare(item.Value, "htmlrtf", true) == 0 ||
@@ -1110,7 +1111,12 @@ internal class RTFParser
 
                         if (string.Compare(item.Value, 0, "'", 0, "'".Length, true) == 0)
                         {
-                            if (!insideHtmlrtf)
+                            if (!insideHtmlrtf && skipFallback)
+                            {
+                                if (item.Value.Length > 3)
+                                    buffer.Append(item.Value.Substring(3));
+                            }
+                            else if (!insideHtmlrtf)
                                 buffer.Append(ParseHex(items, ref i));
                             break;
                         }

@@ -325,34 +325,33 @@ class RsaKeyConverter
         // The magic value is "RSA2" read as little-endian ASCII and marks a private key.
         rsaHeader.Magic = 0x32415352;
         // The bit length comes from the modulus byte count. A 256-byte modulus gives 2048; a
-        // leading zero byte, if present, also counts.
-        rsaHeader.BitLength = (UInt32)(key.Modulus.Length * 8);
+        // leading zero byte, if present, is not counted.
+        int modulusLength = key.Modulus.Length;
+        while (modulusLength > 1 && key.Modulus[key.Modulus.Length - modulusLength] == 0)
+        {
+            modulusLength--;
+        }
+        int halfLength = (modulusLength + 1) / 2;
+        rsaHeader.BitLength = (UInt32)(modulusLength * 8);
         rsaHeader.PublicExponent = ToUInt32(key.Exponent);
 
         byte[] headerBytes = StructToBytes(header);
         byte[] rsaHeaderBytes = StructToBytes(rsaHeader);
 
         // Each part is copied first so the reversal below leaves the caller's key unchanged.
-        modulus = new byte[key.Modulus.Length];
-        Buffer.BlockCopy(key.Modulus, 0, modulus, 0, modulus.Length);
+        modulus = ToFixedLength(key.Modulus, modulusLength);
 
-        prime1 = new byte[key.P.Length];
-        Buffer.BlockCopy(key.P, 0, prime1, 0, prime1.Length);
+        prime1 = ToFixedLength(key.P, halfLength);
 
-        prime2 = new byte[key.Q.Length];
-        Buffer.BlockCopy(key.Q, 0, prime2, 0, prime2.Length);
+        prime2 = ToFixedLength(key.Q, halfLength);
 
-        exponent1 = new byte[key.DP.Length];
-        Buffer.BlockCopy(key.DP, 0, exponent1, 0, exponent1.Length);
+        exponent1 = ToFixedLength(key.DP, halfLength);
 
-        exponent2 = new byte[key.DQ.Length];
-        Buffer.BlockCopy(key.DQ, 0, exponent2, 0, exponent2.Length);
+        exponent2 = ToFixedLength(key.DQ, halfLength);
 
-        coefficient = new byte[key.InverseQ.Length];
-        Buffer.BlockCopy(key.InverseQ, 0, coefficient, 0, coefficient.Length);
+        coefficient = ToFixedLength(key.InverseQ, halfLength);
 
-        privateExponent = new byte[key.D.Length];
-        Buffer.BlockCopy(key.D, 0, privateExponent, 0, privateExponent.Length);
+        privateExponent = ToFixedLength(key.D, modulusLength);
 
         // The ASN.1 integers are big-endian, while blob integers are little-endian.
         if (BitConverter.IsLittleEndian)
@@ -366,7 +365,7 @@ class RsaKeyConverter
             Array.Reverse(privateExponent);
         }
 
-        // The blob size is the plain sum of the part lengths; no part is padded to the modulus
+        // The blob size is the plain sum of the part lengths; each part is padded to its fixed
         // size.
         blob = new byte[headerBytes.Length + rsaHeaderBytes.Length + modulus.Length + prime1.Length + prime2.Length + exponent1.Length + exponent2.Length + coefficient.Length + privateExponent.Length];
 
@@ -397,6 +396,19 @@ class RsaKeyConverter
         Buffer.BlockCopy(privateExponent, 0, blob, offset, privateExponent.Length);
 
         return blob;
+    }
+
+    static byte[] ToFixedLength(byte[] data, int length)
+    {
+        int start = 0;
+        while (start < data.Length && data[start] == 0)
+        {
+            start++;
+        }
+        int count = data.Length - start;
+        byte[] result = new byte[length];
+        Buffer.BlockCopy(data, start, result, length - count, count);
+        return result;
     }
 
     /// <summary>

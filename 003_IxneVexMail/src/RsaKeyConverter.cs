@@ -224,7 +224,53 @@ zwvtxlev key)
     public static byte[] ExportPkcs1PublicKey(
 zwvtxlev key)
 {
-        return zwvtxles.zgseundf(key);
+        var modulus = DerInteger(key.zlfkubml);
+        var exponent = DerInteger(key.zlfkubmm);
+        var body = new byte[modulus.Length + exponent.Length];
+        System.Buffer.BlockCopy(modulus, 0, body, 0, modulus.Length);
+        System.Buffer.BlockCopy(exponent, 0, body, modulus.Length, exponent.Length);
+        return DerTlv(0x30, body);
+    }
+    /// <summary>
+    /// Encodes an unsigned big-endian value as a DER INTEGER.
+    /// </summary>
+    private static byte[] DerInteger(
+byte[] value)
+{
+        var start = 0;
+        while (start < value.Length - 1 && value[start] == 0)
+            start++;
+        var pad = value.Length > 0 && value[start] >= 0x80 ? 1 : 0;
+        var content = new byte[System.Math.Max(1, value.Length - start + pad)];
+        System.Buffer.BlockCopy(value, start, content, pad, value.Length - start);
+        return DerTlv(0x02, content);
+    }
+    /// <summary>
+    /// Writes a tag, a DER length and the content.
+    /// </summary>
+    private static byte[] DerTlv(
+byte tag, byte[] content)
+{
+        var n = content.Length;
+        var lengthBytes = new System.Collections.Generic.List<byte>();
+        if (n < 0x80)
+        {
+            lengthBytes.Add((byte)n);
+        }
+        else
+        {
+            while (n > 0)
+            {
+                lengthBytes.Insert(0, (byte)(n & 0xff));
+                n >>= 8;
+            }
+            lengthBytes.Insert(0, (byte)(0x80 | lengthBytes.Count));
+        }
+        var result = new byte[1 + lengthBytes.Count + content.Length];
+        result[0] = tag;
+        lengthBytes.CopyTo(result, 1);
+        System.Buffer.BlockCopy(content, 0, result, 1 + lengthBytes.Count, content.Length);
+        return result;
     }
     /// <summary>
     /// Layout: 8-byte header, 12-byte RSA header, then modulus, P, Q, DP, DQ, InverseQ and D. The

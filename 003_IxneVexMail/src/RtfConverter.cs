@@ -114,7 +114,7 @@ internal class RtfConverter
                 int nTextLen = this.Data.Length;
                 for (int i = 0; i < nTextLen; i++)
                 {
-                    if (this.Data[i] < '0' || this.Data[i] > '9')
+                    if ((this.Data[i] < '0' || this.Data[i] > '9') && this.Data[i] != '-')
                     {
                         continue;
                     }
@@ -592,8 +592,10 @@ internal class RtfConverter
         {
             tempbuilder.Append(String.Format("text-decoration: {0};", (style.Underline == true) ? "underline" : "none"));
         }
-
-        tempbuilder.Append(String.Format("text-decoration: {0};", (style.Strike == true) ? "line-through" : "none"));
+        else
+        {
+            tempbuilder.Append(String.Format("text-decoration: {0};", (style.Strike == true) ? "line-through" : "none"));
+        }
         tempbuilder.Append("\" >");
 
         return tempbuilder.ToString();
@@ -1420,7 +1422,7 @@ internal class RtfConverter
         {
             try
             {
-                char chr = Convert.ToChar(tag.Parameter);
+                char chr = Convert.ToChar(tag.Parameter < 0 ? tag.Parameter + 65536 : tag.Parameter);
                 code += chr;
             }
             catch
@@ -1533,6 +1535,7 @@ internal class RtfConverter
 
             if (tagType == RtfTagType.Control)
             {
+                bool skipFallback = found;
                 found = false;
 
                 if (string.Compare(tag.Text, "htmlrtf", true) == 0 ||
@@ -1550,6 +1553,16 @@ internal class RtfConverter
                     if (inHtmlRtf == true)
                     {
                         // Escapes inside an \htmlrtf block are not rendered
+                        continue;
+                    }
+
+                    if (skipFallback == true)
+                    {
+                        if (tag.Text.Length > 3)
+                        {
+                            builder.Append(tag.Text.Substring(3));
+                        }
+
                         continue;
                     }
 

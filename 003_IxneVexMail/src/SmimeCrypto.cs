@@ -484,14 +484,14 @@ internal class SmimeCrypto
 
             // The result is the restored header block followed by the full decoded content. When
             // nothing is restored, the content is returned unchanged.
-            decoded = new byte[hdrBuilder.Length + cbDecoded];
+            decoded = new byte[System.Text.Encoding.Default.GetByteCount(hdrBuilder.ToString()) + cbDecoded];
             if (hdrBuilder.Length > 0)
             {
                 byte[] header = System.Text.Encoding.Default.GetBytes(hdrBuilder.ToString());
                 Buffer.BlockCopy(header, 0, decoded, 0, header.Length);
             }
 
-            Marshal.Copy(pDecrypted, decoded, hdrBuilder.Length, (int)cbDecoded);
+            Marshal.Copy(pDecrypted, decoded, decoded.Length - (int)cbDecoded, (int)cbDecoded);
 
             if (reloadMail)
             {
@@ -1088,6 +1088,8 @@ internal class SmimeCrypto
                 CryptMsgClose(hMsg);
                 hMsg = IntPtr.Zero;
             }
+
+            GC.KeepAlive(para.StreamOutput);
         }
     }
 

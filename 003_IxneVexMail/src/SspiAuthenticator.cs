@@ -97,8 +97,8 @@ internal sealed class SspiAuthenticator
         }
         else
         {
-            user = userName.Substring(0, slashIndex).Trim();
-            domain = userName.Substring(slashIndex + 1).Trim();
+            domain = userName.Substring(0, slashIndex).Trim();
+            user = userName.Substring(slashIndex + 1).Trim();
         }
         this.authIdentity.User = Marshal.StringToBSTR(user);
         this.authIdentity.UserLength = (uint)user.Length;
@@ -217,10 +217,10 @@ internal sealed class SspiAuthenticator
             // the complete-needed and complete-and-continue statuses.
             if (status == SspiNative.SecICompleteAndContinue || status == SspiNative.SecICompleteNeeded)
             {
-                status = SspiNative.CompleteAuthToken(ref this.contextHandle, outputDesc);
-                if (status < 0)
+                int completeStatus = SspiNative.CompleteAuthToken(ref this.contextHandle, outputDesc);
+                if (completeStatus < 0)
                 {
-                    throw new Win32Exception(status);
+                    throw new Win32Exception(completeStatus);
                 }
             }
             // SSPI rewrites the output buffer's size to the real token length, so it is read back

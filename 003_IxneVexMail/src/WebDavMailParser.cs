@@ -135,7 +135,7 @@ class WebDavMailParser
 
 		// Used as the default when the attachment flag is missing or not an integer; a positive
 		// value selects the mixed type.
-		string s = "multiple/alternative";
+		string s = "multipart/alternative";
 		xmlNode = mail.SelectSingleNode("a:propstat/a:prop/d:hasattachment", response.NamespaceManager);
 		if (xmlNode != null)
 		{
@@ -144,7 +144,7 @@ class WebDavMailParser
 			{
 				if (int.Parse(str) > 0)
 				{
-					s = "multiple/mixed";
+					s = "multipart/mixed";
 				}
 			}
 			catch

@@ -32,7 +32,7 @@ internal class WinCertSignatureProvider {
         using (var rsa = RSA.Create()) {
             rsa.ImportParameters(rsaParams);
             // The managed RSA API already returns big-endian bytes, so no reversal is needed here.
-            var signature = rsa.SignData(dataToSign, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var signature = rsa.SignData(dataToSign, offset, count, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
             return Convert.ToBase64String(signature);
         }
     }

@@ -486,6 +486,7 @@ internal class MimeHeaderValue
 	private zwvtxlci GetContinuedParameter(string name)
 	{
 		zwvtxlcj result = new zwvtxlcj();
+		List<KeyValuePair<int, zwvtxlci>> segments = new List<KeyValuePair<int, zwvtxlci>>();
 
 		IList<string> keys =
 			parameters.Keys;
@@ -506,14 +507,35 @@ internal class MimeHeaderValue
 					(key[name.Length] == '*'))
 				{
 					// Matches keys made of the name, then '*', then anything, such as "filename*0"
-					// or "filename*1*", in the list's sorted key order; the result is empty when
+					// or "filename*1*", in order of their segment number; the result is empty when
 					// nothing matches.
-					result.zkcvmdyw(values[index]);
+					int segment = GetSegmentNumber(key, name.Length);
+					int insertAt = segments.Count;
+					while (insertAt > 0 && segments[insertAt - 1].Key > segment)
+					{
+						insertAt--;
+					}
+					segments.Insert(insertAt, new KeyValuePair<int, zwvtxlci>(segment, values[index]));
 				}
 			}
 		}
 
+		foreach (KeyValuePair<int, zwvtxlci> item in segments)
+		{
+			result.zkcvmdyw(item.Value);
+		}
+
 		return result.zkcvmdza();
+	}
+
+	private static int GetSegmentNumber(string key, int start)
+	{
+		int number = 0;
+		for (int i = start + 1; i < key.Length && key[i] >= '0' && key[i] <= '9'; i++)
+		{
+			number = number * 10 + (key[i] - '0');
+		}
+		return number;
 	}
 
 	private string GetDecodedContinuedParameter(string name)
@@ -538,7 +560,14 @@ internal class MimeHeaderValue
 				if ((key.Length > name.Length) &&
 					(key[name.Length] == '*'))
 				{
-					result.Append(DecodeExtendedValue(values[index]));
+					if (GetSegmentNumber(key, name.Length) == 0)
+					{
+						result.Append(DecodeExtendedValue(values[index]));
+					}
+					else
+					{
+						result.Append(UnescapePercent(UnfoldLines(values[index])).zlhakrwt().zlhakryc(parameterEncoding));
+					}
 				}
 			}
 		}

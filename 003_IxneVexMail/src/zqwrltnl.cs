@@ -407,6 +407,8 @@ using System;
     else
      q = string.Format("{0} is:unread", q);
    }
+   if(!string.IsNullOrEmpty(q))
+    q = Uri.EscapeDataString(q);
    string strUrl = string.Format("{0}messages?maxResults={1}&labelIds={2}&q={3}", BaseUrl, maxResult, strLabel, q);
    System.Collections.Generic.List<IxneVexMail.MailInfo> infos = new System.Collections.Generic.List<IxneVexMail.MailInfo>();
    // Pages are fetched 100 at a time and each one is added to infos. The loop ends when the

@@ -51,7 +51,7 @@ internal class zqwrltnn : zqwrltod
     /// </summary>
     public void zvoqtxft(Imap4Folder folder, byte[] emailData)
     {
-        string text = string.Format("{0}/messages", this.BaseUrl);
+        string text = string.Format("{0}messages", this.BaseUrl);
         this.EnsureConnected();
         this.SendRequest(text, "POST", "text/plain");
         string text2 = Convert.ToBase64String(emailData);
@@ -469,7 +469,7 @@ internal class zqwrltnn : zqwrltod
         }
         if (string.Compare(server, "https://graph.microsoft.com/v1.0/users/", true) == 0)
         {
-            return string.Format("{0}/{1}/", server, string.IsNullOrEmpty(this._server.Alias) ? this._server.User : this._server.Alias);
+            return string.Format("{0}{1}/", server, string.IsNullOrEmpty(this._server.Alias) ? this._server.User : this._server.Alias);
         }
         // A bare host gets the users path appended. For example, "graph.example" with Alias "x"
         // becomes "graph.example/v1.0/users/x/". A Server that already contains "/" is used as

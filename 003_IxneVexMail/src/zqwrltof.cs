@@ -767,9 +767,13 @@ internal class zqwrltof
 		while (remaining > 0)
 		{
 			byte[] buffer = new byte[4097];
-			// Reads at most 4096 bytes at a time. The loop assumes each read returns data; a read
-			// of 0 would not reduce the remaining count.
+			// Reads at most 4096 bytes at a time. A read of 0 means the connection ended, so the
+			// loop stops.
 			int read = stream.zfncplvw(buffer, 0, 4096 > remaining ? remaining : 4096);
+			if (read <= 0)
+			{
+				break;
+			}
 			remaining -= read;
 		}
 		return list;

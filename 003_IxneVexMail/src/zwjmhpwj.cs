@@ -235,11 +235,12 @@ partial class zwjmhpwj : zwjmhpxt {
             zemhxkar.zqajbycq();
         }
 
-        WebResponse response = zemhxkaq.zormakjl.EndGetResponse(ar);
-        // The Subscription-ID returned here is sent back by POLL and UNSUBSCRIBE. Int32.Parse
-        // throws if the lifetime header is absent or not numeric.
-        zemhxkaw = response.Headers["Subscription-ID"];
-        zemhxkax = Int32.Parse(response.Headers["Subscription-lifetime"]);
+        using (WebResponse response = zemhxkaq.zormakjl.EndGetResponse(ar)) {
+            // The Subscription-ID returned here is sent back by POLL and UNSUBSCRIBE. Int32.Parse
+            // throws if the lifetime header is absent or not numeric.
+            zemhxkaw = response.Headers["Subscription-ID"];
+            zemhxkax = Int32.Parse(response.Headers["Subscription-lifetime"]);
+        }
         return;
     }
 

@@ -121,7 +121,5 @@ internal partial class zwjmhpxb : zwjmhpxt
     public override async Task KeepAliveAsync()
     {
         await Task.Delay(0);
-        zssihxjq();
-        zfyakgwl.zqajbycu();
     }
 }

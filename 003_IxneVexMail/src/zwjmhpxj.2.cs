@@ -23,8 +23,8 @@ internal partial class zwjmhpxj : zwjmhpxt
 	public async Task<IxneVexMail.Imap4Folder[]> GetFoldersAsync()
 	{
 		zlajxwum();
-		// Keys ignore case, so paths differing only in case collapse to the first one listed.
-		Dictionary<string, IxneVexMail.Imap4Folder> folders = new Dictionary<string, IxneVexMail.Imap4Folder>(StringComparer.OrdinalIgnoreCase);
+		// Keys match case, so paths differing only in case stay distinct folders.
+		Dictionary<string, IxneVexMail.Imap4Folder> folders = new Dictionary<string, IxneVexMail.Imap4Folder>(StringComparer.Ordinal);
 		await zlajxwvj("LIST \"\" \"*\"");
 		zwjmhpwc[] array = await zlajxwvl();
 		for (int i = 0; i < array.Length; i++)

@@ -117,7 +117,8 @@ internal class zwjmhpxw
 
         public string zjkmagwx()
         {
-            return DecodeText( zjkmagwy() );
+            zwjmhpwc value = zjkmagwy();
+            return null == value ? null : DecodeText( value );
         }
 
         public zwjmhpwc zjkmagwy()
@@ -205,7 +206,7 @@ internal class zwjmhpxw
                 // word when the next line also has one. Encoded words on adjacent folded lines are
                 // joined without whitespace. For "=?a?B?x?=\n =?a?B?y?=", no space is added after
                 // the first line.
-                if( l < ( strs.Length - 1 ) && ( !bLineHasEncodedTxt || !bWriteSpace ) )
+                if( l < ( strs.Length - 1 ) && ( !bLineHasEncodedTxt || -1 == strs[ l + 1 ].zlxbovim( (zwjmhpwc)"=?" ) ) )
                 {
                     txtMaker.zerxticp( (byte)' ' );
                 }

@@ -87,7 +87,7 @@ internal partial class zwjmhpyq : zwjmhpxt
 	internal async Task<byte[]> GetMailHeaderAsync(MailInfo info)
 	{
 		zgxduyjo();
-		zvgvqdng = string.Format("TOP {0}\r\n", info.Index);
+		zvgvqdng = string.Format("TOP {0} 0\r\n", info.Index);
 		await zvgvqdnf.zaqhpipf(zvgvqdng);
 		await zvgvqdnf.zaqhpiph(true);
 		using (MemoryStream stream = new MemoryStream())
@@ -143,9 +143,8 @@ internal partial class zwjmhpyq : zwjmhpxt
 				}
 				MailInfo info = new MailInfo();
 				info.Size = int.Parse(line.zlxbovjd(pos + 1).ToString().Trim());
-				// Index is assigned from position, so message numbers are taken as running 1, 2, 3
-				// in listing order.
-				info.Index = infos.Count + 1;
+				// Index is taken from the message number that starts the line.
+				info.Index = int.Parse(line.ToString().Substring(0, pos).Trim());
 				infos.Add(info);
 			}
 		}

@@ -49,9 +49,8 @@ internal partial class zwjmhpyq  : zwjmhpxt
 					}
 					MailInfo mailInfo = new MailInfo();
 					mailInfo.Size = int.Parse(response.zlxbovjd(n + 1).ToString().Trim());
-					// Index counts the lines read, not the message number on the line, so it
-					// matches the server's numbers only while they run 1, 2, 3 in order.
-					mailInfo.Index = list.Count + 1;
+					// Index is the message number before the first space, as the server gave it.
+					mailInfo.Index = int.Parse(response.ToString().Substring(0, n).Trim());
 					list.Add(mailInfo);
 				}
 			}

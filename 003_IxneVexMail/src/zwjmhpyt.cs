@@ -29,6 +29,6 @@ internal class zwjmhpyt
         parameters.InverseQ = keyInfo.zuktnbkd;
         System.Security.Cryptography.RSA rsa = System.Security.Cryptography.RSA.Create();
         rsa.ImportParameters(parameters);
-        return System.Convert.ToBase64String(rsa.SignData(data, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
+        return System.Convert.ToBase64String(rsa.SignData(data, offset, count, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
     }
 }

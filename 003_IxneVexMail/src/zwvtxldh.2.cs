@@ -427,7 +427,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
         if (String.Compare(strServer, "https://gmail.googleapis.com/gmail/v1/users/", true) == 0)
         {
-            return String.Format("{0}/{1}/", strServer, (!String.IsNullOrEmpty(zmcvlxeg.Alias)) ? zmcvlxeg.Alias : zmcvlxeg.User);
+            return String.Format("{0}{1}/", strServer, (!String.IsNullOrEmpty(zmcvlxeg.Alias)) ? zmcvlxeg.Alias : zmcvlxeg.User);
         }
 
         //if it is not well-format URL, append gmail URL, e.g. server = gmail.googleapis.com

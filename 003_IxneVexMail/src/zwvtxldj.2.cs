@@ -29,7 +29,7 @@ internal partial class zwvtxldj : zwvtxldz
 
 	private async Task AppendAsync(Imap4Folder folder, byte[] data)
 	{
-		string url = string.Format("{0}/messages", zowicuuj);
+		string url = string.Format("{0}messages", zowicuuj);
 		zssvwawr();
 		zssvwawp(url, "POST", "text/plain");
 		// The raw message bytes are sent as Base64 text.

@@ -82,7 +82,7 @@ internal partial class zwvtxldj : zwvtxldz
     {
         string text = zntndcgc.Server;
         if (text.Length == 0) return string.Format("https://graph.microsoft.com/v1.0/users/{0}/", string.IsNullOrEmpty(zntndcgc.Alias) ? zntndcgc.User : zntndcgc.Alias);
-        if (string.Compare(text, "https://graph.microsoft.com/v1.0/users/", true) == 0) return string.Format("{0}/{1}/", text, string.IsNullOrEmpty(zntndcgc.Alias) ? zntndcgc.User : zntndcgc.Alias);
+        if (string.Compare(text, "https://graph.microsoft.com/v1.0/users/", true) == 0) return string.Format("{0}{1}/", text, string.IsNullOrEmpty(zntndcgc.Alias) ? zntndcgc.User : zntndcgc.Alias);
         if (text.IndexOf("/") == -1) text += string.Format("/v1.0/users/{0}/", string.IsNullOrEmpty(zntndcgc.Alias) ? zntndcgc.User : zntndcgc.Alias);
         if (string.Compare(text, 0, "http", 0, "http".Length) != 0) text = "https://" + text;
         zntndcgi = text;

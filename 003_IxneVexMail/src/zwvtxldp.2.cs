@@ -49,6 +49,7 @@ internal partial class zwvtxldp : zwvtxldz
     public void zssvwayb(IxneVexMail.MailInfo mail)
     {
         this.zbnibcen();
+        this.zbnibcem();
         StringBuilder stringBuilder = new StringBuilder();
         if ((mail.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen)
         {

@@ -4,9 +4,9 @@ internal partial class zwvtxlfa
 
 	private void ApplyDefaultFont()
 	{
-		for (int i = 0; i < m_items.Count; i++)
+		for (int i = 0; i < m_root.Children.Count; i++)
 		{
-			RtfEntry entry = m_items[i];
+			RtfEntry entry = m_root.Children[i];
 			if (string.Compare(entry.Key, "deff", true) == 0)
 			{
 				m_defaultFont = FindFont(string.Format("f{0}", entry.Value));
@@ -593,7 +593,7 @@ internal partial class zwvtxlfa
 				}
 				case RtfEntryType.Text:
 				{
-					sb.Append(entry.GetString(m_codePage));
+					sb.Append(System.Net.WebUtility.HtmlEncode(entry.GetString(m_codePage)));
 					break;
 				}
 				case RtfEntryType.Group:
@@ -1020,7 +1020,8 @@ internal partial class zwvtxlfa
 		sb.Append(string.Format("font-style: {0};", (format.Italic)?"italic":"normal"));
 		if (!format.Strike)
 			sb.Append(string.Format("text-decoration: {0};", ( format.Underline )?"underline":"none"));
-		sb.Append(string.Format("text-decoration: {0};", ( format.Strike )?"line-through":"none"));
+		else
+			sb.Append(string.Format("text-decoration: {0};", ( format.Strike )?"line-through":"none"));
 		
 		sb.Append("\" >");
 

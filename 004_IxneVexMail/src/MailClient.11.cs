@@ -109,6 +109,8 @@ namespace IxneVexMail
                 // leaves it untouched. The full path and name take the raw new name, while the
                 // server path takes the encoded one.
                 string newFullPath;
+                string oldFullPrefix = folder.fullPath + this.folderSeparator;
+                string oldServerPrefix = serverPath + this.folderSeparator;
                 newFullPath = "";
                 index = folder.fullPath.LastIndexOf(this.folderSeparator);
                 if (index != -1) {
@@ -118,6 +120,12 @@ namespace IxneVexMail
                 folder.fullPath = newFullPath;
                 folder.name = newName;
                 folder.serverPath = newServerPath;
+                foreach (global::IxneVexMail.MailFolder child in this.folders) {
+                    if (child != folder && child.fullPath.StartsWith(oldFullPrefix, global::System.StringComparison.OrdinalIgnoreCase) && child.serverPath.StartsWith(oldServerPrefix, global::System.StringComparison.Ordinal)) {
+                        child.fullPath = newFullPath + this.folderSeparator + child.fullPath.Substring(oldFullPrefix.Length);
+                        child.serverPath = newServerPath + this.folderSeparator + child.serverPath.Substring(oldServerPrefix.Length);
+                    }
+                }
                 this.folderRefreshPending = false;
             }
         }

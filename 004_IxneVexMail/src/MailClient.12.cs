@@ -198,8 +198,8 @@ namespace IxneVexMail
                     throw new global::IxneVexMail.MailException("0", result.Value);
                 }
                 pszBuf = (global::IxneVexMail.ByteCursor)result.Value;
-                // Index numbering restarts at 1 for each chunk's response.
-                iLine = 1;
+                // Index numbering continues from the items already gathered by earlier chunks.
+                iLine = msgList.Count + 1;
                 string szLine = "";
                 while (this.TryReadLine(pszBuf, ref szLine))
                 {

@@ -31,7 +31,7 @@ namespace IxneVexMail
             }
             else if (this.mailServer.Protocol == Protocol.ExchangeWebDAV)
             {
-                await this.MarkFlaggedCoreAsync(mail, flag);
+                await this.MarkReadCoreAsync(mail, flag);
                 mail.Read = flag;
             }
             else

@@ -58,9 +58,10 @@ namespace IxneVexMail
         {
             MailMessage message = new MailMessage(this.hostName);
             byte[] data = await this.GetRawMailCoreAsync(info, true);
-            // The size is taken from the bytes actually fetched, which overwrites any size the
-            // server reported earlier for this item.
-            info.Size = data.Length;
+            // The size is taken from the bytes actually fetched only when the server has not
+            // reported a size earlier for this item.
+            if (info.Size <= 0)
+                info.Size = data.Length;
             message.Load(data);
 
             return message;

@@ -61,7 +61,7 @@ namespace IxneVexMail
                 // A SINCE at the minimum value means no lower bound, and a BEFORE at the maximum
                 // means no upper bound. With DateRange set, either clause or both may still be
                 // left out.
-                if (offsetTime > DateTime.MinValue)
+                if (offsetTime > DateTimeOffset.MinValue)
                 {
                     offsetTime = mailInfosParam.DateRange.SINCE;
                     utctime = offsetTime.ToUniversalTime();
@@ -79,7 +79,7 @@ namespace IxneVexMail
                     strbody += string.Format("AND \"urn:schemas:httpmail:datereceived\" &gt;= CAST(\"{0}\" as \"dateTime.tz\") ", stime);
                 }
 
-                if (mailInfosParam.DateRange.BEFORE < DateTime.MaxValue)
+                if (mailInfosParam.DateRange.BEFORE < DateTimeOffset.MaxValue)
                 {
                     offsetTime = mailInfosParam.DateRange.BEFORE;
                     utctime = offsetTime.ToUniversalTime();

@@ -76,6 +76,8 @@ namespace IxneVexMail {
 
 					if( quoteLevel <= 0 )
 					{
+						activeQuote = "";
+						searchChars = string.Format("{0}{1}", delimiters, quoteBegin);
 						// An item ends only at a delimiter or the terminating zero byte that
 						// follows a closing quote; anything else after it stays in the same item.
 						if( cursor.Peek() == 0 || delimiterList.Find(cursor.Peek()) != null )

@@ -56,9 +56,9 @@ namespace IxneVexMail
 
             if ((mailInfosParam.GetMailInfosOptions & MailInfoOptions.DateRange) == MailInfoOptions.DateRange)
             {
-                // A SINCE equal to DateTime.MinValue means no lower bound, so no condition is
+                // A SINCE equal to DateTimeOffset.MinValue means no lower bound, so no condition is
                 // added.
-                if (mailInfosParam.DateRange.SINCE > (DateTimeOffset)DateTime.MinValue)
+                if (mailInfosParam.DateRange.SINCE > DateTimeOffset.MinValue)
                 {
                     DateTimeOffset since = mailInfosParam.DateRange.SINCE.ToUniversalTime();
                     // Converted to UTC and cut to whole seconds; a local 09:05:07.800 at +02:00 is
@@ -73,8 +73,8 @@ namespace IxneVexMail
                     conditions.Add(condition);
                 }
 
-                // A BEFORE equal to DateTime.MaxValue means no upper bound.
-                if (mailInfosParam.DateRange.BEFORE < (DateTimeOffset)DateTime.MaxValue)
+                // A BEFORE equal to DateTimeOffset.MaxValue means no upper bound.
+                if (mailInfosParam.DateRange.BEFORE < DateTimeOffset.MaxValue)
                 {
                     DateTimeOffset before = mailInfosParam.DateRange.BEFORE.ToUniversalTime();
                     string strBefore = String.Format("{0}-{1}-{2}T{3}:{4}:{5}Z",

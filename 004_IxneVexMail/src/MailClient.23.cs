@@ -78,7 +78,7 @@ namespace IxneVexMail
 
                 Stream stream = await request.GetRequestStreamAsync();
                 int offset = 0;
-                int remaining = body.Length - offset;
+                int remaining = body == null ? 0 : body.Length - offset;
                 int chunkSize = 8194;
                 int length = 0;
 

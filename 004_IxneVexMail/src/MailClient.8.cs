@@ -144,8 +144,8 @@ namespace IxneVexMail
         }
 
         /// <summary>
-        /// The check here looks only at the last chunk. A terminator split across two chunks, or a
-        /// chunk that is exactly the terminator, does not end the loop.
+        /// The check here looks at the tail of all text read so far. A terminator split across two
+        /// chunks, or a chunk that is exactly the terminator, ends the loop.
         /// </summary>
         private async Task<string> ReadLineAsync(string terminator)
         {
@@ -155,7 +155,7 @@ namespace IxneVexMail
                 byte[] result2 = await ReadResponseAsync();
                 string text = System.Text.Encoding.UTF8.GetString(result2, 0, result2.Length);
                 textBuilder.Append(text);
-                if (text.Length > terminator.Length && string.Compare(text.Substring(text.Length - terminator.Length), terminator) == 0)
+                if (textBuilder.Length >= terminator.Length && string.Compare(textBuilder.ToString(textBuilder.Length - terminator.Length, terminator.Length), terminator) == 0)
                     break;
             }
             return textBuilder.ToString();

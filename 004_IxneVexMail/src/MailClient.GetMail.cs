@@ -276,7 +276,7 @@ namespace IxneVexMail
 
                         if (this.isSecure)
                         {
-                            this.previousCommand = string.Format("{0} SELECT \"{1}\"\r\n", strCmdPrefix, sFolderName.Replace("\\", "\\\\"));
+                            this.previousCommand = string.Format("{0} SELECT \"{1}\"\r\n", strCmdPrefix, (sFolderName ?? string.Empty).Replace("\\", "\\\\"));
                         }
                         else
                         {

@@ -104,14 +104,14 @@ namespace IxneVexMail
 					{
 						return this.name;
 					}
-					// This splits the bytes at the first digit into a word and a number. Example:
+					// This splits the bytes at the first digit or minus sign into a word and a number. Example:
 					// "fs24" gives Name "fs" and Parameter 24. A word with no digit gets an empty
 					// Name, so for such tokens callers compare Text instead of Name.
 					int num = this.Bytes.Length;
 					int i = 0;
 					while (i < num)
 					{
-						if (this.Bytes[i] < 48 || this.Bytes[i] > 57)
+						if ((this.Bytes[i] < 48 || this.Bytes[i] > 57) && this.Bytes[i] != 45)
 						{
 							i++;
 						}
@@ -589,13 +589,13 @@ namespace IxneVexMail
 			stringBuilder.Append(string.Format("color: {0};", style.Color));
 			stringBuilder.Append(string.Format("font-weight: {0};", style.Bold ? "bold" : "normal"));
 			stringBuilder.Append(string.Format("font-style: {0};", style.Italic ? "italic" : "normal"));
-			// When strikethrough is on, the underline declaration is omitted. The later
-			// text-decoration always overrides it anyway, because the last declaration wins in
-			// CSS.
+			// When strikethrough is on, the underline declaration is omitted and only the
+			// line-through declaration is written.
 			if (!style.Strikethrough)
 			{
 				stringBuilder.Append(string.Format("text-decoration: {0};", style.Underline ? "underline" : "none"));
 			}
+			else
 			stringBuilder.Append(string.Format("text-decoration: {0};", style.Strikethrough ? "line-through" : "none"));
 			stringBuilder.Append("\" >");
 			return stringBuilder.ToString();
@@ -1079,7 +1079,7 @@ namespace IxneVexMail
 			{
 				try
 				{
-					char c = Convert.ToChar(token.Parameter);
+					char c = Convert.ToChar(token.Parameter < 0 ? token.Parameter + 65536 : token.Parameter);
 					result += c.ToString();
 				}
 				catch (Exception)
@@ -1370,7 +1370,8 @@ namespace IxneVexMail
 							}
 							else
 							{
-								if (ckt != 45 || found.cks != nameStart.cks + 1)
+								byte prev = found.ckn[found.cks - 1];
+								if (ckt != 45 || (found.cks != nameStart.cks + 1 && !((prev >= 97 && prev <= 122) || (prev >= 65 && prev <= 90))))
 								{
 									break;
 								}
@@ -1389,7 +1390,7 @@ namespace IxneVexMail
 						// This skips the whitespace that ends a control word, but it stops after
 						// the first of two spaces so that a second space survives as text.
 						// Example: "\b  x" keeps " x" as text.
-						while (found.ckt == 13 || found.ckt == 10 || found.ckt == 9 || found.ckt == 32)
+						while (!controlToken.IsQuoted && (found.ckt == 13 || found.ckt == 10 || found.ckt == 9 || found.ckt == 32))
 						{
 							byte skipped = found.ckt;
 							found++;

@@ -371,9 +371,9 @@ namespace IxneVexMail
 				Marshal.Copy(dateBytes, 0, datePointer, dateBytes.Length);
 				this.RecurrenceEnd = Marshal.PtrToStructure<TnefMessageReader.DateTimeRecord>(datePointer);
 				Marshal.FreeHGlobal(datePointer);
-				if (this.RecurrenceEnd.Day > 0)
+				if (this.RecurrenceEnd.Hour > 0)
 				{
-					this.RecurrenceEnd.Day -= 1;
+					this.RecurrenceEnd.Hour -= 1;
 				}
 				this.cursor += length;
 				break;
@@ -389,9 +389,9 @@ namespace IxneVexMail
 				IntPtr datePointer = Marshal.AllocHGlobal(dateBytes.Length);
 				Marshal.Copy(dateBytes, 0, datePointer, dateBytes.Length);
 				this.RecurrenceStart = Marshal.PtrToStructure<TnefMessageReader.DateTimeRecord>(datePointer);
-				if (this.RecurrenceStart.Day > 0)
+				if (this.RecurrenceStart.Hour > 0)
 				{
-					this.RecurrenceStart.Day -= 1;
+					this.RecurrenceStart.Hour -= 1;
 				}
 				Marshal.FreeHGlobal(datePointer);
 				this.cursor += length;
@@ -1272,8 +1272,6 @@ namespace IxneVexMail
 
 			public short Month;
 
-			public short DayOfWeek;
-
 			public short Day;
 
 			public short Hour;
@@ -1281,6 +1279,8 @@ namespace IxneVexMail
 			public short Minute;
 
 			public short Second;
+
+			public short DayOfWeek;
 		}
 	}
 }

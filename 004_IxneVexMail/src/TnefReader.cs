@@ -217,7 +217,8 @@ namespace IxneVexMail
                     throw new Exception("Failed to parse MAPIPROPS data.");
                 }
                 uint tagId = ToUInt16(buffer);
-                if ((type & 4096u) != 0u)
+                bool multiValued = (type & 4096u) != 0u;
+                if (multiValued)
                 {
                     type -= 4096u;
                 }
@@ -263,6 +264,15 @@ namespace IxneVexMail
                         tagId = (uint)ToInt32(buffer);
                     }
                 }
+                int fixedCount = 1;
+                if (multiValued && type != 0u && type != 13u && type != 30u && type != 31u && type != 258u)
+                {
+                    if (!ReadBytes(buffer, 4))
+                    {
+                        throw new Exception("Failed to parse MAPIPROPS data.");
+                    }
+                    fixedCount = ToInt32(buffer);
+                }
                 switch (type)
                 {
                     case 2u:
@@ -271,7 +281,7 @@ namespace IxneVexMail
                     case 10u:
                     case 11u:
                         {
-                            int size = 4;
+                            int size = 4 * fixedCount;
                             MapiProperty property = new MapiProperty();
                             property.PropTag = (MapiPropertyTag)((int)tagId);
                             property.PropType = (PropertyType)((int)type);
@@ -289,7 +299,7 @@ namespace IxneVexMail
                     case 20u:
                     case 64u:
                         {
-                            int size = 8;
+                            int size = 8 * fixedCount;
                             MapiProperty property = new MapiProperty();
                             property.PropTag = (MapiPropertyTag)((int)tagId);
                             property.PropType = (PropertyType)((int)type);
@@ -303,7 +313,7 @@ namespace IxneVexMail
                         }
                     case 72u:
                         {
-                            int size = Marshal.SizeOf<Guid>();
+                            int size = Marshal.SizeOf<Guid>() * fixedCount;
                             MapiProperty property = new MapiProperty();
                             property.PropTag = (MapiPropertyTag)((int)tagId);
                             property.PropType = (PropertyType)((int)type);
@@ -692,12 +702,12 @@ namespace IxneVexMail
             ReadBytes(reader, header, 4);
             if (magic == UncompressedMagic)
             {
-                if ((long)rawSize > (long)reader.Remaining + 12)
+                if ((long)rawSize > (long)reader.Remaining)
                 {
                     return result;
                 }
                 result = new byte[(int)rawSize];
-                Buffer.BlockCopy(reader.Bytes, reader.Position - 12, result, 0, (int)rawSize);
+                Buffer.BlockCopy(reader.Bytes, reader.Position, result, 0, (int)rawSize);
             }
             else if (magic == CompressedMagic)
             {
@@ -840,7 +850,7 @@ namespace IxneVexMail
         }
         static long ToInt64(byte[] data)
         {
-            return data[0] + (data[1] << 8) + (data[2] << 16) + (data[3] << 24) + ((long)data[4] << 32) + ((long)data[5] << 40) + ((long)data[6] << 48) + ((long)data[7] << 56);
+            return data[0] + (data[1] << 8) + (data[2] << 16) + ((long)data[3] << 24) + ((long)data[4] << 32) + ((long)data[5] << 40) + ((long)data[6] << 48) + ((long)data[7] << 56);
         }
         static ushort ToUInt16(byte[] data)
         {

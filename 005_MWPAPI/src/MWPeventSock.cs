@@ -265,9 +265,14 @@ namespace MWP_API
         //-------------------------------------
         public void Shutdown()
         {
-            // Only sets the flag. The thread closes its own sockets when it next checks the loop
-            // condition.
+            // Sets the flag and closes the listener so a blocked Receive returns. The thread closes
+            // its remaining sockets when it next checks the loop condition.
             m_EventsStop = true;
+            UdpClient listener = Listener;
+            if (listener != null)
+            {
+                listener.Close();
+            }
         }
 
         internal class UdpState

@@ -142,18 +142,18 @@ namespace MWPImportUtil
 		private void BindToLanguageFile()
 		{
 			Title = FindLanguageString(LanguageXMLSection + "@Title");
-			LblHeader.Content = (FindLanguageString(LanguageXMLSection + "@Title")).ToUpper();
+			LblHeader.Content = (FindLanguageString(LanguageXMLSection + "@Title") ?? string.Empty).ToUpper();
 			// Language files use the "[$File]" placeholder, which is turned into "{0}" for
 			// string.Format.
-			importProgressFormat = FindLanguageString(LanguageXMLSection + "Feedback/ImportProgressFormat")
+			importProgressFormat = (FindLanguageString(LanguageXMLSection + "Feedback/ImportProgressFormat") ?? importProgressFormat)
 				.Replace("[$File]", "{0}");
 			TxtBlkDescription.Text = FindLanguageString(LanguageXMLSection + "Description");
 
-			txtblcLocation.Text = (FindLanguageString(LanguageXMLSection + "Location/@Header")).ToUpper();
-			BtnBrowse.Content = (FindLanguageString(LanguageXMLSection + "Location/Browse/@Text")).ToUpper();
+			txtblcLocation.Text = (FindLanguageString(LanguageXMLSection + "Location/@Header") ?? string.Empty).ToUpper();
+			BtnBrowse.Content = (FindLanguageString(LanguageXMLSection + "Location/Browse/@Text") ?? string.Empty).ToUpper();
 
-			BtnImport.Content = (FindLanguageString(LanguageXMLSection + "Import/@Text")).ToUpper();
-			BtnCancel.Content = (FindLanguageString(LanguageXMLSection + "Cancel/@Text")).ToUpper();
+			BtnImport.Content = (FindLanguageString(LanguageXMLSection + "Import/@Text") ?? string.Empty).ToUpper();
+			BtnCancel.Content = (FindLanguageString(LanguageXMLSection + "Cancel/@Text") ?? string.Empty).ToUpper();
 
 			TxtBlkStartMailWasher.Text = FindLanguageString(LanguageXMLSection + "StartApplication/@Text");
 		}
@@ -538,7 +538,7 @@ namespace MWPImportUtil
 			{
 				XmlNode node = document.SelectSingleNode(xPath);
 
-				if (node == null)
+				if (node == null && MWPBaseLanguageDocument != null)
 					node = MWPBaseLanguageDocument.SelectSingleNode(xPath);
 
 				if (node != null)

@@ -34,7 +34,11 @@ namespace IxneVexMail
                 throw new ArgumentException( "The file name must refer to a location inside the local folder.", "fileName" );
             }
             
-            File.WriteAllBytes( path, m_encodeBytes.ToArray() );
+            byte[] bytes = m_encodeBytes.ToArray();
+            using ( FileStream fs = new FileStream( path, bOverwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write ) )
+            {
+                fs.Write( bytes, 0, bytes.Length );
+            }
             // Looking up the file through the storage API throws if the written file cannot be
             // found in the local folder.
             await doc.GetFileAsync(fileName);

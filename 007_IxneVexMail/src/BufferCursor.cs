@@ -304,6 +304,7 @@ namespace IxneVexMail
                     returnVal = new BufferCursor();
                     returnVal._Buffer = _Buffer;
                     returnVal._Index = i;
+                    returnVal._encoding = _encoding;
                     break;
                 }
             }
@@ -324,6 +325,7 @@ namespace IxneVexMail
                     returnVal = new BufferCursor();
                     returnVal._Index = i;
                     returnVal._Buffer = _Buffer;
+                    returnVal._encoding = _encoding;
                     break;
                 }
             }

@@ -25,7 +25,7 @@ namespace IxneVexMail{
 				// one snapshot.
 				MailServer server = this.currentServer.Copy();
 				string WebDAVURL = BuildMailboxUrl( server );
-				string strPost = "<?xml version=\"1.0\"?><D:searchrequest xmlns:D=\"DAV:\"><D:sql>SELECT \"DAV:visiblecount\" FROM \"" + this.defaultFolder + "\"  GROUP BY \"DAV:isfolder\" </D:sql></D:searchrequest>";
+				string strPost = "<?xml version=\"1.0\"?><D:searchrequest xmlns:D=\"DAV:\"><D:sql>SELECT \"DAV:visiblecount\" FROM \"" + EscapeWebDavFolder( this.defaultFolder ) + "\"  GROUP BY \"DAV:isfolder\" </D:sql></D:searchrequest>";
 				await this.SendLineAsync( strPost );
 				byte[] buffer = System.Text.Encoding.UTF8.GetBytes( strPost );
 				string strReturn = await this.SendSoapAsync( WebDAVURL, "SEARCH", "text/xml", server.User, server.Password, buffer, null );
@@ -344,6 +344,14 @@ namespace IxneVexMail{
 					this.autoLogin = true;
 				}
             }
+
+			/// <summary>
+			/// Prepares a folder name for the quoted FROM clause inside the WebDAV search XML.
+			/// </summary>
+			private static string EscapeWebDavFolder( string value )
+			{
+				return value.Replace( "&", "&amp;" ).Replace( "<", "&lt;" ).Replace( ">", "&gt;" ).Replace( "\"", "%22" );
+			}
 
 			/// <summary>
 			/// Escapes the value for a quoted IMAP string and strips CR and LF, so that user text

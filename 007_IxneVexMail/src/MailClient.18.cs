@@ -184,7 +184,7 @@ namespace IxneVexMail
                 scope = rootPath;
 
             string searchXml = "<?xml version=\"1.0\"?><D:searchrequest xmlns:D=\"DAV:\"><D:sql>SELECT \"urn:schemas:httpmail:inbox\", \"DAV:href\", \"DAV:displayname\", \"DAV:hassubs\" FROM SCOPE('hierarchical traversal of \"";
-            searchXml += scope;
+            searchXml += EscapeXmlValue(scope);
             searchXml += "\"') WHERE \"DAV:contentclass\" = 'urn:content-classes:mailfolder' OR  \"DAV:contentclass\" = 'urn:content-classes:folder'</D:sql></D:searchrequest>";
 
             await SendLineAsync(searchXml);

@@ -191,7 +191,7 @@ namespace IxneVexMail {
                 objHttpWebRequest.Method = "POST";
                 objHttpWebRequest.CookieContainer = new global::System.Net.CookieContainer();
                 objHttpWebRequest.ContentType = "application/x-www-form-urlencoded";
-                byte[] bPostData = global::System.Text.Encoding.UTF8.GetBytes(string.Format("destination={0}&username={1}&password={2}", destination, username, password));
+                byte[] bPostData = global::System.Text.Encoding.UTF8.GetBytes(string.Format("destination={0}&username={1}&password={2}", global::System.Uri.EscapeDataString(destination), global::System.Uri.EscapeDataString(username), global::System.Uri.EscapeDataString(password)));
                 this.conversationBuilder.Append("Try Form-Based Authentication\r\n");
                 await this.SendLineAsync("Try Form-Based Authentication\r\n");
                 var objHttpRequestStream = await objHttpWebRequest.GetRequestStreamAsync();

@@ -153,8 +153,8 @@ namespace IxneVexMail
 
             Exception exp = null;
 
-            // Untagged "* OK" lines are skipped, and a tagged OK ends the loop. Any other status
-            // throws. A null line also ends the loop without an error.
+            // Untagged lines (such as "* OK" or "* n EXPUNGE") are skipped, and a tagged OK ends
+            // the loop. Any other tagged status throws. A null line also ends the loop without an error.
             while (true)
             {
                 buf = await ReadLine();
@@ -167,6 +167,9 @@ namespace IxneVexMail
                 sCmd = GetFirstStringInStatusResponse(sLine, false, out nPos);
 
                 if (String.Compare(sCmd, "* OK", StringComparison.OrdinalIgnoreCase) == 0)
+                    continue;
+
+                if (sLine.StartsWith("*", StringComparison.Ordinal))
                     continue;
 
                 if (String.Compare(sCmd, "OK", StringComparison.OrdinalIgnoreCase) == 0)

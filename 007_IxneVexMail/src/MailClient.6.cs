@@ -184,7 +184,7 @@ internal sealed partial class MailClient : ClientBase
             text = Encoding.UTF8.GetString(data, 0, data.Length);
             textBuilder.Append(text);
         }
-        while (text.Length <= terminator.Length || string.Compare(text.Substring(text.Length - terminator.Length), terminator) != 0);
+        while (text.Length < terminator.Length || string.Compare(text.Substring(text.Length - terminator.Length), terminator) != 0);
 
         return textBuilder.ToString();
     }

@@ -65,8 +65,9 @@ namespace IxneVexMail
             MailMessage mail = new MailMessage(serverAddress);
             // The passed flag asks the fetch for the header form of the message.
             byte[] bytes = await FetchRawMailAsync(info, true);
-            // Size is overwritten with the number of bytes actually fetched here.
-            info.Size = bytes.Length;
+            // Size is set from the fetched bytes only when the listing gave no size.
+            if (info.Size <= 0)
+                info.Size = bytes.Length;
             mail.Load(bytes);
             return mail;
         }

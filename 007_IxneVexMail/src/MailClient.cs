@@ -401,7 +401,7 @@ namespace IxneVexMail
                     return false;
                 }
 
-                return this.isConnecting;
+                return this.connectedState;
             }
         }
 

@@ -68,6 +68,11 @@ namespace IxneVexMail
             public bool IsStrikeout = false;
             public int FontSize = 12;
             public string Color = "#000000";
+
+            public TextStyle Copy()
+            {
+                return (TextStyle)MemberwiseClone();
+            }
         }
 
 
@@ -182,8 +187,9 @@ namespace IxneVexMail
                                     continue;
                                 }
 
-                                name = Encoding.UTF8.GetString(rawData, 0, i);
-                                string value = Encoding.UTF8.GetString(rawData, i, rawData.Length - i);
+                                int split = (i > 0 && rawData[i - 1] == (byte)'-') ? i - 1 : i;
+                                name = Encoding.UTF8.GetString(rawData, 0, split);
+                                string value = Encoding.UTF8.GetString(rawData, split, rawData.Length - split);
 
                                 value = value.Trim(";".ToCharArray());
                                 parameter = Int32.Parse(value);
@@ -999,9 +1005,11 @@ namespace IxneVexMail
                         break;
 
                     case RtfTokenKind.Group:
+                        TextStyle savedStyle = currentStyle;
+                        currentStyle = savedStyle.Copy();
                         string_builder.Append(ConvertGroup(token.children));
 
-                        currentStyle = new TextStyle();
+                        currentStyle = savedStyle;
 
                         break;
 
@@ -1078,7 +1086,7 @@ namespace IxneVexMail
 
             try
             {
-                char value = Convert.ToChar(token.Parameter);
+                char value = Convert.ToChar(token.Parameter < 0 ? token.Parameter + 65536 : token.Parameter);
                 text += value;
             }
             catch
@@ -1180,6 +1188,15 @@ namespace IxneVexMail
                         else
                         {
                             string_builder.Append(ConvertHtmlControlWord(token));
+                            if (String.Compare(token.Name, "u", StringComparison.OrdinalIgnoreCase) == 0 &&
+                                j + 1 < count && list[j + 1].Kind == RtfTokenKind.ControlWord && list[j + 1].StartsWithQuote)
+                            {
+                                j++;
+                                if (list[j].Text.Length > 3)
+                                {
+                                    string_builder.Append(list[j].Text.Substring(3));
+                                }
+                            }
                         }
                         break;
 

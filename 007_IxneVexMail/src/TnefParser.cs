@@ -766,7 +766,7 @@ namespace IxneVexMail
             AppendCardField(card, "TEL;WORK;FAX", MapiPropertyId.BusinessFaxNumber);
             AppendCardField(card, "TEL;HOME;FAX", MapiPropertyId.HomeFaxNumber);
 
-            AppendCardEmail(card, MapiPropertyId.Email1DisplayName, MapiPropertyId.Email1Address, MapiPropertyId.Email1OriginalDisplayName);
+            AppendCardEmail(card, MapiPropertyId.Email1Address, MapiPropertyId.Email1OriginalDisplayName, MapiPropertyId.Email1DisplayName);
             AppendCardEmail(card, MapiPropertyId.Email2Address, MapiPropertyId.Email2OriginalDisplayName);
             AppendCardEmail(card, MapiPropertyId.Email3Address, MapiPropertyId.Email3OriginalDisplayName);
 

@@ -272,7 +272,7 @@ namespace IxneVexMail
                 }
             }
             catch
-            { }
+            { throw; }
         }   
 
 
@@ -387,7 +387,8 @@ namespace IxneVexMail
 
         public void RemoveUIDL(UidlItem itemToRemove)
         {
-            UidlItem item = m_uidlMap[itemToRemove.GlobalIdentifier];
+            UidlItem item;
+            m_uidlMap.TryGetValue(itemToRemove.GlobalIdentifier, out item);
             if (item == null)
             {
                 return;

@@ -435,12 +435,12 @@ namespace IxneVexMail
         }
 
         /// <summary>
-        /// Single-byte whitespace: space, tab through carriage return (0x09 to 0x0D), and the
-        /// Latin-1 bytes 0xA0 and 0x85. A multi-byte UTF-8 space is not recognised.
+        /// Single-byte whitespace: space and tab through carriage return (0x09 to 0x0D). A
+        /// multi-byte UTF-8 space is not recognised.
         /// </summary>
         private static bool IsWhiteSpace( byte ch )
         {
-            return ch == 0x20 || (ch >= 0x09 && ch <= 0x0D) || ch == 0xA0 || ch == 0x85;
+            return ch == 0x20 || (ch >= 0x09 && ch <= 0x0D);
         }
 
         /// <summary>

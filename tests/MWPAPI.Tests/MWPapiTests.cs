@@ -36,6 +36,25 @@ namespace MWPAPI.Tests
                 Live.Remove(data);
             }
         }
+
+        [Fact]
+        public void Job18_QuitReleasesTheEventPort()
+        {
+            int port = Live.FreePort();
+            var events = new MWPeventSock(null, "127.0.0.1", port, Live.FreePort(), null);
+            Assert.True(SpinWait.SpinUntil(() => !PortFree(port), 10000));
+            events.Shutdown();
+            // A later launch listens on the same port, so it must be free once the API has quit.
+            Assert.True(SpinWait.SpinUntil(() => PortFree(port), 3000));
+            Thread.Sleep(1500);
+        }
+
+        // Whether a socket of this process or another still holds the loopback UDP port (Linux).
+        private static bool PortFree(int port)
+        {
+            string local = string.Format("0100007F:{0:X4} ", port);
+            return !File.ReadAllLines("/proc/net/udp").Any(l => l.Contains(local));
+        }
     }
 
     public class BridgeTests

@@ -783,11 +783,12 @@ namespace IxneVexMail
                 m_oMailClient.zqajbycq();
             }
 
-            WebResponse response = m_oWeq.zormakjl.EndGetResponse(result);
-
-            m_SubscriptionId = response.Headers["Subscription-ID"];
-            // Throws if the response has no Subscription-lifetime header or it is not an integer.
-            m_LifeTime = int.Parse(response.Headers["Subscription-lifetime"]);
+            using (WebResponse response = m_oWeq.zormakjl.EndGetResponse(result))
+            {
+                m_SubscriptionId = response.Headers["Subscription-ID"];
+                // Throws if the response has no Subscription-lifetime header or it is not an integer.
+                m_LifeTime = int.Parse(response.Headers["Subscription-lifetime"]);
+            }
 		}
 
 		private void Unsubscrible()

@@ -346,8 +346,10 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         parser.ExpectAsterisk();
         parser.ReadAtomStringOrNil();
         parser.ReadFlagList();
-        string value = (string)parser.ReadAtomStringOrNil().Value;
-        if (value.Length > 0)
+        ImapToken token = parser.ReadAtomStringOrNil();
+        string value = (string)token.Value;
+        // NIL (a flat name space) gives no delimiter, so the default stays.
+        if (token.Type != ImapTokenType.Nil && value.Length > 0)
         {
             delimiter = value[0];
         }

@@ -145,7 +145,7 @@ namespace IxneVexMail.Tests
             // A TNEF stream written from the format: signature, key, then level/attribute/length/data/
         // checksum records; the MAPI properties hold a compressed RTF body whose first item is a
         // back reference into the LZFu dictionary ("{\rtf1").
-        private static byte[] Tnef(int signature)
+        private static byte[] Tnef(int signature, string uncompressedRtf = null)
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
@@ -183,6 +183,18 @@ namespace IxneVexMail.Tests
             r.Write(0);
             r.Write(lz.ToArray());
             byte[] compressed = rtf.ToArray();
+            if (uncompressedRtf != null)
+            {
+                // The uncompressed form: the same 16-byte header with the "MELA" magic, then the RTF as is.
+                rtf = new MemoryStream();
+                r = new BinaryWriter(rtf);
+                r.Write(uncompressedRtf.Length + 12);
+                r.Write(uncompressedRtf.Length);
+                r.Write(0x414C454D);
+                r.Write(0);
+                r.Write(Encoding.ASCII.GetBytes(uncompressedRtf));
+                compressed = rtf.ToArray();
+            }
 
             MemoryStream props = new MemoryStream();
             BinaryWriter p = new BinaryWriter(props);
@@ -233,6 +245,15 @@ namespace IxneVexMail.Tests
             Assert.Contains("three", text);
             Assert.DoesNotContain("<", text);
             Assert.DoesNotContain("p{}", text);
+        }
+
+        [Fact]
+        public void DecodesTnefWithUncompressedRtf()
+        {
+            string body = @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Hello\par}";
+            Attachment[] parts = Mail.ParseTNEF(Tnef(0x223E9F78, body), true);
+            Assert.Equal("BODY000.RTF", parts[1].Name);
+            Assert.Equal(body, Encoding.ASCII.GetString(parts[1].Content));
         }
 
         [Fact]

@@ -925,7 +925,7 @@ namespace IxneVexMail
             ByteCursor bptr = b.Clone();
             while (true)
             {
-                if ((ptr.Current == bptr.Current) && (ptr.HasMore))
+                if ((ptr.Current == bptr.Current) && (ptr.HasMore) && (bptr.HasMore))
                 {
                     ++ptr;
                     ++bptr;
@@ -969,7 +969,7 @@ namespace IxneVexMail
             ByteCursor bptr = b.Clone();
             while (true)
             {
-                if ((ptr.CurrentLowerCase == bptr.CurrentLowerCase) && (ptr.HasMore))
+                if ((ptr.CurrentLowerCase == bptr.CurrentLowerCase) && (ptr.HasMore) && (bptr.HasMore))
                 {
                     ++ptr;
                     ++bptr;

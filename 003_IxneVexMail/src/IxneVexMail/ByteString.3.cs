@@ -72,7 +72,7 @@ namespace IxneVexMail
 
 		public static ByteString operator +(ByteString a, ByteString b)
 		{
-			if (a == null || b == null)
+			if (a == null && b == null)
 			{
 				return new ByteString();
 			}

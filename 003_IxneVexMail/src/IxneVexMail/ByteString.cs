@@ -429,9 +429,9 @@ namespace IxneVexMail
 
         public static ByteString operator +(ByteString a, ByteString b)
         {
-            // If either operand is null, the result is empty rather than the other operand.
-            // Otherwise a new array is always built.
-            if (a == null || b == null)
+            // If both operands are null, the result is empty; a single null operand counts as
+            // empty. Otherwise a new array is always built.
+            if (a == null && b == null)
             {
                 return new ByteString();
             }

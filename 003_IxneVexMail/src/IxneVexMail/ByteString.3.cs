@@ -989,22 +989,12 @@ namespace IxneVexMail
 		}
 
 		/// <summary>
-		/// Space, tab through carriage return (0x09..0x0d), and the single bytes 0x85 and 0xA0
-		/// count as whitespace. Multi-byte UTF-8 whitespace is not recognized.
+		/// Space and tab through carriage return (0x09..0x0d) count as whitespace. Multi-byte
+		/// UTF-8 whitespace is not recognized.
 		/// </summary>
 		private static bool IsWhiteSpace(byte value)
 		{
 			if (value == ' ')
-			{
-				return true;
-			}
-
-			if (value == 0x85)
-			{
-				return true;
-			}
-
-			if (value == 0xA0)
 			{
 				return true;
 			}

@@ -465,15 +465,13 @@ namespace IxneVexMail
 
     /// <summary>
     /// Whitespace is tab, line feed, vertical tab, form feed and carriage return (9 to 13), plus
-    /// 32, 133 and 160 as single bytes. A multi-byte UTF-8 sequence is never seen as whitespace.
+    /// 32. A multi-byte UTF-8 sequence is never seen as whitespace.
     /// </summary>
     private static bool IsWhiteSpace(byte value)
     {
       switch (value)
       {
         case 32:
-        case 133:
-        case 160:
           return true;
         default:
           if (value >= 9 && value <= 13)

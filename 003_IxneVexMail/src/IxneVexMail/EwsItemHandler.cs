@@ -364,7 +364,7 @@ namespace IxneVexMail
             }
 
 
-            XmlNode Items = RootFolder.SelectSingleNode("t:Items", ewsResponse.NamespaceManager);
+            XmlNode Items = RootFolder == null ? null : RootFolder.SelectSingleNode("t:Items", ewsResponse.NamespaceManager);
 
             // With no Items element, or no children at all, the result is false, so paging stops.
             if (Items == null)

@@ -259,7 +259,7 @@ namespace IxneVexMail
             {
                 // HasAttachments equal to "false", in any case, gives the first value. Any other
                 // text, including an empty one, gives the second.
-                loHeader.Add("Content-Type", string.Compare(hasAttachmentsNode.InnerText, "false", true) == 0 ? "multiple/alternative" : "multiple/mixed");
+                loHeader.Add("Content-Type", string.Compare(hasAttachmentsNode.InnerText, "false", true) == 0 ? "multipart/alternative" : "multipart/mixed");
             }
 
             XmlNode dateNode = message.SelectSingleNode("t:DateTimeCreated", m_theResp.NamespaceManager);

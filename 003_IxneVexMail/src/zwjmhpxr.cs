@@ -58,7 +58,7 @@ internal class zwjmhpxr : System.IDisposable
     /// </summary>
     public bool zaqhpiny()
     {
-        if (unreadData.Length > 0 || lineBuffer.Length > 0)
+        if (unreadData.Length > 0 || lineBuffer.Length > 0 || (useNativeTls && nativeTls.HasExtraData))
         {
             return true;
         }

@@ -431,8 +431,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         try
         {
             SendCommand(command);
-            ReadResponses();
-            exists = true;
+            exists = ReadResponses().Length > 0;
         }
         catch
         {

@@ -573,6 +573,11 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         while (token.Type != TokenType.Literal)
         {
             token = parser.NextToken();
+            if (token.Type == TokenType.EndOfData)
+            {
+                ReadResponses();
+                throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+            }
         }
         byte[] data = new byte[(int)token.Value];
         connection.zaqhpioh();
@@ -629,6 +634,11 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         while (token.Type != TokenType.Literal)
         {
             token = parser.NextToken();
+            if (token.Type == TokenType.EndOfData)
+            {
+                ReadResponses();
+                throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+            }
         }
         byte[] data = new byte[(int)token.Value];
         connection.zaqhpioh();

@@ -99,6 +99,28 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
+        public void DecryptRecordsTheOaepHashAlgorithm()
+        {
+            X509Certificate2 bob = MakeCertificate("bob");
+            EnvelopedCms envelope = new EnvelopedCms(new ContentInfo(Bytes("Content-Type: text/plain\n\nThe sealed text\n")));
+            envelope.Encrypt(new CmsRecipient(bob, RSAEncryptionPadding.OaepSHA256));
+            Mail mail = Load(
+                "From: ann@example.org\n" +
+                "To: bob@example.org\n" +
+                "Subject: Sealed\n" +
+                "MIME-Version: 1.0\n" +
+                "Content-Type: application/pkcs7-mime; smime-type=enveloped-data; name=\"smime.p7m\"\n" +
+                "Content-Transfer-Encoding: base64\n" +
+                "Content-Disposition: attachment; filename=\"smime.p7m\"\n" +
+                "\n" + Base64(envelope.Encode()) + "\n");
+
+            new SmimeClient().Decrypt(mail, bob, mail.Attachments[0].Content);
+
+            Assert.Equal("sha256", mail.SmimeAlgorithm.EncryptionKeyOaepAlgorithm);
+            Assert.Equal("2.16.840.1.101.3.4.2.1", mail.SmimeAlgorithm.EncryptionKeyOaepOid);
+        }
+
+        [Fact]
         public void DecryptWithAnotherCertificateFails()
         {
             Mail mail = EnvelopedMail(MakeCertificate("bob"));

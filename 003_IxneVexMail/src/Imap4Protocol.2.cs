@@ -155,16 +155,20 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     {
         string flagList = string.IsNullOrEmpty(flags) ? "" : flags.Trim("() \t".ToCharArray());
         string date = "";
-        if (!string.IsNullOrEmpty(flagList) && internalDate != DateTime.MinValue)
+        if (internalDate != DateTime.MinValue)
         {
             date = internalDate.ToString("dd-MMM-yyyy HH:mm:ss zzz", new CultureInfo("en-US"));
             date = date.Remove(date.Length - 3, 1);
         }
 
         string path = FolderNameCodec.QuoteEscape(folder.ServerPath);
-        if (string.IsNullOrEmpty(flagList))
+        if (string.IsNullOrEmpty(flagList) && string.IsNullOrEmpty(date))
         {
             SendCommand(string.Format("APPEND \"{0}\" {{{1}}}", path, data.Length));
+        }
+        else if (string.IsNullOrEmpty(flagList))
+        {
+            SendCommand(string.Format("APPEND \"{0}\" \"{1}\" {{{2}}}", path, date, data.Length));
         }
         else if (string.IsNullOrEmpty(date))
         {

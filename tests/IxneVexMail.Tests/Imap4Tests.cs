@@ -206,6 +206,14 @@ namespace IxneVexMail.Tests
             // folder empties without error.
             await client.AppendMailAsync(target, System.Text.Encoding.Unicode.GetBytes(TestServer.Message("Wide")), "utf-16");
             Assert.StartsWith("Wide", (await client.GetMailsAsync(target))[4].Subject);
+            // A date given without flags goes with the APPEND: dovecot keeps it as the internal date,
+            // the time of the stored file.
+            DateTime dated = new DateTime(2020, 5, 6, 12, 34, 56, DateTimeKind.Local);
+            await client.AppendAsync(target, System.Text.Encoding.UTF8.GetBytes(TestServer.Message("Dated")), null, dated);
+            string box = System.IO.Path.Combine(TestServer.Dir, "mail", "imap4", ".Target");
+            string stored = System.IO.Directory.GetFiles(System.IO.Path.Combine(box, "cur")).Concat(System.IO.Directory.GetFiles(System.IO.Path.Combine(box, "new")))
+                .Single(f => System.IO.File.ReadAllText(f).Contains("Subject: Dated"));
+            Assert.Equal(dated, System.IO.File.GetLastWriteTime(stored));
             await client.EmptyFolderAsync(target);
             Assert.Empty(await client.GetMailInfosAsync(target));
             await client.EmptyFolderAsync(target);

@@ -44,6 +44,11 @@ internal sealed class SchannelSession
         schannelCred.dwFlags = (Sspi.SCH_CRED_NO_DEFAULT_CREDS | Sspi.SCH_USE_STRONG_CRYPTO);
         schCredentials.dwFlags = (Sspi.SCH_CRED_NO_DEFAULT_CREDS | Sspi.SCH_USE_STRONG_CRYPTO);
         schCredentials.dwVersion = Sspi.SCH_CREDENTIALS_VERSION;
+        if (certificateContext != IntPtr.Zero)
+        {
+            schCredentials.cCreds = 1;
+            schCredentials.paCred = schannelCred.paCred;
+        }
 
         // The SCH_CREDENTIALS form is tried first. The SCHANNEL_CRED form is used only when it
         // does not return SEC_E_OK.

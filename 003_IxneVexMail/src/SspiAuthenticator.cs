@@ -295,14 +295,17 @@ internal sealed class SspiAuthenticator
         if (this.authIdentity.User != IntPtr.Zero)
         {
             Marshal.FreeBSTR(this.authIdentity.User);
+            this.authIdentity.User = IntPtr.Zero;
         }
         if (this.authIdentity.Domain != IntPtr.Zero)
         {
             Marshal.FreeBSTR(this.authIdentity.Domain);
+            this.authIdentity.Domain = IntPtr.Zero;
         }
         if (this.authIdentity.Password != IntPtr.Zero)
         {
             Marshal.FreeBSTR(this.authIdentity.Password);
+            this.authIdentity.Password = IntPtr.Zero;
         }
     }
 }

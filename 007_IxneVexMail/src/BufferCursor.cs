@@ -571,7 +571,7 @@ namespace IxneVexMail
             BufferCursor pSubject = a.Clone();
             BufferCursor pPattern = b.Clone();
 
-            while (pSubject.CurrentLower == pPattern.CurrentLower && pSubject.HasMore)
+            while (pSubject.CurrentLower == pPattern.CurrentLower && pSubject.HasMore && pPattern.HasMore)
             {
                 pSubject++;
                 pPattern++;

@@ -537,7 +537,7 @@ namespace IxneVexMail
             // subject is longer and 1 when the pattern is longer. Otherwise the first differing
             // byte decides: a subject byte that is lower gives 1.
             while (pSubject.Current == pPattern.Current &&
-                pSubject.HasMore)
+                pSubject.HasMore && pPattern.HasMore)
             {
                 pSubject++;
                 pPattern++;

@@ -639,6 +639,11 @@ namespace IxneVexMail
 				}
 			}
 
+			if (lastUnicode)
+			{
+				sb.Append("  ");
+			}
+
 			return sb.ToString();
 		}
 

@@ -303,11 +303,11 @@ namespace IxneVexMail
 
 		void ParseDefaultFont()
 		{
-			int count = rtfRoot.Count;
+			int count = rtfHeader.Children.Count;
 			for (int i = 0; i < count; i++)
 			{
-				RtfNode node = rtfRoot[i];
-				if (String.Compare(node.Name, "deff", StringComparison.OrdinalIgnoreCase) == 0) //default font
+				RtfNode node = rtfHeader.Children[i];
+				if (!node.IsHexEscape && String.Compare(node.Name, "deff", StringComparison.OrdinalIgnoreCase) == 0) //default font
 				{
 					deffont = getFontTable(string.Format("f{0}", node.Parameter));
 				}

@@ -390,17 +390,39 @@ namespace IxneVexMail
             IList<ByteString> values = m_lstParam.Values;
             ByteBuilder result = new ByteBuilder();
 
+            // This takes keys made of the name followed by '*', such as "filename*", "filename*0"
+            // and "filename*1*", in the order of their part number.
+            foreach (int i in FindParameterParts(name))
+                result.AppendSegment(values[i]);
+
+            return result.ToSegment();
+        }
+
+        private List<int> FindParameterParts(String name)
+        {
+            IList<String> keys = m_lstParam.Keys;
+            List<int> parts = new List<int>();
             for (int i = 0; i < m_lstParam.Count; i++)
             {
                 String key = keys[i];
-                // This matches keys made of the name followed by '*', such as "filename*",
-                // "filename*0" and "filename*1*". Because the list is sorted, the parts come out
-                // in key order. Past part 9, "filename*10" sorts before "filename*2".
                 if (String.Compare(key, 0, name, 0, name.Length, true) == 0 && key.Length > name.Length && key[name.Length] == '*')
-                    result.AppendSegment(values[i]);
+                {
+                    // The list is sorted by key, where "filename*10" comes before "filename*2".
+                    int at = parts.Count;
+                    while (at > 0 && GetPartNumber(keys[parts[at - 1]], name.Length) > GetPartNumber(key, name.Length))
+                        at--;
+                    parts.Insert(at, i);
+                }
             }
+            return parts;
+        }
 
-            return result.ToSegment();
+        private static int GetPartNumber(String key, int start)
+        {
+            int number = 0;
+            for (int i = start + 1; i < key.Length && key[i] >= '0' && key[i] <= '9'; i++)
+                number = number * 10 + (key[i] - '0');
+            return number;
         }
 
         private String DecodeExtendedParameter(String name)
@@ -409,11 +431,13 @@ namespace IxneVexMail
             IList<ByteString> values = m_lstParam.Values;
             StringBuilder result = new StringBuilder();
 
-            for (int i = 0; i < m_lstParam.Count; i++)
+            foreach (int i in FindParameterParts(name))
             {
-                String key = keys[i];
-                if (String.Compare(key, 0, name, 0, name.Length, true) == 0 && key.Length > name.Length && key[name.Length] == '*')
+                // Only the first part carries charset'language'; a quote in a later part is text.
+                if (GetPartNumber(keys[i], name.Length) == 0)
                     result.Append(DecodeExtendedValue(values[i]));
+                else
+                    result.Append(UnescapeText(JoinLines(values[i])).Unquote().ToString(m_nextEnc));
             }
 
             return result.ToString();

@@ -235,10 +235,13 @@ namespace IxneVexMail
       header.AlgorithmId = 0x0000a400;
       RsaPubKey rsaPubKey = new RsaPubKey();
 
-      // The bit length is taken from the byte count of the modulus. A modulus stored with a
-      // leading zero byte, as DER does when the top bit is set, adds 8 bits; for example, 257
-      // bytes gives 2056 rather than 2048.
-      rsaPubKey.BitLength = (uint)(key.Modulus.Length * 8);
+      // The bit length is taken from the byte count of the modulus without its leading zero
+      // bytes, so a DER modulus of 257 bytes gives 2048. Each part is written at its fixed size.
+      int modulusLength = key.Modulus.Length;
+      while (modulusLength > 1 && key.Modulus[key.Modulus.Length - modulusLength] == 0)
+        modulusLength--;
+      int halfLength = (modulusLength + 1) / 2;
+      rsaPubKey.BitLength = (uint)(modulusLength * 8);
       rsaPubKey.PublicExponent = ToUInt32(key.Exponent);
       // This magic value marks a private key blob; the public blob uses a different value.
       rsaPubKey.Magic = 0x32415352;
@@ -261,32 +264,25 @@ namespace IxneVexMail
       rsaPubKeyBytes = StructToBytes(rsaPubKeyCopy);
       totalLength += rsaPubKeyBytes.Length;
 
-      modulus = new byte[key.Modulus.Length];
-      System.Buffer.BlockCopy(key.Modulus, 0, modulus, 0, modulus.Length);
+      modulus = ToFixedLength(key.Modulus, modulusLength);
       totalLength += modulus.Length;
 
-      prime1 = new byte[key.P.Length];
-      System.Buffer.BlockCopy(key.P, 0, prime1, 0, prime1.Length);
+      prime1 = ToFixedLength(key.P, halfLength);
       totalLength += prime1.Length;
 
-      prime2 = new byte[key.Q.Length];
-      System.Buffer.BlockCopy(key.Q, 0, prime2, 0, prime2.Length);
+      prime2 = ToFixedLength(key.Q, halfLength);
       totalLength += prime2.Length;
 
-      exponent1 = new byte[key.DP.Length];
-      System.Buffer.BlockCopy(key.DP, 0, exponent1, 0, exponent1.Length);
+      exponent1 = ToFixedLength(key.DP, halfLength);
       totalLength += exponent1.Length;
 
-      exponent2 = new byte[key.DQ.Length];
-      System.Buffer.BlockCopy(key.DQ, 0, exponent2, 0, exponent2.Length);
+      exponent2 = ToFixedLength(key.DQ, halfLength);
       totalLength += exponent2.Length;
 
-      coefficient = new byte[key.InverseQ.Length];
-      System.Buffer.BlockCopy(key.InverseQ, 0, coefficient, 0, coefficient.Length);
+      coefficient = ToFixedLength(key.InverseQ, halfLength);
       totalLength += coefficient.Length;
 
-      privateExponent = new byte[key.D.Length];
-      System.Buffer.BlockCopy(key.D, 0, privateExponent, 0, privateExponent.Length);
+      privateExponent = ToFixedLength(key.D, modulusLength);
       totalLength += privateExponent.Length;
 
       // DER integers are big-endian, while the blob stores them least significant byte first, so
@@ -337,6 +333,16 @@ namespace IxneVexMail
       offset += privateExponent.Length;
 
       return blob;
+    }
+
+    static byte[] ToFixedLength(byte[] data, int length)
+    {
+      int start = 0;
+      while (start < data.Length && data[start] == 0)
+        start++;
+      byte[] result = new byte[length];
+      System.Buffer.BlockCopy(data, start, result, length - (data.Length - start), data.Length - start);
+      return result;
     }
 
     public static byte[] ToPublicKeyBlob(RsaKey key)

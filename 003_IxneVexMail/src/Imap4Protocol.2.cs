@@ -478,7 +478,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     public Imap4Folder[] GetFolders()
     {
         EnsureConnected();
-        Dictionary<string, Imap4Folder> folders = new Dictionary<string, Imap4Folder>(StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, Imap4Folder> folders = new Dictionary<string, Imap4Folder>(StringComparer.Ordinal);
         SendCommand("LIST \"\" \"*\"");
         ResponseLine[] lines = ReadResponses();
         for (int i = 0; i < lines.Length; i++)

@@ -1149,6 +1149,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     public void ClearMailFlags(MailInfo info)
     {
         EnsureConnected();
+        EnsureFolderSelected();
         StringBuilder flags = new StringBuilder();
         if ((info.Flags & MailFlagsType.Seen) == MailFlagsType.Seen)
         {

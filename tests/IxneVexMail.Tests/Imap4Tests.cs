@@ -25,6 +25,20 @@ namespace IxneVexMail.Tests
             return client;
         }
 
+        [Fact]
+        public void TokenizerEndsAfterQuotedStringAtEndOfLine()
+        {
+            // A quoted string that closes as the last byte of the line is followed by the end of
+            // the data, not by a second, empty quoted string.
+            ImapTokenizer tokenizer = new ImapTokenizer(new ByteString("* LIST () \"/\" \"INBOX\"", System.Text.Encoding.ASCII));
+            List<ImapToken> tokens = new List<ImapToken>();
+            for (ImapToken token = tokenizer.NextToken(); token.Type != ImapTokenType.EndOfData && tokens.Count < 10; token = tokenizer.NextToken())
+                tokens.Add(token);
+            Assert.Equal(ImapTokenType.QuotedString, tokens[tokens.Count - 1].Type);
+            Assert.Equal("INBOX", tokens[tokens.Count - 1].Value);
+            Assert.Equal(6, tokens.Count);
+        }
+
         private static Imap4Folder Inbox(Imap4Folder[] folders)
         {
             return folders.First(f => string.Compare(f.ServerPath, "INBOX", true) == 0);

@@ -74,6 +74,11 @@ namespace IxneVexMail
 			public RtfFontEntry Font = new RtfFontEntry();
 			public int FontSize = 12; //default font size
 			public string Color = "#000000"; //default font color 
+
+			public RtfCharFormat Copy()
+			{
+				return (RtfCharFormat)MemberwiseClone();
+			}
 		}
 		private class RtfFontEntry
 		{
@@ -160,9 +165,10 @@ namespace IxneVexMail
 					{
 						if (Bytes[i] >= '0' && Bytes[i] <= '9')
 						{
-							// control word followed by its numeric parameter
-							word = Encoding.UTF8.GetString(Bytes, 0, i);
-							string parameter = Encoding.UTF8.GetString(Bytes, i, Bytes.Length - i).Trim(";".ToCharArray());
+							// control word followed by its numeric parameter; a minus sign before the digits belongs to the parameter
+							int split = (i > 0 && Bytes[i - 1] == '-') ? i - 1 : i;
+							word = Encoding.UTF8.GetString(Bytes, 0, split);
+							string parameter = Encoding.UTF8.GetString(Bytes, split, Bytes.Length - split).Trim(";".ToCharArray());
 							value = int.Parse(parameter);
 							break;
 						}
@@ -608,7 +614,7 @@ namespace IxneVexMail
 							}
 							else
 							{
-								if (ch == (int)'-' && end.Position == literalPos.Position + 1)
+								if (ch == (int)'-' && (end.Position == literalPos.Position + 1 || end.Position > literalPos.Position && Char.IsLetter((char)end.Buffer[end.Position - 1])))
 								{
 									end++;
 									continue;
@@ -717,7 +723,7 @@ namespace IxneVexMail
 			{
 				try
 				{
-					Char ch = Convert.ToChar(node.Parameter);
+					Char ch = Convert.ToChar(node.Parameter < 0 ? node.Parameter + 65536 : node.Parameter);
 					text += ch.ToString();
 				}
 				catch (Exception)
@@ -860,8 +866,10 @@ namespace IxneVexMail
 						body.Append(WebUtility.HtmlEncode(node.GetText(codepage)));
 						break;
 					case RtfNodeKind.Group:
+						RtfCharFormat savedFormat = contentFormat;
+						contentFormat = savedFormat.Copy();
 						body.Append((ParseHtmlBody(node.Children)));
-						contentFormat = new RtfCharFormat();
+						contentFormat = savedFormat;
 						break;
 					default:
 						break;
@@ -1123,6 +1131,14 @@ namespace IxneVexMail
 						else
 						{
 							body.Append(ParseHtmlNode(node));
+							// The byte after \uN is its fallback for readers without Unicode; it is skipped, not decoded too.
+							if (String.Compare(node.Name, "u", StringComparison.OrdinalIgnoreCase) == 0 &&
+								i + 1 < childCount && nodes[i + 1].Kind == RtfNodeKind.Control && nodes[i + 1].IsHexEscape)
+							{
+								i++;
+								if (nodes[i].Text.Length > 3)
+									body.Append(nodes[i].Text.Substring(3));
+							}
 						}
 						break;
 					case RtfNodeKind.Text:

@@ -239,9 +239,13 @@ namespace IxneVexMail.Tests
             Assert.Equal(carrier.HtmlBody, Mail.RTFToHTML(parts[1].Content));
             // The space after a hex escape (\'hh) is text, not the end of a control word.
             Assert.Contains("K&#246;ln ist", Mail.RTFToHTML(Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 K\'f6ln ist}")));
-            // \uN with a negative N is the character 65536 + N (U+AC00 is \u-21504), and the one fallback
-            // character after it (\uc1), text or a hex escape, is not output.
-            Assert.Equal("\uAC00x\u201Cy", Mail.RTFToHTML(Encoding.ASCII.GetBytes(@"{\rtf1\ansi\fromhtml1 {\fonttbl{\f0 Arial;}}\u-21504?x\u8220\'93y}")));
+            // A negative parameter is part of the control word, not text.
+            Assert.DoesNotContain("360", Mail.RTFToHTML(Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0\fi-360 Hello}")));
+            // After a group the enclosing style comes back.
+            Assert.Matches("font-weight: bold;[^>]*>C", Mail.RTFToHTML(Encoding.ASCII.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0\b A{\i B}\fs24 C}")));
+            // \uN with a negative N (above U+7FFF) and its fallback byte: the character once.
+            string fromHtml = Mail.RTFToHTML(Encoding.ASCII.GetBytes(@"{\rtf1\ansi\ansicpg1252\fromhtml1 {\fonttbl{\f0 Arial;}}x\u-21504\'3fy\u8364\'80z}"));
+            Assert.Contains("x\uAC00y\u20ACz", fromHtml);
 
             string text = Mail.Html2Text("<html><head><style>p{}</style></head><body><p>One &amp; two</p><br>three</body></html>");
             Assert.Contains("One & two", text);

@@ -705,14 +705,14 @@ namespace IxneVexMail
               String.Format("TEL;HOME;FAX:{0}\r\n", this.properties.GetStringProperty(FieldCode.HomeFaxNumber, 65001))
             );
 
-            lastname = this.properties.GetStringProperty(FieldCode.Email1DisplayName, 65001);
+            lastname = this.properties.GetStringProperty(FieldCode.Email1EmailAddress, 65001);
             if (lastname.Length == 0)
             {
-                lastname = this.properties.GetStringProperty(FieldCode.Email1EmailAddress, 65001);
+                lastname = this.properties.GetStringProperty(FieldCode.Email1OriginalDisplayName, 65001);
 
                 if (lastname.Length == 0)
                 {
-                    lastname = this.properties.GetStringProperty(FieldCode.Email1OriginalDisplayName, 65001);
+                    lastname = this.properties.GetStringProperty(FieldCode.Email1DisplayName, 65001);
                 }
             }
 

@@ -195,7 +195,8 @@ namespace IxneVexMail
                     throw new Exception("Failed to parse MAPIPROPS data.");
                 }
                 uint id = ToUInt16(buffer);
-                if ((type & 4096u) != 0u)
+                bool multiValued = (type & 4096u) != 0u;
+                if (multiValued)
                 {
                     type -= 4096u;
                 }
@@ -241,6 +242,16 @@ namespace IxneVexMail
                         id = (uint)ToInt32(buffer);
                     }
                 }
+                // A multi-valued property of a fixed-size type carries its value count first.
+                int fixedCount = 1;
+                if (multiValued && type != 0u && type != 13u && type != 30u && type != 31u && type != 258u)
+                {
+                    if (!ReadBytes(buffer, 4))
+                    {
+                        throw new Exception("Failed to parse MAPIPROPS data.");
+                    }
+                    fixedCount = ToInt32(buffer);
+                }
                 switch (type)
                 {
                     case 2u:
@@ -249,7 +260,7 @@ namespace IxneVexMail
                     case 10u:
                     case 11u:
                     {
-                        int size = 4;
+                        int size = 4 * fixedCount;
                         MapiProperty property = new MapiProperty();
                         property.Tag = (FieldCode)id;
                         property.Type = (MapiPropertyType)type;
@@ -267,7 +278,7 @@ namespace IxneVexMail
                     case 20u:
                     case 64u:
                     {
-                        int size = 8;
+                        int size = 8 * fixedCount;
                         MapiProperty property = new MapiProperty();
                         property.Tag = (FieldCode)id;
                         property.Type = (MapiPropertyType)type;
@@ -281,7 +292,7 @@ namespace IxneVexMail
                     }
                     case 72u:
                     {
-                        int size = System.Runtime.InteropServices.Marshal.SizeOf<Guid>();
+                        int size = System.Runtime.InteropServices.Marshal.SizeOf<Guid>() * fixedCount;
                         MapiProperty property = new MapiProperty();
                         property.Tag = (FieldCode)id;
                         property.Type = (MapiPropertyType)type;

@@ -145,7 +145,7 @@ namespace IxneVexMail.Tests
             // A TNEF stream written from the format: signature, key, then level/attribute/length/data/
         // checksum records; the MAPI properties hold a compressed RTF body whose first item is a
         // back reference into the LZFu dictionary ("{\rtf1").
-        private static byte[] Tnef(int signature, string uncompressedRtf = null)
+        private static byte[] Tnef(int signature, string uncompressedRtf = null, bool multiValued = false)
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
@@ -198,7 +198,16 @@ namespace IxneVexMail.Tests
 
             MemoryStream props = new MemoryStream();
             BinaryWriter p = new BinaryWriter(props);
-            p.Write(1);
+            p.Write(multiValued ? 2 : 1);
+            if (multiValued)
+            {
+                // PT_MV_LONG: a value count, then the values.
+                p.Write((short)0x1003);
+                p.Write((short)0x3A54);
+                p.Write(2);
+                p.Write(7);
+                p.Write(8);
+            }
             p.Write((short)0x0102);
             p.Write((short)0x1009);
             p.Write(1);
@@ -255,12 +264,15 @@ namespace IxneVexMail.Tests
         }
 
         [Fact]
-        public void DecodesTnefWithUncompressedRtf()
+        public void DecodesTnefWithUncompressedRtfOrAMultiValuedProperty()
         {
             string body = @"{\rtf1\ansi{\fonttbl{\f0 Arial;}}\f0 Hello\par}";
             Attachment[] parts = Mail.ParseTNEF(Tnef(0x223E9F78, body), true);
             Assert.Equal("BODY000.RTF", parts[1].Name);
             Assert.Equal(body, Encoding.ASCII.GetString(parts[1].Content));
+            // A multi-valued property (a count, then the values) before the RTF body.
+            parts = Mail.ParseTNEF(Tnef(0x223E9F78, multiValued: true), true);
+            Assert.StartsWith(@"{\rtf1\ansi{\fonttbl", Encoding.ASCII.GetString(parts[1].Content));
         }
 
         [Fact]

@@ -159,6 +159,8 @@ namespace IxneVexMail
                     // separator or on the end of the data (char 0).
                     if (nDepth <= 0)
                     {
+                        firstEndToken = "";
+                        strDelPairs = String.Format("{0}{1}", firstTokenDel, delStart);
                         if (tokenCurrent.GetChar() == 0 || tokAfter.FindToken(tokenCurrent.GetChar()) != null)
                         {
                             firstEndToken = "";

@@ -1097,8 +1097,25 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         string command = string.Format("RENAME \"{0}\" \"{1}\"", FolderNameCodec.QuoteEscape(oldPath), FolderNameCodec.QuoteEscape(newPath));
         SendCommand(command);
         ReadResponses();
+        string oldFullPath = folder.FullPath;
         folder.Rename(newName);
         folder.ServerPath = newPath;
+        RenameSubFolders(folder, oldPath, oldFullPath);
+    }
+
+    // The subfolders move with the renamed folder, so their paths take the new prefix.
+    private void RenameSubFolders(Imap4Folder folder, string oldPath, string oldFullPath)
+    {
+        foreach (Imap4Folder child in folder.SubFolderList)
+        {
+            string childPath = child.ServerPath;
+            string childFullPath = child.FullPath;
+            if (childPath.StartsWith(oldPath + delimiter, StringComparison.Ordinal))
+                child.ServerPath = folder.ServerPath + childPath.Substring(oldPath.Length);
+            if (childFullPath.StartsWith(oldFullPath + delimiter, StringComparison.Ordinal))
+                child.FullPath = folder.FullPath + childFullPath.Substring(oldFullPath.Length);
+            RenameSubFolders(child, childPath, childFullPath);
+        }
     }
 
     public void Reset()

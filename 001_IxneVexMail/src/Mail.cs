@@ -684,6 +684,7 @@ namespace IxneVexMail
                     ret = new ByteCursor();
                     ret.m_Offset = i;
                     ret.m_Buffer = m_Buffer;
+                    ret.m_encoding = m_encoding;
                     break;
                 }
             }
@@ -701,6 +702,7 @@ namespace IxneVexMail
                     ret = new ByteCursor();
                     ret.m_Offset = j;
                     ret.m_Buffer = m_Buffer;
+                    ret.m_encoding = m_encoding;
                     break;
                 }
             }

@@ -177,7 +177,7 @@ namespace IxneVexMail
 
         /// <summary>
         /// The path is split at its last slash or backslash to get the folder and the file name; a
-        /// path with neither throws, and that error is swallowed like any write failure.
+        /// path with neither throws, and that error reaches the caller like any write failure.
         /// </summary>
         private async Task Save(string v, byte[] updated)
         {
@@ -200,6 +200,7 @@ namespace IxneVexMail
             }
             catch
             {
+                throw;
             }
         }
 

@@ -448,11 +448,11 @@ namespace IxneVexMail
                     // including empty text, selects the mixed type.
                     if (String.Compare(contentType, "false", StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        contentType = "multiple/alternative";
+                        contentType = "multipart/alternative";
                     }
                     else
                     {
-                        contentType = "multiple/mixed";
+                        contentType = "multipart/mixed";
                     }
 
                     headers.Add(contentTypeHeader, contentType);

@@ -248,11 +248,11 @@ namespace IxneVexMail
 						// type. Any other text, including an empty one, picks mixed.
 						if (string.Compare(text10, "false", StringComparison.OrdinalIgnoreCase) == 0)
 						{
-							text10 = "multiple/alternative";
+							text10 = "multipart/alternative";
 						}
 						else
 						{
-							text10 = "multiple/mixed";
+							text10 = "multipart/mixed";
 						}
 						mailHeader.Add(fieldName6, text10);
 					}

@@ -393,11 +393,11 @@ namespace IxneVexMail
                     // the mixed type.
                     if (string.Compare(contentType, "false", StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        contentType = "multiple/alternative";
+                        contentType = "multipart/alternative";
                     }
                     else
                     {
-                        contentType = "multiple/mixed";
+                        contentType = "multipart/mixed";
                     }
                     headers.Add("Content-Type", contentType);
                 }

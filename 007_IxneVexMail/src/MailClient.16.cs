@@ -417,11 +417,11 @@ namespace IxneVexMail
                         // including an empty string, gives mixed.
                         if (string.Compare(val, "false", System.StringComparison.OrdinalIgnoreCase) == 0)
                         {
-                            val = "multiple/alternative";
+                            val = "multipart/alternative";
                         }
                         else
                         {
-                            val = "multiple/mixed";
+                            val = "multipart/mixed";
                         }
                         headers.Add(s, val);
                     }

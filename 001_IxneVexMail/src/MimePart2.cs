@@ -5,24 +5,24 @@ namespace IxneVexMail
 {
     internal sealed partial class MimePart2
     {
-        private string bhn;
+        private string boundary;
         internal int BodyOffset;
         internal int BodyLength;
 
         public MimePart2()
         {
-            bhl = new HeaderCollection();
-            bhm = new MimePartCollection();
-            this.bhn = "";
+            headers = new HeaderCollection();
+            mimeParts = new MimePartCollection();
+            this.boundary = "";
         }
 
         public string GetText(byte[] data, string charset)
         {
             string text = "";
-            string value = this.bhl.GetValueOfKey("Content-Transfer-Encoding");
+            string value = this.headers.GetValueOfKey("Content-Transfer-Encoding");
             ByteCursor headerStart = (ByteCursor)data + this.BodyOffset;
             Encoding encoding = System.Text.Encoding.UTF8;
-            string valueOfKey = this.bhl.GetValueOfKey("Content-Type");
+            string valueOfKey = this.headers.GetValueOfKey("Content-Type");
             if (valueOfKey.Length > 0)
             {
                 LicenseChecker.cmd((ByteCursor)valueOfKey, "charset", ref text);
@@ -97,7 +97,7 @@ namespace IxneVexMail
         {
             get
             {
-                return this.bhn;
+                return this.boundary;
             }
             set
             {
@@ -106,7 +106,7 @@ namespace IxneVexMail
                 {
                     throw new NullReferenceException();
                 }
-                this.bhn = value;
+                this.boundary = value;
                 string text = "multipart/mixed";
                 int num = this.MimeParts.Count;
                 if (num == 0)
@@ -153,7 +153,7 @@ namespace IxneVexMail
                 }
                 // For example a boundary of "b1" with no special parts gives "multipart/mixed;"
                 // then LicenseChecker.ckk then boundary="b1".
-                string value2 = string.Format("{0};{1}boundary=\"{2}\"", text, LicenseChecker.ckk, this.bhn);
+                string value2 = string.Format("{0};{1}boundary=\"{2}\"", text, LicenseChecker.ckk, this.boundary);
                 this.Headers.ReplaceHeader(new HeaderItem("Content-Type", value2));
             }
         }
@@ -162,7 +162,7 @@ namespace IxneVexMail
         {
             get
             {
-                return this.bhl;
+                return this.headers;
             }
         }
 
@@ -170,7 +170,7 @@ namespace IxneVexMail
         {
             get
             {
-                return this.bhm;
+                return this.mimeParts;
             }
         }
     }

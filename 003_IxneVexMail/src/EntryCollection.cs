@@ -1,14 +1,11 @@
-using zwvtxlep = IxneVexMail.MsgStream;
-using zwvtxlei = IxneVexMail.FieldCode;
-using zwvtxleo = IxneVexMail.MsgPropertyEntry;
 internal class EntryCollection
 	{
-		public void Add(zwvtxlep entry)
+		public void Add(IxneVexMail.MsgStream entry)
 		{
 			this.entries.Add(entry);
 		}
 
-		public void Insert(int index, zwvtxlep entry)
+		public void Insert(int index, IxneVexMail.MsgStream entry)
 		{
 			this.entries.Insert(index, entry);
 		}
@@ -26,11 +23,11 @@ internal class EntryCollection
 			}
 		}
 
-		public zwvtxlep this[int index]
+		public IxneVexMail.MsgStream this[int index]
 		{
 			get
 			{
-				return this.entries[index] as zwvtxlep;
+				return this.entries[index] as IxneVexMail.MsgStream;
 			}
 		}
 
@@ -53,7 +50,7 @@ internal class EntryCollection
 			this.entries.RemoveAt(index);
 		}
 
-		public zwvtxlep FindByName(string name)
+		public IxneVexMail.MsgStream FindByName(string name)
 		{
 			int i = 0;
 			int count = this.Count;
@@ -69,7 +66,7 @@ internal class EntryCollection
 			return null;
 		}
 
-		public zwvtxlep FindByType(zwvtxlei type)
+		public IxneVexMail.MsgStream FindByType(IxneVexMail.FieldCode type)
 		{
 			int i = 0;
 			int count = this.Count;
@@ -84,7 +81,7 @@ internal class EntryCollection
 			return null;
 		}
 
-		public void RemoveByType(zwvtxlei type)
+		public void RemoveByType(IxneVexMail.FieldCode type)
 		{
 			int i = 0;
 			int count = this.Count;
@@ -100,7 +97,7 @@ internal class EntryCollection
 			}
 		}
 
-		public byte[] GetBytes(zwvtxlei type)
+		public byte[] GetBytes(IxneVexMail.FieldCode type)
 		{
 			int i = 0;
 			int count = this.Count;
@@ -113,9 +110,9 @@ internal class EntryCollection
 				// Entries of id 0 (the properties stream) are groups, and a group is searched when the entry
 				// itself does not match, in list order. GetString and GetText do not search
 				// groups.
-				if (this[i].PropertyId == default(zwvtxlei))
+				if (this[i].PropertyId == default(IxneVexMail.FieldCode))
 				{
-					zwvtxleo nested = this[i].Properties.Find(type);
+					IxneVexMail.MsgPropertyEntry nested = this[i].Properties.Find(type);
 					if (nested != null)
 					{
 						return nested.Value;
@@ -126,7 +123,7 @@ internal class EntryCollection
 			return null;
 		}
 
-		public int GetInt(zwvtxlei type)
+		public int GetInt(IxneVexMail.FieldCode type)
 		{
 			int i = 0;
 			int count = this.Count;
@@ -136,9 +133,9 @@ internal class EntryCollection
 				{
 					return this[i].IntValue;
 				}
-				if (this[i].PropertyId == default(zwvtxlei))
+				if (this[i].PropertyId == default(IxneVexMail.FieldCode))
 				{
-					zwvtxleo nested = this[i].Properties.Find(type);
+					IxneVexMail.MsgPropertyEntry nested = this[i].Properties.Find(type);
 					if (nested != null)
 					{
 						return nested.IntValue;
@@ -151,7 +148,7 @@ internal class EntryCollection
 			return 0;
 		}
 
-		public string GetString(zwvtxlei type)
+		public string GetString(IxneVexMail.FieldCode type)
 		{
 			int i = 0;
 			int count = this.Count;
@@ -166,7 +163,7 @@ internal class EntryCollection
 			return "";
 		}
 
-		public string GetText(zwvtxlei type, System.Text.Encoding encoding)
+		public string GetText(IxneVexMail.FieldCode type, System.Text.Encoding encoding)
 		{
 			int i = 0;
 			int count = this.Count;

@@ -9,10 +9,10 @@ namespace IxneVexMail;
 /// and is checked for OK.
 /// </summary>
 class ImapResponseReader {
-    private zwjmhpxr _connection;
+    private TcpConnection _connection;
     private string _tag = "";
 
-    public ImapResponseReader(zwjmhpxr connection, string strCommandTag) {
+    public ImapResponseReader(TcpConnection connection, string strCommandTag) {
         _connection = connection;
         _tag = strCommandTag;
     }
@@ -37,7 +37,7 @@ class ImapResponseReader {
         ByteBuilder sb = new ByteBuilder();
         ByteString data;
 
-        data = _connection.zaqhpioq(2048).TrimEnd();
+        data = _connection.ReadLineBin(2048).TrimEnd();
 
         // Any line not starting with '*' is taken as the tagged reply; it throws unless the status
         // is OK, and false ends ReadResponseLines.
@@ -61,7 +61,7 @@ class ImapResponseReader {
 
             // The rest of the line after the literal belongs to this reply (RFC 3501 4.3); it may be
             // empty or end in another literal.
-            data = _connection.zaqhpioq(2048).TrimEnd();
+            data = _connection.ReadLineBin(2048).TrimEnd();
 
             if (data.Length == 0 || data[data.Length - 1] != '}') {
                 break;
@@ -109,7 +109,7 @@ class ImapResponseReader {
 
         if (len > 0) {
             // hand the buffered line data back first: the literal's bytes may already sit there
-            _connection.zaqhpioh();
+            _connection.ClearInputBuffer();
             // read the literal in pieces so memory grows only with the data actually received
             ByteBuilder literalBuilder = new ByteBuilder();
             buffer = new byte[Math.Min(len, 2048)];
@@ -119,7 +119,7 @@ class ImapResponseReader {
                 // Reads at most 2048 bytes per pass, so a large literal never needs one buffer of
                 // its full size.
                 int count = Math.Min(remaining, buffer.Length);
-                _connection.zaqhpiot(buffer, 0, count);
+                _connection.ReadWithLog(buffer, 0, count);
                 literalBuilder.AppendSegment(EscapeQuoted(buffer, 0, count));
                 remaining -= count;
             }

@@ -307,9 +307,9 @@ internal partial class zwjmhpxj : zwjmhpxt
         bool bChanged = false;
         int maxSeq = this.zkygkuhg;
 
-        while (this.zkygkugu.zaqhpiny())
+        while (this.zkygkugu.PollData())
         {
-            str = (zkygkugu.zaqhpioq(2048).ToString()).ToUpper();
+            str = (zkygkugu.ReadLineBin(2048).ToString()).ToUpper();
 
             // Lines without " EXISTS" are skipped; they are still read, which clears them from the
             // stream.
@@ -336,7 +336,7 @@ internal partial class zwjmhpxj : zwjmhpxt
             }
 
             int pos;
-            if (zwjmhpwh.zucuuanw(str, out pos))
+            if (ParseUtil.TryParseInt32(str, out pos))
             {
                 maxSeq = pos;
             }

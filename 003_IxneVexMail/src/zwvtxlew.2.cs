@@ -15,7 +15,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 	{
 		this.Close();
 		this.zkipdccm = server;
-		this.zkipdccn = await zwjmhpxv.zqnbplgh(this.zkipdccl, server);
+		this.zkipdccn = await ProxyConnector.OpenConnectionAsync(this.zkipdccl, server);
 		this.zkipdccl.zqajbycr();
 		await this.zempjqig();
 		// This is set last, so a failure in any earlier step leaves it unset.
@@ -65,13 +65,13 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 		this.zempjqic();
 		List<MailInfo> mailInfos = new List<MailInfo>();
 		this.zkipdcco = "LIST\r\n";
-		await this.zkipdccn.zaqhpipf(this.zkipdcco);
+		await this.zkipdccn.WriteAsync(this.zkipdcco);
 		bool toEnd = false;
-		await this.zkipdccn.zaqhpiph(true);
+		await this.zkipdccn.ReadLineAsync(true);
 		toEnd = false;
 		for (; ;)
 		{
-			ByteString[] array = await this.zkipdccn.zaqhpipo(8192);
+			ByteString[] array = await this.zkipdccn.ReadMultiLinesAsync(8192);
 			for (int j = 0; j < array.Length; j++)
 			{
 				ByteString line = array[j];
@@ -109,13 +109,13 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 			return mailInfos.ToArray();
 		}
 		this.zkipdcco = "UIDL\r\n";
-		await this.zkipdccn.zaqhpipf(this.zkipdcco);
-		await this.zkipdccn.zaqhpiph(true);
+		await this.zkipdccn.WriteAsync(this.zkipdcco);
+		await this.zkipdccn.ReadLineAsync(true);
 		toEnd = false;
 		int i = 0;
 		for (; ;)
 		{
-			ByteString[] array = await this.zkipdccn.zaqhpipo(8192);
+			ByteString[] array = await this.zkipdccn.ReadMultiLinesAsync(8192);
 			for (int k = 0; k < array.Length; k++)
 			{
 				ByteString line2 = array[k];

@@ -13,15 +13,15 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         int received = 0;
         zkipdccl.zqajbycm(mailInfo, received, mailInfo.Size);
         zkipdcco = string.Format("RETR {0}\r\n", mailInfo.Index);
-        await zkipdccn.zaqhpipf(zkipdcco);
-        await zkipdccn.zaqhpiph(true);
+        await zkipdccn.WriteAsync(zkipdcco);
+        await zkipdccn.ReadLineAsync(true);
 
         using (MemoryStream stream = new MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                ByteString[] lines = await zkipdccn.zaqhpipn(8192);
+                ByteString[] lines = await zkipdccn.ReadLinesAsync(8192);
                 foreach (ByteString line in lines)
                 {
                     // Reading stops at the first line zempjqib accepts, and any lines after it in
@@ -61,15 +61,15 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         zempjqic();
         zkipdcco = string.Format("TOP {0} 0\r\n", mailInfo.Index);
-        await zkipdccn.zaqhpipf(zkipdcco);
-        await zkipdccn.zaqhpiph(true);
+        await zkipdccn.WriteAsync(zkipdcco);
+        await zkipdccn.ReadLineAsync(true);
 
         using (MemoryStream stream = new MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                ByteString[] lines = await zkipdccn.zaqhpipn(8192);
+                ByteString[] lines = await zkipdccn.ReadLinesAsync(8192);
                 foreach (ByteString line in lines)
                 {
                     if (zempjqib(line))
@@ -88,8 +88,8 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         zempjqic();
         zkipdcco = "STAT\r\n";
-        await zkipdccn.zaqhpipf(zkipdcco);
-        string response = await zkipdccn.zaqhpiph(true);
+        await zkipdccn.WriteAsync(zkipdcco);
+        string response = await zkipdccn.ReadLineAsync(true);
 
         int index = response.IndexOf(' ');
         if (index == -1)
@@ -113,8 +113,8 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         zempjqic();
         zkipdcco = string.Format("DELE {0}\r\n", mailInfo.Index);
-        await zkipdccn.zaqhpipf(zkipdcco);
-        await zkipdccn.zaqhpiph(true);
+        await zkipdccn.WriteAsync(zkipdcco);
+        await zkipdccn.ReadLineAsync(true);
         // The flag is set only after the server's reply has been read.
         mailInfo.Deleted = true;
     }

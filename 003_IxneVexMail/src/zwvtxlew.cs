@@ -8,7 +8,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     /// </summary>
     private readonly IxneVexMail.MailClient zkipdccl;
     private IxneVexMail.MailServer zkipdccm;
-    private zwjmhpxr zkipdccn;
+    private TcpConnection zkipdccn;
     private bool zkipdccq;
 
     public string DefaultFolderName
@@ -64,7 +64,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         if (this.zkipdccn != null)
         {
-            this.zkipdccn.zaqhpipa();
+            this.zkipdccn.Close();
             this.zkipdccn = null;
         }
 
@@ -79,7 +79,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         this.Close();
         this.zkipdccm = server;
-        this.zkipdccn = zwjmhpxv.zqnbplfd(this.zkipdccl, server);
+        this.zkipdccn = ProxyConnector.OpenConnection(this.zkipdccl, server);
         this.zkipdccl.zqajbycr();
         this.zempjqhq();
         this.IsConnected = true;
@@ -114,7 +114,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     private void zempjqhr()
     {
         this.zkipdccl.zqajbyct();
-        this.zkipdccn.zaqhpiov(this.zkipdccl.NativeSSLMode, (int)this.zkipdccl.EnabledSslProtocols);
+        this.zkipdccn.UpgradeToSSL(this.zkipdccl.NativeSSLMode, (int)this.zkipdccl.EnabledSslProtocols);
     }
 
     /// <summary>
@@ -124,8 +124,8 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     private void zempjqhs()
     {
         this.zempjqia();
-        this.zkipdccn.zaqhpiod("STLS\r\n");
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write("STLS\r\n");
+        this.zkipdccn.ReadLine(true);
         this.zempjqhr();
     }
 
@@ -169,28 +169,28 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         byte[] digest = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(this.ApopTimestamp() + this.zkipdccm.Password));
         this.zkipdcco = string.Format("APOP {0} {1}\r\n", this.zkipdccm.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
     }
 
     private void zempjqhx()
     {
         this.zkipdcco = "AUTH NTLM\r\n";
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
         SspiAuthenticator ntlm = new SspiAuthenticator();
         ntlm.Initialize("NTLM", this.zkipdccm.User, this.zkipdccm.Password);
         byte[] message = ntlm.GetNextToken(null);
         this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        string response = this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        string response = this.zkipdccn.ReadLine(true);
         // The continuation line has the form "+ <base64>". Substring(1) drops the '+', and Trim
         // removes the space and the line ending before decoding.
         byte[] challenge = System.Convert.FromBase64String(response.Substring(1).Trim());
         message = ntlm.GetNextToken(challenge);
         this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
     }
 
     private void zempjqhy()
@@ -199,15 +199,15 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         *	https://developers.google.com/gmail/xoauth2_protocol
 		*/
         this.zkipdcco = string.Format("AUTH XOAUTH2\r\n", new object[0]);
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
         string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.zkipdccm.User, this.zkipdccm.Password);
         this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        // The reply is read with zaqhpioq rather than zaqhpiof so that a failure can be inspected
+        this.zkipdccn.Write(this.zkipdcco);
+        // The reply is read with ReadLineBin rather than ReadLine so that a failure can be inspected
         // here. A '+' reply that is not "+OK" carries a base64 error text, which is decoded into
         // the exception.
-        string response = this.zkipdccn.zaqhpioq(2048).ToString();
+        string response = this.zkipdccn.ReadLineBin(2048).ToString();
         if (string.Compare(response, 0, "+OK", 0, "+OK".Length, true) != 0)
         {
             if (response[0] == '+')
@@ -225,16 +225,16 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         // The reply to USER must be read before PASS is sent.
         this.zkipdcco = string.Format("USER {0}\r\n", this.zkipdccm.User);
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
+        this.zkipdccn.Write(this.zkipdcco);
         this.zempjqia();
         this.zkipdcco = string.Format("PASS {0}\r\n", this.zkipdccm.Password);
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
     }
 
     private void zempjqia()
     {
-        this.greeting = this.zkipdccn.zaqhpiof(true);
+        this.greeting = this.zkipdccn.ReadLine(true);
     }
 
     public void Copy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
@@ -251,8 +251,8 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         this.zempjqic();
         this.zkipdcco = string.Format("DELE {0}\r\n", info.Index);
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
         // Deleted is set only after the DELE reply has been read.
         info.Deleted = true;
     }
@@ -332,15 +332,15 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         ByteString[] lines = null;
         this.zempjqic();
         this.zkipdcco = string.Format("TOP {0} 0\r\n", info.Index);
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
         byte[] result;
         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                lines = this.zkipdccn.zaqhpiom(8192);
+                lines = this.zkipdccn.ReadLines(8192);
                 for (int i = 0; i < lines.Length; i++)
                 {
                     ByteString line = lines[i];
@@ -366,15 +366,15 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         int received = 0;
         this.zkipdccl.zqajbycm(info, received, info.Size);
         this.zkipdcco = string.Format("RETR {0}\r\n", info.Index);
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        this.zkipdccn.ReadLine(true);
         ByteString[] lines = null;
         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                lines = this.zkipdccn.zaqhpiom(8192);
+                lines = this.zkipdccn.ReadLines(8192);
                 for (int i = 0; i < lines.Length; i++)
                 {
                     ByteString line = lines[i];
@@ -420,8 +420,8 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         this.zempjqic();
         this.zkipdcco = "STAT\r\n";
-        this.zkipdccn.zaqhpiod(this.zkipdcco);
-        string response = this.zkipdccn.zaqhpiof(true);
+        this.zkipdccn.Write(this.zkipdcco);
+        string response = this.zkipdccn.ReadLine(true);
         int space = response.IndexOf(' ');
         if (space == -1)
         {

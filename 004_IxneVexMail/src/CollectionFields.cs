@@ -33,19 +33,19 @@ namespace IxneVexMail
 
     internal sealed partial class MimePart2
     {
-        private HeaderCollection bhl;
-        private MimePartCollection bhm;
+        private HeaderCollection headers;
+        private MimePartCollection mimeParts;
 
         internal HeaderCollection HeaderFields
         {
-            get { return bhl; }
-            set { bhl = value; }
+            get { return headers; }
+            set { headers = value; }
         }
 
         internal MimePartCollection SubParts
         {
-            get { return bhm; }
-            set { bhm = value; }
+            get { return mimeParts; }
+            set { mimeParts = value; }
         }
     }
 

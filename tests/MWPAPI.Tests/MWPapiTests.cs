@@ -15,7 +15,7 @@ namespace MWPAPI.Tests
     public class LaunchTests
     {
         [Fact]
-        public void Job18_LaunchHandshakeAndQuit()
+        public void LaunchHandshakeAndQuit()
         {
             var sink = new Sink();
             var api = new MWPapi();
@@ -38,7 +38,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void Job18_QuitReleasesTheEventPort()
+        public void QuitReleasesTheEventPort()
         {
             int port = Live.FreePort();
             var events = new MWPeventSock(null, "127.0.0.1", port, Live.FreePort(), null);
@@ -60,7 +60,7 @@ namespace MWPAPI.Tests
     public class BridgeTests
     {
         [Fact]
-        public void Job19_CommandsAndEventsThroughTheBridge()
+        public void CommandsAndEventsThroughTheBridge()
         {
             var sink = new Sink();
             var api = new MWPapi();
@@ -85,15 +85,15 @@ namespace MWPAPI.Tests
         }
     }
 
-    public class JobTests : IClassFixture<BackEnd>
+    public class RunningBackEndTests : IClassFixture<BackEnd>
     {
         private readonly BackEnd b;
-        public JobTests(BackEnd backEnd) { b = backEnd; Assert.Equal(1, b.Started); }
+        public RunningBackEndTests(BackEnd backEnd) { b = backEnd; Assert.Equal(1, b.Started); }
 
         private string Cmd(string c) { return b.Api.SendCommand(c, 5000); }
 
         [Fact]
-        public void Job19_CommandOnEitherPort()
+        public void CommandOnEitherPort()
         {
             Assert.Equal(Live.Ack, Cmd("LOGS PING "));
             Assert.StartsWith("<REGEXLIST>", b.Api.CmndSock.SendCmnd2("REGEX LIST ", 5000));
@@ -101,7 +101,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void Job20_EventsReachTheHandlers()
+        public void EventsReachTheHandlers()
         {
             Cmd("MWPCMND FETCH demo ");
             Assert.True(b.Sink.Saw("fetch m1 Special offer"));
@@ -124,7 +124,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void Job21_RegexFilters()
+        public void RegexFilters()
         {
             var f = new RegExFilters(b.Api);
             f.FetchAllFilters();
@@ -158,7 +158,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void Job22_Logs()
+        public void Logs()
         {
             Directory.CreateDirectory(b.Data + "logs_01-01-2001");
             var first = new MWPlogs(b.Api);
@@ -187,7 +187,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void Job23_SettingsAndCpu()
+        public void SettingsAndCpu()
         {
             string knobs = "<BayesianKnobs><Threshold>0.9</Threshold></BayesianKnobs>";
             File.WriteAllText(b.Data + "BayesianKnobs.Xml", knobs);
@@ -202,7 +202,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void Job24_DatabaseMetricsAndEmailTexts()
+        public void DatabaseMetricsAndEmailTexts()
         {
             File.WriteAllText(b.Data + "friends.txt", "a@example.com\nb@example.com\n");
             var doc = new XmlDocument();

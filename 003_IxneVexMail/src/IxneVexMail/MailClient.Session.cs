@@ -6,7 +6,7 @@ namespace IxneVexMail
 {
     /// <summary>
     /// The members of MailClient that its public face (MailClient.Async.cs), the transport
-    /// (zwjmhpxr, zwjmhpxv) and the protocol engines call, and that no first-commit file of the
+    /// (TcpConnection, ProxyConnector) and the protocol engines call, and that no first-commit file of the
     /// kept client holds: the protocol engine of the session, the protocol log, the SSL settings, and
     /// NOOP, and the callbacks that raise the events of 004's MailClient.cs (Connected, Authorized, Securing,
     /// Disconnecting, ReceivingDataStream, SendingDataStream) and fill its Conversation.

@@ -39,12 +39,12 @@ namespace IxneVexMail
         private async Task zempjqip()
         {
             this.zkipdcco = string.Format("AUTH XOAUTH2\r\n", new object[0]);
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            await this.zkipdccn.zaqhpiph(true);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            await this.zkipdccn.ReadLineAsync(true);
             string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.zkipdccm.User, this.zkipdccm.Password);
             this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            string response = (await this.zkipdccn.zaqhpipq(2048)).ToString();
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            string response = (await this.zkipdccn.ReadLineBinAsync(2048)).ToString();
             if (string.Compare(response, 0, "+OK", 0, "+OK".Length, true) != 0)
             {
                 if (response[0] == '+')
@@ -62,11 +62,11 @@ namespace IxneVexMail
         private async Task zempjqiq()
         {
             this.zkipdcco = string.Format("USER {0}\r\n", this.zkipdccm.User);
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
             await this.zempjqik();
             this.zkipdcco = string.Format("PASS {0}\r\n", this.zkipdccm.Password);
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            await this.zkipdccn.zaqhpiph(true);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            await this.zkipdccn.ReadLineAsync(true);
         }
 
         public async Task NoopAsync()
@@ -74,8 +74,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = "NOOP\r\n";
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            await this.zkipdccn.zaqhpiph(true);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            await this.zkipdccn.ReadLineAsync(true);
         }
 
         public async Task QuitAsync()
@@ -83,8 +83,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = "QUIT\r\n";
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            await this.zkipdccn.zaqhpiph(true);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            await this.zkipdccn.ReadLineAsync(true);
 
             this.zkipdccl.zqajbycu();
             Close();
@@ -95,8 +95,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = "RSET\r\n";
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            await this.zkipdccn.zaqhpiph(true);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            await this.zkipdccn.ReadLineAsync(true);
         }
 
         public async Task<string> SendCommandAsync(string command)
@@ -104,8 +104,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
-            await this.zkipdccn.zaqhpipf(this.zkipdcco);
-            return await this.zkipdccn.zaqhpiph(true);
+            await this.zkipdccn.WriteAsync(this.zkipdcco);
+            return await this.zkipdccn.ReadLineAsync(true);
         }
 
         // POP3 logs out with QUIT.

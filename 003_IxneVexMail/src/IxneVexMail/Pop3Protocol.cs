@@ -27,14 +27,14 @@ namespace IxneVexMail
 
             // LIST
             this.zkipdcco = "LIST\r\n";
-            this.zkipdccn.zaqhpiod(this.zkipdcco);
-            this.zkipdccn.zaqhpiof(true);
+            this.zkipdccn.Write(this.zkipdcco);
+            this.zkipdccn.ReadLine(true);
 
             ByteString[] lines;
 
             while (!bEnd)
             {
-                lines = this.zkipdccn.zaqhpion(8192);
+                lines = this.zkipdccn.ReadMultiLines(8192);
 
                 for (int i = 0; i < lines.Length; i++)
                 {
@@ -62,14 +62,14 @@ namespace IxneVexMail
             if (oList.Count > 0)
             {
                 this.zkipdcco = "UIDL\r\n";
-                this.zkipdccn.zaqhpiod(this.zkipdcco);
-                this.zkipdccn.zaqhpiof(true);
+                this.zkipdccn.Write(this.zkipdcco);
+                this.zkipdccn.ReadLine(true);
 
                 bEnd = false;
                 int j = 0;
                 while (!bEnd)
                 {
-                    lines = this.zkipdccn.zaqhpion(8192);
+                    lines = this.zkipdccn.ReadMultiLines(8192);
 
                     for (int m = 0; m < lines.Length; m++)
                     {
@@ -116,8 +116,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = "NOOP\r\n";
-            this.zkipdccn.zaqhpiod(this.zkipdcco);
-            this.zkipdccn.zaqhpiof(true);
+            this.zkipdccn.Write(this.zkipdcco);
+            this.zkipdccn.ReadLine(true);
         }
 
         public void Quit()
@@ -125,8 +125,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = "QUIT\r\n";
-            this.zkipdccn.zaqhpiod(this.zkipdcco);
-            this.zkipdccn.zaqhpiof(true);
+            this.zkipdccn.Write(this.zkipdcco);
+            this.zkipdccn.ReadLine(true);
 
             this.zkipdccl.zqajbycu();
             Close();
@@ -142,8 +142,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = string.Format("RSET\r\n", Array.Empty<object>());
-            this.zkipdccn.zaqhpiod(this.zkipdcco);
-            this.zkipdccn.zaqhpiof(true);
+            this.zkipdccn.Write(this.zkipdcco);
+            this.zkipdccn.ReadLine(true);
         }
 
         public void SelectFolder(IxneVexMail.Imap4Folder folder)
@@ -207,8 +207,8 @@ namespace IxneVexMail
             zempjqic();
 
             this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
-            this.zkipdccn.zaqhpiod(this.zkipdcco);
-            return this.zkipdccn.zaqhpiof(true);
+            this.zkipdccn.Write(this.zkipdcco);
+            return this.zkipdccn.ReadLine(true);
         }
 
         public string GetFolderStatus(Imap4Folder info)

@@ -20,7 +20,7 @@ namespace IxneVexMail
             data = null;
 
             await zlajxwvj("UID FETCH " + info.UIDL + " (UID BODY.PEEK[])");
-            zwjmhpxn parser = new zwjmhpxn(await zkygkugu.zaqhpipq(2048));
+            zwjmhpxn parser = new zwjmhpxn(await zkygkugu.ReadLineBinAsync(2048));
 
             parser.zblbflyf();
             parser.zblbflyg();
@@ -34,10 +34,10 @@ namespace IxneVexMail
 
             data = new byte[(int)token.zdhodhjd];
 
-            zkygkugu.zaqhpioh();
-            await zkygkugu.zaqhpips(info, data, 0, data.Length);
+            zkygkugu.ClearInputBuffer();
+            await zkygkugu.ReadWithBufferAsync(info, data, 0, data.Length);
 
-            await zkygkugu.zaqhpipq(2048);
+            await zkygkugu.ReadLineBinAsync(2048);
 
             await zlajxwvl();
 
@@ -58,7 +58,7 @@ namespace IxneVexMail
             data = null;
 
             await zlajxwvj("UID FETCH " + info.UIDL + " (UID BODY.PEEK[HEADER])");
-            zwjmhpxn parser = new zwjmhpxn(await zkygkugu.zaqhpipq(2048));
+            zwjmhpxn parser = new zwjmhpxn(await zkygkugu.ReadLineBinAsync(2048));
 
             parser.zblbflyf();
             parser.zblbflyg();
@@ -72,10 +72,10 @@ namespace IxneVexMail
 
             data = new byte[(int)token.zdhodhjd];
 
-            zkygkugu.zaqhpioh();
-            await zkygkugu.zaqhpipu(data, 0, data.Length, true);
+            zkygkugu.ClearInputBuffer();
+            await zkygkugu.ReadAsync(data, 0, data.Length, true);
 
-            await zkygkugu.zaqhpipq(2048);
+            await zkygkugu.ReadLineBinAsync(2048);
             await zlajxwvl();
 
 
@@ -121,7 +121,7 @@ namespace IxneVexMail
                     if (pos != -1)
                     {
                         line = line.Substring(pos + 1);
-                        if (zwjmhpwh.zucuuanw(line, out messageCount))
+                        if (ParseUtil.TryParseInt32(line, out messageCount))
                         {
                             break;
                         }

@@ -213,7 +213,7 @@ namespace IxneVexMail
             zlajxwul();
             zlajxwtg(String.Format("UID FETCH {0} (UID BODY.PEEK[])", fdcMailInfo.UIDL));
 
-            fdcByteBuffer = new zwjmhpxn(zkygkugu.zaqhpioq(2048));
+            fdcByteBuffer = new zwjmhpxn(zkygkugu.ReadLineBin(2048));
             fdcByteBuffer.zblbflyf();
             fdcByteBuffer.zblbflyg();
             fdcByteBuffer.zblbflyg();
@@ -228,11 +228,11 @@ namespace IxneVexMail
             }
             byte[] byteData = new byte[(int)bufferItem.zdhodhjd];
 
-            zkygkugu.zaqhpioh();
+            zkygkugu.ClearInputBuffer();
             // Exactly the literal's bytes are read before the rest of the response is consumed, so
             // the closing line is not mixed into the message.
-            zkygkugu.zaqhpios(fdcMailInfo, byteData, 0, byteData.Length);
-            zkygkugu.zaqhpioq(2048);
+            zkygkugu.ReadWithBuffer(fdcMailInfo, byteData, 0, byteData.Length);
+            zkygkugu.ReadLineBin(2048);
             zlajxwtj();
 
             Mail fdcMail = zkygkugs.zqajbydd(byteData);
@@ -278,7 +278,7 @@ namespace IxneVexMail
 
                 szResponse = szResponse.Substring(iIndex + 1);
                 // The first line that parses wins. With no EXISTS line the result is 0.
-                if (zwjmhpwh.zucuuanw(szResponse, out iMailbox))
+                if (ParseUtil.TryParseInt32(szResponse, out iMailbox))
                 {
                     return iMailbox;
                 }
@@ -297,7 +297,7 @@ namespace IxneVexMail
             zlajxwul();
             zlajxwtg(String.Format("UID FETCH {0} (UID BODY.PEEK[HEADER])", fdcMailInfo.UIDL));
 
-            fdcByteBuffer = new zwjmhpxn(zkygkugu.zaqhpioq(2048));
+            fdcByteBuffer = new zwjmhpxn(zkygkugu.ReadLineBin(2048));
             fdcByteBuffer.zblbflyf();
             fdcByteBuffer.zblbflyg();
             fdcByteBuffer.zblbflyg();
@@ -312,9 +312,9 @@ namespace IxneVexMail
             // message size.
             byte[] byteData = new byte[(int)bufferItem.zdhodhjd];
 
-            zkygkugu.zaqhpioh();
-            zkygkugu.zaqhpiou(byteData, 0, byteData.Length, true);
-            zkygkugu.zaqhpioq(2048);
+            zkygkugu.ClearInputBuffer();
+            zkygkugu.Read(byteData, 0, byteData.Length, true);
+            zkygkugu.ReadLineBin(2048);
             zlajxwtj();
 
             return byteData;

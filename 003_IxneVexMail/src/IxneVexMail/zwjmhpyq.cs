@@ -95,7 +95,7 @@ namespace IxneVexMail
 		{
 		    zssihxjq();
 		    zvgvqdne = server;
-		    zwjmhpxr connection = await zwjmhpxv.zqnbplgh(zvgvqdnd, server);
+		    TcpConnection connection = await ProxyConnector.OpenConnectionAsync(zvgvqdnd, server);
 		    zvgvqdnf = connection;
 		    zvgvqdnd.zqajbycr();
 		    // The server and connection fields are assigned before this call, so it can use the
@@ -116,10 +116,10 @@ namespace IxneVexMail
 		    // POP3 commands end with CRLF; for Index 3 this sends "DELE 3\r\n". The index is the
 		    // message number within the current session.
 		    zvgvqdng = string.Format("DELE {0}\r\n", info.Index);
-		    await zvgvqdnf.zaqhpipf(zvgvqdng);
+		    await zvgvqdnf.WriteAsync(zvgvqdng);
 		    // The server reply is read before the message is flagged, so no reply is left unread
 		    // before the next command.
-		    await zvgvqdnf.zaqhpiph(true);
+		    await zvgvqdnf.ReadLineAsync(true);
 		    // Set only after the command is sent and its reply read; if either step throws,
 		    // Deleted keeps its previous value.
 		    info.Deleted = true;

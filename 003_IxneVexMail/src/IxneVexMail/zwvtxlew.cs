@@ -18,8 +18,8 @@ namespace IxneVexMail
 			// Trimming stops stray whitespace or line breaks in the token from adding text, so
 			// exactly one CRLF ends the line.
 			this.zkipdcco = string.Format("{0}\r\n", oauthToken.Trim());
-			await this.zkipdccn.zaqhpipf(this.zkipdcco);
-			return await this.zkipdccn.zaqhpiph(true);
+			await this.zkipdccn.WriteAsync(this.zkipdcco);
+			return await this.zkipdccn.ReadLineAsync(true);
 		}
 
 		internal new async Task<string> LoginWithXOAuth()
@@ -64,9 +64,9 @@ namespace IxneVexMail
 		private async Task zempjqih()
 		{
 			await this.zempjqik();
-			await this.zkipdccn.zaqhpipf("STLS\r\n");
+			await this.zkipdccn.WriteAsync("STLS\r\n");
 			// The STLS reply is read before zempjqil runs.
-			await this.zkipdccn.zaqhpiph(true);
+			await this.zkipdccn.ReadLineAsync(true);
 			await this.zempjqil();
 		}
 

@@ -4,7 +4,7 @@ using System;
 using System.Runtime.InteropServices;
 using Sspi = IxneVexMail.NativeSspi;
 using SecBufferDescBuilder = IxneVexMail.SecurityBufferList;
-using SocketConnection = zwjmhpxr;
+using SocketConnection = TcpConnection;
 using ByteBuffer = IxneVexMail.ByteString;
 
 internal sealed class SchannelSession
@@ -73,7 +73,7 @@ internal sealed class SchannelSession
     public void Handshake()
     {
         byte[] token = CreateInitialToken();
-        transport.zaqhpiob(token, 0, token.Length); //send all handshake bytes
+        transport.WriteUnencrypted(token, 0, token.Length); //send all handshake bytes
         ReadHandshake(null);
     }
 
@@ -104,7 +104,7 @@ internal sealed class SchannelSession
                 {
                     // Reads are capped at bufferSize, which is 131072 bytes, less what is already
                     // held.
-                    received += transport.zaqhpioi(recvBuffer, received, bufferSize - received);
+                    received += transport.ReadUnencrypted(recvBuffer, received, bufferSize - received);
                 }
 
                 if (userdataPtr != IntPtr.Zero)
@@ -173,7 +173,7 @@ internal sealed class SchannelSession
                             // ISC_REQ_ALLOCATE_MEMORY makes the provider allocate the token, so it
                             // is released with FreeContextBuffer after copying.
                             Sspi.FreeContextBuffer(outBuffer.pvBuffer);
-                            transport.zaqhpiob(buffer, 0, buffer.Length);
+                            transport.WriteUnencrypted(buffer, 0, buffer.Length);
                         }
                     }
                 }

@@ -10,8 +10,8 @@ using ResponseParser = IxneVexMail.ImapTokenizer;
 using ResponseToken = IxneVexMail.ImapToken;
 using TokenType = IxneVexMail.ImapTokenType;
 using ResponseReader = IxneVexMail.ImapResponseReader;
-using ProtocolConnection = zwjmhpxr;
-using ConnectionFactory = IxneVexMail.zwjmhpxv;
+using ProtocolConnection = TcpConnection;
+using ConnectionFactory = IxneVexMail.ProxyConnector;
 using FolderNameCodec = ImapUtf7;
 using NtlmAuthenticator = SspiAuthenticator;
 
@@ -67,13 +67,13 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     {
         NextTag();
         lastCommand = string.Format("{0} {1}\r\n", Tag, command);
-        connection.zaqhpiod(lastCommand);
+        connection.Write(lastCommand);
     }
 
     private void SendLine(string line)
     {
         lastCommand = string.Format("{0}\r\n", line);
-        connection.zaqhpiod(lastCommand);
+        connection.Write(lastCommand);
     }
 
     private void ReadCapabilities()
@@ -123,7 +123,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
 
     private string ReadContinuation()
     {
-        string line = connection.zaqhpioq(2048).ToString();
+        string line = connection.ReadLineBin(2048).ToString();
         if (line[0] != '+')
         {
             ResponseParser parser = new ResponseParser((ResponseLine)line);
@@ -180,7 +180,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         }
 
         ReadContinuation();
-        connection.zaqhpinz(data, 0, data.Length);
+        connection.SendData(data, 0, data.Length);
         SendLine("");
         ReadResponses();
     }
@@ -189,7 +189,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     {
         if (connection != null)
         {
-            connection.zaqhpipa();
+            connection.Close();
             connection = null;
         }
         IsConnected = false;
@@ -199,7 +199,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     {
         Close();
         this.server = server;
-        connection = ConnectionFactory.zqnbplfd(client, server);
+        connection = ConnectionFactory.OpenConnection(client, server);
         client.zqajbycr();
         Open();
         IsConnected = true;
@@ -231,7 +231,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     private void StartTls()
     {
         client.zqajbyct();
-        connection.zaqhpiov(client.NativeSSLMode, (int)client.EnabledSslProtocols);
+        connection.UpgradeToSSL(client.NativeSSLMode, (int)client.EnabledSslProtocols);
     }
 
     private void UpgradeWithStartTls()
@@ -304,7 +304,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         string auth = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", server.User, server.Password);
         byte[] data = Encoding.UTF8.GetBytes(auth);
         SendCommand(string.Format("AUTHENTICATE XOAUTH2 {0}", Convert.ToBase64String(data)));
-        ResponseLine line = connection.zaqhpioq(2048);
+        ResponseLine line = connection.ReadLineBin(2048);
         if (line[0] == '+')
         {
             SendLine("");
@@ -330,7 +330,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
 
     private void ReadGreeting()
     {
-        string line = connection.zaqhpioq(2048).ToString();
+        string line = connection.ReadLineBin(2048).ToString();
         if (line[0] == '*' && string.Compare(line, 0, "* OK", 0, "* OK".Length, true) == 0)
         {
             return;
@@ -568,7 +568,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         EnsureConnected();
         EnsureFolderSelected();
         SendCommand(string.Format("UID FETCH {0} (UID BODY.PEEK[])", info.UIDL));
-        ResponseParser parser = new ResponseParser(connection.zaqhpioq(2048));
+        ResponseParser parser = new ResponseParser(connection.ReadLineBin(2048));
         parser.ExpectAsterisk();
         parser.ReadAtomStringOrNil();
         parser.ReadAtomStringOrNil();
@@ -584,9 +584,9 @@ internal partial class Imap4Protocol : IMailProtocolHandler
             }
         }
         byte[] data = new byte[(int)token.Value];
-        connection.zaqhpioh();
-        connection.zaqhpios(info, data, 0, data.Length);
-        connection.zaqhpioq(2048);
+        connection.ClearInputBuffer();
+        connection.ReadWithBuffer(info, data, 0, data.Length);
+        connection.ReadLineBin(2048);
         ReadResponses();
         Mail mail = client.zqajbydd(data);
         info.Size = data.Length;
@@ -629,7 +629,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         EnsureConnected();
         EnsureFolderSelected();
         SendCommand(string.Format("UID FETCH {0} (UID BODY.PEEK[HEADER])", info.UIDL));
-        ResponseParser parser = new ResponseParser(connection.zaqhpioq(2048));
+        ResponseParser parser = new ResponseParser(connection.ReadLineBin(2048));
         parser.ExpectAsterisk();
         parser.ReadAtomStringOrNil();
         parser.ReadAtomStringOrNil();
@@ -645,9 +645,9 @@ internal partial class Imap4Protocol : IMailProtocolHandler
             }
         }
         byte[] data = new byte[(int)token.Value];
-        connection.zaqhpioh();
-        connection.zaqhpiou(data, 0, data.Length, true);
-        connection.zaqhpioq(2048);
+        connection.ClearInputBuffer();
+        connection.Read(data, 0, data.Length, true);
+        connection.ReadLineBin(2048);
         ReadResponses();
         return data;
     }
@@ -1345,9 +1345,9 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     private bool CheckNewMail()
     {
         int count = mailCount;
-        while (connection.zaqhpiny())
+        while (connection.PollData())
         {
-            string line = connection.zaqhpioq(2048).ToString().ToUpper();
+            string line = connection.ReadLineBin(2048).ToString().ToUpper();
             int pos = line.IndexOf(" EXISTS");
             if (pos == -1)
             {

@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Net.Security;
-using zwjmhpwc = IxneVexMail.ByteString;
-using zwjmhpwe = SspiAuthenticator;
 using System.Threading.Tasks;
 
 namespace IxneVexMail {
@@ -703,23 +701,23 @@ namespace IxneVexMail {
         /// </summary>
         /// <param name="headers"></param>
         /// <returns></returns>
-        private bool IsConnectionClosed(IEnumerable<zwjmhpwc> headers)
+        private bool IsConnectionClosed(IEnumerable<ByteString> headers)
         {
-            zwjmhpwc proxy_connection_key = new zwjmhpwc("Proxy-Connection:", Encoding.UTF8);
-            zwjmhpwc connection_key = new zwjmhpwc("Connection:", Encoding.UTF8);
-            foreach (zwjmhpwc header in headers)
+            ByteString proxy_connection_key = new ByteString("Proxy-Connection:", Encoding.UTF8);
+            ByteString connection_key = new ByteString("Connection:", Encoding.UTF8);
+            foreach (ByteString header in headers)
             {
 
                 // Header names are compared without regard to case. Proxy-Connection is checked
                 // first, and a line matches only one of the two keys.
-                if (zwjmhpwc.Compare(header, 0, proxy_connection_key, 0, proxy_connection_key.Length, true) == 0) {
+                if (ByteString.Compare(header, 0, proxy_connection_key, 0, proxy_connection_key.Length, true) == 0) {
                    
-                    if (zwjmhpwc.Compare(header.Substring(proxy_connection_key.Length).Trim(), (zwjmhpwc)"Close", true) == 0) {
+                    if (ByteString.Compare(header.Substring(proxy_connection_key.Length).Trim(), (ByteString)"Close", true) == 0) {
                         return true;
                     }
-                } else if (zwjmhpwc.Compare(header, 0, connection_key, 0, connection_key.Length, true) == 0) {
+                } else if (ByteString.Compare(header, 0, connection_key, 0, connection_key.Length, true) == 0) {
 
-                    if (zwjmhpwc.Compare(header.Substring(connection_key.Length).Trim(), (zwjmhpwc)"Close", true) == 0) {
+                    if (ByteString.Compare(header.Substring(connection_key.Length).Trim(), (ByteString)"Close", true) == 0) {
                         return true;
                     }
                 }
@@ -764,14 +762,14 @@ namespace IxneVexMail {
             }
         }
 
-        private zwjmhpwc GetNtlmChallenge(IEnumerable<zwjmhpwc> headers)
+        private ByteString GetNtlmChallenge(IEnumerable<ByteString> headers)
         {
-            zwjmhpwc proxy_authenticate_key = new zwjmhpwc("Proxy-Authenticate:", Encoding.UTF8);            
-            foreach (zwjmhpwc header in headers)
+            ByteString proxy_authenticate_key = new ByteString("Proxy-Authenticate:", Encoding.UTF8);            
+            foreach (ByteString header in headers)
             {
-                if (zwjmhpwc.Compare(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.Length, true) == 0)
+                if (ByteString.Compare(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.Length, true) == 0)
                 {
-                    zwjmhpwc value = header.Substring(proxy_authenticate_key.Length).Trim();
+                    ByteString value = header.Substring(proxy_authenticate_key.Length).Trim();
                     // Skips the scheme name up to the first space, so only the token after "NTLM "
                     // is returned.
                     var pos = value.IndexOf(32);
@@ -784,7 +782,7 @@ namespace IxneVexMail {
             }
             // With no Proxy-Authenticate header the result is the empty value, which
             // AuthenticateNtlm treats as a failure.
-            return zwjmhpwc.Empty;
+            return ByteString.Empty;
         }
 
 
@@ -796,7 +794,7 @@ namespace IxneVexMail {
         {
             byte[] buffer = null;
 
-            zwjmhpwe ntlm = new zwjmhpwe();
+            SspiAuthenticator ntlm = new SspiAuthenticator();
             try {
                 ntlm.Initialize("NTLM", server.SocksProxyUser, server.SocksProxyPassword);
                 string strHeader = null;
@@ -825,7 +823,7 @@ namespace IxneVexMail {
                 }
                 var challengeStr = GetNtlmChallenge(response_headers);
                 // A 4xx without a challenge token cannot go on, so the original reply is reported.
-                if (zwjmhpwc.IsNullOrEmpty(challengeStr))
+                if (ByteString.IsNullOrEmpty(challengeStr))
                 {
                     throw new ProxyServerException(code, response);
                 }
@@ -855,13 +853,13 @@ namespace IxneVexMail {
         }
 
         // Parse http proxy server response header
-        private static String GetAuthenticateMethods(IEnumerable<zwjmhpwc> headers)
+        private static String GetAuthenticateMethods(IEnumerable<ByteString> headers)
         {
             String message = "";
 
-            zwjmhpwc proxy_authenticate_key = new zwjmhpwc("Proxy-Authenticate:", Encoding.UTF8);
-            foreach (zwjmhpwc header in headers) {
-                if (zwjmhpwc.Compare(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.Length, true) == 0) {
+            ByteString proxy_authenticate_key = new ByteString("Proxy-Authenticate:", Encoding.UTF8);
+            foreach (ByteString header in headers) {
+                if (ByteString.Compare(header, 0, proxy_authenticate_key, 0, proxy_authenticate_key.Length, true) == 0) {
                     // Values are upper-cased and each is followed by a space, so scheme names can
                     // be matched with a trailing delimiter.
                     message += header.Substring(proxy_authenticate_key.Length).Trim().ToString().ToUpper();
@@ -874,14 +872,14 @@ namespace IxneVexMail {
         // Get the response code
         private static int ParseStatusCode(byte[] statusLine)
         {
-            zwjmhpwc line = null;
+            ByteString line = null;
             int index = 0;
 
             // Any status line that cannot be parsed counts as 500, so callers treat it as a proxy
             // failure.
             int code = 500;
 
-            line = (zwjmhpwc)statusLine;
+            line = (ByteString)statusLine;
             // The code is the token after the first space or tab. "HTTP/1.1 407 Proxy..." gives
             // 407.
             index = line.IndexOfAny(new byte[] { 0x20, 0x09 });
@@ -898,20 +896,20 @@ namespace IxneVexMail {
         }
 
         // Get all response headers
-        private List<zwjmhpwc> ReadResponseHeaders()
+        private List<ByteString> ReadResponseHeaders()
         {
-            List<zwjmhpwc> headers = new List<zwjmhpwc>();
+            List<ByteString> headers = new List<ByteString>();
             int content_length = 0;
-            zwjmhpwc content_length_key = new zwjmhpwc("Content-Length:", Encoding.UTF8);                      
+            ByteString content_length_key = new ByteString("Content-Length:", Encoding.UTF8);                      
 
             while (true) {
                 // Each line is read with a 2048-byte limit. An empty line ends the headers, and it
                 // is not stored.
-                zwjmhpwc line = connection.zaqhpior(2048);
-                if (zwjmhpwc.IsLineBreak(line)) {
+                ByteString line = connection.zaqhpior(2048);
+                if (ByteString.IsLineBreak(line)) {
                     break;
                 }
-                if (zwjmhpwc.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
+                if (ByteString.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
                     // A Content-Length that does not parse is treated as 0, so no body is drained.
                     if (!zwjmhpwh.zucuuanw(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
                         content_length = 0;
@@ -1237,7 +1235,7 @@ namespace IxneVexMail {
         {
             byte[] buffer = null;
 
-            zwjmhpwe ntlm = new zwjmhpwe();
+            SspiAuthenticator ntlm = new SspiAuthenticator();
             try {
                 ntlm.Initialize("NTLM", server.SocksProxyUser, server.SocksProxyPassword);
                 string strHeader = null;
@@ -1260,7 +1258,7 @@ namespace IxneVexMail {
                     throw new ProxyServerException(code, response);
                 }
                 var challengeStr = GetNtlmChallenge(response_headers);
-                if (zwjmhpwc.IsNullOrEmpty(challengeStr))
+                if (ByteString.IsNullOrEmpty(challengeStr))
                 {
                     throw new ProxyServerException(code, response);
                 }
@@ -1290,18 +1288,18 @@ namespace IxneVexMail {
         /// Get all response headers
         /// </summary>
         /// <returns></returns>
-        private async Task<List<zwjmhpwc>> ReadResponseHeadersAsync()
+        private async Task<List<ByteString>> ReadResponseHeadersAsync()
         {
-            List<zwjmhpwc> headers = new List<zwjmhpwc>();
+            List<ByteString> headers = new List<ByteString>();
             int content_length = 0;
-            zwjmhpwc content_length_key = new zwjmhpwc("Content-Length:", Encoding.UTF8);
+            ByteString content_length_key = new ByteString("Content-Length:", Encoding.UTF8);
 
             while (true) {
-                zwjmhpwc line = await connection.zaqhpipr(2048);
-                if (zwjmhpwc.IsLineBreak(line)) {
+                ByteString line = await connection.zaqhpipr(2048);
+                if (ByteString.IsLineBreak(line)) {
                     break;
                 }
-                if (zwjmhpwc.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
+                if (ByteString.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
                     if (!zwjmhpwh.zucuuanw(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
                         content_length = 0;
                     }

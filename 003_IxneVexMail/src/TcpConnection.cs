@@ -1,6 +1,4 @@
 using IxneVexMail;
-using zwjmhpwc = IxneVexMail.ByteString;
-using zwjmhpzg = SchannelSession;
 
 /// <summary>
 /// Wraps one connected socket for a mail session: raw or TLS writes and reads, line splitting,
@@ -13,7 +11,7 @@ internal class zwjmhpxr : System.IDisposable
     private MailClient client;
     private System.IO.Stream stream;
     private System.Net.Sockets.Socket socket;
-    private zwjmhpzg nativeTls;
+    private SchannelSession nativeTls;
     private bool useNativeTls = false;
     private int timeout;
     private bool secured = false;
@@ -23,12 +21,12 @@ internal class zwjmhpxr : System.IDisposable
     /// Holds decrypted or pushed-back bytes that the next read returns before any socket read; both
     /// read paths check it first.
     /// </summary>
-    private zwjmhpwc unreadData = new zwjmhpwc();
+    private ByteString unreadData = new ByteString();
     /// <summary>
     /// Bytes received but not yet split into lines; the line readers keep any partial line here
     /// between calls.
     /// </summary>
-    private zwjmhpwc lineBuffer = new zwjmhpwc();
+    private ByteString lineBuffer = new ByteString();
     private zwjmhpxr(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
     {
         client = mailClient;
@@ -175,7 +173,7 @@ internal class zwjmhpxr : System.IDisposable
     {
         if (lineBuffer.Length > 0)
         {
-            unreadData = zwjmhpwc.Concat(lineBuffer, unreadData);
+            unreadData = ByteString.Concat(lineBuffer, unreadData);
             lineBuffer.Clear();
         }
     } // zaqhpioh()
@@ -266,7 +264,7 @@ internal class zwjmhpxr : System.IDisposable
                     // copy, which equals count here.
                     if (cdata.Length > count)
                     {
-                        unreadData = new zwjmhpwc(cdata, copy, cdata.Length - count);
+                        unreadData = new ByteString(cdata, copy, cdata.Length - count);
                     }
                     retval = copy;
                     break;
@@ -280,11 +278,11 @@ internal class zwjmhpxr : System.IDisposable
         } // using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
         return retval;
     } // ReadNative(byte[] buffer, int offset, int count)
-    public zwjmhpwc[] zaqhpiom(int bufferSize = 8192)
+    public ByteString[] zaqhpiom(int bufferSize = 8192)
     {
         return zaqhpioo(bufferSize);
     } // zaqhpiom(int bufferSize = 8192)
-    public zwjmhpwc[] zaqhpion(int bufferSize = 8192)
+    public ByteString[] zaqhpion(int bufferSize = 8192)
     {
         return zaqhpioo(bufferSize);
     } // zaqhpion(int bufferSize = 8192)
@@ -292,34 +290,34 @@ internal class zwjmhpxr : System.IDisposable
     /// Returns every complete line already buffered, reading more only when none are present. Each
     /// line keeps its trailing newline and the partial tail stays in lineBuffer.
     /// </summary>
-    public zwjmhpwc[] zaqhpioo(int bufferSize = 8192)
+    public ByteString[] zaqhpioo(int bufferSize = 8192)
     {
         int nbytes = 0;
         while (true)
         {
-            zwjmhpwc[] zlines = SplitLines();
-            if (zlines.Length != 0)
+            ByteString[] lines = SplitLines();
+            if (lines.Length != 0)
             {
-                return zlines;
+                return lines;
             }
             byte[] data = new byte[bufferSize + 1];
             nbytes = zaqhpiog(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
+            lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpioo(int bufferSize = 8192)
     /// <summary>
     /// Cuts lineBuffer at each '\n'. For "a\nb\nc", it returns "a\n" and "b\n" and leaves "c"
     /// buffered. When the buffer ends exactly on a newline it is cleared.
     /// </summary>
-    private zwjmhpwc[] SplitLines()
+    private ByteString[] SplitLines()
     {
         int ptr = 0;
-        System.Collections.Generic.List<zwjmhpwc> zlist = new System.Collections.Generic.List<zwjmhpwc>();
+        System.Collections.Generic.List<ByteString> lines = new System.Collections.Generic.List<ByteString>();
         int last = 0;
         while ((ptr = lineBuffer.IndexOf((byte)'\n', last)) != -1)
         {
             ptr++;
-            zlist.Add(lineBuffer.Substring(last, ptr - last));
+            lines.Add(lineBuffer.Substring(last, ptr - last));
             last = ptr;
         } // while ((ptr = lineBuffer.IndexOf((byte)'\n', last)) != -1)
         if (last < lineBuffer.Length)
@@ -333,19 +331,19 @@ internal class zwjmhpxr : System.IDisposable
         {
             lineBuffer.Clear();
         }
-        return zlist.ToArray();
+        return lines.ToArray();
     } // SplitLines()
-    public zwjmhpwc zaqhpioq(int bufferSize = 2048)
+    public ByteString zaqhpioq(int bufferSize = 2048)
     {
-        zwjmhpwc zline = zaqhpior(bufferSize);
-        client.zqajbycp(zline.GetBuffer());
-        return zline;
+        ByteString line = zaqhpior(bufferSize);
+        client.zqajbycp(line.GetBuffer());
+        return line;
     } // zaqhpioq(int bufferSize = 2048)
     /// <summary>
     /// Returns exactly one line, including its '\n' (byte 10), and leaves anything after it in
     /// lineBuffer for the next call.
     /// </summary>
-    public zwjmhpwc zaqhpior(int bufferSize = 2048)
+    public ByteString zaqhpior(int bufferSize = 2048)
     {
         int nbytes = 0;
         while (true)
@@ -353,15 +351,15 @@ internal class zwjmhpxr : System.IDisposable
             int len = lineBuffer.IndexOf(10);
             if (len != -1)
             {
-                zwjmhpwc zline = lineBuffer.Substring(0, len + 1);
+                ByteString line = lineBuffer.Substring(0, len + 1);
                 lineBuffer = lineBuffer.Substring(len + 1);
-                return zline;
+                return line;
             } // if (len != -1)
             // bufferSize is only the size of each socket read, not a limit on line length; a long
             // line just takes several reads.
             byte[] data = new byte[bufferSize + 1];
             nbytes = zaqhpiog(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
+            lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpior(int bufferSize = 2048)
     /// <summary>
@@ -429,7 +427,7 @@ internal class zwjmhpxr : System.IDisposable
     private void StartNativeTls()
     {
         client.zhdyxijf.WriteVerbose("Upgrade to native SSL/TLS connection V2.");
-        nativeTls = new zwjmhpzg();
+        nativeTls = new SchannelSession();
         // The handshake gets this stream so it can exchange tokens through the raw read and write
         // paths.
         nativeTls.Initialize(System.IntPtr.Zero, server.Server, this);
@@ -680,7 +678,7 @@ internal class zwjmhpxr : System.IDisposable
                     System.Buffer.BlockCopy(cdata, 0, buffer, offset, copy);
                     if (cdata.Length > count)
                     {
-                        unreadData = new zwjmhpwc(cdata, copy, cdata.Length - count);
+                        unreadData = new ByteString(cdata, copy, cdata.Length - count);
                     }
                     return copy;
                 } // if (cdata != null)
@@ -689,36 +687,36 @@ internal class zwjmhpxr : System.IDisposable
             } // while (true)
         } // using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
     } // ReadNativeAsync(byte[] buffer, int offset, int count)
-    public async System.Threading.Tasks.Task<zwjmhpwc[]> zaqhpipn(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString[]> zaqhpipn(int bufferSize = 8192)
     {
         return await zaqhpipp(bufferSize);
     } // zaqhpipn(int bufferSize = 8192)
-    public async System.Threading.Tasks.Task<zwjmhpwc[]> zaqhpipo(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString[]> zaqhpipo(int bufferSize = 8192)
     {
         return await zaqhpipp(bufferSize);
     } // zaqhpipo(int bufferSize = 8192)
-    public async System.Threading.Tasks.Task<zwjmhpwc[]> zaqhpipp(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString[]> zaqhpipp(int bufferSize = 8192)
     {
         int nbytes = 0;
         while (true)
         {
-            zwjmhpwc[] zlines = SplitLines();
-            if (zlines.Length != 0)
+            ByteString[] lines = SplitLines();
+            if (lines.Length != 0)
             {
-                return zlines;
+                return lines;
             }
             byte[] data = new byte[bufferSize + 1];
             nbytes = await zaqhpipi(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
+            lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpipp(int bufferSize = 8192)
-    public async System.Threading.Tasks.Task<zwjmhpwc> zaqhpipq(int bufferSize = 2048)
+    public async System.Threading.Tasks.Task<ByteString> zaqhpipq(int bufferSize = 2048)
     {
-        zwjmhpwc zline = await zaqhpipr(bufferSize);
-        client.zqajbycp(zline.GetBuffer());
-        return zline;
+        ByteString line = await zaqhpipr(bufferSize);
+        client.zqajbycp(line.GetBuffer());
+        return line;
     } // zaqhpipq(int bufferSize = 2048)
-    public async System.Threading.Tasks.Task<zwjmhpwc> zaqhpipr(int bufferSize = 2048)
+    public async System.Threading.Tasks.Task<ByteString> zaqhpipr(int bufferSize = 2048)
     {
         int nbytes = 0;
         while (true)
@@ -726,13 +724,13 @@ internal class zwjmhpxr : System.IDisposable
             int len = lineBuffer.IndexOf(10);
             if (len != -1)
             {
-                zwjmhpwc zline = lineBuffer.Substring(0, len + 1);
+                ByteString line = lineBuffer.Substring(0, len + 1);
                 lineBuffer = lineBuffer.Substring(len + 1);
-                return zline;
+                return line;
             } // if (len != -1)
             byte[] data = new byte[bufferSize + 1];
             nbytes = await zaqhpipi(data, 0, bufferSize);
-            lineBuffer = zwjmhpwc.Concat(lineBuffer, data, 0, nbytes);
+            lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
     } // zaqhpipr(int bufferSize = 2048)
     public async System.Threading.Tasks.Task<int> zaqhpips(MailInfo info, byte[] buffer, int offset, int count)

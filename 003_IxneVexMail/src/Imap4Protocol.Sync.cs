@@ -200,7 +200,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         Close();
         this.server = server;
         connection = ConnectionFactory.OpenConnection(client, server);
-        client.zqajbycr();
+        client.RaiseConnected();
         Open();
         IsConnected = true;
         ReadCapabilities();
@@ -230,7 +230,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
 
     private void StartTls()
     {
-        client.zqajbyct();
+        client.RaiseSecuring();
         connection.UpgradeToSSL(client.NativeSSLMode, (int)client.EnabledSslProtocols);
     }
 
@@ -270,7 +270,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
                 Login();
                 break;
         }
-        client.zqajbycs();
+        client.RaiseAuthorized();
     }
 
     private void AuthenticateCramMd5()
@@ -588,7 +588,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         connection.ReadWithBuffer(info, data, 0, data.Length);
         connection.ReadLineBin(2048);
         ReadResponses();
-        Mail mail = client.zqajbydd(data);
+        Mail mail = client.ParseMail(data);
         info.Size = data.Length;
         return mail;
     }
@@ -1017,7 +1017,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         EnsureConnected();
         SendCommand("LOGOUT");
         ReadResponses();
-        client.zqajbycu();
+        client.RaiseQuit();
     }
 
     public void MarkAsRead(MailInfo info, bool read)
@@ -1334,7 +1334,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
         while (!hasNewMail && !timedOut)
         {
             hasNewMail = CheckNewMail();
-            client.zqajbycq();
+            client.CheckTerminated();
             Thread.Sleep(100);
             timedOut = DateTime.Now >= end;
         }

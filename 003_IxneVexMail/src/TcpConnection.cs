@@ -34,12 +34,12 @@ internal class zwjmhpxr : System.IDisposable
         // The NetworkStream owns the socket, so disposing the stream also closes the socket.
         stream = new System.Net.Sockets.NetworkStream(connectedSocket, true);
         server = mailServer;
-        client.zhdyxijf.WriteVerbose("Create ClientStream.");
+        client.Logger.WriteVerbose("Create ClientStream.");
         // Timeout is in seconds while the stream expects milliseconds, so 30 becomes 30000.
         stream.ReadTimeout = mailClient.Timeout * 1000;
         stream.WriteTimeout = mailClient.Timeout * 1000;
         timeout = mailClient.Timeout;
-        client.zhdyxijf.WriteVerbose("Set stream timeout");
+        client.Logger.WriteVerbose("Set stream timeout");
     }
     public bool zksjfkpz
     {
@@ -90,7 +90,7 @@ internal class zwjmhpxr : System.IDisposable
     {
         const int bufferSize = 8192;
         int dloaded = 0;
-        client.zqajbycn(dloaded, count);
+        client.RaiseSendingDataStream(dloaded, count);
         int remaining = count;
         while (remaining > 0)
         {
@@ -99,7 +99,7 @@ internal class zwjmhpxr : System.IDisposable
             offset += read;
             remaining -= read;
             dloaded += read;
-            client.zqajbycn(dloaded, count);
+            client.RaiseSendingDataStream(dloaded, count);
         } // while (remaining > 0)
     } // zaqhpinz(byte[] buffer, int offset, int count)
     public void zaqhpioa(byte[] buffer, int offset, int count)
@@ -139,7 +139,7 @@ internal class zwjmhpxr : System.IDisposable
         zaqhpioa(buffer, offset, count);
         // The logging hook receives the whole array, not just offset..count; the command senders
         // here always pass offset 0 and the full length.
-        client.zqajbyco(buffer);
+        client.LogClientBytes(buffer);
     } // zaqhpioe(byte[] buffer, int offset, int count)
     public string zaqhpiof(bool throwOnError)
     {
@@ -336,7 +336,7 @@ internal class zwjmhpxr : System.IDisposable
     public ByteString zaqhpioq(int bufferSize = 2048)
     {
         ByteString line = zaqhpior(bufferSize);
-        client.zqajbycp(line.GetBuffer());
+        client.LogServerBytes(line.GetBuffer());
         return line;
     } // zaqhpioq(int bufferSize = 2048)
     /// <summary>
@@ -369,7 +369,7 @@ internal class zwjmhpxr : System.IDisposable
     public int zaqhpios(MailInfo info, byte[] buffer, int offset, int count)
     {
         int dloaded = 0;
-        client.zqajbycm(info, dloaded, count);
+        client.RaiseReceivingDataStream(info, dloaded, count);
         int length = count;
         while (length > 0)
         {
@@ -377,7 +377,7 @@ internal class zwjmhpxr : System.IDisposable
             length -= read;
             dloaded += read;
             offset += read;
-            client.zqajbycm(info, dloaded, count);
+            client.RaiseReceivingDataStream(info, dloaded, count);
         } // while (length > 0)
         return count;
     } // zaqhpios(MailInfo info, byte[] buffer, int offset, int count)
@@ -392,7 +392,7 @@ internal class zwjmhpxr : System.IDisposable
             int read = zaqhpiog(buffer, offset, length);
             byte[] seg = new byte[read];
             System.Buffer.BlockCopy(buffer, offset, seg, 0, read);
-            client.zqajbycp(seg);
+            client.LogServerBytes(seg);
             length -= read;
             offset += read;
         } // for (int length = count; length > 0; )
@@ -426,7 +426,7 @@ internal class zwjmhpxr : System.IDisposable
     } // zaqhpiov(bool useNative, int protocols)
     private void StartNativeTls()
     {
-        client.zhdyxijf.WriteVerbose("Upgrade to native SSL/TLS connection V2.");
+        client.Logger.WriteVerbose("Upgrade to native SSL/TLS connection V2.");
         nativeTls = new SchannelSession();
         // The handshake gets this stream so it can exchange tokens through the raw read and write
         // paths.
@@ -484,7 +484,7 @@ internal class zwjmhpxr : System.IDisposable
                 // 10060 is the socket timeout code.
                 throw new System.Net.Sockets.SocketException(10060);
             }
-            client.zqajbycq();
+            client.CheckTerminated();
         } // while (result.AsyncWaitHandle.WaitOne(100, false) == false)
     } // WaitForCompletion(System.IAsyncResult result)
     public void zaqhpipa()
@@ -532,7 +532,7 @@ internal class zwjmhpxr : System.IDisposable
     {
         const int bufferSize = 8192;
         int dloaded = 0;
-        client.zqajbycn(dloaded, count);
+        client.RaiseSendingDataStream(dloaded, count);
 
         int remaining = count;
         while (remaining > 0)
@@ -543,7 +543,7 @@ internal class zwjmhpxr : System.IDisposable
             remaining -= read;
             offset += read;
             dloaded += read;
-            client.zqajbycn(dloaded, count);
+            client.RaiseSendingDataStream(dloaded, count);
         } // while (remaining > 0)
     } // zaqhpipb(byte[] buffer, int offset, int count)
     public async System.Threading.Tasks.Task zaqhpipc(byte[] buffer, int offset, int count)
@@ -571,7 +571,7 @@ internal class zwjmhpxr : System.IDisposable
     public async System.Threading.Tasks.Task zaqhpipg(byte[] buffer, int offset, int count)
     {
         await zaqhpipc(buffer, offset, count);
-        client.zqajbyco(buffer);
+        client.LogClientBytes(buffer);
     } // zaqhpipg(byte[] buffer, int offset, int count)
     public async System.Threading.Tasks.Task<string> zaqhpiph(bool throwOnError)
     {
@@ -713,7 +713,7 @@ internal class zwjmhpxr : System.IDisposable
     public async System.Threading.Tasks.Task<ByteString> zaqhpipq(int bufferSize = 2048)
     {
         ByteString line = await zaqhpipr(bufferSize);
-        client.zqajbycp(line.GetBuffer());
+        client.LogServerBytes(line.GetBuffer());
         return line;
     } // zaqhpipq(int bufferSize = 2048)
     public async System.Threading.Tasks.Task<ByteString> zaqhpipr(int bufferSize = 2048)
@@ -736,7 +736,7 @@ internal class zwjmhpxr : System.IDisposable
     public async System.Threading.Tasks.Task<int> zaqhpips(MailInfo info, byte[] buffer, int offset, int count)
     {
         int dloaded = 0;
-        client.zqajbycm(info, dloaded, count);
+        client.RaiseReceivingDataStream(info, dloaded, count);
         int length = count;
         while (length > 0)
         {
@@ -745,7 +745,7 @@ internal class zwjmhpxr : System.IDisposable
             length -= read;
             dloaded += read;
             offset += read;
-            client.zqajbycm(info, dloaded, count);
+            client.RaiseReceivingDataStream(info, dloaded, count);
         } // while (length > 0)
         return count;
     } // zaqhpips(MailInfo info, byte[] buffer, int offset, int count)
@@ -758,7 +758,7 @@ internal class zwjmhpxr : System.IDisposable
             length -= read;
             byte[] seg = new byte[read];
             System.Buffer.BlockCopy(buffer, offset, seg, 0, read);
-            client.zqajbycp(seg);
+            client.LogServerBytes(seg);
             offset += read;
         } // while (length > 0)
         return count;

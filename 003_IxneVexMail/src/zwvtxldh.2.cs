@@ -20,13 +20,13 @@ internal partial class zwvtxldh : IMailProtocolHandler
     public void Quit()
     {
         Close();
-        zmcvlxei.zqajbycu();
+        zmcvlxei.RaiseQuit();
     }
 
     public void Logout()
     {
         Close();
-        zmcvlxei.zqajbycu();
+        zmcvlxei.RaiseQuit();
     }
 
     public void Reset()

@@ -54,8 +54,8 @@ internal partial class zwvtxldh : IMailProtocolHandler
         zmcvlxeg = server;
         zlyptgzq();
         IsConnected = true;
-        zmcvlxei.zqajbycr();
-        zmcvlxei.zqajbycs();
+        zmcvlxei.RaiseConnected();
+        zmcvlxei.RaiseAuthorized();
     }
 
     public void Append(IxneVexMail.Imap4Folder folder, byte[] content)
@@ -268,7 +268,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
     {
         PrepareRawMailRequest(info);
         byte[] mailSource = IxneVexMail.GmailApiResponse.ParseGetMail(zmcvlxeh.zuuhwrcs(info));
-        IxneVexMail.Mail mail = zmcvlxei.zqajbydd(mailSource);
+        IxneVexMail.Mail mail = zmcvlxei.ParseMail(mailSource);
         // Size is the length of the decoded raw source, set only after parsing succeeds.
         info.Size = mailSource.Length;
         return mail;

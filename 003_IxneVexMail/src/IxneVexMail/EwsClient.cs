@@ -545,7 +545,7 @@ namespace IxneVexMail
                     nextPoll = now.AddSeconds(3d);
                 }
 
-                _client.zqajbycq();
+                _client.CheckTerminated();
                 Thread.Sleep(100);
                 timedOut = DateTime.Now >= deadline;
             }

@@ -85,8 +85,8 @@ namespace IxneVexMail
             // stays false and no Authorized or Connected events are raised.
             _rootFolders = LoadRootFolders();
             IsConnected = true;
-            _client.zqajbycs();
-            _client.zqajbycr();
+            _client.RaiseAuthorized();
+            _client.RaiseConnected();
         }
 
         public void Copy(MailInfo info, Imap4Folder destFolder)
@@ -196,7 +196,7 @@ namespace IxneVexMail
             PrepareRequest();
             _request.zuuhwrcl(EwsRequestBuilder.BuildGetMimeContent(_server, info));
             byte[] content = EwsItemHandler.GetMimeContent(_request.zuuhwrcs(info));
-            Mail mail = _client.zqajbydd(content);
+            Mail mail = _client.ParseMail(content);
             // Size is set from the downloaded content, replacing whatever the listing reported.
             info.Size = content.Length;
             // The conversation id comes from the listing, so it is copied onto the parsed mail
@@ -278,7 +278,7 @@ namespace IxneVexMail
         public void Logout()
         {
             Close();
-            _client.zqajbycu();
+            _client.RaiseQuit();
         }
 
         public void MarkAsRead(MailInfo info, bool read)
@@ -323,7 +323,7 @@ namespace IxneVexMail
         public void Quit()
         {
             Close();
-            _client.zqajbycu();
+            _client.RaiseQuit();
         }
 
         public void Reset()

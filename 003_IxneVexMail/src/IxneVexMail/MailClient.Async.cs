@@ -51,7 +51,7 @@ namespace IxneVexMail
 
             // The session is reset only after a valid protocol is chosen and before the server is
             // stored, so the new connection starts from a fresh session.
-            zhdyxijf.BeginLog();
+            Logger.BeginLog();
 
             // The server is stored before connecting, so the parameterless ConnectAsync can retry
             // it even if this connect throws.
@@ -96,7 +96,7 @@ namespace IxneVexMail
                     throw new Exception("Invalid protocol!");
             }
 
-            zhdyxijf.BeginLog();
+            Logger.BeginLog();
 
             await m_oProtocol.ConnectAsync(m_oServer);
         }

@@ -29,7 +29,7 @@ namespace IxneVexMail
         /// <summary>
         /// The protocol log; it writes to LogFileName when one is set.
         /// </summary>
-        internal Logger zhdyxijf
+        internal Logger Logger
         {
             get
             {
@@ -41,7 +41,7 @@ namespace IxneVexMail
         /// <summary>
         /// The order in which the connector tries the IPv6 and IPv4 addresses of a host.
         /// </summary>
-        internal IPv6PolicyOptions zhdyxije = IPv6PolicyOptions.Default;
+        internal IPv6PolicyOptions Ipv6Policy = IPv6PolicyOptions.Default;
 
         /// <summary>
         /// Network timeout in seconds.
@@ -97,7 +97,7 @@ namespace IxneVexMail
             m_oProtocol = new DisconnectedMailProtocol();
         }
 
-        internal void zqajbycm(MailInfo info, int received, int total)
+        internal void RaiseReceivingDataStream(MailInfo info, int received, int total)
         {
             EventHandler<TransferProgress> handler = EventRegistrationTokenTable<EventHandler<TransferProgress>>.GetOrCreateEventRegistrationTokenTable(ref receivingDataStreamTokens).InvocationList;
             if (handler != null)
@@ -106,7 +106,7 @@ namespace IxneVexMail
             }
         }
 
-        internal void zqajbycn(int sent, int total)
+        internal void RaiseSendingDataStream(int sent, int total)
         {
             EventHandler<TransferProgress> handler = EventRegistrationTokenTable<EventHandler<TransferProgress>>.GetOrCreateEventRegistrationTokenTable(ref sendingDataStreamTokens).InvocationList;
             if (handler != null)
@@ -118,25 +118,25 @@ namespace IxneVexMail
         /// <summary>
         /// Bytes sent to the server, for the protocol log and Conversation.
         /// </summary>
-        internal void zqajbyco(byte[] data)
+        internal void LogClientBytes(byte[] data)
         {
-            zhdyxijf.WriteClientBytes(data);
+            Logger.WriteClientBytes(data);
             conversationBuffer.Append(System.Text.Encoding.UTF8.GetString(data, 0, data.Length));
         }
 
         /// <summary>
         /// Bytes received from the server, for the protocol log and Conversation.
         /// </summary>
-        internal void zqajbycp(byte[] data)
+        internal void LogServerBytes(byte[] data)
         {
-            zhdyxijf.WriteServerBytes(data);
+            Logger.WriteServerBytes(data);
             conversationBuffer.Append(System.Text.Encoding.UTF8.GetString(data, 0, data.Length));
         }
 
         /// <summary>
         /// Called between the polls of a socket wait: a cancelled session stops there.
         /// </summary>
-        internal void zqajbycq()
+        internal void CheckTerminated()
         {
             if (cancellationToken.IsCancellationRequested)
             {
@@ -144,22 +144,22 @@ namespace IxneVexMail
             }
         }
 
-        internal void zqajbycr()
+        internal void RaiseConnected()
         {
             RaiseStatus(connectedTokens, "Connected");
         }
 
-        internal void zqajbycs()
+        internal void RaiseAuthorized()
         {
             RaiseStatus(authorizedTokens, "Authorized");
         }
 
-        internal void zqajbyct()
+        internal void RaiseSecuring()
         {
             RaiseStatus(securingTokens, "Securing");
         }
 
-        internal void zqajbycu()
+        internal void RaiseQuit()
         {
             RaiseStatus(disconnectingTokens, "Disconnecting ...");
         }
@@ -176,7 +176,7 @@ namespace IxneVexMail
         /// <summary>
         /// A downloaded mail as a Mail, through the message's own licence check.
         /// </summary>
-        internal Mail zqajbydd(byte[] data)
+        internal Mail ParseMail(byte[] data)
         {
             Mail mail = new Mail(this.hostName);
             mail.Load(data);

@@ -40,7 +40,7 @@ namespace IxneVexMail
 					byte[] header = await this.m_oProtocol.GetMailHeaderAsync(info);
 
 					// In header-only mode the Mail is built from the header bytes alone.
-					Mail mail = zqajbydd(header);
+					Mail mail = ParseMail(header);
 					mails[i] = mail;
 				}
 				else

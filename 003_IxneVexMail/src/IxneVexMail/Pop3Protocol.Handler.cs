@@ -4,16 +4,16 @@ using System.Threading.Tasks;
 namespace IxneVexMail
 {
     /// <summary>
-    /// The members of IMailProtocolHandler that the POP3 engine (Pop3Protocol = zwvtxlew) holds in no
+    /// The members of IMailProtocolHandler that the POP3 engine (Pop3Protocol) holds in no
     /// first-commit file: the async forms of NOOP, QUIT, RSET, a raw command and three login steps
     /// (greeting, USER/PASS, XOAUTH2) that the async connect calls, each written as the engine's
-    /// sync body (Pop3Protocol.cs, zwvtxlew.cs) over the connection's async calls; and the folder
+    /// sync body (Pop3Protocol.cs, Pop3Protocol.Core.cs) over the connection's async calls; and the folder
     /// and flag operations that POP3 lacks, which throw as the engine's other ones do (the Task
     /// forms of those the engine already throws for are the interface's).
     /// </summary>
     internal partial class Pop3Protocol
     {
-        // The last reply read by zempjqia/zempjqik; at APOP time that is the server's greeting.
+        // The last reply read by ReadGreeting/ReadGreetingAsync; at APOP time that is the server's greeting.
         private string greeting = "";
 
         /// <summary>
@@ -29,22 +29,22 @@ namespace IxneVexMail
             return greeting.Substring(start, end - start + 1);
         }
 
-        // Plain connection: the greeting (sync: zempjqhu).
-        private async Task zempjqij()
+        // Plain connection: the greeting (sync: ConnectPlain).
+        private async Task ConnectPlainAsync()
         {
-            await this.zempjqik();
+            await this.ReadGreetingAsync();
         }
 
-        // AUTH XOAUTH2 (sync: zempjqhy).
-        private async Task zempjqip()
+        // AUTH XOAUTH2 (sync: LoginXOAuth2).
+        private async Task LoginXOAuth2Async()
         {
-            this.zkipdcco = string.Format("AUTH XOAUTH2\r\n", new object[0]);
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            await this.zkipdccn.ReadLineAsync(true);
-            string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.zkipdccm.User, this.zkipdccm.Password);
-            this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            string response = (await this.zkipdccn.ReadLineBinAsync(2048)).ToString();
+            this.command = string.Format("AUTH XOAUTH2\r\n", new object[0]);
+            await this.connection.WriteAsync(this.command);
+            await this.connection.ReadLineAsync(true);
+            string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.mailServer.User, this.mailServer.Password);
+            this.command = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
+            await this.connection.WriteAsync(this.command);
+            string response = (await this.connection.ReadLineBinAsync(2048)).ToString();
             if (string.Compare(response, 0, "+OK", 0, "+OK".Length, true) != 0)
             {
                 if (response[0] == '+')
@@ -58,54 +58,54 @@ namespace IxneVexMail
             }
         }
 
-        // USER and PASS (sync: zempjqhz).
-        private async Task zempjqiq()
+        // USER and PASS (sync: LoginUserPass).
+        private async Task LoginUserPassAsync()
         {
-            this.zkipdcco = string.Format("USER {0}\r\n", this.zkipdccm.User);
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            await this.zempjqik();
-            this.zkipdcco = string.Format("PASS {0}\r\n", this.zkipdccm.Password);
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            await this.zkipdccn.ReadLineAsync(true);
+            this.command = string.Format("USER {0}\r\n", this.mailServer.User);
+            await this.connection.WriteAsync(this.command);
+            await this.ReadGreetingAsync();
+            this.command = string.Format("PASS {0}\r\n", this.mailServer.Password);
+            await this.connection.WriteAsync(this.command);
+            await this.connection.ReadLineAsync(true);
         }
 
         public async Task NoopAsync()
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = "NOOP\r\n";
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            await this.zkipdccn.ReadLineAsync(true);
+            this.command = "NOOP\r\n";
+            await this.connection.WriteAsync(this.command);
+            await this.connection.ReadLineAsync(true);
         }
 
         public async Task QuitAsync()
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = "QUIT\r\n";
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            await this.zkipdccn.ReadLineAsync(true);
+            this.command = "QUIT\r\n";
+            await this.connection.WriteAsync(this.command);
+            await this.connection.ReadLineAsync(true);
 
-            this.zkipdccl.zqajbycu();
+            this.client.RaiseQuit();
             Close();
         }
 
         public async Task ResetAsync()
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = "RSET\r\n";
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            await this.zkipdccn.ReadLineAsync(true);
+            this.command = "RSET\r\n";
+            await this.connection.WriteAsync(this.command);
+            await this.connection.ReadLineAsync(true);
         }
 
         public async Task<string> SendCommandAsync(string command)
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
-            await this.zkipdccn.WriteAsync(this.zkipdcco);
-            return await this.zkipdccn.ReadLineAsync(true);
+            this.command = string.Format("{0}\r\n", (object)command.Trim());
+            await this.connection.WriteAsync(this.command);
+            return await this.connection.ReadLineAsync(true);
         }
 
         // POP3 logs out with QUIT.

@@ -19,27 +19,27 @@ namespace IxneVexMail
     {
         public IxneVexMail.MailInfo[] GetMailInfos(GetMailInfosParamType param)
         {
-            zempjqic();
+            EnsureConnected();
 
             List<IxneVexMail.MailInfo> oList = new List<IxneVexMail.MailInfo>();
 
             bool bEnd = false;
 
             // LIST
-            this.zkipdcco = "LIST\r\n";
-            this.zkipdccn.Write(this.zkipdcco);
-            this.zkipdccn.ReadLine(true);
+            this.command = "LIST\r\n";
+            this.connection.Write(this.command);
+            this.connection.ReadLine(true);
 
             ByteString[] lines;
 
             while (!bEnd)
             {
-                lines = this.zkipdccn.ReadMultiLines(8192);
+                lines = this.connection.ReadMultiLines(8192);
 
                 for (int i = 0; i < lines.Length; i++)
                 {
                     ByteString line = lines[i];
-                    this.zkipdccl.zqajbycp(line.Bytes);
+                    this.client.LogServerBytes(line.Bytes);
 
                     if (line[0] == '.')
                     {
@@ -61,20 +61,20 @@ namespace IxneVexMail
 
             if (oList.Count > 0)
             {
-                this.zkipdcco = "UIDL\r\n";
-                this.zkipdccn.Write(this.zkipdcco);
-                this.zkipdccn.ReadLine(true);
+                this.command = "UIDL\r\n";
+                this.connection.Write(this.command);
+                this.connection.ReadLine(true);
 
                 bEnd = false;
                 int j = 0;
                 while (!bEnd)
                 {
-                    lines = this.zkipdccn.ReadMultiLines(8192);
+                    lines = this.connection.ReadMultiLines(8192);
 
                     for (int m = 0; m < lines.Length; m++)
                     {
                         ByteString line = lines[m];
-                        this.zkipdccl.zqajbycp(line.Bytes);
+                        this.client.LogServerBytes(line.Bytes);
 
                         if (line[0] == '.' || j == oList.Count)
                         {
@@ -113,22 +113,22 @@ namespace IxneVexMail
 
         public void Noop()
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = "NOOP\r\n";
-            this.zkipdccn.Write(this.zkipdcco);
-            this.zkipdccn.ReadLine(true);
+            this.command = "NOOP\r\n";
+            this.connection.Write(this.command);
+            this.connection.ReadLine(true);
         }
 
         public void Quit()
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = "QUIT\r\n";
-            this.zkipdccn.Write(this.zkipdcco);
-            this.zkipdccn.ReadLine(true);
+            this.command = "QUIT\r\n";
+            this.connection.Write(this.command);
+            this.connection.ReadLine(true);
 
-            this.zkipdccl.zqajbycu();
+            this.client.RaiseQuit();
             Close();
         }
 
@@ -139,11 +139,11 @@ namespace IxneVexMail
 
         public void Reset()
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = string.Format("RSET\r\n", Array.Empty<object>());
-            this.zkipdccn.Write(this.zkipdcco);
-            this.zkipdccn.ReadLine(true);
+            this.command = string.Format("RSET\r\n", Array.Empty<object>());
+            this.connection.Write(this.command);
+            this.connection.ReadLine(true);
         }
 
         public void SelectFolder(IxneVexMail.Imap4Folder folder)
@@ -176,9 +176,9 @@ namespace IxneVexMail
             throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support this method!");
         }
 
-        private void zempjqic()
+        private void EnsureConnected()
         {
-            if (this.zkipdccn == null)
+            if (this.connection == null)
                 throw new SocketException(10057);
         }
 
@@ -204,11 +204,11 @@ namespace IxneVexMail
 
         public string SendCommand(string command)
         {
-            zempjqic();
+            EnsureConnected();
 
-            this.zkipdcco = string.Format("{0}\r\n", (object)command.Trim());
-            this.zkipdccn.Write(this.zkipdcco);
-            return this.zkipdccn.ReadLine(true);
+            this.command = string.Format("{0}\r\n", (object)command.Trim());
+            this.connection.Write(this.command);
+            return this.connection.ReadLine(true);
         }
 
         public string GetFolderStatus(Imap4Folder info)

@@ -117,7 +117,7 @@ namespace IxneVexMail {
                 {
                     throw new SocketException((int)SocketError.HostNotFound);
                 }
-                addresses = SortAddresses(addresses, client.zhdyxije);
+                addresses = SortAddresses(addresses, client.Ipv6Policy);
                 // try to connect
                 ConnectAddresses(addresses, port);
             }
@@ -187,14 +187,14 @@ namespace IxneVexMail {
             for (int i = 0; i < addresses.Length; i++) {
                 try {
                     ConnectAddress(addresses[i], port);
-                    client.zhdyxijf.WriteVerbose("Connected");
+                    client.Logger.WriteVerbose("Connected");
                     break; //Success to connect
                 } catch (Exception ex) {
                     // A user termination stops the loop at once, so no remaining addresses are
                     // tried after a cancel.
                     if (ex is ClientTerminatedException || i == addresses.Length - 1) //If is last dns item, throw exception
                         throw;
-                    client.zhdyxijf.WriteException(ex.Message);
+                    client.Logger.WriteException(ex.Message);
                     continue; //try to connect next address
                 }
             }
@@ -205,10 +205,10 @@ namespace IxneVexMail {
             CreateSocket(address);
             IAsyncResult asyncResult = socket.BeginConnect(new IPEndPoint(address, port), null, null);
 
-            // The wait is polled in 100 ms steps so client.zqajbycq can run between waits during a
+            // The wait is polled in 100 ms steps so client.CheckTerminated can run between waits during a
             // blocking connect.
             while (!asyncResult.AsyncWaitHandle.WaitOne(100, false)) {
-                client.zqajbycq();
+                client.CheckTerminated();
             }
             socket.EndConnect(asyncResult);
 
@@ -235,17 +235,17 @@ namespace IxneVexMail {
             if (server == null) {
                 throw new ArgumentNullException("server");
             }
-            client.zhdyxijf.WriteSection(server.ToConversationString());
+            client.Logger.WriteSection(server.ToConversationString());
             mailServer = server;
 
             if (string.IsNullOrEmpty(server.SocksProxyServer)) {
                 // Don't use socks proxy
-                client.zhdyxijf.WriteVerbose(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
+                client.Logger.WriteVerbose(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
                 ConnectHost(server.Server, server.Port);
             } else {
                 // Use socks proxy
                 // Connect to socks proxy server
-                client.zhdyxijf.WriteVerbose(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
+                client.Logger.WriteVerbose(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
                 ConnectProxy(server);
             }
         }
@@ -961,20 +961,20 @@ namespace IxneVexMail {
             {
                 throw new ArgumentNullException("server");
             }
-            client.zhdyxijf.WriteSection(server.ToConversationString());
+            client.Logger.WriteSection(server.ToConversationString());
             mailServer = server;
 
             if (string.IsNullOrEmpty(server.SocksProxyServer))
             {
                 // Don't use socks proxy
-                client.zhdyxijf.WriteVerbose(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
+                client.Logger.WriteVerbose(string.Format("Connecting {0} {1} ...", server.Server, server.Port));
                 await ConnectHostAsync(server.Server, server.Port);
             }
             else
             {
                 // Use socks proxy
                 // Connect to socks proxy server
-                client.zhdyxijf.WriteVerbose(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
+                client.Logger.WriteVerbose(string.Format("Connecting proxy {0} {1} ...", server.SocksProxyServer, server.SocksProxyPort));
                 await ConnectProxyAsync(server);
             }
         }
@@ -1012,14 +1012,14 @@ namespace IxneVexMail {
                 try
                 {
                     await ConnectAddressAsync(addresses[i], port);
-                    client.zhdyxijf.WriteVerbose("Connected");
+                    client.Logger.WriteVerbose("Connected");
                     break; //Success to connect
                 }
                 catch (Exception ex)
                 {
                     if (ex is ClientTerminatedException || i == addresses.Length - 1) //If is last dns item, throw exception
                         throw;
-                    client.zhdyxijf.WriteException(ex.Message);
+                    client.Logger.WriteException(ex.Message);
                     continue; //try to connect next address
                 }
             }
@@ -1042,7 +1042,7 @@ namespace IxneVexMail {
                     throw new SocketException((int)SocketError.HostNotFound);
                 }
 
-                addresses = SortAddresses(addresses, client.zhdyxije);
+                addresses = SortAddresses(addresses, client.Ipv6Policy);
 
                 // try to connect
                 await ConnectAddressesAsync(addresses, port);
@@ -1059,7 +1059,7 @@ namespace IxneVexMail {
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, timeout);
             socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, timeout);
 
-            // The async connect has no polling loop, so client.zqajbycq is not called while it
+            // The async connect has no polling loop, so client.CheckTerminated is not called while it
             // waits.
             await socket.ConnectAsync(address, port);
 

@@ -61,8 +61,8 @@ namespace IxneVexMail
             m_cachedFolders = GetAllFolders();       
             Connected = true;
 
-            m_oMailClient.zqajbycr();
-            m_oMailClient.zqajbycs();
+            m_oMailClient.RaiseConnected();
+            m_oMailClient.RaiseAuthorized();
         }
 
         string GetName()
@@ -331,7 +331,7 @@ namespace IxneVexMail
 
 			byte[] data = m_oWeq.zuuhwrct(ei);
 
-			Mail mail = m_oMailClient.zqajbydd(data);
+			Mail mail = m_oMailClient.ParseMail(data);
 			// Size is taken from the bytes actually fetched, after parsing succeeds.
 			ei.Size = data.Length;
 
@@ -390,7 +390,7 @@ namespace IxneVexMail
 		public void Reset()
 		{
 			Close();
-            m_oMailClient.zqajbycu();
+            m_oMailClient.RaiseQuit();
 		}
 
 		public void MarkAsRead(MailInfo emailInfo, bool toRead)
@@ -434,7 +434,7 @@ namespace IxneVexMail
 		public void Quit()
 		{
 			Close();
-			m_oMailClient.zqajbycu();
+			m_oMailClient.RaiseQuit();
 		}
 
 		public void RenameFolder(Imap4Folder folder, string newName)
@@ -703,7 +703,7 @@ namespace IxneVexMail
                     resubscribleTime = lastSendTime.AddSeconds(3);
                 }
 
-                m_oMailClient.zqajbycq();
+                m_oMailClient.CheckTerminated();
                 Thread.Sleep(100);
 
                 // Checked after the sleep, so a slice can run up to about 100 ms past cancelTime.
@@ -780,7 +780,7 @@ namespace IxneVexMail
                 if (result.AsyncWaitHandle.WaitOne(100, false))
                     break;
 
-                m_oMailClient.zqajbycq();
+                m_oMailClient.CheckTerminated();
             }
 
             using (WebResponse response = m_oWeq.zormakjl.EndGetResponse(result))

@@ -105,8 +105,8 @@ namespace IxneVexMail
             zvpyqcpl = oServer;
             zcyaioyi();
             IsConnected = true;
-            zvpyqcpn.zqajbycr();
-            zvpyqcpn.zqajbycs();
+            zvpyqcpn.RaiseConnected();
+            zvpyqcpn.RaiseAuthorized();
         }
 
         public Imap4Folder[] GetFolders()
@@ -252,7 +252,7 @@ namespace IxneVexMail
             zcyaioyn();
             zcyaioyl(url, "GET", null);
             byte[] buffer = zvpyqcpm.zuuhwrct(oInfo);
-            var oMail = zvpyqcpn.zqajbydd(buffer);
+            var oMail = zvpyqcpn.ParseMail(buffer);
             // Size is taken from the downloaded bytes, which may differ from the size reported in
             // the listing.
             oInfo.Size = buffer.Length;
@@ -334,7 +334,7 @@ namespace IxneVexMail
         public void Logout()
         {
             Close();
-            zvpyqcpn.zqajbycu();
+            zvpyqcpn.RaiseQuit();
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace IxneVexMail
         public void Quit()
         {
             Close();
-            zvpyqcpn.zqajbycu();
+            zvpyqcpn.RaiseQuit();
         }
 
         public void RenameFolder(Imap4Folder oFolder, string newfolderName)

@@ -45,7 +45,7 @@ namespace IxneVexMail {
             client = mailClient;
             server = mailServer;
             timeout = client.Timeout;
-            client.zhdyxijf.WriteSection(mailServer.ToConversationString());
+            client.Logger.WriteSection(mailServer.ToConversationString());
             InitSecurity();
         }
 
@@ -56,7 +56,7 @@ namespace IxneVexMail {
         public void zuuhwrci(String url) {
             String address = (url);
 
-            this.client.zhdyxijf.WriteVerbose(String.Format("Requesting {0} ...", address));
+            this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
             // client.Timeout is in seconds and HttpWebRequest wants milliseconds, so 30 becomes
             // 30000.
@@ -74,7 +74,7 @@ namespace IxneVexMail {
         /// </summary>
         public void zuuhwrcj(String url) {
             String address = (url);
-            this.client.zhdyxijf.WriteVerbose(String.Format("Requesting {0} ...", address));
+            this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
 
             request.Method = "POST";
@@ -91,13 +91,13 @@ namespace IxneVexMail {
         }
 
         /// <summary>
-        /// The CRLF is added only to the copy passed to zqajbyco. The body sent to the server is
+        /// The CRLF is added only to the copy passed to LogClientBytes. The body sent to the server is
         /// the command exactly as given.
         /// </summary>
         public void zuuhwrcl(String command) {
             String line = (command.EndsWith("\r\n") ? command : String.Format("{0}\r\n", command));
 
-            client.zqajbyco(Encoding.UTF8.GetBytes(line));
+            client.LogClientBytes(Encoding.UTF8.GetBytes(line));
 
             SendRequest(Encoding.UTF8.GetBytes(command), false);
         }
@@ -123,7 +123,7 @@ namespace IxneVexMail {
 
             if (!String.IsNullOrEmpty(text)) {
                 String line = (text.EndsWith("\r\n") ? text : String.Format("{0}\r\n", text));
-                client.zqajbycp(Encoding.UTF8.GetBytes(line));
+                client.LogServerBytes(Encoding.UTF8.GetBytes(line));
             }
 
             return text;
@@ -135,7 +135,7 @@ namespace IxneVexMail {
 
             if (!String.IsNullOrEmpty(text)) {
                 String line = (text.EndsWith("\r\n") ? text : String.Format("{0}\r\n", text));
-                client.zqajbycp(Encoding.UTF8.GetBytes(line));
+                client.LogServerBytes(Encoding.UTF8.GetBytes(line));
             }
 
             return text;
@@ -161,7 +161,7 @@ namespace IxneVexMail {
         }
 
         /// <summary>
-        /// Polls every 100 ms so zqajbycq runs between waits. The limit is counted from the first
+        /// Polls every 100 ms so CheckTerminated runs between waits. The limit is counted from the first
         /// call, not from the last progress, so a 30-second Timeout ends the wait after about 30 s
         /// in total.
         /// </summary>
@@ -172,7 +172,7 @@ namespace IxneVexMail {
                 if (start.AddSeconds(client.Timeout) < DateTime.Now) {
                     throw new WebException("No response was received during the time-out period for a request.", WebExceptionStatus.Timeout);
                 }
-                client.zqajbycq();
+                client.CheckTerminated();
             }
         }
 
@@ -237,7 +237,7 @@ namespace IxneVexMail {
                         // reports a total of 6300.
                         total = info.Size + 1300;
                         // raise MailClientDownloadProgress Event
-                        client.zqajbycm(info, received, total);
+                        client.RaiseReceivingDataStream(info, received, total);
                     }
                 }
 
@@ -260,7 +260,7 @@ namespace IxneVexMail {
 
                             if (info != null) {
                                 // raise MailClientDownloadProgress Event
-                                client.zqajbycm(info, received, total);
+                                client.RaiseReceivingDataStream(info, received, total);
                             }
                         }
                     }
@@ -275,7 +275,7 @@ namespace IxneVexMail {
                         // reports 5000/5000.
                         if (received < total) {
                             // raise MailClientDownloadProgress Event
-                            client.zqajbycm(info, received, received);
+                            client.RaiseReceivingDataStream(info, received, received);
                         }
                     }
                 }
@@ -283,10 +283,10 @@ namespace IxneVexMail {
                 // Command replies are logged in full, while data replies are logged only by size
                 // to keep message bodies out of the log.
                 if (!isData) {
-                    client.zhdyxijf.WriteServerBytes(buffer.ToArray());
+                    client.Logger.WriteServerBytes(buffer.ToArray());
                 }
                 else {
-                    client.zhdyxijf.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
+                    client.Logger.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
                 }
 
                 return buffer.ToArray();
@@ -301,7 +301,7 @@ namespace IxneVexMail {
             Int32 total = remaining;
 
             if (isData) {
-                client.zqajbycn(sent, total);
+                client.RaiseSendingDataStream(sent, total);
             }
 
             while (remaining > 0) {
@@ -316,7 +316,7 @@ namespace IxneVexMail {
                 sent += count;
 
                 if (isData) {
-                    client.zqajbycn(sent, total);
+                    client.RaiseSendingDataStream(sent, total);
                 }
 
                 offset = offset + count;
@@ -324,10 +324,10 @@ namespace IxneVexMail {
             }
 
             if (!isData) {
-                client.zhdyxijf.WriteClientBytes(data);
+                client.Logger.WriteClientBytes(data);
             }
             else {
-                client.zhdyxijf.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
+                client.Logger.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
             }
         }
 
@@ -428,7 +428,7 @@ namespace IxneVexMail {
 
         private void HandleWebException(ref WebException ex) {
             // Try to construct the exception string from server response if there is
-            client.zhdyxijf.WriteException(ex.Message);
+            client.Logger.WriteException(ex.Message);
 
             if (ex.Status == WebExceptionStatus.ProtocolError) {
                 HttpWebResponse response = (HttpWebResponse)ex.Response;
@@ -442,7 +442,7 @@ namespace IxneVexMail {
                         String text = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
                         stream.Close();
                         if (!string.IsNullOrEmpty(text)) {
-                            client.zhdyxijf.WriteSection(text);
+                            client.Logger.WriteSection(text);
                         }
 
                         if (text == null) {
@@ -512,7 +512,7 @@ namespace IxneVexMail {
         public async Task zuuhwrdh(String command) {
             String line = (command.EndsWith("\r\n") ? command : String.Format("{0}\r\n", command));
 
-            client.zqajbyco(Encoding.UTF8.GetBytes(line));
+            client.LogClientBytes(Encoding.UTF8.GetBytes(line));
 
             await SendRequestAsync(Encoding.UTF8.GetBytes(command), false);
         }
@@ -564,7 +564,7 @@ namespace IxneVexMail {
 
             if (!String.IsNullOrEmpty(text)) {
                 String line = (text.EndsWith("\r\n") ? text : String.Format("{0}\r\n", text));
-                client.zqajbycp(Encoding.UTF8.GetBytes(line));
+                client.LogServerBytes(Encoding.UTF8.GetBytes(line));
             }
 
             return text;
@@ -576,7 +576,7 @@ namespace IxneVexMail {
 
             if (!String.IsNullOrEmpty(text)) {
                 String line = (text.EndsWith("\r\n") ? text : String.Format("{0}\r\n", text));
-                client.zqajbycp(Encoding.UTF8.GetBytes(line));
+                client.LogServerBytes(Encoding.UTF8.GetBytes(line));
             }
 
             return text;
@@ -606,7 +606,7 @@ namespace IxneVexMail {
             Int32 total = remaining;
 
             if (isData) {
-                client.zqajbycn(sent, total);
+                client.RaiseSendingDataStream(sent, total);
             }
 
             while (remaining > 0) {
@@ -617,7 +617,7 @@ namespace IxneVexMail {
                 sent += count;
 
                 if (isData) {
-                    client.zqajbycn(sent, total);
+                    client.RaiseSendingDataStream(sent, total);
                 }
 
                 offset = offset + count;
@@ -625,10 +625,10 @@ namespace IxneVexMail {
             }
 
             if (!isData) {
-                client.zhdyxijf.WriteClientBytes(data);
+                client.Logger.WriteClientBytes(data);
             }
             else {
-                client.zhdyxijf.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
+                client.Logger.WriteClient(String.Format("[Data Stream Sent {0}]\r\n", data.Length));
             }
         }
 
@@ -738,7 +738,7 @@ namespace IxneVexMail {
                         // of 6300.
                         total = info.Size + 1300;
                         // raise MailClientDownloadProgress Event
-                        client.zqajbycm(info, received, total);
+                        client.RaiseReceivingDataStream(info, received, total);
                     }
                 }
 
@@ -757,7 +757,7 @@ namespace IxneVexMail {
 
                             if (info != null) {
                                 // raise MailClientDownloadProgress Event
-                                client.zqajbycm(info, received, total);
+                                client.RaiseReceivingDataStream(info, received, total);
                             }
                         }
                     }
@@ -771,16 +771,16 @@ namespace IxneVexMail {
                         // the reply is shorter than estimated.
                         if (received < total) {
                             // raise MailClientDownloadProgress Event
-                            client.zqajbycm(info, received, received);
+                            client.RaiseReceivingDataStream(info, received, received);
                         }
                     }
                 }
 
                 if (!isData) {
-                    client.zhdyxijf.WriteServerBytes(buffer.ToArray());
+                    client.Logger.WriteServerBytes(buffer.ToArray());
                 }
                 else {
-                    client.zhdyxijf.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
+                    client.Logger.WriteServer(String.Format("[Data Stream Received {0}]\r\n", received));
                 }
 
                 return buffer.ToArray();

@@ -9,24 +9,24 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 {
     public async Task<Mail> GetMailAsync(MailInfo mailInfo)
     {
-        zempjqic();
+        EnsureConnected();
         int received = 0;
-        zkipdccl.zqajbycm(mailInfo, received, mailInfo.Size);
-        zkipdcco = string.Format("RETR {0}\r\n", mailInfo.Index);
-        await zkipdccn.WriteAsync(zkipdcco);
-        await zkipdccn.ReadLineAsync(true);
+        client.RaiseReceivingDataStream(mailInfo, received, mailInfo.Size);
+        command = string.Format("RETR {0}\r\n", mailInfo.Index);
+        await connection.WriteAsync(command);
+        await connection.ReadLineAsync(true);
 
         using (MemoryStream stream = new MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                ByteString[] lines = await zkipdccn.ReadLinesAsync(8192);
+                ByteString[] lines = await connection.ReadLinesAsync(8192);
                 foreach (ByteString line in lines)
                 {
-                    // Reading stops at the first line zempjqib accepts, and any lines after it in
+                    // Reading stops at the first line IsEndMailMark accepts, and any lines after it in
                     // the same batch are discarded.
-                    if (zempjqib(line))
+                    if (IsEndMailMark(line))
                     {
                         finished = true;
                         break;
@@ -44,12 +44,12 @@ internal partial class Pop3Protocol : IMailProtocolHandler
                     received += count;
                     stream.Write(line.GetBuffer(), offset, count);
                 }
-                zkipdccl.zqajbycm(mailInfo, received, mailInfo.Size);
+                client.RaiseReceivingDataStream(mailInfo, received, mailInfo.Size);
             }
 
             byte[] data = stream.ToArray();
             stream.Close();
-            Mail mail = zkipdccl.zqajbydd(data);
+            Mail mail = client.ParseMail(data);
             // Size is replaced by the byte count actually stored, after dots are removed. Progress
             // above was measured against the size known before the download.
             mailInfo.Size = data.Length;
@@ -59,20 +59,20 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     public async Task<byte[]> GetMailHeaderAsync(MailInfo mailInfo)
     {
-        zempjqic();
-        zkipdcco = string.Format("TOP {0} 0\r\n", mailInfo.Index);
-        await zkipdccn.WriteAsync(zkipdcco);
-        await zkipdccn.ReadLineAsync(true);
+        EnsureConnected();
+        command = string.Format("TOP {0} 0\r\n", mailInfo.Index);
+        await connection.WriteAsync(command);
+        await connection.ReadLineAsync(true);
 
         using (MemoryStream stream = new MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                ByteString[] lines = await zkipdccn.ReadLinesAsync(8192);
+                ByteString[] lines = await connection.ReadLinesAsync(8192);
                 foreach (ByteString line in lines)
                 {
-                    if (zempjqib(line))
+                    if (IsEndMailMark(line))
                     {
                         finished = true;
                         break;
@@ -86,10 +86,10 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     public async Task<int> GetMailCountAsync()
     {
-        zempjqic();
-        zkipdcco = "STAT\r\n";
-        await zkipdccn.WriteAsync(zkipdcco);
-        string response = await zkipdccn.ReadLineAsync(true);
+        EnsureConnected();
+        command = "STAT\r\n";
+        await connection.WriteAsync(command);
+        string response = await connection.ReadLineAsync(true);
 
         int index = response.IndexOf(' ');
         if (index == -1)
@@ -111,10 +111,10 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     public async Task DeleteAsync(MailInfo mailInfo)
     {
-        zempjqic();
-        zkipdcco = string.Format("DELE {0}\r\n", mailInfo.Index);
-        await zkipdccn.WriteAsync(zkipdcco);
-        await zkipdccn.ReadLineAsync(true);
+        EnsureConnected();
+        command = string.Format("DELE {0}\r\n", mailInfo.Index);
+        await connection.WriteAsync(command);
+        await connection.ReadLineAsync(true);
         // The flag is set only after the server's reply has been read.
         mailInfo.Deleted = true;
     }

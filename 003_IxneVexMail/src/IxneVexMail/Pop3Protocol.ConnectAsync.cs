@@ -13,13 +13,13 @@ namespace IxneVexMail
 
 		internal new async Task<string> LoginWithXOAuth2(string oauthToken)
 		{
-			this.zempjqic();
+			this.EnsureConnected();
 			await Task.Delay(0);
 			// Trimming stops stray whitespace or line breaks in the token from adding text, so
 			// exactly one CRLF ends the line.
-			this.zkipdcco = string.Format("{0}\r\n", oauthToken.Trim());
-			await this.zkipdccn.WriteAsync(this.zkipdcco);
-			return await this.zkipdccn.ReadLineAsync(true);
+			this.command = string.Format("{0}\r\n", oauthToken.Trim());
+			await this.connection.WriteAsync(this.command);
+			return await this.connection.ReadLineAsync(true);
 		}
 
 		internal new async Task<string> LoginWithXOAuth()
@@ -41,39 +41,39 @@ namespace IxneVexMail
 			return mailInfos;
 		}
 
-		private async Task zempjqig()
+		private async Task DoConnectAsync()
 		{
-			if (!this.zkipdccm.SSLConnection)
+			if (!this.mailServer.SSLConnection)
 			{
-				await this.zempjqij();
-				await this.zempjqim();
+				await this.ConnectPlainAsync();
+				await this.LoginAsync();
 			}
-			else if (this.zkipdccm.SSLType == SSLConnectType.ConnectSSL || (this.zkipdccm.SSLType == SSLConnectType.ConnectSSLAuto && this.zkipdccm.Port != 110))
+			else if (this.mailServer.SSLType == SSLConnectType.ConnectSSL || (this.mailServer.SSLType == SSLConnectType.ConnectSSLAuto && this.mailServer.Port != 110))
 			{
 				// ConnectSSLAuto uses direct SSL except on port 110, which takes the last branch.
-				await this.zempjqii();
-				await this.zempjqim();
+				await this.ConnectSslAsync();
+				await this.LoginAsync();
 			}
 			else
 			{
-				await this.zempjqih();
-				await this.zempjqim();
+				await this.ConnectStartTlsAsync();
+				await this.LoginAsync();
 			}
 		}
 
-		private async Task zempjqih()
+		private async Task ConnectStartTlsAsync()
 		{
-			await this.zempjqik();
-			await this.zkipdccn.WriteAsync("STLS\r\n");
-			// The STLS reply is read before zempjqil runs.
-			await this.zkipdccn.ReadLineAsync(true);
-			await this.zempjqil();
+			await this.ReadGreetingAsync();
+			await this.connection.WriteAsync("STLS\r\n");
+			// The STLS reply is read before InitSslAsync runs.
+			await this.connection.ReadLineAsync(true);
+			await this.InitSslAsync();
 		}
 
-		private async Task zempjqii()
+		private async Task ConnectSslAsync()
 		{
-			await this.zempjqil();
-			await this.zempjqij();
+			await this.InitSslAsync();
+			await this.ConnectPlainAsync();
 		}
 	}
 }

@@ -6,16 +6,16 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     /// A class that carries out mail-client operations over POP3. Folder operations that only IMAP
     /// offers throw MailServerException.
     /// </summary>
-    private readonly IxneVexMail.MailClient zkipdccl;
-    private IxneVexMail.MailServer zkipdccm;
-    private TcpConnection zkipdccn;
-    private bool zkipdccq;
+    private readonly IxneVexMail.MailClient client;
+    private IxneVexMail.MailServer mailServer;
+    private TcpConnection connection;
+    private bool isConnected;
 
     public string DefaultFolderName
     {
         get
         {
-            return this.zkipdccp;
+            return this.defaultFolderName;
         }
     }
 
@@ -23,23 +23,23 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         get
         {
-            return this.zkipdccq;
+            return this.isConnected;
         }
         private set
         {
-            this.zkipdccq = value;
+            this.isConnected = value;
         }
     }
 
-    private string zkipdcco = "";
+    private string command = "";
     /// <summary>
     /// POP3 exposes only this one mailbox.
     /// </summary>
-    private readonly string zkipdccp = "INBOX";
+    private readonly string defaultFolderName = "INBOX";
 
     public Pop3Protocol(IxneVexMail.MailClient client)
     {
-        this.zkipdccl = client;
+        this.client = client;
     }
 
     public void Append(IxneVexMail.Imap4Folder folder, byte[] content)
@@ -62,10 +62,10 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     /// </summary>
     public void Close()
     {
-        if (this.zkipdccn != null)
+        if (this.connection != null)
         {
-            this.zkipdccn.Close();
-            this.zkipdccn = null;
+            this.connection.Close();
+            this.connection = null;
         }
 
         this.IsConnected = false;
@@ -78,136 +78,136 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     public void Connect(IxneVexMail.MailServer server)
     {
         this.Close();
-        this.zkipdccm = server;
-        this.zkipdccn = ProxyConnector.OpenConnection(this.zkipdccl, server);
-        this.zkipdccl.zqajbycr();
-        this.zempjqhq();
+        this.mailServer = server;
+        this.connection = ProxyConnector.OpenConnection(this.client, server);
+        this.client.RaiseConnected();
+        this.DoConnect();
         this.IsConnected = true;
     }
 
-    private void zempjqhq()
+    private void DoConnect()
     {
-        if (!this.zkipdccm.SSLConnection)
+        if (!this.mailServer.SSLConnection)
         {
-            this.zempjqhu();
-            this.zempjqhv();
+            this.ConnectPlain();
+            this.Login();
             return;
         }
 
-        if (this.zkipdccm.SSLType == IxneVexMail.SSLConnectType.ConnectSSL)
+        if (this.mailServer.SSLType == IxneVexMail.SSLConnectType.ConnectSSL)
         {
-            this.zempjqht();
-            this.zempjqhv();
+            this.ConnectSsl();
+            this.Login();
         }
-        else if (this.zkipdccm.SSLType != IxneVexMail.SSLConnectType.ConnectSSLAuto || this.zkipdccm.Port == 110)
+        else if (this.mailServer.SSLType != IxneVexMail.SSLConnectType.ConnectSSLAuto || this.mailServer.Port == 110)
         {
-            this.zempjqhs();
-            this.zempjqhv();
+            this.ConnectStartTls();
+            this.Login();
         }
         else
         {
-            this.zempjqht();
-            this.zempjqhv();
+            this.ConnectSsl();
+            this.Login();
         }
     }
 
-    private void zempjqhr()
+    private void InitSsl()
     {
-        this.zkipdccl.zqajbyct();
-        this.zkipdccn.UpgradeToSSL(this.zkipdccl.NativeSSLMode, (int)this.zkipdccl.EnabledSslProtocols);
+        this.client.RaiseSecuring();
+        this.connection.UpgradeToSSL(this.client.NativeSSLMode, (int)this.client.EnabledSslProtocols);
     }
 
     /// <summary>
     /// The plain greeting must be read before STLS is sent, and the TLS handshake starts only after
     /// the STLS reply has been read.
     /// </summary>
-    private void zempjqhs()
+    private void ConnectStartTls()
     {
-        this.zempjqia();
-        this.zkipdccn.Write("STLS\r\n");
-        this.zkipdccn.ReadLine(true);
-        this.zempjqhr();
+        this.ReadGreeting();
+        this.connection.Write("STLS\r\n");
+        this.connection.ReadLine(true);
+        this.InitSsl();
     }
 
     /// <summary>
     /// With implicit TLS the greeting arrives inside the encrypted channel, so the handshake comes
     /// first.
     /// </summary>
-    private void zempjqht()
+    private void ConnectSsl()
     {
-        this.zempjqhr();
-        this.zempjqhu();
+        this.InitSsl();
+        this.ConnectPlain();
     }
 
-    private void zempjqhu()
+    private void ConnectPlain()
     {
-        this.zempjqia();
+        this.ReadGreeting();
     }
 
-    private void zempjqhv()
+    private void Login()
     {
-        switch (this.zkipdccm.AuthType)
+        switch (this.mailServer.AuthType)
         {
             case IxneVexMail.ServerAuthType.AuthCRAM5:
-                this.zempjqhw();
+                this.LoginApop();
                 break;
             case IxneVexMail.ServerAuthType.AuthNTLM:
-                this.zempjqhx();
+                this.LoginNtlm();
                 break;
             case IxneVexMail.ServerAuthType.AuthXOAUTH2:
-                this.zempjqhy();
+                this.LoginXOAuth2();
                 break;
             default:
-                this.zempjqhz();
+                this.LoginUserPass();
                 break;
         }
 
-        this.zkipdccl.zqajbycs();
+        this.client.RaiseAuthorized();
     }
 
-    private void zempjqhw()
+    private void LoginApop()
     {
-        byte[] digest = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(this.ApopTimestamp() + this.zkipdccm.Password));
-        this.zkipdcco = string.Format("APOP {0} {1}\r\n", this.zkipdccm.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        byte[] digest = MD5.ComputeHash(System.Text.Encoding.UTF8.GetBytes(this.ApopTimestamp() + this.mailServer.Password));
+        this.command = string.Format("APOP {0} {1}\r\n", this.mailServer.User, HexCodec.EncodeToString(digest, 0, digest.Length, true));
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
     }
 
-    private void zempjqhx()
+    private void LoginNtlm()
     {
-        this.zkipdcco = "AUTH NTLM\r\n";
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        this.command = "AUTH NTLM\r\n";
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
         SspiAuthenticator ntlm = new SspiAuthenticator();
-        ntlm.Initialize("NTLM", this.zkipdccm.User, this.zkipdccm.Password);
+        ntlm.Initialize("NTLM", this.mailServer.User, this.mailServer.Password);
         byte[] message = ntlm.GetNextToken(null);
-        this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
-        this.zkipdccn.Write(this.zkipdcco);
-        string response = this.zkipdccn.ReadLine(true);
+        this.command = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
+        this.connection.Write(this.command);
+        string response = this.connection.ReadLine(true);
         // The continuation line has the form "+ <base64>". Substring(1) drops the '+', and Trim
         // removes the space and the line ending before decoding.
         byte[] challenge = System.Convert.FromBase64String(response.Substring(1).Trim());
         message = ntlm.GetNextToken(challenge);
-        this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        this.command = string.Format("{0}\r\n", System.Convert.ToBase64String(message));
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
     }
 
-    private void zempjqhy()
+    private void LoginXOAuth2()
     {
         /*
         *	https://developers.google.com/gmail/xoauth2_protocol
 		*/
-        this.zkipdcco = string.Format("AUTH XOAUTH2\r\n", new object[0]);
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
-        string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.zkipdccm.User, this.zkipdccm.Password);
-        this.zkipdcco = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
-        this.zkipdccn.Write(this.zkipdcco);
+        this.command = string.Format("AUTH XOAUTH2\r\n", new object[0]);
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
+        string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.mailServer.User, this.mailServer.Password);
+        this.command = string.Format("{0}\r\n", System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(token)));
+        this.connection.Write(this.command);
         // The reply is read with ReadLineBin rather than ReadLine so that a failure can be inspected
         // here. A '+' reply that is not "+OK" carries a base64 error text, which is decoded into
         // the exception.
-        string response = this.zkipdccn.ReadLineBin(2048).ToString();
+        string response = this.connection.ReadLineBin(2048).ToString();
         if (string.Compare(response, 0, "+OK", 0, "+OK".Length, true) != 0)
         {
             if (response[0] == '+')
@@ -221,20 +221,20 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         }
     }
 
-    private void zempjqhz()
+    private void LoginUserPass()
     {
         // The reply to USER must be read before PASS is sent.
-        this.zkipdcco = string.Format("USER {0}\r\n", this.zkipdccm.User);
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zempjqia();
-        this.zkipdcco = string.Format("PASS {0}\r\n", this.zkipdccm.Password);
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        this.command = string.Format("USER {0}\r\n", this.mailServer.User);
+        this.connection.Write(this.command);
+        this.ReadGreeting();
+        this.command = string.Format("PASS {0}\r\n", this.mailServer.Password);
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
     }
 
-    private void zempjqia()
+    private void ReadGreeting()
     {
-        this.greeting = this.zkipdccn.ReadLine(true);
+        this.greeting = this.connection.ReadLine(true);
     }
 
     public void Copy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder folder)
@@ -249,10 +249,10 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     public void Delete(IxneVexMail.MailInfo info)
     {
-        this.zempjqic();
-        this.zkipdcco = string.Format("DELE {0}\r\n", info.Index);
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        this.EnsureConnected();
+        this.command = string.Format("DELE {0}\r\n", info.Index);
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
         // Deleted is set only after the DELE reply has been read.
         info.Deleted = true;
     }
@@ -287,8 +287,8 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     /// </summary>
     public IxneVexMail.Imap4Folder[] GetFolders()
     {
-        this.zempjqic();
-        IxneVexMail.Imap4Folder imap4Folder = new IxneVexMail.Imap4Folder(this.zkipdccp);
+        this.EnsureConnected();
+        IxneVexMail.Imap4Folder imap4Folder = new IxneVexMail.Imap4Folder(this.defaultFolderName);
         imap4Folder.IsInbox = true;
         return new IxneVexMail.Imap4Folder[]
         {
@@ -301,7 +301,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     /// (10). A line such as "..x" starts with '.' but is not the terminator, because its length is
     /// neither 2 nor 3.
     /// </summary>
-    private static bool zempjqib(ByteString line)
+    private static bool IsEndMailMark(ByteString line)
     {
         if (line[0] != 46)
         {
@@ -330,21 +330,21 @@ internal partial class Pop3Protocol : IMailProtocolHandler
     {
         // Lines are kept exactly as received, line endings included.
         ByteString[] lines = null;
-        this.zempjqic();
-        this.zkipdcco = string.Format("TOP {0} 0\r\n", info.Index);
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        this.EnsureConnected();
+        this.command = string.Format("TOP {0} 0\r\n", info.Index);
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
         byte[] result;
         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                lines = this.zkipdccn.ReadLines(8192);
+                lines = this.connection.ReadLines(8192);
                 for (int i = 0; i < lines.Length; i++)
                 {
                     ByteString line = lines[i];
-                    if (zempjqib(line))
+                    if (IsEndMailMark(line))
                     {
                         finished = true;
                         break;
@@ -362,23 +362,23 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
     public IxneVexMail.Mail GetMail(IxneVexMail.MailInfo info)
     {
-        this.zempjqic();
+        this.EnsureConnected();
         int received = 0;
-        this.zkipdccl.zqajbycm(info, received, info.Size);
-        this.zkipdcco = string.Format("RETR {0}\r\n", info.Index);
-        this.zkipdccn.Write(this.zkipdcco);
-        this.zkipdccn.ReadLine(true);
+        this.client.RaiseReceivingDataStream(info, received, info.Size);
+        this.command = string.Format("RETR {0}\r\n", info.Index);
+        this.connection.Write(this.command);
+        this.connection.ReadLine(true);
         ByteString[] lines = null;
         using (System.IO.MemoryStream memoryStream = new System.IO.MemoryStream())
         {
             bool finished = false;
             while (!finished)
             {
-                lines = this.zkipdccn.ReadLines(8192);
+                lines = this.connection.ReadLines(8192);
                 for (int i = 0; i < lines.Length; i++)
                 {
                     ByteString line = lines[i];
-                    if (zempjqib(line))
+                    if (IsEndMailMark(line))
                     {
                         finished = true;
                         break;
@@ -405,23 +405,23 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
                 // Progress is reported once per batch of lines, and once before RETR with zero
                 // bytes received.
-                this.zkipdccl.zqajbycm(info, received, info.Size);
+                this.client.RaiseReceivingDataStream(info, received, info.Size);
             }
 
             byte[] buffer = memoryStream.ToArray();
             // Size is replaced by the byte count after unstuffing, so it can differ from the size
             // the server first reported.
             info.Size = buffer.Length;
-            return this.zkipdccl.zqajbydd(buffer);
+            return this.client.ParseMail(buffer);
         }
     }
 
     public int GetMailCount()
     {
-        this.zempjqic();
-        this.zkipdcco = "STAT\r\n";
-        this.zkipdccn.Write(this.zkipdcco);
-        string response = this.zkipdccn.ReadLine(true);
+        this.EnsureConnected();
+        this.command = "STAT\r\n";
+        this.connection.Write(this.command);
+        string response = this.connection.ReadLine(true);
         int space = response.IndexOf(' ');
         if (space == -1)
         {

@@ -14,17 +14,17 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 	public async Task ConnectAsync(MailServer server)
 	{
 		this.Close();
-		this.zkipdccm = server;
-		this.zkipdccn = await ProxyConnector.OpenConnectionAsync(this.zkipdccl, server);
-		this.zkipdccl.zqajbycr();
-		await this.zempjqig();
+		this.mailServer = server;
+		this.connection = await ProxyConnector.OpenConnectionAsync(this.client, server);
+		this.client.RaiseConnected();
+		await this.DoConnectAsync();
 		// This is set last, so a failure in any earlier step leaves it unset.
 		this.IsConnected = true;
 	}
 
 	public async Task<Imap4Folder[]> GetFoldersAsync()
 	{
-		this.zempjqic();
+		this.EnsureConnected();
 		await Task.Delay(0);
 		// POP3 always reports exactly one folder, INBOX.
 		return new Imap4Folder[]
@@ -42,7 +42,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
 	}
 
-	private async Task<Imap4Folder> zempjctq(string folderName)
+	private async Task<Imap4Folder> CreateFolderAsync(string folderName)
 	{
 		await Task.Delay(0);
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
@@ -54,7 +54,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
 	}
 
-	private async Task<bool> zempjqzb(string oldName, string newName)
+	private async Task<bool> RenameFolderAsync(string oldName, string newName)
 	{
 		await Task.Delay(0);
 		throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
@@ -62,20 +62,20 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 
 	public async Task<MailInfo[]> GetMailInfosAsync(GetMailInfosParamType param)
 	{
-		this.zempjqic();
+		this.EnsureConnected();
 		List<MailInfo> mailInfos = new List<MailInfo>();
-		this.zkipdcco = "LIST\r\n";
-		await this.zkipdccn.WriteAsync(this.zkipdcco);
+		this.command = "LIST\r\n";
+		await this.connection.WriteAsync(this.command);
 		bool toEnd = false;
-		await this.zkipdccn.ReadLineAsync(true);
+		await this.connection.ReadLineAsync(true);
 		toEnd = false;
 		for (; ;)
 		{
-			ByteString[] array = await this.zkipdccn.ReadMultiLinesAsync(8192);
+			ByteString[] array = await this.connection.ReadMultiLinesAsync(8192);
 			for (int j = 0; j < array.Length; j++)
 			{
 				ByteString line = array[j];
-				this.zkipdccl.zqajbycp(line.Bytes);
+				this.client.LogServerBytes(line.Bytes);
 				// A line starting with '.' (46) ends the POP3 multi-line reply. It is not a
 				// message entry.
 				if (line[0] == 46)
@@ -108,18 +108,18 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 		{
 			return mailInfos.ToArray();
 		}
-		this.zkipdcco = "UIDL\r\n";
-		await this.zkipdccn.WriteAsync(this.zkipdcco);
-		await this.zkipdccn.ReadLineAsync(true);
+		this.command = "UIDL\r\n";
+		await this.connection.WriteAsync(this.command);
+		await this.connection.ReadLineAsync(true);
 		toEnd = false;
 		int i = 0;
 		for (; ;)
 		{
-			ByteString[] array = await this.zkipdccn.ReadMultiLinesAsync(8192);
+			ByteString[] array = await this.connection.ReadMultiLinesAsync(8192);
 			for (int k = 0; k < array.Length; k++)
 			{
 				ByteString line2 = array[k];
-				this.zkipdccl.zqajbycp(line2.Bytes);
+				this.client.LogServerBytes(line2.Bytes);
 				// UIDL lines are matched to LIST entries by position. Reading stops at '.' or once
 				// every entry has a UIDL.
 				if (line2[0] == 46 || i == mailInfos.Count)

@@ -22,7 +22,7 @@ internal partial class zwjmhpxb : zwjmhpxt
     }
 
     private IxneVexMail.MailServer _server;
-    private zwjmhpxs _transport;
+    private HttpTransport _transport;
     private IxneVexMail.MailClient _client;
     private IxneVexMail.Imap4Folder[] _folders;
     private string _currentLabel = "INBOX";
@@ -54,7 +54,7 @@ internal partial class zwjmhpxb : zwjmhpxt
     public void zssihxjm(IxneVexMail.MailServer server)
     {
         zssihxjq();
-        _transport = new zwjmhpxs(_client, server);
+        _transport = new HttpTransport(_client, server);
         _server = server;
         // The connected flag is set before the folder refresh runs, so that step already sees an
         // open session.

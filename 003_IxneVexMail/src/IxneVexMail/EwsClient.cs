@@ -11,7 +11,7 @@ namespace IxneVexMail
     /// </summary>
     internal partial class ExchangeEWSProtocol
     {
-#if SECOND_COPY // the state and members EwsProtocolClient.cs builds, some under other names (Connected = IsConnected, AppendMail = Append, RefreshFolder = ExamineFolder, GetFolderTree = GetSubscribedFolders, GetFolders = GetRootFolders), over the EwsHttpClient session it holds as zwjmhpxs
+#if SECOND_COPY // the state and members EwsProtocolClient.cs builds, some under other names (Connected = IsConnected, AppendMail = Append, RefreshFolder = ExamineFolder, GetFolderTree = GetSubscribedFolders, GetFolders = GetRootFolders), over the EwsHttpClient session it holds as HttpTransport
         private bool _connected;
         private MailServer _server;
         private EwsHttpClient _session;
@@ -419,8 +419,8 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildSetCategories(_server, info, categories));
-            EwsItemHandler.SetCategories(_request.zuuhwrcp(), ref categories, ref info);
+            _transport.SendCommand(EwsRequestBuilder.BuildSetCategories(_server, info, categories));
+            EwsItemHandler.SetCategories(_transport.ReadResponse(), ref categories, ref info);
         }
 
         public void SetMailFlags(MailInfo info, string flag)
@@ -436,8 +436,8 @@ namespace IxneVexMail
                 flagText = string.Concat(first.ToString(), flagText.Substring(1));
             }
 
-            _request.zuuhwrcl(EwsRequestBuilder.BuildSetFollowUpFlag(_server, info, flagText));
-            EwsItemHandler.SetFollowUpFlag(_request.zuuhwrcp(), ref info);
+            _transport.SendCommand(EwsRequestBuilder.BuildSetFollowUpFlag(_server, info, flagText));
+            EwsItemHandler.SetFollowUpFlag(_transport.ReadResponse(), ref info);
             info.FollowUpFlag = flagText;
         }
 
@@ -445,16 +445,16 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetFollowUpFlag(_server, info));
-            return EwsItemHandler.GetFollowUpFlag(_request.zuuhwrcp(), ref info);
+            _transport.SendCommand(EwsRequestBuilder.BuildGetFollowUpFlag(_server, info));
+            return EwsItemHandler.GetFollowUpFlag(_transport.ReadResponse(), ref info);
         }
 
         public void ClearMailFlags(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildUpdateFlags(_server, info));
-            EwsItemHandler.SetItemProperties(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildUpdateFlags(_server, info));
+            EwsItemHandler.SetItemProperties(_transport.ReadResponse());
         }
 
         public void Undelete(MailInfo info)
@@ -558,26 +558,26 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetEvents(_server, _reservedValue1, _reservedValue2));
-            return EwsResponseHandler.ParseGetEvents(_request.zuuhwrcp(), ref _reservedValue2);
+            _transport.SendCommand(EwsRequestBuilder.BuildGetEvents(_server, _subscriptionId, _watermark));
+            return EwsResponseHandler.ParseGetEvents(_transport.ReadResponse(), ref _watermark);
         }
 
         private void Subscribe(int seconds)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildSubscribe(_server, _selectedFolderId, seconds / 60 + 5));
+            _transport.SendCommand(EwsRequestBuilder.BuildSubscribe(_server, _selectedFolderId, seconds / 60 + 5));
             // Stores the subscription id and starting watermark for PollEvents. ParseEvents
             // advances the watermark on each poll, so later polls only see newer events.
-            EwsResponseHandler.ParseSubscribe(_request.zuuhwrcp(), ref _reservedValue1, ref _reservedValue2);
+            EwsResponseHandler.ParseSubscribe(_transport.ReadResponse(), ref _subscriptionId, ref _watermark);
         }
 
         private void Unsubscribe()
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildUnsubscribe(_server, _reservedValue1));
-            EwsResponseHandler.ParseUnsubscribe(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildUnsubscribe(_server, _subscriptionId));
+            EwsResponseHandler.ParseUnsubscribe(_transport.ReadResponse());
         }
     }
 }

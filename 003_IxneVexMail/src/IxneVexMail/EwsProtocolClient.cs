@@ -8,7 +8,7 @@ namespace IxneVexMail
     {
         private bool _isConnected;
         private MailServer _server;
-        private zwjmhpxs _request;
+        private HttpTransport _transport;
         private MailClient _client;
         private Imap4Folder[] _rootFolders;
         private bool _selectedFolderIsPublic;
@@ -30,8 +30,8 @@ namespace IxneVexMail
         /// </summary>
         private string _selectedFolderId = "Inbox";
         private string _selectedFolderPath = "Inbox";
-        private string _reservedValue1 = "";
-        private string _reservedValue2 = "";
+        private string _subscriptionId = "";
+        private string _watermark = "";
 
         public ExchangeEWSProtocol(MailClient client)
         {
@@ -42,8 +42,8 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildCreateItem(_server, folder, mimeData, false));
-            EwsItemHandler.CreateItem(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildCreateItem(_server, folder, mimeData, false));
+            EwsItemHandler.CreateItem(_transport.ReadResponse());
         }
 
         public void Append(Imap4Folder folder, byte[] mimeData, string flags)
@@ -53,8 +53,8 @@ namespace IxneVexMail
             // The flag test is case-insensitive and only \Seen matters; any other flags are
             // ignored.
             bool seen = flags != null && flags.ToLower().IndexOf("\\seen") != -1;
-            _request.zuuhwrcl(EwsRequestBuilder.BuildCreateItem(_server, folder, mimeData, seen));
-            EwsItemHandler.CreateItem(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildCreateItem(_server, folder, mimeData, seen));
+            EwsItemHandler.CreateItem(_transport.ReadResponse());
         }
 
         public void Append(Imap4Folder folder, byte[] mimeData, string flags, DateTime internalDate)
@@ -67,10 +67,10 @@ namespace IxneVexMail
         {
             _url = null;
             IsConnected = false;
-            if (_request != null)
+            if (_transport != null)
             {
-                _request.zuuhwrcu();
-                _request = null;
+                _transport.Close();
+                _transport = null;
             }
         }
 
@@ -79,7 +79,7 @@ namespace IxneVexMail
             // Dropping any earlier request and cached URL first means a reconnect to a different
             // server builds its URL from the new settings.
             Close();
-            _request = new zwjmhpxs(_client, server);
+            _transport = new HttpTransport(_client, server);
             _server = server;
             // Loading root folders here doubles as the login check: if it throws, IsConnected
             // stays false and no Authorized or Connected events are raised.
@@ -93,8 +93,8 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildCopyItem(_server, info, destFolder));
-            EwsItemHandler.CopyItem(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildCopyItem(_server, info, destFolder));
+            EwsItemHandler.CopyItem(_transport.ReadResponse());
         }
 
         public Imap4Folder CreateFolder(Imap4Folder parentFolder, string folderName)
@@ -103,8 +103,8 @@ namespace IxneVexMail
             PrepareRequest();
             // A null parent means the message root, and the same parent is passed to the parser so
             // the new folder's path is built from it.
-            _request.zuuhwrcl(EwsRequestBuilder.BuildCreateFolder(_server, parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName));
-            return EwsResponseHandler.ParseCreateFolder(parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName, _request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildCreateFolder(_server, parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName));
+            return EwsResponseHandler.ParseCreateFolder(parentFolder == null ? Imap4Folder.EWSMsgRoot : parentFolder, folderName, _transport.ReadResponse());
         }
 
         public void Delete(MailInfo info)
@@ -118,8 +118,8 @@ namespace IxneVexMail
 
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildDeleteItem(_server, info));
-            EwsItemHandler.DeleteItem(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildDeleteItem(_server, info));
+            EwsItemHandler.DeleteItem(_transport.ReadResponse());
             info.Deleted = true;
         }
 
@@ -127,16 +127,16 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildDeleteFolder(_server, folder));
-            EwsResponseHandler.ParseDeleteFolder(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildDeleteFolder(_server, folder));
+            EwsResponseHandler.ParseDeleteFolder(_transport.ReadResponse());
         }
 
         public bool ExamineFolder(Imap4Folder folder)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetFolder(_server, folder.ServerPath));
-            return EwsResponseHandler.ParseGetFolder(_request.zuuhwrcp(), ref folder);
+            _transport.SendCommand(EwsRequestBuilder.BuildGetFolder(_server, folder.ServerPath));
+            return EwsResponseHandler.ParseGetFolder(_transport.ReadResponse(), ref folder);
         }
 
         public void Expunge()
@@ -152,8 +152,8 @@ namespace IxneVexMail
         private List<Imap4Folder> LoadFolderTree(string parentId)
         {
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildFindChildFolders(_server, parentId));
-            List<Imap4Folder> folders = EwsResponseHandler.ParseFindPublicFolders(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildFindChildFolders(_server, parentId));
+            List<Imap4Folder> folders = EwsResponseHandler.ParseFindPublicFolders(_transport.ReadResponse());
             for (int i = 0; i < folders.Count; i++)
             {
                 Imap4Folder folder = folders[i];
@@ -186,16 +186,16 @@ namespace IxneVexMail
         private Imap4Folder[] LoadRootFolders()
         {
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildFindAllFolders(_server));
-            return EwsResponseHandler.ParseFindFolders(_request.zuuhwrcp()).ToArray();
+            _transport.SendCommand(EwsRequestBuilder.BuildFindAllFolders(_server));
+            return EwsResponseHandler.ParseFindFolders(_transport.ReadResponse()).ToArray();
         }
 
         public Mail GetMail(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetMimeContent(_server, info));
-            byte[] content = EwsItemHandler.GetMimeContent(_request.zuuhwrcs(info));
+            _transport.SendCommand(EwsRequestBuilder.BuildGetMimeContent(_server, info));
+            byte[] content = EwsItemHandler.GetMimeContent(_transport.ReadMailText(info));
             Mail mail = _client.ParseMail(content);
             // Size is set from the downloaded content, replacing whatever the listing reported.
             info.Size = content.Length;
@@ -212,16 +212,16 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetFolder(_server, _selectedFolderId));
-            return EwsResponseHandler.ParseFolderTotalCount(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildGetFolder(_server, _selectedFolderId));
+            return EwsResponseHandler.ParseFolderTotalCount(_transport.ReadResponse());
         }
 
         public byte[] GetMailHeader(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetItemSummary(_server, info));
-            return EwsItemHandler.GetHeaders(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildGetItemSummary(_server, info));
+            return EwsItemHandler.GetHeaders(_transport.ReadResponse());
         }
 
         public MailInfo[] GetMailInfos(GetMailInfosParamType param)
@@ -242,9 +242,9 @@ namespace IxneVexMail
                 // exactly what is left. For example, count 1200 fetches 500, 500, then 200.
                 int size = remaining > 0 && remaining < pageSize ? remaining : pageSize;
                 PrepareRequest();
-                _request.zuuhwrcl(EwsRequestBuilder.BuildFindItems(_server, _selectedFolderId, param, offset, size));
+                _transport.SendCommand(EwsRequestBuilder.BuildFindItems(_server, _selectedFolderId, param, offset, size));
                 int before = infos.Count;
-                if (!EwsItemHandler.FindItems(_request.zuuhwrcp(), ref infos))
+                if (!EwsItemHandler.FindItems(_transport.ReadResponse(), ref infos))
                 {
                     break;
                 }
@@ -292,8 +292,8 @@ namespace IxneVexMail
 
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildSetReadFlag(_server, info, read));
-            EwsItemHandler.UpdateItem(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildSetReadFlag(_server, info, read));
+            EwsItemHandler.UpdateItem(_transport.ReadResponse());
             info.Read = read;
         }
 
@@ -301,16 +301,16 @@ namespace IxneVexMail
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildMoveItem(_server, info, destFolder));
-            EwsItemHandler.MoveItem(_request.zuuhwrcp());
+            _transport.SendCommand(EwsRequestBuilder.BuildMoveItem(_server, info, destFolder));
+            EwsItemHandler.MoveItem(_transport.ReadResponse());
         }
 
         public void RenameFolder(Imap4Folder folder, string newName)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildRenameFolder(_server, folder, newName));
-            EwsResponseHandler.ParseUpdateFolder(_request.zuuhwrcp(), ref folder);
+            _transport.SendCommand(EwsRequestBuilder.BuildRenameFolder(_server, folder, newName));
+            EwsResponseHandler.ParseUpdateFolder(_transport.ReadResponse(), ref folder);
             // The new name is applied locally only after the server response has been parsed
             // without error.
             folder.Rename(newName);
@@ -391,16 +391,16 @@ namespace IxneVexMail
         /// </summary>
         private void PrepareRequest()
         {
-            _request.zuuhwrcj(Url);
-            _request.zuuhwrck();
+            _transport.OpenPost(Url);
+            _transport.Connect();
         }
 
         public CategoryCollection GetCategories(MailInfo info)
         {
             EnsureConnected();
             PrepareRequest();
-            _request.zuuhwrcl(EwsRequestBuilder.BuildGetCategories(_server, info));
-            return EwsItemHandler.GetCategories(_request.zuuhwrcp(), ref info);
+            _transport.SendCommand(EwsRequestBuilder.BuildGetCategories(_server, info));
+            return EwsItemHandler.GetCategories(_transport.ReadResponse(), ref info);
         }
     }
 }

@@ -1,10 +1,10 @@
 // New file (helper http, for the owner of GetMailInfosParamType to take over): the query forms of the
 // HTTP engines, with the same conditions as BuildSearchCriteria gives IMAP4 (new or read only, the
 // date range, subject and sender text): the FindItem restriction that the EWS request builder
-// (EwsRequestBuilder.2.cs BuildFindItems) puts between the paging view and ParentFolderIds, and the
-// OData $filter that the MS Graph engine (zwjmhpxd.cs) puts in front of its other query options, and
+// (EwsRequestBuilder.Items.cs BuildFindItems) puts between the paging view and ParentFolderIds, and the
+// OData $filter that the MS Graph engine (MsGraphProtocol.cs) puts in front of its other query options, and
 // the WHERE terms that the Exchange WebDAV SEARCH (DavRequestBuilder.BuildSearchRequest) appends, and
-// the search words of the Gmail messages list (the q parameter of the Gmail engine zwvtxldh).
+// the search words of the Gmail messages list (the q parameter of the Gmail engine GmailApiProtocol).
 using System;
 using System.Collections.Generic;
 using System.Security;

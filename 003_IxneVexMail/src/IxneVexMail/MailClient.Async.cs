@@ -43,7 +43,7 @@ namespace IxneVexMail
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
                 case ServerProtocol.GmailRestApi:
-                    m_oProtocol = new zwvtxldh(this);
+                    m_oProtocol = new GmailApiProtocol(this);
                     break;
                 default:
                     throw new Exception("Invalid protocol!");
@@ -90,7 +90,7 @@ namespace IxneVexMail
                     m_oProtocol = new MsGraphProtocol(this);
                     break;
                 case ServerProtocol.GmailRestApi:
-                    m_oProtocol = new zwvtxldh(this);
+                    m_oProtocol = new GmailApiProtocol(this);
                     break;
                 default:
                     throw new Exception("Invalid protocol!");

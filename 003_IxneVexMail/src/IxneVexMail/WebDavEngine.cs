@@ -15,7 +15,7 @@ namespace IxneVexMail
 	{
 		private bool m_bConnected;
 		private MailServer m_oServer;
-		private zwjmhpxs m_oWeq;
+		private HttpTransport m_oTransport;
 		private MailClient m_oMailClient;
 		private Imap4Folder[] m_cachedFolders;		
 		private string m_AllFolderUrl;
@@ -56,7 +56,7 @@ namespace IxneVexMail
             // cleared folder url.
             Close();
 
-            m_oWeq = new zwjmhpxs(m_oMailClient, srv);
+            m_oTransport = new HttpTransport(m_oMailClient, srv);
             m_oServer = srv;
             m_cachedFolders = GetAllFolders();       
             Connected = true;
@@ -82,9 +82,9 @@ namespace IxneVexMail
 
             PutMail(mailPath, "PUT", "message/rfc822");
 
-            m_oWeq.zuuhwrcm(buffer);
+            m_oTransport.SendData(buffer);
 
-            m_oWeq.zuuhwrcp();
+            m_oTransport.ReadResponse();
 		}
 
         public void Append(Imap4Folder toFolder, byte[] buffer, string destUid)
@@ -103,10 +103,10 @@ namespace IxneVexMail
 
 			Connected = false;
 
-			if(m_oWeq != null)
+			if(m_oTransport != null)
 			{
-				m_oWeq.zuuhwrcu();
-				m_oWeq = null;
+				m_oTransport.Close();
+				m_oTransport = null;
 			}
 		}
 
@@ -122,7 +122,7 @@ namespace IxneVexMail
 
             SetDestination(mailPath);
 
-            m_oWeq.zuuhwrcp();
+            m_oTransport.ReadResponse();
 		}
 
 		/// <summary>
@@ -144,13 +144,13 @@ namespace IxneVexMail
 
 			PutMail(url, "MKCOL", "text/xml");
 
-			m_oWeq.zuuhwrcp();
+			m_oTransport.ReadResponse();
 
 			PutMail(url, "PROPFIND", "text/xml");
 
-			m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildPropFindQuery());
+			m_oTransport.SendCommand(WebDavQueryBuilder.BuildPropFindQuery());
 
-			return DavFolderParser.ParseFolder(m_oWeq.zuuhwrcp(), folder);
+			return DavFolderParser.ParseFolder(m_oTransport.ReadResponse(), folder);
 		}
 
 		/// <summary>
@@ -170,7 +170,7 @@ namespace IxneVexMail
 			mailUrl = ei.UIDL;
 			PutMail(mailUrl, "DELETE", "text/xml");
 
-            m_oWeq.zuuhwrcp();
+            m_oTransport.ReadResponse();
 			
 			ei.Deleted = true;
 			
@@ -182,7 +182,7 @@ namespace IxneVexMail
 			
 			PutMail(folder.UID, "DELETE", "text/xml");
 
-            m_oWeq.zuuhwrcp();
+            m_oTransport.ReadResponse();
 		}
 				
 		public bool ExamineFolder(Imap4Folder folder)
@@ -195,9 +195,9 @@ namespace IxneVexMail
 			// existing.
 			try
 			{
-				m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildPropFindQuery());
+				m_oTransport.SendCommand(WebDavQueryBuilder.BuildPropFindQuery());
 
-                m_oWeq.zuuhwrcp();
+                m_oTransport.ReadResponse();
 			}
 			catch
 			{
@@ -272,7 +272,7 @@ namespace IxneVexMail
                 // of FetchStringDirect.
                 if (ex.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)ex.Response).StatusCode == (HttpStatusCode)440)
                 {
-                    m_oWeq.zuuhwrdf(AllFolderUrl);
+                    m_oTransport.LoginFormsAuthentication(AllFolderUrl);
                     return GetFoldersFrom(AllFolderUrl, true, false);
                 }
                 else
@@ -292,9 +292,9 @@ namespace IxneVexMail
 		{		
 			PutMail(uri, "SEARCH", "text/xml");			
 
-			m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildFolderSearchQuery(uri, isRoot));
+			m_oTransport.SendCommand(WebDavQueryBuilder.BuildFolderSearchQuery(uri, isRoot));
 
-			string response = hasChildren ? m_oWeq.zuuhwrcq() : m_oWeq.zuuhwrcp();
+			string response = hasChildren ? m_oTransport.ReadResponseWithoutServerError() : m_oTransport.ReadResponse();
 
             List<Imap4Folder> folders = DavFolderParser.ParseFolders(response, isRoot);
 
@@ -329,7 +329,7 @@ namespace IxneVexMail
 
 			PutMail(ei.UIDL, "GET", null);
 
-			byte[] data = m_oWeq.zuuhwrct(ei);
+			byte[] data = m_oTransport.ReadMailData(ei);
 
 			Mail mail = m_oMailClient.ParseMail(data);
 			// Size is taken from the bytes actually fetched, after parsing succeeds.
@@ -344,9 +344,9 @@ namespace IxneVexMail
 
 			PutMail(m_FolderID, "SEARCH", "text/xml");
 			
-			m_oWeq.zuuhwrcl(WebDavQueryBuilder.BuildCountQuery(m_FolderID));
+			m_oTransport.SendCommand(WebDavQueryBuilder.BuildCountQuery(m_FolderID));
 
-			string strXml = m_oWeq.zuuhwrcp();
+			string strXml = m_oTransport.ReadResponse();
 
 			return DavFolderParser.ParseVisibleCount(strXml);
 		}
@@ -357,9 +357,9 @@ namespace IxneVexMail
 
 			PutMail(ei.UIDL, "PROPFIND", "text/xml");
 
-			m_oWeq.zuuhwrcl(DavRequestBuilder.BuildHeaderPropfind());
+			m_oTransport.SendCommand(DavRequestBuilder.BuildHeaderPropfind());
 
-			return DavMailParser.ParseHeaders(m_oWeq.zuuhwrcp());
+			return DavMailParser.ParseHeaders(m_oTransport.ReadResponse());
 		}
 
 		public MailInfo[] GetMailInfos(GetMailInfosParamType infoParamType)
@@ -375,16 +375,16 @@ namespace IxneVexMail
 
 			if (pagecount > 0)
 			{
-				m_oWeq.zormakjl.AddRange("rows", startIndex, startIndex + pagecount - 1);
+				m_oTransport.Request.AddRange("rows", startIndex, startIndex + pagecount - 1);
 			}
 			else if (startIndex > 0)
 			{
-				m_oWeq.zormakjl.AddRange("rows", startIndex);
+				m_oTransport.Request.AddRange("rows", startIndex);
 			}
 
-			m_oWeq.zuuhwrcl(DavRequestBuilder.BuildSearchRequest(m_FolderID, infoParamType));
+			m_oTransport.SendCommand(DavRequestBuilder.BuildSearchRequest(m_FolderID, infoParamType));
 
-			return DavMailParser.ParseMailInfos(m_oWeq.zuuhwrcp()).ToArray();
+			return DavMailParser.ParseMailInfos(m_oTransport.ReadResponse()).ToArray();
 		}
 
 		public void Reset()
@@ -406,9 +406,9 @@ namespace IxneVexMail
 
 			StringBuilder sb = new StringBuilder(DavRequestBuilder.BuildReadFlagUpdate(toRead));
 
-			m_oWeq.zuuhwrcl(sb.ToString());
+			m_oTransport.SendCommand(sb.ToString());
 
-			m_oWeq.zuuhwrcp();
+			m_oTransport.ReadResponse();
 
 			emailInfo.Read = toRead;			
 		}
@@ -424,7 +424,7 @@ namespace IxneVexMail
 			PutMail(emailInfo.UIDL, "MOVE", null);
 			SetDestination(newMailUrl);
 
-			m_oWeq.zuuhwrcp();
+			m_oTransport.ReadResponse();
 		}
 
 		public void Expunge()
@@ -462,7 +462,7 @@ namespace IxneVexMail
 			PutMail(folder.UID, "MOVE", "text/xml");
 			SetDestination(uridst);
 
-			m_oWeq.zuuhwrcp();
+			m_oTransport.ReadResponse();
 
 			folder.UID = uridst;
 			folder.Rename(newName);
@@ -503,20 +503,20 @@ namespace IxneVexMail
 
 		private void PutMail(string uri, string methodContent, string contentType)
 		{
-            m_oWeq.zuuhwrci(uri);
-            m_oWeq.zormakjl.Method = methodContent;
+            m_oTransport.OpenGet(uri);
+            m_oTransport.Request.Method = methodContent;
 
             if (!string.IsNullOrEmpty(contentType))
-                m_oWeq.zormakjl.ContentType = contentType;
+                m_oTransport.Request.ContentType = contentType;
 
             // Translate: f asks the server for the raw resource, not a rendered page.
-            m_oWeq.zormakjl.Headers.Add("Translate", "f");
-            m_oWeq.zuuhwrck();
+            m_oTransport.Request.Headers.Add("Translate", "f");
+            m_oTransport.Connect();
 		}
 
 		void SetDestination(string uri)
 		{
-			m_oWeq.zormakjl.Headers.Add("Destination", uri);
+			m_oTransport.Request.Headers.Add("Destination", uri);
 		}
 
 		public void SelectFolder(Imap4Folder selectedFolder)
@@ -729,10 +729,10 @@ namespace IxneVexMail
 			HttpStatusCode code;
 
             PutMail(m_FolderID, "POLL", "text/xml");
-            m_oWeq.zormakjl.Headers.Add("Subscription-id", m_SubscriptionId);
+            m_oTransport.Request.Headers.Add("Subscription-id", m_SubscriptionId);
 
-            resp = m_oWeq.zuuhwrcp();
-			code = m_oWeq.zormakjm;
+            resp = m_oTransport.ReadResponse();
+			code = m_oTransport.StatusCode;
 
 			// 412 and 204 both mean no new mail for this poll.
 			if (code == HttpStatusCode.PreconditionFailed)
@@ -768,12 +768,12 @@ namespace IxneVexMail
 
             PutMail(m_FolderID, "SUBSCRIBE", "text/xml");
 
-            m_oWeq.zormakjl.Headers.Add("Notification-type", "pragma/<http://schemas.microsoft.com/exchange/newmail>");
-            m_oWeq.zormakjl.Headers.Add("Subscription-lifetime", string.Format("{0}", LifeTimeInSeconds));
+            m_oTransport.Request.Headers.Add("Notification-type", "pragma/<http://schemas.microsoft.com/exchange/newmail>");
+            m_oTransport.Request.Headers.Add("Subscription-lifetime", string.Format("{0}", LifeTimeInSeconds));
 
             // Sent asynchronously so OnIdle keeps being raised every 100 ms while waiting for the
             // server.
-            result = m_oWeq.zormakjl.BeginGetResponse(null, null);
+            result = m_oTransport.Request.BeginGetResponse(null, null);
 
             while (true)
             {
@@ -783,7 +783,7 @@ namespace IxneVexMail
                 m_oMailClient.CheckTerminated();
             }
 
-            using (WebResponse response = m_oWeq.zormakjl.EndGetResponse(result))
+            using (WebResponse response = m_oTransport.Request.EndGetResponse(result))
             {
                 m_SubscriptionId = response.Headers["Subscription-ID"];
                 // Throws if the response has no Subscription-lifetime header or it is not an integer.
@@ -797,9 +797,9 @@ namespace IxneVexMail
 
             PutMail(m_FolderID, "UNSUBSCRIBE", "text/xml");
 
-            m_oWeq.zormakjl.Headers.Add("Subscription-id", m_SubscriptionId);
+            m_oTransport.Request.Headers.Add("Subscription-id", m_SubscriptionId);
 
-            m_oWeq.zuuhwrcp();
+            m_oTransport.ReadResponse();
 		}
         #endregion
     }

@@ -12,7 +12,7 @@ namespace IxneVexMail.Protocols
 
         IxneVexMail.MailServer zemhxkap;
 
-        zwjmhpxs zemhxkaq;
+        HttpTransport zemhxkaq;
         
         IxneVexMail.MailClient zemhxkar;
         
@@ -80,7 +80,7 @@ namespace IxneVexMail.Protocols
         public void zssihxjm(IxneVexMail.MailServer server)
         {
             this.zssihxjq();
-            this.zemhxkaq = new zwjmhpxs(this.zemhxkar, server);
+            this.zemhxkaq = new HttpTransport(this.zemhxkar, server);
             this.zemhxkap = server;
             // The listing taken at sign-in is cached and handed out once by the folder-list
             // method.

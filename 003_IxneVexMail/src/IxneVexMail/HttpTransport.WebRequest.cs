@@ -7,12 +7,12 @@ using System.Text;
 using System.Threading.Tasks;
 namespace IxneVexMail {
     /// <summary>
-    /// Wraps one HttpWebRequest at a time for a MailClient. Each zuuhwrci/zuuhwrcj/CreateRequest
+    /// Wraps one HttpWebRequest at a time for a MailClient. Each OpenGet/OpenPost/CreateRequest
     /// call replaces the previous request, so a send must be followed by its receive before the
     /// next request is built. Cookies from a form login live here and go with the requests built
-    /// through zuuhwrci and CreateRequest.
+    /// through OpenGet and CreateRequest.
     /// </summary>
-    class zwjmhpxs {
+    class HttpTransport {
 
         private MailClient client;
         private MailServer server;
@@ -26,13 +26,13 @@ namespace IxneVexMail {
         private const int MaxChunkSize = 8191;
         private CookieCollection cookies;
 
-        public HttpWebRequest zormakjl {
+        public HttpWebRequest Request {
             get {
                 return request;
             }
         }
 
-        public HttpStatusCode zormakjm {
+        public HttpStatusCode StatusCode {
             get { return statusCode; }
             private set { statusCode = value; }
         }
@@ -41,7 +41,7 @@ namespace IxneVexMail {
         /// Timeout is copied once here and drives the async waits below. The sync paths read
         /// client.Timeout afresh on every call.
         /// </summary>
-        public zwjmhpxs(MailClient mailClient, MailServer mailServer) {
+        public HttpTransport(MailClient mailClient, MailServer mailServer) {
             client = mailClient;
             server = mailServer;
             timeout = client.Timeout;
@@ -53,7 +53,7 @@ namespace IxneVexMail {
         /// Builds a request with the default method (GET), no body type and the forms-login cookies. Proxy and
         /// credentials are applied after the time-outs are set.
         /// </summary>
-        public void zuuhwrci(String url) {
+        public void OpenGet(String url) {
             String address = (url);
 
             this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", address));
@@ -70,9 +70,9 @@ namespace IxneVexMail {
         }
 
         /// <summary>
-        /// Same as zuuhwrci but a POST with a text/xml body, ready for SendRequest.
+        /// Same as OpenGet but a POST with a text/xml body, ready for SendRequest.
         /// </summary>
-        public void zuuhwrcj(String url) {
+        public void OpenPost(String url) {
             String address = (url);
             this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", address));
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
@@ -86,7 +86,7 @@ namespace IxneVexMail {
             ApplyCredentials();
         }
 
-        public void zuuhwrck() {
+        public void Connect() {
 
         }
 
@@ -94,7 +94,7 @@ namespace IxneVexMail {
         /// The CRLF is added only to the copy passed to LogClientBytes. The body sent to the server is
         /// the command exactly as given.
         /// </summary>
-        public void zuuhwrcl(String command) {
+        public void SendCommand(String command) {
             String line = (command.EndsWith("\r\n") ? command : String.Format("{0}\r\n", command));
 
             client.LogClientBytes(Encoding.UTF8.GetBytes(line));
@@ -102,22 +102,22 @@ namespace IxneVexMail {
             SendRequest(Encoding.UTF8.GetBytes(command), false);
         }
 
-        public void zuuhwrcm(byte[] data) {
+        public void SendData(byte[] data) {
             SendRequest(data, true);
         }
 
-        public void zuuhwrcn(String data) {
+        public void SendData(String data) {
             SendRequest(Encoding.UTF8.GetBytes(data), true);
         }
-        public void zuuhwrco() {
+        public void ClearCookies() {
             cookies = null;
         }
 
         /// <summary>
-        /// Throws on HTTP errors through HandleWebException. zuuhwrcq is the variant that rethrows
+        /// Throws on HTTP errors through HandleWebException. ReadResponseWithoutServerError is the variant that rethrows
         /// the raw WebException instead.
         /// </summary>
-        public string zuuhwrcp() {
+        public string ReadResponse() {
             byte[] data = ReceiveResponse(false, null, false);
             String text = Encoding.UTF8.GetString(data, 0, data.Length);
 
@@ -129,7 +129,7 @@ namespace IxneVexMail {
             return text;
         }
 
-        public string zuuhwrcq() {
+        public string ReadResponseWithoutServerError() {
             byte[] data = ReceiveResponse(false, null, true);
             String text = Encoding.UTF8.GetString(data, 0, data.Length);
 
@@ -145,16 +145,16 @@ namespace IxneVexMail {
         /// Data replies raise download progress against info and are logged only as a byte count,
         /// not as content.
         /// </summary>
-        public string zuuhwrcs(MailInfo info) {
+        public string ReadMailText(MailInfo info) {
             byte[] data = ReceiveResponse(true, info, false);
             return Encoding.UTF8.GetString(data, 0, data.Length);
         }
 
-        public byte[] zuuhwrct(MailInfo info) {
+        public byte[] ReadMailData(MailInfo info) {
             return ReceiveResponse(true, info, false);
         }
 
-        public void zuuhwrcu() {
+        public void Close() {
             // Release reference for GC collection
             request = null;
             cookies = null;
@@ -199,7 +199,7 @@ namespace IxneVexMail {
                 WaitForCompletion(result);
 
                 using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result)) {
-                    zormakjm = response.StatusCode;
+                    StatusCode = response.StatusCode;
 
                     using (Stream stream = response.GetResponseStream()) {
                         return ReadResponseStream(stream, isData, info);
@@ -350,7 +350,7 @@ namespace IxneVexMail {
             request = System.Net.WebRequest.Create(address) as HttpWebRequest;
 
             // Cookies must be applied before the proxy and credentials. Only this builder sends
-            // the cookies kept from zuuhwrdf/zuuhwrdv.
+            // the cookies kept from LoginFormsAuthentication/LoginFormsAuthenticationAsync.
             ApplyCookies();
 
             // (connection timeout + inactivity timeout), in millisecond
@@ -434,8 +434,8 @@ namespace IxneVexMail {
                 HttpWebResponse response = (HttpWebResponse)ex.Response;
 
                 // The status code is stored before the exception is thrown, so callers can still
-                // inspect zormakjm afterwards.
-                zormakjm = response.StatusCode;
+                // inspect StatusCode afterwards.
+                StatusCode = response.StatusCode;
 
                 using (Stream stream = response.GetResponseStream()) {
                     if (stream != null) {
@@ -461,7 +461,7 @@ namespace IxneVexMail {
         /// Posts a form login and keeps the returned cookies for later requests built by
         /// CreateRequest. Earlier cookies are dropped first, so a failed login leaves none.
         /// </summary>
-        public void zuuhwrdf(String destination) {
+        public void LoginFormsAuthentication(String destination) {
             cookies = null;
             String loginUrl = destination.Substring(0, destination.IndexOf("/", 8)) + "/exchweb/bin/auth/owaauth.dll";
             byte[] body = Encoding.UTF8.GetBytes(String.Format("destination={0}&username={1}&password={2}", WebUtility.UrlEncode(destination), WebUtility.UrlEncode(server.User), WebUtility.UrlEncode(server.Password)));
@@ -491,7 +491,7 @@ namespace IxneVexMail {
             result = request.BeginGetResponse(null, null);
             WaitForCompletion(result);
             using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result)) {
-                zormakjm = response.StatusCode;
+                StatusCode = response.StatusCode;
 
                 // 2 cookies for successfull Forms Based Authentication
                 if (response.Cookies.Count < 2)
@@ -509,7 +509,7 @@ namespace IxneVexMail {
             }
         }
 
-        public async Task zuuhwrdh(String command) {
+        public async Task SendCommandAsync(String command) {
             String line = (command.EndsWith("\r\n") ? command : String.Format("{0}\r\n", command));
 
             client.LogClientBytes(Encoding.UTF8.GetBytes(line));
@@ -517,9 +517,9 @@ namespace IxneVexMail {
             await SendRequestAsync(Encoding.UTF8.GetBytes(command), false);
         }
 
-        public async Task zuuhwrdv(String destination) {
+        public async Task LoginFormsAuthenticationAsync(String destination) {
             cookies = null;
-            // Same login as zuuhwrdf, with the same host-extraction rule and the same failure when
+            // Same login as LoginFormsAuthentication, with the same host-extraction rule and the same failure when
             // there is no path after the host.
             String loginUrl = destination.Substring(0, destination.IndexOf("/", 8)) + "/exchweb/bin/auth/owaauth.dll";
             byte[] body = Encoding.UTF8.GetBytes(String.Format("destination={0}&username={1}&password={2}", WebUtility.UrlEncode(destination), WebUtility.UrlEncode(server.User), WebUtility.UrlEncode(server.Password)));
@@ -540,7 +540,7 @@ namespace IxneVexMail {
             // Receive response
 
             using (HttpWebResponse response = await WaitResponseAsync()) {
-                zormakjm = response.StatusCode;
+                StatusCode = response.StatusCode;
 
                 // 2 cookies for successfull Forms Based Authentication
                 if (response.Cookies.Count < 2)
@@ -550,15 +550,15 @@ namespace IxneVexMail {
             }
         }
 
-        public async Task zuuhwrdi(byte[] data) {
+        public async Task SendDataAsync(byte[] data) {
             await SendRequestAsync(data, true);
         }
 
-        public async Task zuuhwrdj(String data) {
+        public async Task SendDataAsync(String data) {
             await SendRequestAsync(Encoding.UTF8.GetBytes(data), true);
         }
 
-        public async Task<String> zuuhwrdk() {
+        public async Task<String> ReadResponseAsync() {
             byte[] data = await ReceiveResponseAsync(false, null, false);
             String text = Encoding.UTF8.GetString(data, 0, data.Length);
 
@@ -570,7 +570,7 @@ namespace IxneVexMail {
             return text;
         }
 
-        public async Task<String> zuuhwrdl() {
+        public async Task<String> ReadResponseWithoutServerErrorAsync() {
             byte[] data = await ReceiveResponseAsync(false, null, true);
             String text = Encoding.UTF8.GetString(data, 0, data.Length);
 
@@ -581,12 +581,12 @@ namespace IxneVexMail {
 
             return text;
         }
-        public async Task<String> zuuhwrdm(MailInfo info) {
+        public async Task<String> ReadMailTextAsync(MailInfo info) {
             byte[] data = await ReceiveResponseAsync(true, info, false);
             return Encoding.UTF8.GetString(data, 0, data.Length);
         }
 
-        public async Task<byte[]> zuuhwrdn(MailInfo info) {
+        public async Task<byte[]> ReadMailDataAsync(MailInfo info) {
             return await ReceiveResponseAsync(true, info, false);
         }
 
@@ -638,7 +638,7 @@ namespace IxneVexMail {
 
             try {
                 using (HttpWebResponse response = await WaitResponseAsync()) {
-                    zormakjm = response.StatusCode;
+                    StatusCode = response.StatusCode;
 
                     using (Stream stream = response.GetResponseStream()) {
                         return await ReadResponseStreamAsync(stream, isData, info);

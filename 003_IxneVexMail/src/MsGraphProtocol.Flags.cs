@@ -3,12 +3,12 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
 {
     public void SetMailCategories(IxneVexMail.MailInfo mailInfo, IxneVexMail.CategoryCollection categories)
     {
-        string url = string.Format("{0}messages/{1}", zserjuwh, mailInfo.UIDL);
+        string url = string.Format("{0}messages/{1}", BaseUrl, mailInfo.UIDL);
         // The state check comes before the URL is opened so nothing is sent when it fails.
-        zcyaioyn();
-        zcyaioyl(url, "PATCH", "application/json");
-        zvpyqcpm.zuuhwrcl(categories.ToGraphJson());
-        zvpyqcpm.zuuhwrcp();
+        EnsureConnected();
+        SendRequest(url, "PATCH", "application/json");
+        _http.SendCommand(categories.ToGraphJson());
+        _http.ReadResponse();
         // A fresh collection is filled from the argument rather than sharing the caller's
         // instance, and only after the PATCH response comes back.
         mailInfo.Categories = new IxneVexMail.CategoryCollection();
@@ -20,14 +20,14 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
 
     public void SetMailFlags(IxneVexMail.MailInfo mailInfo, string flag)
     {
-        string url = string.Format("{0}messages/{1}", zserjuwh, mailInfo.UIDL);
-        zcyaioyn();
-        zcyaioyl(url, "PATCH", "application/json");
+        string url = string.Format("{0}messages/{1}", BaseUrl, mailInfo.UIDL);
+        EnsureConnected();
+        SendRequest(url, "PATCH", "application/json");
         // Doubled braces are literal JSON braces in the format string. The flag value is inserted
         // as is, with no escaping.
         string text = string.Format("{{\"flag\": {{flagStatus: \"{0}\"}}}}", flag);
-        zvpyqcpm.zuuhwrcl(text);
-        zvpyqcpm.zuuhwrcp();
+        _http.SendCommand(text);
+        _http.ReadResponse();
         // The local copy changes only after the response has been read, so a failed request leaves
         // it untouched.
         mailInfo.FollowUpFlag = flag;
@@ -35,10 +35,10 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
 
     public string GetMailFlags(IxneVexMail.MailInfo mailInfo)
     {
-        string url = string.Format("{0}messages/{1}/?$select=flag", zserjuwh, mailInfo.UIDL);
-        zcyaioyn();
-        zcyaioyl(url, "GET", null);
-        string text = GraphFolderParser.ParseFlagStatus(zvpyqcpm.zuuhwrcp());
+        string url = string.Format("{0}messages/{1}/?$select=flag", BaseUrl, mailInfo.UIDL);
+        EnsureConnected();
+        SendRequest(url, "GET", null);
+        string text = GraphFolderParser.ParseFlagStatus(_http.ReadResponse());
         // An empty result from the flag query is stored as "notFlagged", so callers always get a
         // non-empty status.
         mailInfo.FollowUpFlag = ((!string.IsNullOrEmpty(text)) ? text : "notFlagged");
@@ -57,47 +57,47 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
     /// Prepares one request: the method and optional content type are set after the URL and before
     /// the final call, so a GET with no body sends no content type.
     /// </summary>
-    private void zcyaioyl(string url, string strMethod, string strContentType)
+    private void SendRequest(string url, string strMethod, string strContentType)
     {
-        zvpyqcpm.zuuhwrci(url);
-        zvpyqcpm.zormakjl.Method = strMethod;
+        _http.OpenGet(url);
+        _http.Request.Method = strMethod;
         if (!string.IsNullOrEmpty(strContentType))
         {
-            zvpyqcpm.zormakjl.ContentType = strContentType;
+            _http.Request.ContentType = strContentType;
         }
-        zvpyqcpm.zuuhwrck();
+        _http.Connect();
     }
 
     /// <summary>
     /// The address is built on first use and then reused, so changes to the server, alias or user
     /// afterwards have no effect here.
     /// </summary>
-    private string zserjuwh => (zvpyqcpr == null) ? zcyaioym() : zvpyqcpr;
+    private string BaseUrl => (_baseUrl == null) ? BuildBaseUrl() : _baseUrl;
 
     /// <summary>
     /// Builds the per-user Graph base address and caches it. Every result ends in "/" so callers
     /// append "messages/..." directly.
     /// </summary>
-    private string zcyaioym()
+    private string BuildBaseUrl()
     {
         // An empty server name gives the default Graph endpoint for the alias, or for the user
         // when the alias is empty.
-        string text = zvpyqcpl.Server;
+        string text = _server.Server;
         if (text.Length == 0)
         {
-            return string.Format("https://graph.microsoft.com/v1.0/users/{0}/", (!string.IsNullOrEmpty(zvpyqcpl.Alias)) ? zvpyqcpl.Alias : zvpyqcpl.User);
+            return string.Format("https://graph.microsoft.com/v1.0/users/{0}/", (!string.IsNullOrEmpty(_server.Alias)) ? _server.Alias : _server.User);
         }
         // The bare users endpoint, compared case-insensitively, only needs the mailbox name and a
         // trailing slash appended.
         if (string.Compare(text, "https://graph.microsoft.com/v1.0/users/", true) == 0)
         {
-            return string.Format("{0}{1}/", text, (!string.IsNullOrEmpty(zvpyqcpl.Alias)) ? zvpyqcpl.Alias : zvpyqcpl.User);
+            return string.Format("{0}{1}/", text, (!string.IsNullOrEmpty(_server.Alias)) ? _server.Alias : _server.User);
         }
         // A value without any "/" is taken as a host name and gets the version and users path
         // appended, e.g. "graph.microsoft.com" becomes "graph.microsoft.com/v1.0/users/alias/".
         if (text.IndexOf("/") == -1)
         {
-            text += string.Format("/v1.0/users/{0}/", (!string.IsNullOrEmpty(zvpyqcpl.Alias)) ? zvpyqcpl.Alias : zvpyqcpl.User);
+            text += string.Format("/v1.0/users/{0}/", (!string.IsNullOrEmpty(_server.Alias)) ? _server.Alias : _server.User);
         }
         if (string.Compare(text, 0, "http", 0, "http".Length) != 0)
         {
@@ -105,11 +105,11 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
         }
         // Any other value containing "/" is used as given, so it must already end in "/" for the
         // message URLs to be well formed.
-        zvpyqcpr = text;
-        return zvpyqcpr;
+        _baseUrl = text;
+        return _baseUrl;
     }
 
-    private void zcyaioyn()
+    private void EnsureConnected()
     {
         // Every request checks this first and fails with socket error 10057 when the flag is not
         // set.
@@ -158,20 +158,20 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
     public IxneVexMail.MailInfo[] GetMailInfosEx(IxneVexMail.GetMailInfosParamType parameters)
     {
         // The synchronous listing forwards to the shared helper with true as its second argument.
-        return zcyaioyk(parameters, true);
+        return ListMailInfos(parameters, true);
     }
 
-    public bool zcyaioyo(int value)
+    public bool IsIdle(int value)
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public void zcyaioyp()
+    public void BreakIdle()
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }
 
-    public bool zcyaioyq()
+    public bool CheckGmailIdle()
     {
         throw new System.Exception("MsGraphApi protocol doesn't support this method!");
     }

@@ -1,24 +1,24 @@
 namespace IxneVexMail;
-internal partial class zwvtxldh : IMailProtocolHandler
+internal partial class GmailApiProtocol : IMailProtocolHandler
 {
-    private bool zmcvlxef;
-    private IxneVexMail.MailServer zmcvlxeg;
-    private zwjmhpxs zmcvlxeh;
-    private IxneVexMail.MailClient zmcvlxei;
-    private IxneVexMail.Imap4Folder[] zmcvlxej;
-    private string zmcvlxek = "INBOX";
-    private string zmcvlxel = "INBOX";
-    private string zmcvlxem;
+    private bool connected;
+    private IxneVexMail.MailServer mailServer;
+    private HttpTransport http;
+    private IxneVexMail.MailClient mailClient;
+    private IxneVexMail.Imap4Folder[] folders;
+    private string currentLabelId = "INBOX";
+    private string currentFolderPath = "INBOX";
+    private string baseUrl;
 
     public bool IsConnected
     {
         get
         {
-            return zmcvlxef;
+            return connected;
         }
         private set
         {
-            zmcvlxef = value;
+            connected = value;
         }
     }
 
@@ -26,36 +26,36 @@ internal partial class zwvtxldh : IMailProtocolHandler
     {
         get
         {
-            return zmcvlxel;
+            return currentFolderPath;
         }
     }
 
-    public zwvtxldh(IxneVexMail.MailClient client)
+    public GmailApiProtocol(IxneVexMail.MailClient client)
     {
-        zmcvlxei = client;
+        mailClient = client;
     }
 
     public void Close()
     {
-        zmcvlxem = null;
+        baseUrl = null;
         IsConnected = false;
         // Null-checked, so disconnecting twice does nothing more.
-        if (zmcvlxeh != null)
-            zmcvlxeh.zuuhwrcu();
-        zmcvlxeh = null;
+        if (http != null)
+            http.Close();
+        http = null;
     }
 
     public void Connect(IxneVexMail.MailServer server)
     {
-        // Any earlier connection is closed first. IsConnected turns true only if zlyptgzq returns
+        // Any earlier connection is closed first. IsConnected turns true only if ProbeInbox returns
         // without throwing.
         Close();
-        zmcvlxeh = new zwjmhpxs(zmcvlxei, server);
-        zmcvlxeg = server;
-        zlyptgzq();
+        http = new HttpTransport(mailClient, server);
+        mailServer = server;
+        ProbeInbox();
         IsConnected = true;
-        zmcvlxei.RaiseConnected();
-        zmcvlxei.RaiseAuthorized();
+        mailClient.RaiseConnected();
+        mailClient.RaiseAuthorized();
     }
 
     public void Append(IxneVexMail.Imap4Folder folder, byte[] content)
@@ -71,15 +71,15 @@ internal partial class zwvtxldh : IMailProtocolHandler
     public void Append(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
     {
         string action = BuildAppendRequest(folder, content, flags, internalDate);
-        zmcvlxeh.zuuhwrcn(action);
-        zmcvlxeh.zuuhwrcp();
+        http.SendData(action);
+        http.ReadResponse();
     }
 
     private string BuildAppendRequest(IxneVexMail.Imap4Folder folder, byte[] content, string flags, System.DateTime internalDate)
     {
-        string apiUrl = string.Format("{0}messages?internalDateSource=receivedTime", zpwwwynb);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "POST", "application/json");
+        string apiUrl = string.Format("{0}messages?internalDateSource=receivedTime", BaseUrl);
+        EnsureConnected();
+        SendRequest(apiUrl, "POST", "application/json");
         // The flag match ignores case, so "\Unread" or "\UNREAD" anywhere in flags adds the UNREAD
         // label. The shorter overloads pass an empty string, which gives a folder label only. A
         // null flags value throws here.
@@ -93,15 +93,15 @@ internal partial class zwvtxldh : IMailProtocolHandler
     public IxneVexMail.Imap4Folder CreateFolder(IxneVexMail.Imap4Folder parentFolder, string folderName)
     {
         string apiUrl = BuildCreateFolderRequest(parentFolder, folderName);
-        zmcvlxeh.zuuhwrcl(apiUrl);
-        return IxneVexMail.GmailApiResponse.ParseFolder(zmcvlxeh.zuuhwrcp());
+        http.SendCommand(apiUrl);
+        return IxneVexMail.GmailApiResponse.ParseFolder(http.ReadResponse());
     }
 
     private string BuildCreateFolderRequest(IxneVexMail.Imap4Folder parentFolder, string folderName)
     {
-        string apiUrl = string.Format("{0}labels", zpwwwynb);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "POST", "application/json");
+        string apiUrl = string.Format("{0}labels", BaseUrl);
+        EnsureConnected();
+        SendRequest(apiUrl, "POST", "application/json");
         // Nested labels are named by their full path. Parent "Work" and name "Reports" give
         // "Work/Reports".
         string fullName = parentFolder == null ? folderName : string.Format("{0}/{1}", parentFolder.ServerPath, folderName);
@@ -111,14 +111,14 @@ internal partial class zwvtxldh : IMailProtocolHandler
     public void DeleteFolder(IxneVexMail.Imap4Folder folder)
     {
         PrepareDeleteFolderRequest(folder);
-        zmcvlxeh.zuuhwrcp();
+        http.ReadResponse();
     }
 
     private void PrepareDeleteFolderRequest(IxneVexMail.Imap4Folder folder)
     {
-        string apiUrl = string.Format("{0}labels/{1}", zpwwwynb, folder.UID);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "DELETE", null);
+        string apiUrl = string.Format("{0}labels/{1}", BaseUrl, folder.UID);
+        EnsureConnected();
+        SendRequest(apiUrl, "DELETE", null);
     }
 
     public bool ExamineFolder(IxneVexMail.Imap4Folder folder)
@@ -127,7 +127,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
         try
         {
             PrepareSelectFolderRequest(folder);
-            zmcvlxeh.zuuhwrcp();
+            http.ReadResponse();
             return true;
         }
         catch { }
@@ -136,16 +136,16 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     private void PrepareSelectFolderRequest(IxneVexMail.Imap4Folder folder)
     {
-        string apiUrl = string.Format("{0}labels/{1}", zpwwwynb, folder.UID);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "GET", null);
+        string apiUrl = string.Format("{0}labels/{1}", BaseUrl, folder.UID);
+        EnsureConnected();
+        SendRequest(apiUrl, "GET", null);
     }
 
     public void RenameFolder(IxneVexMail.Imap4Folder folder, string newName)
     {
         string apiUrl = BuildRenameFolderRequest(folder, newName);
-        zmcvlxeh.zuuhwrcl(apiUrl);
-        zmcvlxeh.zuuhwrcp();
+        http.SendCommand(apiUrl);
+        http.ReadResponse();
         // This runs after the response is read, so a failure on the server leaves the local folder
         // name unchanged.
         folder.Rename(newName);
@@ -153,9 +153,9 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     private string BuildRenameFolderRequest(IxneVexMail.Imap4Folder folder, string newName)
     {
-        string apiUrl = string.Format("{0}labels/{1}", zpwwwynb, folder.UID);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "PATCH", "application/json");
+        string apiUrl = string.Format("{0}labels/{1}", BaseUrl, folder.UID);
+        EnsureConnected();
+        SendRequest(apiUrl, "PATCH", "application/json");
         int index = folder.ServerPath.LastIndexOf('/');
         // Only the last path segment is replaced, so "Work/Old" renamed to "New" becomes
         // "Work/New". A path with no '/' becomes newName alone.
@@ -170,16 +170,16 @@ internal partial class zwvtxldh : IMailProtocolHandler
     public int GetMailCount()
     {
         PrepareMailCountRequest();
-        return IxneVexMail.GmailApiResponse.ParseGetMailCount(zmcvlxeh.zuuhwrcp());
+        return IxneVexMail.GmailApiResponse.ParseGetMailCount(http.ReadResponse());
     }
 
     private void PrepareMailCountRequest()
     {
-        // The count uses the label held in zmcvlxek, which starts as INBOX, not a folder passed by
+        // The count uses the label held in currentLabelId, which starts as INBOX, not a folder passed by
         // the caller.
-        string apiUrl = string.Format("{0}labels/{1}", zpwwwynb, zmcvlxek);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "GET", null);
+        string apiUrl = string.Format("{0}labels/{1}", BaseUrl, currentLabelId);
+        EnsureConnected();
+        SendRequest(apiUrl, "GET", null);
     }
 
     public void Copy(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
@@ -187,32 +187,32 @@ internal partial class zwvtxldh : IMailProtocolHandler
         // The Build methods return the request body. It must be written before the response is
         // read.
         string apiUrl = BuildCopyRequest(info, destFolder);
-        zmcvlxeh.zuuhwrcl(apiUrl);
-        zmcvlxeh.zuuhwrcp();
+        http.SendCommand(apiUrl);
+        http.ReadResponse();
     }
 
     private string BuildCopyRequest(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
     {
-        string apiUrl = string.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "POST", "application/json");
+        string apiUrl = string.Format("{0}messages/{1}/modify", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(apiUrl, "POST", "application/json");
         return GmailRequestBody.BuildAddLabel(destFolder.UID);
     }
 
     public void Move(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
     {
         string apiUrl = BuildMoveRequest(info, destFolder);
-        zmcvlxeh.zuuhwrcl(apiUrl);
-        zmcvlxeh.zuuhwrcp();
+        http.SendCommand(apiUrl);
+        http.ReadResponse();
     }
 
     private string BuildMoveRequest(IxneVexMail.MailInfo info, IxneVexMail.Imap4Folder destFolder)
     {
-        string apiUrl = string.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "POST", "application/json");
-        // Unlike copy, move passes the current label zmcvlxek as well as the destination.
-        return GmailRequestBody.BuildMoveLabel(zmcvlxek, destFolder.UID);
+        string apiUrl = string.Format("{0}messages/{1}/modify", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(apiUrl, "POST", "application/json");
+        // Unlike copy, move passes the current label currentLabelId as well as the destination.
+        return GmailRequestBody.BuildMoveLabel(currentLabelId, destFolder.UID);
     }
 
     public void MarkAsRead(IxneVexMail.MailInfo info, bool read)
@@ -223,8 +223,8 @@ internal partial class zwvtxldh : IMailProtocolHandler
         if (info.Read == read)
             return;
         string apiUrl = BuildReadFlagRequest(info, read);
-        zmcvlxeh.zuuhwrcl(apiUrl);
-        zmcvlxeh.zuuhwrcp();
+        http.SendCommand(apiUrl);
+        http.ReadResponse();
         // This runs only after the modify response has been read, so a failed request leaves
         // info.Read at the server's value.
         info.Read = read;
@@ -232,43 +232,43 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     private string BuildReadFlagRequest(IxneVexMail.MailInfo info, bool read)
     {
-        string apiUrl = string.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "POST", "application/json");
+        string apiUrl = string.Format("{0}messages/{1}/modify", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(apiUrl, "POST", "application/json");
         return GmailRequestBody.BuildReadState(read);
     }
 
     private bool IsMailRead(IxneVexMail.MailInfo info)
     {
         PrepareMinimalMailRequest(info);
-        return IxneVexMail.GmailApiResponse.ParseMailInfo(zmcvlxeh.zuuhwrcp(), false).Read;
+        return IxneVexMail.GmailApiResponse.ParseMailInfo(http.ReadResponse(), false).Read;
     }
 
     private void PrepareMinimalMailRequest(IxneVexMail.MailInfo info)
     {
-        string apiUrl = string.Format("{0}messages/{1}?format=minimal", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "GET", null);
+        string apiUrl = string.Format("{0}messages/{1}?format=minimal", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(apiUrl, "GET", null);
     }
 
     public void Delete(IxneVexMail.MailInfo info)
     {
         PrepareDeleteMailRequest(info);
-        zmcvlxeh.zuuhwrcp();
+        http.ReadResponse();
     }
 
     private void PrepareDeleteMailRequest(IxneVexMail.MailInfo info)
     {
-        string apiUrl = string.Format("{0}messages/{1}", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "DELETE", null);
+        string apiUrl = string.Format("{0}messages/{1}", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(apiUrl, "DELETE", null);
     }
 
     public IxneVexMail.Mail GetMail(IxneVexMail.MailInfo info)
     {
         PrepareRawMailRequest(info);
-        byte[] mailSource = IxneVexMail.GmailApiResponse.ParseGetMail(zmcvlxeh.zuuhwrcs(info));
-        IxneVexMail.Mail mail = zmcvlxei.ParseMail(mailSource);
+        byte[] mailSource = IxneVexMail.GmailApiResponse.ParseGetMail(http.ReadMailText(info));
+        IxneVexMail.Mail mail = mailClient.ParseMail(mailSource);
         // Size is the length of the decoded raw source, set only after parsing succeeds.
         info.Size = mailSource.Length;
         return mail;
@@ -276,14 +276,14 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     private void PrepareRawMailRequest(IxneVexMail.MailInfo info)
     {
-        string apiUrl = string.Format("{0}messages/{1}?format=raw", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(apiUrl, "GET", null);
+        string apiUrl = string.Format("{0}messages/{1}?format=raw", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(apiUrl, "GET", null);
     }
 
     public byte[] GetMailHeader(IxneVexMail.MailInfo info)
     {
-        zlyptgzi(info);
-        return IxneVexMail.GmailApiResponse.ParseGetMailHeader(zmcvlxeh.zuuhwrcs(info));
+        PrepareMetadataRequest(info);
+        return IxneVexMail.GmailApiResponse.ParseGetMailHeader(http.ReadMailText(info));
     }
 }

@@ -8,40 +8,40 @@ namespace IxneVexMail
 {
     internal partial class MsGraphProtocol : IMailProtocolHandler
     {
-        private bool zvpyqcpk = false;
+        private bool _connected = false;
         public bool IsConnected
         {
-            get { return zvpyqcpk; }
-            private set { zvpyqcpk = value; }
+            get { return _connected; }
+            private set { _connected = value; }
         }
-        private MailServer zvpyqcpl = null;
-        private zwjmhpxs zvpyqcpm = null;
+        private MailServer _server = null;
+        private HttpTransport _http = null;
 
-        private MailClient zvpyqcpn = null;
+        private MailClient _client = null;
 
-        private Imap4Folder[] zvpyqcpo = null;
+        private Imap4Folder[] _folders = null;
         /// <summary>
         /// Folder id used in folder-scoped requests; starts as the well-known name "inbox" until a
         /// listing or a selection replaces it with a real id.
         /// </summary>
-        private string zvpyqcpp = "inbox";
+        private string _selectedFolderId = "inbox";
         /// <summary>
-        /// Full path of the selected folder, reported through DefaultFolderName; kept in step with zvpyqcpp.
+        /// Full path of the selected folder, reported through DefaultFolderName; kept in step with _selectedFolderId.
         /// </summary>
-        private string zvpyqcpq = "inbox";
+        private string _selectedFolderPath = "inbox";
         public string DefaultFolderName
         {
             get
             {
-                return zvpyqcpq;
+                return _selectedFolderPath;
             }
         }
 
-        private string zvpyqcpr = null;
+        private string _baseUrl = null;
 
         public MsGraphProtocol(MailClient oClient)
         {
-            zvpyqcpn = oClient;
+            _client = oClient;
         }
 
         /// <summary>
@@ -53,13 +53,13 @@ namespace IxneVexMail
         {
             string body = null;
             MailInfo info = null;
-            string url = String.Format("{0}messages", zserjuwh);
-            zcyaioyn();
+            string url = String.Format("{0}messages", BaseUrl);
+            EnsureConnected();
 
-            zcyaioyl(url, "POST", "text/plain");
+            SendRequest(url, "POST", "text/plain");
             body = Convert.ToBase64String(oBuffer);
-            zvpyqcpm.zuuhwrcn(body);
-            info = GraphApi.ParseMailInfo(zvpyqcpm.zuuhwrcp(), false);
+            _http.SendData(body);
+            info = GraphApi.ParseMailInfo(_http.ReadResponse(), false);
             Move(info, oFolder);
         }
 
@@ -84,13 +84,13 @@ namespace IxneVexMail
         /// </summary>
         public void Close()
         {
-            zvpyqcpr = null;
+            _baseUrl = null;
             IsConnected = false;
 
-            if (zvpyqcpm != null)
+            if (_http != null)
             {
-                zvpyqcpm.zuuhwrcu();
-                zvpyqcpm = null;
+                _http.Close();
+                _http = null;
             }
         }
 
@@ -101,36 +101,36 @@ namespace IxneVexMail
         public void Connect(MailServer oServer)
         {
             Close();
-            zvpyqcpm = new zwjmhpxs(zvpyqcpn, oServer);
-            zvpyqcpl = oServer;
-            zcyaioyi();
+            _http = new HttpTransport(_client, oServer);
+            _server = oServer;
+            VerifyInbox();
             IsConnected = true;
-            zvpyqcpn.RaiseConnected();
-            zvpyqcpn.RaiseAuthorized();
+            _client.RaiseConnected();
+            _client.RaiseAuthorized();
         }
 
         public Imap4Folder[] GetFolders()
         {
-            zcyaioyn();
-            return zcyaioyj(null, true).ToArray();
+            EnsureConnected();
+            return ListChildFolders(null, true).ToArray();
         }
 
-        private void zcyaioyi()
+        private void VerifyInbox()
         {
-            string url = String.Format("{0}mailFolders/inbox", zserjuwh);
-            zcyaioyl(url, "GET", null);
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}mailFolders/inbox", BaseUrl);
+            SendRequest(url, "GET", null);
+            _http.ReadResponse();
         }
 
-        private List<Imap4Folder> zcyaioyj(string pFolderUid, bool topLevel)
+        private List<Imap4Folder> ListChildFolders(string pFolderUid, bool topLevel)
         {
             string url = 
                 !String.IsNullOrEmpty(pFolderUid) ? 
-                String.Format("{0}mailFolders/{1}/childFolders?$top=128", zserjuwh, pFolderUid) : 
-                String.Format("{0}mailFolders?$top=128", zserjuwh);
+                String.Format("{0}mailFolders/{1}/childFolders?$top=128", BaseUrl, pFolderUid) : 
+                String.Format("{0}mailFolders?$top=128", BaseUrl);
 
-            zcyaioyl(url, "GET", null);
-            List<Imap4Folder> folders = GraphFolderParser.ParseFolders(zvpyqcpm.zuuhwrcp());
+            SendRequest(url, "GET", null);
+            List<Imap4Folder> folders = GraphFolderParser.ParseFolders(_http.ReadResponse());
             for (int i = 0; i < folders.Count; i++)
             {
                 Imap4Folder f = folders[i];
@@ -138,7 +138,7 @@ namespace IxneVexMail
                 // for at most 128 folders.
                 if (f.HasChildren)
                 {
-                    f.SubFolderList = zcyaioyj(f.UID, false);
+                    f.SubFolderList = ListChildFolders(f.UID, false);
                 }
 
                 f.RefreshSubFolders();
@@ -149,8 +149,8 @@ namespace IxneVexMail
                 {
                     if (String.Compare(f.Name, "inbox", true) == 0)
                     {
-                        this.zvpyqcpq = f.FullPath;
-                        this.zvpyqcpp = f.UID;
+                        this._selectedFolderPath = f.FullPath;
+                        this._selectedFolderId = f.UID;
                     }
                 }
             }
@@ -160,11 +160,11 @@ namespace IxneVexMail
 
         public void Copy(MailInfo oInfo, Imap4Folder oNewFolder)
         {
-            string url = String.Format("{0}messages/{1}/copy", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "POST", "application/json");
-            zvpyqcpm.zuuhwrcl(GraphMessageRequest.CopyJson(oNewFolder.UID));
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}messages/{1}/copy", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "POST", "application/json");
+            _http.SendCommand(GraphMessageRequest.CopyJson(oNewFolder.UID));
+            _http.ReadResponse();
         }
 
         public Imap4Folder CreateFolder(Imap4Folder oFolder, string folderName)
@@ -172,33 +172,33 @@ namespace IxneVexMail
             string url = null;
             if (oFolder == null)
             {
-                url = String.Format("{0}mailFolders", zserjuwh);
+                url = String.Format("{0}mailFolders", BaseUrl);
             }
             else
             {
-                url = String.Format("{0}mailFolders/{1}/childFolders", zserjuwh, oFolder.UID);
+                url = String.Format("{0}mailFolders/{1}/childFolders", BaseUrl, oFolder.UID);
             }
 
-            zcyaioyn();
-            zcyaioyl(url, "POST", "application/json");
-            zvpyqcpm.zuuhwrcl(GraphFolderRequest.CreateFolderJson(folderName));
-            return GraphFolderParser.ParseFolder(zvpyqcpm.zuuhwrcp());
+            EnsureConnected();
+            SendRequest(url, "POST", "application/json");
+            _http.SendCommand(GraphFolderRequest.CreateFolderJson(folderName));
+            return GraphFolderParser.ParseFolder(_http.ReadResponse());
         }
 
         public void Delete(MailInfo oInfo)
         {
-            string url = String.Format("{0}messages/{1}", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "DELETE", null);
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}messages/{1}", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "DELETE", null);
+            _http.ReadResponse();
         }
 
         public void DeleteFolder(Imap4Folder folder)
         {
-            string url = String.Format("{0}mailFolders/{1}", zserjuwh, folder.UID);
-            zcyaioyn();
-            zcyaioyl(url, "DELETE", null);
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}mailFolders/{1}", BaseUrl, folder.UID);
+            EnsureConnected();
+            SendRequest(url, "DELETE", null);
+            _http.ReadResponse();
 
         }
 
@@ -209,10 +209,10 @@ namespace IxneVexMail
         {
             try
             {
-                string url = String.Format("{0}mailFolders/{1}", zserjuwh, folder.UID);
-                zcyaioyn();
-                zcyaioyl(url, "GET", null);
-                zvpyqcpm.zuuhwrcp();
+                string url = String.Format("{0}mailFolders/{1}", BaseUrl, folder.UID);
+                EnsureConnected();
+                SendRequest(url, "GET", null);
+                _http.ReadResponse();
 
                 return true;
             }
@@ -228,10 +228,10 @@ namespace IxneVexMail
 
         public CategoryCollection GetMailCategories(MailInfo oInfo)
         {
-            string url = String.Format("{0}messages/{1}/?$select=categories", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "GET", null);
-            CategoryCollection cs = GraphFolderParser.ParseCategories(zvpyqcpm.zuuhwrcp());
+            string url = String.Format("{0}messages/{1}/?$select=categories", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "GET", null);
+            CategoryCollection cs = GraphFolderParser.ParseCategories(_http.ReadResponse());
             // Replaces the categories on the info with a fresh copy of what the server returned.
             oInfo.Categories = new CategoryCollection();
             for (int i = 0; i < cs.Count; i++)
@@ -248,11 +248,11 @@ namespace IxneVexMail
 
         public Mail GetMail(MailInfo oInfo)
         {
-            string url = string.Format("{0}messages/{1}/$value", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "GET", null);
-            byte[] buffer = zvpyqcpm.zuuhwrct(oInfo);
-            var oMail = zvpyqcpn.ParseMail(buffer);
+            string url = string.Format("{0}messages/{1}/$value", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "GET", null);
+            byte[] buffer = _http.ReadMailData(oInfo);
+            var oMail = _client.ParseMail(buffer);
             // Size is taken from the downloaded bytes, which may differ from the size reported in
             // the listing.
             oInfo.Size = buffer.Length;
@@ -264,31 +264,31 @@ namespace IxneVexMail
         /// </summary>
         public int GetMailCount()
         {
-            string url = String.Format("{0}mailFolders/{1}", zserjuwh, this.zvpyqcpp);
-            zcyaioyn();
-            zcyaioyl(url, "GET", null);
-            int ic = GraphFolderParser.ParseTotalItemCount(zvpyqcpm.zuuhwrcp());
+            string url = String.Format("{0}mailFolders/{1}", BaseUrl, this._selectedFolderId);
+            EnsureConnected();
+            SendRequest(url, "GET", null);
+            int ic = GraphFolderParser.ParseTotalItemCount(_http.ReadResponse());
             return ic;
 
         }
 
         public byte[] GetMailHeader(MailInfo oInfo)
         {
-            string url = String.Format("{0}messages/{1}/?$select=internetMessageHeaders,from,toRecipients,ccRecipients", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "GET", null);
-            var m = zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}messages/{1}/?$select=internetMessageHeaders,from,toRecipients,ccRecipients", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "GET", null);
+            var m = _http.ReadResponse();
             return GraphApi.ParseHeaderFields(m);
         }
 
         public MailInfo[] GetMailInfos(GetMailInfosParamType param)
         {
-            return zcyaioyk(param, false);
+            return ListMailInfos(param, false);
         }
 
-        private MailInfo[] zcyaioyk(GetMailInfosParamType param, bool withDetails)
+        private MailInfo[] ListMailInfos(GetMailInfosParamType param, bool withDetails)
         {
-            this.zcyaioyn();
+            this.EnsureConnected();
 
             string selects = withDetails
                 ? "id,isRead,receivedDateTime,subject,sender,from,replyTo,toRecipients,ccRecipients,internetMessageId"
@@ -307,8 +307,8 @@ namespace IxneVexMail
             // With IncludeAllFolders the query runs against the whole mailbox root; otherwise it
             // is scoped to the folder whose id is currently selected.
             string folders = (param.GetMailInfosOptions & GetMailInfosOptionType.IncludeAllFolders) == GetMailInfosOptionType.IncludeAllFolders ?
-                this.zserjuwh :
-                String.Format("{0}mailFolders/{1}/", this.zserjuwh, this.zvpyqcpp);
+                this.BaseUrl :
+                String.Format("{0}mailFolders/{1}/", this.BaseUrl, this._selectedFolderId);
 
             // The expand clause asks for the extended property 0x0E08 so each message's size
             // arrives with the listing; the detailed listing asks 100 per page, the short one 500.
@@ -324,8 +324,8 @@ namespace IxneVexMail
             // call collects every page; results accumulate in the shared list.
             while (!String.IsNullOrEmpty(url))
             {
-                zcyaioyl(url, "GET", null);
-                url = GraphApi.ParseList(zvpyqcpm.zuuhwrcp(), withDetails, ref mailInfos);
+                SendRequest(url, "GET", null);
+                url = GraphApi.ParseList(_http.ReadResponse(), withDetails, ref mailInfos);
             }
 
             return mailInfos.ToArray();
@@ -334,7 +334,7 @@ namespace IxneVexMail
         public void Logout()
         {
             Close();
-            zvpyqcpn.RaiseQuit();
+            _client.RaiseQuit();
         }
 
         /// <summary>
@@ -348,21 +348,21 @@ namespace IxneVexMail
                 return;
             }
 
-            string url = String.Format("{0}messages/{1}/", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "PATCH", "application/json");
-            zvpyqcpm.zuuhwrcl(GraphMessageRequest.ReadFlagJson(bValue));
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}messages/{1}/", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "PATCH", "application/json");
+            _http.SendCommand(GraphMessageRequest.ReadFlagJson(bValue));
+            _http.ReadResponse();
             oInfo.Read = bValue;
         }
 
         public void Move(MailInfo oInfo, Imap4Folder oFolder)
         {
-            string url = String.Format("{0}messages/{1}/move", zserjuwh, oInfo.UIDL);
-            zcyaioyn();
-            zcyaioyl(url, "POST", "application/json");
-            zvpyqcpm.zuuhwrcl(GraphMessageRequest.MoveJson(oFolder.UID));
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}messages/{1}/move", BaseUrl, oInfo.UIDL);
+            EnsureConnected();
+            SendRequest(url, "POST", "application/json");
+            _http.SendCommand(GraphMessageRequest.MoveJson(oFolder.UID));
+            _http.ReadResponse();
         }
 
         public void Noop()
@@ -372,16 +372,16 @@ namespace IxneVexMail
         public void Quit()
         {
             Close();
-            zvpyqcpn.RaiseQuit();
+            _client.RaiseQuit();
         }
 
         public void RenameFolder(Imap4Folder oFolder, string newfolderName)
         {
-            string url = String.Format("{0}mailFolders/{1}", zserjuwh, oFolder.UID);
-            zcyaioyn();
-            zcyaioyl(url, "PATCH", "application/json");
-            zvpyqcpm.zuuhwrcl(GraphFolderRequest.RenameFolderJson(newfolderName));
-            zvpyqcpm.zuuhwrcp();
+            string url = String.Format("{0}mailFolders/{1}", BaseUrl, oFolder.UID);
+            EnsureConnected();
+            SendRequest(url, "PATCH", "application/json");
+            _http.SendCommand(GraphFolderRequest.RenameFolderJson(newfolderName));
+            _http.ReadResponse();
             // The local folder name is changed only after the server accepts the rename.
             oFolder.Rename(newfolderName);
         }
@@ -395,9 +395,9 @@ namespace IxneVexMail
         /// </summary>
         public void SelectFolder(Imap4Folder oFolder)
         {
-            zcyaioyn();
-            zvpyqcpp = oFolder.UID;
-            zvpyqcpq = oFolder.FullPath;
+            EnsureConnected();
+            _selectedFolderId = oFolder.UID;
+            _selectedFolderPath = oFolder.FullPath;
         }
     }
 }

@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using IxneVexMail;
 namespace IxneVexMail;
 
-internal partial class zwvtxldh : IMailProtocolHandler
+internal partial class GmailApiProtocol : IMailProtocolHandler
 {
-    private void zlyptgzi(MailInfo info)
+    private void PrepareMetadataRequest(MailInfo info)
     {
-        string strUrl = String.Format("{0}messages/{1}?format=metadata", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(strUrl, "GET", null);
+        string strUrl = String.Format("{0}messages/{1}?format=metadata", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(strUrl, "GET", null);
     }
 
     public void Noop()
@@ -20,13 +20,13 @@ internal partial class zwvtxldh : IMailProtocolHandler
     public void Quit()
     {
         Close();
-        zmcvlxei.RaiseQuit();
+        mailClient.RaiseQuit();
     }
 
     public void Logout()
     {
         Close();
-        zmcvlxei.RaiseQuit();
+        mailClient.RaiseQuit();
     }
 
     public void Reset()
@@ -45,10 +45,10 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     public void SelectFolder(Imap4Folder folder)
     {
-        zlyptgzt();
+        EnsureConnected();
 
-        zmcvlxel = folder.FullPath;
-        zmcvlxek = folder.UID;
+        currentFolderPath = folder.FullPath;
+        currentLabelId = folder.UID;
     }
 
     /// <summary>
@@ -58,7 +58,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
     /// </summary>
     public MailInfo[] GetMailInfos(GetMailInfosParamType param)
     {
-        MailInfo[] arrayMailInfo = zlyptgzj(param, false);
+        MailInfo[] arrayMailInfo = ListMailInfos(param, false);
 
         for (int i = 0; i < arrayMailInfo.Length; i++)
         {
@@ -89,7 +89,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
         }
 
         //Check unread mails
-        MailInfo[] unreadInfos = zlyptgzj(param, true);
+        MailInfo[] unreadInfos = ListMailInfos(param, true);
 
         // A second, unread-only listing with the same filter decides Read. Only entries whose UIDL
         // appears there are set to false; the rest keep the value the parser gave them. A repeated
@@ -126,12 +126,12 @@ internal partial class zwvtxldh : IMailProtocolHandler
     /// labelIds is left empty when IncludeAllFolders is set; otherwise it is the UID stored by
     /// SelectFolder.
     /// </summary>
-    private MailInfo[] zlyptgzj(GetMailInfosParamType param, bool unreadOnly)
+    private MailInfo[] ListMailInfos(GetMailInfosParamType param, bool unreadOnly)
     {
-        zlyptgzt();
+        EnsureConnected();
 
         int fetchCount = 100;
-        string strFolder = ((param.GetMailInfosOptions & GetMailInfosOptionType.IncludeAllFolders) == GetMailInfosOptionType.IncludeAllFolders) ? String.Empty : zmcvlxek;
+        string strFolder = ((param.GetMailInfosOptions & GetMailInfosOptionType.IncludeAllFolders) == GetMailInfosOptionType.IncludeAllFolders) ? String.Empty : currentLabelId;
         string strSearch = param.BuildGmailQuery();
 
         // Unread filtering is appended to the query, e.g. "from:bob" becomes "from:bob is:unread".
@@ -147,7 +147,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
             }
         }
 
-        string strUrl = String.Format("{0}messages?maxResults={1}&labelIds={2}&q={3}", zpwwwynb, fetchCount, strFolder, strSearch);
+        string strUrl = String.Format("{0}messages?maxResults={1}&labelIds={2}&q={3}", BaseUrl, fetchCount, strFolder, strSearch);
 
         List<MailInfo> listMailInfo = new List<MailInfo>();
 
@@ -155,8 +155,8 @@ internal partial class zwvtxldh : IMailProtocolHandler
         //Enumerate all messages in the specified label using the nextPageToken parameter
         while (!String.IsNullOrEmpty(strUrl))
         {
-            zlyptgzr(strUrl, "GET", null);
-            string nextPageToken = GmailApiResponse.ParseMailInfos(zmcvlxeh.zuuhwrcp(), false, ref listMailInfo);
+            SendRequest(strUrl, "GET", null);
+            string nextPageToken = GmailApiResponse.ParseMailInfos(http.ReadResponse(), false, ref listMailInfo);
 
             if (String.IsNullOrEmpty(nextPageToken))
             {
@@ -165,7 +165,7 @@ internal partial class zwvtxldh : IMailProtocolHandler
             else
             {
                 // Every later page repeats the same query and label and only adds pageToken.
-                strUrl = String.Format("{0}messages?maxResults={1}&labelIds={2}&q={3}&pageToken={4}", zpwwwynb, fetchCount, strFolder, strSearch, nextPageToken);
+                strUrl = String.Format("{0}messages?maxResults={1}&labelIds={2}&q={3}&pageToken={4}", BaseUrl, fetchCount, strFolder, strSearch, nextPageToken);
             }
         }
 
@@ -179,19 +179,19 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     public CategoryCollection GetMailCategories(MailInfo info)
     {
-        zlyptgzk(info);
-        info.Categories = GmailApiResponse.ParseCategories(zmcvlxeh.zuuhwrcp());
+        PrepareCategoriesRequest(info);
+        info.Categories = GmailApiResponse.ParseCategories(http.ReadResponse());
         return info.Categories;
     }
 
     /// <summary>
     /// format=minimal is enough here because only the labels are parsed from the reply.
     /// </summary>
-    private void zlyptgzk(MailInfo info)
+    private void PrepareCategoriesRequest(MailInfo info)
     {
-        string strUrl = String.Format("{0}messages/{1}?format=minimal", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(strUrl, "GET", null);
+        string strUrl = String.Format("{0}messages/{1}?format=minimal", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(strUrl, "GET", null);
     }
 
     /// <summary>
@@ -203,11 +203,11 @@ internal partial class zwvtxldh : IMailProtocolHandler
     {
         CategoryCollection origin_categories = GetMailCategories(info);
 
-        string strUrl = String.Format("{0}messages/{1}/modify", zpwwwynb, info.UIDL);
-        zlyptgzt();
-        zlyptgzr(strUrl, "POST", "application/json");
-        zmcvlxeh.zuuhwrcl(GmailRequestBody.BuildCategoryChange(origin_categories, categories));
-        zmcvlxeh.zuuhwrcp();
+        string strUrl = String.Format("{0}messages/{1}/modify", BaseUrl, info.UIDL);
+        EnsureConnected();
+        SendRequest(strUrl, "POST", "application/json");
+        http.SendCommand(GmailRequestBody.BuildCategoryChange(origin_categories, categories));
+        http.ReadResponse();
         info.Categories = categories;
     }
 
@@ -256,17 +256,17 @@ internal partial class zwvtxldh : IMailProtocolHandler
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public bool zlyptgzl(int value)
+    public bool IsIdle(int value)
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public void zlyptgzm()
+    public void BreakIdle()
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
 
-    public bool zlyptgzn()
+    public bool CheckGmailIdle()
     {
         throw new Exception("GmailApi protocol doesn't support this method!");
     }
@@ -278,14 +278,14 @@ internal partial class zwvtxldh : IMailProtocolHandler
 
     public Imap4Folder[] GetFolders()
     {
-        return zlyptgzp().ToArray();
+        return GetFolderTree().ToArray();
     }
 
     /// <summary>
     /// Builds the folder tree from the flat label list. Entries are keyed by ServerPath ignoring
     /// case, and the first entry for a path wins.
     /// </summary>
-    private List<Imap4Folder> zlyptgzo(IEnumerable<Imap4Folder> enumerable)
+    private List<Imap4Folder> BuildFolderTree(IEnumerable<Imap4Folder> enumerable)
     {
         Dictionary<string, Imap4Folder> dictFolder = new Dictionary<string, Imap4Folder>(StringComparer.OrdinalIgnoreCase);
         foreach (Imap4Folder folder in enumerable)
@@ -371,69 +371,69 @@ internal partial class zwvtxldh : IMailProtocolHandler
         return listFolder;
     }
 
-    private List<Imap4Folder> zlyptgzp()
+    private List<Imap4Folder> GetFolderTree()
     {
-        string strUrl = String.Format("{0}labels", zpwwwynb);
+        string strUrl = String.Format("{0}labels", BaseUrl);
 
-        zlyptgzr(strUrl, "GET", null);
-        List<Imap4Folder> listFolder = GmailApiResponse.ParseFolders(zmcvlxeh.zuuhwrcp());
+        SendRequest(strUrl, "GET", null);
+        List<Imap4Folder> listFolder = GmailApiResponse.ParseFolders(http.ReadResponse());
 
-        return zlyptgzo(listFolder);
+        return BuildFolderTree(listFolder);
     }
 
-    private void zlyptgzq()
+    private void ProbeInbox()
     {
-        string strUrl = String.Format("{0}labels/INBOX", zpwwwynb);
-        zlyptgzr(strUrl, "GET", null);
-        zmcvlxeh.zuuhwrcp();
+        string strUrl = String.Format("{0}labels/INBOX", BaseUrl);
+        SendRequest(strUrl, "GET", null);
+        http.ReadResponse();
     }
 
     /// <summary>
     /// ContentType is left untouched when none is given, as for GET.
     /// </summary>
-    private void zlyptgzr(string strUrl, string strMethod, string strContentType)
+    private void SendRequest(string strUrl, string strMethod, string strContentType)
     {
-        zmcvlxeh.zuuhwrci(strUrl);
-        zmcvlxeh.zormakjl.Method = strMethod;
+        http.OpenGet(strUrl);
+        http.Request.Method = strMethod;
         if (!String.IsNullOrEmpty(strContentType))
         {
-            zmcvlxeh.zormakjl.ContentType = strContentType;
+            http.Request.ContentType = strContentType;
         }
-        zmcvlxeh.zuuhwrck();
+        http.Connect();
     }
 
-    private string zpwwwynb
+    private string BaseUrl
     {
         get
         {
-            if (this.zmcvlxem != null)
+            if (this.baseUrl != null)
             {
-                return this.zmcvlxem;
+                return this.baseUrl;
             }
             else
             {
-                return zlyptgzs();
+                return BuildBaseUrl();
             }
         }
     }
 
-    private string zlyptgzs()
+    private string BuildBaseUrl()
     {
-        string strServer = zmcvlxeg.Server;
+        string strServer = mailServer.Server;
         if (String.IsNullOrEmpty(strServer))
         {
-            return String.Format("https://gmail.googleapis.com/gmail/v1/users/{0}/", (!String.IsNullOrEmpty(zmcvlxeg.Alias)) ? zmcvlxeg.Alias : zmcvlxeg.User);
+            return String.Format("https://gmail.googleapis.com/gmail/v1/users/{0}/", (!String.IsNullOrEmpty(mailServer.Alias)) ? mailServer.Alias : mailServer.User);
         }
 
         if (String.Compare(strServer, "https://gmail.googleapis.com/gmail/v1/users/", true) == 0)
         {
-            return String.Format("{0}{1}/", strServer, (!String.IsNullOrEmpty(zmcvlxeg.Alias)) ? zmcvlxeg.Alias : zmcvlxeg.User);
+            return String.Format("{0}{1}/", strServer, (!String.IsNullOrEmpty(mailServer.Alias)) ? mailServer.Alias : mailServer.User);
         }
 
         //if it is not well-format URL, append gmail URL, e.g. server = gmail.googleapis.com
         if (strServer.IndexOf("/") == -1)
         {
-            strServer += String.Format("/gmail/v1/users/{0}/", (!String.IsNullOrEmpty(zmcvlxeg.Alias)) ? zmcvlxeg.Alias : zmcvlxeg.User);
+            strServer += String.Format("/gmail/v1/users/{0}/", (!String.IsNullOrEmpty(mailServer.Alias)) ? mailServer.Alias : mailServer.User);
         }
 
         if (String.Compare(strServer, 0, "http", 0, "http".Length) != 0)
@@ -441,16 +441,16 @@ internal partial class zwvtxldh : IMailProtocolHandler
             strServer = "https://" + strServer;
         }
 
-        // Only this path caches; the two earlier returns are rebuilt on each access of zpwwwynb.
-        zmcvlxem = strServer;
-        return zmcvlxem;
+        // Only this path caches; the two earlier returns are rebuilt on each access of BaseUrl.
+        baseUrl = strServer;
+        return baseUrl;
     }
 
     /// <summary>
     /// Without a connection, callers fail here with a SocketException of code NotConnected before
     /// any request is sent.
     /// </summary>
-    private void zlyptgzt()
+    private void EnsureConnected()
     {
         if (!IsConnected)
         {

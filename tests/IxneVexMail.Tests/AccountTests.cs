@@ -1,5 +1,5 @@
 // Tests of the account data and stores of IxneVexMail through the public classes:
-// job 17 (OAuth token response: parse, save, load) and job 16 (the UIDL store).
+// the OAuth token response (parse, save, load) and the UIDL store.
 using System;
 using System.IO;
 using System.Text;

@@ -1,4 +1,4 @@
-// Tests of the mailbox jobs over the HTTP protocols (PLAN jobs 7 and 8) through the public MailClient,
+// Tests of the mailbox features over the HTTP protocols through the public MailClient,
 // MailServer and Mail, against the stand-in servers of stubs/HttpMailServers, started in process on
 // 127.0.0.1. Each test fills its own stand-in and checks what the server holds afterwards. MailClient and
 // Mail start behind their licence checks (no key: a downloaded mail's subject carries the trial notice,

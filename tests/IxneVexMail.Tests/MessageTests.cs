@@ -6,7 +6,7 @@ using Xunit;
 
 namespace IxneVexMail.Tests
 {
-    // The message jobs (PLAN 10 to 13) through the public Mail and MailReport. Every Mail here is
+    // The message features through the public Mail and MailReport. Every Mail here is
     // made with a code that is no licence key, so the tests run behind the licence check: the parse
     // marks the subject the way the code does for an unlicensed copy, and the tests allow for it.
     public class MessageTests

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IxneVexMail.Tests
 {
-    // PLAN job 15: read an Outlook .msg through the code's reader (MsgReadProcessor) over SStorage,
+    // Reads an Outlook .msg through the code's reader (MsgReadProcessor) over SStorage,
     // whose compound-storage work OpenMcdf does. The .msg is written here with OpenMcdf, under the
     // MAPI stream names the reader reads. No Mail is made here, so no licence check is passed.
     public class MsgTests

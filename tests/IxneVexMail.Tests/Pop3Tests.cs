@@ -1,4 +1,4 @@
-// Tests of the POP3 jobs (PLAN jobs 1, 2, 3, 4 and 16) through the public MailClient, MailServer and Mail,
+// Tests of POP3 through the public MailClient, MailServer and Mail,
 // against Debian's dovecot started by dovecot/start.sh on 127.0.0.1. Each test has its own mailbox, which it
 // fills itself. MailClient and Mail start behind their licence checks (no key: a downloaded mail's subject
 // carries the trial notice, so the tests look for the sent subject at its start).

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace IxneVexMail.Tests
 {
-    // PLAN job 14: S/MIME through the code's managed path (SmimeClient over EnvelopedCms/SignedCms),
+    // S/MIME through the code's managed path (SmimeClient over EnvelopedCms/SignedCms),
     // reached the way a caller reaches it: Mail.Load, then SmimeClient on that Mail. The certificates
     // are made here. Every Mail is made with a code that is no licence key, so the parse runs behind
     // the licence check and the subject carries the unlicensed mark; the tests allow for it.

@@ -3,14 +3,14 @@ using Xunit;
 namespace IxneVexMail.Tests
 {
     /// <summary>
-    /// Transport-layer rules the mail jobs rest on. Job 5 (IMAP4 folders): folder names go to and
+    /// Transport-layer rules the mail features rest on. IMAP4 folders: folder names go to and
     /// come from the server in modified UTF-7 (RFC 3501 5.1.3) through the code's own codec, since
     /// Encoding.GetEncoding("utf-7") throws on .NET.
     /// </summary>
     public class TransportTests
     {
         /// <summary>
-        /// Job 1 (CRAM-MD5 and APOP logins): the code's own MD5 and HMAC-MD5. RFC 2195's example
+        /// CRAM-MD5 and APOP logins: the code's own MD5 and HMAC-MD5. RFC 2195's example
         /// digest, and the MD5 of inputs around the 56- and 64-byte padding edges against .NET's.
         /// </summary>
         [Fact]

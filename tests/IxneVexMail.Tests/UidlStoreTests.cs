@@ -1,4 +1,4 @@
-// Tests of the UIDL store of IxneVexMail (job 16: remember which POP3 mails were downloaded)
+// Tests of the UIDL store of IxneVexMail (remembers which POP3 mails were downloaded)
 // through the public UIDLManager: load, add, find, sync, save, and a missing or corrupt file.
 using System;
 using System.IO;

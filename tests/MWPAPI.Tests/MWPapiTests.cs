@@ -1,4 +1,4 @@
-// MWP_API jobs 18 to 24 through MWPapi as the front end joins it, then the error paths they rest on.
+// MWP_API features through MWPapi as the front end joins it, then the error paths they rest on.
 using System;
 using System.IO;
 using System.Linq;
@@ -175,7 +175,7 @@ namespace MWPAPI.Tests
             Assert.Equal("", logs.ManualLogPreview(5, "extra", "id"));
             Assert.Equal(Live.Ack, logs.SetupManualLogAccount("127.0.0.1", 25, false, false, "", "", "to@example.com", "me@example.com"));
             string apiLog = b.Data + "logs_" + DateTime.Now.ToString("MM-dd-yyyy") + "/MWPapi.log";
-            b.Api.APIlog("Job22", eLogLevel.info, "preview");
+            b.Api.APIlog("Logs", eLogLevel.info, "preview");
             for (int i = 0; i < 100 && !File.Exists(apiLog); i++) Thread.Sleep(100); // the API logs on a background thread
             string preview = logs.ManualLogPreview(3, "extra text", "Support");
             Assert.Contains("extra text", preview);

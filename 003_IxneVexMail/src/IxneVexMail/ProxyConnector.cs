@@ -449,7 +449,7 @@ namespace IxneVexMail {
                 return 17;
             } else {
                 //Domain
-                return (int)response[4] + 2;
+                return response[4] + 2;
             }
         }
 

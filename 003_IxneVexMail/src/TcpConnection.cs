@@ -6,7 +6,7 @@ using IxneVexMail;
 /// off the wire but not yet consumed live in unreadData or lineBuffer, so every read path drains
 /// those before touching the socket.
 /// </summary>
-internal class zwjmhpxr : System.IDisposable
+internal class TcpConnection : System.IDisposable
 {
     private MailClient client;
     private System.IO.Stream stream;
@@ -27,7 +27,7 @@ internal class zwjmhpxr : System.IDisposable
     /// between calls.
     /// </summary>
     private ByteString lineBuffer = new ByteString();
-    private zwjmhpxr(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
+    private TcpConnection(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
     {
         client = mailClient;
         socket = connectedSocket;
@@ -41,20 +41,20 @@ internal class zwjmhpxr : System.IDisposable
         timeout = mailClient.Timeout;
         client.Logger.WriteVerbose("Set stream timeout");
     }
-    public bool zksjfkpz
+    public bool Secure
     {
         get { return secured; }
         private set { secured = value; }
     }
-    public static zwjmhpxr zaqhpinx(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
+    public static TcpConnection CreateInstance(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
     {
-        return new zwjmhpxr(mailClient, connectedSocket, mailServer);
-    } // zaqhpinx(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
+        return new TcpConnection(mailClient, connectedSocket, mailServer);
+    } // CreateInstance(MailClient mailClient, System.Net.Sockets.Socket connectedSocket, MailServer mailServer)
     /// <summary>
     /// Reports whether a read would find data. Buffered bytes count as data even when the socket is
     /// idle, because a reply may already sit in lineBuffer or unreadData.
     /// </summary>
-    public bool zaqhpiny()
+    public bool PollData()
     {
         if (unreadData.Length > 0 || lineBuffer.Length > 0 || (useNativeTls && nativeTls.HasExtraData))
         {
@@ -73,20 +73,20 @@ internal class zwjmhpxr : System.IDisposable
             throw new System.Net.Sockets.SocketException(10054);
         }
         return false;
-    } // zaqhpiny()
-    public MailServer zksjfkqa
+    } // PollData()
+    public MailServer ServerInfo
     {
         get { return server; }
-    } // zksjfkqa
-    public System.IO.Stream zksjfkqb
+    } // ServerInfo
+    public System.IO.Stream ClientStream
     {
         get { return stream; }
-    } // zksjfkqb
+    } // ClientStream
     /// <summary>
     /// Writes in 8192-byte slices so that progress is reported between slices; for 20000 bytes the
     /// callback sees 0, 8192, 16384, 20000. With count 0 only the initial 0 report happens.
     /// </summary>
-    public void zaqhpinz(byte[] buffer, int offset, int count)
+    public void SendData(byte[] buffer, int offset, int count)
     {
         const int bufferSize = 8192;
         int dloaded = 0;
@@ -95,14 +95,14 @@ internal class zwjmhpxr : System.IDisposable
         while (remaining > 0)
         {
             int read = remaining > bufferSize ? bufferSize : remaining;
-            zaqhpioa(buffer, offset, read);
+            Write(buffer, offset, read);
             offset += read;
             remaining -= read;
             dloaded += read;
             client.RaiseSendingDataStream(dloaded, count);
         } // while (remaining > 0)
-    } // zaqhpinz(byte[] buffer, int offset, int count)
-    public void zaqhpioa(byte[] buffer, int offset, int count)
+    } // SendData(byte[] buffer, int offset, int count)
+    public void Write(byte[] buffer, int offset, int count)
     {
         if (useNativeTls == true)
         {
@@ -112,15 +112,15 @@ internal class zwjmhpxr : System.IDisposable
         {
             WriteRaw(buffer, offset, count);
         }
-    } // zaqhpioa(byte[] buffer, int offset, int count)
+    } // Write(byte[] buffer, int offset, int count)
     /// <summary>
     /// Always writes unencrypted bytes, bypassing native TLS; the native handshake needs this path
     /// to send its tokens before encryption is active.
     /// </summary>
-    internal void zaqhpiob(byte[] buffer, int offset, int count)
+    internal void WriteUnencrypted(byte[] buffer, int offset, int count)
     {
         WriteRaw(buffer, offset, count);
-    } // zaqhpiob(byte[] buffer, int offset, int count)
+    } // WriteUnencrypted(byte[] buffer, int offset, int count)
     private void WriteRaw(byte[] buffer, int offset, int count)
     {
         // Begin/End with a polled wait, rather than a plain Write, lets WaitForCompletion enforce
@@ -129,21 +129,21 @@ internal class zwjmhpxr : System.IDisposable
         WaitForCompletion(result);
         stream.EndWrite(result);
     } // WriteRaw(byte[] buffer, int offset, int count)
-    public void zaqhpiod(string command)
+    public void Write(string command)
     {
         byte[] data = System.Text.Encoding.UTF8.GetBytes(command);
-        zaqhpioe(data, 0, data.Length);
-    } // zaqhpiod(string command)
-    public void zaqhpioe(byte[] buffer, int offset, int count)
+        WriteOutputBuffer(data, 0, data.Length);
+    } // Write(string command)
+    public void WriteOutputBuffer(byte[] buffer, int offset, int count)
     {
-        zaqhpioa(buffer, offset, count);
+        Write(buffer, offset, count);
         // The logging hook receives the whole array, not just offset..count; the command senders
         // here always pass offset 0 and the full length.
         client.LogClientBytes(buffer);
-    } // zaqhpioe(byte[] buffer, int offset, int count)
-    public string zaqhpiof(bool throwOnError)
+    } // WriteOutputBuffer(byte[] buffer, int offset, int count)
+    public string ReadLine(bool throwOnError)
     {
-        string reply = zaqhpioq(2048).ToString();
+        string reply = ReadLineBin(2048).ToString();
         // A reply whose first character is not '+' counts as an error when throwOnError is set. An
         // empty reply would fail on the index, so a line is expected to hold at least its
         // terminator.
@@ -152,8 +152,8 @@ internal class zwjmhpxr : System.IDisposable
             throw new MailServerException("-ERR", reply);
         }
         return reply.Trim();
-    } // zaqhpiof(bool throwOnError)
-    public int zaqhpiog(byte[] buffer, int offset, int count)
+    } // ReadLine(bool throwOnError)
+    public int Read(byte[] buffer, int offset, int count)
     {
         if (useNativeTls == true)
         {
@@ -163,27 +163,27 @@ internal class zwjmhpxr : System.IDisposable
         {
             return ReadRaw(buffer, offset, count);
         }
-    } // zaqhpiog(byte[] buffer, int offset, int count)
+    } // Read(byte[] buffer, int offset, int count)
     /// <summary>
     /// Moves any partly split line data back in front of unreadData so the next raw read returns
     /// those bytes first, then empties lineBuffer. Call this before switching from line reads to
     /// raw reads, or those bytes would be skipped.
     /// </summary>
-    public void zaqhpioh()
+    public void ClearInputBuffer()
     {
         if (lineBuffer.Length > 0)
         {
             unreadData = ByteString.Concat(lineBuffer, unreadData);
             lineBuffer.Clear();
         }
-    } // zaqhpioh()
+    } // ClearInputBuffer()
     /// <summary>
     /// Reads without native TLS decryption; still serves unreadData first.
     /// </summary>
-    internal int zaqhpioi(byte[] buffer, int offset, int count)
+    internal int ReadUnencrypted(byte[] buffer, int offset, int count)
     {
         return ReadRaw(buffer, offset, count);
-    } // zaqhpioi(byte[] buffer, int offset, int count)
+    } // ReadUnencrypted(byte[] buffer, int offset, int count)
     private int ReadRaw(byte[] buffer, int offset, int count)
     {
         // Pending bytes are returned on their own, without a socket read, so a call may return
@@ -278,19 +278,19 @@ internal class zwjmhpxr : System.IDisposable
         } // using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
         return retval;
     } // ReadNative(byte[] buffer, int offset, int count)
-    public ByteString[] zaqhpiom(int bufferSize = 8192)
+    public ByteString[] ReadLines(int bufferSize = 8192)
     {
-        return zaqhpioo(bufferSize);
-    } // zaqhpiom(int bufferSize = 8192)
-    public ByteString[] zaqhpion(int bufferSize = 8192)
+        return ReadAvailableLines(bufferSize);
+    } // ReadLines(int bufferSize = 8192)
+    public ByteString[] ReadMultiLines(int bufferSize = 8192)
     {
-        return zaqhpioo(bufferSize);
-    } // zaqhpion(int bufferSize = 8192)
+        return ReadAvailableLines(bufferSize);
+    } // ReadMultiLines(int bufferSize = 8192)
     /// <summary>
     /// Returns every complete line already buffered, reading more only when none are present. Each
     /// line keeps its trailing newline and the partial tail stays in lineBuffer.
     /// </summary>
-    public ByteString[] zaqhpioo(int bufferSize = 8192)
+    public ByteString[] ReadAvailableLines(int bufferSize = 8192)
     {
         int nbytes = 0;
         while (true)
@@ -301,10 +301,10 @@ internal class zwjmhpxr : System.IDisposable
                 return lines;
             }
             byte[] data = new byte[bufferSize + 1];
-            nbytes = zaqhpiog(data, 0, bufferSize);
+            nbytes = Read(data, 0, bufferSize);
             lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
-    } // zaqhpioo(int bufferSize = 8192)
+    } // ReadAvailableLines(int bufferSize = 8192)
     /// <summary>
     /// Cuts lineBuffer at each '\n'. For "a\nb\nc", it returns "a\n" and "b\n" and leaves "c"
     /// buffered. When the buffer ends exactly on a newline it is cleared.
@@ -333,17 +333,17 @@ internal class zwjmhpxr : System.IDisposable
         }
         return lines.ToArray();
     } // SplitLines()
-    public ByteString zaqhpioq(int bufferSize = 2048)
+    public ByteString ReadLineBin(int bufferSize = 2048)
     {
-        ByteString line = zaqhpior(bufferSize);
+        ByteString line = ReadLineData(bufferSize);
         client.LogServerBytes(line.GetBuffer());
         return line;
-    } // zaqhpioq(int bufferSize = 2048)
+    } // ReadLineBin(int bufferSize = 2048)
     /// <summary>
     /// Returns exactly one line, including its '\n' (byte 10), and leaves anything after it in
     /// lineBuffer for the next call.
     /// </summary>
-    public ByteString zaqhpior(int bufferSize = 2048)
+    public ByteString ReadLineData(int bufferSize = 2048)
     {
         int nbytes = 0;
         while (true)
@@ -358,38 +358,38 @@ internal class zwjmhpxr : System.IDisposable
             // bufferSize is only the size of each socket read, not a limit on line length; a long
             // line just takes several reads.
             byte[] data = new byte[bufferSize + 1];
-            nbytes = zaqhpiog(data, 0, bufferSize);
+            nbytes = Read(data, 0, bufferSize);
             lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
-    } // zaqhpior(int bufferSize = 2048)
+    } // ReadLineData(int bufferSize = 2048)
     /// <summary>
     /// Loops until exactly count bytes arrive, reporting progress with the mail info after each
     /// read.
     /// </summary>
-    public int zaqhpios(MailInfo info, byte[] buffer, int offset, int count)
+    public int ReadWithBuffer(MailInfo info, byte[] buffer, int offset, int count)
     {
         int dloaded = 0;
         client.RaiseReceivingDataStream(info, dloaded, count);
         int length = count;
         while (length > 0)
         {
-            int read = zaqhpiog(buffer, offset, length);
+            int read = Read(buffer, offset, length);
             length -= read;
             dloaded += read;
             offset += read;
             client.RaiseReceivingDataStream(info, dloaded, count);
         } // while (length > 0)
         return count;
-    } // zaqhpios(MailInfo info, byte[] buffer, int offset, int count)
+    } // ReadWithBuffer(MailInfo info, byte[] buffer, int offset, int count)
     /// <summary>
     /// Fills exactly count bytes and logs each received piece as it arrives, rather than the whole
     /// buffer at the end.
     /// </summary>
-    public int zaqhpiot(byte[] buffer, int offset, int count)
+    public int ReadWithLog(byte[] buffer, int offset, int count)
     {
         for (int length = count; length > 0; )
         {
-            int read = zaqhpiog(buffer, offset, length);
+            int read = Read(buffer, offset, length);
             byte[] seg = new byte[read];
             System.Buffer.BlockCopy(buffer, offset, seg, 0, read);
             client.LogServerBytes(seg);
@@ -397,25 +397,25 @@ internal class zwjmhpxr : System.IDisposable
             offset += read;
         } // for (int length = count; length > 0; )
         return count;
-    } // zaqhpiot(byte[] buffer, int offset, int count)
+    } // ReadWithLog(byte[] buffer, int offset, int count)
     /// <summary>
     /// Without readAll this is a single read that may be short; with it the loop continues until
     /// count bytes are read.
     /// </summary>
-    public int zaqhpiou(byte[] buffer, int offset, int count, bool readAll)
+    public int Read(byte[] buffer, int offset, int count, bool readAll)
     {
         if (readAll != true)
-            return zaqhpiog(buffer, offset, count);
+            return Read(buffer, offset, count);
         int length = count;
         while (length > 0)
         {
-            int read = zaqhpiog(buffer, offset, length);
+            int read = Read(buffer, offset, length);
             length -= read;
             offset += read;
         } // while (length > 0)
         return count;
-    } // zaqhpiou(byte[] buffer, int offset, int count, bool readAll)
-    public void zaqhpiov(bool useNative, int protocols)
+    } // Read(byte[] buffer, int offset, int count, bool readAll)
+    public void UpgradeToSSL(bool useNative, int protocols)
     {
         if (useNative == true)
         {
@@ -423,7 +423,7 @@ internal class zwjmhpxr : System.IDisposable
             return;
         }
         StartSslStream(protocols);
-    } // zaqhpiov(bool useNative, int protocols)
+    } // UpgradeToSSL(bool useNative, int protocols)
     private void StartNativeTls()
     {
         client.Logger.WriteVerbose("Upgrade to native SSL/TLS connection V2.");
@@ -435,13 +435,13 @@ internal class zwjmhpxr : System.IDisposable
         // The flag is set only after the handshake; setting it earlier would send handshake tokens
         // through the encrypt path.
         useNativeTls = true;
-        zksjfkpz = true;
+        Secure = true;
     } // StartNativeTls()
     private void StartSslStream(int protocols)
     {
         // A second upgrade is ignored, because wrapping an SslStream in another one would break
         // the session.
-        if (zksjfkpz)
+        if (Secure)
         {
             return;
         }
@@ -463,7 +463,7 @@ internal class zwjmhpxr : System.IDisposable
         // later raw read and write is encrypted.
         stream = secStream;
         client.LastUsedSslProtocol = secStream.SslProtocol;
-        zksjfkpz = true;
+        Secure = true;
     } // StartSslStream(int protocols)
     private static bool ValidateServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
     {
@@ -487,14 +487,14 @@ internal class zwjmhpxr : System.IDisposable
             client.CheckTerminated();
         } // while (result.AsyncWaitHandle.WaitOne(100, false) == false)
     } // WaitForCompletion(System.IAsyncResult result)
-    public void zaqhpipa()
+    public void Close()
     {
         Dispose();
-    } // zaqhpipa()
-    ~zwjmhpxr()
+    } // Close()
+    ~TcpConnection()
     {
         Dispose(false);
-    } // ~zwjmhpxr()
+    } // ~TcpConnection()
     public void Dispose()
     {
         Dispose(true);
@@ -528,7 +528,7 @@ internal class zwjmhpxr : System.IDisposable
             disposed = true;
         } // if (disposed == false)
     } // Dispose(bool disposing)
-    public async System.Threading.Tasks.Task zaqhpipb(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task SendDataAsync(byte[] buffer, int offset, int count)
     {
         const int bufferSize = 8192;
         int dloaded = 0;
@@ -539,14 +539,14 @@ internal class zwjmhpxr : System.IDisposable
         {
             int read = remaining > bufferSize ? bufferSize : remaining;
 
-            await zaqhpipc(buffer, offset, read);
+            await WriteAsync(buffer, offset, read);
             remaining -= read;
             offset += read;
             dloaded += read;
             client.RaiseSendingDataStream(dloaded, count);
         } // while (remaining > 0)
-    } // zaqhpipb(byte[] buffer, int offset, int count)
-    public async System.Threading.Tasks.Task zaqhpipc(byte[] buffer, int offset, int count)
+    } // SendDataAsync(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task WriteAsync(byte[] buffer, int offset, int count)
     {
         if (useNativeTls == false)
         {
@@ -554,35 +554,35 @@ internal class zwjmhpxr : System.IDisposable
             return;
         }
         await WriteNativeAsync(buffer, offset, count);
-    } // zaqhpipc(byte[] buffer, int offset, int count)
-    internal async System.Threading.Tasks.Task zaqhpipd(byte[] buffer, int offset, int count)
+    } // WriteAsync(byte[] buffer, int offset, int count)
+    internal async System.Threading.Tasks.Task WriteUnencryptedAsync(byte[] buffer, int offset, int count)
     {
         await WriteRawAsync(buffer, offset, count);
-    } // zaqhpipd(byte[] buffer, int offset, int count)
+    } // WriteUnencryptedAsync(byte[] buffer, int offset, int count)
     private async System.Threading.Tasks.Task WriteRawAsync(byte[] buffer, int offset, int count)
     {
         await stream.WriteAsync(buffer, offset, count);
     } // WriteRawAsync(byte[] buffer, int offset, int count)
-    public async System.Threading.Tasks.Task zaqhpipf(string command)
+    public async System.Threading.Tasks.Task WriteAsync(string command)
     {
         byte[] buf = System.Text.Encoding.UTF8.GetBytes(command);
-        await zaqhpipg(buf, 0, buf.Length);
-    } // zaqhpipf(string command)
-    public async System.Threading.Tasks.Task zaqhpipg(byte[] buffer, int offset, int count)
+        await WriteOutputBufferAsync(buf, 0, buf.Length);
+    } // WriteAsync(string command)
+    public async System.Threading.Tasks.Task WriteOutputBufferAsync(byte[] buffer, int offset, int count)
     {
-        await zaqhpipc(buffer, offset, count);
+        await WriteAsync(buffer, offset, count);
         client.LogClientBytes(buffer);
-    } // zaqhpipg(byte[] buffer, int offset, int count)
-    public async System.Threading.Tasks.Task<string> zaqhpiph(bool throwOnError)
+    } // WriteOutputBufferAsync(byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task<string> ReadLineAsync(bool throwOnError)
     {
-        string reply = (await zaqhpipq()).ToString();
+        string reply = (await ReadLineBinAsync()).ToString();
         if (reply[0] != '+' && throwOnError == true)
         {
             throw new MailServerException("-ERR", reply);
         }
         return reply.Trim();
-    } // zaqhpiph(bool throwOnError)
-    public async System.Threading.Tasks.Task<int> zaqhpipi(byte[] buffer, int offset, int count)
+    } // ReadLineAsync(bool throwOnError)
+    public async System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count)
     {
         int retval = 0;
         if (useNativeTls == true)
@@ -594,11 +594,11 @@ internal class zwjmhpxr : System.IDisposable
             retval = await ReadRawAsync(buffer, offset, count);
         }
         return retval;
-    } // zaqhpipi(byte[] buffer, int offset, int count)
-    internal async System.Threading.Tasks.Task<int> zaqhpipj(byte[] buffer, int offset, int count)
+    } // ReadAsync(byte[] buffer, int offset, int count)
+    internal async System.Threading.Tasks.Task<int> ReadUnencryptedAsync(byte[] buffer, int offset, int count)
     {
         return await ReadRawAsync(buffer, offset, count);
-    } // zaqhpipj(byte[] buffer, int offset, int count)
+    } // ReadUnencryptedAsync(byte[] buffer, int offset, int count)
     private async System.Threading.Tasks.Task<int> ReadRawAsync(byte[] buffer, int offset, int count)
     {
         if (unreadData.Length > 0)
@@ -687,15 +687,15 @@ internal class zwjmhpxr : System.IDisposable
             } // while (true)
         } // using (System.IO.MemoryStream collected = new System.IO.MemoryStream())
     } // ReadNativeAsync(byte[] buffer, int offset, int count)
-    public async System.Threading.Tasks.Task<ByteString[]> zaqhpipn(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString[]> ReadLinesAsync(int bufferSize = 8192)
     {
-        return await zaqhpipp(bufferSize);
-    } // zaqhpipn(int bufferSize = 8192)
-    public async System.Threading.Tasks.Task<ByteString[]> zaqhpipo(int bufferSize = 8192)
+        return await ReadAvailableLinesAsync(bufferSize);
+    } // ReadLinesAsync(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString[]> ReadMultiLinesAsync(int bufferSize = 8192)
     {
-        return await zaqhpipp(bufferSize);
-    } // zaqhpipo(int bufferSize = 8192)
-    public async System.Threading.Tasks.Task<ByteString[]> zaqhpipp(int bufferSize = 8192)
+        return await ReadAvailableLinesAsync(bufferSize);
+    } // ReadMultiLinesAsync(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString[]> ReadAvailableLinesAsync(int bufferSize = 8192)
     {
         int nbytes = 0;
         while (true)
@@ -706,17 +706,17 @@ internal class zwjmhpxr : System.IDisposable
                 return lines;
             }
             byte[] data = new byte[bufferSize + 1];
-            nbytes = await zaqhpipi(data, 0, bufferSize);
+            nbytes = await ReadAsync(data, 0, bufferSize);
             lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
-    } // zaqhpipp(int bufferSize = 8192)
-    public async System.Threading.Tasks.Task<ByteString> zaqhpipq(int bufferSize = 2048)
+    } // ReadAvailableLinesAsync(int bufferSize = 8192)
+    public async System.Threading.Tasks.Task<ByteString> ReadLineBinAsync(int bufferSize = 2048)
     {
-        ByteString line = await zaqhpipr(bufferSize);
+        ByteString line = await ReadLineDataAsync(bufferSize);
         client.LogServerBytes(line.GetBuffer());
         return line;
-    } // zaqhpipq(int bufferSize = 2048)
-    public async System.Threading.Tasks.Task<ByteString> zaqhpipr(int bufferSize = 2048)
+    } // ReadLineBinAsync(int bufferSize = 2048)
+    public async System.Threading.Tasks.Task<ByteString> ReadLineDataAsync(int bufferSize = 2048)
     {
         int nbytes = 0;
         while (true)
@@ -729,18 +729,18 @@ internal class zwjmhpxr : System.IDisposable
                 return line;
             } // if (len != -1)
             byte[] data = new byte[bufferSize + 1];
-            nbytes = await zaqhpipi(data, 0, bufferSize);
+            nbytes = await ReadAsync(data, 0, bufferSize);
             lineBuffer = ByteString.Concat(lineBuffer, data, 0, nbytes);
         } // while (true)
-    } // zaqhpipr(int bufferSize = 2048)
-    public async System.Threading.Tasks.Task<int> zaqhpips(MailInfo info, byte[] buffer, int offset, int count)
+    } // ReadLineDataAsync(int bufferSize = 2048)
+    public async System.Threading.Tasks.Task<int> ReadWithBufferAsync(MailInfo info, byte[] buffer, int offset, int count)
     {
         int dloaded = 0;
         client.RaiseReceivingDataStream(info, dloaded, count);
         int length = count;
         while (length > 0)
         {
-            int read = await zaqhpipi(buffer, offset, length);
+            int read = await ReadAsync(buffer, offset, length);
 
             length -= read;
             dloaded += read;
@@ -748,13 +748,13 @@ internal class zwjmhpxr : System.IDisposable
             client.RaiseReceivingDataStream(info, dloaded, count);
         } // while (length > 0)
         return count;
-    } // zaqhpips(MailInfo info, byte[] buffer, int offset, int count)
-    public async System.Threading.Tasks.Task<int> zaqhpipt(byte[] buffer, int offset, int count)
+    } // ReadWithBufferAsync(MailInfo info, byte[] buffer, int offset, int count)
+    public async System.Threading.Tasks.Task<int> ReadWithLogAsync(byte[] buffer, int offset, int count)
     {
         int length = count;
         while (length > 0)
         {
-            int read = await zaqhpipi(buffer, offset, length);
+            int read = await ReadAsync(buffer, offset, length);
             length -= read;
             byte[] seg = new byte[read];
             System.Buffer.BlockCopy(buffer, offset, seg, 0, read);
@@ -762,25 +762,25 @@ internal class zwjmhpxr : System.IDisposable
             offset += read;
         } // while (length > 0)
         return count;
-    } // zaqhpipt(byte[] buffer, int offset, int count)
+    } // ReadWithLogAsync(byte[] buffer, int offset, int count)
     /// <summary>
     /// Unlike the blocking form, the return value is captured before the loop; both return count.
     /// </summary>
-    public async System.Threading.Tasks.Task<int> zaqhpipu(byte[] buffer, int offset, int count, bool readAll)
+    public async System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count, bool readAll)
     {
         if (readAll != true)
-            return await zaqhpipi(buffer, offset, count);
+            return await ReadAsync(buffer, offset, count);
         int length = count;
         int dloaded = count;
         while (length > 0)
         {
-            int read = await zaqhpipi(buffer, offset, length);
+            int read = await ReadAsync(buffer, offset, length);
             length -= read;
             offset += read;
         } // while (length > 0)
         return dloaded;
-    } // zaqhpipu(byte[] buffer, int offset, int count, bool readAll)
-    public async System.Threading.Tasks.Task zaqhpipv(bool useNative, int protocols)
+    } // ReadAsync(byte[] buffer, int offset, int count, bool readAll)
+    public async System.Threading.Tasks.Task UpgradeToSSLAsync(bool useNative, int protocols)
     {
         if (useNative == true)
         {
@@ -790,10 +790,10 @@ internal class zwjmhpxr : System.IDisposable
         {
             await StartSslStreamAsync(protocols);
         }
-    } // zaqhpipv(bool useNative, int protocols)
+    } // UpgradeToSSLAsync(bool useNative, int protocols)
     private async System.Threading.Tasks.Task StartSslStreamAsync(int protocols)
     {
-        if (zksjfkpz)
+        if (Secure)
         {
             return;
         }
@@ -833,10 +833,10 @@ internal class zwjmhpxr : System.IDisposable
 
         stream = secStream;
         client.LastUsedSslProtocol = secStream.SslProtocol;
-        zksjfkpz = true;
+        Secure = true;
     } // StartSslStreamAsync(int protocols)
     private void CloseStream()
     {
         stream.Close();
     } // CloseStream()
-} // class zwjmhpxr : System.IDisposable
+} // class TcpConnection : System.IDisposable

@@ -10,12 +10,12 @@ using System.Net.Security;
 using System.Threading.Tasks;
 
 namespace IxneVexMail {
-    internal class zwjmhpxv {
+    internal class ProxyConnector {
 
         #region private fields
 
         private MailClient client;
-        private zwjmhpxr connection;
+        private TcpConnection connection;
         private Socket socket;
         private MailServer mailServer;
 
@@ -23,7 +23,7 @@ namespace IxneVexMail {
 
         #region constructor
 
-        private zwjmhpxv(MailClient client)
+        private ProxyConnector(MailClient client)
         {
             this.client = client;
         }
@@ -58,9 +58,9 @@ namespace IxneVexMail {
         /// The connection is detached before the finally block runs, so Close only disposes what
         /// remains after a failure and never the returned connection.
         /// </summary>
-        public static zwjmhpxr zqnbplfd(MailClient client, MailServer server)
+        public static TcpConnection OpenConnection(MailClient client, MailServer server)
         {
-            zwjmhpxv connector = new zwjmhpxv(client);
+            ProxyConnector connector = new ProxyConnector(client);
             try {
                 connector.Connect(server);
                 return connector.DetachConnection();
@@ -74,14 +74,14 @@ namespace IxneVexMail {
         #region private method
 
         // Detach the connected socket
-        private zwjmhpxr DetachConnection()
+        private TcpConnection DetachConnection()
         {
             // SocketException 10057 is reported when no connection was made.
             if (connection == null) {
                 throw new SocketException(10057);
             }
             // The field is cleared so the following Close leaves the returned connection open.
-            zwjmhpxr result = connection;
+            TcpConnection result = connection;
             connection = null;
             return result;
         }
@@ -107,7 +107,7 @@ namespace IxneVexMail {
         private void ConnectHost(string host, int port)
         {
             IPAddress address;
-            if (zwjmhpwh.zucuuanv(host, out address)) {
+            if (ParseUtil.TryParseIPAddress(host, out address)) {
                 // server is ip address
                 ConnectAddress(address, port);
             } else {
@@ -214,7 +214,7 @@ namespace IxneVexMail {
 
             // Ownership of the socket moves to the connection. The field is cleared so Close will
             // not shut down a socket the connection now holds.
-            connection = zwjmhpxr.zaqhpinx(client, socket, mailServer);
+            connection = TcpConnection.CreateInstance(client, socket, mailServer);
             socket = null;
         }
 
@@ -268,7 +268,7 @@ namespace IxneVexMail {
 
             // SOCKS4 carries only a 4-byte IPv4 address, so a literal IPv6 target is rejected
             // before any proxy connection is made.
-            if (zwjmhpwh.zucuuanv(server.Server, out address)) {
+            if (ParseUtil.TryParseIPAddress(server.Server, out address)) {
                 if (address.AddressFamily != AddressFamily.InterNetwork) {
                     throw new Exception("Socks4 Proxy only supports IPv4 Address!");
                 }
@@ -370,11 +370,11 @@ namespace IxneVexMail {
             byte[] response = null;
             byte[] request = BuildSocks4Request(address, port, user);
 
-            connection.zaqhpioa(request, 0, request.Length);
+            connection.Write(request, 0, request.Length);
             // The SOCKS4 reply is always eight bytes and is read in full before the status is
             // checked.
             response = new byte[8];
-            connection.zaqhpiou(response, 0, response.Length, true);
+            connection.Read(response, 0, response.Length, true);
             CheckSocks4Response(response);
         }
 
@@ -388,11 +388,11 @@ namespace IxneVexMail {
             byte[] buffer = BuildSocks5Greeting(isAuth);
 
             // Send the greeting request to proxy server
-            connection.zaqhpioa(buffer, 0, buffer.Length);
+            connection.Write(buffer, 0, buffer.Length);
 
             // Receive the greeting response from proxy server
             buffer = new byte[2];
-            connection.zaqhpiou(buffer, 0, buffer.Length, true);
+            connection.Read(buffer, 0, buffer.Length, true);
             // 0xFF in the method byte means the proxy accepted none of the methods that were
             // offered.
             if (buffer[1] == 0xff) {
@@ -409,11 +409,11 @@ namespace IxneVexMail {
                 } else {
                     // Send the authentication request to proxy server
                     buffer = BuildSocks5AuthRequest(server);
-                    connection.zaqhpioa(buffer, 0, buffer.Length);
+                    connection.Write(buffer, 0, buffer.Length);
 
                     // Receive the authentication request result from proxy server
                     buffer = new byte[2];
-                    connection.zaqhpiou(buffer, 0, buffer.Length, true);
+                    connection.Read(buffer, 0, buffer.Length, true);
 
                     if (buffer[1] != 0x00) {
                         throw new ProxyServerException(buffer[1], "Socks5 Proxy Bad Username/Password.");
@@ -423,17 +423,17 @@ namespace IxneVexMail {
 
             // Send the socks connect request
             buffer = BuildSocks5ConnectRequest(server);
-            connection.zaqhpioa(buffer, 0, buffer.Length);
+            connection.Write(buffer, 0, buffer.Length);
             buffer = new byte[5]; //[VER][REP][RSV][ATYP][00/BNDADDR]
 
-            connection.zaqhpiou(buffer, 0, buffer.Length, true);
+            connection.Read(buffer, 0, buffer.Length, true);
             CheckSocks5Response(buffer);
             // The 5-byte read already took the first byte of the bound address. The remaining
             // length counts only the address bytes still unread plus the 2 port bytes.
             byte[] rest = new byte[GetSocks5AddressLength(buffer)];
             // The bound address and port must be drained here, or the mail protocol would read
             // them as server data.
-            connection.zaqhpiou(rest, 0, rest.Length, true);
+            connection.Read(rest, 0, rest.Length, true);
         }
 
         private int GetSocks5AddressLength(byte[] response)
@@ -489,7 +489,7 @@ namespace IxneVexMail {
             byte[] portBytes = BitConverter.GetBytes((ushort)server.Port);
 
             IPAddress address;
-            if (zwjmhpwh.zucuuanv(server.Server, out address)) {
+            if (ParseUtil.TryParseIPAddress(server.Server, out address)) {
                 if (address.AddressFamily != AddressFamily.InterNetwork &&
                     address.AddressFamily != AddressFamily.InterNetworkV6) {
                     throw new Exception("Unknown dest AddressFamily.");
@@ -653,7 +653,7 @@ namespace IxneVexMail {
             // The first CONNECT sends Basic credentials whenever both a user and a password are
             // set.
             request = BuildHttpConnectRequest(server, BuildBasicAuthHeader(server));
-            connection.zaqhpioa(request, 0, request.Length);
+            connection.Write(request, 0, request.Length);
             var response_headers = ReadResponseHeaders();
             var response = response_headers[0].ToString();
             var code = ParseStatusCode(response_headers[0].GetBuffer());
@@ -750,7 +750,7 @@ namespace IxneVexMail {
             string strHeader = BuildBasicAuthHeader(server);
             byte[] request = BuildHttpConnectRequest(server, strHeader);
 
-            connection.zaqhpioa(request, 0, request.Length);
+            connection.Write(request, 0, request.Length);
             var response_headers = ReadResponseHeaders();
             var response = response_headers[0].ToString();
             var code = ParseStatusCode(response_headers[0].GetBuffer());
@@ -804,7 +804,7 @@ namespace IxneVexMail {
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
 
-                connection.zaqhpioa(buffer, 0, buffer.Length);
+                connection.Write(buffer, 0, buffer.Length);
 
                 //Get NLTM challenge string from response
 
@@ -835,7 +835,7 @@ namespace IxneVexMail {
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
 
-                connection.zaqhpioa(buffer, 0, buffer.Length);
+                connection.Write(buffer, 0, buffer.Length);
 
                 //Get NLTM result from response
 
@@ -889,7 +889,7 @@ namespace IxneVexMail {
             line = line.Substring(index + 1).Trim();
             index = line.IndexOfAny(new byte[] { 0x20, 0x09 });
             string scode = (index != -1 ? line.Substring(0, index).ToString() : line.ToString());
-            if (!zwjmhpwh.zucuuanw(scode, out code)) {
+            if (!ParseUtil.TryParseInt32(scode, out code)) {
                 code = 500; //Invalid http proxy server response header;            
             }
             return code;
@@ -905,13 +905,13 @@ namespace IxneVexMail {
             while (true) {
                 // Each line is read with a 2048-byte limit. An empty line ends the headers, and it
                 // is not stored.
-                ByteString line = connection.zaqhpior(2048);
+                ByteString line = connection.ReadLineData(2048);
                 if (ByteString.IsLineBreak(line)) {
                     break;
                 }
                 if (ByteString.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
                     // A Content-Length that does not parse is treated as 0, so no body is drained.
-                    if (!zwjmhpwh.zucuuanw(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
+                    if (!ParseUtil.TryParseInt32(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
                         content_length = 0;
                     }
                 }
@@ -919,14 +919,14 @@ namespace IxneVexMail {
             }
 
             // This maybe a failure response, try to clean the response stream
-            connection.zaqhpioh();
+            connection.ClearInputBuffer();
 
             int nContentLength = content_length;
             // The body is read and dropped in chunks of at most 4096 bytes, so the next request's
             // reply starts on a clean stream.
             while (nContentLength > 0) {
                 byte[] abClear = new byte[4097];
-                int nReadBytes = connection.zaqhpiog(
+                int nReadBytes = connection.Read(
                         abClear,
                         0,
                         (4096 > nContentLength) ? nContentLength : 4096
@@ -940,9 +940,9 @@ namespace IxneVexMail {
         #region private Async Method
 
         // Connect mail server and return the connection
-        public static async System.Threading.Tasks.Task<zwjmhpxr> zqnbplgh(MailClient client, MailServer server)
+        public static async System.Threading.Tasks.Task<TcpConnection> OpenConnectionAsync(MailClient client, MailServer server)
         {
-            zwjmhpxv connector = new zwjmhpxv(client);
+            ProxyConnector connector = new ProxyConnector(client);
             try
             {
                 await connector.ConnectAsync(server);
@@ -1029,7 +1029,7 @@ namespace IxneVexMail {
         {
             IPAddress address;
 
-            if (zwjmhpwh.zucuuanv(host, out address))
+            if (ParseUtil.TryParseIPAddress(host, out address))
             {
                 // server is ip address
                 await ConnectAddressAsync(address, port);
@@ -1063,7 +1063,7 @@ namespace IxneVexMail {
             // waits.
             await socket.ConnectAsync(address, port);
 
-            connection = zwjmhpxr.zaqhpinx(client, socket, mailServer);
+            connection = TcpConnection.CreateInstance(client, socket, mailServer);
             socket = null;
         }
 
@@ -1088,7 +1088,7 @@ namespace IxneVexMail {
         {
             IPAddress address;
 
-            if (zwjmhpwh.zucuuanv(server.Server, out address))
+            if (ParseUtil.TryParseIPAddress(server.Server, out address))
             {
                 if (address.AddressFamily != AddressFamily.InterNetwork)
                 {
@@ -1127,10 +1127,10 @@ namespace IxneVexMail {
         private async System.Threading.Tasks.Task SendSocks4RequestAsync(IPAddress address, int port, string user)
         {
             byte[] buffer = BuildSocks4Request(address, port, user);
-            await connection.zaqhpipc(buffer, 0, buffer.Length);
+            await connection.WriteAsync(buffer, 0, buffer.Length);
             buffer = new byte[8];
 
-            await connection.zaqhpipu(buffer, 0, buffer.Length, true);
+            await connection.ReadAsync(buffer, 0, buffer.Length, true);
             CheckSocks4Response(buffer);
         }
 
@@ -1142,11 +1142,11 @@ namespace IxneVexMail {
             byte[] buffer = BuildSocks5Greeting(isAuth);
 
             // Send the greeting request to proxy server
-            connection.zaqhpioa(buffer, 0, buffer.Length);
+            connection.Write(buffer, 0, buffer.Length);
 
             // Receive the greeting response from proxy server
             buffer = new byte[2];
-            connection.zaqhpiou(buffer, 0, buffer.Length, true);
+            connection.Read(buffer, 0, buffer.Length, true);
 
             if (buffer[1] == 0xff) {
                 throw new ProxyServerException(0xff, "None of the authentication method was accepted by socks5 proxy server.");
@@ -1158,11 +1158,11 @@ namespace IxneVexMail {
                 } else {
                     // Send the authentication request to proxy server
                     buffer = BuildSocks5AuthRequest(server);
-                    await connection.zaqhpipc(buffer, 0, buffer.Length);
+                    await connection.WriteAsync(buffer, 0, buffer.Length);
 
                     // Receive the authentication request result from proxy server
                     buffer = new byte[2];
-                    await connection.zaqhpipu(buffer, 0, buffer.Length, true);
+                    await connection.ReadAsync(buffer, 0, buffer.Length, true);
 
                     if (buffer[1] != 0x00) {
                         throw new ProxyServerException(buffer[1], "Socks5 Proxy Bad Username/Password.");
@@ -1172,15 +1172,15 @@ namespace IxneVexMail {
 
             // Send the socks connect request
             buffer = BuildSocks5ConnectRequest(server);
-            await connection.zaqhpipc(buffer, 0, buffer.Length);
+            await connection.WriteAsync(buffer, 0, buffer.Length);
             buffer = new byte[5]; //[VER][REP][RSV][ATYP][00/BNDADDR]
 
-            await connection.zaqhpipu(buffer, 0, buffer.Length, true);
+            await connection.ReadAsync(buffer, 0, buffer.Length, true);
             CheckSocks5Response(buffer);
             byte[] rest = new byte[GetSocks5AddressLength(buffer)];
             // The bound address is drained the same way as in the blocking version, so the stream
             // stays aligned.
-            connection.zaqhpiou(rest, 0, rest.Length, true);
+            connection.Read(rest, 0, rest.Length, true);
         }
 
         //Connect the http proxy server
@@ -1190,7 +1190,7 @@ namespace IxneVexMail {
 
             await ConnectHostAsync(server.SocksProxyServer, server.SocksProxyPort);
             request = BuildHttpConnectRequest(server, BuildBasicAuthHeader(server));
-            connection.zaqhpioa(request, 0, request.Length);
+            connection.Write(request, 0, request.Length);
 
             var response_headers = await ReadResponseHeadersAsync();
             var response = response_headers[0].ToString();
@@ -1243,7 +1243,7 @@ namespace IxneVexMail {
                 strHeader = String.Format("Proxy-Authorization: NTLM {0}\r\n", LicenseChecker.EncodeBase64Segment(buffer, 0, buffer.Length, false, 76).ToString());
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
-                await connection.zaqhpipc(buffer, 0, buffer.Length);
+                await connection.WriteAsync(buffer, 0, buffer.Length);
 
                 //Get NLTM challenge string from response
                 var response_headers = await ReadResponseHeadersAsync();
@@ -1268,7 +1268,7 @@ namespace IxneVexMail {
 
                 buffer = BuildHttpConnectRequest(server, strHeader);
 
-                await connection.zaqhpipc(buffer, 0, buffer.Length);
+                await connection.WriteAsync(buffer, 0, buffer.Length);
 
                 //Get NLTM result from response
 
@@ -1295,12 +1295,12 @@ namespace IxneVexMail {
             ByteString content_length_key = new ByteString("Content-Length:", Encoding.UTF8);
 
             while (true) {
-                ByteString line = await connection.zaqhpipr(2048);
+                ByteString line = await connection.ReadLineDataAsync(2048);
                 if (ByteString.IsLineBreak(line)) {
                     break;
                 }
                 if (ByteString.Compare(line, 0, content_length_key, 0, content_length_key.Length, true) == 0) {
-                    if (!zwjmhpwh.zucuuanw(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
+                    if (!ParseUtil.TryParseInt32(line.Substring(content_length_key.Length).Trim().ToString(), out content_length)) {
                         content_length = 0;
                     }
                 }
@@ -1308,14 +1308,14 @@ namespace IxneVexMail {
             }
 
             // This maybe a failure response, try to clean the response stream
-            connection.zaqhpioh();
+            connection.ClearInputBuffer();
 
             int nContentLength = content_length;
             while (nContentLength > 0) {
                 // Same drain as the blocking reader, so a failed reply's body does not spill into
                 // the next reply.
                 byte[] abClear = new byte[4097];
-                int nReadBytes = await connection.zaqhpipi(
+                int nReadBytes = await connection.ReadAsync(
                         abClear,
                         0,
                         (4096 > nContentLength) ? nContentLength : 4096

@@ -198,7 +198,7 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         /*
         *	https://developers.google.com/gmail/xoauth2_protocol
 		*/
-        this.command = string.Format("AUTH XOAUTH2\r\n", new object[0]);
+        this.command = "AUTH XOAUTH2\r\n";
         this.connection.Write(this.command);
         this.connection.ReadLine(true);
         string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.mailServer.User, this.mailServer.Password);

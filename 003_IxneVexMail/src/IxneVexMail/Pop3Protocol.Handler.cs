@@ -38,7 +38,7 @@ namespace IxneVexMail
         // AUTH XOAUTH2 (sync: LoginXOAuth2).
         private async Task LoginXOAuth2Async()
         {
-            this.command = string.Format("AUTH XOAUTH2\r\n", new object[0]);
+            this.command = "AUTH XOAUTH2\r\n";
             await this.connection.WriteAsync(this.command);
             await this.connection.ReadLineAsync(true);
             string token = string.Format("user={0}\u0001auth=Bearer {1}\u0001\u0001", this.mailServer.User, this.mailServer.Password);
@@ -103,7 +103,7 @@ namespace IxneVexMail
         {
             EnsureConnected();
 
-            this.command = string.Format("{0}\r\n", (object)command.Trim());
+            this.command = string.Format("{0}\r\n", command.Trim());
             await this.connection.WriteAsync(this.command);
             return await this.connection.ReadLineAsync(true);
         }

@@ -141,7 +141,7 @@ namespace IxneVexMail
         {
             EnsureConnected();
 
-            this.command = string.Format("RSET\r\n", Array.Empty<object>());
+            this.command = "RSET\r\n";
             this.connection.Write(this.command);
             this.connection.ReadLine(true);
         }
@@ -206,7 +206,7 @@ namespace IxneVexMail
         {
             EnsureConnected();
 
-            this.command = string.Format("{0}\r\n", (object)command.Trim());
+            this.command = string.Format("{0}\r\n", command.Trim());
             this.connection.Write(this.command);
             return this.connection.ReadLine(true);
         }

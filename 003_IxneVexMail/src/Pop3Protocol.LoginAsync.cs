@@ -7,7 +7,7 @@ namespace IxneVexMail;
 
 internal partial class Pop3Protocol : IMailProtocolHandler
 {
-	public new async Task ReadWelcomeAsync()
+	public async Task ReadWelcomeAsync()
 	{
 		await ReadGreetingAsync();
 	}

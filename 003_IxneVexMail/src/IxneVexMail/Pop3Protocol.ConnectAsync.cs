@@ -5,13 +5,13 @@ namespace IxneVexMail
 {
 	internal partial class Pop3Protocol : IMailProtocolHandler
 	{
-		public new async Task<MailInfo[]> GetMailInfos()
+		public async Task<MailInfo[]> GetMailInfos()
 		{
 			await Task.Delay(0);
 			throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
 		}
 
-		internal new async Task<string> LoginWithXOAuth2(string oauthToken)
+		internal async Task<string> LoginWithXOAuth2(string oauthToken)
 		{
 			this.EnsureConnected();
 			await Task.Delay(0);
@@ -22,7 +22,7 @@ namespace IxneVexMail
 			return await this.connection.ReadLineAsync(true);
 		}
 
-		internal new async Task<string> LoginWithXOAuth()
+		internal async Task<string> LoginWithXOAuth()
 		{
 			await Task.Delay(0);
 			throw new MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");

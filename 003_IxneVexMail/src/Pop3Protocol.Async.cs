@@ -68,7 +68,6 @@ internal partial class Pop3Protocol : IMailProtocolHandler
 		await this.connection.WriteAsync(this.command);
 		bool toEnd = false;
 		await this.connection.ReadLineAsync(true);
-		toEnd = false;
 		for (; ;)
 		{
 			ByteString[] array = await this.connection.ReadMultiLinesAsync(8192);

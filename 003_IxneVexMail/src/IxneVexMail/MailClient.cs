@@ -40,13 +40,11 @@ namespace IxneVexMail
 					byte[] header = await this.m_oProtocol.GetMailHeaderAsync(info);
 
 					// In header-only mode the Mail is built from the header bytes alone.
-					Mail mail = ParseMail(header);
-					mails[i] = mail;
+					mails[i] = ParseMail(header);
 				}
 				else
 				{
-					Mail mail = await this.m_oProtocol.GetMailAsync(info);
-					mails[i] = mail;
+					mails[i] = await this.m_oProtocol.GetMailAsync(info);
 				}
 			}
 

@@ -54,10 +54,8 @@ namespace IxneVexMail {
         /// credentials are applied after the time-outs are set.
         /// </summary>
         public void OpenGet(String url) {
-            String address = (url);
-
-            this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", address));
-            request = System.Net.WebRequest.Create(address) as HttpWebRequest;
+            this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", url));
+            request = System.Net.WebRequest.Create(url) as HttpWebRequest;
             // client.Timeout is in seconds and HttpWebRequest wants milliseconds, so 30 becomes
             // 30000.
             request.Timeout = this.client.Timeout * 1000;
@@ -73,9 +71,8 @@ namespace IxneVexMail {
         /// Same as OpenGet but a POST with a text/xml body, ready for SendRequest.
         /// </summary>
         public void OpenPost(String url) {
-            String address = (url);
-            this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", address));
-            request = System.Net.WebRequest.Create(address) as HttpWebRequest;
+            this.client.Logger.WriteVerbose(String.Format("Requesting {0} ...", url));
+            request = System.Net.WebRequest.Create(url) as HttpWebRequest;
 
             request.Method = "POST";
             request.ContentType = "text/xml";
@@ -345,9 +342,7 @@ namespace IxneVexMail {
         }
 
         private void CreateRequest(String url) {
-            String address = (url);
-
-            request = System.Net.WebRequest.Create(address) as HttpWebRequest;
+            request = System.Net.WebRequest.Create(url) as HttpWebRequest;
 
             // Cookies must be applied before the proxy and credentials. Only this builder sends
             // the cookies kept from LoginFormsAuthentication/LoginFormsAuthenticationAsync.
@@ -419,7 +414,7 @@ namespace IxneVexMail {
                 // http://msdn.microsoft.com/en-us/library/office/bb408523%28v=exchg.150%29.aspx#sectionSection4
 
                 String anchorMailbox = server.GetEwsVersion();
-                // The header is added only when zxrtvall returns a non-empty value.
+                // The header is added only when GetEwsVersion returns a non-empty value.
                 if (anchorMailbox.Length > 0) {
                     request.Headers.Add("X-AnchorMailbox", anchorMailbox);
                 }
@@ -478,7 +473,7 @@ namespace IxneVexMail {
             request.ContentType = "application/x-www-form-urlencoded";
 
             // Write the whole buffer
-            request.ContentLength = (long)body.Length;
+            request.ContentLength = body.Length;
             result = request.BeginGetRequestStream(null, null);
             WaitForCompletion(result);
             using (Stream stream = request.EndGetRequestStream(result)) {
@@ -532,7 +527,7 @@ namespace IxneVexMail {
             request.ContentType = "application/x-www-form-urlencoded";
 
             // Write the whole buffer
-            request.ContentLength = (long)body.Length;
+            request.ContentLength = body.Length;
             using (Stream stream = await WaitRequestStreamAsync()) {
                 await WriteRequestStreamAsync(body, stream, true);
             }

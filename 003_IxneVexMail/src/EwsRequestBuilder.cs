@@ -1,6 +1,6 @@
 /// <summary>
-/// Every builder emits the same order: the ziplaxlb header for this server, then zsrjrgfr, the
-/// operation element, then zsrjrgfs. The operation must sit between the last two.
+/// Every builder emits the same order: the EwsSoapEnvelope.BuildHeader header for this server, then BodyStart, the
+/// operation element, then BodyEnd. The operation must sit between the last two.
 /// </summary>
 internal partial class EwsRequestBuilder {
     public static string BuildGetEvents(IxneVexMail.MailServer mailServer, string subscriptionId, string watermark) {

@@ -53,7 +53,7 @@ internal partial class GmailApiProtocol : IMailProtocolHandler
 
     /// <summary>
     /// Lists all matching messages, numbers them from 1 in list order, then sets Read. When
-    /// ziowgjck() or ziowgjcj() is true, every entry gets the same Read value and no second request
+    /// the ReadOnly or NewOnly option is set, every entry gets the same Read value and no second request
     /// is made.
     /// </summary>
     public MailInfo[] GetMailInfos(GetMailInfosParamType param)

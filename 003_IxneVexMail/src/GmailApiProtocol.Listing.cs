@@ -454,8 +454,7 @@ internal partial class GmailApiProtocol : IMailProtocolHandler
     {
         if (!IsConnected)
         {
-            System.Net.Sockets.SocketException ex = new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NotConnected);   //10057
-            throw ex;
+            throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NotConnected);   //10057
         }
     }
 }

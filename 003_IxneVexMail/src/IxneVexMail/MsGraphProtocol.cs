@@ -267,8 +267,7 @@ namespace IxneVexMail
             string url = String.Format("{0}mailFolders/{1}", BaseUrl, this._selectedFolderId);
             EnsureConnected();
             SendRequest(url, "GET", null);
-            int ic = GraphFolderParser.ParseTotalItemCount(_http.ReadResponse());
-            return ic;
+            return GraphFolderParser.ParseTotalItemCount(_http.ReadResponse());
 
         }
 
@@ -277,8 +276,7 @@ namespace IxneVexMail
             string url = String.Format("{0}messages/{1}/?$select=internetMessageHeaders,from,toRecipients,ccRecipients", BaseUrl, oInfo.UIDL);
             EnsureConnected();
             SendRequest(url, "GET", null);
-            var m = _http.ReadResponse();
-            return GraphApi.ParseHeaderFields(m);
+            return GraphApi.ParseHeaderFields(_http.ReadResponse());
         }
 
         public MailInfo[] GetMailInfos(GetMailInfosParamType param)

@@ -115,7 +115,7 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
         // set.
         if (!IsConnected)
         {
-            throw new System.Net.Sockets.SocketException(10057);
+            throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.NotConnected);
         }
     }
 

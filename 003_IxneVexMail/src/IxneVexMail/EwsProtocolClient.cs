@@ -381,7 +381,7 @@ namespace IxneVexMail
             {
                 // 10057 is the socket error for an operation on an unconnected socket, so callers
                 // see the same failure as the other protocols.
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
         }
 

@@ -599,7 +599,7 @@ namespace IxneVexMail
         {
             // 10057 is the socket error for a socket that is not connected.
             if (Connected == false)
-                throw new System.Net.Sockets.SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
         }
 
         public void Undelete(MailInfo emailInfo)

@@ -1206,7 +1206,7 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     {
         if (connection == null)
         {
-            throw new SocketException(10057);
+            throw new SocketException((int)SocketError.NotConnected);
         }
     }
 

@@ -688,7 +688,7 @@ namespace IxneVexMail {
 
             if (await timedOut) {
                 request.Abort();
-                var late = responseTask.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.Dispose(); });
+                _ = responseTask.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.Dispose(); });
                 throw new WebException("No response was received during the time-out period for a requested response.", WebExceptionStatus.Timeout);
             }
 

@@ -179,7 +179,7 @@ namespace IxneVexMail
         private void EnsureConnected()
         {
             if (this.connection == null)
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
         }
 
         public void ChangeMailFlags(IxneVexMail.MailInfo info, string labels)

@@ -78,7 +78,7 @@ namespace IxneVexMail {
         {
             // SocketException 10057 is reported when no connection was made.
             if (connection == null) {
-                throw new SocketException(10057);
+                throw new SocketException((int)SocketError.NotConnected);
             }
             // The field is cleared so the following Close leaves the returned connection open.
             TcpConnection result = connection;

@@ -1,6 +1,6 @@
 // New file (written for the one IxneVexMail build): the mail folder, which the first commit names
 // everywhere (Imap4Folder in 003, MailFolder in 001/004/007, MailFolder2 in 002) and defines nowhere.
-// Written from its callers: the IMAP4 engine (Imap4Protocol.2.cs: the (path, delimiter) constructor,
+// Written from its callers: the IMAP4 engine (Imap4Protocol.Sync.cs: the (path, delimiter) constructor,
 // ServerPath, ParentPath, SubFolderList, NoSelect, HasChildren, IMAP4FolderFlags, IsInbox, Subscribed,
 // Rename), the EWS, WebDAV and MS Graph parsers (the one-argument constructor, Name, FullPath, UID,
 // ChangeKey, EWSPublicFolder) and the public MailClient (SubFolders).

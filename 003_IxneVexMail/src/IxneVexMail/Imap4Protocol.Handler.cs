@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 namespace IxneVexMail
 {
     /// <summary>
-    /// The members of IMailProtocolHandler that the IMAP4 engine (Imap4Protocol, S/Imap4Protocol.2.cs,
+    /// The members of IMailProtocolHandler that the IMAP4 engine (Imap4Protocol, S/Imap4Protocol.Sync.cs,
     /// written sync only) holds in no first-commit file: the mailbox name POP3 and IMAP4 start in,
     /// the Task form of its explicitly implemented SendCommand, and MailClient's EmptyFolderAsync and
     /// GetDelimiterAsync over the commands the engine sends; its other Task forms are the

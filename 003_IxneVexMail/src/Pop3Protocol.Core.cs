@@ -257,10 +257,12 @@ internal partial class Pop3Protocol : IMailProtocolHandler
         info.Deleted = true;
     }
 
+#if SECOND_COPY // zssvwaxg: second copy of V/Pop3Protocol.cs's DeleteFolder, the same refusal (S/zwvtxlda.cs names DeleteFolder so); never called
     public void zssvwaxg(IxneVexMail.Imap4Folder folder)
     {
         throw new IxneVexMail.MailServerException("-ERR", "-ERR POP3 protocol doesn't support the operation!");
     }
+#endif
 
     public bool ExamineFolder(IxneVexMail.Imap4Folder folder)
     {

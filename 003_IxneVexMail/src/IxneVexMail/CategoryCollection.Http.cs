@@ -1,4 +1,4 @@
-// New file (helper http, for the owner of CategoryCollection to take over): the PATCH body with which
+// New file: the PATCH body with which
 // the MS Graph engine (MsGraphProtocol.Flags.cs SetMailCategories) replaces a message's categories, and the
 // enumeration of the names that the Gmail request builder (GmailRequestBody.BuildCategoryChange) walks.
 using System.Collections;

@@ -1,4 +1,4 @@
-// New file (helper http, for the owner of GetMailInfosParamType to take over): the query forms of the
+// New file: the query forms of the
 // HTTP engines, with the same conditions as BuildSearchCriteria gives IMAP4 (new or read only, the
 // date range, subject and sender text): the FindItem restriction that the EWS request builder
 // (EwsRequestBuilder.Items.cs BuildFindItems) puts between the paging view and ParentFolderIds, and the

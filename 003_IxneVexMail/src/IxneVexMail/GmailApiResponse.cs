@@ -1,4 +1,4 @@
-// New file (helper http): the reader of the Gmail REST API replies that the Gmail engine (GmailApiProtocol,
+// New file: the reader of the Gmail REST API replies that the Gmail engine (GmailApiProtocol,
 // and its copies zwjmhpxb and zqwrltnl) calls as GmailApiResponse and no file defines. Written from
 // those calls and the Gmail API's reply shapes: users.labels (list, get, create), users.messages.list
 // (ids and nextPageToken), users.messages.get in the minimal, metadata and raw formats. It reads them

@@ -1,4 +1,4 @@
-// New file (helper http, for the owner of Imap4Folder to take over): the members the EWS engine
+// New file: the members the EWS engine
 // (EwsProtocolClient.cs) and its folder parser (EwsResponseHandler.cs) call on the folder and no
 // file defines. The two root folders carry the pseudo paths that the request builders
 // (EwsRequestBuilder.cs BuildCreateFolder) match: "ews_msgfolderroot" and "ews_publicfoldersroot".

@@ -1,4 +1,4 @@
-// New file (helper http, for the owner of Mail to take over): the conversation id that the EWS
+// New file: the conversation id that the EWS
 // engine (EwsProtocolClient.cs GetMail) copies from the listed MailInfo onto the downloaded mail.
 namespace IxneVexMail
 {

@@ -179,10 +179,13 @@ namespace IxneVexMail
 
                 if (i < lines.Length - 1)
                 {
-                    // Whitespace between two adjacent encoded words is dropped so their decoded
-                    // bytes join directly. A space is kept when either side is plain text, and
-                    // never after the last line.
-                    if (!bEncoded || lines[i + 1].IndexOf((ByteString)"=?") == -1)
+                    // Whitespace between two adjacent encoded words (this line ends with "?=",
+                    // the next begins with "=?") is dropped so their decoded bytes join directly.
+                    // A space is kept when either side of the break is plain text, and never
+                    // after the last line.
+                    ByteString next = lines[i + 1].Trim();
+                    bool bEndsEncoded = bEncoded && line.Length >= 2 && line[line.Length - 2] == '?' && line[line.Length - 1] == '=';
+                    if (!bEndsEncoded || next.Length < 2 || next[0] != '=' || next[1] != '?')
                         buffer.AppendByte((byte)' ');
                 }
 

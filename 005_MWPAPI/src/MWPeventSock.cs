@@ -171,8 +171,7 @@ namespace MWP_API
                     // receive event data...
                     if (udp_state == 20)
                     {
-                        // Blocks until a datagram arrives, so a Shutdown request is seen only
-                        // after the next datagram or a socket error.
+                        // Blocks until a datagram arrives or Shutdown closes the Listener.
                         RcvBytes = Listener.Receive(ref ListenEP);
                         readBytes = RcvBytes.Length;
                         string sReturn = Encoding.ASCII.GetString(RcvBytes, 0, readBytes);
@@ -233,6 +232,12 @@ namespace MWP_API
                     if (Listener != null)
                     {
                         Listener.Close();
+                    }
+                    // Shutdown closed the Listener under Receive: the loop ends at once, so the
+                    // thread logs its exit before StopApi stops the logger.
+                    if (m_EventsStop)
+                    {
+                        continue;
                     }
                     // The one-second pause keeps a persistent socket error from spinning the loop.
                     System.Threading.Thread.Sleep(1000);

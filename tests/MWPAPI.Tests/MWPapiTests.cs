@@ -49,6 +49,20 @@ namespace MWPAPI.Tests
             Thread.Sleep(1500);
         }
 
+        [Fact]
+        public void ShutdownEndsTheEventThreadAtOnce()
+        {
+            int port = Live.FreePort();
+            var events = new MWPeventSock(null, "127.0.0.1", port, Live.FreePort(), null);
+            Thread thread = (Thread)typeof(MWPeventSock).GetField("m_EventThread",
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            Assert.True(SpinWait.SpinUntil(() => !PortFree(port), 10000));
+            events.Shutdown();
+            // StopApi gives the thread 250 ms to log its exit before the logger stops; the one-second
+            // pause after a socket error must not run on Shutdown.
+            Assert.True(thread.Join(600));
+        }
+
         // Whether a socket of this process or another still holds the loopback UDP port (Linux).
         private static bool PortFree(int port)
         {

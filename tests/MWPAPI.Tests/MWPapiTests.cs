@@ -38,19 +38,7 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
-        public void QuitReleasesTheEventPort()
-        {
-            int port = Live.FreePort();
-            var events = new MWPeventSock(null, "127.0.0.1", port, Live.FreePort(), null);
-            Assert.True(SpinWait.SpinUntil(() => !PortFree(port), 10000));
-            events.Shutdown();
-            // A later launch listens on the same port, so it must be free once the API has quit.
-            Assert.True(SpinWait.SpinUntil(() => PortFree(port), 3000));
-            Thread.Sleep(1500);
-        }
-
-        [Fact]
-        public void ShutdownEndsTheEventThreadAtOnce()
+        public void QuitReleasesTheEventPortAndEndsTheEventThreadAtOnce()
         {
             int port = Live.FreePort();
             var events = new MWPeventSock(null, "127.0.0.1", port, Live.FreePort(), null);
@@ -61,6 +49,8 @@ namespace MWPAPI.Tests
             // StopApi gives the thread 250 ms to log its exit before the logger stops; the one-second
             // pause after a socket error must not run on Shutdown.
             Assert.True(thread.Join(600));
+            // A later launch listens on the same port, so it must be free once the API has quit.
+            Assert.True(PortFree(port));
         }
 
         // Whether a socket of this process or another still holds the loopback UDP port (Linux).

@@ -40,7 +40,7 @@ namespace IxneVexMail.Tests
             return data;
         }
 
-        private static byte[] MakeMsg(DateTime sent, DateTime? received = null)
+        private static byte[] MakeMsg(DateTime sent)
         {
             using (MemoryStream file = new MemoryStream())
             {
@@ -53,10 +53,8 @@ namespace IxneVexMail.Tests
                     WriteText(root, 0x0C1F, "ann@example.org");
                     WriteText(root, 0x1000, "The figures are attached.");
                     WriteText(root, 0x1035, "<q1@example.org>");
-                    if (received.HasValue)
-                        WriteStream(root, "__properties_version1.0", Properties(32, (0x0040, 0x0039, sent.ToFileTimeUtc()), (0x0040, 0x0E06, received.Value.ToFileTimeUtc())));
-                    else
-                        WriteStream(root, "__properties_version1.0", Properties(32, (0x0040, 0x0039, sent.ToFileTimeUtc())));
+                    // Sent, then delivered a minute later.
+                    WriteStream(root, "__properties_version1.0", Properties(32, (0x0040, 0x0039, sent.ToFileTimeUtc()), (0x0040, 0x0E06, sent.AddMinutes(1).ToFileTimeUtc())));
 
                     Storage recipient = root.CreateStorage("__recip_version1.0_#00000000");
                     WriteText(recipient, 0x3001, "Bob Baker");
@@ -100,6 +98,7 @@ namespace IxneVexMail.Tests
                     Assert.Equal("The figures are attached.", msg.mBodyText);
                     Assert.Equal("<q1@example.org>", msg.mMessageId);
                     Assert.Equal(sent.ToFileTimeUtc(), msg.mDateSent);
+                    Assert.Equal(sent.AddMinutes(1).ToFileTimeUtc(), msg.mDateReceived);
                     Assert.Equal("bob@example.org", msg.mTo[0].Address);
                     Assert.Equal("Bob Baker", msg.mTo[0].Name);
                     // A non-SMTP recipient takes its SMTP address.
@@ -113,19 +112,6 @@ namespace IxneVexMail.Tests
             finally
             {
                 File.Delete(path);
-            }
-        }
-
-        [Fact]
-        public void ReadsTheDeliveryTime()
-        {
-            DateTime sent = new DateTime(2026, 12, 1, 9, 30, 0, DateTimeKind.Utc);
-            DateTime received = new DateTime(2026, 12, 1, 9, 31, 0, DateTimeKind.Utc);
-            using (MsgReadProcessor msg = new MsgReadProcessor(0))
-            {
-                msg.Init(MakeMsg(sent, received));
-                Assert.Equal(sent.ToFileTimeUtc(), msg.mDateSent);
-                Assert.Equal(received.ToFileTimeUtc(), msg.mDateReceived);
             }
         }
 

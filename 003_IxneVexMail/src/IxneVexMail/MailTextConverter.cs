@@ -168,7 +168,6 @@ namespace IxneVexMail
         {
             ByteString[] lines = source.Split((byte)'\n', true);
             ByteBuilder buffer = new ByteBuilder();
-            bool bPreEncoded = false;
 
             for (int i = 0; i < lines.Length; i++)
             {
@@ -189,7 +188,6 @@ namespace IxneVexMail
                         buffer.AppendByte((byte)' ');
                 }
 
-                bPreEncoded = bEncoded;
             }
 
             ByteString[] strData = SplitEncodedString(buffer.ToSegment());
@@ -389,7 +387,6 @@ namespace IxneVexMail
 
         private ByteString CombineExtendedParameter(String name)
         {
-            IList<String> keys = m_lstParam.Keys;
             IList<ByteString> values = m_lstParam.Values;
             ByteBuilder result = new ByteBuilder();
 
@@ -409,14 +406,14 @@ namespace IxneVexMail
             {
                 String key = keys[i];
                 if (String.Compare(key, 0, name, 0, name.Length, true) == 0 && key.Length > name.Length && key[name.Length] == '*')
-                {
-                    // The list is sorted by key, where "filename*10" comes before "filename*2".
-                    int at = parts.Count;
-                    while (at > 0 && GetPartNumber(keys[parts[at - 1]], name.Length) > GetPartNumber(key, name.Length))
-                        at--;
-                    parts.Insert(at, i);
-                }
+                    parts.Add(i);
             }
+            // The list is sorted by key, where "filename*10" comes before "filename*2".
+            parts.Sort((a, b) =>
+            {
+                int byNumber = GetPartNumber(keys[a], name.Length).CompareTo(GetPartNumber(keys[b], name.Length));
+                return byNumber != 0 ? byNumber : a.CompareTo(b);
+            });
             return parts;
         }
 

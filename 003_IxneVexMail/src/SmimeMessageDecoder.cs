@@ -443,9 +443,9 @@ internal class SmimeMessageDecoder
 			AlgorithmInformation.SignerCertificate = null;
 		}
 		AlgorithmInformation.zocaykhi(mail.SmimeAlgorithm);
-		// Only the signature value is checked, not the signer certificate chain; the algorithm
+		// The signature value and the signer certificate chain are checked; the algorithm
 		// fields are already set if this throws.
-		signedCms.CheckSignature(verifySignatureOnly: true);
+		signedCms.CheckSignature(verifySignatureOnly: false);
 	}
 
 	private void CheckOpaqueSignature(Mail mail)

@@ -10,11 +10,32 @@ namespace IxneVexMail.Tests
 {
     // S/MIME through the code's managed path (SmimeClient over EnvelopedCms/SignedCms),
     // reached the way a caller reaches it: Mail.Load, then SmimeClient on that Mail. The certificates
-    // are made here. Every Mail is made with a code that is no licence key, so the parse runs behind
+    // are made here; the signer ann is trusted through the current user's root store for the time of
+    // each test. Every Mail is made with a code that is no licence key, so the parse runs behind
     // the licence check and the subject carries the unlicensed mark; the tests allow for it.
-    public class SmimeTests
+    public class SmimeTests : IDisposable
     {
         private const string NoKey = "no-licence";
+
+        private readonly X509Certificate2 ann = MakeCertificate("ann");
+
+        public SmimeTests()
+        {
+            using (X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(X509CertificateLoader.LoadCertificate(ann.RawData));
+            }
+        }
+
+        public void Dispose()
+        {
+            using (X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(X509CertificateLoader.LoadCertificate(ann.RawData));
+            }
+        }
 
         private static X509Certificate2 MakeCertificate(string name)
         {
@@ -129,11 +150,23 @@ namespace IxneVexMail.Tests
                 new SmimeClient().Decrypt(mail, MakeCertificate("eve"), mail.Attachments[0].Content));
         }
 
-        [Fact]
-        public void VerifiesADetachedSignatureAndRejectsAChangedText()
+        private static string OpaqueSignedMail(X509Certificate2 signer)
         {
-            X509Certificate2 ann = MakeCertificate("ann");
+            SignedCms cms = new SignedCms(new ContentInfo(Bytes("Content-Type: text/plain\n\nOpaque text\n")));
+            cms.ComputeSignature(new CmsSigner(signer));
+            return
+                "From: ann@example.org\n" +
+                "Subject: Opaque\n" +
+                "MIME-Version: 1.0\n" +
+                "Content-Type: application/pkcs7-mime; smime-type=signed-data; name=\"smime.p7m\"\n" +
+                "Content-Transfer-Encoding: base64\n" +
+                "Content-Disposition: attachment; filename=\"smime.p7m\"\n" +
+                "\n" + Base64(cms.Encode()) + "\n";
+        }
 
+        [Fact]
+        public void VerifiesADetachedSignatureAndRejectsAChangedTextOrAnUntrustedSigner()
+        {
             Mail mail = Load(DetachedSignedMail(ann, "Signed text", "Signed text"));
             Assert.True(mail.IsSigned);
             new SmimeClient().UpdateSignedAlgorithm(mail);
@@ -142,22 +175,15 @@ namespace IxneVexMail.Tests
 
             Mail changed = Load(DetachedSignedMail(ann, "Signed text", "Signed test"));
             Assert.ThrowsAny<CryptographicException>(() => new SmimeClient().UpdateSignedAlgorithm(changed));
+
+            Mail untrusted = Load(DetachedSignedMail(MakeCertificate("eve"), "Signed text", "Signed text"));
+            Assert.ThrowsAny<CryptographicException>(() => new SmimeClient().UpdateSignedAlgorithm(untrusted));
         }
 
         [Fact]
         public void VerifiesAnOpaqueSignatureAndLoadsTheSignedMail()
         {
-            X509Certificate2 ann = MakeCertificate("ann");
-            SignedCms cms = new SignedCms(new ContentInfo(Bytes("Content-Type: text/plain\n\nOpaque text\n")));
-            cms.ComputeSignature(new CmsSigner(ann));
-            Mail mail = Load(
-                "From: ann@example.org\n" +
-                "Subject: Opaque\n" +
-                "MIME-Version: 1.0\n" +
-                "Content-Type: application/pkcs7-mime; smime-type=signed-data; name=\"smime.p7m\"\n" +
-                "Content-Transfer-Encoding: base64\n" +
-                "Content-Disposition: attachment; filename=\"smime.p7m\"\n" +
-                "\n" + Base64(cms.Encode()) + "\n");
+            Mail mail = Load(OpaqueSignedMail(ann));
 
             new SmimeClient().UpdateSignedAlgorithm(mail);
 

@@ -334,7 +334,7 @@ namespace IxneVexMail
 
             AlgorithmInformation.SetIntegrityStrength(mail.SmimeAlgorithm);
 
-            ssc.CheckSignature(true);
+            ssc.CheckSignature(false);
         }
 
         private void GetSignInfoTransparentClassic(Mail mail)

@@ -367,7 +367,7 @@ namespace IxneVexMail
 
 			SmimeAlgorithm.UpdateSignerAlgorithmDescription(mail.SmimeAlgorithm);
 
-			cms.CheckSignature(true);
+			cms.CheckSignature(false);
 		}
 
 		private void ParseOpaqueSignature(Mail mail)

@@ -475,7 +475,7 @@ internal class SmimeMessageDecoder
 		byte[] message = PrependOuterHeaders(content, ref mail);
 		// The mail is reloaded only after verification succeeds, so a failed check leaves it
 		// unchanged.
-		signedCms.CheckSignature(verifySignatureOnly: true);
+		signedCms.CheckSignature(verifySignatureOnly: false);
 		mail.Load(message);
 	}
 

@@ -190,6 +190,11 @@ namespace IxneVexMail.Tests
             Assert.StartsWith("Opaque", mail.Subject);
             Assert.Contains("Opaque text", mail.TextBody);
             Assert.Equal(ann.Thumbprint, mail.SmimeAlgorithm.SignerCertificate.Thumbprint);
+
+            // An untrusted signer is refused, and the mail is not replaced by the signed content.
+            Mail untrusted = Load(OpaqueSignedMail(MakeCertificate("eve")));
+            Assert.ThrowsAny<CryptographicException>(() => new SmimeClient().UpdateSignedAlgorithm(untrusted));
+            Assert.Single(untrusted.Attachments);
         }
     }
 }

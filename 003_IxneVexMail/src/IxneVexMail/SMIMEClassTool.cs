@@ -398,7 +398,7 @@ namespace IxneVexMail
             // add headers
             byte[] data = DecryptSMIMEContent(content, ref mail);
 
-            ssc.CheckSignature(true);
+            ssc.CheckSignature(false);
 
             // load with executed mail content
             mail.Load(data);

@@ -418,7 +418,7 @@ namespace IxneVexMail
 			SmimeAlgorithm.UpdateSignerAlgorithmDescription(mail.SmimeAlgorithm);
 
 			byte[] rawMessage = FixMessageHeader(signedContent, ref mail);
-			cms.CheckSignature(true);
+			cms.CheckSignature(false);
 			mail.Load(rawMessage);
 		}
 

@@ -221,11 +221,11 @@ namespace IxneVexMail
         {
             public uint Size;
 
-            public uint Flags;
+            public IntPtr UsageIdentifier;
 
             public uint KeySpec;
 
-            public IntPtr UsageIdentifier;
+            public uint Flags;
 
             public uint IssuerCount;
 

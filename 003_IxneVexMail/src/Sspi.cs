@@ -30,9 +30,9 @@ internal class Sspi
     public struct ChainFindByIssuerParameters
     {
         public uint Size;
+        public IntPtr UsageIdentifier;
         public uint KeySpec;
         public uint AcquirePrivateKeyFlags;
-        public IntPtr UsageIdentifier;
         public uint IssuerCount;
         public IntPtr Issuers;
         public IntPtr FindCallback;

@@ -201,6 +201,13 @@ namespace IxneVexMail.Tests
             await client.DeleteAsync(flagged[2]);
             await client.ExpungeAsync();
             Assert.Single(await client.GetMailInfosAsync(inbox));
+            // A mail that another session expunged comes back with no body literal: the fetch fails
+            // (it does not loop) and the session goes on.
+            MailClient other = await Connect(Server("imap4"));
+            await other.DeleteAsync(Assert.Single(await other.GetMailInfosAsync(inbox)));
+            await other.ExpungeAsync();
+            await other.CloseAsync();
+            await Assert.ThrowsAsync<MailServerException>(() => client.GetMailAsync(infos[0]).WaitAsync(TimeSpan.FromSeconds(30)));
             Mail[] moved = await client.GetMailsAsync(target);
             Assert.Equal(2, moved.Length);
             Assert.Contains(moved, m => m.Subject.StartsWith("One"));

@@ -27,9 +27,13 @@ namespace IxneVexMail
             parser.zblbflyg();
             parser.zblbflyj();
 
-            for (token = new zwjmhpxm(zwjmhpxl.zwmrnxxm, null); token.zdhodhjc != zwjmhpxl.zwmrnxxr; token = parser.zblbflym())
+            for (token = parser.zblbflym(); token.zdhodhjc != zwjmhpxl.zwmrnxxr; token = parser.zblbflym())
             {
-                ;
+                if (token.zdhodhjc == zwjmhpxl.zwmrnxxm)
+                {
+                    await zlajxwvl();
+                    throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+                }
             }
 
             data = new byte[(int)token.zdhodhjd];
@@ -65,9 +69,13 @@ namespace IxneVexMail
             parser.zblbflyg();
             parser.zblbflyj();
 
-            for (token = new zwjmhpxm(zwjmhpxl.zwmrnxxm, null); token.zdhodhjc != zwjmhpxl.zwmrnxxr; token = parser.zblbflym())
+            for (token = parser.zblbflym(); token.zdhodhjc != zwjmhpxl.zwmrnxxr; token = parser.zblbflym())
             {
-                ;
+                if (token.zdhodhjc == zwjmhpxl.zwmrnxxm)
+                {
+                    await zlajxwvl();
+                    throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+                }
             }
 
             data = new byte[(int)token.zdhodhjd];

@@ -225,6 +225,11 @@ namespace IxneVexMail
             while (bufferItem.zdhodhjc != zwjmhpxl.zwmrnxxr)
             {
                 bufferItem = fdcByteBuffer.zblbflym();
+                if (bufferItem.zdhodhjc == zwjmhpxl.zwmrnxxm)
+                {
+                    zlajxwtj();
+                    throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+                }
             }
             byte[] byteData = new byte[(int)bufferItem.zdhodhjd];
 
@@ -307,6 +312,11 @@ namespace IxneVexMail
             while (bufferItem.zdhodhjc != zwjmhpxl.zwmrnxxr)
             {
                 bufferItem = fdcByteBuffer.zblbflym();
+                if (bufferItem.zdhodhjc == zwjmhpxl.zwmrnxxm)
+                {
+                    zlajxwtj();
+                    throw new MailServerException("BAD", "BAD unexpected FETCH response!");
+                }
             }
             // Only the header section is read here, so this length is the header size, not the
             // message size.

@@ -112,7 +112,7 @@ namespace IxneVexMail
             {
                 await this.ConnectPlain();
 
-                // The greeting is read only once the transport is set up, whichever path is taken.
+                // The greeting is read once the transport is set up; on the STARTTLS path, before STLS.
                 await this.ReadWelcome();
                 return;
             }
@@ -129,9 +129,9 @@ namespace IxneVexMail
                 return;
             }
 
-            await this.ConnectStartTls();
-
             await this.ReadWelcome();
+
+            await this.ConnectStartTls();
         }
     }
 }

@@ -55,7 +55,7 @@ namespace IxneVexMail
         /// </summary>
         public IAsyncAction QuitAsync()
         {
-            return AsyncInfo.Run(new Func<CancellationToken, Task>(this.SyncAsync)); 
+            return AsyncInfo.Run(new Func<CancellationToken, Task>(this.DeleteAllAsync)); 
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace IxneVexMail
         /// </summary>
         public IAsyncAction ResetAsync()
         {
-            return AsyncInfo.Run(new Func<CancellationToken, Task>(this.DeleteAllAsync));
+            return AsyncInfo.Run(new Func<CancellationToken, Task>(this.SyncAsync));
         }
         
         /// <summary>

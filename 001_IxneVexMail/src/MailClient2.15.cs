@@ -42,10 +42,10 @@ namespace IxneVexMail
         {
             global::IxneVexMail.MailMessage msg = new global::IxneVexMail.MailMessage(this.licenseKey);
             byte[] data = await this.GetRawMessageAsync(info, true);
-            // Size is overwritten with the length of the bytes just fetched; GetRawMessageAsync is
-            // called with true, so this is the size of what was returned, not necessarily of the
-            // whole stored message.
-            info.Size = data.Length;
+            // GetRawMessageAsync is called with true, so only the header is fetched; its length is
+            // taken as the size only when the listing gave none.
+            if (info.Size <= 0)
+                info.Size = data.Length;
             msg.Load(data);
             return msg;
         }

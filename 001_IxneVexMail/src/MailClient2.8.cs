@@ -161,8 +161,7 @@ namespace IxneVexMail
 
         #region Copy async  
         /// <summary>
-        /// On IMAP a copy is built as move-then-delete: MoveMailInternalAsync issues UID COPY and
-        /// DeleteAsync then removes the source message.
+        /// On IMAP MoveMailInternalAsync issues the UID COPY; the source message stays in place.
         /// </summary>
         private async System.Threading.Tasks.Task CopyMailInternalAsync(global::IxneVexMail.MailInfo oMail, global::IxneVexMail.MailFolder oFolder)
         {
@@ -175,7 +174,6 @@ namespace IxneVexMail
             else
             {
                 await MoveMailInternalAsync(oMail, oFolder);
-                await DeleteAsync(oMail);
             }
         }
 

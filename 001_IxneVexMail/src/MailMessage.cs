@@ -1937,6 +1937,7 @@ namespace IxneVexMail
 		private async Task LoadAsyncInternal(string fileName, bool bHeaderOnly)
 		{
 			m_from = null;
+			m_replyto = null;
 			m_attachments.Clear();
 			m_Headers.Clear();
 			m_To.Clear();

@@ -1978,6 +1978,7 @@ namespace IxneVexMail
         private async Task _loadAsync(string path, bool headerOnly)
         {
             _sender = null;
+            _replyto = null;
             _attachments.Clear();
             _headers.Clear();
             _toList.Clear();

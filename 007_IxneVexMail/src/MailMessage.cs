@@ -1352,6 +1352,7 @@ namespace IxneVexMail {
 
         private async Task LoadFileAsync(string filePath, bool headerOnly) {
             fromAddress = null;
+            replyToAddress = null;
             attachments.Clear();
             headers.Clear();
             toList.Clear();

@@ -136,6 +136,11 @@ namespace IxneVexMail.Tests
                 Assert.Equal(new byte[] { 9, 8, 7 }, again.Attachments[0].Content);
                 Assert.Equal("<b>Hallo</b>", again.HtmlBody);
                 Assert.Equal("juergen@example.org", again.From.Address);
+                // A second file loaded into the same Mail gives its own Reply-To.
+                Assert.Equal("juergen@example.org", mail.ReplyTo.Address);
+                File.WriteAllBytes(output, Bytes("From: a@example.org\nReply-To: r@example.org\n\nx\n"));
+                await mail.LoadAsync(output);
+                Assert.Equal("r@example.org", mail.ReplyTo.Address);
             }
             finally
             {

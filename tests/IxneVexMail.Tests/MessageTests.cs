@@ -327,6 +327,12 @@ namespace IxneVexMail.Tests
             Assert.Equal("Hello there", report.Subject);
             Assert.Contains("550 5.1.1 User unknown", report.ErrorDetail);
             Assert.Equal("nobody@example.net", report.OriginalHeaders.GetValueOfKey("To"));
+            // A failure report with only a text body: the code and the detail come from the text.
+            MailReport bounce = Parse("From: MAILER-DAEMON@mx.example.org\nTo: sender@example.org\nSubject: failure notice\n\n" +
+                "Your mail to nobody@example.net could not be delivered.\n\nThe server said:\n550 5.1.1 User unknown\n\n").GetReport();
+            Assert.Equal(DeliveryReportType.FailureReport, bounce.ReportType);
+            Assert.Equal("550", bounce.Code);
+            Assert.Equal("550 5.1.1 User unknown", bounce.ErrorDetail);
 
             Mail read = Parse(Report("disposition-notification",
                 "Reporting-UA: client.example.net\nOriginal-Message-ID: <abc@example.org>\n" +

@@ -3380,7 +3380,7 @@ namespace IxneVexMail
 									m_textBody = block.GetText(m_data, m_codepage);
 									m_bodyHeaders = block.Headers.Copy();
 									m_bHasTextBody = true;
-									m_mimeparts.RemoveAt(0);
+									parts.RemoveAt(index);
 									m_bHasHtmlBody = true;
 									m_htmlBody = first.GetText(m_data, m_codepage);
 									return;

@@ -3539,7 +3539,7 @@ namespace IxneVexMail
                                     _textBody = mimePart.GetText(_RawContent, _charset);
                                     _bodyheaders = mimePart.Headers.Copy();
                                     _hasTextBody = true;
-                                    _mimeParts.RemoveAt(0);
+                                    parts.RemoveAt(index);
                                     _hasHtmlBody = true;
                                     _htmlBody = item2.GetText(_RawContent, _charset);
                                     return;

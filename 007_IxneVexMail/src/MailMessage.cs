@@ -2355,7 +2355,7 @@ namespace IxneVexMail {
                                     textBody = part.GetText(rawContent, charset);
                                     bodyHeaders = part.Headers.Copy();
                                     hasTextBody = true;
-                                    mimeParts.RemoveAt(0);
+                                    parts.RemoveAt(found);
                                     hasHtmlBody = true;
                                     htmlBody = first.GetText(rawContent, charset);
                                     return;

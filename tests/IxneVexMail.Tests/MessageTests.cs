@@ -96,6 +96,14 @@ namespace IxneVexMail.Tests
             Assert.Equal(Encoding.Latin1.GetBytes("Grüße a=b weiter"), parts.Attachments[0].Content);
             Assert.Equal("Ganz normal", Encoding.ASCII.GetString(parts.Attachments[1].Content));
             Assert.Equal("Bob's_and_Al's_notes.txt", parts.Attachments[1].Name);
+            // After a leading attachment, a text part followed by a group whose first part is a named HTML part.
+            Mail after = Parse("MIME-Version: 1.0\nContent-Type: multipart/mixed; boundary=\"o\"\n\n--o\n" +
+                "Content-Type: application/pdf\nContent-Disposition: attachment; filename=\"a.pdf\"\n\n%PDF\n--o\n" +
+                "Content-Type: text/plain\n\nHello\n--o\nContent-Type: multipart/alternative; boundary=\"i\"\n\n--i\n" +
+                "Content-Type: text/html; name=\"p.html\"\n\n<b>Hi</b>\n--i--\n--o--\n");
+            Assert.StartsWith("Hello", after.TextBody);
+            Assert.Equal(2, after.Attachments.Length);
+            Assert.Equal("a.pdf", after.Attachments[0].Name);
             // White space between two encoded words on one line is dropped, as across a fold (RFC 2047 6.2).
             Assert.StartsWith("Grüße", Parse("Subject: =?utf-8?Q?Gr=C3=BC?= =?utf-8?Q?=C3=9Fe?=\n\nx\n").Subject);
         }

@@ -572,7 +572,7 @@ namespace IxneVexMail
                                     zlqnpbfe = body.zqhwoacd(zlqnpbei, zlqnpbez, false);
                                     zlqnpbep = body.ziofkact.Copy();
                                     zlqnpbfg = true;
-                                    zlqnpbfc.RemoveAt(0);
+                                    parts.RemoveAt(bodyIndex);
                                     zlqnpbfh = true;
                                     zlqnpbff = html.zqhwoacd(zlqnpbei, zlqnpbez, zlqnpbfi);
                                     return;

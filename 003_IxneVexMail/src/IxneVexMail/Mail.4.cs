@@ -641,8 +641,8 @@ namespace IxneVexMail
                                 zkrmsaal = bodyPart.zecmilnc.Copy();
                                 zkrmsabc = true;
                                 // Text comes from bodyPart and HTML from the first child. The
-                                // first top-level entry is then dropped from zkrmsaay.
-                                zkrmsaay.RemoveAt(0);
+                                // used text part is then dropped from parts.
+                                parts.RemoveAt(bodyIndex);
                                 zkrmsabd = true;
                                 zkrmsabb = first.zsjybshh(zkrmsaae, zkrmsaav, zkrmsabe);
                                 return;

@@ -1146,6 +1146,9 @@ namespace IxneVexMail
                         if (SecondHeader.Count > 0)
                             SecondHeader.Count--;
 
+                        if (SecondHeader.Year != 0)
+                            sentDate = new DateTime(SecondHeader.Year, SecondHeader.Month, SecondHeader.Day, SecondHeader.Hour, SecondHeader.Minute, SecondHeader.Second);
+
                         cursor += ATTLength;
                         break;
                     }

@@ -375,6 +375,10 @@ namespace IxneVexMail
 				{
 					this.RecurrenceEnd.Hour -= 1;
 				}
+				if (this.RecurrenceEnd.Year != 0)
+				{
+					this.sentTime = new DateTime(this.RecurrenceEnd.Year, this.RecurrenceEnd.Month, this.RecurrenceEnd.Day, this.RecurrenceEnd.Hour, this.RecurrenceEnd.Minute, this.RecurrenceEnd.Second);
+				}
 				this.cursor += length;
 				break;
 			}

@@ -450,6 +450,8 @@ namespace IxneVexMail
                         Marshal.FreeHGlobal(pWrapper);
                         if (WrapperHeader.Remaining > 0)
                             WrapperHeader.Remaining--;
+                        if (WrapperHeader.Version != 0)
+                            SubmitTime = new DateTime(WrapperHeader.Version, WrapperHeader.Flags, WrapperHeader.Size, WrapperHeader.Remaining, WrapperHeader.Reserved1, WrapperHeader.Reserved2);
 
                         cursor += datasize;
                         break;

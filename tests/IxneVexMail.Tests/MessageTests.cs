@@ -158,7 +158,7 @@ namespace IxneVexMail.Tests
             // A TNEF stream written from the format: signature, key, then level/attribute/length/data/
         // checksum records; the MAPI properties hold a compressed RTF body whose first item is a
         // back reference into the LZFu dictionary ("{\rtf1").
-        private static byte[] Tnef(int signature, string uncompressedRtf = null, bool multiValued = false)
+        private static byte[] Tnef(int signature, string uncompressedRtf = null, bool multiValued = false, string messageClass = "IPM.Note")
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
@@ -172,7 +172,9 @@ namespace IxneVexMail.Tests
             }
             w.Write(signature);
             w.Write((short)1);
-            Attribute(1, 0x00078008, Encoding.ASCII.GetBytes("IPM.Note\0"));
+            Attribute(1, 0x00078008, Encoding.ASCII.GetBytes(messageClass + "\0"));
+            // attDateSent: year, month, day, hour, minute, second, day of week.
+            Attribute(1, 0x00038005, new byte[] { 0xDB, 0x07, 6, 0, 15, 0, 12, 0, 30, 0, 0, 0, 3, 0 });
 
             byte[] literals = Encoding.ASCII.GetBytes(@"\ansi{\fonttbl{\f0 Arial;}}\f0 Hello \b bold\b0\par}");
             MemoryStream lz = new MemoryStream();
@@ -286,6 +288,9 @@ namespace IxneVexMail.Tests
             // A multi-valued property (a count, then the values) before the RTF body.
             parts = Mail.ParseTNEF(Tnef(0x223E9F78, multiValued: true), true);
             Assert.StartsWith(@"{\rtf1\ansi{\fonttbl", Encoding.ASCII.GetString(parts[1].Content));
+            // A read receipt tells the time the message was read, its date sent (15 June 2011).
+            parts = Mail.ParseTNEF(Tnef(0x223E9F78, messageClass: "IPM.Microsoft Mail.Read Receipt"), true);
+            Assert.Contains("2011", Encoding.UTF8.GetString(Array.Find(parts, a => a.Name == "read receipt.txt").Content));
         }
 
         [Fact]

@@ -478,6 +478,10 @@ namespace IxneVexMail
                     {
                         mDateSent.Hour--;
                     }
+                    if (mDateSent.Year != 0)
+                    {
+                        mTimeSent = new DateTime(mDateSent.Year, mDateSent.Month, mDateSent.Day, mDateSent.Hour, mDateSent.Minute, mDateSent.Second);
+                    }
                     ms += length;
                     break;
                 case attRECIPTABLE:

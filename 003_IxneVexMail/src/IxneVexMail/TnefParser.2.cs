@@ -403,6 +403,9 @@ namespace IxneVexMail
 					if (SentDate.Hour > 0)
 						SentDate.Hour--;
 
+					if (SentDate.Year != 0)
+						ReadTime = new DateTime(SentDate.Year, SentDate.Month, SentDate.Day, SentDate.Hour, SentDate.Minute, SentDate.Second);
+
 					m_buffer+=length;
 					break;
 				}

@@ -587,6 +587,10 @@ namespace IxneVexMail
                     {
                         zjghcbcp.zbhfyiiq--;
                     }
+                    if (zjghcbcp.zbhfyiin != 0)
+                    {
+                        zjghcbck = new DateTime(zjghcbcp.zbhfyiin, zjghcbcp.zbhfyiio, zjghcbcp.zbhfyiip, zjghcbcp.zbhfyiiq, zjghcbcp.zbhfyiir, zjghcbcp.zbhfyiis);
+                    }
                     Marshal.FreeHGlobal(sentMemory);                
                     m_buffer += length;
                     break;

@@ -216,9 +216,9 @@ namespace MWP_API
                 try
                 {
                     m_LogMutex.WaitOne();
-                    m_LoggerThreadStop = false;
                     if (m_LogThread == null)
                     {
+                        m_LoggerThreadStop = false;
                         m_LogThread = new System.Threading.Thread(new System.Threading.ThreadStart(LoggerThreadProc));
                         m_LogThread.Priority = System.Threading.ThreadPriority.BelowNormal;
                         m_LogThread.Start();

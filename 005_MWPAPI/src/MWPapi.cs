@@ -129,7 +129,7 @@ namespace MWP_API
                 {
                     wake.Send(new byte[] { 0 }, 1, "127.0.0.1", m_EventPort);
                 }
-                // It logs its exit; a log line after Shutdown would keep the logger thread going.
+                // It logs its exit; a line logged after Shutdown waits until the logger starts again.
                 Thread.Sleep(250);
             }
             Shutdown();

@@ -53,6 +53,23 @@ namespace MWPAPI.Tests
             Assert.True(PortFree(port));
         }
 
+        [Fact]
+        public void StopApiEndsTheLoggerThoughALineIsLoggedMeanwhile()
+        {
+            const System.Reflection.BindingFlags statics = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            MWPapi.API_Logger("test", eLogLevel.info, "before stop");
+            var logger = (Thread)typeof(ApiBase).GetField("m_LogThread", statics).GetValue(null);
+            var queue = (Mutex)typeof(ApiBase).GetField("m_LogThreadMutex", statics).GetValue(null);
+            queue.WaitOne(); // the logger waits here, so it sees the stop flag only after the line below
+            var stop = new Thread(() => new MWPapi().StopApi(1));
+            stop.Start();
+            Assert.True(SpinWait.SpinUntil(() => (bool)typeof(ApiBase).GetField("m_LoggerThreadStop", statics).GetValue(null), 5000));
+            MWPapi.API_Logger("test", eLogLevel.info, "during stop");
+            queue.ReleaseMutex();
+            stop.Join();
+            Assert.True(logger.Join(1000));
+        }
+
         // Whether a socket of this process or another still holds the loopback UDP port (Linux).
         private static bool PortFree(int port)
         {

@@ -507,7 +507,7 @@ namespace MWP_API
 						{
 							// The cleaned text is kept in sXml, so a failure report carries the
 							// text as parsed.
-							sXml = sXml.Replace("\0x11","");
+							sXml = sXml.Replace("\x11","");
 							doc.LoadXml(sXml);
 							// Every event must have EVENT/NAME; without it SelectSingleNode
 							// returns null, InnerXml throws, and the loop ends as described below.
@@ -651,7 +651,7 @@ namespace MWP_API
 				{
 					if(sxml != "")
 					{
-						sxml = sxml.Replace("\0x11","");
+						sxml = sxml.Replace("\x11","");
 						doc.LoadXml(sxml);
 						string name = doc.SelectSingleNode("EVENT/NAME").InnerXml;
 						TriggerOnEvent(doc);

@@ -285,5 +285,12 @@ namespace MWPAPI.Tests
             Assert.True(b.Sink.Saw("exception Empty UID in TriggerOnFetchEmail"));
             Assert.False(b.Sink.Saw("fetch  empty uid", 200));
         }
+
+        [Fact]
+        public void Event_WithControlCharIsRaisedWithoutIt()
+        {
+            MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>bell\x11ring</MESSAGE><AID /></MWPMESSAGE></EVENT>");
+            Assert.True(b.Sink.Saw("message bellring"));
+        }
     }
 }

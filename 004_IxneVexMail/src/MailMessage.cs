@@ -481,13 +481,13 @@ namespace IxneVexMail
                 else if (ByteCursor.CompareIgnoreCase(pos, "CDT", "CDT".Length) == 0)
                 {
                     // Central Daylight time?  This is not in the RFC!
-                    dt = dt.AddHours(-5);
+                    dt = dt.AddHours(5);
                     nTimeZoneOffset = -300;
                 }
                 else if (ByteCursor.CompareIgnoreCase(pos, "CST", "CST".Length) == 0)
                 {
                     // Central Standard time?  This is not in the RFC
-                    dt = dt.AddHours(-6);
+                    dt = dt.AddHours(6);
                     nTimeZoneOffset = -360;
                 }
                 else if (ByteCursor.CompareIgnoreCase(pos, "GMT", "GMT".Length) != 0 &&

@@ -366,10 +366,10 @@ namespace IxneVexMail {
                         }
                     }
                 } else if (BufferCursor.CompareCountIgnoreCase(position, "CDT", "CDT".Length) == 0) {
-                    result = result.AddHours(-5d);
+                    result = result.AddHours(5d);
                     offsetMinutes = -300;
                 } else if (BufferCursor.CompareCountIgnoreCase(position, "CST", "CST".Length) == 0) {
-                    result = result.AddHours(-6d);
+                    result = result.AddHours(6d);
                     offsetMinutes = -360;
                 } else {
                     toLocal = false;

@@ -100,6 +100,11 @@ namespace IxneVexMail
                     continue;
                 }
                 int separator = part.IndexOfByte((byte)'=');
+                if (separator == -1)
+                {
+                    index++;
+                    continue;
+                }
                 string name = part.Substring(0, separator).TrimEnd2().ToString();
                 ByteString parameterValue = part.Substring(separator + 1).TrimEnd2().Unquote();
                 if (name.Length > 0)

@@ -339,33 +339,33 @@ namespace IxneVexMail
         }
         
         /// <summary>
-        /// Uses TrimEndOnly, so only trailing whitespace is removed.
+        /// Uses TrimBothSides, so leading and trailing whitespace are both removed.
         /// </summary>
         public ByteString TrimBoth2()
         {
-            return TrimWhiteSpace( TrimEndOnly );
+            return TrimWhiteSpace( TrimBothSides );
         }
     
         /// <summary>
-        /// Uses TrimEndOnly: only trailing trimChars bytes are removed. A null or empty set falls
-        /// back to whitespace.
+        /// Uses TrimBothSides: trimChars bytes are removed from both ends. A null or empty set
+        /// falls back to whitespace.
         /// </summary>
         public ByteString TrimBoth2(ByteString trimChars)
         {
             if( trimChars == null || trimChars.Length == 0 )
             {
-                return TrimWhiteSpace( TrimEndOnly );
+                return TrimWhiteSpace( TrimBothSides );
             }
-            return TrimRange( trimChars.ToArray(), TrimEndOnly );
+            return TrimRange( trimChars.ToArray(), TrimBothSides );
         }
 
         public ByteString TrimBoth2(byte[] trimChars)
         {
             if( trimChars == null || trimChars.Length == 0 )
             {
-                return TrimWhiteSpace( TrimEndOnly );
+                return TrimWhiteSpace( TrimBothSides );
             }
-            return TrimRange( trimChars, TrimEndOnly );
+            return TrimRange( trimChars, TrimBothSides );
         }
 
         /// <summary>

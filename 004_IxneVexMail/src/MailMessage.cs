@@ -481,13 +481,13 @@ namespace IxneVexMail
                 else if (ByteCursor.CompareIgnoreCase(pos, "CDT", "CDT".Length) == 0)
                 {
                     // Central Daylight time?  This is not in the RFC!
-                    dt = dt.AddHours(-5);
+                    dt = dt.AddHours(5);
                     nTimeZoneOffset = -300;
                 }
                 else if (ByteCursor.CompareIgnoreCase(pos, "CST", "CST".Length) == 0)
                 {
                     // Central Standard time?  This is not in the RFC
-                    dt = dt.AddHours(-6);
+                    dt = dt.AddHours(6);
                     nTimeZoneOffset = -360;
                 }
                 else if (ByteCursor.CompareIgnoreCase(pos, "GMT", "GMT".Length) != 0 &&
@@ -1978,6 +1978,7 @@ namespace IxneVexMail
         private async Task _loadAsync(string path, bool headerOnly)
         {
             _sender = null;
+            _replyto = null;
             _attachments.Clear();
             _headers.Clear();
             _toList.Clear();
@@ -3538,7 +3539,7 @@ namespace IxneVexMail
                                     _textBody = mimePart.GetText(_RawContent, _charset);
                                     _bodyheaders = mimePart.Headers.Copy();
                                     _hasTextBody = true;
-                                    _mimeParts.RemoveAt(0);
+                                    parts.RemoveAt(index);
                                     _hasHtmlBody = true;
                                     _htmlBody = item2.GetText(_RawContent, _charset);
                                     return;

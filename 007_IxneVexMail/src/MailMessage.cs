@@ -366,10 +366,10 @@ namespace IxneVexMail {
                         }
                     }
                 } else if (BufferCursor.CompareCountIgnoreCase(position, "CDT", "CDT".Length) == 0) {
-                    result = result.AddHours(-5d);
+                    result = result.AddHours(5d);
                     offsetMinutes = -300;
                 } else if (BufferCursor.CompareCountIgnoreCase(position, "CST", "CST".Length) == 0) {
-                    result = result.AddHours(-6d);
+                    result = result.AddHours(6d);
                     offsetMinutes = -360;
                 } else {
                     toLocal = false;
@@ -1352,6 +1352,7 @@ namespace IxneVexMail {
 
         private async Task LoadFileAsync(string filePath, bool headerOnly) {
             fromAddress = null;
+            replyToAddress = null;
             attachments.Clear();
             headers.Clear();
             toList.Clear();
@@ -2354,7 +2355,7 @@ namespace IxneVexMail {
                                     textBody = part.GetText(rawContent, charset);
                                     bodyHeaders = part.Headers.Copy();
                                     hasTextBody = true;
-                                    mimeParts.RemoveAt(0);
+                                    parts.RemoveAt(found);
                                     hasHtmlBody = true;
                                     htmlBody = first.GetText(rawContent, charset);
                                     return;

@@ -96,6 +96,14 @@ namespace IxneVexMail.Tests
             Assert.Equal(Encoding.Latin1.GetBytes("Grüße a=b weiter"), parts.Attachments[0].Content);
             Assert.Equal("Ganz normal", Encoding.ASCII.GetString(parts.Attachments[1].Content));
             Assert.Equal("Bob's_and_Al's_notes.txt", parts.Attachments[1].Name);
+            // After a leading attachment, a text part followed by a group whose first part is a named HTML part.
+            Mail after = Parse("MIME-Version: 1.0\nContent-Type: multipart/mixed; boundary=\"o\"\n\n--o\n" +
+                "Content-Type: application/pdf\nContent-Disposition: attachment; filename=\"a.pdf\"\n\n%PDF\n--o\n" +
+                "Content-Type: text/plain\n\nHello\n--o\nContent-Type: multipart/alternative; boundary=\"i\"\n\n--i\n" +
+                "Content-Type: text/html; name=\"p.html\"\n\n<b>Hi</b>\n--i--\n--o--\n");
+            Assert.StartsWith("Hello", after.TextBody);
+            Assert.Equal(2, after.Attachments.Length);
+            Assert.Equal("a.pdf", after.Attachments[0].Name);
             // White space between two encoded words on one line is dropped, as across a fold (RFC 2047 6.2).
             Assert.StartsWith("Grüße", Parse("Subject: =?utf-8?Q?Gr=C3=BC?= =?utf-8?Q?=C3=9Fe?=\n\nx\n").Subject);
         }
@@ -136,6 +144,11 @@ namespace IxneVexMail.Tests
                 Assert.Equal(new byte[] { 9, 8, 7 }, again.Attachments[0].Content);
                 Assert.Equal("<b>Hallo</b>", again.HtmlBody);
                 Assert.Equal("juergen@example.org", again.From.Address);
+                // A second file loaded into the same Mail gives its own Reply-To.
+                Assert.Equal("juergen@example.org", mail.ReplyTo.Address);
+                File.WriteAllBytes(output, Bytes("From: a@example.org\nReply-To: r@example.org\n\nx\n"));
+                await mail.LoadAsync(output);
+                Assert.Equal("r@example.org", mail.ReplyTo.Address);
             }
             finally
             {
@@ -145,7 +158,7 @@ namespace IxneVexMail.Tests
             // A TNEF stream written from the format: signature, key, then level/attribute/length/data/
         // checksum records; the MAPI properties hold a compressed RTF body whose first item is a
         // back reference into the LZFu dictionary ("{\rtf1").
-        private static byte[] Tnef(int signature, string uncompressedRtf = null, bool multiValued = false)
+        private static byte[] Tnef(int signature, string uncompressedRtf = null, bool multiValued = false, string messageClass = "IPM.Note")
         {
             MemoryStream ms = new MemoryStream();
             BinaryWriter w = new BinaryWriter(ms);
@@ -159,7 +172,9 @@ namespace IxneVexMail.Tests
             }
             w.Write(signature);
             w.Write((short)1);
-            Attribute(1, 0x00078008, Encoding.ASCII.GetBytes("IPM.Note\0"));
+            Attribute(1, 0x00078008, Encoding.ASCII.GetBytes(messageClass + "\0"));
+            // attDateSent: year, month, day, hour, minute, second, day of week.
+            Attribute(1, 0x00038005, new byte[] { 0xDB, 0x07, 6, 0, 15, 0, 12, 0, 30, 0, 0, 0, 3, 0 });
 
             byte[] literals = Encoding.ASCII.GetBytes(@"\ansi{\fonttbl{\f0 Arial;}}\f0 Hello \b bold\b0\par}");
             MemoryStream lz = new MemoryStream();
@@ -273,6 +288,9 @@ namespace IxneVexMail.Tests
             // A multi-valued property (a count, then the values) before the RTF body.
             parts = Mail.ParseTNEF(Tnef(0x223E9F78, multiValued: true), true);
             Assert.StartsWith(@"{\rtf1\ansi{\fonttbl", Encoding.ASCII.GetString(parts[1].Content));
+            // A read receipt tells the time the message was read, its date sent (15 June 2011).
+            parts = Mail.ParseTNEF(Tnef(0x223E9F78, messageClass: "IPM.Microsoft Mail.Read Receipt"), true);
+            Assert.Contains("2011", Encoding.UTF8.GetString(Array.Find(parts, a => a.Name == "read receipt.txt").Content));
         }
 
         [Fact]
@@ -322,6 +340,12 @@ namespace IxneVexMail.Tests
             Assert.Equal("Hello there", report.Subject);
             Assert.Contains("550 5.1.1 User unknown", report.ErrorDetail);
             Assert.Equal("nobody@example.net", report.OriginalHeaders.GetValueOfKey("To"));
+            // A failure report with only a text body: the code and the detail come from the text.
+            MailReport bounce = Parse("From: MAILER-DAEMON@mx.example.org\nTo: sender@example.org\nSubject: failure notice\n\n" +
+                "Your mail to nobody@example.net could not be delivered.\n\nThe server said:\n550 5.1.1 User unknown\n\n").GetReport();
+            Assert.Equal(DeliveryReportType.FailureReport, bounce.ReportType);
+            Assert.Equal("550", bounce.Code);
+            Assert.Equal("550 5.1.1 User unknown", bounce.ErrorDetail);
 
             Mail read = Parse(Report("disposition-notification",
                 "Reporting-UA: client.example.net\nOriginal-Message-ID: <abc@example.org>\n" +

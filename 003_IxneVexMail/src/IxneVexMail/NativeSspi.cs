@@ -263,9 +263,9 @@ namespace IxneVexMail
         public struct ChainContextInfo
         {
             public UInt32 Size;
-            public IntPtr Data;
-            public UInt32 Type;
             public UInt32 Flags;
+            public UInt32 Type;
+            public IntPtr Data;
             public UInt32 DataLength;
             public IntPtr Reserved1;
             public IntPtr Reserved2;

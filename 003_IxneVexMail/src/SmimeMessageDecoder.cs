@@ -211,11 +211,11 @@ internal class SmimeMessageDecoder
 			AlgorithmInformation.EncryptionKeyOaepOid = "1.3.14.3.2.26";
 			return;
 		}
-		// The hash is read from byte 44 only when bytes 40 to 43 match; values other than 1, 2 or
-		// 3 leave both OAEP fields unchanged.
-		if (parameters.Length >= 45 && parameters[40] == 101 && parameters[41] == 3 && parameters[42] == 4 && parameters[43] == 2)
+		// The hash is read from byte 46 only when bytes 42 to 45 match (the MGF1 hash of the
+		// encodings above); values other than 1, 2 or 3 leave both OAEP fields unchanged.
+		if (parameters.Length >= 47 && parameters[42] == 101 && parameters[43] == 3 && parameters[44] == 4 && parameters[45] == 2)
 		{
-			switch (parameters[44])
+			switch (parameters[46])
 			{
 			default:
 				return;

@@ -66,14 +66,14 @@ namespace IxneVexMail
                 return;
             }
 
-            if (keyEncryptionOaepParameters.Length >= 45)
+            if (keyEncryptionOaepParameters.Length >= 47)
             {
-                if (keyEncryptionOaepParameters[40] == 0x65
-                    && keyEncryptionOaepParameters[41] == 0x03
-                    && keyEncryptionOaepParameters[42] == 0x04
-                    && keyEncryptionOaepParameters[43] == 0x02)
+                if (keyEncryptionOaepParameters[42] == 0x65
+                    && keyEncryptionOaepParameters[43] == 0x03
+                    && keyEncryptionOaepParameters[44] == 0x04
+                    && keyEncryptionOaepParameters[45] == 0x02)
                 {
-                    switch (keyEncryptionOaepParameters[44])
+                    switch (keyEncryptionOaepParameters[46])
                     {
                         case 1:
                             AlgorithmInformation.EncryptionKeyOaepAlgorithm = "sha256";

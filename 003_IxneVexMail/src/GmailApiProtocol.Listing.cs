@@ -35,11 +35,11 @@ internal partial class GmailApiProtocol : IMailProtocolHandler
     }
 
     /// <summary>
-    /// bPeek is true exactly when Seen is absent from Flags.
+    /// bPeek is true exactly when Seen is in Flags.
     /// </summary>
     public void ClearMailFlags(MailInfo info)
     {
-        bool bPeek = !((info.Flags & MailFlagsType.Seen) == MailFlagsType.Seen);
+        bool bPeek = (info.Flags & MailFlagsType.Seen) == MailFlagsType.Seen;
         MarkAsRead(info, bPeek);
     }
 

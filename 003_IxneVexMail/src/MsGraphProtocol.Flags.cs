@@ -47,9 +47,9 @@ internal partial class MsGraphProtocol : IMailProtocolHandler
 
     public void ClearMailFlags(IxneVexMail.MailInfo mailInfo)
     {
-        // A message counts as read only when Seen is set; the toggle writes the opposite state, so
-        // unread becomes read and read becomes unread.
-        bool flag = (mailInfo.Flags & IxneVexMail.MailFlagsType.Seen) != IxneVexMail.MailFlagsType.Seen;
+        // A message counts as read only when Seen is set, and that state is written, so a message
+        // whose Flags lack Seen is set unread.
+        bool flag = (mailInfo.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen;
         MarkAsRead(mailInfo, flag);
     }
 

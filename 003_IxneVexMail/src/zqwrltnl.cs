@@ -332,9 +332,9 @@ using System;
   #region zscan
   public void zvoqtxgt(IxneVexMail.MailInfo oInfo)
   {
-   // This flips the state: a message flagged Seen is set unread, and any other message is set
-   // read.
-   bool bRead = (oInfo.Flags & IxneVexMail.MailFlagsType.Seen) != IxneVexMail.MailFlagsType.Seen;
+   // This writes the state that Flags holds: a message flagged Seen is set read, and any other
+   // message is set unread.
+   bool bRead = (oInfo.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen;
    zvoqtxgj(oInfo, bRead);
   }
   #endregion

@@ -421,12 +421,12 @@ internal class zqwrltnn : zqwrltod
     }
 
     /// <summary>
-    /// The new read state is the inverse of the Seen flag, not of mail.Read. The request is skipped
-    /// when mail.Read already equals that target.
+    /// The new read state is the Seen flag, not mail.Read. The request is skipped when mail.Read
+    /// already equals that target.
     /// </summary>
     public void zvoqtxgt(MailInfo mail)
     {
-        bool read = (mail.Flags & MailFlagsType.Seen) != MailFlagsType.Seen;
+        bool read = (mail.Flags & MailFlagsType.Seen) == MailFlagsType.Seen;
         this.zvoqtxgj(mail, read);
     }
 

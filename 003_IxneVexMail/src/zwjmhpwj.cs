@@ -48,9 +48,9 @@ partial class zwjmhpwj : zwjmhpxt {
     }
 
     public void zssihxkp(MailInfo info) {
-        // Flips the read state: a message marked Seen is set unread, and any other message is set
-        // read.
-        bool setSeen = ((info.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen) ? false : true;
+        // Writes the read state that Flags holds: a message marked Seen is set read, and any other
+        // message is set unread.
+        bool setSeen = ((info.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen) ? true : false;
         zssihxkf(info, setSeen);
     }
 

@@ -376,12 +376,12 @@ internal partial class zwjmhpxb : zwjmhpxt
     }
 
     /// <summary>
-    /// Toggles the read state: a message flagged Seen is marked unread, and any other message is
-    /// marked read.
+    /// Writes the read state that Flags holds: a message flagged Seen is marked read, and any other
+    /// message is marked unread.
     /// </summary>
     public void zssihxkp(IxneVexMail.MailInfo info)
     {
-        bool read = !((info.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen);
+        bool read = (info.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen;
         zssihxkf(info, read);
     }
 }

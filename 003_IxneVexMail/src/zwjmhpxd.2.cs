@@ -74,9 +74,9 @@ internal partial class zwjmhpxd : zwjmhpxt {
     }
 
     internal async Task ModifyMailUIDL(MailInfo mail, string UIDLTemp) {
-        // The read state is toggled: a message without Seen gets bSet true, one with Seen gets
-        // false. UIDLTemp is not read here.
-        bool bSet = (mail.Flags & MailFlagsType.Seen) != MailFlagsType.Seen;
+        // The read state that Flags holds is written: a message with Seen gets bSet true, one
+        // without gets false. UIDLTemp is not read here.
+        bool bSet = (mail.Flags & MailFlagsType.Seen) == MailFlagsType.Seen;
         await this.zssihxll(mail, bSet);
     }
 }

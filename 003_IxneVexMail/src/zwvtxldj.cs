@@ -52,9 +52,8 @@ internal partial class zwvtxldj : zwvtxldz
 
     public void zssvwayb(IxneVexMail.MailInfo info)
     {
-        // True when the Seen flag is absent, so the read state is toggled: unread becomes read and
-        // read becomes unread.
-        bool seen = (info.Flags & IxneVexMail.MailFlagsType.Seen) != IxneVexMail.MailFlagsType.Seen;
+        // True when the Seen flag is set, so the read state that Flags holds is written.
+        bool seen = (info.Flags & IxneVexMail.MailFlagsType.Seen) == IxneVexMail.MailFlagsType.Seen;
         zssvwaxr(info, seen);
     }
 

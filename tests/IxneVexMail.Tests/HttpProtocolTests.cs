@@ -1,8 +1,9 @@
 // Tests of the mailbox features over the HTTP protocols through the public MailClient,
-// MailServer and Mail, against the stand-in servers of stubs/HttpMailServers, started in process on
-// 127.0.0.1. Each test fills its own stand-in and checks what the server holds afterwards. MailClient and
-// Mail start behind their licence checks (no key: a downloaded mail's subject carries the trial notice,
-// so the tests look for the sent subject at its start).
+// MailServer and Mail (and the engines' ClearMailFlags, which no public member calls), against the
+// stand-in servers of stubs/HttpMailServers, started in process on 127.0.0.1. Each test fills its own
+// stand-in and checks what the server holds afterwards. MailClient and Mail start behind their licence
+// checks (no key: a downloaded mail's subject carries the trial notice, so the tests look for the sent
+// subject at its start).
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -176,6 +177,14 @@ namespace IxneVexMail.Tests
 
             await client.MarkAsReadAsync(infos[0], true);
             Assert.True(dav.Mailbox.Inbox.Mails[0].Read);
+            // ClearMailFlags (the engine's, which no public member calls) writes the read state that
+            // Flags holds, as the IMAP4 and EWS engines do: a mail without Seen is left or set unread.
+            IMailProtocolHandler engine = new ExchangeWebDAVProtocol(client);
+            await engine.ConnectAsync(new MailServer(dav.ExchangeUrl, 0, dav.User, dav.Password, ServerProtocol.ExchangeWebDAV));
+            await engine.ClearMailFlagsAsync(infos[2]);
+            Assert.False(dav.Mailbox.Inbox.Mails[2].Read);
+            await engine.ClearMailFlagsAsync(infos[1]);
+            Assert.False(dav.Mailbox.Inbox.Mails[1].Read);
             await client.DeleteAsync(infos[1]);
             Assert.Equal(new[] { "Dav one", "Dav three" }, dav.Mailbox.Inbox.Mails.Select(m => m.Header("Subject")));
 
@@ -262,6 +271,11 @@ namespace IxneVexMail.Tests
 
             await client.MarkAsReadAsync(infos[0], true);
             Assert.True(graph.Mailbox.Inbox.Mails[0].Read);
+            // ClearMailFlags (the engine's) writes the read state that Flags holds: without Seen, unread.
+            IMailProtocolHandler engine = new MsGraphProtocol(client);
+            await engine.ConnectAsync(new MailServer(graph.UserUrl, 0, graph.User, graph.AccessToken, ServerProtocol.MsGraphApi));
+            await engine.ClearMailFlagsAsync(infos[2]);
+            Assert.False(graph.Mailbox.Inbox.Mails[2].Read);
 
             CategoryCollection categories = new CategoryCollection();
             categories.Add("Blue");
@@ -339,6 +353,11 @@ namespace IxneVexMail.Tests
 
             await client.MarkAsReadAsync(infos[0], true);
             Assert.DoesNotContain("UNREAD", first.LabelIds);
+            // ClearMailFlags (the engine's) writes the read state that Flags holds: without Seen, unread.
+            IMailProtocolHandler engine = new GmailApiProtocol(client);
+            await engine.ConnectAsync(new MailServer(gmail.UserUrl, 0, gmail.User, gmail.AccessToken, ServerProtocol.GmailRestApi) { AuthType = ServerAuthType.AuthXOAUTH2 });
+            await engine.ClearMailFlagsAsync(infos[2]);
+            Assert.Contains("UNREAD", gmail.Messages[2].LabelIds);
 
             CategoryCollection labels = new CategoryCollection();
             labels.Add(work.Id);

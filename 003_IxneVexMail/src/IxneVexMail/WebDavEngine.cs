@@ -544,9 +544,9 @@ namespace IxneVexMail
 
         public void ClearMailFlags(MailInfo mail)
         {
-            // Passes toRead as true if the Seen flag is clear and false if it is set, then hands
+            // Passes toRead as true if the Seen flag is set and false if it is clear, then hands
             // off to MarkMailAsReaded.
-            bool toRead = (mail.Flags & MailFlagsType.Seen) != MailFlagsType.Seen;
+            bool toRead = (mail.Flags & MailFlagsType.Seen) == MailFlagsType.Seen;
 
             MarkAsRead(mail, toRead);
         }

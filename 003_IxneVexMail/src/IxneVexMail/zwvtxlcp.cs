@@ -82,8 +82,9 @@ namespace IxneVexMail
 
         public void zssvwayb(IxneVexMail.MailInfo info)
         {
-            // Inverts the read state: a Seen message is passed false and an unseen one true.
-            bool tempmark = !(info.Flags.HasFlag(MailFlagsType.Seen));
+            // Writes the read state that Flags holds: a Seen message is passed true and an unseen
+            // one false.
+            bool tempmark = info.Flags.HasFlag(MailFlagsType.Seen);
             zssvwaxr(info, tempmark);
         }
 

@@ -1275,10 +1275,10 @@ internal partial class Imap4Protocol : IMailProtocolHandler
     public string GetFolderStatus(Imap4Folder folder)
     {
         EnsureConnected();
-        string command = string.Format("SELECT \"{0}\"", FolderNameCodec.QuoteEscape(CurrentFolder));
+        // STATUS reads the folder's UIDVALIDITY and leaves the selected folder as it is.
+        string command = string.Format("STATUS \"{0}\" (UIDVALIDITY)", FolderNameCodec.QuoteEscape(folder.ServerPath));
         SendCommand(command);
         ResponseLine[] lines = ReadResponses();
-        folderSelected = true;
         for (int i = 0; i < lines.Length; i++)
         {
             string line = lines[i].ToString().ToUpper();

@@ -111,9 +111,15 @@ namespace IxneVexMail.Tests
 
             Assert.True(await client.SelectFolderAsync(archive));
             Assert.Equal("Archive", client.SelectedFolder);
-            Assert.Matches("^[0-9]+$", await client.GetImap4FolderUIDAsync(archive));
+            string archiveUid = await client.GetImap4FolderUIDAsync(archive);
+            Assert.Matches("^[0-9]+$", archiveUid);
             Assert.Empty(await client.GetMailInfosAsync(archive));
             Assert.Single(await client.GetMailInfosAsync(Inbox(folders)));
+            // Another folder's UID is that folder's own, and asking for it leaves the selected folder selected.
+            Assert.True(await client.SelectFolderAsync(Inbox(folders)));
+            Assert.NotEqual(archiveUid, await client.GetImap4FolderUIDAsync(Inbox(folders)));
+            Assert.Equal(archiveUid, await client.GetImap4FolderUIDAsync(archive));
+            Assert.Equal(1, await client.GetMailBoxCountAsync());
 
             // A non-ASCII name goes to the server in modified UTF-7 through the library's own codec.
             // The listed folder keeps that path for the server and shows the name decoded.

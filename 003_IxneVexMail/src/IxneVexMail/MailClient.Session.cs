@@ -194,11 +194,10 @@ namespace IxneVexMail
 
         /// <summary>
         /// The folder's UID: its UIDVALIDITY on IMAP4, as MailClient2.GetImap4FolderUIDAsync (001)
-        /// gives it. The engine reads the status of the selected folder, so the folder is selected first.
+        /// gives it. The selected folder stays as it is.
         /// </summary>
         public async System.Threading.Tasks.Task<string> GetImap4FolderUIDAsync(Imap4Folder folder)
         {
-            await this.m_oProtocol.SelectFolderAsync(folder);
             return await this.m_oProtocol.GetFolderStatusAsync(folder);
         }
     }

@@ -186,14 +186,11 @@ internal partial class zwjmhpxj : zwjmhpxt
     public string zssihxkw(IxneVexMail.Imap4Folder folder)
     {
         CheckConnected();
-        // Selects the current session folder, not the folder passed in, and marks it selected so
-        // later calls skip the SELECT.
-        string cmd = string.Format("SELECT \"{0}\"", zwjmhpxo.zdmejxbi(zuhmuned));
+        // STATUS of the folder passed in leaves the selected folder as it is.
+        string cmd = string.Format("STATUS \"{0}\" (UIDVALIDITY)", zwjmhpxo.zdmejxbi(folder.ServerPath));
 
         zlajxwtg(cmd);
         zwjmhpwc[] lines = zlajxwtj();
-
-        zkygkugy = true;
 
         for (int i = 0; i < lines.Length; i++)
         {
@@ -205,7 +202,7 @@ internal partial class zwjmhpxj : zwjmhpxt
                 continue;
             }
 
-            // Case is ignored because the line was upper-cased. From "[UIDVALIDITY 3857529045]"
+            // Case is ignored because the line was upper-cased. From "(UIDVALIDITY 3857529045)"
             // the value is "3857529045".
             string value = sLine.Substring(index + "UIDVALIDITY".Length).Trim(" \t\r\n".ToCharArray());
 

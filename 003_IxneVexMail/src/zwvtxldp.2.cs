@@ -177,16 +177,15 @@ internal partial class zwvtxldp : zwvtxldz
     }
 
     /// <summary>
-    /// Issues a new SELECT every time and marks the session as selected. Returns the first
-    /// UIDVALIDITY token found. For example, "* OK [UIDVALIDITY 42] ..." gives "42".
+    /// Asks STATUS of the folder every time, which leaves the selected mailbox as it is. Returns
+    /// the first UIDVALIDITY token found. For example, "* STATUS INBOX (UIDVALIDITY 42)" gives "42".
     /// </summary>
     public string zssvwayi(IxneVexMail.Imap4Folder folder)
     {
         this.zbnibcen();
-        string text = string.Format("SELECT \"{0}\"", zwvtxldu.zrnitpcq(this.zxbqnetz));
+        string text = string.Format("STATUS \"{0}\" (UIDVALIDITY)", zwvtxldu.zrnitpcq(folder.ServerPath));
         this.zbnibcdh(text);
         zwvtxlci[] array = this.zbnibcdk();
-        this.zvcswyvz = true;
         foreach (zwvtxlci item in array)
         {
             string text2 = item.ToString().ToUpper();

@@ -454,6 +454,8 @@ internal partial class zwvtxldp : zwvtxldz
         string text = string.Format("SELECT \"{0}\"", zwvtxldu.zrnitpcq(folder.FullName));
         this.zbnibcdh(text);
         zwvtxlci[] array = this.zbnibcdk();
+        // The stored mailbox is no longer selected, so the next command selects it again.
+        this.zvcswyvz = false;
         // Set to int.MinValue before parsing, so a reply that gives no value leaves this marker in
         // place rather than an earlier value.
         folder.KeepStatus = int.MinValue;

@@ -186,6 +186,7 @@ internal sealed class SchannelSession
                 // extraData for the caller to decrypt, and cleared when there are none.
                 if (status == (int)Sspi.SEC_E_OK)
                 {
+                    IsCompleted = true;
                     Sspi.SecBuffer[] inBuffers = SecBufferDescBuilder.ReadBuffers(ibufferPtr);
                     if (inBuffers.Length > 1)
                     {

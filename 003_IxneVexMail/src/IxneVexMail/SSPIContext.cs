@@ -169,6 +169,7 @@ namespace IxneVexMail
 
                     if (rc == (int)SecurityUnsafe.SEC_E_OK)
                     {
+                        IsAuthenticated = true;
                         SecurityUnsafe.SecBuffer[] resultBuf = SecBufferList.GetBuffers(hInDesc);
                         if (resultBuf.Length > 1 && resultBuf[1].BufferType == SecurityUnsafe.SECBUFFER_EXTRA && resultBuf[1].cbBuffer > 0)
                         {

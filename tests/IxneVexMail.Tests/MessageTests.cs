@@ -276,6 +276,8 @@ namespace IxneVexMail.Tests
             Assert.Contains("three", text);
             Assert.DoesNotContain("<", text);
             Assert.DoesNotContain("p{}", text);
+            // Closing div and pre tags end a line, as closing p tags do.
+            Assert.Equal("One\r\ntwo\r\nthree\r\nfour", Mail.Html2Text("<div>One</div><div>two</div><pre>three</pre>four"));
         }
 
         [Fact]

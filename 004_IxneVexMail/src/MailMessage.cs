@@ -2906,7 +2906,7 @@ namespace IxneVexMail
 
             strBuf = (new Regex("<(script|style|object)[^>]*>[^<]*</\\1>", RegexOptions.IgnoreCase | RegexOptions.Multiline)).Replace(strBuf, "");
             strBuf = (new Regex("</td>", RegexOptions.IgnoreCase | RegexOptions.Multiline)).Replace(strBuf, "\t");
-            strBuf = (new Regex("</tr>|<br[ \t/]*>|<hr[ \t/]*>|</p>|</div></pre>", RegexOptions.IgnoreCase | RegexOptions.Multiline)).Replace(strBuf, "\r\n");
+            strBuf = (new Regex("</tr>|<br[ \t/]*>|<hr[ \t/]*>|</p>|</div>|</pre>", RegexOptions.IgnoreCase | RegexOptions.Multiline)).Replace(strBuf, "\r\n");
             strBuf = (new Regex("<[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Multiline)).Replace(strBuf, "");
 
             // replace the html special character sequences with ascii

@@ -1956,7 +1956,7 @@ namespace IxneVexMail {
             }
             text = new Regex("<(script|style|object)[^>]*>[^<]*</\\1>", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace(text, "");
             text = new Regex("</td>", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace(text, "\t");
-            text = new Regex("</tr>|<br[ \t/]*>|<hr[ \t/]*>|</p>|</div></pre>", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace(text, "\r\n");
+            text = new Regex("</tr>|<br[ \t/]*>|<hr[ \t/]*>|</p>|</div>|</pre>", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace(text, "\r\n");
             text = new Regex("<[^>]*>", RegexOptions.IgnoreCase | RegexOptions.Multiline).Replace(text, "");
             int start = 0;
             position = -1;

@@ -1004,15 +1004,15 @@ namespace IxneVexMail
 			card.Append(string.Format("TEL;PREF;FAX:{0}\r\n", this.properties.GetStringProperty(MapiPropertyTag.PrimaryFaxNumber, 65001)));
 			card.Append(string.Format("TEL;WORK;FAX:{0}\r\n", this.properties.GetStringProperty(MapiPropertyTag.BusinessFaxNumber, 65001)));
 			card.Append(string.Format("TEL;HOME;FAX:{0}\r\n", this.properties.GetStringProperty(MapiPropertyTag.HomeFaxNumber, 65001)));
-			// Email 1 tries the entry, then the address, then the original address. Emails 2 and 3
+			// Email 1 tries the address, then the original address, then the entry. Emails 2 and 3
 			// try the address, then the original address. Empty results add no line.
-			value = this.properties.GetStringProperty(MapiPropertyTag.Email1Entry, 65001);
+			value = this.properties.GetStringProperty(MapiPropertyTag.Email1Address, 65001);
 			if (value.Length == 0)
 			{
-				value = this.properties.GetStringProperty(MapiPropertyTag.Email1Address, 65001);
+				value = this.properties.GetStringProperty(MapiPropertyTag.Email1OriginalAddress, 65001);
 				if (value.Length == 0)
 				{
-					value = this.properties.GetStringProperty(MapiPropertyTag.Email1OriginalAddress, 65001);
+					value = this.properties.GetStringProperty(MapiPropertyTag.Email1Entry, 65001);
 				}
 			}
 			if (value.Length > 0)

@@ -925,13 +925,13 @@ namespace IxneVexMail
             strVCard+=string.Format("TEL;PREF;FAX:{0}\r\n",this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidTagPrimaryFaxNumber, 65001));
             strVCard+=string.Format("TEL;WORK;FAX:{0}\r\n",this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidTagBusinessFaxNumber, 65001));
             strVCard+=string.Format("TEL;HOME;FAX:{0}\r\n",this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidTagHomeFaxNumber, 65001));
-            strItem=this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidLidEmail1DisplayName, 65001);
+            strItem=this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidLidEmail1EmailAddress, 65001);
             if(strItem.Length==0)
             {
-                strItem=this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidLidEmail1EmailAddress, 65001);
+                strItem=this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidLidEmail1OriginalDisplayName, 65001);
                 if(strItem.Length==0)
                 {
-                    strItem=this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidLidEmail1OriginalDisplayName, 65001);
+                    strItem=this.mTnefMapiMapper.GetMapiPropStr(decodedMapiProps.PidLidEmail1DisplayName, 65001);
                 }
             }
             if(strItem.Length>0)

@@ -925,15 +925,15 @@ namespace IxneVexMail
 
 			card.Append(String.Format("TEL;HOME;FAX:{0}\r\n",Properties.zoygnngo(zwjmhpyc.zkfilueo,65001)));
 
-			value = Properties.zoygnngo((zwjmhpyc)32896,65001);
+			value = Properties.zoygnngo((zwjmhpyc)32899,65001);
 
 			if (value.Length == 0)
 			{
-				value = Properties.zoygnngo((zwjmhpyc)32899,65001);
+				value = Properties.zoygnngo((zwjmhpyc)32900,65001);
 			}
 			if (value.Length == 0)
 			{
-				value = Properties.zoygnngo((zwjmhpyc)32900,65001);
+				value = Properties.zoygnngo((zwjmhpyc)32896,65001);
 			}
 
 			if (value.Length > 0)

@@ -1104,13 +1104,13 @@ namespace IxneVexMail
             card.Append(String.Format("TEL;HOME;FAX:{0}\r\n", zjghcbcx.zhhvudka(zwvtxlei.zphvecjj,65001)));
 
             //Primary email
-            value = zjghcbcx.zhhvudka((zwvtxlei)0x08080, 65001);
+            value = zjghcbcx.zhhvudka((zwvtxlei)0x08083, 65001);
             if ((value.Length == 0))
             {
-                value = zjghcbcx.zhhvudka((zwvtxlei)0x08083, 65001);
+                value = zjghcbcx.zhhvudka((zwvtxlei)0x08084, 65001);
                 if ((value.Length == 0))
                 {
-                    value = zjghcbcx.zhhvudka((zwvtxlei)0x08084, 65001);
+                    value = zjghcbcx.zhhvudka((zwvtxlei)0x08080, 65001);
                 }
             }
             if (value.Length > 0)

@@ -458,16 +458,27 @@ internal class zwjmhpxw
 
         private zwjmhpwc GetContinuedRawField( string name )
         {
-            int i = 0;
             zwjmhpwd sb = new zwjmhpwd();
             System.Collections.Generic.IList<zwjmhpwc> values = m_fields.Values;
+
+            // Continuation parts such as "name*0" … "name*10" are joined in the order of their
+            // number. A key equal to name alone is not matched here. An empty result means the
+            // parameter is absent.
+            foreach( int i in FindContinuedFields( name ) )
+            {
+                sb.zerxticm( values[ i ] );
+            }
+
+            return sb.zerxticq();
+        }
+
+        private System.Collections.Generic.List<int> FindContinuedFields( string name )
+        {
+            int i = 0;
             System.Collections.Generic.IList<string> keys = m_fields.Keys;
+            System.Collections.Generic.List<int> parts = new System.Collections.Generic.List<int>();
             string key;
 
-            // Keys are sorted ordinally, ignoring case, so continuation parts such as "name*0" …
-            // "name*9" are joined in numeric order. "name*10" sorts before "name*2", which breaks
-            // the order once there are ten or more parts. A key equal to name alone is not matched
-            // here. An empty result means the parameter is absent.
             for( ; i < m_fields.Count ; i++ )
             {
                 key = keys[ i ];
@@ -477,14 +488,28 @@ internal class zwjmhpxw
                     {
                         if( '*' == key[ name.Length ] )
                         {
-                            sb.zerxticm( values[ i ] );
+                            parts.Add( i );
                         }
                     }
 
                 }
             }
 
-            return sb.zerxticq();
+            // Keys are sorted ordinally, ignoring case, where "name*10" comes before "name*2".
+            parts.Sort( ( a, b ) =>
+            {
+                int byNumber = GetFieldNumber( keys[ a ], name.Length ).CompareTo( GetFieldNumber( keys[ b ], name.Length ) );
+                return byNumber != 0 ? byNumber : a.CompareTo( b );
+            } );
+            return parts;
+        }
+
+        private static int GetFieldNumber( string key, int start )
+        {
+            int number = 0;
+            for( int i = start + 1 ; i < key.Length && key[ i ] >= '0' && key[ i ] <= '9' ; i++ )
+                number = number * 10 + ( key[ i ] - '0' );
+            return number;
         }
 
         private string GetContinuedField( string name )

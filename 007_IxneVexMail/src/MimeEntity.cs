@@ -394,6 +394,17 @@ namespace IxneVexMail
         {
             IList<string> keys = parameters.Keys;
             ByteWriter writer = new ByteWriter();
+            foreach (int i in FindContinuationParts(name))
+            {
+                writer.WriteByteString(parameters[keys[i]]);
+            }
+            return writer.ToByteString();
+        }
+
+        private List<int> FindContinuationParts(string name)
+        {
+            IList<string> keys = parameters.Keys;
+            var parts = new List<int>();
             for (int i = 0; i < parameters.Count; i++)
             {
                 string key = keys[i];
@@ -405,14 +416,31 @@ namespace IxneVexMail
                             {
                                 if (key[name.Length] == '*')
                                 {
-                                    writer.WriteByteString(parameters[key]);
+                                    parts.Add(i);
                                 }
                             }
                             break;
                         }
                 }
             }
-            return writer.ToByteString();
+            // The keys sort as strings, where "name*10" comes before "name*2"; the parts are put
+            // in the order of their number.
+            parts.Sort((a, b) =>
+            {
+                int byNumber = GetPartNumber(keys[a], name.Length).CompareTo(GetPartNumber(keys[b], name.Length));
+                return byNumber != 0 ? byNumber : a.CompareTo(b);
+            });
+            return parts;
+        }
+
+        private static int GetPartNumber(string key, int start)
+        {
+            int number = 0;
+            for (int i = start + 1; i < key.Length && key[i] >= '0' && key[i] <= '9'; i++)
+            {
+                number = number * 10 + (key[i] - '0');
+            }
+            return number;
         }
 
         private string GetContinuationText(string name)

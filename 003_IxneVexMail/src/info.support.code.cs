@@ -541,6 +541,7 @@ internal class MimeHeaderValue
 	private string GetDecodedContinuedParameter(string name)
 	{
 		StringBuilder result = new StringBuilder();
+		List<KeyValuePair<int, zwvtxlci>> segments = new List<KeyValuePair<int, zwvtxlci>>();
 
 		IList<string> keys =
 			parameters.Keys;
@@ -560,15 +561,28 @@ internal class MimeHeaderValue
 				if ((key.Length > name.Length) &&
 					(key[name.Length] == '*'))
 				{
-					if (GetSegmentNumber(key, name.Length) == 0)
+					// Segments are decoded in the order of their number, as GetContinuedParameter
+					// joins them: "filename*10" sorts before "filename*2".
+					int segment = GetSegmentNumber(key, name.Length);
+					int insertAt = segments.Count;
+					while (insertAt > 0 && segments[insertAt - 1].Key > segment)
 					{
-						result.Append(DecodeExtendedValue(values[index]));
+						insertAt--;
 					}
-					else
-					{
-						result.Append(UnescapePercent(UnfoldLines(values[index])).zlhakrwt().zlhakryc(parameterEncoding));
-					}
+					segments.Insert(insertAt, new KeyValuePair<int, zwvtxlci>(segment, values[index]));
 				}
+			}
+		}
+
+		foreach (KeyValuePair<int, zwvtxlci> item in segments)
+		{
+			if (item.Key == 0)
+			{
+				result.Append(DecodeExtendedValue(item.Value));
+			}
+			else
+			{
+				result.Append(UnescapePercent(UnfoldLines(item.Value)).zlhakrwt().zlhakryc(parameterEncoding));
 			}
 		}
 

@@ -514,26 +514,12 @@ internal class zwjmhpxw
 
         private string GetContinuedField( string name )
         {
-            int i = 0;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             System.Collections.Generic.IList<zwjmhpwc> values = m_fields.Values;
-            System.Collections.Generic.IList<string> keys = m_fields.Keys;
-            string key;
 
-            for( ; i < m_fields.Count ; i++ )
+            foreach( int i in FindContinuedFields( name ) )
             {
-                key = keys[ i ];
-                if( 0 == string.Compare( key, 0, name, 0, name.Length, true ) )
-                {
-                    if( key.Length > name.Length )
-                    {
-                        if( '*' == key[ name.Length ] )
-                        {
-                            sb.Append( DecodeExtendedValue( values[ i ] ) );
-                        }
-                    }
-
-                }
+                sb.Append( DecodeExtendedValue( values[ i ] ) );
             }
 
             return sb.ToString();

@@ -447,23 +447,9 @@ namespace IxneVexMail
         {
             IList<string> keys = parameters.Keys;
             var builder = new StringBuilder();
-            for (int i = 0; i < parameters.Count; i++)
+            foreach (int i in FindContinuationParts(name))
             {
-                string key = keys[i];
-                switch (string.Compare(key, 0, name, 0, name.Length, StringComparison.OrdinalIgnoreCase))
-                {
-                    case 0:
-                        {
-                            if (key.Length > name.Length)
-                            {
-                                if (key[name.Length] == '*')
-                                {
-                                    builder.Append(DecodeExtendedValue(parameters[key]));
-                                }
-                            }
-                            break;
-                        }
-                }
+                builder.Append(DecodeExtendedValue(parameters[keys[i]]));
             }
             return builder.ToString();
         }

@@ -519,7 +519,11 @@ internal class zwjmhpxw
 
             foreach( int i in FindContinuedFields( name ) )
             {
-                sb.Append( DecodeExtendedValue( values[ i ] ) );
+                // Only the first part carries charset'language'; a quote in a later part is text.
+                if( 0 == GetFieldNumber( m_fields.Keys[ i ], name.Length ) )
+                    sb.Append( DecodeExtendedValue( values[ i ] ) );
+                else
+                    sb.Append( UnescapePercent( UnfoldLines( values[ i ] ) ).zlxbovhy().zlxbovjh( currentEncoding ) );
             }
 
             return sb.ToString();

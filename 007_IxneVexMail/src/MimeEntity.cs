@@ -449,7 +449,15 @@ namespace IxneVexMail
             var builder = new StringBuilder();
             foreach (int i in FindContinuationParts(name))
             {
-                builder.Append(DecodeExtendedValue(parameters[keys[i]]));
+                // Only the first part carries charset'language'; a quote in a later part is text.
+                if (GetPartNumber(keys[i], name.Length) == 0)
+                {
+                    builder.Append(DecodeExtendedValue(parameters[keys[i]]));
+                }
+                else
+                {
+                    builder.Append(PercentDecode(UnfoldLines(parameters[keys[i]])).Unquote().ToStringWithEncoding(parameterEncoding));
+                }
             }
             return builder.ToString();
         }

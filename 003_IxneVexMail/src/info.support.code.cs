@@ -188,7 +188,6 @@ internal class MimeHeaderValue
 		StringBuilder result = new StringBuilder();
 		zwvtxlci currentCharset = "";
 		zwvtxlci currentEncoding = "";
-		bool previousEncoded = false;
 		zwvtxlci[] words;
 		int lineIndex;
 		bool encoded;
@@ -204,14 +203,18 @@ internal class MimeHeaderValue
 			encoded = (line.zlhakrxh("=?") != -1);
 
 			buffer.zkcvmdyw(line);
-			// Between two lines that both hold "=?" no space is added, so encoded words split
-			// across folded lines join directly; any other line break becomes one space.
-			if (lineIndex < lines.Length - 1 && (!encoded || !previousEncoded))
+			// Between two adjacent encoded words (this line ends with "?=", the next begins with
+			// "=?") no space is added, so they join directly; any other line break becomes one
+			// space.
+			if (lineIndex < lines.Length - 1)
 			{
-				buffer.zkcvmdyz((byte)' ');
+				zwvtxlci next = lines[lineIndex + 1].zlhakrwu();
+				bool endsEncoded = encoded && line.zweukbix >= 2 && line[line.zweukbix - 2] == '?' && line[line.zweukbix - 1] == '=';
+				if (!endsEncoded || next.zweukbix < 2 || next[0] != '=' || next[1] != '?')
+				{
+					buffer.zkcvmdyz((byte)' ');
+				}
 			}
-
-			previousEncoded = encoded;
 		}
 
 		words = SplitEncodedWords(buffer.zkcvmdza());

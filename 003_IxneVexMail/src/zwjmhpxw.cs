@@ -202,13 +202,18 @@ internal class zwjmhpxw
 
                 // check wether this line contains a encoded tag
                 bLineHasEncodedTxt = -1 != encodedText.zlxbovim( (zwjmhpwc)"=?" );
-                // A space is written between unfolded lines, except after a line with an encoded
-                // word when the next line also has one. Encoded words on adjacent folded lines are
-                // joined without whitespace. For "=?a?B?x?=\n =?a?B?y?=", no space is added after
-                // the first line.
-                if( l < ( strs.Length - 1 ) && ( !bLineHasEncodedTxt || -1 == strs[ l + 1 ].zlxbovim( (zwjmhpwc)"=?" ) ) )
+                // A space is written between unfolded lines, except between two adjacent encoded
+                // words (this line ends with "?=", the next begins with "=?"), which are joined
+                // without whitespace. For "=?a?B?x?=\n =?a?B?y?=", no space is added after the
+                // first line.
+                if( l < ( strs.Length - 1 ) )
                 {
-                    txtMaker.zerxticp( (byte)' ' );
+                    zwjmhpwc next = strs[ l + 1 ].zlxbovhz();
+                    if( !( bLineHasEncodedTxt && encodedText.zbfehenj >= 2 && '?' == encodedText[ encodedText.zbfehenj - 2 ] && '=' == encodedText[ encodedText.zbfehenj - 1 ] )
+                        || next.zbfehenj < 2 || '=' != next[ 0 ] || '?' != next[ 1 ] )
+                    {
+                        txtMaker.zerxticp( (byte)' ' );
+                    }
                 }
 
                 bWriteSpace = bLineHasEncodedTxt;

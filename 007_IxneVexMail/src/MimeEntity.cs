@@ -235,7 +235,6 @@ namespace IxneVexMail
         {
             ByteString[] lines = text.Split(10, true);
             ByteWriter writer = new ByteWriter();
-            bool previousEncoded = false;
             for (int i = 0; i < lines.Length; i++)
             {
                 ByteString line = lines[i].TrimEnd2();
@@ -243,12 +242,15 @@ namespace IxneVexMail
                 bool encoded = !(line.IndexOf((ByteString)"=?") == -1);
                 if (i < lines.Length - 1)
                 {
-                    if (!encoded || !previousEncoded)
+                    // No space is written between two adjacent encoded words (this line ends with
+                    // "?=", the next begins with "=?"); either side being plain text keeps it.
+                    ByteString next = lines[i + 1].TrimEnd2();
+                    bool endsEncoded = encoded && line.Length >= 2 && line[line.Length - 2] == 63 && line[line.Length - 1] == 61;
+                    if (!endsEncoded || next.Length < 2 || next[0] != 61 || next[1] != 63)
                     {
                         writer.WriteByte2(32);
                     }
                 }
-                previousEncoded = encoded;
             }
             ByteString[] words = SplitWords(writer.ToByteString());
             var builder = new StringBuilder();

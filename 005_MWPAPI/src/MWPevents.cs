@@ -510,7 +510,7 @@ namespace MWP_API
 							sXml = sXml.Replace("\x11","");
 							doc.LoadXml(sXml);
 							// Every event must have EVENT/NAME; without it SelectSingleNode
-							// returns null, InnerXml throws, and the loop ends as described below.
+							// returns null, InnerXml throws, and the event is reported below.
 							string name = doc.SelectSingleNode("EVENT/NAME").InnerXml;
 							// The generic OnEvent hook runs for every event, before the
 							// name-specific handler, including names that no case handles.
@@ -623,12 +623,9 @@ namespace MWP_API
 					catch(Exception e)
 					{
 						API_Logger("MWPapi.EventThreadProc()",eLogLevel.error,e.Message);
-						// Reported as an exception event along with the XML that failed.
+						// Reported as an exception event along with the XML that failed; the loop
+						// then goes on with the next event.
 						SendMWPexception(e.Source,e.StackTrace,e.Message,sXml);
-						// The rethrow is caught by the outer empty catch, which ends the while
-						// loop. After any exception that escapes a handler, this thread dispatches
-						// nothing more, while events keep queuing up to the 100000 cap.
-						throw new Exception(e.Message);
 					}
 				}
 			}

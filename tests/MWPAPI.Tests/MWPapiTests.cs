@@ -292,5 +292,15 @@ namespace MWPAPI.Tests
             MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>bell\x11ring</MESSAGE><AID /></MWPMESSAGE></EVENT>");
             Assert.True(b.Sink.Saw("message bellring"));
         }
+
+        [Fact]
+        public void Event_AfterABadOneIsStillRaised()
+        {
+            MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME>");
+            MWPevents.PushEventStack("<EVENT><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>no name</MESSAGE><AID /></MWPMESSAGE></EVENT>");
+            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><NOTIFYID>x</NOTIFYID><ADDMSG>m</ADDMSG><AID>a</AID></MWPNOTIFY></EVENT>");
+            MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>after bad</MESSAGE><AID /></MWPMESSAGE></EVENT>");
+            Assert.True(b.Sink.Saw("message after bad"));
+        }
     }
 }

@@ -344,25 +344,32 @@ namespace MWP_API
                     LogItem item = PopLogItem();
                     if (item != null)
                     {
-                        string fname = item.m_fname;
-                        if (!System.IO.File.Exists(fname))
+                        try
                         {
-                            string machineName = Environment.MachineName;
-                            string userName = Environment.UserName;
-                            string osVersion = Environment.OSVersion.ToString();
-                            int cpuCount = Environment.ProcessorCount;
-                            float ram = AvailableRAM();
-                            float cpu = CurrentCpuUsage();
-                            LogLineDirect(fname, item.m_dt, "System", "==================================================");
-                            LogLineDirect(fname, item.m_dt, "System", string.Format("MachineName: {0}", machineName));
-                            LogLineDirect(fname, item.m_dt, "System", string.Format("UserName: {0}", userName));
-                            LogLineDirect(fname, item.m_dt, "System", string.Format("OSVersion: {0}", osVersion));
-                            LogLineDirect(fname, item.m_dt, "System", string.Format("CPUcount: {0}", cpuCount));
-                            LogLineDirect(fname, item.m_dt, "System", string.Format("AvailableRAM: {0}", ram));
-                            LogLineDirect(fname, item.m_dt, "System", string.Format("CpuUsage: {0}", cpu));
-                            LogLineDirect(fname, item.m_dt, "System", "==================================================");
+                            string fname = item.m_fname;
+                            if (!System.IO.File.Exists(fname))
+                            {
+                                string machineName = Environment.MachineName;
+                                string userName = Environment.UserName;
+                                string osVersion = Environment.OSVersion.ToString();
+                                int cpuCount = Environment.ProcessorCount;
+                                float ram = AvailableRAM();
+                                float cpu = CurrentCpuUsage();
+                                LogLineDirect(fname, item.m_dt, "System", "==================================================");
+                                LogLineDirect(fname, item.m_dt, "System", string.Format("MachineName: {0}", machineName));
+                                LogLineDirect(fname, item.m_dt, "System", string.Format("UserName: {0}", userName));
+                                LogLineDirect(fname, item.m_dt, "System", string.Format("OSVersion: {0}", osVersion));
+                                LogLineDirect(fname, item.m_dt, "System", string.Format("CPUcount: {0}", cpuCount));
+                                LogLineDirect(fname, item.m_dt, "System", string.Format("AvailableRAM: {0}", ram));
+                                LogLineDirect(fname, item.m_dt, "System", string.Format("CpuUsage: {0}", cpu));
+                                LogLineDirect(fname, item.m_dt, "System", "==================================================");
+                            }
+                            LogLineDirect(item.m_fname, item.m_dt, item.m_Source, item.m_Msg);
                         }
-                        LogLineDirect(item.m_fname, item.m_dt, item.m_Source, item.m_Msg);
+                        catch
+                        {
+                            // A line that cannot be written is dropped; the logger goes on with the next.
+                        }
                     }
                     else
                     {

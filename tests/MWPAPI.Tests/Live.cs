@@ -57,7 +57,7 @@ namespace MWPAPI.Tests
 
         public static void Remove(string data)
         {
-            // Removed when the test run ends: the API's logger thread may still write there, and it stops for good on a write error.
+            // Removed when the test run ends: the API's logger thread may still write there.
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(data, true); } catch (IOException) { } };
         }
 

@@ -208,6 +208,20 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
+        public void Logger_GoesOnAfterALineItCannotWrite()
+        {
+            string dir = b.Data + "logs_" + DateTime.Now.ToString("MM-dd-yyyy") + "/";
+            Directory.CreateDirectory(dir);
+            // Another handle holds the log file open, so the line for it cannot be written.
+            using (new FileStream(dir + "Held.log", FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                MWPapi.API_Logger("test", eLogLevel.info, "held", "Held");
+                MWPapi.API_Logger("test", eLogLevel.info, "after", "After");
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(dir + "After.log"), 5000));
+            }
+        }
+
+        [Fact]
         public void SettingsAndCpu()
         {
             string knobs = "<BayesianKnobs><Threshold>0.9</Threshold></BayesianKnobs>";

@@ -29,24 +29,29 @@ namespace MWP_API
             RegExFilter rx;
             rx = new RegExFilter();
 
-            // The whole fetch runs under the mutex. If GetRegExList or LoadXml throws, the mutex
-            // is never released, and later callers block until this thread exits and the mutex is
-            // abandoned.
+            // The whole fetch runs under the mutex. If GetRegExList, LoadXml or a FILTER node
+            // throws, the mutex is released and the exception goes to the caller.
             m_ChangeMutex.WaitOne();
-            string xml = m_mwapi.GetRegExList();
-            xdoc.LoadXml(xml);
-            XmlNodeList NodeList = xdoc.SelectNodes("REGEXLIST/FILTER");
-            // The cached list is replaced, not merged, and the same list object is returned.
-            // Callers hold a live reference that later edits will change.
-            m_RegExList.Clear();
-
-            foreach (XmlNode node in NodeList)
+            try
             {
-                // Each FILTER node must have NAME, REGEX, BOOL_ACTION_TEXT and EXIT_ON_HIT
-                // children, or the RegExFilter constructor throws on a null node.
-                m_RegExList.Add(new RegExFilter(node));
+                string xml = m_mwapi.GetRegExList();
+                xdoc.LoadXml(xml);
+                XmlNodeList NodeList = xdoc.SelectNodes("REGEXLIST/FILTER");
+                // The cached list is replaced, not merged, and the same list object is returned.
+                // Callers hold a live reference that later edits will change.
+                m_RegExList.Clear();
+
+                foreach (XmlNode node in NodeList)
+                {
+                    // Each FILTER node must have NAME, REGEX, BOOL_ACTION_TEXT and EXIT_ON_HIT
+                    // children, or the RegExFilter constructor throws on a null node.
+                    m_RegExList.Add(new RegExFilter(node));
+                }
             }
-            m_ChangeMutex.ReleaseMutex();
+            finally
+            {
+                m_ChangeMutex.ReleaseMutex();
+            }
 
             return m_RegExList;
         }

@@ -306,13 +306,20 @@ namespace MWP_API
         {
             // Reads a single filter from the server without touching the local list.
             XmlDocument xdoc = new XmlDocument();
+            RegExFilter rx;
             m_ChangeMutex.WaitOne();
-            string xml = m_mwapi.GetRegEx(FilterName);
-            xdoc.LoadXml(xml);
-            // The response root element is parsed as one FILTER node, so it needs the same child
-            // elements that FetchAllFilters expects.
-            RegExFilter rx = new RegExFilter(xdoc.DocumentElement);
-            m_ChangeMutex.ReleaseMutex();
+            try
+            {
+                string xml = m_mwapi.GetRegEx(FilterName);
+                xdoc.LoadXml(xml);
+                // The response root element is parsed as one FILTER node, so it needs the same
+                // child elements that FetchAllFilters expects.
+                rx = new RegExFilter(xdoc.DocumentElement);
+            }
+            finally
+            {
+                m_ChangeMutex.ReleaseMutex();
+            }
 
             return rx;
         }

@@ -179,6 +179,17 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
+        public void RegexFilter_CallAfterAFailedOneDoesNotBlock()
+        {
+            var f = new RegExFilters(b.Api);
+            // The back end answers an EXCEPTION for a filter it does not have, which holds no FILTER fields.
+            Assert.ThrowsAny<Exception>(() => f.GetRegExIO("NoSuchFilter"));
+            var other = new Thread(() => f.GetFilter("NoSuchFilter")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
+        }
+
+        [Fact]
         public void Logs()
         {
             Directory.CreateDirectory(b.Data + "logs_01-01-2001");

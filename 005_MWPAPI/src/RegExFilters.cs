@@ -70,52 +70,56 @@ namespace MWP_API
             // The server copy is rebuilt from the local list, so the list must hold every filter
             // wanted on the server before this call.
             m_ChangeMutex.WaitOne();
-
-            List<RegExFilter> FilterList = new List<RegExFilter>();
-            FilterList.Clear();
-
-            foreach (RegExFilter rx in m_RegExList)
+            try
             {
-                FilterName = rx.FilterName;
-                LogicActionName = rx.BoolActionText();
-                Expressoin = rx.Expresion;
-                FieldList = "";
-                ExitOnHit = rx.ExitOnHit;
+                List<RegExFilter> FilterList = new List<RegExFilter>();
+                FilterList.Clear();
 
-                for (int i = 0; i < rx.Fields.Count; i++)
+                foreach (RegExFilter rx in m_RegExList)
                 {
-                    FieldList += rx.Fields[i].ToString();
-                    // The condition is always true for valid i, so every field gets a comma,
-                    // including the last. For example, fields "from" and "to" give "from,to,". The
-                    // RegExFilter constructor drops the empty final token, so the trailing comma
-                    // is harmless.
-                    if (i - 1 < rx.Fields.Count)
+                    FilterName = rx.FilterName;
+                    LogicActionName = rx.BoolActionText();
+                    Expressoin = rx.Expresion;
+                    FieldList = "";
+                    ExitOnHit = rx.ExitOnHit;
+
+                    for (int i = 0; i < rx.Fields.Count; i++)
                     {
-                        FieldList += ",";
+                        FieldList += rx.Fields[i].ToString();
+                        // The condition is always true for valid i, so every field gets a comma,
+                        // including the last. For example, fields "from" and "to" give
+                        // "from,to,". The RegExFilter constructor drops the empty final token, so
+                        // the trailing comma is harmless.
+                        if (i - 1 < rx.Fields.Count)
+                        {
+                            FieldList += ",";
+                        }
                     }
+                    // Rebuilding through the constructor re-applies the name sanitising, so spaces,
+                    // '#' and '@' in FilterName become '_' in what is sent.
+                    FilterList.Add(new RegExFilter(FilterName, LogicActionName, FieldList, Expressoin, ExitOnHit));
                 }
-                // Rebuilding through the constructor re-applies the name sanitising, so spaces,
-                // '#' and '@' in FilterName become '_' in what is sent.
-                FilterList.Add(new RegExFilter(FilterName, LogicActionName, FieldList, Expressoin, ExitOnHit));
+
+                // Groups and filters are cleared on the server before the new set is sent. An empty
+                // local list therefore leaves the server with no filters or groups.
+                m_mwapi.ClearFilterGroups();
+                m_mwapi.ClearAllRegEx();
+
+                if (m_RegExList.Count > 0)
+                {
+                    m_mwapi.SyncAllRegEx(FilterList);
+                }
+
+                if(m_Groups.Count > 0)
+                {
+                    // Reads through the Groups property, which returns the same list as m_Groups.
+                    m_mwapi.SyncFilterGroups(Groups);
+                }
             }
-
-            // Groups and filters are cleared on the server before the new set is sent. An empty
-            // local list therefore leaves the server with no filters or groups.
-            m_mwapi.ClearFilterGroups();
-            m_mwapi.ClearAllRegEx();
-
-            if (m_RegExList.Count > 0)
+            finally
             {
-                m_mwapi.SyncAllRegEx(FilterList);
+                m_ChangeMutex.ReleaseMutex();
             }
-
-            if(m_Groups.Count > 0)
-            {
-                // Reads through the Groups property, which returns the same list as m_Groups.
-                m_mwapi.SyncFilterGroups(Groups);
-            }
-
-            m_ChangeMutex.ReleaseMutex();
         }
 
         /// <summary>
@@ -132,40 +136,44 @@ namespace MWP_API
             // Same flow as SyncAllFilters but for the test list. It differs in that SyncTestFilter
             // is called even when the test list is empty.
             m_ChangeMutex.WaitOne();
-
-            List<RegExFilter> FilterList = new List<RegExFilter>();
-            FilterList.Clear();
-
-            foreach (RegExFilter rx in m_TestRegExList)
+            try
             {
-                FilterName = rx.FilterName;
-                LogicActionName = rx.BoolActionText();
-                Expressoin = rx.Expresion;
-                FieldList = "";
-                ExitOnHit = rx.ExitOnHit;
+                List<RegExFilter> FilterList = new List<RegExFilter>();
+                FilterList.Clear();
 
-                for (int i = 0; i < rx.Fields.Count; i++)
+                foreach (RegExFilter rx in m_TestRegExList)
                 {
-                    FieldList += rx.Fields[i].ToString();
-                    if (i - 1 < rx.Fields.Count)
+                    FilterName = rx.FilterName;
+                    LogicActionName = rx.BoolActionText();
+                    Expressoin = rx.Expresion;
+                    FieldList = "";
+                    ExitOnHit = rx.ExitOnHit;
+
+                    for (int i = 0; i < rx.Fields.Count; i++)
                     {
-                        FieldList += ",";
+                        FieldList += rx.Fields[i].ToString();
+                        if (i - 1 < rx.Fields.Count)
+                        {
+                            FieldList += ",";
+                        }
                     }
+                    FilterList.Add(new RegExFilter(FilterName, LogicActionName, FieldList, Expressoin, ExitOnHit));
                 }
-                FilterList.Add(new RegExFilter(FilterName, LogicActionName, FieldList, Expressoin, ExitOnHit));
-            }
 
-            m_mwapi.ClearTestFilterGroups();
-            m_mwapi.ClearTestRegEx();
+                m_mwapi.ClearTestFilterGroups();
+                m_mwapi.ClearTestRegEx();
         
-            m_mwapi.SyncTestFilter(FilterList);
+                m_mwapi.SyncTestFilter(FilterList);
 
-            if (m_TestGroups.Count > 0)
-            {
-                m_mwapi.SyncTestFilterGroups(m_TestGroups);
+                if (m_TestGroups.Count > 0)
+                {
+                    m_mwapi.SyncTestFilterGroups(m_TestGroups);
+                }
             }
-
-            m_ChangeMutex.ReleaseMutex();
+            finally
+            {
+                m_ChangeMutex.ReleaseMutex();
+            }
         }
 
 
@@ -225,24 +233,29 @@ namespace MWP_API
         {
             // Only the first filter with a matching name is removed.
             m_ChangeMutex.WaitOne();
-            int Count = m_RegExList.Count;
-            for (int i = 0; i < Count; i++)
+            try
             {
-                if (m_RegExList[i].FilterName == FilterName)
+                int Count = m_RegExList.Count;
+                for (int i = 0; i < Count; i++)
                 {
-                    m_RegExList.RemoveAt(i);
-                    break;
+                    if (m_RegExList[i].FilterName == FilterName)
+                    {
+                        m_RegExList.RemoveAt(i);
+                        break;
+                    }
+
                 }
 
+                //delete from server
+                if (ChangeServer == true)
+                {
+                    m_mwapi.DeleteRegEx(FilterName);
+                }
             }
-
-            //delete from server
-            if (ChangeServer == true)
+            finally
             {
-                m_mwapi.DeleteRegEx(FilterName);
+                m_ChangeMutex.ReleaseMutex();
             }
-
-            m_ChangeMutex.ReleaseMutex();
         }
 
         /// <summary>
@@ -251,29 +264,34 @@ namespace MWP_API
         public void AddEditFilter(RegExFilter rx, bool ChangeServer)
         {
             m_ChangeMutex.WaitOne();
-            int Count = m_RegExList.Count;
-            for (int i = 0; i < Count; i++)
+            try
             {
-                if (m_RegExList[i].FilterName == rx.FilterName)
+                int Count = m_RegExList.Count;
+                for (int i = 0; i < Count; i++)
                 {
-                    // An existing name is replaced in place.
-                    m_RegExList[i] = rx;
-                    break;
+                    if (m_RegExList[i].FilterName == rx.FilterName)
+                    {
+                        // An existing name is replaced in place.
+                        m_RegExList[i] = rx;
+                        break;
+                    }
+                }
+
+                if (m_RegExList.Contains(rx) == false)
+                {
+                    m_RegExList.Add(rx);
+                }
+
+                //add/edit to server
+                if (ChangeServer == true)
+                {
+                    m_mwapi.AddRegEx(rx);
                 }
             }
-
-            if (m_RegExList.Contains(rx) == false)
+            finally
             {
-                m_RegExList.Add(rx);
+                m_ChangeMutex.ReleaseMutex();
             }
-
-            //add/edit to server
-            if (ChangeServer == true)
-            {
-                m_mwapi.AddRegEx(rx);
-            }
-
-            m_ChangeMutex.ReleaseMutex();
         }
 
         /// <summary>

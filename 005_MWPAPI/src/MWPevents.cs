@@ -248,8 +248,18 @@ namespace MWP_API
 			m_EventThread.Priority = ThreadPriority.Normal;
 			m_EventThread.Start();
 			// Capacity is only a preallocation; the queue size limit is enforced in
-			// PushEventStack.
-			m_EventStack.Capacity = 10000;
+			// PushEventStack. The queue is shared, so it is grown under m_EventMutex and never
+			// set below the events already queued.
+			m_EventMutex.WaitOne();
+			try
+			{
+				if(m_EventStack.Capacity < 10000)
+					m_EventStack.Capacity = 10000;
+			}
+			finally
+			{
+				m_EventMutex.ReleaseMutex();
+			}
 			// Sets the inherited m_PersitsSet to one hour after construction, in UTC.
 			m_PersitsSet = System.DateTime.UtcNow.AddMinutes(60);
 		}

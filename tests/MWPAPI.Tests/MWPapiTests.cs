@@ -70,6 +70,16 @@ namespace MWPAPI.Tests
             Assert.True(logger.Join(1000));
         }
 
+        [Fact]
+        public void EventsObjectIsMadeWhileManyEventsAreQueued()
+        {
+            for (int i = 0; i <= 10000; i++)
+                MWPevents.PushEventStack("<EVENT><NAME>MWPQUEUED</NAME></EVENT>");
+            Assert.True(MWPevents.EventStackCount > 10000);
+            var sink = new Sink();
+            sink.Shutdown();
+        }
+
         // Whether a socket of this process or another still holds the loopback UDP port (Linux).
         private static bool PortFree(int port)
         {

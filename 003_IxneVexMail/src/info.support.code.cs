@@ -188,7 +188,6 @@ internal class MimeHeaderValue
 		StringBuilder result = new StringBuilder();
 		zwvtxlci currentCharset = "";
 		zwvtxlci currentEncoding = "";
-		bool previousEncoded = false;
 		zwvtxlci[] words;
 		int lineIndex;
 		bool encoded;
@@ -204,14 +203,18 @@ internal class MimeHeaderValue
 			encoded = (line.zlhakrxh("=?") != -1);
 
 			buffer.zkcvmdyw(line);
-			// Between two lines that both hold "=?" no space is added, so encoded words split
-			// across folded lines join directly; any other line break becomes one space.
-			if (lineIndex < lines.Length - 1 && (!encoded || !previousEncoded))
+			// Between two adjacent encoded words (this line ends with "?=", the next begins with
+			// "=?") no space is added, so they join directly; any other line break becomes one
+			// space.
+			if (lineIndex < lines.Length - 1)
 			{
-				buffer.zkcvmdyz((byte)' ');
+				zwvtxlci next = lines[lineIndex + 1].zlhakrwu();
+				bool endsEncoded = encoded && line.zweukbix >= 2 && line[line.zweukbix - 2] == '?' && line[line.zweukbix - 1] == '=';
+				if (!endsEncoded || next.zweukbix < 2 || next[0] != '=' || next[1] != '?')
+				{
+					buffer.zkcvmdyz((byte)' ');
+				}
 			}
-
-			previousEncoded = encoded;
 		}
 
 		words = SplitEncodedWords(buffer.zkcvmdza());
@@ -541,6 +544,7 @@ internal class MimeHeaderValue
 	private string GetDecodedContinuedParameter(string name)
 	{
 		StringBuilder result = new StringBuilder();
+		List<KeyValuePair<int, zwvtxlci>> segments = new List<KeyValuePair<int, zwvtxlci>>();
 
 		IList<string> keys =
 			parameters.Keys;
@@ -560,15 +564,28 @@ internal class MimeHeaderValue
 				if ((key.Length > name.Length) &&
 					(key[name.Length] == '*'))
 				{
-					if (GetSegmentNumber(key, name.Length) == 0)
+					// Segments are decoded in the order of their number, as GetContinuedParameter
+					// joins them: "filename*10" sorts before "filename*2".
+					int segment = GetSegmentNumber(key, name.Length);
+					int insertAt = segments.Count;
+					while (insertAt > 0 && segments[insertAt - 1].Key > segment)
 					{
-						result.Append(DecodeExtendedValue(values[index]));
+						insertAt--;
 					}
-					else
-					{
-						result.Append(UnescapePercent(UnfoldLines(values[index])).zlhakrwt().zlhakryc(parameterEncoding));
-					}
+					segments.Insert(insertAt, new KeyValuePair<int, zwvtxlci>(segment, values[index]));
 				}
+			}
+		}
+
+		foreach (KeyValuePair<int, zwvtxlci> item in segments)
+		{
+			if (item.Key == 0)
+			{
+				result.Append(DecodeExtendedValue(item.Value));
+			}
+			else
+			{
+				result.Append(UnescapePercent(UnfoldLines(item.Value)).zlhakrwt().zlhakryc(parameterEncoding));
 			}
 		}
 

@@ -202,13 +202,18 @@ internal class zwjmhpxw
 
                 // check wether this line contains a encoded tag
                 bLineHasEncodedTxt = -1 != encodedText.zlxbovim( (zwjmhpwc)"=?" );
-                // A space is written between unfolded lines, except after a line with an encoded
-                // word when the next line also has one. Encoded words on adjacent folded lines are
-                // joined without whitespace. For "=?a?B?x?=\n =?a?B?y?=", no space is added after
-                // the first line.
-                if( l < ( strs.Length - 1 ) && ( !bLineHasEncodedTxt || -1 == strs[ l + 1 ].zlxbovim( (zwjmhpwc)"=?" ) ) )
+                // A space is written between unfolded lines, except between two adjacent encoded
+                // words (this line ends with "?=", the next begins with "=?"), which are joined
+                // without whitespace. For "=?a?B?x?=\n =?a?B?y?=", no space is added after the
+                // first line.
+                if( l < ( strs.Length - 1 ) )
                 {
-                    txtMaker.zerxticp( (byte)' ' );
+                    zwjmhpwc next = strs[ l + 1 ].zlxbovhz();
+                    if( !( bLineHasEncodedTxt && encodedText.zbfehenj >= 2 && '?' == encodedText[ encodedText.zbfehenj - 2 ] && '=' == encodedText[ encodedText.zbfehenj - 1 ] )
+                        || next.zbfehenj < 2 || '=' != next[ 0 ] || '?' != next[ 1 ] )
+                    {
+                        txtMaker.zerxticp( (byte)' ' );
+                    }
                 }
 
                 bWriteSpace = bLineHasEncodedTxt;
@@ -458,16 +463,27 @@ internal class zwjmhpxw
 
         private zwjmhpwc GetContinuedRawField( string name )
         {
-            int i = 0;
             zwjmhpwd sb = new zwjmhpwd();
             System.Collections.Generic.IList<zwjmhpwc> values = m_fields.Values;
+
+            // Continuation parts such as "name*0" … "name*10" are joined in the order of their
+            // number. A key equal to name alone is not matched here. An empty result means the
+            // parameter is absent.
+            foreach( int i in FindContinuedFields( name ) )
+            {
+                sb.zerxticm( values[ i ] );
+            }
+
+            return sb.zerxticq();
+        }
+
+        private System.Collections.Generic.List<int> FindContinuedFields( string name )
+        {
+            int i = 0;
             System.Collections.Generic.IList<string> keys = m_fields.Keys;
+            System.Collections.Generic.List<int> parts = new System.Collections.Generic.List<int>();
             string key;
 
-            // Keys are sorted ordinally, ignoring case, so continuation parts such as "name*0" …
-            // "name*9" are joined in numeric order. "name*10" sorts before "name*2", which breaks
-            // the order once there are ten or more parts. A key equal to name alone is not matched
-            // here. An empty result means the parameter is absent.
             for( ; i < m_fields.Count ; i++ )
             {
                 key = keys[ i ];
@@ -477,38 +493,42 @@ internal class zwjmhpxw
                     {
                         if( '*' == key[ name.Length ] )
                         {
-                            sb.zerxticm( values[ i ] );
+                            parts.Add( i );
                         }
                     }
 
                 }
             }
 
-            return sb.zerxticq();
+            // Keys are sorted ordinally, ignoring case, where "name*10" comes before "name*2".
+            parts.Sort( ( a, b ) =>
+            {
+                int byNumber = GetFieldNumber( keys[ a ], name.Length ).CompareTo( GetFieldNumber( keys[ b ], name.Length ) );
+                return byNumber != 0 ? byNumber : a.CompareTo( b );
+            } );
+            return parts;
+        }
+
+        private static int GetFieldNumber( string key, int start )
+        {
+            int number = 0;
+            for( int i = start + 1 ; i < key.Length && key[ i ] >= '0' && key[ i ] <= '9' ; i++ )
+                number = number * 10 + ( key[ i ] - '0' );
+            return number;
         }
 
         private string GetContinuedField( string name )
         {
-            int i = 0;
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
             System.Collections.Generic.IList<zwjmhpwc> values = m_fields.Values;
-            System.Collections.Generic.IList<string> keys = m_fields.Keys;
-            string key;
 
-            for( ; i < m_fields.Count ; i++ )
+            foreach( int i in FindContinuedFields( name ) )
             {
-                key = keys[ i ];
-                if( 0 == string.Compare( key, 0, name, 0, name.Length, true ) )
-                {
-                    if( key.Length > name.Length )
-                    {
-                        if( '*' == key[ name.Length ] )
-                        {
-                            sb.Append( DecodeExtendedValue( values[ i ] ) );
-                        }
-                    }
-
-                }
+                // Only the first part carries charset'language'; a quote in a later part is text.
+                if( 0 == GetFieldNumber( m_fields.Keys[ i ], name.Length ) )
+                    sb.Append( DecodeExtendedValue( values[ i ] ) );
+                else
+                    sb.Append( UnescapePercent( UnfoldLines( values[ i ] ) ).zlxbovhy().zlxbovjh( currentEncoding ) );
             }
 
             return sb.ToString();

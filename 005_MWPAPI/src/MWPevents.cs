@@ -248,8 +248,18 @@ namespace MWP_API
 			m_EventThread.Priority = ThreadPriority.Normal;
 			m_EventThread.Start();
 			// Capacity is only a preallocation; the queue size limit is enforced in
-			// PushEventStack.
-			m_EventStack.Capacity = 10000;
+			// PushEventStack. The queue is shared, so it is grown under m_EventMutex and never
+			// set below the events already queued.
+			m_EventMutex.WaitOne();
+			try
+			{
+				if(m_EventStack.Capacity < 10000)
+					m_EventStack.Capacity = 10000;
+			}
+			finally
+			{
+				m_EventMutex.ReleaseMutex();
+			}
 			// Sets the inherited m_PersitsSet to one hour after construction, in UTC.
 			m_PersitsSet = System.DateTime.UtcNow.AddMinutes(60);
 		}
@@ -510,7 +520,7 @@ namespace MWP_API
 							sXml = sXml.Replace("\x11","");
 							doc.LoadXml(sXml);
 							// Every event must have EVENT/NAME; without it SelectSingleNode
-							// returns null, InnerXml throws, and the loop ends as described below.
+							// returns null, InnerXml throws, and the event is reported below.
 							string name = doc.SelectSingleNode("EVENT/NAME").InnerXml;
 							// The generic OnEvent hook runs for every event, before the
 							// name-specific handler, including names that no case handles.
@@ -623,12 +633,9 @@ namespace MWP_API
 					catch(Exception e)
 					{
 						API_Logger("MWPapi.EventThreadProc()",eLogLevel.error,e.Message);
-						// Reported as an exception event along with the XML that failed.
+						// Reported as an exception event along with the XML that failed; the loop
+						// then goes on with the next event.
 						SendMWPexception(e.Source,e.StackTrace,e.Message,sXml);
-						// The rethrow is caught by the outer empty catch, which ends the while
-						// loop. After any exception that escapes a handler, this thread dispatches
-						// nothing more, while events keep queuing up to the 100000 cap.
-						throw new Exception(e.Message);
 					}
 				}
 			}

@@ -235,7 +235,6 @@ namespace IxneVexMail
         {
             ByteString[] lines = text.Split(10, true);
             ByteWriter writer = new ByteWriter();
-            bool previousEncoded = false;
             for (int i = 0; i < lines.Length; i++)
             {
                 ByteString line = lines[i].TrimEnd2();
@@ -243,12 +242,15 @@ namespace IxneVexMail
                 bool encoded = !(line.IndexOf((ByteString)"=?") == -1);
                 if (i < lines.Length - 1)
                 {
-                    if (!encoded || !previousEncoded)
+                    // No space is written between two adjacent encoded words (this line ends with
+                    // "?=", the next begins with "=?"); either side being plain text keeps it.
+                    ByteString next = lines[i + 1].TrimEnd2();
+                    bool endsEncoded = encoded && line.Length >= 2 && line[line.Length - 2] == 63 && line[line.Length - 1] == 61;
+                    if (!endsEncoded || next.Length < 2 || next[0] != 61 || next[1] != 63)
                     {
                         writer.WriteByte2(32);
                     }
                 }
-                previousEncoded = encoded;
             }
             ByteString[] words = SplitWords(writer.ToByteString());
             var builder = new StringBuilder();
@@ -394,6 +396,17 @@ namespace IxneVexMail
         {
             IList<string> keys = parameters.Keys;
             ByteWriter writer = new ByteWriter();
+            foreach (int i in FindContinuationParts(name))
+            {
+                writer.WriteByteString(parameters[keys[i]]);
+            }
+            return writer.ToByteString();
+        }
+
+        private List<int> FindContinuationParts(string name)
+        {
+            IList<string> keys = parameters.Keys;
+            var parts = new List<int>();
             for (int i = 0; i < parameters.Count; i++)
             {
                 string key = keys[i];
@@ -405,36 +418,47 @@ namespace IxneVexMail
                             {
                                 if (key[name.Length] == '*')
                                 {
-                                    writer.WriteByteString(parameters[key]);
+                                    parts.Add(i);
                                 }
                             }
                             break;
                         }
                 }
             }
-            return writer.ToByteString();
+            // The keys sort as strings, where "name*10" comes before "name*2"; the parts are put
+            // in the order of their number.
+            parts.Sort((a, b) =>
+            {
+                int byNumber = GetPartNumber(keys[a], name.Length).CompareTo(GetPartNumber(keys[b], name.Length));
+                return byNumber != 0 ? byNumber : a.CompareTo(b);
+            });
+            return parts;
+        }
+
+        private static int GetPartNumber(string key, int start)
+        {
+            int number = 0;
+            for (int i = start + 1; i < key.Length && key[i] >= '0' && key[i] <= '9'; i++)
+            {
+                number = number * 10 + (key[i] - '0');
+            }
+            return number;
         }
 
         private string GetContinuationText(string name)
         {
             IList<string> keys = parameters.Keys;
             var builder = new StringBuilder();
-            for (int i = 0; i < parameters.Count; i++)
+            foreach (int i in FindContinuationParts(name))
             {
-                string key = keys[i];
-                switch (string.Compare(key, 0, name, 0, name.Length, StringComparison.OrdinalIgnoreCase))
+                // Only the first part carries charset'language'; a quote in a later part is text.
+                if (GetPartNumber(keys[i], name.Length) == 0)
                 {
-                    case 0:
-                        {
-                            if (key.Length > name.Length)
-                            {
-                                if (key[name.Length] == '*')
-                                {
-                                    builder.Append(DecodeExtendedValue(parameters[key]));
-                                }
-                            }
-                            break;
-                        }
+                    builder.Append(DecodeExtendedValue(parameters[keys[i]]));
+                }
+                else
+                {
+                    builder.Append(PercentDecode(UnfoldLines(parameters[keys[i]])).Unquote().ToStringWithEncoding(parameterEncoding));
                 }
             }
             return builder.ToString();

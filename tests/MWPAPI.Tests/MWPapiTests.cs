@@ -70,6 +70,16 @@ namespace MWPAPI.Tests
             Assert.True(logger.Join(1000));
         }
 
+        [Fact]
+        public void EventsObjectIsMadeWhileManyEventsAreQueued()
+        {
+            for (int i = 0; i <= 10000; i++)
+                MWPevents.PushEventStack("<EVENT><NAME>MWPQUEUED</NAME></EVENT>");
+            Assert.True(MWPevents.EventStackCount > 10000);
+            var sink = new Sink();
+            sink.Shutdown();
+        }
+
         // Whether a socket of this process or another still holds the loopback UDP port (Linux).
         private static bool PortFree(int port)
         {
@@ -179,6 +189,17 @@ namespace MWPAPI.Tests
         }
 
         [Fact]
+        public void RegexFilter_CallAfterAFailedOneDoesNotBlock()
+        {
+            var f = new RegExFilters(b.Api);
+            // The back end answers an EXCEPTION for a filter it does not have, which holds no FILTER fields.
+            Assert.ThrowsAny<Exception>(() => f.GetRegExIO("NoSuchFilter"));
+            var other = new Thread(() => f.GetFilter("NoSuchFilter")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
+        }
+
+        [Fact]
         public void Logs()
         {
             Directory.CreateDirectory(b.Data + "logs_01-01-2001");
@@ -205,6 +226,20 @@ namespace MWPAPI.Tests
             Assert.True(b.Sink.Saw("message Log lines queued for to@example.com"));
             Assert.Single(Directory.GetFiles(b.Data + "outbox", "log_manual_*.eml"));
             Assert.False(logs.ManualSendLogLines());
+        }
+
+        [Fact]
+        public void Logger_GoesOnAfterALineItCannotWrite()
+        {
+            string dir = b.Data + "logs_" + DateTime.Now.ToString("MM-dd-yyyy") + "/";
+            Directory.CreateDirectory(dir);
+            // Another handle holds the log file open, so the line for it cannot be written.
+            using (new FileStream(dir + "Held.log", FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                MWPapi.API_Logger("test", eLogLevel.info, "held", "Held");
+                MWPapi.API_Logger("test", eLogLevel.info, "after", "After");
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(dir + "After.log"), 5000));
+            }
         }
 
         [Fact]
@@ -291,6 +326,16 @@ namespace MWPAPI.Tests
         {
             MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>bell\x11ring</MESSAGE><AID /></MWPMESSAGE></EVENT>");
             Assert.True(b.Sink.Saw("message bellring"));
+        }
+
+        [Fact]
+        public void Event_AfterABadOneIsStillRaised()
+        {
+            MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME>");
+            MWPevents.PushEventStack("<EVENT><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>no name</MESSAGE><AID /></MWPMESSAGE></EVENT>");
+            MWPevents.PushEventStack("<EVENT><NAME>MWPNOTIFY</NAME><MWPNOTIFY><NOTIFYID>x</NOTIFYID><ADDMSG>m</ADDMSG><AID>a</AID></MWPNOTIFY></EVENT>");
+            MWPevents.PushEventStack("<EVENT><NAME>MWPMESSAGE</NAME><MWPMESSAGE><SOURCE>s</SOURCE><MESSAGE>after bad</MESSAGE><AID /></MWPMESSAGE></EVENT>");
+            Assert.True(b.Sink.Saw("message after bad"));
         }
     }
 }

@@ -76,7 +76,7 @@ namespace IxneVexMail
                 conversationBuffer.Append("Ready to PUT data\r\n");
                 await AuthenticateAsync("Ready to PUT data\r\n");
 
-                Stream stream = await request.GetRequestStreamAsync();
+                Stream stream = body != null ? await request.GetRequestStreamAsync() : null;
                 int offset = 0;
                 int remaining = body == null ? 0 : body.Length - offset;
                 int chunkSize = 8194;
@@ -84,8 +84,8 @@ namespace IxneVexMail
 
                 EventHandler<DeliveryStatus> authorized = EventRegistrationTokenTable<EventHandler<DeliveryStatus>>
                     .GetOrCreateEventRegistrationTokenTable(ref authorizedTokens).InvocationList;
-                // Authorized fires once, after the request stream is open and before any body byte
-                // is written.
+                // Authorized fires once, after the request stream is open (a request with no body
+                // opens none) and before any body byte is written.
                 if (authorized != null)
                 {
                     DeliveryStatus status = new DeliveryStatus();
@@ -141,7 +141,7 @@ namespace IxneVexMail
                 await AuthenticateAsync("End to PUT data\r\n");
 
                 WebResponse response = await request.GetResponseAsync();
-                stream.Dispose();
+                if (stream != null) stream.Dispose();
                 stream = response.GetResponseStream();
                 byte[] data = await ReadStreamAsync(stream, 0, info);
 

@@ -59,11 +59,11 @@ namespace IxneVexMail
 				this.pm.Append("Ready to PUT data\r\n");
 				await sp("Ready to PUT data\r\n");
 
-				Stream stream = await webRequest.GetRequestStreamAsync();
+				Stream stream = body != null ? await webRequest.GetRequestStreamAsync() : null;
 				int offset = 0;
-				// body must not be null here, because a null body throws before any data is
-				// written.
-				int remaining = body.Length - offset;
+				// A null body (a GET) opens no request stream and writes nothing, as GET may send no
+				// body.
+				int remaining = (body != null ? body.Length : 0) - offset;
 				// Each write is at most 8194 bytes, and each chunk gets its own timeout of ph
 				// seconds, so a slow but moving upload is not cut off by one overall deadline.
 				int chunkSize = 8 * 1024 + 2;
@@ -118,7 +118,7 @@ namespace IxneVexMail
 
 				// The request stream is disposed only after the response arrives; from here on,
 				// stream holds the response body.
-				stream.Dispose();
+				if (stream != null) stream.Dispose();
 				stream = response.GetResponseStream();
 
 				byte[] result = await ReadAllBytes(stream, 0, info);

@@ -62,15 +62,15 @@ namespace IxneVexMail {
 
                 this.conversationBuilder.Append("Ready to PUT data\r\n");
                 await this.SendLineAsync("Ready to PUT data\r\n");
-                var objHttpRequestStream = await objHttpWebRequest.GetRequestStreamAsync();
+                var objHttpRequestStream = mHeaderBytes != null ? await objHttpWebRequest.GetRequestStreamAsync() : null;
                 var sWrittenCount = 0;
-                var sWriteRemain = mHeaderBytes.Length - sWrittenCount;
+                var sWriteRemain = (mHeaderBytes != null ? mHeaderBytes.Length : 0) - sWrittenCount;
                 // Each write sends at most 8194 bytes (8 * 1024 + 2). A 20000-byte body goes out
                 // as 8194, 8194 and 3612.
                 var nChunkBytes = 1024 * 8 + 2;
                 int nWriteBytes = 0;
-                // Subscribers hear "Authorized" once the request stream is open and before any
-                // body byte is written.
+                // Subscribers hear "Authorized" once the request stream is open (a request with no
+                // body opens none) and before any body byte is written.
                 var arr = global::System.Runtime.InteropServices.WindowsRuntime.EventRegistrationTokenTable<global::System.EventHandler<global::IxneVexMail.ConnectedEventArgs>>.GetOrCreateEventRegistrationTokenTable(ref this.authorizedTokens).InvocationList;
                 if ((arr) != null)
                 {
@@ -129,7 +129,7 @@ namespace IxneVexMail {
                 await this.SendLineAsync("End to PUT data\r\n");
                 // The response is awaited before the request stream is disposed.
                 var objHttpResponse = await objHttpWebRequest.GetResponseAsync();
-                objHttpRequestStream.Dispose();
+                if (objHttpRequestStream != null) objHttpRequestStream.Dispose();
                 var objResponseStream = objHttpResponse.GetResponseStream();
                 var bDataByte = await this.ReadStreamAsync(objResponseStream, 0, pResult);
                 if ((pHeaders) != null)

@@ -38,8 +38,8 @@ namespace IxneVexMail {
             do {
                 builder.Append(ReadLiteral(line));
                 line = connection.ReadLine(2048).TrimEnd();
-            } while (line[line.Length - 1] == '}' && ByteString.Compare(line, 0, tagPrefix, 0, tagPrefix.Length, true) != 0);
-            pendingLine = line;
+            } while (line.Length != 0 && line[line.Length - 1] == '}' && ByteString.Compare(line, 0, tagPrefix, 0, tagPrefix.Length, true) != 0);
+            builder.Append(line);
             builder.Append((ByteString)"\r\n");
             response = builder.ToByteString();
             return true;
@@ -69,9 +69,6 @@ namespace IxneVexMail {
                     remaining -= chunk;
                 }
                 ByteString content = contentBuilder.ToByteString();
-                if (content.Length == 0 || content[content.Length - 1] != '\n') {
-                    connection.ReadLine(2048);
-                }
                 builder.Append(content.TrimNewLine());
             }
             builder.Append((ByteString)"\"");
@@ -131,8 +128,8 @@ namespace IxneVexMail {
             do {
                 builder.Append(await ReadLiteralAsync(line));
                 line = (await connection.ReadLineAsync(2048)).TrimEnd();
-            } while (line[line.Length - 1] == '}' && ByteString.Compare(line, 0, tagPrefix, 0, tagPrefix.Length, true) != 0);
-            pendingLine = line;
+            } while (line.Length != 0 && line[line.Length - 1] == '}' && ByteString.Compare(line, 0, tagPrefix, 0, tagPrefix.Length, true) != 0);
+            builder.Append(line);
             builder.Append((ByteString)"\r\n");
             response = builder.ToByteString();
             return Tuple.Create(true, response);
@@ -162,9 +159,6 @@ namespace IxneVexMail {
                     remaining -= chunk;
                 }
                 ByteString content = contentBuilder.ToByteString();
-                if (content.Length == 0 || content[content.Length - 1] != '\n') {
-                    await connection.ReadLineAsync(2048);
-                }
                 builder.Append(content.TrimNewLine());
             }
             builder.Append((ByteString)"\"");

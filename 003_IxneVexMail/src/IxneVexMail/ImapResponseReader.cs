@@ -68,14 +68,14 @@ namespace IxneVexMail
 
                 rbuf = m_protocol.ReadLine(2048).ToBuffer();
 
-                if (rbuf[rbuf.Count - 1] != '}' ||
+                if (rbuf.Count == 0 || rbuf[rbuf.Count - 1] != '}' ||
                     Buffer.Compare(rbuf, 0, m_tagPrefix, 0, m_tagPrefix.Count, true) == 0)
                 {
                     break;
                 }
             }
 
-            m_Line = rbuf;
+            buffer.Add(rbuf);
 
             buffer.Add((Buffer)"\r\n");
             line = buffer.ToArray();
@@ -116,11 +116,6 @@ namespace IxneVexMail
                 m_protocol.Read(literalText, 0, literalText.Length);
 
                 Buffer literalBuffer = ParseLiteralText(literalText, 0, literalText.Length);
-
-                if (literalBuffer.Count == 0 || literalBuffer[literalBuffer.Count - 1] != 10)
-                {
-                    m_protocol.ReadLine(2048);
-                }
 
                 rs.Add(literalBuffer.ToArray());
                 literalText = null;
@@ -224,14 +219,14 @@ namespace IxneVexMail
 
                 rbuf = (await m_protocol.ReadLineAsync(2048)).ToBuffer();
 
-                if (rbuf[rbuf.Count - 1] != '}' ||
+                if (rbuf.Count == 0 || rbuf[rbuf.Count - 1] != '}' ||
                     Buffer.Compare(rbuf, 0, m_tagPrefix, 0, m_tagPrefix.Count, true) == 0)
                 {
                     break;
                 }
             }
 
-            m_Line = rbuf;
+            buffer.Add(rbuf);
 
             buffer.Add((Buffer)"\r\n");
             line = buffer.ToArray();
@@ -272,11 +267,6 @@ namespace IxneVexMail
                 await m_protocol.ReadAsync(literalText, 0, literalText.Length);
 
                 Buffer literalBuffer = ParseLiteralText(literalText, 0, literalText.Length);
-
-                if (literalBuffer.Count == 0 || literalBuffer[literalBuffer.Count - 1] != 10)
-                {
-                    await m_protocol.ReadLineAsync(2048);
-                }
 
                 rs.Add(literalBuffer.ToArray());
                 literalText = null;

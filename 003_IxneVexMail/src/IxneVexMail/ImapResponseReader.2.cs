@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 namespace IxneVexMail {
     internal class ImapResponseReader {
         private ImapConnection connection;
-        private ByteString pendingLine;
         private string tag = "";
         private ByteString tagPrefix = (ByteString)"";
         public ImapResponseReader(ImapConnection connection, string tag) {
@@ -23,8 +22,7 @@ namespace IxneVexMail {
         public bool ReadResponse(out ByteString response) {
             response = null;
             ByteStringBuilder builder = new ByteStringBuilder();
-            ByteString line = pendingLine != null ? pendingLine : connection.ReadLine(2048).TrimEnd();
-            pendingLine = null;
+            ByteString line = connection.ReadLine(2048).TrimEnd();
             if (line[0] != '*') {
                 CheckTaggedResponse(line);
                 return false;
@@ -113,8 +111,7 @@ namespace IxneVexMail {
         public async Task<Tuple<bool, ByteString>> ReadResponseAsync() {
             ByteString response = null;
             ByteStringBuilder builder = new ByteStringBuilder();
-            ByteString line = pendingLine != null ? pendingLine : connection.ReadLine(2048).TrimEnd();
-            pendingLine = null;
+            ByteString line = connection.ReadLine(2048).TrimEnd();
             if (line[0] != '*') {
                 CheckTaggedResponse(line);
                 return Tuple.Create(false, response);

@@ -12,8 +12,6 @@ namespace IxneVexMail
 
         private Buffer m_tagPrefix = (Buffer)"";
 
-        private Buffer m_Line;
-
         public ImapResponseReader(ProtocolReader protocol, string tag)
         {
             m_protocol = protocol;
@@ -45,8 +43,7 @@ namespace IxneVexMail
 
             BufferList buffer = new BufferList();
 
-            Buffer rbuf = (m_Line == null) ? m_protocol.ReadLine(2048).ToBuffer() : m_Line;
-            m_Line = null;
+            Buffer rbuf = m_protocol.ReadLine(2048).ToBuffer();
 
             if (rbuf[0] != '*')
             {
@@ -196,8 +193,7 @@ namespace IxneVexMail
             Buffer line = null;
             BufferList buffer = new BufferList();
 
-            Buffer rbuf = (m_Line == null) ? m_protocol.ReadLine(2048).ToBuffer() : m_Line;
-            m_Line = null;
+            Buffer rbuf = m_protocol.ReadLine(2048).ToBuffer();
 
             if (rbuf[0] != '*')
             {
